@@ -1,0 +1,9 @@
+namespace teltaRia.Core.Helpers
+{
+    class DeCompressionHelper
+    {
+        public DeCompressionHelper()
+        {
+        }
+    }
+}

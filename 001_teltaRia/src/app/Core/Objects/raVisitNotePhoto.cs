@@ -1,0 +1,7 @@
+namespace teltaRia.Core.Objects
+{
+    public class raVisitNotePhoto
+    {
+        public string Data { get; set; }
+    }
+}

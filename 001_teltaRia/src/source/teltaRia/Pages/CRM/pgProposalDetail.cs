@@ -1,0 +1,59 @@
+using mobileNSCoreLib;
+using mobileNSCoreLib.Constants;
+using mobileNSCoreLib.Controls;
+using mobileNSCoreLib.Paging;
+using mobileNSCoreLib.UI;
+using mobileNSCoreLib.UI.KeyboardAwareController;
+using mobileNSDataService;
+using teltaRia.Classes;
+using teltaRia.Controls;
+using teltaRia.Core;
+using teltaRia.Core.Constants;
+using teltaRia.Core.Languages;
+using teltaRia.Core.Objects;
+using teltaRia.Models;
+using teltaRia.Pages.WorkOrders;
+using Newtonsoft.Json;
+using Plugin.Media;
+using System;
+using Xamarin.Forms;
+
+namespace teltaRia.Pages.CRM
+{
+    public class pgProposalDetail : TabbedPage
+    {
+
+        public pgProposalDetail(string OID)
+        {
+            npProductFilter prFilter = App.Current.Properties["PRFL"] as npProductFilter;
+            if (prFilter == null)
+            {
+                prFilter = new npProductFilter();
+                App.Current.Properties["PRFL"] = prFilter;
+            }
+
+            prFilter.IsChanged = true;
+
+            NSProposal prProposal = null;
+            if (!string.IsNullOrEmpty(OID))
+            {
+                prProposal = AppVALVIVIO.odService.GetProposal(OID);
+                prFilter.ProductFilterType = enumProductFilterType.Items;
+            }
+            else
+            {
+                prProposal = new NSProposal() { OID = Guid.NewGuid().ToString() };
+            }
+
+            App.Current.Properties["PROPOSAL"] = prProposal;
+            Children.Add(new pgProposalHead());
+            Children.Add(new pgProposalItems());
+
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Data
+{
+    public interface IAudio
+    {
+        bool PlayAudio();
+        bool PlayAudioError();
+    }
+}

@@ -1,0 +1,12 @@
+namespace teltaRia.Core.Data
+{
+    public enum enumSpecCodeType
+    {
+        tyARAP = 0, //0
+        tySafeDeposit = 1, //1
+        tyBank = 2, //2
+        tyCheckPNote = 3, //3
+        tyProductSlip1 = 4,
+        tyProductSlip2 = 5,
+    }
+}

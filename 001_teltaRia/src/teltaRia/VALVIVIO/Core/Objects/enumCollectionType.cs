@@ -1,0 +1,11 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumCollectionType
+    {
+        Cash = 0,
+        CreditCard = 1,
+        Check = 2,
+        PNote = 3,
+        Bank = 4,
+    }
+}

@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumMobileDataObjectPropertyRuleMethod
+    {
+        ValueCheck = 0,
+        Required = 10,
+    }
+}

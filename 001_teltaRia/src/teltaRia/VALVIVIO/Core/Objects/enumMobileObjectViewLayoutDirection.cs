@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumMobileObjectViewLayoutDirection
+    {
+        Vertical = 0,
+        Horizontal = 1
+    }
+}

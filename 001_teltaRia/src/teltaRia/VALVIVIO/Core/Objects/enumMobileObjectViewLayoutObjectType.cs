@@ -1,0 +1,9 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumMobileObjectViewLayoutObjectType
+    {
+        LayoutGroup = 0,
+        LayoutViewItem = 1,
+        Tab = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumRecordStatus
+    {
+        Active = 1,
+        Inactive = 0
+    }
+}

@@ -1,0 +1,10 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumRiskAction
+    {
+        Proceed = 0,
+        WarnUser = 1,
+        Block = 2,
+        None = 3
+    }
+}

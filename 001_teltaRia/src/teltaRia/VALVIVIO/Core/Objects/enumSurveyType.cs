@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumSurveyType
+    {
+        General = 0,
+        Visit = 10
+    }
+}

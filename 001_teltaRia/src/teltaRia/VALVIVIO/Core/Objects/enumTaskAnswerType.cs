@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumTaskAnswerType //fieldtask
+    {
+        Possitive = 0,
+        Negative = 1
+    }
+}

@@ -1,0 +1,9 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumTaskStatus
+    {
+        Waiting = 0,
+        Completed = 1,
+        Unresolved = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace teltaRia.Core.Objects
+{
+    public enum enumTaskType
+    {
+        General = 0,
+        Visit = 10
+    }
+}

@@ -1,0 +1,7 @@
+namespace teltaRia.Core.Utils
+{
+    public interface IAvatarCreator
+    {
+         byte[] CreateAvatar(string Text);
+    }
+}

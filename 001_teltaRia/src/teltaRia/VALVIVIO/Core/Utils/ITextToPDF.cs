@@ -1,0 +1,7 @@
+namespace teltaRia.Core.Utils
+{
+    public interface ITextToPDF
+    {
+        byte[] ConvertToPDF(string text);
+    }
+}

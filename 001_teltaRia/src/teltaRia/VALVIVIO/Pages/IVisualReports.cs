@@ -1,0 +1,8 @@
+namespace teltaRia.Pages
+{
+    public interface IVisualReports
+    {
+        string Title { get; set; }
+        void Prepare();
+    }
+}

@@ -1,0 +1,7 @@
+namespace teltaRia.Pages
+{
+    public interface IWebMainDashBaseUrl
+    {
+        string Get();
+    }
+}

@@ -1,0 +1,8 @@
+namespace teltaRia.Pages
+{
+    public enum SlipItemSlideType
+    {
+        Detail = 0,
+        ProductTree = 1
+    }
+}

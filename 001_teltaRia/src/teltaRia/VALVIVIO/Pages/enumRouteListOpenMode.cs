@@ -1,0 +1,9 @@
+namespace teltaRia.Pages
+{
+    public enum enumRouteListOpenMode
+    {
+        Sfa = 0,
+        ServiceDesk = 1,
+        PendingDispatches = 2
+    }
+}

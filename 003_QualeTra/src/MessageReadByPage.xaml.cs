@@ -1,0 +1,6 @@
+namespace QualeTra.Views
+{
+    public partial class MessageReadByPage
+    {
+    }
+}
