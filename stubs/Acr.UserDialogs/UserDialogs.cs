@@ -44,18 +44,18 @@ namespace Acr.UserDialogs
 
         public IDisposable ActionSheet(ActionSheetConfig config)
         {
+            AskActionSheet(config);
+            return new OpenDialog();
+        }
+
+        private static async void AskActionSheet(ActionSheetConfig config)
+        {
             List<string> answers = config.Options.ConvertAll(option => option.Text);
             if (config.Cancel != null)
             {
                 answers.Add(config.Cancel.Text);
             }
-            Answer(config.Title, answers, config);
-            return new OpenDialog();
-        }
-
-        private static async void Answer(string title, List<string> answers, ActionSheetConfig config)
-        {
-            int answer = await DialogsHost.Ask(new DialogRequest("ActionSheet", title, null, answers));
+            int answer = await DialogsHost.Ask(new DialogRequest("ActionSheet", config.Title, null, answers));
             ActionSheetOption chosen = answer >= 0 && answer < config.Options.Count ? config.Options[answer] : config.Cancel;
             chosen?.Action?.Invoke();
         }
@@ -78,14 +78,12 @@ namespace Acr.UserDialogs
 
         public void ShowLoading(string title = null, MaskType? maskType = null)
         {
-            loading?.Hide();
-            loading = Loading(title);
+            Interlocked.Exchange(ref loading, Loading(title))?.Hide();
         }
 
         public void HideLoading()
         {
-            loading?.Hide();
-            loading = null;
+            Interlocked.Exchange(ref loading, null)?.Hide();
         }
 
         public IProgressDialog Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true, MaskType? maskType = null)

@@ -13,14 +13,25 @@ namespace Xamarin.Essentials
         // Asks for a file ("CapturePhoto", "PickPhoto", "PickFile"); answers its full path, null = cancelled.
         public static Func<string, Task<string>> GetFile { get; set; } = kind => Task.FromResult<string>(null);
 
-        // What Launcher, Browser and PhoneDialer opened, oldest first (lock it to read).
-        public static List<string> Opened { get; } = new List<string>();
+        private static readonly List<string> opened = new List<string>();
+
+        // What Launcher, Browser and PhoneDialer opened (uri, file path or "tel:" number), oldest first.
+        public static string[] Opened
+        {
+            get
+            {
+                lock (opened)
+                {
+                    return opened.ToArray();
+                }
+            }
+        }
 
         internal static Task Open(string what)
         {
-            lock (Opened)
+            lock (opened)
             {
-                Opened.Add(what);
+                opened.Add(what);
             }
             return Task.CompletedTask;
         }
