@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using teltaRia.Core.Data;
-using teltaRia.Core.Lang;
 
 namespace teltaRia.Droid.Dependency
 {

@@ -1,0 +1,48 @@
+// Stand-in for Mono.Android (Android.*/Java.*) (not served): Context; started activities are kept in a list the device prints.
+using System.Collections.Generic;
+using Android.App;
+using Android.Content.Res;
+
+namespace Android.Content
+{
+    public class Context
+    {
+        public const string NotificationService = "notification";
+
+        private static readonly NotificationManager notificationManager = new NotificationManager();
+
+        /// <summary>Every intent passed to StartActivity, in order (the device prints them, e.g. "shared file X").</summary>
+        public static readonly List<Intent> StartedActivities = new List<Intent>();
+
+        private readonly Resources resources = new Resources();
+        private readonly AssetManager assets = new AssetManager();
+
+        public Resources Resources
+        {
+            get { return resources; }
+        }
+
+        public AssetManager Assets
+        {
+            get { return assets; }
+        }
+
+        public string PackageName
+        {
+            get { return "com.dalbera.valvivio"; }
+        }
+
+        public object GetSystemService(string name)
+        {
+            return name == NotificationService ? notificationManager : null;
+        }
+
+        public void StartActivity(Intent intent)
+        {
+            lock (StartedActivities)
+            {
+                StartedActivities.Add(intent);
+            }
+        }
+    }
+}
