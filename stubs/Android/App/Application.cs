@@ -1,20 +1,14 @@
 // Stand-in for Mono.Android (Android.*/Java.*) (not served): the application context, activities and services of the device.
-using System.IO;
 using Android.Content;
 
 namespace Android.App
 {
     public class Application : Context
     {
-        private static string dataFolder = "device-data";
         private static readonly Application context = new Application();
 
         /// <summary>The device's data folder (set by the device stand-in); the printer file and the assets folder default to it.</summary>
-        public static string DataFolder
-        {
-            get { return dataFolder; }
-            set { dataFolder = Path.GetFullPath(value); }
-        }
+        public static string DataFolder { get; set; } = "device-data";
 
         public static Context Context
         {

@@ -12,7 +12,7 @@ namespace Android.Net
         }
 
         /// <summary>The local file behind a content uri (null for other uris).</summary>
-        public string FilePath { get; private set; }
+        internal string FilePath { get; private set; }
 
         public override string ToString()
         {
