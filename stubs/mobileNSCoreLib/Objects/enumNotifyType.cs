@@ -1,0 +1,47 @@
+// Stand-in for mobileNSCoreLib (the maker's core library, not served): the kinds of NSNotify messages, every name the app uses.
+namespace mobileNSCoreLib.Objects
+{
+    public enum enumNotifyType
+    {
+        Warning,
+        Error,
+        Warn,
+        Info,
+        Information,
+        Alert,
+        WARNING,
+        ERROR,
+        Success,
+        NSError,
+        INFO,
+        Toast,
+        Ok,
+        NSInformation,
+        Fail,
+        Exception,
+        warning,
+        WarnToUser,
+        TOAST,
+        PromptError,
+        ShowToastNotify,
+        OK,
+        InternetError,
+        InputsNotValid,
+        Exclamation,
+        Danger,
+        Critic,
+        errorShow,
+        WARN,
+        SUCCESS,
+        Read,
+        Notify,
+        Normal,
+        ModalAlert,
+        InputsValid,
+        ErrorOccured,
+        ErrorAndReturn,
+        Done,
+        Dialog,
+        Completed
+    }
+}
