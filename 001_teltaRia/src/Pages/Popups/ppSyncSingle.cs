@@ -9,14 +9,11 @@ using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Core.SQL;
-using mobileStockApp;
-using mobileStockApp.DependencyInterfaces;
 using System.Net.Http;
 using teltaRia.Core.AppObjects;
 using mobileNSCoreLib;
 using mobileNSCoreLib.Data;
 using mobileNSCoreLib.Db;
-using mpMobileStockApp;
 using mobileNSCoreLib.Paging;
 
 namespace teltaRia.Pages.Popups

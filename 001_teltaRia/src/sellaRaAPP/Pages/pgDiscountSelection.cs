@@ -3,12 +3,10 @@ using System.Linq;
 
 using Xamarin.Forms;
 
-using sellaRaCoreLib;
-using sellaRaCoreLib.Localization;
-using sellaRaCoreLib.Operations;
-using sellaRaCoreLib.Objects;
-using sellaRaCoreLib.Paging;
-using sellaRaCoreLib.UI;
+using mobileNSCoreLib;
+using mobileNSCoreLib.Objects;
+using mobileNSCoreLib.Paging;
+using mobileNSCoreLib.UI;
 
 using teltaRia.Core;
 using teltaRia.Core.Helpers;

@@ -10,7 +10,7 @@ namespace teltaRia.Core.Helpers
 
         static Assembly GetAssembly(out string assemblystring)
         {
-            assemblystring = typeof(SyveNor).AssemblyQualifiedName.Split(',')[1].Trim();
+            assemblystring = typeof(AppVALVIVIO).AssemblyQualifiedName.Split(',')[1].Trim();
             return Assembly.Load(new AssemblyName(assemblystring));
         }
         public static string GetStringFile(string fileName)

@@ -43,7 +43,7 @@ namespace teltaRia.Core.Helpers
                 }
             }
 
-            using (branoRex.Db.IDbQuery dbQ = SyveNor.dbService.database.CreateQuery(query))
+            using (mobileNSCoreLib.Db.IDbQuery dbQ = AppVALVIVIO.dbService.database.CreateQuery(query))
             {
                 while (dbQ.Read())
                 {

@@ -121,7 +121,7 @@ namespace teltaRia.Core.Helpers
             DecimalParameters ret = new DecimalParameters();
             string query = string.Format("select Code, ValueInt from Parameters where Code in {0} and Company = {1} ", "('P0010','P0011','P0012','P0013','P0014')", company);
 
-            using (branoRex.Db.IDbQuery dbQ = SyveNor.dbService.database.CreateQuery(query))
+            using (mobileNSCoreLib.Db.IDbQuery dbQ = AppVALVIVIO.dbService.database.CreateQuery(query))
             {
                 while (dbQ.Read())
                 {
@@ -159,7 +159,7 @@ namespace teltaRia.Core.Helpers
             string query = string.Format("select ValueType, ValueBit, ValueStr, ValueInt, ValueDbl, ValueDatetime from Parameters where Code = '{0}' and Company = {1} ",
                 (code ?? string.Empty).Replace("'", "''"), (Application.Current.Properties["ACMP"] as NSCompany).OID);
 
-            using (branoRex.Db.IDbQuery dbQ = SyveNor.dbService.database.CreateQuery(query))
+            using (mobileNSCoreLib.Db.IDbQuery dbQ = AppVALVIVIO.dbService.database.CreateQuery(query))
             {
                 if (dbQ.Read())
                 {
@@ -177,7 +177,7 @@ namespace teltaRia.Core.Helpers
                 string query = string.Format("select ValueType, ValueBit, ValueStr, ValueInt, ValueDbl, ValueDatetime, Code from Parameters where Company = {0} ",
                     (Application.Current.Properties["ACMP"] as NSCompany).OID);
 
-                using (branoRex.Db.IDbQuery dbQ = SyveNor.dbService.database.CreateQuery(query))
+                using (mobileNSCoreLib.Db.IDbQuery dbQ = AppVALVIVIO.dbService.database.CreateQuery(query))
                 {
                     while (dbQ.Read())
                     {
@@ -295,7 +295,7 @@ namespace teltaRia.Core.Helpers
 
         public static string GetLastDocumentNo(enumSlipType slipType, bool isEInvoiceUser)
         {
-            NSLocalParam localP = SyveNor.odService.GetLocalParam();
+            NSLocalParam localP = AppVALVIVIO.odService.GetLocalParam();
             if (slipType == enumSlipType.PurchaseReturnInvoice ||
                 slipType == enumSlipType.PurchaseReturnWaybill ||
                 slipType == enumSlipType.SalesReturnDispatch ||
@@ -321,7 +321,7 @@ namespace teltaRia.Core.Helpers
 
         public static void ProcessDocumentNo(enumSlipType slipType, bool isEInvoiceUser, string pDocumentNo, int counter)
         {
-            NSLocalParam localP = SyveNor.odService.GetLocalParam();
+            NSLocalParam localP = AppVALVIVIO.odService.GetLocalParam();
             var documentNo = pDocumentNo;
             if (!string.IsNullOrEmpty(documentNo))
             {
@@ -386,7 +386,7 @@ namespace teltaRia.Core.Helpers
                 else
                     localP.WaybSerial = non + zer + number.ToString();
 
-                SyveNor.odService.SaveLocalParams(localP);
+                AppVALVIVIO.odService.SaveLocalParams(localP);
             }
         }
 

@@ -1,4 +1,4 @@
-using mobileMiveNor.Db;
+using mobileNSCoreLib.Db;
 using System;
 
 namespace teltaRia.Pages

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using mobileMiveNor.Utils.Helpers;
+using mobileNSCoreLib.Utils.Helpers;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.UI;
 using Rg.Plugins.Popup.Pages;

@@ -1,17 +1,15 @@
 using System;
-using sellaRaCoreLib;
-using sellaRaCoreLib.Paging;
-using sellaRaCoreLib.UI.ListView;
+using mobileNSCoreLib;
+using mobileNSCoreLib.Paging;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using Plugin.Geolocator;
 using SlideOverKit;
 using Xamarin.Forms;
 using teltaRia.Core.ApplicationManager;
-using sellaRaCoreLib.DataManager;
 using teltaRia.Pages.Popups;
 using Xamarin.Essentials;
-using sellaRaCoreLib.UI;
+using mobileNSCoreLib.UI;
 
 namespace teltaRia.Pages
 {
@@ -28,7 +26,7 @@ namespace teltaRia.Pages
                 {
                     Margin = new Thickness(10, 0, 10, 0),
                     TextColor = Color.FromHex("#696969"),
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Large),
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Large),
                     FontAttributes = FontAttributes.Bold,
                     VerticalTextAlignment = TextAlignment.Start,
                     HorizontalTextAlignment = TextAlignment.Start,
@@ -38,7 +36,7 @@ namespace teltaRia.Pages
                 {
                     Margin = new Thickness(10, 0, 10, 0),
                     TextColor = Color.FromHex("#696969"),
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default),
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default),
                     VerticalTextAlignment = TextAlignment.Start,
                     HorizontalTextAlignment = TextAlignment.Start,
                     LineBreakMode = LineBreakMode.TailTruncation
@@ -86,14 +84,14 @@ namespace teltaRia.Pages
                 {
                     Margin = new Thickness(20, 1, 1, 2),
                     TextColor = Color.FromHex("#9797A0"),
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
                 };
 
                 var lblBalance = new Label
                 {
                     Margin = new Thickness(20, 1, 1, 2),
                     TextColor = Color.FromHex("#9797A0"),
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
                 };
                 var lblPQty = new Label
                 {
@@ -102,14 +100,14 @@ namespace teltaRia.Pages
                     BackgroundColor = Color.FromHex("#EF6C00"),
                     TextColor = Color.White,
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
                 };
                 var lblSP = new Label
                 {
                     Margin = new Thickness(30, 1, 1, 2),
                     TextColor = Color.FromHex("#9797A0"),
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = sellaRaCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
+                    FontSize = mobileNSCoreLib.UI.FontSizeHelper.GetFontSize(NSFontSize.Default)
                 };
                 var lblFree = new Label()
                 {

@@ -1,6 +1,6 @@
 using Acr.UserDialogs;
-using mobileMiveNor.Objects;
-using mobileMiveNor.Paging;
+using mobileNSCoreLib.Objects;
+using mobileNSCoreLib.Paging;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Pages.Popups;

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Reflection;
 using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
-using mobileMiveNor.Paging;
-using mobileMiveNor.Utils.Helpers;
+using mobileNSCoreLib.Paging;
+using mobileNSCoreLib.Utils.Helpers;
 namespace teltaRia.Pages
 {
     public partial class pgMDOContentPage : SlideOverKit.MenuContainerPage, INSPage

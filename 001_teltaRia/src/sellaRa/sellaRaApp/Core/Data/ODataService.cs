@@ -1,5 +1,5 @@
 using Acr.UserDialogs;
-using sellaRaCoreLib.Db;
+using mobileNSCoreLib.Db;
 using teltaRia.Core.Objects;
 using System;
 using System.Collections.Generic;

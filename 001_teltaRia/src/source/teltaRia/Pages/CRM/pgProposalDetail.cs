@@ -4,7 +4,6 @@ using mobileNSCoreLib.Controls;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
 using mobileNSCoreLib.UI.KeyboardAwareController;
-using mobileNSDataService;
 using teltaRia.Classes;
 using teltaRia.Controls;
 using teltaRia.Core;

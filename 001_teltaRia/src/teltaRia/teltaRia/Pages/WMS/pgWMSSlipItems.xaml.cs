@@ -1,4 +1,3 @@
-using IvyCore;
 using mobileNSCoreLib;
 using mobileNSCoreLib.Helpers;
 using mobileNSCoreLib.Paging;

@@ -1,4 +1,4 @@
-using branoRex.UI;
+using mobileNSCoreLib.UI;
 using teltaRia.Core.Helpers;
 using Xamarin.Forms;
 

@@ -5,7 +5,6 @@ using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
 using mobileNSCoreLib.UI.KeyboardAwareController;
-using mobileNSDataService.Paging;
 using teltaRia.Core;
 using teltaRia.Core.Constants;
 using teltaRia.Core.Objects;
