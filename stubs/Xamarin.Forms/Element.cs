@@ -1,0 +1,485 @@
+// Stand-in for Xamarin.Forms (element tree, visual elements, gestures, animations): headless object model, no rendering.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Input;
+
+namespace Xamarin.Forms
+{
+    public abstract class Element : BindableObject
+    {
+        Element parent;
+
+        public Element Parent
+        {
+            get { return parent; }
+            set
+            {
+                if (parent == value)
+                {
+                    return;
+                }
+                OnPropertyChanging(nameof(Parent));
+                parent = value;
+                if (parent != null)
+                {
+                    SetInheritedBindingContext(this, parent.BindingContext);
+                }
+                OnParentSet();
+                OnPropertyChanged(nameof(Parent));
+            }
+        }
+
+        public string ClassId { get; set; }
+        public string StyleId { get; set; }
+        public string AutomationId { get; set; }
+
+        public virtual IEnumerable<Element> LogicalChildren
+        {
+            get { return Enumerable.Empty<Element>(); }
+        }
+
+        protected virtual void OnParentSet()
+        {
+        }
+
+        internal override void PropagateBindingContext()
+        {
+            foreach (Element child in LogicalChildren.ToList())
+            {
+                SetInheritedBindingContext(child, BindingContext);
+            }
+        }
+
+        internal void Adopt(Element child)
+        {
+            if (child != null)
+            {
+                child.Parent = this;
+            }
+        }
+
+        internal void Release(Element child)
+        {
+            if (child != null && child.Parent == this)
+            {
+                child.Parent = null;
+            }
+        }
+
+        public Page FindPage()
+        {
+            Element element = this;
+            while (element != null && !(element is Page))
+            {
+                element = element.Parent;
+            }
+            return element as Page;
+        }
+    }
+
+    public class ElementCollection<T> : ObservableCollection<T> where T : Element
+    {
+        readonly Element owner;
+
+        public ElementCollection(Element owner)
+        {
+            this.owner = owner;
+        }
+
+        protected override void InsertItem(int index, T item)
+        {
+            base.InsertItem(index, item);
+            owner.Adopt(item);
+        }
+
+        protected override void SetItem(int index, T item)
+        {
+            owner.Release(this[index]);
+            base.SetItem(index, item);
+            owner.Adopt(item);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            T item = this[index];
+            base.RemoveItem(index);
+            owner.Release(item);
+        }
+
+        protected override void ClearItems()
+        {
+            List<T> old = this.ToList();
+            base.ClearItems();
+            foreach (T item in old)
+            {
+                owner.Release(item);
+            }
+        }
+    }
+
+    public class NavigableElement : Element
+    {
+        public static readonly BindableProperty StyleProperty = BindableProperty.Create(nameof(Style), typeof(Style), typeof(NavigableElement), null, BindingMode.OneWay, (b, o, n) => ((Style)n)?.ApplyTo(b));
+
+        public INavigation Navigation
+        {
+            get { return new NavigationProxy(this); }
+        }
+
+        public Style Style
+        {
+            get { return (Style)GetValue(StyleProperty); }
+            set { SetValue(StyleProperty, value); }
+        }
+    }
+
+    public interface IAnimatable
+    {
+        void BatchBegin();
+        void BatchCommit();
+    }
+
+    public class VisualElement : NavigableElement, IAnimatable
+    {
+        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(VisualElement), Color.Default);
+        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(VisualElement), -1d, BindingMode.OneWay, (b, o, n) => ((VisualElement)b).SizeChanged?.Invoke(b, EventArgs.Empty));
+        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(VisualElement), -1d, BindingMode.OneWay, (b, o, n) => ((VisualElement)b).SizeChanged?.Invoke(b, EventArgs.Empty));
+        public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(VisualElement), true);
+        public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
+        public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1d);
+        public static readonly BindableProperty ScaleProperty = BindableProperty.Create(nameof(Scale), typeof(double), typeof(VisualElement), 1d);
+        public static readonly BindableProperty RotationProperty = BindableProperty.Create(nameof(Rotation), typeof(double), typeof(VisualElement), 0d);
+        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(VisualElement), 0d);
+        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationY), typeof(double), typeof(VisualElement), 0d);
+        public static readonly BindableProperty InputTransparentProperty = BindableProperty.Create(nameof(InputTransparent), typeof(bool), typeof(VisualElement), false);
+
+        ResourceDictionary resources;
+
+        public event EventHandler SizeChanged;
+        public event EventHandler<FocusEventArgs> Focused;
+        public event EventHandler<FocusEventArgs> Unfocused;
+
+        public Color BackgroundColor
+        {
+            get { return (Color)GetValue(BackgroundColorProperty); }
+            set { SetValue(BackgroundColorProperty, value); }
+        }
+
+        public double HeightRequest
+        {
+            get { return (double)GetValue(HeightRequestProperty); }
+            set { SetValue(HeightRequestProperty, value); }
+        }
+
+        public double WidthRequest
+        {
+            get { return (double)GetValue(WidthRequestProperty); }
+            set { SetValue(WidthRequestProperty, value); }
+        }
+
+        public bool IsEnabled
+        {
+            get { return (bool)GetValue(IsEnabledProperty); }
+            set { SetValue(IsEnabledProperty, value); }
+        }
+
+        public bool IsVisible
+        {
+            get { return (bool)GetValue(IsVisibleProperty); }
+            set { SetValue(IsVisibleProperty, value); }
+        }
+
+        public double Opacity
+        {
+            get { return (double)GetValue(OpacityProperty); }
+            set { SetValue(OpacityProperty, value); }
+        }
+
+        public double Scale
+        {
+            get { return (double)GetValue(ScaleProperty); }
+            set { SetValue(ScaleProperty, value); }
+        }
+
+        public double Rotation
+        {
+            get { return (double)GetValue(RotationProperty); }
+            set { SetValue(RotationProperty, value); }
+        }
+
+        public double TranslationX
+        {
+            get { return (double)GetValue(TranslationXProperty); }
+            set { SetValue(TranslationXProperty, value); }
+        }
+
+        public double TranslationY
+        {
+            get { return (double)GetValue(TranslationYProperty); }
+            set { SetValue(TranslationYProperty, value); }
+        }
+
+        public bool InputTransparent
+        {
+            get { return (bool)GetValue(InputTransparentProperty); }
+            set { SetValue(InputTransparentProperty, value); }
+        }
+
+        public double MinimumWidthRequest { get; set; }
+        public double MinimumHeightRequest { get; set; }
+        public FlowDirection FlowDirection { get; set; }
+        public bool IsFocused { get; private set; }
+
+        public ResourceDictionary Resources
+        {
+            get { return resources ?? (resources = new ResourceDictionary()); }
+            set { resources = value; }
+        }
+
+        public double X { get; private set; }
+        public double Y { get; private set; }
+
+        public double Width
+        {
+            get
+            {
+                if (WidthRequest >= 0)
+                {
+                    return WidthRequest;
+                }
+                VisualElement owner = Parent as VisualElement;
+                return owner != null ? owner.Width : 360;
+            }
+        }
+
+        public double Height
+        {
+            get
+            {
+                if (HeightRequest >= 0)
+                {
+                    return HeightRequest;
+                }
+                VisualElement owner = Parent as VisualElement;
+                return owner != null ? owner.Height : 640;
+            }
+        }
+
+        public Rectangle Bounds
+        {
+            get { return new Rectangle(X, Y, Width, Height); }
+        }
+
+        public bool Focus()
+        {
+            if (!IsFocused)
+            {
+                IsFocused = true;
+                Focused?.Invoke(this, new FocusEventArgs(this, true));
+            }
+            return true;
+        }
+
+        public void Unfocus()
+        {
+            if (IsFocused)
+            {
+                IsFocused = false;
+                Unfocused?.Invoke(this, new FocusEventArgs(this, false));
+            }
+        }
+
+        public void BatchBegin()
+        {
+        }
+
+        public void BatchCommit()
+        {
+        }
+
+        protected virtual void OnSizeAllocated(double width, double height)
+        {
+        }
+
+        public void Layout(Rectangle bounds)
+        {
+            X = bounds.X;
+            Y = bounds.Y;
+            OnSizeAllocated(bounds.Width, bounds.Height);
+        }
+    }
+
+    public class FocusEventArgs : EventArgs
+    {
+        public FocusEventArgs(VisualElement visualElement, bool isFocused)
+        {
+            VisualElement = visualElement;
+            IsFocused = isFocused;
+        }
+
+        public VisualElement VisualElement { get; private set; }
+        public bool IsFocused { get; private set; }
+    }
+
+    public class View : VisualElement
+    {
+        public static readonly BindableProperty HorizontalOptionsProperty = BindableProperty.Create(nameof(HorizontalOptions), typeof(LayoutOptions), typeof(View), LayoutOptions.Fill);
+        public static readonly BindableProperty VerticalOptionsProperty = BindableProperty.Create(nameof(VerticalOptions), typeof(LayoutOptions), typeof(View), LayoutOptions.Fill);
+        public static readonly BindableProperty MarginProperty = BindableProperty.Create(nameof(Margin), typeof(Thickness), typeof(View), default(Thickness));
+
+        readonly ObservableCollection<IGestureRecognizer> gestureRecognizers = new ObservableCollection<IGestureRecognizer>();
+
+        public LayoutOptions HorizontalOptions
+        {
+            get { return (LayoutOptions)GetValue(HorizontalOptionsProperty); }
+            set { SetValue(HorizontalOptionsProperty, value); }
+        }
+
+        public LayoutOptions VerticalOptions
+        {
+            get { return (LayoutOptions)GetValue(VerticalOptionsProperty); }
+            set { SetValue(VerticalOptionsProperty, value); }
+        }
+
+        public Thickness Margin
+        {
+            get { return (Thickness)GetValue(MarginProperty); }
+            set { SetValue(MarginProperty, value); }
+        }
+
+        public IList<IGestureRecognizer> GestureRecognizers
+        {
+            get { return gestureRecognizers; }
+        }
+
+        public View()
+        {
+            gestureRecognizers.CollectionChanged += (s, e) =>
+            {
+                foreach (Element added in (e.NewItems ?? new ArrayList()).OfType<Element>())
+                {
+                    Adopt(added);
+                }
+            };
+        }
+
+        public override IEnumerable<Element> LogicalChildren
+        {
+            get { return gestureRecognizers.OfType<Element>(); }
+        }
+
+        public void SendTapped()
+        {
+            foreach (TapGestureRecognizer tap in gestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+            {
+                tap.SendTapped(this);
+            }
+        }
+    }
+
+    public interface IGestureRecognizer
+    {
+    }
+
+    public class GestureRecognizer : Element, IGestureRecognizer
+    {
+    }
+
+    public sealed class TapGestureRecognizer : GestureRecognizer
+    {
+        public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(TapGestureRecognizer), null);
+        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(TapGestureRecognizer), null);
+
+        public event EventHandler Tapped;
+
+        public ICommand Command
+        {
+            get { return (ICommand)GetValue(CommandProperty); }
+            set { SetValue(CommandProperty, value); }
+        }
+
+        public object CommandParameter
+        {
+            get { return GetValue(CommandParameterProperty); }
+            set { SetValue(CommandParameterProperty, value); }
+        }
+
+        public int NumberOfTapsRequired { get; set; } = 1;
+
+        public void SendTapped(View sender)
+        {
+            if (Command != null && Command.CanExecute(CommandParameter))
+            {
+                Command.Execute(CommandParameter);
+            }
+            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
+        }
+    }
+
+    public class TappedEventArgs : EventArgs
+    {
+        public TappedEventArgs(object parameter)
+        {
+            Parameter = parameter;
+        }
+
+        public object Parameter { get; private set; }
+    }
+
+    public class Easing
+    {
+        public static readonly Easing Linear = new Easing();
+    }
+
+    public static class ViewExtensions
+    {
+        public static Task<bool> FadeTo(this VisualElement view, double opacity, uint length = 250, Easing easing = null)
+        {
+            view.Opacity = opacity;
+            return Task.FromResult(true);
+        }
+
+        public static Task<bool> ScaleTo(this VisualElement view, double scale, uint length = 250, Easing easing = null)
+        {
+            view.Scale = scale;
+            return Task.FromResult(true);
+        }
+
+        public static Task<bool> RotateTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null)
+        {
+            view.Rotation = rotation;
+            return Task.FromResult(true);
+        }
+
+        public static Task<bool> TranslateTo(this VisualElement view, double x, double y, uint length = 250, Easing easing = null)
+        {
+            view.TranslationX = x;
+            view.TranslationY = y;
+            return Task.FromResult(true);
+        }
+
+        public static Task<bool> LayoutTo(this VisualElement view, Rectangle bounds, uint length = 250, Easing easing = null)
+        {
+            view.Layout(bounds);
+            return Task.FromResult(true);
+        }
+    }
+
+    public static class AnimationExtensions
+    {
+        public static bool AbortAnimation(this IAnimatable self, string handle)
+        {
+            return false;
+        }
+
+        public static bool AnimationIsRunning(this IAnimatable self, string handle)
+        {
+            return false;
+        }
+    }
+}

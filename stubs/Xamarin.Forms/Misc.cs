@@ -1,0 +1,248 @@
+// Stand-in for Xamarin.Forms (styles, resources, triggers, visual states, XAML attributes, platform hooks, imported-only namespaces): headless object model, no rendering.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Xamarin.Forms
+{
+    public class Setter
+    {
+        public BindableProperty Property { get; set; }
+        public object Value { get; set; }
+    }
+
+    public class Style
+    {
+        public Style(Type targetType)
+        {
+            TargetType = targetType;
+        }
+
+        public Type TargetType { get; private set; }
+        public Style BasedOn { get; set; }
+        public IList<Setter> Setters { get; } = new List<Setter>();
+        public string Class { get; set; }
+        public bool ApplyToDerivedTypes { get; set; }
+
+        internal void ApplyTo(BindableObject target)
+        {
+            if (BasedOn != null)
+            {
+                BasedOn.ApplyTo(target);
+            }
+            foreach (Setter setter in Setters)
+            {
+                if (setter.Property != null)
+                {
+                    target.SetValue(setter.Property, setter.Value);
+                }
+            }
+        }
+    }
+
+    public class ResourceDictionary : Dictionary<string, object>
+    {
+        public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
+
+        public void Add(Style style)
+        {
+            this["__implicit__" + style.TargetType.FullName] = style;
+        }
+    }
+
+    public abstract class TriggerBase : BindableObject
+    {
+        protected TriggerBase(Type targetType)
+        {
+            TargetType = targetType;
+        }
+
+        public Type TargetType { get; private set; }
+        public IList<Setter> Setters { get; } = new List<Setter>();
+    }
+
+    public sealed class DataTrigger : TriggerBase
+    {
+        public DataTrigger(Type targetType) : base(targetType)
+        {
+        }
+
+        public BindingBase Binding { get; set; }
+        public object Value { get; set; }
+    }
+
+    public sealed class VisualState
+    {
+        public string Name { get; set; }
+        public IList<Setter> Setters { get; } = new List<Setter>();
+    }
+
+    public sealed class VisualStateGroup
+    {
+        public string Name { get; set; }
+        public IList<VisualState> States { get; } = new List<VisualState>();
+    }
+
+    public class VisualStateGroupList : List<VisualStateGroup>
+    {
+    }
+
+    public static class VisualStateManager
+    {
+        public static readonly BindableProperty VisualStateGroupsProperty = BindableProperty.CreateAttached("VisualStateGroups", typeof(VisualStateGroupList), typeof(VisualStateManager), null);
+
+        public static IList<VisualStateGroup> GetVisualStateGroups(VisualElement visualElement)
+        {
+            VisualStateGroupList groups = (VisualStateGroupList)visualElement.GetValue(VisualStateGroupsProperty);
+            if (groups == null)
+            {
+                groups = new VisualStateGroupList();
+                visualElement.SetValue(VisualStateGroupsProperty, groups);
+            }
+            return groups;
+        }
+
+        public static bool GoToState(VisualElement visualElement, string name)
+        {
+            foreach (VisualStateGroup group in GetVisualStateGroups(visualElement))
+            {
+                foreach (VisualState state in group.States)
+                {
+                    if (state.Name == name)
+                    {
+                        foreach (Setter setter in state.Setters)
+                        {
+                            visualElement.SetValue(setter.Property, setter.Value);
+                        }
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+    }
+}
+
+namespace Xamarin.Forms.Xaml
+{
+    public enum XamlCompilationOptions
+    {
+        Skip = 1,
+        Compile = 2
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Module | AttributeTargets.Class, Inherited = false)]
+    public sealed class XamlCompilationAttribute : Attribute
+    {
+        public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions)
+        {
+            XamlCompilationOptions = xamlCompilationOptions;
+        }
+
+        public XamlCompilationOptions XamlCompilationOptions { get; set; }
+    }
+}
+
+namespace Xamarin.Forms.Internals
+{
+    public enum DialogKind
+    {
+        Alert,
+        ActionSheet,
+        Prompt
+    }
+
+    public sealed class DialogRequest
+    {
+        public DialogRequest(DialogKind kind, string title, string message, string accept, string cancel, string destruction, string[] buttons)
+        {
+            Kind = kind;
+            Title = title;
+            Message = message;
+            Accept = accept;
+            Cancel = cancel;
+            Destruction = destruction;
+            Buttons = buttons ?? new string[0];
+        }
+
+        public DialogKind Kind { get; private set; }
+        public string Title { get; private set; }
+        public string Message { get; private set; }
+        public string Accept { get; private set; }
+        public string Cancel { get; private set; }
+        public string Destruction { get; private set; }
+        public string[] Buttons { get; private set; }
+        public string Placeholder { get; set; }
+        public string InitialValue { get; set; }
+
+        public IReadOnlyList<string> Answers
+        {
+            get
+            {
+                List<string> answers = new List<string>();
+                if (Accept != null)
+                {
+                    answers.Add(Accept);
+                }
+                if (Destruction != null)
+                {
+                    answers.Add(Destruction);
+                }
+                answers.AddRange(Buttons);
+                if (Cancel != null)
+                {
+                    answers.Add(Cancel);
+                }
+                return answers;
+            }
+        }
+    }
+
+    public interface IDeserializer
+    {
+        Task<IDictionary<string, object>> DeserializePropertiesAsync();
+        Task SerializePropertiesAsync(IDictionary<string, object> properties);
+    }
+}
+
+namespace Xamarin.Forms.Xaml.Internals
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Xamarin.Forms.StyleSheets
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Xamarin.Forms.Maps
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Xamarin.Forms.PlatformConfiguration
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Xamarin.Forms.PlatformConfiguration.AndroidSpecific
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Xamarin.Forms.PlatformConfiguration.iOSSpecific
+{
+    static class NamespacePlaceholder
+    {
+    }
+}
