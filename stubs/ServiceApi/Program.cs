@@ -1,6 +1,152 @@
-// The back-office server stand-in: answers the calls of NSRestService. Not working yet (see the start issue).
+// Server stand-in for mobileVALVIVIOServiceApi (the back office): settings, start and the routes of NSRestService.
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 
-var app = WebApplication.CreateBuilder(args).Build();
-app.MapGet("/", () => "teltaRia server stand-in: not working yet");
-app.Run();
+namespace ServiceApi
+{
+    public static class Server
+    {
+        public const string ApiRoot = "/mobileVALVIVIOServiceApi/api/";
+
+        // Settings: --urls (default http://127.0.0.1:5080), --data (store folder, default ./server-data),
+        // --seed (SQL file loaded into a new store, default the embedded seed.sql).
+        public static WebApplication Create(string[] args)
+        {
+            string urls = "http://127.0.0.1:5080";
+            string data = "./server-data";
+            string seed = null;
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--urls") urls = args[++i];
+                else if (args[i] == "--data") data = args[++i];
+                else if (args[i] == "--seed") seed = args[++i];
+            }
+
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = new string[0] });
+            builder.WebHost.UseUrls(urls);
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+
+            var store = new Store(Path.GetFullPath(data));
+            store.Init(seed);
+
+            var app = builder.Build();
+            app.MapGet("/", () => "teltaRia back-office stand-in; API under " + ApiRoot);
+            MapDefault(app, store);
+            MasterData.Map(app, store);
+            Push.Map(app, store);
+            Online.Map(app, store);
+            return app;
+        }
+
+        private static void MapDefault(WebApplication app, Store store)
+        {
+            app.MapGet(ApiRoot + "Default/Get", () => Json("I'm Alive"));
+            app.MapGet(ApiRoot + "Default/GetMobilePackageVersion", () => Json(store.GetSetting("MobilePackageVersion") ?? "-1"));
+            app.MapGet(ApiRoot + "Default/GetSystemDateTime", () => Json(DateTime.Now.ToString("dd|MM|yyyy|HH|mm")));
+
+            app.MapPost(ApiRoot + "NSUser/GetUserByData", async (HttpContext http) =>
+            {
+                var body = await ReadJson(http);
+                string userName = (string)body?["UserName"];
+                string password = (string)body?["FirstName"];
+                var user = store.FindUser(userName, password);
+                return user == null ? Results.Unauthorized() : Json(user);
+            });
+            app.MapGet(ApiRoot + "NSUser/GetUserDeviceID", (HttpContext http) =>
+                Authorized(http, store, u => Json(store.GetUserField(u, "DeviceID") ?? "")));
+            app.MapPost(ApiRoot + "NSPush/PostUserDeviceID", (HttpContext http, string deviceID) =>
+                Authorized(http, store, u => { store.SetUserField(u, "DeviceID", deviceID); return Results.Ok(); }));
+            app.MapGet(ApiRoot + "NSUser/GetUserAvatarAsBinary", (HttpContext http, Guid userId) =>
+                Authorized(http, store, u => Json(store.GetUserField(userId.ToString(), "Avatar"))));
+            app.MapGet(ApiRoot + "NSUser/GetCompanyAvatarAsBinary", (HttpContext http) =>
+                Authorized(http, store, u => Json(store.GetCompanyAvatar(Caller.Company(http)))));
+            app.MapPost(ApiRoot + "NSPush/PostUserAvatar", async (HttpContext http) =>
+            {
+                var body = await ReadJson(http);
+                return Authorized(http, store, u => { store.SetUserField(u, "Avatar", (string)body?["Avatar"]); return Results.Ok(); });
+            });
+            app.MapPost(ApiRoot + "NSPush/PostUserMobilInfo", async (HttpContext http) =>
+            {
+                var body = await ReadJson(http);
+                return Authorized(http, store, u =>
+                {
+                    store.SetUserField(u, "EMail", (string)body?["EMail"]);
+                    store.SetUserField(u, "MobilePhone", (string)body?["MobilePhone"]);
+                    return Results.Ok();
+                });
+            });
+        }
+
+        // Runs the call for the user whose name and password came in the reqLog header; 401 otherwise.
+        public static IResult Authorized(HttpContext http, Store store, Func<string, IResult> call)
+        {
+            string[] log = Caller.Log(http);
+            var user = log == null ? null : store.FindUser(log[0], log[1]);
+            if (user == null)
+            {
+                return Results.Unauthorized();
+            }
+            return call(user.OId.ToString());
+        }
+
+        // A Newtonsoft JSON body (PascalCase, as the app's JsonConvert reads it).
+        public static IResult Json(object value)
+        {
+            return Results.Text(JsonConvert.SerializeObject(value), "application/json", Encoding.UTF8);
+        }
+
+        public static async Task<Newtonsoft.Json.Linq.JToken> ReadJson(HttpContext http)
+        {
+            using (var reader = new StreamReader(http.Request.Body, Encoding.UTF8))
+            {
+                string text = await reader.ReadToEndAsync();
+                return string.IsNullOrWhiteSpace(text) ? null : Newtonsoft.Json.Linq.JToken.Parse(text);
+            }
+        }
+    }
+
+    // What the app's headers say: reqLog = base64("user|password"), reqCompany, reqBranch.
+    public static class Caller
+    {
+        public static string[] Log(HttpContext http)
+        {
+            try
+            {
+                string text = Encoding.ASCII.GetString(Convert.FromBase64String(http.Request.Headers["reqLog"].ToString()));
+                int bar = text.IndexOf('|');
+                return bar < 0 ? null : new[] { text.Substring(0, bar), text.Substring(bar + 1) };
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
+
+        public static int Company(HttpContext http)
+        {
+            int value;
+            return int.TryParse(http.Request.Headers["reqCompany"].ToString(), out value) ? value : 0;
+        }
+
+        public static int Branch(HttpContext http)
+        {
+            int value;
+            return int.TryParse(http.Request.Headers["reqBranch"].ToString(), out value) ? value : 0;
+        }
+    }
+
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            Server.Create(args).Run();
+        }
+    }
+}

@@ -1,0 +1,86 @@
+-- Back-office data of the server stand-in, loaded into a new store (tables and columns of the app's dbStructures.txt plus Srv*).
+-- User demo / demo. Company 1 "Demo Foods" (branches 1, 2), company 2 "Demo Tools" (branch 3). Dates relative to today.
+insert into SrvUser (OId, UserName, Password, FirstName, LastName, Phone, EMail) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 'demo', 'demo', 'Deniz', 'Demir', '+90 555 000 0001', 'demo@example.com');
+insert into SecurityUser (OId, UserName, FirstName, LastName, Phone, EMail) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 'demo', 'Deniz', 'Demir', '+90 555 000 0001', 'demo@example.com');
+
+insert into Company (OID, Code, Name, LocalCurrency) values (1, 'C01', 'Demo Foods', 1), (2, 'C02', 'Demo Tools', 1);
+insert into Branch (OID, Code, Name, Company) values (1, 'B01', 'Istanbul', 1), (2, 'B02', 'Ankara', 1), (3, 'B03', 'Izmir', 2);
+insert into Currency (OID, Code, Name, Company) values (1, 'TRY', 'Turkish Lira', 1), (2, 'EUR', 'Euro', 1), (1, 'TRY', 'Turkish Lira', 2);
+
+-- P0010-P0014 decimals, P0100 default warehouse, P0555 route-plan requests, P0557 hot-sale loading request, P1198 expenses
+insert into Parameters (Code, Company, ValueType, ValueInt) values ('P0010', 1, 2, 2), ('P0011', 1, 2, 2), ('P0012', 1, 2, 2), ('P0013', 1, 2, 4), ('P0014', 1, 2, 2), ('P0100', 1, 2, 1),
+  ('P0010', 2, 2, 0), ('P0011', 2, 2, 2), ('P0012', 2, 2, 2), ('P0013', 2, 2, 4), ('P0014', 2, 2, 2), ('P0100', 2, 2, 2);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0555', 1, 5, 1), ('P0557', 1, 5, 1), ('P1198', 1, 5, 1), ('P1050', 2, 5, 1);
+
+insert into CurrAccCategory (OID, Name, Company, ParentCategory) values (1, 'Markets', 1, NULL), (2, 'Restaurants', 1, NULL);
+insert into CurrAcc (OID, Code, Name, ShortName, Type, Category, Address1, ZipCode, Country, Province, District, Latitude, Longitude, Email, PhoneNumber, ContactPerson, TaxType, TaxOffice, TaxNumber, DefaultDueDay, DefaultPaymentMethod, LockType, IsEInvoiceUser, RiskLimit, DefaultCurr, Company, CMAccount) values
+  (101, 'M001', 'Anadolu Market', 'Anadolu', 1, 1, 'Bagdat Cad. 12', '34710', 'TR', '34', '1', 40.9760, 29.0650, 'anadolu@example.com', '+90 216 000 0101', 'Ali Kaya', 1, 'Kadikoy', '1110000001', 30, 0, 0, 0, 50000, 1, 1, 0),
+  (102, 'M002', 'Bosphorus Cafe', 'Bosphorus', 1, 2, 'Iskele Sok. 3', '34349', 'TR', '34', '2', 41.0430, 29.0080, 'cafe@example.com', '+90 212 000 0102', 'Ayse Yilmaz', 1, 'Besiktas', '1110000002', 15, 0, 0, 1, 20000, 1, 1, 0),
+  (103, 'M003', 'Galata Grocery', 'Galata', 1, 1, 'Galip Dede Cad. 7', '34421', 'TR', '34', '3', 41.0256, 28.9741, NULL, '+90 212 000 0103', 'Mehmet Demir', 1, 'Beyoglu', '1110000003', 30, 0, 0, 0, 30000, 1, 1, 0),
+  (201, 'T001', 'Ege Hardware', 'Ege', 1, NULL, 'Kordon 5', '35220', 'TR', '35', '4', 38.4237, 27.1428, NULL, '+90 232 000 0201', 'Can Ege', 1, 'Konak', '2220000001', 30, 0, 0, 0, 40000, 1, 2, 0);
+insert into RouteDef (Company, CurrAcc, RDate, Priority, EstimatedVTime, EstMinute) values
+  (1, '101', date('now', 'localtime'), 1, date('now', 'localtime') || ' 09:30', 30),
+  (1, '102', date('now', 'localtime'), 2, date('now', 'localtime') || ' 11:00', 20),
+  (1, '103', date('now', 'localtime', '+1 day'), 1, NULL, NULL),
+  (2, '201', date('now', 'localtime'), 1, NULL, NULL);
+insert into CurrAccBalance (CurrAcc, Credit, Debit, Company) values (101, 1200, 4500, 1), (102, 0, 800, 1), (103, 300, 300, 1), (201, 0, 0, 2);
+insert into CurrAccRiskValues (CurrAcc, Company, RiskLimit, Balance, OrderRisk, CheckRisk, PNoteRisk, TotalRisk) values (101, 1, 50000, 3300, 0, 0, 0, 3300), (102, 1, 20000, 800, 0, 0, 0, 800);
+insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo, SlipNo, Staff, Type) values (date('now', 'localtime', '-10 day'), 101, date('now', 'localtime', '+20 day'), 0, 4500, 'F-0001', 'F-0001', 'demo', 10), (date('now', 'localtime', '-5 day'), 101, date('now', 'localtime', '-5 day'), 1, 1200, 'T-0001', 'T-0001', 'demo', 1);
+insert into VisitOldNotes (OID, Company, CurrAcc, Description, RDate, Type) values ('0c9a1b2e-0001-4000-8000-000000000001', 1, 101, 'Wants the new yoghurt sizes.', date('now', 'localtime', '-7 day'), 0);
+insert into SkipReason (OID, Name, Company) values (1, 'Shop closed', 1), (2, 'Owner absent', 1);
+insert into ReturnReason (OID, Code, Name, Company, IsSalable) values (1, 'R1', 'Damaged', 1, 0), (2, 'R2', 'Expired', 1, 0);
+insert into CancelReason (OID, Name, Company) values (1, 'Customer changed mind', 1);
+insert into Bank (OID, Name, Company) values (1, 'Demo Bank', 1);
+insert into CreditCardPlan (OID, Code, Name, Company) values (1, 'CC1', 'Single payment', 1);
+insert into ExpenseDef (OID, Name, Company) values (1, 'Fuel', 1), (2, 'Meal', 1);
+
+insert into Warehouse (OID, Code, Name, Company) values (1, 'W01', 'Main depot', 1), (2, 'W02', 'Tools depot', 2);
+insert into ProductCategory (OID, Code, Name, Company, ParentCategory) values (1, 'DRY', 'Dairy', 1, NULL), (2, 'BEV', 'Beverages', 1, NULL), (3, 'HND', 'Hand tools', 2, NULL);
+insert into Product (OID, Code, Name, BaseUnit, Category, Company, MinSalesQuantity, PriceUnit, RecordStatus, SalesFold, SalesUnit, SalesVATRate, SerialNoInventoryCheck) values
+  (1, 'P001', 'Yoghurt 1 kg', 11, 1, 1, 1, 11, 1, 1, 11, 10, 0),
+  (2, 'P002', 'Ayran 250 ml', 21, 2, 1, 1, 21, 1, 1, 21, 10, 0),
+  (3, 'P003', 'White cheese 500 g', 31, 1, 1, 1, 31, 1, 1, 31, 10, 0),
+  (4, 'T001', 'Hammer', 41, 3, 2, 1, 41, 1, 1, 41, 20, 0);
+insert into ProductUnit (OID, Name, Denominator, Numerator) values (11, 'Piece', 1, 1), (12, 'Box (6)', 1, 6), (21, 'Piece', 1, 1), (22, 'Crate (24)', 1, 24), (31, 'Piece', 1, 1), (41, 'Piece', 1, 1);
+insert into ProductBar (Product, ProductUnit, Barcode) values (1, 11, '8690000000011'), (1, 12, '8690000000012'), (2, 21, '8690000000021'), (2, 22, '8690000000022'), (3, 31, '8690000000031'), (4, 41, '8690000000041');
+insert into ProductPrice (Company, IsVATInc, Price, Product, Unit) values (1, 0, 45, 1, 11), (1, 0, 260, 1, 12), (1, 0, 12.5, 2, 21), (1, 0, 290, 2, 22), (1, 0, 95, 3, 31), (2, 0, 180, 4, 41);
+insert into ProductBranches (Branch, Product) values (1, 1), (1, 2), (1, 3), (2, 1), (2, 2), (3, 4);
+insert into ProdCatList (Category, Product) values (1, 1), (2, 2), (1, 3), (3, 4);
+insert into ProductExtra (AlternativeName, Company, Product, PriceUnit, RecordStatus, SalesUnit) values ('Yoghurt', 1, 1, 11, 1, 11), ('Ayran', 1, 2, 21, 1, 21), ('Cheese', 1, 3, 31, 1, 31), ('Hammer', 2, 4, 41, 1, 41);
+insert into WHBalance (Amount, Company, Product, Warehouse) values (120, 1, 1, 1), (480, 1, 2, 1), (60, 1, 3, 1), (25, 2, 4, 2);
+
+-- a task for the customers on the route, a personal task, a visit survey, a data form
+insert into Duty (OID, Name, Description, GroupN, ClosureType, StartDate, EndDate, Type, IsMandatory, IsRegular, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, CreatedOn, CreatedByName, Company, DoDataSync) values
+  (1, 'Check shelf display', 'Photograph the dairy shelf.', 'Merchandising', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 1, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0),
+  (2, 'Send weekly stock list', 'E-mail the stock list.', 'Admin', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+7 day') || ' 23:59', 0, 0, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0);
+insert into DutyCurrAcc (CurrAcc, Duty) values (101, 1), (102, 1);
+insert into DutyAnswer (OID, Duty, AnswerType, AnswerTitle) values (1, 1, 1, 'Done'), (2, 1, 2, 'Not possible'), (3, 2, 1, 'Sent');
+insert into DutyData (OID, Duty, Visibility, Caption, DataType) values (1, 1, 1, 'Facings', 2);
+insert into FieldSurvey (OID, Name, GroupN, Description, ClosureType, StartDate, EndDate, Type, IsMandatory, CreatedOn, Company, DoDataSync) values
+  (1, 'Customer satisfaction', 'Quality', 'Three short questions.', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 0, date('now', 'localtime', '-1 day'), 1, 0);
+insert into FieldSurveyCurrAcc (CurrAcc, FieldSurvey) values (101, 1), (102, 1), (103, 1);
+insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory, Type, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, MaxPhotoCount) values
+  (1, 1, 'Are deliveries on time?', 1, 1, 0, 0, 0, 0, 0), (2, 1, 'How many fridges are ours?', 2, 0, 2, 0, 0, 0, 0);
+insert into FieldSurveyItemValue (OID, FieldSurvey, FieldSurveyItem, Description, Priority, IsPhotoRequired, JumpTo, HasTextValue, HasNumericValue, NumericValueCaption, HasDateValue) values
+  (1, 1, 1, 'Yes', 1, 0, 0, 0, 0, NULL, 0), (2, 1, 1, 'No', 2, 0, 0, 0, 0, NULL, 0), (3, 1, 2, 'Count', 1, 0, 0, 0, 1, 'Fridges', 0);
+insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (1, 1, 'Competitor prices', 10, 'Shelf prices of competitors', 0, 1, 0, 1, 0, 0);
+insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, VisibleIndex) values ('1', 1, 'Brand', 0, 1, 1, 50, 0), ('2', 1, 'Price', 1, 1, 0, 0, 1);
+insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, VisibleIndex, Width, CaptionLocation) values ('1', 1, 'Text1', 0, 0, 0, 'Brand', 1, 0, 0, 0), ('2', 1, 'Numeric1', 0, 0, 0, 'Price', 1, 1, 0, 0);
+insert into MDOGrLy (MDO, Property, Section, VisibleIndex) values (1, 'Text1', 0, 0);
+insert into MDOCurrAcc (CurrAcc, MDO) values (101, 1), (102, 1);
+insert into MDOBr (MDO, Branch) values (1, 1), (1, 2);
+
+-- a work order, a proposal, a pending dispatch
+insert into WorkOrderType (OID, Name) values (1, 'Fridge service');
+insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Completed', 1, 1), (2, 'Postponed', 1, 0);
+insert into WorkOrderTrProcessType (OID, Name, Company) values (1, 'Visit', 1);
+insert into WorkOrder (OID, ActualDate, Address1, Company, CurrAcc, Description, DueDate, Number, PhoneNumber, PlannedDate, Province, Status, Summary, Type) values
+  ('7e0a0000-0000-4000-8000-000000000001', date('now', 'localtime', '-2 day'), 'Bagdat Cad. 12', 1, 101, 'The display fridge is not cooling.', date('now', 'localtime', '+3 day'), 'WO-0001', '+90 216 000 0101', date('now', 'localtime'), '34', 0, 'Fridge repair', 1);
+insert into ProposalStage (OID, Name, Company, Meaning, Priority) values ('1', 'Open', 1, 0, 1), ('2', 'Won', 1, 1, 2), ('3', 'Lost', 1, 2, 3);
+insert into ProposalPaymentType (OID, Name, Company) values ('1', 'Cash', 1), ('2', '30 days', 1);
+insert into ProposalLostReason (OID, Name, Company) values ('1', 'Price', 1);
+insert into Proposal (OID, ActivityID, IsSend, IsNew, ActualDate, Summary, Description, RevisionNumber, SlipNo, Stage, Amount, Currency, ExchangeRate, CurrentAccount, ContactPerson, PaymentType, PaymentDueDay, Company, Branch, IsDeleted) values
+  ('9b0c0000-0000-4000-8000-000000000001', NULL, 1, 0, date('now', 'localtime', '-3 day'), 'Summer dairy offer', 'Yoghurt and ayran for the summer', 1, 'PR-0001', '1', 2130, 1, 1, 102, 'Ayse Yilmaz', '2', 30, 1, 1, 0);
+insert into ProposalItem (OID, Proposal, Product, Quantity, Unit, UnitPrice) values ('9b0c0000-0000-4000-8000-0000000000a1', '9b0c0000-0000-4000-8000-000000000001', 1, 3, 12, 260), ('9b0c0000-0000-4000-8000-0000000000a2', '9b0c0000-0000-4000-8000-000000000001', 2, 5, 22, 270);
+insert into PendingDisp (OID, ActualDate, Company, CurrAcc, DocumentNo, GrandTotal, ShipTo, SlipNo) values ('5d150000-0000-4000-8000-000000000001', date('now', 'localtime', '-1 day'), 1, 101, 'SO-0001', 1122, 101, 'SO-0001');
+insert into PendingDispItem (OID, SlipOID, Product, Quantity, Unit, UnitPrice, IsFree, Dis1) values (1, '5d150000-0000-4000-8000-000000000001', 1, 4, 12, 255, 0, 0), (2, '5d150000-0000-4000-8000-000000000001', 3, 1, 31, 95, 0, 0);
