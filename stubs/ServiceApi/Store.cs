@@ -32,7 +32,11 @@ namespace ServiceApi
             "create table SrvRouteRequest (OID INTEGER PRIMARY KEY, UserOId TEXT, CurrAcc INTEGER, RouteDef INTEGER, RequestType INTEGER, Priority INTEGER, RequestTime TEXT, Status INTEGER)",
             "create table SrvWorkOrderComment (OID TEXT, Comment TEXT, ActualDate TEXT, UserName TEXT)",
             "create table SrvSerial (SerialNo TEXT, Product INTEGER, CurrAcc INTEGER, IDNo TEXT, ManDate TEXT, Manufacturer INTEGER, SerialState INTEGER, TestDate TEXT)",
-            "create table SrvToGoDuty (OID INTEGER PRIMARY KEY, Json TEXT)"
+            "create table SrvToGoDuty (OID INTEGER PRIMARY KEY, StaffOid TEXT, CreatedOn TEXT, Json TEXT)",
+            "create table SrvLookup (Kind TEXT, OID TEXT, Code TEXT, Name TEXT, Type INTEGER)",
+            "create table SrvShippingLoad (SalesOrder TEXT, Product INTEGER, Quantity REAL, SerialNo TEXT, UserName TEXT, RDate TEXT)",
+            "create table SrvECOrder (Oid TEXT, SlipNo TEXT, Name TEXT, Address TEXT, Neighbourhood TEXT, Region TEXT, TelNo TEXT, GrandTotal REAL, Note TEXT, Company INTEGER, AssignedTo TEXT, Status INTEGER)",
+            "create table SrvECOrderItem (ECOrder TEXT, Product INTEGER, Quantity REAL, ReadQuantity REAL, SerialNo TEXT)"
         };
 
         public readonly object Gate = new object();

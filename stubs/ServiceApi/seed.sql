@@ -84,3 +84,10 @@ insert into Proposal (OID, ActivityID, IsSend, IsNew, ActualDate, Summary, Descr
 insert into ProposalItem (OID, Proposal, Product, Quantity, Unit, UnitPrice) values ('9b0c0000-0000-4000-8000-0000000000a1', '9b0c0000-0000-4000-8000-000000000001', 1, 3, 12, 260), ('9b0c0000-0000-4000-8000-0000000000a2', '9b0c0000-0000-4000-8000-000000000001', 2, 5, 22, 270);
 insert into PendingDisp (OID, ActualDate, Company, CurrAcc, DocumentNo, GrandTotal, ShipTo, SlipNo) values ('5d150000-0000-4000-8000-000000000001', date('now', 'localtime', '-1 day'), 1, 101, 'SO-0001', 1122, 101, 'SO-0001');
 insert into PendingDispItem (OID, SlipOID, Product, Quantity, Unit, UnitPrice, IsFree, Dis1) values (1, '5d150000-0000-4000-8000-000000000001', 1, 4, 12, 255, 0, 0), (2, '5d150000-0000-4000-8000-000000000001', 3, 1, 31, 95, 0, 0);
+
+-- server-side lists: serial states and manufacturers (WMS), reasons for an incomplete e-commerce order; an e-commerce order; a ToGO duty
+insert into SrvLookup (Kind, OID, Code, Name) values ('SerialState', '1', 'NEW', 'New'), ('SerialState', '2', 'USED', 'Used'), ('Manufacturer', '1', 'ACME', 'Acme Tools'),
+  ('IncompleteReason', '1', 'OOS', 'Out of stock'), ('IncompleteReason', '2', 'DMG', 'Damaged');
+insert into SrvECOrder (Oid, SlipNo, Name, Address, Neighbourhood, Region, TelNo, GrandTotal, Note, Company, Status) values ('EC-0001', 'W-1001', 'Elif Sahin', 'Moda Cad. 20', 'Moda', 'Kadikoy', '+90 555 000 0301', 115, 'Ring twice', 1, 0);
+insert into SrvECOrderItem (ECOrder, Product, Quantity, ReadQuantity) values ('EC-0001', 1, 2, 0), ('EC-0001', 2, 2, 0);
+insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', date('now', 'localtime'), '{"OID":1,"Description":"Photograph the new display","StaffOid":"5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f","StaffName":"Deniz Demir","TargetID":"101","TargetName":"Anadolu Market","TargetType":0,"IsMandatory":true,"IsPhoto":true,"MinPhotoCount":1,"Answer":null,"Photos":[]}');
