@@ -2,7 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
@@ -30,6 +33,7 @@ namespace ServiceApi
                     (string)c?["OID"], (string)c?["Comment"], DateValue(c?["ActualDate"]) ?? Store.Date(DateTime.Now), who.UserName);
                 return Results.Ok();
             });
+            Post(app, store, "ExcelImport/GetExcelItems", (conn, who, r) => Server.Json(ExcelItems(Convert.FromBase64String((string)r?["Base64String"] ?? ""))));
             // No notification is waiting in this back office.
             Get(app, store, "NSNotification/GetNotification", (http, conn, who) => null);
         }
@@ -362,6 +366,57 @@ namespace ServiceApi
                 Store.Execute(conn, "update SrvToGoDuty set Json = $1 where OID = $2", d.ToString(Formatting.None), id);
                 return Results.Ok();
             });
+        }
+
+        // Rows of the first sheet of an .xlsx (or lines of a CSV): product code, unit name, quantity, unit price; a header row is skipped.
+        private static List<object> ExcelItems(byte[] file)
+        {
+            var rows = new List<string[]>();
+            try
+            {
+                using (var zip = new ZipArchive(new MemoryStream(file)))
+                {
+                    XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+                    var shared = zip.GetEntry("xl/sharedStrings.xml") == null ? new List<string>()
+                        : XDocument.Load(zip.GetEntry("xl/sharedStrings.xml").Open()).Descendants(x + "si").Select(si => string.Concat(si.Descendants(x + "t").Select(t => t.Value))).ToList();
+                    var sheet = XDocument.Load(zip.GetEntry("xl/worksheets/sheet1.xml").Open());
+                    foreach (var row in sheet.Descendants(x + "row"))
+                    {
+                        var cells = new string[4];
+                        foreach (var c in row.Elements(x + "c"))
+                        {
+                            int column = ((string)c.Attribute("r") ?? "A")[0] - 'A';
+                            string value = (string)c.Element(x + "v") ?? string.Concat(c.Descendants(x + "t").Select(t => t.Value));
+                            if ((string)c.Attribute("t") == "s")
+                            {
+                                value = shared[int.Parse(value, CultureInfo.InvariantCulture)];
+                            }
+                            if (column >= 0 && column < 4)
+                            {
+                                cells[column] = value;
+                            }
+                        }
+                        rows.Add(cells);
+                    }
+                }
+            }
+            catch (InvalidDataException)
+            {
+                rows = System.Text.Encoding.UTF8.GetString(file).Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(l => l.Trim().Split(l.Contains(';') ? ';' : ',')).ToList();
+            }
+            var items = new List<object>();
+            foreach (string[] r in rows)
+            {
+                double quantity, price;
+                if (r.Length < 3 || !double.TryParse(r[2], NumberStyles.Float, CultureInfo.InvariantCulture, out quantity))
+                {
+                    continue;
+                }
+                bool hasPrice = r.Length > 3 && double.TryParse(r[3], NumberStyles.Float, CultureInfo.InvariantCulture, out price);
+                items.Add(new { ProductCode = r[0], UnitName = r[1], Quantity = quantity, UnitPrice = hasPrice ? double.Parse(r[3], CultureInfo.InvariantCulture) : (double?)null });
+            }
+            return items;
         }
 
         private static double Distance(double lat1, double lon1, double lat2, double lon2)
