@@ -16,17 +16,20 @@ namespace ServiceApi
         public const string ApiRoot = "/mobileVALVIVIOServiceApi/api/";
 
         // Settings: --urls (default http://127.0.0.1:5080), --data (store folder, default ./server-data),
-        // --seed (SQL file loaded into a new store, default the embedded seed.sql).
+        // --seed (SQL file loaded into a new store, default the embedded seed.sql),
+        // --version (the mobile package version the server announces; none = "-1", no update required).
         public static WebApplication Create(string[] args)
         {
             string urls = "http://127.0.0.1:5080";
             string data = "./server-data";
             string seed = null;
+            string version = null;
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--urls") urls = args[++i];
                 else if (args[i] == "--data") data = args[++i];
                 else if (args[i] == "--seed") seed = args[++i];
+                else if (args[i] == "--version") version = args[++i];
             }
 
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = new string[0] });
@@ -35,6 +38,10 @@ namespace ServiceApi
 
             var store = new Store(Path.GetFullPath(data));
             store.Init(seed);
+            if (version != null)
+            {
+                store.SetSetting("MobilePackageVersion", version);
+            }
 
             var app = builder.Build();
             app.MapGet("/", () => "teltaRia back-office stand-in; API under " + ApiRoot);

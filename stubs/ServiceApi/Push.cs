@@ -32,7 +32,7 @@ namespace ServiceApi
             Route(app, store, "NSPush/PostProductSlip", "ProductSlip", ProductSlip);
             Route(app, store, "WMS/PostProductSlip", "WMSProductSlip", ProductSlip);
             Route(app, store, "NSPush/PostCollection", "Collection", Collection);
-            Route(app, store, "NSPush/PostClosedTransactions", "ClosedTransactions", Stored);
+            Route(app, store, "NSPush/PostClosedTransactions", "ClosedTransactions", ClosedTransactions);
             Route(app, store, "NSPush/PostVisitHistory", "VisitHistory", Stored);
             Route(app, store, "NSPush/PostSkipReasons", "SkipReasons", Stored);
             Route(app, store, "NSPush/PostVisitNotes", "VisitNotes", VisitNotes);
@@ -205,8 +205,8 @@ namespace ServiceApi
             return Results.Ok();
         }
 
-        // A slip becomes an Invoice with its items, a line of the customer's account statement (CurrAccTr),
-        // and moves the warehouse stock (sales out, returns in).
+        // A slip becomes an Invoice with its items and moves the warehouse stock (sales out, returns in);
+        // invoices and waybills go on the customer's statement, sales ones as open items to be settled.
         private static IResult ProductSlip(SqliteConnection conn, PushContext who, JToken s)
         {
             int type = Convert.ToInt32(V(s, "Type") ?? 0);
@@ -233,28 +233,64 @@ namespace ServiceApi
                         direction * Convert.ToDouble(V(t, "Quantity") ?? 0.0), V(t, "Product"), warehouse);
                 }
             }
-            if (type == 10 || type == 12 || type == 30 || type == 31)
+            // sales invoice/waybill debit the customer, returns credit him (the app's statement types 50, 51, 60, 61; IO 1 debit, -1 credit)
+            int trType = type == 10 ? 50 : type == 12 ? 51 : type == 30 ? 60 : type == 31 ? 61 : 0;
+            if (trType != 0)
             {
-                Store.Insert(conn, "CurrAccTr", new Dictionary<string, object>
+                int io = type == 12 || type == 31 ? -1 : 1;
+                double total = Convert.ToDouble(V(s, "GrandTotal") ?? 0.0);
+                Statement(conn, who, currAcc, trType, io, total, V(s, "RDate"), V(s, "DueDate"), V(s, "DocumentNo"), V(s, "DocumentNo"));
+                if (io == 1)
                 {
-                    ["CurrAcc"] = currAcc, ["ActualDate"] = V(s, "RDate"), ["DueDate"] = V(s, "DueDate"), ["Type"] = type,
-                    ["SlipNo"] = V(s, "DocumentNo"), ["ReceiptNo"] = V(s, "DocumentNo"), ["IO"] = type == 12 || type == 31 ? 1 : 0,
-                    ["LocalAmount"] = V(s, "GrandTotal"), ["Staff"] = who.UserName, ["Company"] = who.Company
-                });
+                    Store.Insert(conn, "CurrAccTrUnC", new Dictionary<string, object>
+                    {
+                        ["OID"] = V(s, "OID") ?? Guid.NewGuid().ToString(), ["ActualDate"] = V(s, "RDate"), ["Amount"] = total, ["CurrAcc"] = currAcc,
+                        ["Description"] = V(s, "Desc1"), ["DueDate"] = V(s, "DueDate"), ["IO"] = 1, ["ProjectCode"] = V(s, "ProjectCode"), ["SettAmount"] = 0.0,
+                        ["SlipNo"] = V(s, "DocumentNo"), ["Staff"] = who.UserName, ["StaffOID"] = who.UserOId, ["Type"] = trType
+                    });
+                }
             }
             return Results.Ok();
         }
 
-        // A collection is a credit line of the customer's account statement.
+        // A collection is a credit line of the customer's statement (types 150 cash, 2 card, 181 check, 161 note, 202 bank)
+        // and settles the open items it names.
         private static IResult Collection(SqliteConnection conn, PushContext who, JToken c)
+        {
+            int ctype = Convert.ToInt32(V(c, "Type") ?? 0);
+            int trType = ctype == 1 ? 2 : ctype == 2 ? 181 : ctype == 3 ? 161 : ctype == 4 ? 202 : 150;
+            Statement(conn, who, V(c, "CurrentAccount"), trType, -1, Convert.ToDouble(V(c, "Amount") ?? 0.0), V(c, "RDate"), V(c, "DueDate") ?? V(c, "RDate"), V(c, "SerialNo"), V(c, "ReceiptNumber"));
+            Settle(conn, Items(c["ClosedTransactions"] as JArray));
+            return Results.Ok();
+        }
+
+        private static IResult ClosedTransactions(SqliteConnection conn, PushContext who, JToken body)
+        {
+            Settle(conn, Items(body));
+            return Results.Ok();
+        }
+
+        private static void Settle(SqliteConnection conn, IEnumerable<JToken> closings)
+        {
+            foreach (JToken t in closings)
+            {
+                Store.Execute(conn, "update CurrAccTrUnC set SettAmount = ifnull(SettAmount, 0) + $1 where OID = $2", V(t, "Amount") ?? 0.0, V(t, "TargetOID"));
+            }
+            Store.Execute(conn, "delete from CurrAccTrUnC where ifnull(SettAmount, 0) >= Amount - 0.005");
+        }
+
+        // A line of the customer's account statement (CurrAccTr) and his balance (CurrAccBalance).
+        private static void Statement(SqliteConnection conn, PushContext who, object currAcc, int type, int io, double amount, object date, object dueDate, object slipNo, object receiptNo)
         {
             Store.Insert(conn, "CurrAccTr", new Dictionary<string, object>
             {
-                ["CurrAcc"] = V(c, "CurrentAccount"), ["ActualDate"] = V(c, "RDate"), ["DueDate"] = V(c, "DueDate") ?? V(c, "RDate"),
-                ["Type"] = V(c, "Type"), ["SlipNo"] = V(c, "SerialNo"), ["ReceiptNo"] = V(c, "ReceiptNumber"), ["IO"] = 1,
-                ["LocalAmount"] = V(c, "Amount"), ["Staff"] = who.UserName, ["Company"] = who.Company
+                ["CurrAcc"] = currAcc, ["ActualDate"] = date, ["DueDate"] = dueDate, ["Type"] = type, ["SlipNo"] = slipNo, ["ReceiptNo"] = receiptNo,
+                ["IO"] = io, ["LocalAmount"] = amount, ["Staff"] = who.UserName, ["Company"] = who.Company
             });
-            return Results.Ok();
+            if (Store.Execute(conn, "update CurrAccBalance set Debit = Debit + $1, Credit = Credit + $2 where CurrAcc = $3", io == 1 ? amount : 0, io == 1 ? 0 : amount, currAcc) == 0)
+            {
+                Store.Insert(conn, "CurrAccBalance", new Dictionary<string, object> { ["CurrAcc"] = currAcc, ["Debit"] = io == 1 ? amount : 0, ["Credit"] = io == 1 ? 0 : amount, ["Company"] = who.Company });
+            }
         }
 
         // Visit notes come back as the customer's old notes.
@@ -313,7 +349,7 @@ namespace ServiceApi
                     ["OID"] = Guid.NewGuid().ToString(), ["AnswerOID"] = V(a, "AnswerOID"), ["RDate"] = V(a, "RDate"), ["CurrAcc"] = currAcc,
                     ["FieldSurvey"] = survey, ["FieldSurveyItem"] = V(a, "FieldSurveyItem"), ["FieldSurveyItemValue"] = V(a, "FieldSurveyItemValue"),
                     ["IsSelected"] = V(a, "IsSelected"), ["TextValue"] = V(a, "TextValue"), ["NumericValue"] = V(a, "NumericValue"),
-                    ["DateValue"] = V(a, "DateValue"), ["Company"] = who.Company
+                    ["DateValue"] = V(a, "DateValue"), ["DateTimeValue"] = V(a, "DateValue"), ["Company"] = who.Company
                 });
                 if (closed.Add(survey + "/" + currAcc))
                 {

@@ -29,7 +29,7 @@ namespace ServiceApi
             new Report
             {
                 Oid = "CurrAccStatement", Title = "Account statement", Kind = "Visit", Columns = new[] { "Date", "Slip no", "Type", "Debit", "Credit" },
-                Sql = "select ActualDate, SlipNo, Type, case when IO = 0 then LocalAmount end, case when IO = 1 then LocalAmount end from CurrAccTr where CurrAcc = $1 order by ActualDate"
+                Sql = "select ActualDate, SlipNo, Type, case when IO = 1 then LocalAmount end, case when IO = -1 then LocalAmount end from CurrAccTr where CurrAcc = $1 order by ActualDate"
             },
             new Report
             {

@@ -266,6 +266,18 @@ namespace ServiceApi
             }
         }
 
+        public void SetSetting(string name, string value)
+        {
+            lock (Gate)
+            {
+                using (var conn = Open())
+                {
+                    Execute(conn, "delete from SrvSetting where Name = $1", name);
+                    Execute(conn, "insert into SrvSetting (Name, Value) values ($1, $2)", name, value);
+                }
+            }
+        }
+
         private static string Resource(string name)
         {
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))

@@ -25,7 +25,9 @@ insert into RouteDef (Company, CurrAcc, RDate, Priority, EstimatedVTime, EstMinu
   (2, '201', date('now', 'localtime'), 1, NULL, NULL);
 insert into CurrAccBalance (CurrAcc, Credit, Debit, Company) values (101, 1200, 4500, 1), (102, 0, 800, 1), (103, 300, 300, 1), (201, 0, 0, 2);
 insert into CurrAccRiskValues (CurrAcc, Company, RiskLimit, Balance, OrderRisk, CheckRisk, PNoteRisk, TotalRisk) values (101, 1, 50000, 3300, 0, 0, 0, 3300), (102, 1, 20000, 800, 0, 0, 0, 800);
-insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo, SlipNo, Staff, Type) values (date('now', 'localtime', '-10 day'), 101, date('now', 'localtime', '+20 day'), 0, 4500, 'F-0001', 'F-0001', 'demo', 10), (date('now', 'localtime', '-5 day'), 101, date('now', 'localtime', '-5 day'), 1, 1200, 'T-0001', 'T-0001', 'demo', 1);
+-- statement lines: IO 1 debit, -1 credit; types 50 sales invoice, 150 cash collection; the invoice is still open for 3300
+insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo, SlipNo, Staff, Type) values (date('now', 'localtime', '-10 day'), 101, date('now', 'localtime', '+20 day'), 1, 4500, 'F-0001', 'F-0001', 'demo', 50), (date('now', 'localtime', '-5 day'), 101, date('now', 'localtime', '-5 day'), -1, 1200, 'T-0001', 'T-0001', 'demo', 150);
+insert into CurrAccTrUnC (OID, ActualDate, Amount, CurrAcc, DueDate, IO, SettAmount, SlipNo, Staff, Type) values ('f0000000-0000-4000-8000-000000000001', date('now', 'localtime', '-10 day'), 4500, 101, date('now', 'localtime', '+20 day'), 1, 1200, 'F-0001', 'demo', 50);
 insert into VisitOldNotes (OID, Company, CurrAcc, Description, RDate, Type) values ('0c9a1b2e-0001-4000-8000-000000000001', 1, 101, 'Wants the new yoghurt sizes.', date('now', 'localtime', '-7 day'), 0);
 insert into SkipReason (OID, Name, Company) values (1, 'Shop closed', 1), (2, 'Owner absent', 1);
 insert into ReturnReason (OID, Code, Name, Company, IsSalable) values (1, 'R1', 'Damaged', 1, 0), (2, 'R2', 'Expired', 1, 0);
