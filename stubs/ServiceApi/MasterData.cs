@@ -31,6 +31,16 @@ namespace ServiceApi
                 Server.Authorized(http, store, user => Server.Json(Pack(Lite(store, currAccOID, false)))));
             app.MapGet(Server.ApiRoot + "WMS/GetWMSSyncData", (HttpContext http, int currAccOID) =>
                 Server.Authorized(http, store, user => Server.Json(Pack(Lite(store, currAccOID, true)))));
+            // the data-view rows (MDW), each as its column values: gzip(BinaryFormatter(List<string[]>))
+            app.MapGet(Server.ApiRoot + "NSMDV/Get", (HttpContext http) =>
+                Server.Authorized(http, store, user =>
+                {
+                    using (var conn = store.Open())
+                    {
+                        var rows = Store.Rows(conn, "select * from MDW").Select(r => r.Values.Select(v => v == null ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+                        return Server.Json(Pack(rows));
+                    }
+                }));
             app.MapGet(Server.ApiRoot + "WMS/GetCurrAcc", (HttpContext http, int Oid) =>
                 Server.Authorized(http, store, user =>
                 {
@@ -117,7 +127,7 @@ namespace ServiceApi
         }
 
         // gzip(BinaryFormatter(List<string>)), as the app's DeCompression.ToObject reads it; sent as a JSON byte[] (base64 string).
-        public static byte[] Pack(List<string> list)
+        public static byte[] Pack(object list)
         {
             using (var output = new MemoryStream())
             {

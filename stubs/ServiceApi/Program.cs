@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -153,7 +154,10 @@ namespace ServiceApi
     {
         public static void Main(string[] args)
         {
-            Server.Create(args).Run();
+            var app = Server.Create(args);
+            app.Start();
+            Console.WriteLine("teltaRia back-office stand-in listening on " + string.Join(", ", app.Urls));
+            app.WaitForShutdown();
         }
     }
 }

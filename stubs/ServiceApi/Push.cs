@@ -205,7 +205,7 @@ namespace ServiceApi
             return Results.Ok();
         }
 
-        // A slip becomes an Invoice with its items and moves the warehouse stock (sales out, returns in);
+        // A slip becomes an Invoice with its items and moves the warehouse stock (in base units); a sales order becomes a pending dispatch;
         // invoices and waybills go on the customer's statement, sales ones as open items to be settled.
         private static IResult ProductSlip(SqliteConnection conn, PushContext who, JToken s)
         {
@@ -218,7 +218,9 @@ namespace ServiceApi
                 ["DocumentNo"] = V(s, "DocumentNo"), ["GrandTotal"] = V(s, "GrandTotal"), ["NetTotal"] = V(s, "NetTotal"),
                 ["VATTotal"] = V(s, "VATTotal"), ["Company"] = who.Company, ["Branch"] = who.Branch
             });
-            int direction = type == 10 || type == 30 || type == 0 ? -1 : type == 12 || type == 31 || type == 1 ? 1 : 0;
+            // stock moves per slip type: sales and issues out, returns and receipts in, a transfer from Warehouse to Warehouse2
+            int direction = type == 10 || type == 30 || type == 0 || type == 2 || type == 22 || type == 33 ? -1
+                : type == 12 || type == 31 || type == 1 || type == 20 || type == 32 ? 1 : 0;
             foreach (JToken t in Items(s["Items"] as JArray))
             {
                 Store.Insert(conn, "InvoiceItem", new Dictionary<string, object>
@@ -226,12 +228,37 @@ namespace ServiceApi
                     ["InvoiceID"] = invoice, ["Product"] = V(t, "Product"), ["Quantity"] = V(t, "Quantity"), ["Unit"] = V(t, "Unit"),
                     ["UnitPrice"] = V(t, "UnitPrice"), ["VAT"] = V(t, "VAT"), ["SerialNo"] = V(t, "SerialNo")
                 });
+                var unit = Store.Rows(conn, "select Numerator, Denominator from ProductUnit where OID = $1", V(t, "Unit")).FirstOrDefault();
+                double quantity = Convert.ToDouble(V(t, "Quantity") ?? 0.0);
+                if (unit != null && unit["Numerator"] != null && unit["Denominator"] != null && Convert.ToDouble(unit["Denominator"]) != 0)
+                {
+                    quantity = quantity * Convert.ToDouble(unit["Numerator"]) / Convert.ToDouble(unit["Denominator"]);
+                }
                 if (direction != 0)
                 {
-                    object warehouse = V(s, "Warehouse") ?? Store.Scalar(conn, "select Warehouse from WHBalance where Product = $1 and Company = $2 order by Warehouse", V(t, "Product"), who.Company);
-                    Store.Execute(conn, "update WHBalance set Amount = Amount + $1 where Product = $2 and Warehouse = $3",
-                        direction * Convert.ToDouble(V(t, "Quantity") ?? 0.0), V(t, "Product"), warehouse);
+                    Move(conn, who, V(t, "Product"), V(s, "Warehouse"), direction * quantity);
                 }
+                if (type == 2 && V(s, "Warehouse2") != null)
+                {
+                    Move(conn, who, V(t, "Product"), V(s, "Warehouse2"), quantity);
+                }
+                // a sales order waits in the back office as a pending dispatch
+                if (type == 110)
+                {
+                    Store.Insert(conn, "PendingDispItem", new Dictionary<string, object>
+                    {
+                        ["OID"] = NextOid(conn, "PendingDispItem", 1), ["SlipOID"] = V(s, "OID"), ["Product"] = V(t, "Product"), ["Quantity"] = V(t, "Quantity"), ["Unit"] = V(t, "Unit"),
+                        ["UnitPrice"] = V(t, "UnitPrice"), ["IsFree"] = V(t, "IsFree") ?? 0
+                    });
+                }
+            }
+            if (type == 110)
+            {
+                Store.Insert(conn, "PendingDisp", new Dictionary<string, object>
+                {
+                    ["OID"] = V(s, "OID"), ["ActualDate"] = V(s, "RDate"), ["Company"] = who.Company, ["CurrAcc"] = currAcc, ["DocumentNo"] = V(s, "DocumentNo"),
+                    ["GrandTotal"] = V(s, "GrandTotal"), ["ShipTo"] = V(s, "DispatchCurrAcc") ?? currAcc, ["SlipNo"] = V(s, "DocumentNo")
+                });
             }
             // sales invoice/waybill debit the customer, returns credit him (the app's statement types 50, 51, 60, 61; IO 1 debit, -1 credit)
             int trType = type == 10 ? 50 : type == 12 ? 51 : type == 30 ? 60 : type == 31 ? 61 : 0;
@@ -251,6 +278,17 @@ namespace ServiceApi
                 }
             }
             return Results.Ok();
+        }
+
+        // Stock of a product in a warehouse (the slip's, else the company's first holding it).
+        private static void Move(SqliteConnection conn, PushContext who, object product, object warehouse, double quantity)
+        {
+            warehouse = warehouse ?? Store.Scalar(conn, "select Warehouse from WHBalance where Product = $1 and Company = $2 order by Warehouse", product, who.Company)
+                ?? Store.Scalar(conn, "select OID from Warehouse where Company = $1 order by OID", who.Company);
+            if (Store.Execute(conn, "update WHBalance set Amount = Amount + $1 where Product = $2 and Warehouse = $3", quantity, product, warehouse) == 0)
+            {
+                Store.Insert(conn, "WHBalance", new Dictionary<string, object> { ["Amount"] = quantity, ["Company"] = who.Company, ["Product"] = product, ["Warehouse"] = warehouse });
+            }
         }
 
         // A collection is a credit line of the customer's statement (types 150 cash, 2 card, 181 check, 161 note, 202 bank)

@@ -60,6 +60,10 @@ namespace ServiceApi
             }
             string seed = seedFile != null ? File.ReadAllText(seedFile) : Resource("seed.sql");
             using (var conn = Open())
+            {
+                Execute(conn, "PRAGMA journal_mode = WAL");
+            }
+            using (var conn = Open())
             using (var tr = conn.BeginTransaction())
             {
                 foreach (string line in Resource("dbStructures.txt").Split('\n'))
