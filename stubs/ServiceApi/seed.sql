@@ -7,9 +7,10 @@ insert into Company (OID, Code, Name, LocalCurrency) values (1, 'C01', 'Demo Foo
 insert into Branch (OID, Code, Name, Company) values (1, 'B01', 'Istanbul', 1), (2, 'B02', 'Ankara', 1), (3, 'B03', 'Izmir', 2);
 insert into Currency (OID, Code, Name, Company) values (1, 'TRY', 'Turkish Lira', 1), (2, 'EUR', 'Euro', 1), (1, 'TRY', 'Turkish Lira', 2);
 
--- P0010-P0014 decimals, P0100 default warehouse, P0555 route-plan requests, P0557 hot-sale loading request, P1198 expenses
-insert into Parameters (Code, Company, ValueType, ValueInt) values ('P0010', 1, 2, 2), ('P0011', 1, 2, 2), ('P0012', 1, 2, 2), ('P0013', 1, 2, 4), ('P0014', 1, 2, 2), ('P0100', 1, 2, 1),
-  ('P0010', 2, 2, 0), ('P0011', 2, 2, 2), ('P0012', 2, 2, 2), ('P0013', 2, 2, 4), ('P0014', 2, 2, 2), ('P0100', 2, 2, 2);
+-- P0010-P0014 decimals, P0100 default warehouse (code), P0555 route-plan requests, P0557 hot-sale loading request, P1198 expenses
+insert into Parameters (Code, Company, ValueType, ValueInt) values ('P0010', 1, 2, 2), ('P0011', 1, 2, 2), ('P0012', 1, 2, 2), ('P0013', 1, 2, 4), ('P0014', 1, 2, 2),
+  ('P0010', 2, 2, 0), ('P0011', 2, 2, 2), ('P0012', 2, 2, 2), ('P0013', 2, 2, 4), ('P0014', 2, 2, 2);
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0100', 1, 1, 'W01'), ('P0100', 2, 1, 'W02');
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0555', 1, 5, 1), ('P0557', 1, 5, 1), ('P1198', 1, 5, 1), ('P1050', 2, 5, 1);
 
 insert into CurrAccCategory (OID, Name, Company, ParentCategory) values (1, 'Markets', 1, NULL), (2, 'Restaurants', 1, NULL);
