@@ -52,7 +52,7 @@ namespace ServiceApi
         }
 
         // Every master table of the store (all companies: the app filters by its chosen company itself),
-        // and only the calling user's SecurityUser row (the app takes the first one as its user).
+        // only the calling user's SecurityUser row (the app takes the first one as its user), and the time of the sync.
         public static List<string> Full(Store store, string userOid)
         {
             var list = new List<string>();
@@ -65,7 +65,12 @@ namespace ServiceApi
                     {
                         continue;
                     }
-                    if (table.Equals("SecurityUser", StringComparison.OrdinalIgnoreCase))
+                    if (table.Equals("SyncDateLog", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // when this master data was made
+                        list.Add("SyncDateLog (RDate) VALUES (" + Store.Literal(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                    }
+                    else if (table.Equals("SecurityUser", StringComparison.OrdinalIgnoreCase))
                     {
                         string key = Store.Columns(conn, table).First();
                         list.AddRange(Fragments(conn, table, "where lower(" + key + ") = lower($1)", userOid));

@@ -25,12 +25,23 @@ namespace ServiceApi
             string data = "./server-data";
             string seed = null;
             string version = null;
-            for (int i = 0; i + 1 < args.Length; i++)
+            for (int i = 0; i + 1 < args.Length; i += 2)
             {
-                if (args[i] == "--urls") urls = args[++i];
-                else if (args[i] == "--data") data = args[++i];
-                else if (args[i] == "--seed") seed = args[++i];
-                else if (args[i] == "--version") version = args[++i];
+                switch (args[i])
+                {
+                    case "--urls":
+                        urls = args[i + 1];
+                        break;
+                    case "--data":
+                        data = args[i + 1];
+                        break;
+                    case "--seed":
+                        seed = args[i + 1];
+                        break;
+                    case "--version":
+                        version = args[i + 1];
+                        break;
+                }
             }
 
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = new string[0] });
