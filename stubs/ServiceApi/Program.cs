@@ -16,12 +16,12 @@ namespace ServiceApi
     {
         public const string ApiRoot = "/mobileVALVIVIOServiceApi/api/";
 
-        // Settings: --urls (default http://127.0.0.1:5080), --data (store folder, default ./server-data),
+        // Settings: --urls (default http://localhost:5080, the loopback), --data (store folder, default ./server-data),
         // --seed (SQL file loaded into a new store, default the embedded seed.sql),
         // --version (the mobile package version the server announces; none = "-1", no update required).
         public static WebApplication Create(string[] args)
         {
-            string urls = "http://127.0.0.1:5080";
+            string urls = "http://localhost:5080";
             string data = "./server-data";
             string seed = null;
             string version = null;
