@@ -254,6 +254,8 @@ namespace ServiceApi
             }
             if (type == 110)
             {
+                Store.Execute(conn, "update CurrAccRiskValues set OrderRisk = ifnull(OrderRisk, 0) + $1, TotalRisk = ifnull(TotalRisk, 0) + $1 where CurrAcc = $2",
+                    Convert.ToDouble(V(s, "GrandTotal") ?? 0.0), currAcc);
                 Store.Insert(conn, "PendingDisp", new Dictionary<string, object>
                 {
                     ["OID"] = V(s, "OID"), ["ActualDate"] = V(s, "RDate"), ["Company"] = who.Company, ["CurrAcc"] = currAcc, ["DocumentNo"] = V(s, "DocumentNo"),
@@ -317,7 +319,7 @@ namespace ServiceApi
             Store.Execute(conn, "delete from CurrAccTrUnC where ifnull(SettAmount, 0) >= Amount - 0.005");
         }
 
-        // A line of the customer's account statement (CurrAccTr) and his balance (CurrAccBalance).
+        // A line of the customer's account statement (CurrAccTr), his balance (CurrAccBalance) and risk (CurrAccRiskValues).
         private static void Statement(SqliteConnection conn, PushContext who, object currAcc, int type, int io, double amount, object date, object dueDate, object slipNo, object receiptNo)
         {
             Store.Insert(conn, "CurrAccTr", new Dictionary<string, object>
@@ -325,6 +327,7 @@ namespace ServiceApi
                 ["CurrAcc"] = currAcc, ["ActualDate"] = date, ["DueDate"] = dueDate, ["Type"] = type, ["SlipNo"] = slipNo, ["ReceiptNo"] = receiptNo,
                 ["IO"] = io, ["LocalAmount"] = amount, ["Staff"] = who.UserName, ["Company"] = who.Company
             });
+            Store.Execute(conn, "update CurrAccRiskValues set Balance = ifnull(Balance, 0) + $1, TotalRisk = ifnull(TotalRisk, 0) + $1 where CurrAcc = $2", io * amount, currAcc);
             if (Store.Execute(conn, "update CurrAccBalance set Debit = Debit + $1, Credit = Credit + $2 where CurrAcc = $3", io == 1 ? amount : 0, io == 1 ? 0 : amount, currAcc) == 0)
             {
                 Store.Insert(conn, "CurrAccBalance", new Dictionary<string, object> { ["CurrAcc"] = currAcc, ["Debit"] = io == 1 ? amount : 0, ["Credit"] = io == 1 ? 0 : amount, ["Company"] = who.Company });
