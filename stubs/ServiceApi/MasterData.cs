@@ -20,6 +20,15 @@ namespace ServiceApi
             "EMDODataMaster", "EMDOData", "EMDODataPhotos", "EMDODataSigns", "EFieldSurveyAnswerTemp", "EFieldSurveyAnswerPhotosTemp"
         };
 
+        // Columns the app reads as base64(gzip(BinaryFormatter(string))) (its IDeCompression.ToObject); stored plain, packed when served.
+        private static readonly HashSet<string> PackedColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "Duty.Description", "FieldSurvey.Description", "FieldSurveyItem.Description", "FieldSurveyItemValue.Description",
+            "WorkOrder.Description", "Proposal.Description", "Proposal.LostDescription",
+            "MDO.BeforeSaveSQL", "MDO.SubmitSQL", "MDO.ApprovedSQL", "MDOPr.OnChangeSQL", "MDOPrRule.SqlString", "MDOGrdFRule.SqlString",
+            "WorkOrderMobileListTemplate.TemplateSQL", "WorkOrderTrRule.BeforeSaveSQL"
+        };
+
         // The tables that the per-customer light sync refills (the app's DbService.masterLiteTables).
         private static readonly string[] LiteTables = { "CurrAccRiskValues", "WHBalance" };
 
@@ -126,9 +135,15 @@ namespace ServiceApi
             string head = table + " (" + string.Join(", ", columns) + ") VALUES (";
             foreach (var row in Store.Rows(conn, "select * from " + table + " " + where, args))
             {
-                list.Add(head + string.Join(", ", columns.Select(c => Store.Literal(row[c]))));
+                list.Add(head + string.Join(", ", columns.Select(c => Store.Literal(PackedColumns.Contains(table + "." + c) ? PackText(row[c] as string) : row[c]))));
             }
             return list;
+        }
+
+        // A packed text column; empty for none (the app's ToObject gives null for no bytes).
+        public static string PackText(string text)
+        {
+            return text == null ? "" : Convert.ToBase64String(Pack(text));
         }
 
         // gzip(BinaryFormatter(List<string>)), as the app's DeCompression.ToObject reads it; sent as a JSON byte[] (base64 string).

@@ -1,4 +1,5 @@
 -- Back-office data of the server stand-in, loaded into a new store (tables and columns of the app's dbStructures.txt plus Srv*).
+-- Texts that the app keeps compressed (descriptions, SQL of forms and work orders) are plain here: the server packs them when it serves them.
 -- User demo / demo. Company 1 "Demo Foods" (branches 1, 2), company 2 "Demo Tools" (branch 3). Dates relative to today.
 insert into SrvUser (OId, UserName, Password, FirstName, LastName, Phone, EMail) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 'demo', 'demo', 'Deniz', 'Demir', '+90 555 000 0001', 'demo@example.com');
 insert into SecurityUser (OId, UserName, FirstName, LastName, Phone, EMail) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 'demo', 'Deniz', 'Demir', '+90 555 000 0001', 'demo@example.com');
@@ -67,8 +68,11 @@ insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory,
 insert into FieldSurveyItemValue (OID, FieldSurvey, FieldSurveyItem, Description, Priority, IsPhotoRequired, JumpTo, HasTextValue, HasNumericValue, NumericValueCaption, HasDateValue) values
   (1, 1, 1, 'Yes', 1, 0, 0, 0, 0, NULL, 0), (2, 1, 1, 'No', 2, 0, 0, 0, 0, NULL, 0), (3, 1, 2, 'Count', 1, 0, 0, 0, 1, 'Fridges', 0);
 insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (1, 1, 'Competitor prices', 10, 'Shelf prices of competitors', 0, 1, 0, 1, 0, 0);
-insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, VisibleIndex) values ('1', 1, 'Brand', 0, 1, 1, 50, 0), ('2', 1, 'Price', 1, 1, 0, 0, 1);
-insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, VisibleIndex, Width, CaptionLocation) values ('1', 1, 'Text1', 0, 0, 0, 'Brand', 1, 0, 0, 0), ('2', 1, 'Numeric1', 0, 0, 0, 'Price', 1, 1, 0, 0);
+-- fields: Text1 (20) text, Numeric1 (1) decimal; the layout items point at the properties
+insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, ValueMember, DisplayMember, AllowFileSelection, AllowMultiplePicture, GridRowHeigt, VisibleIndex) values
+  ('1', 1, 'Brand', 0, 20, 1, 50, 0, 1, 0, 0, 0, 0), ('2', 1, 'Price', 1, 1, 0, 0, 0, 1, 0, 0, 0, 1);
+insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, VisibleIndex, HLayout, VLayout, CaptionLocation) values
+  ('1', 1, '1', 1, 0, 0, 'Brand', 1, 0, 0, 0, 0), ('2', 1, '2', 1, 0, 0, 'Price', 1, 1, 0, 0, 0);
 insert into MDOGrLy (MDO, Property, Section, VisibleIndex) values (1, 'Text1', 0, 0);
 insert into MDOCurrAcc (CurrAcc, MDO) values (101, 1), (102, 1);
 insert into MDOBr (MDO, Branch) values (1, 1), (1, 2);
