@@ -146,6 +146,11 @@ namespace ServiceApi
             values["OID"] = oid;
             values["Code"] = "N" + oid;
             values["Company"] = who.Company;
+            // the back office's defaults for what a new point does not carry
+            foreach (string column in new[] { "LockType", "DistributorDiscountMethod", "AccountSettlementType", "RiskActionOnSalesOrder", "RiskActionOnSalesWayBill", "RiskActionOnSalesInvoice", "Type", "TaxType", "DefaultPaymentMethod", "IsEInvoiceUser", "CMAccount" })
+            {
+                values[column] = values.ContainsKey(column) && values[column] != null ? values[column] : 0;
+            }
             Store.Insert(conn, "CurrAcc", values);
             AddFields(conn, oid, p);
             return oid;

@@ -15,11 +15,12 @@ insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0100', 1, 
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0555', 1, 5, 1), ('P0557', 1, 5, 1), ('P1198', 1, 5, 1), ('P1050', 2, 5, 1);
 
 insert into CurrAccCategory (OID, Name, Company, ParentCategory) values (1, 'Markets', 1, NULL), (2, 'Restaurants', 1, NULL);
-insert into CurrAcc (OID, Code, Name, ShortName, Type, Category, Address1, ZipCode, Country, Province, District, Latitude, Longitude, Email, PhoneNumber, ContactPerson, TaxType, TaxOffice, TaxNumber, DefaultDueDay, DefaultPaymentMethod, LockType, IsEInvoiceUser, RiskLimit, DefaultCurr, Company, CMAccount) values
-  (101, 'M001', 'Anadolu Market', 'Anadolu', 1, 1, 'Bagdat Cad. 12', '34710', 'TR', '34', '1', 40.9760, 29.0650, 'anadolu@example.com', '+90 216 000 0101', 'Ali Kaya', 1, 'Kadikoy', '1110000001', 30, 0, 0, 0, 50000, 1, 1, 0),
-  (102, 'M002', 'Bosphorus Cafe', 'Bosphorus', 1, 2, 'Iskele Sok. 3', '34349', 'TR', '34', '2', 41.0430, 29.0080, 'cafe@example.com', '+90 212 000 0102', 'Ayse Yilmaz', 1, 'Besiktas', '1110000002', 15, 0, 0, 1, 20000, 1, 1, 0),
-  (103, 'M003', 'Galata Grocery', 'Galata', 1, 1, 'Galip Dede Cad. 7', '34421', 'TR', '34', '3', 41.0256, 28.9741, NULL, '+90 212 000 0103', 'Mehmet Demir', 1, 'Beyoglu', '1110000003', 30, 0, 0, 0, 30000, 1, 1, 0),
-  (201, 'T001', 'Ege Hardware', 'Ege', 1, NULL, 'Kordon 5', '35220', 'TR', '35', '4', 38.4237, 27.1428, NULL, '+90 232 000 0201', 'Can Ege', 1, 'Konak', '2220000001', 30, 0, 0, 0, 40000, 1, 2, 0);
+insert into CurrAcc (OID, Code, Name, ShortName, Type, Category, Address1, ZipCode, Country, Province, District, Latitude, Longitude, Email, PhoneNumber, ContactPerson, TaxType, TaxOffice, TaxNumber, DefaultDueDay, DefaultPaymentMethod, LockType, IsEInvoiceUser, RiskLimit, DefaultCurr, Company, CMAccount,
+  DistributorDiscountMethod, AccountSettlementType, RiskActionOnSalesOrder, RiskActionOnSalesWayBill, RiskActionOnSalesInvoice) values
+  (101, 'M001', 'Anadolu Market', 'Anadolu', 1, 1, 'Bagdat Cad. 12', '34710', 'TR', '34', '1', 40.9760, 29.0650, 'anadolu@example.com', '+90 216 000 0101', 'Ali Kaya', 1, 'Kadikoy', '1110000001', 30, 0, 0, 0, 50000, 1, 1, 0, 0, 0, 0, 0, 0),
+  (102, 'M002', 'Bosphorus Cafe', 'Bosphorus', 1, 2, 'Iskele Sok. 3', '34349', 'TR', '34', '2', 41.0430, 29.0080, 'cafe@example.com', '+90 212 000 0102', 'Ayse Yilmaz', 1, 'Besiktas', '1110000002', 15, 0, 0, 1, 20000, 1, 1, 0, 0, 0, 0, 0, 0),
+  (103, 'M003', 'Galata Grocery', 'Galata', 1, 1, 'Galip Dede Cad. 7', '34421', 'TR', '34', '3', 41.0256, 28.9741, NULL, '+90 212 000 0103', 'Mehmet Demir', 1, 'Beyoglu', '1110000003', 30, 0, 0, 0, 30000, 1, 1, 0, 0, 0, 0, 0, 0),
+  (201, 'T001', 'Ege Hardware', 'Ege', 1, NULL, 'Kordon 5', '35220', 'TR', '35', '4', 38.4237, 27.1428, NULL, '+90 232 000 0201', 'Can Ege', 1, 'Konak', '2220000001', 30, 0, 0, 0, 40000, 1, 2, 0, 0, 0, 0, 0, 0);
 insert into RouteDef (Company, CurrAcc, RDate, Priority, EstimatedVTime, EstMinute) values
   (1, '101', date('now', 'localtime'), 1, date('now', 'localtime') || ' 09:30', 30),
   (1, '102', date('now', 'localtime'), 2, date('now', 'localtime') || ' 11:00', 20),
