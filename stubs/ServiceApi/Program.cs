@@ -98,6 +98,14 @@ namespace ServiceApi
                 {
                     store.SetUserField(u, "EMail", (string)body?["EMail"]);
                     store.SetUserField(u, "MobilePhone", (string)body?["MobilePhone"]);
+                    // the user's master row, which the app reads back after its next sync
+                    lock (store.Gate)
+                    {
+                        using (var conn = store.Open())
+                        {
+                            Store.Execute(conn, "update SecurityUser set EMail = $1, Phone = $2 where lower(OId) = lower($3)", (string)body?["EMail"], (string)body?["MobilePhone"], u);
+                        }
+                    }
                     return Results.Ok();
                 });
             });
