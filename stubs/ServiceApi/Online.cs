@@ -1,4 +1,4 @@
-// Server stand-in for mobileVALVIVIOServiceApi (the back office): the online calls (route requests, WMS, ToGO, work orders, notifications).
+// Server stand-in for mobileVALVIVIOServiceApi (the back office): the online calls (route requests, WMS, ToGO, work orders, Excel import, notifications).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
