@@ -65,15 +65,10 @@ namespace DevExpress.Mobile.DataGrid
             }
         }
 
-        public int RowCount
-        {
-            get { return Items.Count; }
-        }
-
         public RowData GetRow(int rowHandle)
         {
             List<object> items = Items;
-            return rowHandle < 0 || rowHandle >= items.Count ? null : new RowData(rowHandle, items[rowHandle]);
+            return rowHandle < 0 || rowHandle >= items.Count ? null : new RowData(items[rowHandle]);
         }
 
         // The phone's side: the rows as drawn, one text per column (its DisplayFormat applied); raises CustomizeCell for each cell.
@@ -88,7 +83,7 @@ namespace DevExpress.Mobile.DataGrid
                 {
                     object value = FieldValue(items[row], columns[i].FieldName);
                     cells[i] = columns[i].Format(value);
-                    CustomizeCell?.Invoke(new CustomizeCellEventArgs(row, columns[i].FieldName, value, BackgroundColor));
+                    CustomizeCell?.Invoke(new CustomizeCellEventArgs(row, BackgroundColor));
                 }
                 rows.Add(cells);
             }
@@ -156,13 +151,10 @@ namespace DevExpress.Mobile.DataGrid
 
     public class RowData
     {
-        internal RowData(int rowHandle, object dataObject)
+        internal RowData(object dataObject)
         {
-            RowHandle = rowHandle;
             DataObject = dataObject;
         }
-
-        public int RowHandle { get; }
 
         public object DataObject { get; }
     }
@@ -182,19 +174,13 @@ namespace DevExpress.Mobile.DataGrid
 
     public class CustomizeCellEventArgs : EventArgs
     {
-        public CustomizeCellEventArgs(int rowHandle, string fieldName, object value, Color backgroundColor)
+        public CustomizeCellEventArgs(int rowHandle, Color backgroundColor)
         {
             RowHandle = rowHandle;
-            FieldName = fieldName;
-            Value = value;
             BackgroundColor = backgroundColor;
         }
 
         public int RowHandle { get; }
-
-        public string FieldName { get; }
-
-        public object Value { get; }
 
         public Color BackgroundColor { get; set; }
 

@@ -12,10 +12,7 @@ namespace ZXing.Net.Mobile.Forms
 
         public ZXingScannerPage(MobileBarcodeScanningOptions options = null)
         {
-            Options = options ?? new MobileBarcodeScanningOptions();
         }
-
-        public MobileBarcodeScanningOptions Options { get; private set; }
 
         public bool IsScanning { get; set; }
 
