@@ -91,7 +91,12 @@ namespace Xamarin.Forms
 
         public void SetValue(BindableProperty property, object value)
         {
-            SetValueCore(property, value, true);
+            BindingExpression expression;
+            if (bindings.TryGetValue(property, out expression) && expression.IsOneWay)
+            {
+                RemoveBinding(property);
+            }
+            SetValueCore(property, value, true, false);
         }
 
         internal bool IsSet(BindableProperty property)
@@ -110,9 +115,21 @@ namespace Xamarin.Forms
             }
         }
 
-        internal void SetValueCore(BindableProperty property, object value, bool pushToSource)
+        internal void SetValueCore(BindableProperty property, object value, bool pushToSource, bool fromBinding)
         {
             value = CoerceTo(value, property.ReturnType);
+            if (value == null && property.ReturnType.IsValueType && Nullable.GetUnderlyingType(property.ReturnType) == null)
+            {
+                value = property.DefaultValue;
+            }
+            if (value != null && !property.ReturnType.IsInstanceOfType(value))
+            {
+                if (fromBinding)
+                {
+                    return;
+                }
+                throw new ArgumentException("Value was an invalid value for " + property.PropertyName, nameof(value));
+            }
             if (property.CoerceValue != null)
             {
                 value = property.CoerceValue(this, value);
@@ -129,6 +146,22 @@ namespace Xamarin.Forms
             if (pushToSource && bindings.TryGetValue(property, out expression))
             {
                 expression.PushToSource(value);
+            }
+        }
+
+        internal void DetachBindings()
+        {
+            foreach (BindingExpression expression in bindings.Values)
+            {
+                expression.Unapply();
+            }
+            Element element = this as Element;
+            if (element != null)
+            {
+                foreach (Element child in element.LogicalChildren)
+                {
+                    child.DetachBindings();
+                }
             }
         }
 
@@ -198,7 +231,7 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            bindable.SetValueCore(BindingContextProperty, value, false);
+            bindable.SetValueCore(BindingContextProperty, value, false, false);
         }
 
         void BindingContextSet()
@@ -316,6 +349,13 @@ namespace Xamarin.Forms
             this.binding = binding;
         }
 
+        bool applied;
+
+        public bool IsOneWay
+        {
+            get { return Mode == BindingMode.OneWay; }
+        }
+
         BindingMode Mode
         {
             get { return binding.Mode == BindingMode.Default ? property.DefaultBindingMode : binding.Mode; }
@@ -381,6 +421,12 @@ namespace Xamarin.Forms
             }
             if (source == null)
             {
+                if (applied)
+                {
+                    updating = true;
+                    target.SetValueCore(property, binding.FallbackValue ?? property.DefaultValue, false, true);
+                    updating = false;
+                }
                 return;
             }
             if (binding.Converter != null)
@@ -398,7 +444,8 @@ namespace Xamarin.Forms
             updating = true;
             try
             {
-                target.SetValueCore(property, value, false);
+                target.SetValueCore(property, value, false, true);
+                applied = true;
             }
             finally
             {

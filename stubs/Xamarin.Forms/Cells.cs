@@ -423,6 +423,7 @@ namespace Xamarin.Forms
             foreach (KeyValuePair<int, Cell> pair in cells)
             {
                 pair.Value.SendDisappearing();
+                pair.Value.DetachBindings();
                 if (!groupRows[pair.Key])
                 {
                     ItemDisappearing?.Invoke(this, new ItemVisibilityEventArgs(rows[pair.Key], ItemIndex(pair.Key)));
@@ -479,7 +480,7 @@ namespace Xamarin.Forms
             object item = rows[row];
             if (SelectionMode != ListViewSelectionMode.None)
             {
-                SelectedItem = item;
+                SetValueFromRenderer(SelectedItemProperty, item);
             }
             cell.SendTapped();
             ItemTapped?.Invoke(this, new ItemTappedEventArgs(rowGroups[row], item, ItemIndex(row)));
@@ -620,6 +621,10 @@ namespace Xamarin.Forms
 
         void ItemsChanged()
         {
+            foreach (View view in views.Values)
+            {
+                view.DetachBindings();
+            }
             views.Clear();
             items.Clear();
             if (ItemsSource != null)

@@ -76,6 +76,7 @@ namespace Xamarin.Forms
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(Button), null);
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(Button), null);
         public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create(nameof(ImageSource), typeof(ImageSource), typeof(Button), null);
+        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Button), default(Thickness));
 
         public event EventHandler Clicked;
 
@@ -145,7 +146,11 @@ namespace Xamarin.Forms
             set { SetValue(ImageSourceProperty, value); }
         }
 
-        public Thickness Padding { get; set; }
+        public Thickness Padding
+        {
+            get { return (Thickness)GetValue(PaddingProperty); }
+            set { SetValue(PaddingProperty, value); }
+        }
 
         public void SendClicked()
         {
@@ -168,6 +173,8 @@ namespace Xamarin.Forms
         public static readonly BindableProperty BorderWidthProperty = BindableProperty.Create(nameof(BorderWidth), typeof(double), typeof(ImageButton), -1d);
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(ImageButton), null);
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(ImageButton), null);
+        public static readonly BindableProperty CornerRadiusProperty = BindableProperty.Create(nameof(CornerRadius), typeof(int), typeof(ImageButton), 0);
+        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(ImageButton), default(Thickness));
 
         public event EventHandler Clicked;
 
@@ -201,9 +208,19 @@ namespace Xamarin.Forms
             set { SetValue(CommandParameterProperty, value); }
         }
 
+        public int CornerRadius
+        {
+            get { return (int)GetValue(CornerRadiusProperty); }
+            set { SetValue(CornerRadiusProperty, value); }
+        }
+
+        public Thickness Padding
+        {
+            get { return (Thickness)GetValue(PaddingProperty); }
+            set { SetValue(PaddingProperty, value); }
+        }
+
         public Aspect Aspect { get; set; }
-        public int CornerRadius { get; set; }
-        public Thickness Padding { get; set; }
 
         public void SendClicked()
         {
@@ -240,6 +257,7 @@ namespace Xamarin.Forms
         public static readonly BindableProperty KeyboardProperty = BindableProperty.Create(nameof(Keyboard), typeof(Keyboard), typeof(InputView), Keyboard.Default);
         public static readonly BindableProperty IsReadOnlyProperty = BindableProperty.Create(nameof(IsReadOnly), typeof(bool), typeof(InputView), false);
         public static readonly BindableProperty MaxLengthProperty = BindableProperty.Create(nameof(MaxLength), typeof(int), typeof(InputView), int.MaxValue);
+        public static readonly BindableProperty PlaceholderColorProperty = BindableProperty.Create(nameof(PlaceholderColor), typeof(Color), typeof(InputView), Color.Default);
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
 
@@ -285,7 +303,12 @@ namespace Xamarin.Forms
             set { SetValue(MaxLengthProperty, value); }
         }
 
-        public Color PlaceholderColor { get; set; }
+        public Color PlaceholderColor
+        {
+            get { return (Color)GetValue(PlaceholderColorProperty); }
+            set { SetValue(PlaceholderColorProperty, value); }
+        }
+
         public FontAttributes FontAttributes { get; set; }
         public bool IsSpellCheckEnabled { get; set; } = true;
     }
@@ -501,7 +524,7 @@ namespace Xamarin.Forms
             int index = SelectedItem != null && ItemsSource != null ? ItemsSource.IndexOf(SelectedItem) : -1;
             if (index >= 0)
             {
-                SelectedIndex = index;
+                SetValueCore(SelectedIndexProperty, index, true, false);
             }
             else
             {
@@ -514,11 +537,11 @@ namespace Xamarin.Forms
             int index = ClampIndex(SelectedIndex);
             if (index != SelectedIndex)
             {
-                SelectedIndex = index;
+                SetValueCore(SelectedIndexProperty, index, true, false);
             }
             else
             {
-                SetValue(SelectedItemProperty, ItemAt(index));
+                SetValueCore(SelectedItemProperty, ItemAt(index), true, false);
             }
         }
 
@@ -537,7 +560,7 @@ namespace Xamarin.Forms
 
         void SelectedIndexSet()
         {
-            SetValue(SelectedItemProperty, ItemAt(SelectedIndex));
+            SetValueCore(SelectedItemProperty, ItemAt(SelectedIndex), true, false);
             SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -545,7 +568,7 @@ namespace Xamarin.Forms
         {
             if (!Equals(ItemAt(SelectedIndex), item))
             {
-                SelectedIndex = ItemsSource != null ? ItemsSource.IndexOf(item) : (item is string ? items.IndexOf((string)item) : -1);
+                SetValueCore(SelectedIndexProperty, ItemsSource != null ? ItemsSource.IndexOf(item) : (item is string ? items.IndexOf((string)item) : -1), true, false);
             }
         }
     }

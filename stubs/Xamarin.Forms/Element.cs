@@ -71,6 +71,11 @@ namespace Xamarin.Forms
             }
         }
 
+        public void SetValueFromRenderer(BindableProperty property, object value)
+        {
+            SetValueCore(property, value, true, false);
+        }
+
         public Page FindPage()
         {
             Element element = this;
@@ -159,6 +164,7 @@ namespace Xamarin.Forms
         public static readonly BindableProperty InputTransparentProperty = BindableProperty.Create(nameof(InputTransparent), typeof(bool), typeof(VisualElement), false);
 
         ResourceDictionary resources;
+        ObservableCollection<TriggerBase> triggers;
 
         public event EventHandler SizeChanged;
         public event EventHandler<FocusEventArgs> Focused;
@@ -239,6 +245,25 @@ namespace Xamarin.Forms
         {
             get { return resources ?? (resources = new ResourceDictionary()); }
             set { resources = value; }
+        }
+
+        public IList<TriggerBase> Triggers
+        {
+            get
+            {
+                if (triggers == null)
+                {
+                    triggers = new ObservableCollection<TriggerBase>();
+                    triggers.CollectionChanged += (s, e) =>
+                    {
+                        foreach (TriggerBase trigger in (e.NewItems ?? new ArrayList()).OfType<TriggerBase>())
+                        {
+                            trigger.Attach(this);
+                        }
+                    };
+                }
+                return triggers;
+            }
         }
 
         public double X { get; private set; }

@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms (styles, resources, triggers, visual states, XAML attributes, platform hooks, imported-only namespaces): headless object model, no rendering.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading.Tasks;
 
 namespace Xamarin.Forms
@@ -59,16 +60,81 @@ namespace Xamarin.Forms
 
         public Type TargetType { get; private set; }
         public IList<Setter> Setters { get; } = new List<Setter>();
+
+        internal virtual void Attach(VisualElement element)
+        {
+        }
     }
 
     public sealed class DataTrigger : TriggerBase
     {
+        readonly Dictionary<BindableProperty, object> saved = new Dictionary<BindableProperty, object>();
+        INotifyPropertyChanged observed;
+        VisualElement target;
+
         public DataTrigger(Type targetType) : base(targetType)
         {
         }
 
         public BindingBase Binding { get; set; }
         public object Value { get; set; }
+
+        internal override void Attach(VisualElement element)
+        {
+            target = element;
+            element.BindingContextChanged += (s, e) => Observe();
+            Observe();
+        }
+
+        void Observe()
+        {
+            if (observed != null)
+            {
+                observed.PropertyChanged -= ContextChanged;
+            }
+            observed = target.BindingContext as INotifyPropertyChanged;
+            if (observed != null)
+            {
+                observed.PropertyChanged += ContextChanged;
+            }
+            Evaluate();
+        }
+
+        void ContextChanged(object sender, PropertyChangedEventArgs e)
+        {
+            Evaluate();
+        }
+
+        void Evaluate()
+        {
+            Binding binding = Binding as Binding;
+            if (binding == null)
+            {
+                return;
+            }
+            object source = binding.Source ?? target.BindingContext;
+            object value = source == null ? null : binding.Evaluate(source);
+            bool matches = Equals(value, Value) || (value != null && Value != null && string.Equals(value.ToString(), Value.ToString(), StringComparison.OrdinalIgnoreCase));
+            if (matches && saved.Count == 0)
+            {
+                foreach (Setter setter in Setters)
+                {
+                    if (setter.Property != null)
+                    {
+                        saved[setter.Property] = target.GetValue(setter.Property);
+                        target.SetValueFromRenderer(setter.Property, setter.Value);
+                    }
+                }
+            }
+            else if (!matches && saved.Count > 0)
+            {
+                foreach (KeyValuePair<BindableProperty, object> pair in saved)
+                {
+                    target.SetValueFromRenderer(pair.Key, pair.Value);
+                }
+                saved.Clear();
+            }
+        }
     }
 
     public sealed class VisualState
