@@ -16,7 +16,6 @@ namespace Xamarin.Forms
         readonly List<Page> modalStack = new List<Page>();
         IDictionary<string, object> properties;
         Page mainPage;
-        ResourceDictionary resources;
 
         public Application()
         {
@@ -67,12 +66,6 @@ namespace Xamarin.Forms
                 }
                 return properties;
             }
-        }
-
-        public ResourceDictionary Resources
-        {
-            get { return resources ?? (resources = new ResourceDictionary()); }
-            set { resources = value; }
         }
 
         public IReadOnlyList<Page> ModalStack
@@ -212,11 +205,6 @@ namespace Xamarin.Forms
                     return 14;
             }
         }
-
-        public static double GetNamedSize(NamedSize size, Element targetElement)
-        {
-            return GetNamedSize(size, targetElement == null ? typeof(Label) : targetElement.GetType());
-        }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
@@ -346,14 +334,6 @@ namespace Xamarin.Forms
             }
         }
 
-        static void Remove(object subscriber, string key)
-        {
-            lock (subscriptions)
-            {
-                subscriptions.RemoveAll(s => s.Key == key && s.Subscriber.Target == subscriber);
-            }
-        }
-
         public static void Subscribe<TSender>(object subscriber, string message, Action<TSender> callback, TSender source = null) where TSender : class
         {
             Add(subscriber, Key(message, typeof(TSender), null), source, (s, a) => callback((TSender)s));
@@ -372,16 +352,6 @@ namespace Xamarin.Forms
         public static void Send<TSender, TArgs>(TSender sender, string message, TArgs args) where TSender : class
         {
             Raise(Key(message, typeof(TSender), typeof(TArgs)), sender, args);
-        }
-
-        public static void Unsubscribe<TSender>(object subscriber, string message) where TSender : class
-        {
-            Remove(subscriber, Key(message, typeof(TSender), null));
-        }
-
-        public static void Unsubscribe<TSender, TArgs>(object subscriber, string message) where TSender : class
-        {
-            Remove(subscriber, Key(message, typeof(TSender), typeof(TArgs)));
         }
     }
 }

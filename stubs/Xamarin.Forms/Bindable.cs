@@ -50,11 +50,6 @@ namespace Xamarin.Forms
             };
         }
 
-        public static BindableProperty CreateAttached(string propertyName, Type returnType, Type declaringType, object defaultValue = null, BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null)
-        {
-            return Create(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, propertyChanged);
-        }
-
         public override string ToString()
         {
             return DeclaringType.Name + "." + PropertyName;
@@ -102,17 +97,6 @@ namespace Xamarin.Forms
         internal bool IsSet(BindableProperty property)
         {
             return values.ContainsKey(property);
-        }
-
-        public void ClearValue(BindableProperty property)
-        {
-            if (values.ContainsKey(property))
-            {
-                object old = values[property];
-                OnPropertyChanging(property.PropertyName);
-                values.Remove(property);
-                Changed(property, old, property.DefaultValue);
-            }
         }
 
         internal void SetValueCore(BindableProperty property, object value, bool pushToSource, bool fromBinding)
@@ -215,7 +199,7 @@ namespace Xamarin.Forms
             expression.Apply();
         }
 
-        public void RemoveBinding(BindableProperty property)
+        internal void RemoveBinding(BindableProperty property)
         {
             BindingExpression expression;
             if (bindings.TryGetValue(property, out expression))
@@ -282,8 +266,6 @@ namespace Xamarin.Forms
     {
         public BindingMode Mode { get; set; }
         public string StringFormat { get; set; }
-        public object TargetNullValue { get; set; }
-        public object FallbackValue { get; set; }
     }
 
     public sealed class Binding : BindingBase
@@ -424,7 +406,7 @@ namespace Xamarin.Forms
                 if (applied)
                 {
                     updating = true;
-                    target.SetValueCore(property, binding.FallbackValue ?? property.DefaultValue, false, true);
+                    target.SetValueCore(property, property.DefaultValue, false, true);
                     updating = false;
                 }
                 return;
@@ -432,10 +414,6 @@ namespace Xamarin.Forms
             if (binding.Converter != null)
             {
                 value = binding.Converter.Convert(value, property.ReturnType, binding.ConverterParameter, CultureInfo.CurrentCulture);
-            }
-            if (value == null && binding.TargetNullValue != null)
-            {
-                value = binding.TargetNullValue;
             }
             if (binding.StringFormat != null && value != null)
             {
@@ -525,40 +503,27 @@ namespace Xamarin.Forms
 
     public sealed class Command : ICommand
     {
-        readonly Action<object> execute;
-        readonly Func<object, bool> canExecute;
+        readonly Action execute;
 
         public Command(Action execute)
-        {
-            this.execute = o => execute();
-        }
-
-        public Command(Action<object> execute)
         {
             this.execute = execute;
         }
 
-        public Command(Action execute, Func<bool> canExecute)
+        public event EventHandler CanExecuteChanged
         {
-            this.execute = o => execute();
-            this.canExecute = o => canExecute();
+            add { }
+            remove { }
         }
-
-        public event EventHandler CanExecuteChanged;
 
         public bool CanExecute(object parameter)
         {
-            return canExecute == null || canExecute(parameter);
+            return true;
         }
 
         public void Execute(object parameter)
         {
-            execute(parameter);
-        }
-
-        public void ChangeCanExecute()
-        {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            execute();
         }
     }
 }

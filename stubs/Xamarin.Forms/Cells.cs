@@ -11,11 +11,6 @@ namespace Xamarin.Forms
     public abstract class Cell : Element
     {
         public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(Cell), true);
-
-        public event EventHandler Appearing;
-        public event EventHandler Disappearing;
-        public event EventHandler Tapped;
-
         public bool IsEnabled
         {
             get { return (bool)GetValue(IsEnabledProperty); }
@@ -26,17 +21,10 @@ namespace Xamarin.Forms
 
         protected virtual void OnAppearing()
         {
-            Appearing?.Invoke(this, EventArgs.Empty);
         }
 
         protected virtual void OnDisappearing()
         {
-            Disappearing?.Invoke(this, EventArgs.Empty);
-        }
-
-        protected virtual void OnTapped()
-        {
-            Tapped?.Invoke(this, EventArgs.Empty);
         }
 
         public void SendAppearing()
@@ -47,11 +35,6 @@ namespace Xamarin.Forms
         public void SendDisappearing()
         {
             OnDisappearing();
-        }
-
-        internal void SendTapped()
-        {
-            OnTapped();
         }
     }
 
@@ -86,18 +69,10 @@ namespace Xamarin.Forms
     public class TextCell : Cell
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(TextCell), null);
-        public static readonly BindableProperty DetailProperty = BindableProperty.Create(nameof(Detail), typeof(string), typeof(TextCell), null);
-
         public string Text
         {
             get { return (string)GetValue(TextProperty); }
             set { SetValue(TextProperty, value); }
-        }
-
-        public string Detail
-        {
-            get { return (string)GetValue(DetailProperty); }
-            set { SetValue(DetailProperty, value); }
         }
     }
 
@@ -153,28 +128,24 @@ namespace Xamarin.Forms
 
     public class SelectedItemChangedEventArgs : EventArgs
     {
-        public SelectedItemChangedEventArgs(object selectedItem, int selectedItemIndex)
+        public SelectedItemChangedEventArgs(object selectedItem)
         {
             SelectedItem = selectedItem;
-            SelectedItemIndex = selectedItemIndex;
         }
 
         public object SelectedItem { get; private set; }
-        public int SelectedItemIndex { get; private set; }
     }
 
     public class ItemTappedEventArgs : EventArgs
     {
-        public ItemTappedEventArgs(object group, object item, int itemIndex)
+        public ItemTappedEventArgs(object group, object item)
         {
             Group = group;
             Item = item;
-            ItemIndex = itemIndex;
         }
 
         public object Group { get; private set; }
         public object Item { get; private set; }
-        public int ItemIndex { get; private set; }
     }
 
     public sealed class ItemVisibilityEventArgs : EventArgs
@@ -231,7 +202,6 @@ namespace Xamarin.Forms
     {
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(ListView), null, BindingMode.OneWayToSource, (b, o, n) => ((ListView)b).SelectedItemSet(n));
         public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(ListView), false, BindingMode.TwoWay);
-        public static readonly BindableProperty RefreshCommandProperty = BindableProperty.Create(nameof(RefreshCommand), typeof(ICommand), typeof(ListView), null);
         public static readonly BindableProperty HeaderProperty = BindableProperty.Create(nameof(Header), typeof(object), typeof(ListView), null, BindingMode.OneWay, (b, o, n) => ((ListView)b).DecorationChanged(o, n));
         public static readonly BindableProperty FooterProperty = BindableProperty.Create(nameof(Footer), typeof(object), typeof(ListView), null, BindingMode.OneWay, (b, o, n) => ((ListView)b).DecorationChanged(o, n));
 
@@ -246,9 +216,6 @@ namespace Xamarin.Forms
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
         public event EventHandler<ItemTappedEventArgs> ItemTapped;
         public event EventHandler<ItemVisibilityEventArgs> ItemAppearing;
-        public event EventHandler<ItemVisibilityEventArgs> ItemDisappearing;
-        public event EventHandler Refreshing;
-
         public ListView() : this(ListViewCachingStrategy.RetainElement)
         {
         }
@@ -274,12 +241,6 @@ namespace Xamarin.Forms
         {
             get { return (bool)GetValue(IsRefreshingProperty); }
             set { SetValue(IsRefreshingProperty, value); }
-        }
-
-        public ICommand RefreshCommand
-        {
-            get { return (ICommand)GetValue(RefreshCommandProperty); }
-            set { SetValue(RefreshCommandProperty, value); }
         }
 
         public object Header
@@ -331,8 +292,6 @@ namespace Xamarin.Forms
         public ListViewSelectionMode SelectionMode { get; set; } = ListViewSelectionMode.Single;
         public bool IsPullToRefreshEnabled { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public object ScrolledToItem { get; private set; }
-
         public IReadOnlyList<object> Rows
         {
             get { return rows; }
@@ -424,10 +383,6 @@ namespace Xamarin.Forms
             {
                 pair.Value.SendDisappearing();
                 pair.Value.DetachBindings();
-                if (!groupRows[pair.Key])
-                {
-                    ItemDisappearing?.Invoke(this, new ItemVisibilityEventArgs(rows[pair.Key], ItemIndex(pair.Key)));
-                }
             }
             cells.Clear();
             rows.Clear();
@@ -462,8 +417,7 @@ namespace Xamarin.Forms
 
         void SelectedItemSet(object item)
         {
-            int row = item == null ? -1 : rows.IndexOf(item);
-            ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(item, row < 0 ? -1 : ItemIndex(row)));
+            ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(item));
         }
 
         public void NotifyRowTapped(int row)
@@ -482,8 +436,7 @@ namespace Xamarin.Forms
             {
                 SetValueFromRenderer(SelectedItemProperty, item);
             }
-            cell.SendTapped();
-            ItemTapped?.Invoke(this, new ItemTappedEventArgs(rowGroups[row], item, ItemIndex(row)));
+            ItemTapped?.Invoke(this, new ItemTappedEventArgs(rowGroups[row], item));
         }
 
         public void NotifyRowTapped(object item)
@@ -494,11 +447,6 @@ namespace Xamarin.Forms
         public void BeginRefresh()
         {
             IsRefreshing = true;
-            if (RefreshCommand != null && RefreshCommand.CanExecute(null))
-            {
-                RefreshCommand.Execute(null);
-            }
-            Refreshing?.Invoke(this, EventArgs.Empty);
         }
 
         public void EndRefresh()
@@ -508,12 +456,6 @@ namespace Xamarin.Forms
 
         public void ScrollTo(object item, ScrollToPosition position, bool animated)
         {
-            ScrolledToItem = item;
-        }
-
-        public void ScrollTo(object item, object group, ScrollToPosition position, bool animated)
-        {
-            ScrolledToItem = item;
         }
     }
 
@@ -593,14 +535,6 @@ namespace Xamarin.Forms
             Scrolled?.Invoke(this, e);
         }
 
-        public void ScrollTo(object item, object group = null, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true)
-        {
-        }
-
-        public void ScrollTo(int index, int groupIndex = -1, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true)
-        {
-        }
-
         void ItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             if (oldValue is INotifyCollectionChanged)
@@ -637,20 +571,12 @@ namespace Xamarin.Forms
     public class SelectableItemsView : ItemsView
     {
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SelectableItemsView), null, BindingMode.TwoWay, (b, o, n) => ((SelectableItemsView)b).SelectedItemSet(o, n));
-        public static readonly BindableProperty SelectionChangedCommandProperty = BindableProperty.Create(nameof(SelectionChangedCommand), typeof(ICommand), typeof(SelectableItemsView), null);
-
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         public object SelectedItem
         {
             get { return GetValue(SelectedItemProperty); }
             set { SetValue(SelectedItemProperty, value); }
-        }
-
-        public ICommand SelectionChangedCommand
-        {
-            get { return (ICommand)GetValue(SelectionChangedCommandProperty); }
-            set { SetValue(SelectionChangedCommandProperty, value); }
         }
 
         public SelectionMode SelectionMode { get; set; }
@@ -660,10 +586,6 @@ namespace Xamarin.Forms
             object[] previous = oldValue == null ? new object[0] : new[] { oldValue };
             object[] current = newValue == null ? new object[0] : new[] { newValue };
             SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(previous, current));
-            if (SelectionChangedCommand != null && SelectionChangedCommand.CanExecute(null))
-            {
-                SelectionChangedCommand.Execute(null);
-            }
         }
     }
 

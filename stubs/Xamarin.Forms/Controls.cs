@@ -60,7 +60,6 @@ namespace Xamarin.Forms
         public LineBreakMode LineBreakMode { get; set; } = LineBreakMode.WordWrap;
         public double LineHeight { get; set; } = -1;
         public int MaxLines { get; set; } = -1;
-        public string FontFamily { get; set; }
     }
 
     public class Button : View
@@ -255,8 +254,6 @@ namespace Xamarin.Forms
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(InputView), 14d);
         public static readonly BindableProperty PlaceholderProperty = BindableProperty.Create(nameof(Placeholder), typeof(string), typeof(InputView), null);
         public static readonly BindableProperty KeyboardProperty = BindableProperty.Create(nameof(Keyboard), typeof(Keyboard), typeof(InputView), Keyboard.Default);
-        public static readonly BindableProperty IsReadOnlyProperty = BindableProperty.Create(nameof(IsReadOnly), typeof(bool), typeof(InputView), false);
-        public static readonly BindableProperty MaxLengthProperty = BindableProperty.Create(nameof(MaxLength), typeof(int), typeof(InputView), int.MaxValue);
         public static readonly BindableProperty PlaceholderColorProperty = BindableProperty.Create(nameof(PlaceholderColor), typeof(Color), typeof(InputView), Color.Default);
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
@@ -289,18 +286,6 @@ namespace Xamarin.Forms
         {
             get { return (Keyboard)GetValue(KeyboardProperty); }
             set { SetValue(KeyboardProperty, value); }
-        }
-
-        public bool IsReadOnly
-        {
-            get { return (bool)GetValue(IsReadOnlyProperty); }
-            set { SetValue(IsReadOnlyProperty, value); }
-        }
-
-        public int MaxLength
-        {
-            get { return (int)GetValue(MaxLengthProperty); }
-            set { SetValue(MaxLengthProperty, value); }
         }
 
         public Color PlaceholderColor
@@ -357,20 +342,10 @@ namespace Xamarin.Forms
     public class SearchBar : InputView
     {
         public static readonly BindableProperty SearchCommandProperty = BindableProperty.Create(nameof(SearchCommand), typeof(ICommand), typeof(SearchBar), null);
-        public static readonly BindableProperty SearchCommandParameterProperty = BindableProperty.Create(nameof(SearchCommandParameter), typeof(object), typeof(SearchBar), null);
-
-        public event EventHandler SearchButtonPressed;
-
         public ICommand SearchCommand
         {
             get { return (ICommand)GetValue(SearchCommandProperty); }
             set { SetValue(SearchCommandProperty, value); }
-        }
-
-        public object SearchCommandParameter
-        {
-            get { return GetValue(SearchCommandParameterProperty); }
-            set { SetValue(SearchCommandParameterProperty, value); }
         }
 
         public Color CancelButtonColor { get; set; }
@@ -382,12 +357,10 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            object parameter = SearchCommandParameter ?? Text;
-            if (SearchCommand != null && SearchCommand.CanExecute(parameter))
+            if (SearchCommand != null && SearchCommand.CanExecute(null))
             {
-                SearchCommand.Execute(parameter);
+                SearchCommand.Execute(null);
             }
-            SearchButtonPressed?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -589,8 +562,6 @@ namespace Xamarin.Forms
     {
         public static readonly BindableProperty DateProperty = BindableProperty.Create(nameof(Date), typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay, (b, o, n) => ((DatePicker)b).DateSelected?.Invoke(b, new DateChangedEventArgs((DateTime)o, (DateTime)n)));
         public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(DatePicker), "d");
-        public static readonly BindableProperty MinimumDateProperty = BindableProperty.Create(nameof(MinimumDate), typeof(DateTime), typeof(DatePicker), new DateTime(1900, 1, 1));
-        public static readonly BindableProperty MaximumDateProperty = BindableProperty.Create(nameof(MaximumDate), typeof(DateTime), typeof(DatePicker), new DateTime(2100, 12, 31));
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(DatePicker), Color.Default);
 
         public event EventHandler<DateChangedEventArgs> DateSelected;
@@ -605,18 +576,6 @@ namespace Xamarin.Forms
         {
             get { return (string)GetValue(FormatProperty); }
             set { SetValue(FormatProperty, value); }
-        }
-
-        public DateTime MinimumDate
-        {
-            get { return (DateTime)GetValue(MinimumDateProperty); }
-            set { SetValue(MinimumDateProperty, value); }
-        }
-
-        public DateTime MaximumDate
-        {
-            get { return (DateTime)GetValue(MaximumDateProperty); }
-            set { SetValue(MaximumDateProperty, value); }
         }
 
         public Color TextColor
@@ -667,8 +626,6 @@ namespace Xamarin.Forms
             get { return (bool)GetValue(IsToggledProperty); }
             set { SetValue(IsToggledProperty, value); }
         }
-
-        public Color OnColor { get; set; }
     }
 
     public class ValueChangedEventArgs : EventArgs
@@ -722,15 +679,10 @@ namespace Xamarin.Forms
             return new StreamImageSource { Stream = token => Task.FromResult(stream()) };
         }
 
-        public static ImageSource FromUri(Uri uri)
-        {
-            return new UriImageSource { Uri = uri };
-        }
-
         public static implicit operator ImageSource(string source)
         {
             Uri uri;
-            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme != "file" ? FromUri(uri) : FromFile(source);
+            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme != "file" ? new UriImageSource { Uri = uri } : FromFile(source);
         }
     }
 
@@ -820,8 +772,6 @@ namespace Xamarin.Forms
             get { return (double)GetValue(ProgressProperty); }
             set { SetValue(ProgressProperty, value); }
         }
-
-        public Color ProgressColor { get; set; }
 
         public Task<bool> ProgressTo(double value, uint length, Easing easing)
         {

@@ -35,9 +35,6 @@ namespace Xamarin.Forms
         }
 
         public string ClassId { get; set; }
-        public string StyleId { get; set; }
-        public string AutomationId { get; set; }
-
         public virtual IEnumerable<Element> LogicalChildren
         {
             get { return Enumerable.Empty<Element>(); }
@@ -76,7 +73,7 @@ namespace Xamarin.Forms
             SetValueCore(property, value, true, false);
         }
 
-        public Page FindPage()
+        internal Page FindPage()
         {
             Element element = this;
             while (element != null && !(element is Page))
@@ -158,18 +155,10 @@ namespace Xamarin.Forms
         public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
         public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1d);
         public static readonly BindableProperty ScaleProperty = BindableProperty.Create(nameof(Scale), typeof(double), typeof(VisualElement), 1d);
-        public static readonly BindableProperty RotationProperty = BindableProperty.Create(nameof(Rotation), typeof(double), typeof(VisualElement), 0d);
-        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(VisualElement), 0d);
-        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationY), typeof(double), typeof(VisualElement), 0d);
-        public static readonly BindableProperty InputTransparentProperty = BindableProperty.Create(nameof(InputTransparent), typeof(bool), typeof(VisualElement), false);
-
         ResourceDictionary resources;
         ObservableCollection<TriggerBase> triggers;
 
         public event EventHandler SizeChanged;
-        public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
-
         public Color BackgroundColor
         {
             get { return (Color)GetValue(BackgroundColorProperty); }
@@ -212,32 +201,7 @@ namespace Xamarin.Forms
             set { SetValue(ScaleProperty, value); }
         }
 
-        public double Rotation
-        {
-            get { return (double)GetValue(RotationProperty); }
-            set { SetValue(RotationProperty, value); }
-        }
-
-        public double TranslationX
-        {
-            get { return (double)GetValue(TranslationXProperty); }
-            set { SetValue(TranslationXProperty, value); }
-        }
-
-        public double TranslationY
-        {
-            get { return (double)GetValue(TranslationYProperty); }
-            set { SetValue(TranslationYProperty, value); }
-        }
-
-        public bool InputTransparent
-        {
-            get { return (bool)GetValue(InputTransparentProperty); }
-            set { SetValue(InputTransparentProperty, value); }
-        }
-
         public double MinimumWidthRequest { get; set; }
-        public double MinimumHeightRequest { get; set; }
         public FlowDirection FlowDirection { get; set; }
         public bool IsFocused { get; private set; }
 
@@ -266,8 +230,15 @@ namespace Xamarin.Forms
             }
         }
 
-        public double X { get; private set; }
-        public double Y { get; private set; }
+        public double X
+        {
+            get { return 0; }
+        }
+
+        public double Y
+        {
+            get { return 0; }
+        }
 
         public double Width
         {
@@ -295,28 +266,15 @@ namespace Xamarin.Forms
             }
         }
 
-        public Rectangle Bounds
-        {
-            get { return new Rectangle(X, Y, Width, Height); }
-        }
-
         public bool Focus()
         {
-            if (!IsFocused)
-            {
-                IsFocused = true;
-                Focused?.Invoke(this, new FocusEventArgs(this, true));
-            }
+            IsFocused = true;
             return true;
         }
 
         public void Unfocus()
         {
-            if (IsFocused)
-            {
-                IsFocused = false;
-                Unfocused?.Invoke(this, new FocusEventArgs(this, false));
-            }
+            IsFocused = false;
         }
 
         public void BatchBegin()
@@ -326,29 +284,6 @@ namespace Xamarin.Forms
         public void BatchCommit()
         {
         }
-
-        protected virtual void OnSizeAllocated(double width, double height)
-        {
-        }
-
-        public void Layout(Rectangle bounds)
-        {
-            X = bounds.X;
-            Y = bounds.Y;
-            OnSizeAllocated(bounds.Width, bounds.Height);
-        }
-    }
-
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; private set; }
-        public bool IsFocused { get; private set; }
     }
 
     public class View : VisualElement
@@ -397,14 +332,6 @@ namespace Xamarin.Forms
         {
             get { return gestureRecognizers.OfType<Element>(); }
         }
-
-        public void SendTapped()
-        {
-            foreach (TapGestureRecognizer tap in gestureRecognizers.OfType<TapGestureRecognizer>().ToList())
-            {
-                tap.SendTapped(this);
-            }
-        }
     }
 
     public interface IGestureRecognizer
@@ -442,18 +369,8 @@ namespace Xamarin.Forms
             {
                 Command.Execute(CommandParameter);
             }
-            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
+            Tapped?.Invoke(sender, EventArgs.Empty);
         }
-    }
-
-    public class TappedEventArgs : EventArgs
-    {
-        public TappedEventArgs(object parameter)
-        {
-            Parameter = parameter;
-        }
-
-        public object Parameter { get; private set; }
     }
 
     public class Easing
@@ -472,25 +389,6 @@ namespace Xamarin.Forms
         public static Task<bool> ScaleTo(this VisualElement view, double scale, uint length = 250, Easing easing = null)
         {
             view.Scale = scale;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> RotateTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null)
-        {
-            view.Rotation = rotation;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> TranslateTo(this VisualElement view, double x, double y, uint length = 250, Easing easing = null)
-        {
-            view.TranslationX = x;
-            view.TranslationY = y;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> LayoutTo(this VisualElement view, Rectangle bounds, uint length = 250, Easing easing = null)
-        {
-            view.Layout(bounds);
             return Task.FromResult(true);
         }
     }

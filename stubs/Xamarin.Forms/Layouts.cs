@@ -11,8 +11,6 @@ namespace Xamarin.Forms
         public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Layout), default(Thickness));
         public static readonly BindableProperty IsClippedToBoundsProperty = BindableProperty.Create(nameof(IsClippedToBounds), typeof(bool), typeof(Layout), false);
 
-        public event EventHandler LayoutChanged;
-
         public Thickness Padding
         {
             get { return (Thickness)GetValue(PaddingProperty); }
@@ -27,7 +25,6 @@ namespace Xamarin.Forms
 
         public void ForceLayout()
         {
-            LayoutChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -113,10 +110,10 @@ namespace Xamarin.Forms
 
     public class Grid : Layout<View>
     {
-        public static readonly BindableProperty RowProperty = BindableProperty.CreateAttached("Row", typeof(int), typeof(Grid), 0);
-        public static readonly BindableProperty ColumnProperty = BindableProperty.CreateAttached("Column", typeof(int), typeof(Grid), 0);
-        public static readonly BindableProperty RowSpanProperty = BindableProperty.CreateAttached("RowSpan", typeof(int), typeof(Grid), 1);
-        public static readonly BindableProperty ColumnSpanProperty = BindableProperty.CreateAttached("ColumnSpan", typeof(int), typeof(Grid), 1);
+        public static readonly BindableProperty RowProperty = BindableProperty.Create("Row", typeof(int), typeof(Grid), 0);
+        public static readonly BindableProperty ColumnProperty = BindableProperty.Create("Column", typeof(int), typeof(Grid), 0);
+        public static readonly BindableProperty RowSpanProperty = BindableProperty.Create("RowSpan", typeof(int), typeof(Grid), 1);
+        public static readonly BindableProperty ColumnSpanProperty = BindableProperty.Create("ColumnSpan", typeof(int), typeof(Grid), 1);
 
         public interface IGridList<T> : IList<T> where T : View
         {
@@ -160,16 +157,6 @@ namespace Xamarin.Forms
         public double RowSpacing { get; set; } = 6;
         public double ColumnSpacing { get; set; } = 6;
 
-        public static int GetRow(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(RowProperty);
-        }
-
-        public static int GetColumn(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(ColumnProperty);
-        }
-
         public static void SetRow(BindableObject bindable, int value)
         {
             bindable.SetValue(RowProperty, value);
@@ -193,8 +180,8 @@ namespace Xamarin.Forms
 
     public class AbsoluteLayout : Layout<View>
     {
-        public static readonly BindableProperty LayoutBoundsProperty = BindableProperty.CreateAttached("LayoutBounds", typeof(Rectangle), typeof(AbsoluteLayout), new Rectangle(0, 0, -1, -1));
-        public static readonly BindableProperty LayoutFlagsProperty = BindableProperty.CreateAttached("LayoutFlags", typeof(AbsoluteLayoutFlags), typeof(AbsoluteLayout), AbsoluteLayoutFlags.None);
+        public static readonly BindableProperty LayoutBoundsProperty = BindableProperty.Create("LayoutBounds", typeof(Rectangle), typeof(AbsoluteLayout), new Rectangle(0, 0, -1, -1));
+        public static readonly BindableProperty LayoutFlagsProperty = BindableProperty.Create("LayoutFlags", typeof(AbsoluteLayoutFlags), typeof(AbsoluteLayout), AbsoluteLayoutFlags.None);
 
         public interface IAbsoluteList<T> : IList<T> where T : View
         {
@@ -225,16 +212,6 @@ namespace Xamarin.Forms
             get { return (AbsoluteElementCollection)InternalChildren; }
         }
 
-        public static Rectangle GetLayoutBounds(BindableObject bindable)
-        {
-            return (Rectangle)bindable.GetValue(LayoutBoundsProperty);
-        }
-
-        public static AbsoluteLayoutFlags GetLayoutFlags(BindableObject bindable)
-        {
-            return (AbsoluteLayoutFlags)bindable.GetValue(LayoutFlagsProperty);
-        }
-
         public static void SetLayoutBounds(BindableObject bindable, Rectangle bounds)
         {
             bindable.SetValue(LayoutBoundsProperty, bounds);
@@ -250,28 +227,18 @@ namespace Xamarin.Forms
     {
         Func<RelativeLayout, double> measure;
 
-        public static Constraint Constant(double size)
-        {
-            return new Constraint { measure = p => size };
-        }
-
         public static Constraint RelativeToParent(Func<RelativeLayout, double> measure)
         {
             return new Constraint { measure = measure };
-        }
-
-        public double Compute(RelativeLayout parent)
-        {
-            return measure(parent);
         }
     }
 
     public class RelativeLayout : Layout<View>
     {
-        public static readonly BindableProperty XConstraintProperty = BindableProperty.CreateAttached("XConstraint", typeof(Constraint), typeof(RelativeLayout), null);
-        public static readonly BindableProperty YConstraintProperty = BindableProperty.CreateAttached("YConstraint", typeof(Constraint), typeof(RelativeLayout), null);
-        public static readonly BindableProperty WidthConstraintProperty = BindableProperty.CreateAttached("WidthConstraint", typeof(Constraint), typeof(RelativeLayout), null);
-        public static readonly BindableProperty HeightConstraintProperty = BindableProperty.CreateAttached("HeightConstraint", typeof(Constraint), typeof(RelativeLayout), null);
+        public static readonly BindableProperty XConstraintProperty = BindableProperty.Create("XConstraint", typeof(Constraint), typeof(RelativeLayout), null);
+        public static readonly BindableProperty YConstraintProperty = BindableProperty.Create("YConstraint", typeof(Constraint), typeof(RelativeLayout), null);
+        public static readonly BindableProperty WidthConstraintProperty = BindableProperty.Create("WidthConstraint", typeof(Constraint), typeof(RelativeLayout), null);
+        public static readonly BindableProperty HeightConstraintProperty = BindableProperty.Create("HeightConstraint", typeof(Constraint), typeof(RelativeLayout), null);
 
         public interface IRelativeList<T> : IList<T> where T : View
         {
@@ -371,26 +338,6 @@ namespace Xamarin.Forms
         }
     }
 
-    public enum ScrollOrientation
-    {
-        Vertical,
-        Horizontal,
-        Both,
-        Neither
-    }
-
-    public class ScrolledEventArgs : EventArgs
-    {
-        public ScrolledEventArgs(double x, double y)
-        {
-            ScrollX = x;
-            ScrollY = y;
-        }
-
-        public double ScrollX { get; private set; }
-        public double ScrollY { get; private set; }
-    }
-
     public class ScrollView : Layout
     {
         public static readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(ScrollView), null, BindingMode.OneWay, (b, o, n) =>
@@ -399,20 +346,12 @@ namespace Xamarin.Forms
             ((Element)b).Adopt((Element)n);
         });
 
-        public event EventHandler<ScrolledEventArgs> Scrolled;
-
         public View Content
         {
             get { return (View)GetValue(ContentProperty); }
             set { SetValue(ContentProperty, value); }
         }
-
-        public ScrollOrientation Orientation { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
-        public double ScrollX { get; private set; }
-        public double ScrollY { get; private set; }
-
         public override IEnumerable<Element> LogicalChildren
         {
             get
@@ -422,20 +361,6 @@ namespace Xamarin.Forms
                     yield return Content;
                 }
             }
-        }
-
-        public Task ScrollToAsync(double x, double y, bool animated)
-        {
-            ScrollX = x;
-            ScrollY = y;
-            Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));
-            return Task.CompletedTask;
-        }
-
-        public Task ScrollToAsync(Element element, ScrollToPosition position, bool animated)
-        {
-            Scrolled?.Invoke(this, new ScrolledEventArgs(ScrollX, ScrollY));
-            return Task.CompletedTask;
         }
     }
 }

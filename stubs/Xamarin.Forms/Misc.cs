@@ -22,9 +22,6 @@ namespace Xamarin.Forms
         public Type TargetType { get; private set; }
         public Style BasedOn { get; set; }
         public IList<Setter> Setters { get; } = new List<Setter>();
-        public string Class { get; set; }
-        public bool ApplyToDerivedTypes { get; set; }
-
         internal void ApplyTo(BindableObject target)
         {
             if (BasedOn != null)
@@ -43,8 +40,6 @@ namespace Xamarin.Forms
 
     public class ResourceDictionary : Dictionary<string, object>
     {
-        public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
-
         public void Add(Style style)
         {
             this["__implicit__" + style.TargetType.FullName] = style;
@@ -155,7 +150,7 @@ namespace Xamarin.Forms
 
     public static class VisualStateManager
     {
-        public static readonly BindableProperty VisualStateGroupsProperty = BindableProperty.CreateAttached("VisualStateGroups", typeof(VisualStateGroupList), typeof(VisualStateManager), null);
+        public static readonly BindableProperty VisualStateGroupsProperty = BindableProperty.Create("VisualStateGroups", typeof(VisualStateGroupList), typeof(VisualStateManager), null);
 
         public static IList<VisualStateGroup> GetVisualStateGroups(VisualElement visualElement)
         {
@@ -166,25 +161,6 @@ namespace Xamarin.Forms
                 visualElement.SetValue(VisualStateGroupsProperty, groups);
             }
             return groups;
-        }
-
-        public static bool GoToState(VisualElement visualElement, string name)
-        {
-            foreach (VisualStateGroup group in GetVisualStateGroups(visualElement))
-            {
-                foreach (VisualState state in group.States)
-                {
-                    if (state.Name == name)
-                    {
-                        foreach (Setter setter in state.Setters)
-                        {
-                            visualElement.SetValue(setter.Property, setter.Value);
-                        }
-                        return true;
-                    }
-                }
-            }
-            return false;
         }
     }
 }
@@ -214,8 +190,7 @@ namespace Xamarin.Forms.Internals
     public enum DialogKind
     {
         Alert,
-        ActionSheet,
-        Prompt
+        ActionSheet
     }
 
     public sealed class DialogRequest
@@ -238,9 +213,6 @@ namespace Xamarin.Forms.Internals
         public string Cancel { get; private set; }
         public string Destruction { get; private set; }
         public string[] Buttons { get; private set; }
-        public string Placeholder { get; set; }
-        public string InitialValue { get; set; }
-
         public IReadOnlyList<string> Answers
         {
             get

@@ -21,8 +21,6 @@ namespace Xamarin.Forms
 
         public event EventHandler Appearing;
         public event EventHandler Disappearing;
-        public event EventHandler LayoutChanged;
-
         public Page()
         {
             toolbarItems = new ElementCollection<ToolbarItem>(this);
@@ -135,13 +133,12 @@ namespace Xamarin.Forms
 
         public void ForceLayout()
         {
-            LayoutChanged?.Invoke(this, EventArgs.Empty);
         }
 
         Task<string> Ask(DialogRequest request)
         {
             Func<Page, DialogRequest, Task<string>> handler = DialogHandler;
-            return handler != null ? handler(this, request) : Task.FromResult(request.Kind == DialogKind.Prompt ? null : request.Cancel);
+            return handler != null ? handler(this, request) : Task.FromResult(request.Cancel);
         }
 
         public Task DisplayAlert(string title, string message, string cancel)
@@ -158,11 +155,6 @@ namespace Xamarin.Forms
         public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
         {
             return Ask(new DialogRequest(DialogKind.ActionSheet, title, null, null, cancel, destruction, buttons));
-        }
-
-        public Task<string> DisplayPromptAsync(string title, string message, string accept = "OK", string cancel = "Cancel", string placeholder = null, int maxLength = -1, Keyboard keyboard = null, string initialValue = "")
-        {
-            return Ask(new DialogRequest(DialogKind.Prompt, title, message, accept, cancel, null, null) { Placeholder = placeholder, InitialValue = initialValue });
         }
     }
 
@@ -194,17 +186,12 @@ namespace Xamarin.Forms
 
     public class NavigationPage : Page
     {
-        public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.CreateAttached("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty HasBackButtonProperty = BindableProperty.CreateAttached("HasBackButton", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty TitleViewProperty = BindableProperty.CreateAttached("TitleView", typeof(View), typeof(NavigationPage), null);
+        public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.Create("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
+        public static readonly BindableProperty HasBackButtonProperty = BindableProperty.Create("HasBackButton", typeof(bool), typeof(NavigationPage), true);
+        public static readonly BindableProperty TitleViewProperty = BindableProperty.Create("TitleView", typeof(View), typeof(NavigationPage), null);
         public static readonly BindableProperty CurrentPageProperty = BindableProperty.Create(nameof(CurrentPage), typeof(Page), typeof(NavigationPage), null);
 
         readonly List<Page> stack = new List<Page>();
-
-        public event EventHandler<NavigationEventArgs> Pushed;
-        public event EventHandler<NavigationEventArgs> Popped;
-        public event EventHandler<NavigationEventArgs> PoppedToRoot;
-
         public NavigationPage()
         {
         }
@@ -221,11 +208,6 @@ namespace Xamarin.Forms
             get { return (Page)GetValue(CurrentPageProperty); }
         }
 
-        public Page RootPage
-        {
-            get { return stack.FirstOrDefault(); }
-        }
-
         public IReadOnlyList<Page> NavigationStack
         {
             get { return stack.ToList(); }
@@ -234,19 +216,9 @@ namespace Xamarin.Forms
         public Color BarBackgroundColor { get; set; }
         public Color BarTextColor { get; set; }
 
-        public static bool GetHasNavigationBar(BindableObject page)
-        {
-            return (bool)page.GetValue(HasNavigationBarProperty);
-        }
-
         public static void SetHasNavigationBar(BindableObject page, bool value)
         {
             page.SetValue(HasNavigationBarProperty, value);
-        }
-
-        public static void SetHasBackButton(BindableObject page, bool value)
-        {
-            page.SetValue(HasBackButtonProperty, value);
         }
 
         internal override IEnumerable<Page> ShownChildren
@@ -293,7 +265,6 @@ namespace Xamarin.Forms
             stack.Add(page);
             Adopt(page);
             Show(page);
-            Pushed?.Invoke(this, new NavigationEventArgs(page));
             return Task.CompletedTask;
         }
 
@@ -312,7 +283,6 @@ namespace Xamarin.Forms
             stack.RemoveAt(stack.Count - 1);
             Show(stack[stack.Count - 1]);
             Release(popped);
-            Popped?.Invoke(this, new NavigationEventArgs(popped));
             return Task.FromResult(popped);
         }
 
@@ -334,7 +304,6 @@ namespace Xamarin.Forms
             {
                 Release(page);
             }
-            PoppedToRoot?.Invoke(this, new NavigationEventArgs(stack[0]));
             return Task.CompletedTask;
         }
 
@@ -377,24 +346,12 @@ namespace Xamarin.Forms
         }
     }
 
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(Page page)
-        {
-            Page = page;
-        }
-
-        public Page Page { get; private set; }
-    }
-
     public class MasterDetailPage : Page
     {
-        public static readonly BindableProperty IsPresentedProperty = BindableProperty.Create(nameof(IsPresented), typeof(bool), typeof(MasterDetailPage), false, BindingMode.OneWay, (b, o, n) => ((MasterDetailPage)b).IsPresentedChanged?.Invoke(b, EventArgs.Empty));
+        public static readonly BindableProperty IsPresentedProperty = BindableProperty.Create(nameof(IsPresented), typeof(bool), typeof(MasterDetailPage), false, BindingMode.OneWay);
 
         Page master;
         Page detail;
-
-        public event EventHandler IsPresentedChanged;
 
         public Page Master
         {
@@ -413,8 +370,6 @@ namespace Xamarin.Forms
             get { return (bool)GetValue(IsPresentedProperty); }
             set { SetValue(IsPresentedProperty, value); }
         }
-
-        public MasterBehavior MasterBehavior { get; set; }
 
         void Replace(ref Page field, Page value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
@@ -465,15 +420,6 @@ namespace Xamarin.Forms
             }
             return base.OnBackButtonPressed();
         }
-    }
-
-    public enum MasterBehavior
-    {
-        Default,
-        Popover,
-        Split,
-        SplitOnLandscape,
-        SplitOnPortrait
     }
 
     public abstract class MultiPage<T> : Page where T : Page
@@ -607,8 +553,6 @@ namespace Xamarin.Forms
             get { return (bool)GetValue(IsEnabledProperty); }
             set { SetValue(IsEnabledProperty, value); }
         }
-
-        public bool IsDestructive { get; set; }
 
         public void Activate()
         {

@@ -29,8 +29,6 @@ namespace Xamarin.Forms
         public double G { get; }
         public double B { get; }
         public double A { get; }
-        public bool IsDefault { get { return isDefault; } }
-
         public static Color Default { get { return new Color(-1, -1, -1, -1, true); } }
 
         public static readonly Color Black = FromHex("#000000");
@@ -242,18 +240,6 @@ namespace Xamarin.Forms
 
         public double X { get; set; }
         public double Y { get; set; }
-    }
-
-    public struct Size
-    {
-        public Size(double width, double height)
-        {
-            Width = width;
-            Height = height;
-        }
-
-        public double Width { get; set; }
-        public double Height { get; set; }
     }
 
     public struct Rectangle
