@@ -11,8 +11,6 @@ namespace Xamarin.Forms
 {
     public class Application : Element
     {
-        static Application current;
-
         readonly List<Page> modalStack = new List<Page>();
         IDictionary<string, object> properties;
         Page mainPage;
@@ -22,11 +20,7 @@ namespace Xamarin.Forms
             Current = this;
         }
 
-        public static Application Current
-        {
-            get { return current; }
-            set { current = value; }
-        }
+        public static Application Current { get; set; }
 
         public Page MainPage
         {
@@ -38,16 +32,21 @@ namespace Xamarin.Forms
                     return;
                 }
                 OnPropertyChanging();
-                Page old = mainPage;
-                if (old != null && modalStack.Count == 0)
+                Page shown = Shown;
+                if (shown != null)
                 {
-                    old.SendDisappearing();
+                    shown.SendDisappearing();
                 }
-                Release(old);
+                foreach (Page modal in modalStack)
+                {
+                    Release(modal);
+                }
+                modalStack.Clear();
+                Release(mainPage);
                 mainPage = value;
                 Adopt(value);
                 OnPropertyChanged();
-                if (value != null && modalStack.Count == 0)
+                if (value != null)
                 {
                     value.SendAppearing();
                 }

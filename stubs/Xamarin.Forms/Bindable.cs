@@ -62,6 +62,7 @@ namespace Xamarin.Forms
 
         readonly Dictionary<BindableProperty, object> values = new Dictionary<BindableProperty, object>();
         readonly Dictionary<BindableProperty, BindingExpression> bindings = new Dictionary<BindableProperty, BindingExpression>();
+        readonly HashSet<BindableProperty> styled = new HashSet<BindableProperty>();
         bool bindingContextInherited = true;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -91,6 +92,17 @@ namespace Xamarin.Forms
             {
                 RemoveBinding(property);
             }
+            styled.Remove(property);
+            SetValueCore(property, value, true, false);
+        }
+
+        internal void SetStyleValue(BindableProperty property, object value)
+        {
+            if ((values.ContainsKey(property) && !styled.Contains(property)) || bindings.ContainsKey(property))
+            {
+                return;
+            }
+            styled.Add(property);
             SetValueCore(property, value, true, false);
         }
 

@@ -290,7 +290,6 @@ namespace Xamarin.Forms
         public Color SeparatorColor { get; set; }
         public SeparatorVisibility SeparatorVisibility { get; set; }
         public ListViewSelectionMode SelectionMode { get; set; } = ListViewSelectionMode.Single;
-        public bool IsPullToRefreshEnabled { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
         public IReadOnlyList<object> Rows
         {

@@ -121,12 +121,6 @@ namespace Xamarin.Forms
             set { SetValue(CornerRadiusProperty, value); }
         }
 
-        public int BorderRadius
-        {
-            get { return CornerRadius; }
-            set { CornerRadius = value; }
-        }
-
         public ICommand Command
         {
             get { return (ICommand)GetValue(CommandProperty); }
@@ -293,15 +287,12 @@ namespace Xamarin.Forms
             get { return (Color)GetValue(PlaceholderColorProperty); }
             set { SetValue(PlaceholderColorProperty, value); }
         }
-
-        public FontAttributes FontAttributes { get; set; }
         public bool IsSpellCheckEnabled { get; set; } = true;
     }
 
     public class Entry : InputView
     {
         public static readonly BindableProperty IsPasswordProperty = BindableProperty.Create(nameof(IsPassword), typeof(bool), typeof(Entry), false);
-        public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Create(nameof(HorizontalTextAlignment), typeof(TextAlignment), typeof(Entry), TextAlignment.Start);
 
         public event EventHandler Completed;
 
@@ -309,12 +300,6 @@ namespace Xamarin.Forms
         {
             get { return (bool)GetValue(IsPasswordProperty); }
             set { SetValue(IsPasswordProperty, value); }
-        }
-
-        public TextAlignment HorizontalTextAlignment
-        {
-            get { return (TextAlignment)GetValue(HorizontalTextAlignmentProperty); }
-            set { SetValue(HorizontalTextAlignmentProperty, value); }
         }
 
         public void SendCompleted()
@@ -328,15 +313,6 @@ namespace Xamarin.Forms
 
     public class Editor : InputView
     {
-        public event EventHandler Completed;
-
-        public void SendCompleted()
-        {
-            if (IsEnabled)
-            {
-                Completed?.Invoke(this, EventArgs.Empty);
-            }
-        }
     }
 
     public class SearchBar : InputView
@@ -349,7 +325,6 @@ namespace Xamarin.Forms
         }
 
         public Color CancelButtonColor { get; set; }
-        public TextAlignment HorizontalTextAlignment { get; set; }
 
         public void OnSearchButtonPressed()
         {
@@ -366,9 +341,7 @@ namespace Xamarin.Forms
 
     public class Picker : View
     {
-        public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Picker), null);
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Picker), Color.Default);
-        public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(Picker), 14d);
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(Picker), null, BindingMode.OneWay, (b, o, n) => ((Picker)b).ItemsSourceChanged((IList)o, (IList)n));
         public static readonly BindableProperty SelectedIndexProperty = BindableProperty.Create(nameof(SelectedIndex), typeof(int), typeof(Picker), -1, BindingMode.TwoWay, (b, o, n) => ((Picker)b).SelectedIndexSet(), (b, v) => ((Picker)b).ClampIndex((int)v));
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(Picker), null, BindingMode.TwoWay, (b, o, n) => ((Picker)b).SelectedItemSet(n));
@@ -426,25 +399,11 @@ namespace Xamarin.Forms
             }
         }
 
-        public string Title
-        {
-            get { return (string)GetValue(TitleProperty); }
-            set { SetValue(TitleProperty, value); }
-        }
-
         public Color TextColor
         {
             get { return (Color)GetValue(TextColorProperty); }
             set { SetValue(TextColorProperty, value); }
         }
-
-        public double FontSize
-        {
-            get { return (double)GetValue(FontSizeProperty); }
-            set { SetValue(FontSizeProperty, value); }
-        }
-
-        public TextAlignment HorizontalTextAlignment { get; set; }
 
         int ClampIndex(int index)
         {
@@ -561,9 +520,6 @@ namespace Xamarin.Forms
     public class DatePicker : View
     {
         public static readonly BindableProperty DateProperty = BindableProperty.Create(nameof(Date), typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay, (b, o, n) => ((DatePicker)b).DateSelected?.Invoke(b, new DateChangedEventArgs((DateTime)o, (DateTime)n)));
-        public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(DatePicker), "d");
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(DatePicker), Color.Default);
-
         public event EventHandler<DateChangedEventArgs> DateSelected;
 
         public DateTime Date
@@ -571,37 +527,15 @@ namespace Xamarin.Forms
             get { return (DateTime)GetValue(DateProperty); }
             set { SetValue(DateProperty, value); }
         }
-
-        public string Format
-        {
-            get { return (string)GetValue(FormatProperty); }
-            set { SetValue(FormatProperty, value); }
-        }
-
-        public Color TextColor
-        {
-            get { return (Color)GetValue(TextColorProperty); }
-            set { SetValue(TextColorProperty, value); }
-        }
-
-        public double FontSize { get; set; } = 14;
     }
 
     public class TimePicker : View
     {
         public static readonly BindableProperty TimeProperty = BindableProperty.Create(nameof(Time), typeof(TimeSpan), typeof(TimePicker), TimeSpan.Zero, BindingMode.TwoWay);
-        public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(TimePicker), "t");
-
         public TimeSpan Time
         {
             get { return (TimeSpan)GetValue(TimeProperty); }
             set { SetValue(TimeProperty, value); }
-        }
-
-        public string Format
-        {
-            get { return (string)GetValue(FormatProperty); }
-            set { SetValue(FormatProperty, value); }
         }
     }
 

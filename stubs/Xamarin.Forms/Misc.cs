@@ -32,7 +32,7 @@ namespace Xamarin.Forms
             {
                 if (setter.Property != null)
                 {
-                    target.SetValue(setter.Property, setter.Value);
+                    target.SetStyleValue(setter.Property, setter.Value);
                 }
             }
         }

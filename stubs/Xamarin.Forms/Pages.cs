@@ -13,8 +13,6 @@ namespace Xamarin.Forms
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Page), null);
         public static readonly BindableProperty IconImageSourceProperty = BindableProperty.Create(nameof(IconImageSource), typeof(ImageSource), typeof(Page), null);
         public static readonly BindableProperty IsBusyProperty = BindableProperty.Create(nameof(IsBusy), typeof(bool), typeof(Page), false);
-        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Page), default(Thickness));
-
         public static Func<Page, DialogRequest, Task<string>> DialogHandler;
 
         readonly ElementCollection<ToolbarItem> toolbarItems;
@@ -48,12 +46,6 @@ namespace Xamarin.Forms
         {
             get { return (bool)GetValue(IsBusyProperty); }
             set { SetValue(IsBusyProperty, value); }
-        }
-
-        public Thickness Padding
-        {
-            get { return (Thickness)GetValue(PaddingProperty); }
-            set { SetValue(PaddingProperty, value); }
         }
 
         public IList<ToolbarItem> ToolbarItems
@@ -504,8 +496,6 @@ namespace Xamarin.Forms
 
     public class TabbedPage : MultiPage<Page>
     {
-        public Color BarBackgroundColor { get; set; }
-        public Color BarTextColor { get; set; }
     }
 
     public class MenuItem : Element

@@ -267,7 +267,7 @@ namespace Xamarin.Forms
             this.name = name;
         }
 
-        public static Keyboard Default { get; } = new Keyboard("Default");
+        internal static Keyboard Default { get; } = new Keyboard("Default");
         public static Keyboard Email { get; } = new Keyboard("Email");
         public static Keyboard Numeric { get; } = new Keyboard("Numeric");
         public static Keyboard Telephone { get; } = new Keyboard("Telephone");
