@@ -335,6 +335,7 @@ namespace Xamarin.Forms
         object leaf;
         string leafMember;
         bool updating;
+        bool applied;
 
         public BindingExpression(BindableObject target, BindableProperty property, Binding binding)
         {
@@ -342,8 +343,6 @@ namespace Xamarin.Forms
             this.property = property;
             this.binding = binding;
         }
-
-        bool applied;
 
         public bool IsOneWay
         {
@@ -369,7 +368,7 @@ namespace Xamarin.Forms
             if (part.StartsWith("["))
             {
                 string key = part.Trim('[', ']');
-                PropertyInfo indexer = source.GetType().GetProperty("Item");
+                PropertyInfo indexer = Array.Find(source.GetType().GetProperties(), p => p.GetIndexParameters().Length == 1);
                 if (indexer == null)
                 {
                     return null;
@@ -377,13 +376,26 @@ namespace Xamarin.Forms
                 Type keyType = indexer.GetIndexParameters()[0].ParameterType;
                 return indexer.GetValue(source, new[] { BindableObject.CoerceTo(key, keyType) });
             }
-            PropertyInfo info = source.GetType().GetProperty(part, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
-            if (info != null && info.GetIndexParameters().Length == 0)
+            PropertyInfo info = FindProperty(source.GetType(), part);
+            if (info != null)
             {
                 return info.GetValue(source);
             }
             FieldInfo field = source.GetType().GetField(part, BindingFlags.Public | BindingFlags.Instance);
             return field != null ? field.GetValue(source) : null;
+        }
+
+        internal static PropertyInfo FindProperty(Type type, string name)
+        {
+            for (Type current = type; current != null; current = current.BaseType)
+            {
+                PropertyInfo info = current.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (info != null && info.GetIndexParameters().Length == 0)
+                {
+                    return info;
+                }
+            }
+            return null;
         }
 
         public void Apply()
@@ -482,7 +494,7 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            PropertyInfo info = leaf.GetType().GetProperty(leafMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+            PropertyInfo info = FindProperty(leaf.GetType(), leafMember);
             if (info == null || !info.CanWrite)
             {
                 return;

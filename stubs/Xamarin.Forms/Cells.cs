@@ -208,6 +208,7 @@ namespace Xamarin.Forms
         readonly List<object> rows = new List<object>();
         readonly List<bool> groupRows = new List<bool>();
         readonly List<object> rowGroups = new List<object>();
+        readonly List<INotifyCollectionChanged> observedGroups = new List<INotifyCollectionChanged>();
         readonly Dictionary<int, Cell> cells = new Dictionary<int, Cell>();
         bool isGroupingEnabled;
         DataTemplate groupHeaderTemplate;
@@ -387,6 +388,11 @@ namespace Xamarin.Forms
             rows.Clear();
             groupRows.Clear();
             rowGroups.Clear();
+            foreach (INotifyCollectionChanged group in observedGroups)
+            {
+                group.CollectionChanged -= GroupChanged;
+            }
+            observedGroups.Clear();
             if (ItemsSource == null)
             {
                 return;
@@ -398,6 +404,11 @@ namespace Xamarin.Forms
                     rows.Add(item);
                     groupRows.Add(true);
                     rowGroups.Add(item);
+                    if (item is INotifyCollectionChanged)
+                    {
+                        ((INotifyCollectionChanged)item).CollectionChanged += GroupChanged;
+                        observedGroups.Add((INotifyCollectionChanged)item);
+                    }
                     foreach (object child in ((IEnumerable)item).Cast<object>().ToList())
                     {
                         rows.Add(child);
@@ -412,6 +423,11 @@ namespace Xamarin.Forms
                     rowGroups.Add(null);
                 }
             }
+        }
+
+        void GroupChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ItemsChanged();
         }
 
         void SelectedItemSet(object item)
