@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -35,6 +34,7 @@ namespace Xamarin.Forms
         }
 
         public string ClassId { get; set; }
+
         public virtual IEnumerable<Element> LogicalChildren
         {
             get { return Enumerable.Empty<Element>(); }
@@ -142,8 +142,6 @@ namespace Xamarin.Forms
 
     public interface IAnimatable
     {
-        void BatchBegin();
-        void BatchCommit();
     }
 
     public class VisualElement : NavigableElement, IAnimatable
@@ -155,10 +153,12 @@ namespace Xamarin.Forms
         public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
         public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1d);
         public static readonly BindableProperty ScaleProperty = BindableProperty.Create(nameof(Scale), typeof(double), typeof(VisualElement), 1d);
+
         ResourceDictionary resources;
         ObservableCollection<TriggerBase> triggers;
 
         public event EventHandler SizeChanged;
+
         public Color BackgroundColor
         {
             get { return (Color)GetValue(BackgroundColorProperty); }
@@ -275,14 +275,6 @@ namespace Xamarin.Forms
         public void Unfocus()
         {
             IsFocused = false;
-        }
-
-        public void BatchBegin()
-        {
-        }
-
-        public void BatchCommit()
-        {
         }
     }
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Threading.Tasks;
 
 namespace Xamarin.Forms
 {
@@ -351,7 +350,9 @@ namespace Xamarin.Forms
             get { return (View)GetValue(ContentProperty); }
             set { SetValue(ContentProperty, value); }
         }
+
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
+
         public override IEnumerable<Element> LogicalChildren
         {
             get
