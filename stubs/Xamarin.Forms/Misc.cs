@@ -40,10 +40,6 @@ namespace Xamarin.Forms
 
     public class ResourceDictionary : Dictionary<string, object>
     {
-        public void Add(Style style)
-        {
-            this["__implicit__" + style.TargetType.FullName] = style;
-        }
     }
 
     public abstract class TriggerBase : BindableObject
