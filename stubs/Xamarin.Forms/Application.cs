@@ -11,23 +11,16 @@ namespace Xamarin.Forms
 {
     public class Application : Element
     {
-        static Application current;
-
         readonly List<Page> modalStack = new List<Page>();
         IDictionary<string, object> properties;
         Page mainPage;
-        ResourceDictionary resources;
 
         public Application()
         {
             Current = this;
         }
 
-        public static Application Current
-        {
-            get { return current; }
-            set { current = value; }
-        }
+        public static Application Current { get; set; }
 
         public Page MainPage
         {
@@ -39,16 +32,21 @@ namespace Xamarin.Forms
                     return;
                 }
                 OnPropertyChanging();
-                Page old = mainPage;
-                if (old != null && modalStack.Count == 0)
+                Page shown = Shown;
+                if (shown != null)
                 {
-                    old.SendDisappearing();
+                    shown.SendDisappearing();
                 }
-                Release(old);
+                foreach (Page modal in modalStack)
+                {
+                    Release(modal);
+                }
+                modalStack.Clear();
+                Release(mainPage);
                 mainPage = value;
                 Adopt(value);
                 OnPropertyChanged();
-                if (value != null && modalStack.Count == 0)
+                if (value != null)
                 {
                     value.SendAppearing();
                 }
@@ -67,12 +65,6 @@ namespace Xamarin.Forms
                 }
                 return properties;
             }
-        }
-
-        public ResourceDictionary Resources
-        {
-            get { return resources ?? (resources = new ResourceDictionary()); }
-            set { resources = value; }
         }
 
         public IReadOnlyList<Page> ModalStack
@@ -212,11 +204,6 @@ namespace Xamarin.Forms
                     return 14;
             }
         }
-
-        public static double GetNamedSize(NamedSize size, Element targetElement)
-        {
-            return GetNamedSize(size, targetElement == null ? typeof(Label) : targetElement.GetType());
-        }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
@@ -346,14 +333,6 @@ namespace Xamarin.Forms
             }
         }
 
-        static void Remove(object subscriber, string key)
-        {
-            lock (subscriptions)
-            {
-                subscriptions.RemoveAll(s => s.Key == key && s.Subscriber.Target == subscriber);
-            }
-        }
-
         public static void Subscribe<TSender>(object subscriber, string message, Action<TSender> callback, TSender source = null) where TSender : class
         {
             Add(subscriber, Key(message, typeof(TSender), null), source, (s, a) => callback((TSender)s));
@@ -372,16 +351,6 @@ namespace Xamarin.Forms
         public static void Send<TSender, TArgs>(TSender sender, string message, TArgs args) where TSender : class
         {
             Raise(Key(message, typeof(TSender), typeof(TArgs)), sender, args);
-        }
-
-        public static void Unsubscribe<TSender>(object subscriber, string message) where TSender : class
-        {
-            Remove(subscriber, Key(message, typeof(TSender), null));
-        }
-
-        public static void Unsubscribe<TSender, TArgs>(object subscriber, string message) where TSender : class
-        {
-            Remove(subscriber, Key(message, typeof(TSender), typeof(TArgs)));
         }
     }
 }

@@ -50,11 +50,6 @@ namespace Xamarin.Forms
             };
         }
 
-        public static BindableProperty CreateAttached(string propertyName, Type returnType, Type declaringType, object defaultValue = null, BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null)
-        {
-            return Create(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, propertyChanged);
-        }
-
         public override string ToString()
         {
             return DeclaringType.Name + "." + PropertyName;
@@ -67,6 +62,7 @@ namespace Xamarin.Forms
 
         readonly Dictionary<BindableProperty, object> values = new Dictionary<BindableProperty, object>();
         readonly Dictionary<BindableProperty, BindingExpression> bindings = new Dictionary<BindableProperty, BindingExpression>();
+        readonly HashSet<BindableProperty> styled = new HashSet<BindableProperty>();
         bool bindingContextInherited = true;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -91,7 +87,23 @@ namespace Xamarin.Forms
 
         public void SetValue(BindableProperty property, object value)
         {
-            SetValueCore(property, value, true);
+            BindingExpression expression;
+            if (bindings.TryGetValue(property, out expression) && expression.IsOneWay)
+            {
+                RemoveBinding(property);
+            }
+            styled.Remove(property);
+            SetValueCore(property, value, true, false);
+        }
+
+        internal void SetStyleValue(BindableProperty property, object value)
+        {
+            if ((values.ContainsKey(property) && !styled.Contains(property)) || bindings.ContainsKey(property))
+            {
+                return;
+            }
+            styled.Add(property);
+            SetValueCore(property, value, true, false);
         }
 
         internal bool IsSet(BindableProperty property)
@@ -99,20 +111,21 @@ namespace Xamarin.Forms
             return values.ContainsKey(property);
         }
 
-        public void ClearValue(BindableProperty property)
-        {
-            if (values.ContainsKey(property))
-            {
-                object old = values[property];
-                OnPropertyChanging(property.PropertyName);
-                values.Remove(property);
-                Changed(property, old, property.DefaultValue);
-            }
-        }
-
-        internal void SetValueCore(BindableProperty property, object value, bool pushToSource)
+        internal void SetValueCore(BindableProperty property, object value, bool pushToSource, bool fromBinding)
         {
             value = CoerceTo(value, property.ReturnType);
+            if (value == null && property.ReturnType.IsValueType && Nullable.GetUnderlyingType(property.ReturnType) == null)
+            {
+                value = property.DefaultValue;
+            }
+            if (value != null && !property.ReturnType.IsInstanceOfType(value))
+            {
+                if (fromBinding)
+                {
+                    return;
+                }
+                throw new ArgumentException("Value was an invalid value for " + property.PropertyName, nameof(value));
+            }
             if (property.CoerceValue != null)
             {
                 value = property.CoerceValue(this, value);
@@ -129,6 +142,22 @@ namespace Xamarin.Forms
             if (pushToSource && bindings.TryGetValue(property, out expression))
             {
                 expression.PushToSource(value);
+            }
+        }
+
+        internal void DetachBindings()
+        {
+            foreach (BindingExpression expression in bindings.Values)
+            {
+                expression.Unapply();
+            }
+            Element element = this as Element;
+            if (element != null)
+            {
+                foreach (Element child in element.LogicalChildren)
+                {
+                    child.DetachBindings();
+                }
             }
         }
 
@@ -182,7 +211,7 @@ namespace Xamarin.Forms
             expression.Apply();
         }
 
-        public void RemoveBinding(BindableProperty property)
+        internal void RemoveBinding(BindableProperty property)
         {
             BindingExpression expression;
             if (bindings.TryGetValue(property, out expression))
@@ -198,7 +227,7 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            bindable.SetValueCore(BindingContextProperty, value, false);
+            bindable.SetValueCore(BindingContextProperty, value, false, false);
         }
 
         void BindingContextSet()
@@ -249,8 +278,6 @@ namespace Xamarin.Forms
     {
         public BindingMode Mode { get; set; }
         public string StringFormat { get; set; }
-        public object TargetNullValue { get; set; }
-        public object FallbackValue { get; set; }
     }
 
     public sealed class Binding : BindingBase
@@ -308,12 +335,18 @@ namespace Xamarin.Forms
         object leaf;
         string leafMember;
         bool updating;
+        bool applied;
 
         public BindingExpression(BindableObject target, BindableProperty property, Binding binding)
         {
             this.target = target;
             this.property = property;
             this.binding = binding;
+        }
+
+        public bool IsOneWay
+        {
+            get { return Mode == BindingMode.OneWay; }
         }
 
         BindingMode Mode
@@ -335,7 +368,7 @@ namespace Xamarin.Forms
             if (part.StartsWith("["))
             {
                 string key = part.Trim('[', ']');
-                PropertyInfo indexer = source.GetType().GetProperty("Item");
+                PropertyInfo indexer = Array.Find(source.GetType().GetProperties(), p => p.GetIndexParameters().Length == 1);
                 if (indexer == null)
                 {
                     return null;
@@ -343,13 +376,26 @@ namespace Xamarin.Forms
                 Type keyType = indexer.GetIndexParameters()[0].ParameterType;
                 return indexer.GetValue(source, new[] { BindableObject.CoerceTo(key, keyType) });
             }
-            PropertyInfo info = source.GetType().GetProperty(part, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
-            if (info != null && info.GetIndexParameters().Length == 0)
+            PropertyInfo info = FindProperty(source.GetType(), part);
+            if (info != null)
             {
                 return info.GetValue(source);
             }
             FieldInfo field = source.GetType().GetField(part, BindingFlags.Public | BindingFlags.Instance);
             return field != null ? field.GetValue(source) : null;
+        }
+
+        internal static PropertyInfo FindProperty(Type type, string name)
+        {
+            for (Type current = type; current != null; current = current.BaseType)
+            {
+                PropertyInfo info = current.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (info != null && info.GetIndexParameters().Length == 0)
+                {
+                    return info;
+                }
+            }
+            return null;
         }
 
         public void Apply()
@@ -381,15 +427,17 @@ namespace Xamarin.Forms
             }
             if (source == null)
             {
+                if (applied)
+                {
+                    updating = true;
+                    target.SetValueCore(property, property.DefaultValue, false, true);
+                    updating = false;
+                }
                 return;
             }
             if (binding.Converter != null)
             {
                 value = binding.Converter.Convert(value, property.ReturnType, binding.ConverterParameter, CultureInfo.CurrentCulture);
-            }
-            if (value == null && binding.TargetNullValue != null)
-            {
-                value = binding.TargetNullValue;
             }
             if (binding.StringFormat != null && value != null)
             {
@@ -398,7 +446,8 @@ namespace Xamarin.Forms
             updating = true;
             try
             {
-                target.SetValueCore(property, value, false);
+                target.SetValueCore(property, value, false, true);
+                applied = true;
             }
             finally
             {
@@ -445,7 +494,7 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            PropertyInfo info = leaf.GetType().GetProperty(leafMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+            PropertyInfo info = FindProperty(leaf.GetType(), leafMember);
             if (info == null || !info.CanWrite)
             {
                 return;
@@ -478,40 +527,27 @@ namespace Xamarin.Forms
 
     public sealed class Command : ICommand
     {
-        readonly Action<object> execute;
-        readonly Func<object, bool> canExecute;
+        readonly Action execute;
 
         public Command(Action execute)
-        {
-            this.execute = o => execute();
-        }
-
-        public Command(Action<object> execute)
         {
             this.execute = execute;
         }
 
-        public Command(Action execute, Func<bool> canExecute)
+        public event EventHandler CanExecuteChanged
         {
-            this.execute = o => execute();
-            this.canExecute = o => canExecute();
+            add { }
+            remove { }
         }
-
-        public event EventHandler CanExecuteChanged;
 
         public bool CanExecute(object parameter)
         {
-            return canExecute == null || canExecute(parameter);
+            return true;
         }
 
         public void Execute(object parameter)
         {
-            execute(parameter);
-        }
-
-        public void ChangeCanExecute()
-        {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            execute();
         }
     }
 }

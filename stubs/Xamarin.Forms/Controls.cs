@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -60,7 +59,6 @@ namespace Xamarin.Forms
         public LineBreakMode LineBreakMode { get; set; } = LineBreakMode.WordWrap;
         public double LineHeight { get; set; } = -1;
         public int MaxLines { get; set; } = -1;
-        public string FontFamily { get; set; }
     }
 
     public class Button : View
@@ -76,6 +74,7 @@ namespace Xamarin.Forms
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(Button), null);
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(Button), null);
         public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create(nameof(ImageSource), typeof(ImageSource), typeof(Button), null);
+        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Button), default(Thickness));
 
         public event EventHandler Clicked;
 
@@ -121,12 +120,6 @@ namespace Xamarin.Forms
             set { SetValue(CornerRadiusProperty, value); }
         }
 
-        public int BorderRadius
-        {
-            get { return CornerRadius; }
-            set { CornerRadius = value; }
-        }
-
         public ICommand Command
         {
             get { return (ICommand)GetValue(CommandProperty); }
@@ -145,7 +138,11 @@ namespace Xamarin.Forms
             set { SetValue(ImageSourceProperty, value); }
         }
 
-        public Thickness Padding { get; set; }
+        public Thickness Padding
+        {
+            get { return (Thickness)GetValue(PaddingProperty); }
+            set { SetValue(PaddingProperty, value); }
+        }
 
         public void SendClicked()
         {
@@ -168,6 +165,8 @@ namespace Xamarin.Forms
         public static readonly BindableProperty BorderWidthProperty = BindableProperty.Create(nameof(BorderWidth), typeof(double), typeof(ImageButton), -1d);
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(ImageButton), null);
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(ImageButton), null);
+        public static readonly BindableProperty CornerRadiusProperty = BindableProperty.Create(nameof(CornerRadius), typeof(int), typeof(ImageButton), 0);
+        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(ImageButton), default(Thickness));
 
         public event EventHandler Clicked;
 
@@ -201,9 +200,19 @@ namespace Xamarin.Forms
             set { SetValue(CommandParameterProperty, value); }
         }
 
+        public int CornerRadius
+        {
+            get { return (int)GetValue(CornerRadiusProperty); }
+            set { SetValue(CornerRadiusProperty, value); }
+        }
+
+        public Thickness Padding
+        {
+            get { return (Thickness)GetValue(PaddingProperty); }
+            set { SetValue(PaddingProperty, value); }
+        }
+
         public Aspect Aspect { get; set; }
-        public int CornerRadius { get; set; }
-        public Thickness Padding { get; set; }
 
         public void SendClicked()
         {
@@ -238,8 +247,7 @@ namespace Xamarin.Forms
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(InputView), 14d);
         public static readonly BindableProperty PlaceholderProperty = BindableProperty.Create(nameof(Placeholder), typeof(string), typeof(InputView), null);
         public static readonly BindableProperty KeyboardProperty = BindableProperty.Create(nameof(Keyboard), typeof(Keyboard), typeof(InputView), Keyboard.Default);
-        public static readonly BindableProperty IsReadOnlyProperty = BindableProperty.Create(nameof(IsReadOnly), typeof(bool), typeof(InputView), false);
-        public static readonly BindableProperty MaxLengthProperty = BindableProperty.Create(nameof(MaxLength), typeof(int), typeof(InputView), int.MaxValue);
+        public static readonly BindableProperty PlaceholderColorProperty = BindableProperty.Create(nameof(PlaceholderColor), typeof(Color), typeof(InputView), Color.Default);
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
 
@@ -273,27 +281,17 @@ namespace Xamarin.Forms
             set { SetValue(KeyboardProperty, value); }
         }
 
-        public bool IsReadOnly
+        public Color PlaceholderColor
         {
-            get { return (bool)GetValue(IsReadOnlyProperty); }
-            set { SetValue(IsReadOnlyProperty, value); }
+            get { return (Color)GetValue(PlaceholderColorProperty); }
+            set { SetValue(PlaceholderColorProperty, value); }
         }
-
-        public int MaxLength
-        {
-            get { return (int)GetValue(MaxLengthProperty); }
-            set { SetValue(MaxLengthProperty, value); }
-        }
-
-        public Color PlaceholderColor { get; set; }
-        public FontAttributes FontAttributes { get; set; }
         public bool IsSpellCheckEnabled { get; set; } = true;
     }
 
     public class Entry : InputView
     {
         public static readonly BindableProperty IsPasswordProperty = BindableProperty.Create(nameof(IsPassword), typeof(bool), typeof(Entry), false);
-        public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Create(nameof(HorizontalTextAlignment), typeof(TextAlignment), typeof(Entry), TextAlignment.Start);
 
         public event EventHandler Completed;
 
@@ -301,12 +299,6 @@ namespace Xamarin.Forms
         {
             get { return (bool)GetValue(IsPasswordProperty); }
             set { SetValue(IsPasswordProperty, value); }
-        }
-
-        public TextAlignment HorizontalTextAlignment
-        {
-            get { return (TextAlignment)GetValue(HorizontalTextAlignmentProperty); }
-            set { SetValue(HorizontalTextAlignmentProperty, value); }
         }
 
         public void SendCompleted()
@@ -320,38 +312,18 @@ namespace Xamarin.Forms
 
     public class Editor : InputView
     {
-        public event EventHandler Completed;
-
-        public void SendCompleted()
-        {
-            if (IsEnabled)
-            {
-                Completed?.Invoke(this, EventArgs.Empty);
-            }
-        }
     }
 
     public class SearchBar : InputView
     {
         public static readonly BindableProperty SearchCommandProperty = BindableProperty.Create(nameof(SearchCommand), typeof(ICommand), typeof(SearchBar), null);
-        public static readonly BindableProperty SearchCommandParameterProperty = BindableProperty.Create(nameof(SearchCommandParameter), typeof(object), typeof(SearchBar), null);
-
-        public event EventHandler SearchButtonPressed;
-
         public ICommand SearchCommand
         {
             get { return (ICommand)GetValue(SearchCommandProperty); }
             set { SetValue(SearchCommandProperty, value); }
         }
 
-        public object SearchCommandParameter
-        {
-            get { return GetValue(SearchCommandParameterProperty); }
-            set { SetValue(SearchCommandParameterProperty, value); }
-        }
-
         public Color CancelButtonColor { get; set; }
-        public TextAlignment HorizontalTextAlignment { get; set; }
 
         public void OnSearchButtonPressed()
         {
@@ -359,20 +331,16 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            object parameter = SearchCommandParameter ?? Text;
-            if (SearchCommand != null && SearchCommand.CanExecute(parameter))
+            if (SearchCommand != null && SearchCommand.CanExecute(null))
             {
-                SearchCommand.Execute(parameter);
+                SearchCommand.Execute(null);
             }
-            SearchButtonPressed?.Invoke(this, EventArgs.Empty);
         }
     }
 
     public class Picker : View
     {
-        public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Picker), null);
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Picker), Color.Default);
-        public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(Picker), 14d);
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(Picker), null, BindingMode.OneWay, (b, o, n) => ((Picker)b).ItemsSourceChanged((IList)o, (IList)n));
         public static readonly BindableProperty SelectedIndexProperty = BindableProperty.Create(nameof(SelectedIndex), typeof(int), typeof(Picker), -1, BindingMode.TwoWay, (b, o, n) => ((Picker)b).SelectedIndexSet(), (b, v) => ((Picker)b).ClampIndex((int)v));
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(Picker), null, BindingMode.TwoWay, (b, o, n) => ((Picker)b).SelectedItemSet(n));
@@ -430,25 +398,11 @@ namespace Xamarin.Forms
             }
         }
 
-        public string Title
-        {
-            get { return (string)GetValue(TitleProperty); }
-            set { SetValue(TitleProperty, value); }
-        }
-
         public Color TextColor
         {
             get { return (Color)GetValue(TextColorProperty); }
             set { SetValue(TextColorProperty, value); }
         }
-
-        public double FontSize
-        {
-            get { return (double)GetValue(FontSizeProperty); }
-            set { SetValue(FontSizeProperty, value); }
-        }
-
-        public TextAlignment HorizontalTextAlignment { get; set; }
 
         int ClampIndex(int index)
         {
@@ -501,7 +455,7 @@ namespace Xamarin.Forms
             int index = SelectedItem != null && ItemsSource != null ? ItemsSource.IndexOf(SelectedItem) : -1;
             if (index >= 0)
             {
-                SelectedIndex = index;
+                SetValueCore(SelectedIndexProperty, index, true, false);
             }
             else
             {
@@ -514,11 +468,11 @@ namespace Xamarin.Forms
             int index = ClampIndex(SelectedIndex);
             if (index != SelectedIndex)
             {
-                SelectedIndex = index;
+                SetValueCore(SelectedIndexProperty, index, true, false);
             }
             else
             {
-                SetValue(SelectedItemProperty, ItemAt(index));
+                SetValueCore(SelectedItemProperty, ItemAt(index), true, false);
             }
         }
 
@@ -537,7 +491,7 @@ namespace Xamarin.Forms
 
         void SelectedIndexSet()
         {
-            SetValue(SelectedItemProperty, ItemAt(SelectedIndex));
+            SetValueCore(SelectedItemProperty, ItemAt(SelectedIndex), true, false);
             SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -545,7 +499,7 @@ namespace Xamarin.Forms
         {
             if (!Equals(ItemAt(SelectedIndex), item))
             {
-                SelectedIndex = ItemsSource != null ? ItemsSource.IndexOf(item) : (item is string ? items.IndexOf((string)item) : -1);
+                SetValueCore(SelectedIndexProperty, ItemsSource != null ? ItemsSource.IndexOf(item) : (item is string ? items.IndexOf((string)item) : -1), true, false);
             }
         }
     }
@@ -565,11 +519,6 @@ namespace Xamarin.Forms
     public class DatePicker : View
     {
         public static readonly BindableProperty DateProperty = BindableProperty.Create(nameof(Date), typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay, (b, o, n) => ((DatePicker)b).DateSelected?.Invoke(b, new DateChangedEventArgs((DateTime)o, (DateTime)n)));
-        public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(DatePicker), "d");
-        public static readonly BindableProperty MinimumDateProperty = BindableProperty.Create(nameof(MinimumDate), typeof(DateTime), typeof(DatePicker), new DateTime(1900, 1, 1));
-        public static readonly BindableProperty MaximumDateProperty = BindableProperty.Create(nameof(MaximumDate), typeof(DateTime), typeof(DatePicker), new DateTime(2100, 12, 31));
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(DatePicker), Color.Default);
-
         public event EventHandler<DateChangedEventArgs> DateSelected;
 
         public DateTime Date
@@ -577,49 +526,15 @@ namespace Xamarin.Forms
             get { return (DateTime)GetValue(DateProperty); }
             set { SetValue(DateProperty, value); }
         }
-
-        public string Format
-        {
-            get { return (string)GetValue(FormatProperty); }
-            set { SetValue(FormatProperty, value); }
-        }
-
-        public DateTime MinimumDate
-        {
-            get { return (DateTime)GetValue(MinimumDateProperty); }
-            set { SetValue(MinimumDateProperty, value); }
-        }
-
-        public DateTime MaximumDate
-        {
-            get { return (DateTime)GetValue(MaximumDateProperty); }
-            set { SetValue(MaximumDateProperty, value); }
-        }
-
-        public Color TextColor
-        {
-            get { return (Color)GetValue(TextColorProperty); }
-            set { SetValue(TextColorProperty, value); }
-        }
-
-        public double FontSize { get; set; } = 14;
     }
 
     public class TimePicker : View
     {
         public static readonly BindableProperty TimeProperty = BindableProperty.Create(nameof(Time), typeof(TimeSpan), typeof(TimePicker), TimeSpan.Zero, BindingMode.TwoWay);
-        public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(TimePicker), "t");
-
         public TimeSpan Time
         {
             get { return (TimeSpan)GetValue(TimeProperty); }
             set { SetValue(TimeProperty, value); }
-        }
-
-        public string Format
-        {
-            get { return (string)GetValue(FormatProperty); }
-            set { SetValue(FormatProperty, value); }
         }
     }
 
@@ -644,8 +559,6 @@ namespace Xamarin.Forms
             get { return (bool)GetValue(IsToggledProperty); }
             set { SetValue(IsToggledProperty, value); }
         }
-
-        public Color OnColor { get; set; }
     }
 
     public class ValueChangedEventArgs : EventArgs
@@ -699,15 +612,10 @@ namespace Xamarin.Forms
             return new StreamImageSource { Stream = token => Task.FromResult(stream()) };
         }
 
-        public static ImageSource FromUri(Uri uri)
-        {
-            return new UriImageSource { Uri = uri };
-        }
-
         public static implicit operator ImageSource(string source)
         {
             Uri uri;
-            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme != "file" ? FromUri(uri) : FromFile(source);
+            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme != "file" ? new UriImageSource { Uri = uri } : FromFile(source);
         }
     }
 
@@ -797,8 +705,6 @@ namespace Xamarin.Forms
             get { return (double)GetValue(ProgressProperty); }
             set { SetValue(ProgressProperty, value); }
         }
-
-        public Color ProgressColor { get; set; }
 
         public Task<bool> ProgressTo(double value, uint length, Easing easing)
         {

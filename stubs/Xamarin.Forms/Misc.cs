@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms (styles, resources, triggers, visual states, XAML attributes, platform hooks, imported-only namespaces): headless object model, no rendering.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading.Tasks;
 
 namespace Xamarin.Forms
@@ -21,9 +22,6 @@ namespace Xamarin.Forms
         public Type TargetType { get; private set; }
         public Style BasedOn { get; set; }
         public IList<Setter> Setters { get; } = new List<Setter>();
-        public string Class { get; set; }
-        public bool ApplyToDerivedTypes { get; set; }
-
         internal void ApplyTo(BindableObject target)
         {
             if (BasedOn != null)
@@ -34,7 +32,7 @@ namespace Xamarin.Forms
             {
                 if (setter.Property != null)
                 {
-                    target.SetValue(setter.Property, setter.Value);
+                    target.SetStyleValue(setter.Property, setter.Value);
                 }
             }
         }
@@ -42,12 +40,6 @@ namespace Xamarin.Forms
 
     public class ResourceDictionary : Dictionary<string, object>
     {
-        public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
-
-        public void Add(Style style)
-        {
-            this["__implicit__" + style.TargetType.FullName] = style;
-        }
     }
 
     public abstract class TriggerBase : BindableObject
@@ -59,16 +51,81 @@ namespace Xamarin.Forms
 
         public Type TargetType { get; private set; }
         public IList<Setter> Setters { get; } = new List<Setter>();
+
+        internal virtual void Attach(VisualElement element)
+        {
+        }
     }
 
     public sealed class DataTrigger : TriggerBase
     {
+        readonly Dictionary<BindableProperty, object> saved = new Dictionary<BindableProperty, object>();
+        INotifyPropertyChanged observed;
+        VisualElement target;
+
         public DataTrigger(Type targetType) : base(targetType)
         {
         }
 
         public BindingBase Binding { get; set; }
         public object Value { get; set; }
+
+        internal override void Attach(VisualElement element)
+        {
+            target = element;
+            element.BindingContextChanged += (s, e) => Observe();
+            Observe();
+        }
+
+        void Observe()
+        {
+            if (observed != null)
+            {
+                observed.PropertyChanged -= ContextChanged;
+            }
+            observed = target.BindingContext as INotifyPropertyChanged;
+            if (observed != null)
+            {
+                observed.PropertyChanged += ContextChanged;
+            }
+            Evaluate();
+        }
+
+        void ContextChanged(object sender, PropertyChangedEventArgs e)
+        {
+            Evaluate();
+        }
+
+        void Evaluate()
+        {
+            Binding binding = Binding as Binding;
+            if (binding == null)
+            {
+                return;
+            }
+            object source = binding.Source ?? target.BindingContext;
+            object value = source == null ? null : binding.Evaluate(source);
+            bool matches = Equals(value, Value) || (value != null && Value != null && string.Equals(value.ToString(), Value.ToString(), StringComparison.OrdinalIgnoreCase));
+            if (matches && saved.Count == 0)
+            {
+                foreach (Setter setter in Setters)
+                {
+                    if (setter.Property != null)
+                    {
+                        saved[setter.Property] = target.GetValue(setter.Property);
+                        target.SetValueFromRenderer(setter.Property, setter.Value);
+                    }
+                }
+            }
+            else if (!matches && saved.Count > 0)
+            {
+                foreach (KeyValuePair<BindableProperty, object> pair in saved)
+                {
+                    target.SetValueFromRenderer(pair.Key, pair.Value);
+                }
+                saved.Clear();
+            }
+        }
     }
 
     public sealed class VisualState
@@ -89,7 +146,7 @@ namespace Xamarin.Forms
 
     public static class VisualStateManager
     {
-        public static readonly BindableProperty VisualStateGroupsProperty = BindableProperty.CreateAttached("VisualStateGroups", typeof(VisualStateGroupList), typeof(VisualStateManager), null);
+        public static readonly BindableProperty VisualStateGroupsProperty = BindableProperty.Create("VisualStateGroups", typeof(VisualStateGroupList), typeof(VisualStateManager), null);
 
         public static IList<VisualStateGroup> GetVisualStateGroups(VisualElement visualElement)
         {
@@ -100,25 +157,6 @@ namespace Xamarin.Forms
                 visualElement.SetValue(VisualStateGroupsProperty, groups);
             }
             return groups;
-        }
-
-        public static bool GoToState(VisualElement visualElement, string name)
-        {
-            foreach (VisualStateGroup group in GetVisualStateGroups(visualElement))
-            {
-                foreach (VisualState state in group.States)
-                {
-                    if (state.Name == name)
-                    {
-                        foreach (Setter setter in state.Setters)
-                        {
-                            visualElement.SetValue(setter.Property, setter.Value);
-                        }
-                        return true;
-                    }
-                }
-            }
-            return false;
         }
     }
 }
@@ -148,8 +186,7 @@ namespace Xamarin.Forms.Internals
     public enum DialogKind
     {
         Alert,
-        ActionSheet,
-        Prompt
+        ActionSheet
     }
 
     public sealed class DialogRequest
@@ -172,9 +209,6 @@ namespace Xamarin.Forms.Internals
         public string Cancel { get; private set; }
         public string Destruction { get; private set; }
         public string[] Buttons { get; private set; }
-        public string Placeholder { get; set; }
-        public string InitialValue { get; set; }
-
         public IReadOnlyList<string> Answers
         {
             get

@@ -29,8 +29,6 @@ namespace Xamarin.Forms
         public double G { get; }
         public double B { get; }
         public double A { get; }
-        public bool IsDefault { get { return isDefault; } }
-
         public static Color Default { get { return new Color(-1, -1, -1, -1, true); } }
 
         public static readonly Color Black = FromHex("#000000");
@@ -244,18 +242,6 @@ namespace Xamarin.Forms
         public double Y { get; set; }
     }
 
-    public struct Size
-    {
-        public Size(double width, double height)
-        {
-            Width = width;
-            Height = height;
-        }
-
-        public double Width { get; set; }
-        public double Height { get; set; }
-    }
-
     public struct Rectangle
     {
         public Rectangle(double x, double y, double width, double height)
@@ -281,7 +267,7 @@ namespace Xamarin.Forms
             this.name = name;
         }
 
-        public static Keyboard Default { get; } = new Keyboard("Default");
+        internal static Keyboard Default { get; } = new Keyboard("Default");
         public static Keyboard Email { get; } = new Keyboard("Email");
         public static Keyboard Numeric { get; } = new Keyboard("Numeric");
         public static Keyboard Telephone { get; } = new Keyboard("Telephone");
