@@ -59,8 +59,7 @@ namespace DLToolkit.Forms.Controls
         public void NotifyFlowItemTapped(object item)
         {
             FlowLastTappedItem = item;
-            int index = FlowItemsSource == null ? -1 : FlowItemsSource.IndexOf(item);
-            FlowItemTapped?.Invoke(this, new ItemTappedEventArgs(null, item, index));
+            FlowItemTapped?.Invoke(this, new ItemTappedEventArgs(null, item));
             ICommand command = FlowItemTappedCommand;
             if (command != null && command.CanExecute(item))
             {
