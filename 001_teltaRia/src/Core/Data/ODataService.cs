@@ -115,11 +115,11 @@ namespace teltaRia.Core.Data
                             _tmp.AddParameter("@TAPDKNo", DbType.String, newPoint.TAPDKNo, 11);
                             _tmp.AddParameter("@DefaultDueDay", DbType.Int32, null);
                             _tmp.AddParameter("@DistributorMainCustomer", DbType.Int32, newPoint.DistributorMainCustomer == null ? (int?)null : newPoint.DistributorMainCustomer.OID);
-                            _tmp.AddParameter("@DistributorDiscountMethod", DbType.Int32, (int)DistributorDiscountMethod.DiscountOnEachLine);
+                            _tmp.AddParameter("@DistributorDiscountMethod", DbType.Int32, (int)enumDistributorDiscountMethod.DiscountOnEachLine);
                             _tmp.AddParameter("@AccountSettlementType", DbType.Int32, (int)AccountSettlementType.FirstInFirstOut);
                             _tmp.AddParameter("@DefaultPaymentMethod", DbType.Int32, newPoint.DefaultPaymentMethod);
                             _tmp.AddParameter("@Barcode", DbType.String, null, 100);
-                            _tmp.AddParameter("@LockType", DbType.Int32, (int)CurrAccLockType.NotLocked);
+                            _tmp.AddParameter("@LockType", DbType.Int32, (int)enumCurrAccLockType.NotLocked);
                             _tmp.AddParameter("@IsEInvoiceUser", DbType.Boolean, newPoint.IsEInvoiceUser);
                             _tmp.AddParameter("@RiskLimit", DbType.Double, 0);
                             _tmp.AddParameter("@Guarantee", DbType.Double, 0);

@@ -7,6 +7,7 @@ using teltaRia.Core;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
+using static teltaRia.Pages.pgManuelClosure;
 using teltaRia.Core.Utils;
 using teltaRia.Resx;
 using Acr.UserDialogs;

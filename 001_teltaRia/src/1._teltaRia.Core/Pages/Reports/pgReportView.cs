@@ -12,6 +12,7 @@ using mobileNSCoreLib.Paging;
 using teltaRia.Core;
 using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
+using static teltaRia.Pages.pgManuelClosure;
 using teltaRia.Core.Utils;
 using teltaRia.Core.Views;
 
@@ -94,7 +95,7 @@ namespace teltaRia.Pages
             else if (report == enumReport.UnclosedTransactions)
             {
                 NSCurrAcc CST = Application.Current.Properties["CST"] as NSCurrAcc;
-                data = new rpCurrAccUncTrModel(CST.OID);
+                data = new rpCurrAccUncTrModel(CST.OID, null, null);
             }
             else if (report == enumReport.CollectionSummary)
             {
@@ -102,7 +103,7 @@ namespace teltaRia.Pages
             }
             else if (report == enumReport.OrderSummary)
             {
-                data = new rpOrderSummaryModel();
+                data = new rpOrderItemSummaryModel();
             }
             else if (report == enumReport.SlipItems)
             {

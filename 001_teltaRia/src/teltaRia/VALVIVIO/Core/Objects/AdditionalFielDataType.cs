@@ -7,7 +7,9 @@ namespace teltaRia.Core.Objects
              _double = 2,
              _string = 3,
              _datetime = 4,
-            _multiplechoice = 5
+            _multiplechoice = 5,
+            List = 6,
+            Multi = 7,
 
     }
 }

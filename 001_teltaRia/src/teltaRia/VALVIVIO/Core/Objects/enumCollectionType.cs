@@ -7,5 +7,8 @@ namespace teltaRia.Core.Objects
         Check = 2,
         PNote = 3,
         Bank = 4,
+        BankTrn = 5,
+        EBank = 6,
+        Note = 7,
     }
 }

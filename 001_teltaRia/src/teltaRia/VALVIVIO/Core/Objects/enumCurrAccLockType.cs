@@ -5,6 +5,7 @@ namespace teltaRia.Core.Objects
         Open = 0,
         LockInvoceOperations = 1,
         LockCollectionOperations = 2,
-        LockAllOperations = 3
+        LockAllOperations = 3,
+        NotLocked = 0,
     }
 }

@@ -6,5 +6,6 @@ namespace teltaRia.Core.Objects
         MainCustomerFirst = 1,
         OnlyBranch = 2,
         BranchFirst = 3,
+        DiscountOnEachLine = 4,
     }
 }

@@ -3,6 +3,7 @@ namespace teltaRia.Core.Objects
     public enum enumMDOType
     {
         General = 0,
-        Visit = 10
+        Visit = 10,
+        Survey = 1,
     }
 }

@@ -25,6 +25,7 @@ namespace teltaRia.Core.Objects
 
         Toogle = 42,
         Phone = 45,
-        LookupWithSearch = 50
+        LookupWithSearch = 50,
+        String = 8,
     }
 }

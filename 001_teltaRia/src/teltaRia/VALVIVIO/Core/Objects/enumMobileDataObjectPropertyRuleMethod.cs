@@ -4,5 +4,6 @@ namespace teltaRia.Core.Objects
     {
         ValueCheck = 0,
         Required = 10,
+        Validation = 1,
     }
 }

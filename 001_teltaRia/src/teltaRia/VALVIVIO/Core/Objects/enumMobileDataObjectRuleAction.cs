@@ -8,6 +8,7 @@ namespace teltaRia.Core.Objects
         IsMandatory = 20,
         AssingFieldValue = 30,
         VerifyValue = 32,
-        RefreshLookup = 35
+        RefreshLookup = 35,
+        ShowMessage = 2,
     }
 }

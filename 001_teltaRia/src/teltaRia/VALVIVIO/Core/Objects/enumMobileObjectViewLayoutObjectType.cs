@@ -4,6 +4,9 @@ namespace teltaRia.Core.Objects
     {
         LayoutGroup = 0,
         LayoutViewItem = 1,
-        Tab = 2
+        Tab = 2,
+        LayoutViewGroup = 3,
+        VerticalLayoutView = 4,
+        Layout = 5,
     }
 }

@@ -5,6 +5,8 @@ namespace teltaRia.Core.Objects
         AllProducts = 0,
         Items = 1,
         Problematic = 2,
-        Favorites = 3
+        Favorites = 3,
+        All = 4,
+        PriceList = 5,
     }
 }

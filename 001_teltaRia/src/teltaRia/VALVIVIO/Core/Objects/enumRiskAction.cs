@@ -5,6 +5,8 @@ namespace teltaRia.Core.Objects
         Proceed = 0,
         WarnUser = 1,
         Block = 2,
-        None = 3
+        None = 3,
+        NoMaturity = 4,
+        NonControl = 5,
     }
 }

@@ -23,5 +23,10 @@ namespace teltaRia.Core.Objects
 
         HotSaleLoadingRequest = 310,          // Sicak Satis Yukleme Talebi
         OneToOneExchange = 400,               // Birebir Teslimat
+        InOutSlip = 3,
+        CheckReceiptReturn = 4,
+        ProductionEntryFromOrder = 5,
+        WarehouseDispatch = 6,
+        Empty = 7,
     }
 }

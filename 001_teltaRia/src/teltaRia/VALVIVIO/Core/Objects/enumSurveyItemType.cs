@@ -7,5 +7,6 @@ namespace teltaRia.Core.Objects
         Single = 0,
         Multiple = 1,
         ValueList = 2,        
+        SingleSelectList = 3,
     }
 }

@@ -3,6 +3,8 @@ namespace teltaRia.Core.Objects
     public enum enumSurveyType
     {
         General = 0,
-        Visit = 10
+        Visit = 10,
+        Opinion = 1,
+        ForAll = 2,
     }
 }

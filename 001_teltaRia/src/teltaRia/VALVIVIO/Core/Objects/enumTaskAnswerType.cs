@@ -3,6 +3,7 @@ namespace teltaRia.Core.Objects
     public enum enumTaskAnswerType //fieldtask
     {
         Possitive = 0,
-        Negative = 1
+        Negative = 1,
+        Positive = 0,
     }
 }

@@ -4,6 +4,8 @@ namespace teltaRia.Core.Objects
     {
         Waiting = 0,
         Completed = 1,
-        Unresolved = 2
+        Unresolved = 2,
+        Scheduled = 3,
+        Cancelled = 4,
     }
 }

@@ -3,6 +3,7 @@ namespace teltaRia.Core.Objects
     public enum enumTaskType
     {
         General = 0,
-        Visit = 10
+        Visit = 10,
+        OutletTask = 1,
     }
 }

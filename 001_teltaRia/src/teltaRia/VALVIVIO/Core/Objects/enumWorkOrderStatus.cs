@@ -7,6 +7,7 @@ namespace teltaRia.Core.Objects
         InProcess = 10,
         FollowUp = 15,
         Resolved = 100,
-        Unresolved = 101
+        Unresolved = 101,
+        Closed = 102,
     }
 }

@@ -1,0 +1,9 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSApiError
+    {
+        public string Message { get; set; }
+    }
+}

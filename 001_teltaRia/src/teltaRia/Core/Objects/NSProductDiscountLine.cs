@@ -1,0 +1,25 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSProductDiscountLine
+    {
+        public double Rate { get; set; }
+        public bool IsModified { get; set; }
+        public string Discount { get; set; }
+        public string Given { get; set; }
+        public double Total { get; set; }
+        public double Limit2 { get; set; }
+        public double Limit1 { get; set; }
+        public string GivenLimit { get; set; }
+        public enumGivenType GivenType { get; set; }
+        public bool? AutoCalc { get; set; }
+        public string Code { get; set; }
+        public int? DiscountType { get; set; }
+        public bool IsChanged { get; set; }
+        public bool? IsPercent { get; set; }
+        public int? OID { get; set; }
+        public bool Read { get; set; }
+        public int Value { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSProductSerial
+    {
+        public string SerialNo { get; set; }
+        public npIDName Product { get; set; }
+        public NSCurrAcc PrevCurrAcc { get; set; }
+        public NSCurrAcc CurrAcc { get; set; }
+        public List<NSCodeNameObject> SerialStates { get; set; }
+        public string IDNo { get; set; }
+        public DateTime ManDate { get; set; }
+        public int Manufacturer { get; set; }
+        public List<NSCodeNameObject> Manufacturers { get; set; }
+        public int SerialState { get; set; }
+        public DateTime TestDate { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public static class NSProductTestResults
+    {
+        public static string PASS { get; set; }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSProductTransaction
+    {
+        public List<NSProductDiscountLine> DiscountLines { get; set; }
+        public int Quantity { get; set; }
+        public NSProductUnit Unit { get; set; }
+        public List<NSProductUnit> Units { get; set; }
+        public double UnitPrice { get; set; }
+        public List<object> MaturityList { get; set; }
+        public int Product { get; set; }
+        public double VAT { get; set; }
+        public MaturityGroupItem MaturityGroup { get; set; }
+        public double VATPrice { get; set; }
+        public int? eSalesUnit { get; set; }
+        public bool IsInSlip { get; set; }
+        public bool IsFree { get; set; }
+        public double? FFold { get; set; }
+        public int? ePriceUnit { get; set; }
+        public int? sSalesUnit { get; set; }
+        public string Code { get; set; }
+        public int? FDiscount { get; set; }
+        public int Dis3 { get; set; }
+        public int Dis4 { get; set; }
+        public int Dis2 { get; set; }
+        public int Dis1 { get; set; }
+        public int Dis5 { get; set; }
+        public int Dis6 { get; set; }
+        public bool IsPriceModified { get; set; }
+        public int QuantityFree { get; set; }
+        public int Name { get; set; }
+        public string SerialNo { get; set; }
+        public int DueDay { get; set; }
+        public int? OptionalCampaign { get; set; }
+        public int Dis7 { get; set; }
+        public int Dis8 { get; set; }
+        public bool IsVATIncluded { get; set; }
+        public int? sPriceUnit { get; set; }
+        public string Oid { get; set; }
+        public string DispatchItem { get; set; }
+        public string Barcode { get; set; }
+        public Guid? SetGuid { get; set; }
+        public string DispatchItemQuantityString { get; set; }
+        public int Index { get; set; }
+        public int Quantity2 { get; set; }
+        public int? AddGrp1 { get; set; }
+        public int? AddGrp2 { get; set; }
+        public double Dis9 { get; set; }
+        public double? TotalBalance { get; set; }
+        public double NetTotal { get; set; }
+        public double BaseQuantity { get; set; }
+        public NSReturnReason Reason { get; set; }
+        public int SlipParsing { get; set; }
+        public List<object> DiscountList { get; set; }
+        public double GrandTotal { get; set; }
+        public int GrossTotal { get; set; }
+        public bool HasDispatchItem { get; set; }
+        public double? PendingOrderQty { get; set; }
+        public int Priority { get; set; }
+        public double? UnitConvRate { get; set; }
+        public bool IsSerial { get; set; }
+        public int? FGiven { get; set; }
+        public bool Flag1 { get; set; }
+        public bool IsInEditMode { get; set; }
+        public int? CompleteState { get; set; }
+        public double Dis10 { get; set; }
+        public int DiscountTotal { get; set; }
+        public bool IsComplete { get; set; }
+        public bool? IsNewDispatch { get; set; }
+        public string ProductCode { get; set; }
+        public string ProductName { get; set; }
+        public bool Shout { get; set; }
+        public int? WaybillTrdLine { get; set; }
+        public string BackColor { get; set; }
+        public string ForeColor { get; set; }
+        public double? PlannedQyt { get; set; }
+        public int? PromotionType { get; set; }
+        public double VATTotal { get; set; }
+        public int FreeProductAllowedLine { get; set; }
+        public bool HasProblem { get; set; }
+        public string Description { get; set; }
+        public string FormattedBalance { get; set; }
+        public string FormattedOrjSalesPrice { get; set; }
+        public string FormattedPrice { get; set; }
+        public string FormattedQuantity { get; set; }
+        public string FormattedSalesPrice { get; set; }
+        public double? LocalUnitPrice { get; set; }
+        public List<object> ResponsiblePersons { get; set; }
+        public string UnitName { get; set; }
+        public double _totalham { get; set; }
+        public double _totalhas { get; set; }
+        public string AddFieldValues { get; set; }
+        public double CondPrice { get; set; }
+        public double CondQty { get; set; }
+        public double OCDisRate { get; set; }
+        public List<NSProductPalletItem> PalletItems { get; set; }
+    }
+}

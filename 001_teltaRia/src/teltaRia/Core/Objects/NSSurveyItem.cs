@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSSurveyItem
+    {
+        public List<object> Values { get; set; }
+        public List<object> Photos { get; set; }
+        public enumSurveyItemType Type { get; set; }
+        public string File1Name { get; set; }
+        public string File2Name { get; set; }
+        public int MinPhotoCount { get; set; }
+        public int OID { get; set; }
+        public bool IsPhotoRequired { get; set; }
+        public bool IsLoaded { get; set; }
+        public int MaxPhotoCount { get; set; }
+        public bool IsMandatory { get; set; }
+        public string TextValue { get; set; }
+        public bool AllowSelectionFromFile { get; set; }
+        public bool IsAnswered { get; set; }
+        public int ItemNo { get; set; }
+        public string Description { get; set; }
+        public int JumpFrom { get; set; }
+        public NSSurvey Survey { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSSurveyItemValue
+    {
+        public bool IsSelected { get; set; }
+        public NSSurveyItem Item { get; set; }
+        public int OID { get; set; }
+        public string FileName { get; set; }
+        public DateTime DateValue { get; set; }
+        public string DateValueCaption { get; set; }
+        public string Description { get; set; }
+        public DateTime? HasDateValue { get; set; }
+        public bool HasFile { get; set; }
+        public bool? HasNumericValue { get; set; }
+        public bool? HasTextValue { get; set; }
+        public bool? IsPhotoRequired { get; set; }
+        public string ItemNo { get; set; }
+        public int? JumpTo { get; set; }
+        public double NumericValue { get; set; }
+        public string NumericValueCaption { get; set; }
+        public string TextValue { get; set; }
+        public string TextValueCaption { get; set; }
+    }
+}

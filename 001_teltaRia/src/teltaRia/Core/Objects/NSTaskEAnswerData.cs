@@ -1,0 +1,13 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSTaskEAnswerData
+    {
+        public int Data { get; set; }
+        public bool BoolVal { get; set; }
+        public DateTime DateTimeVal { get; set; }
+        public double NumbericVal { get; set; }
+        public string TextVal { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public enum enumAddFieldType
+    {
+        Item,
+        String
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public enum enumLogMethod
+    {
+        Inner,
+        Post,
+        Pre
+    }
+}

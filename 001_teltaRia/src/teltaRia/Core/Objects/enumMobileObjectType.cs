@@ -1,0 +1,8 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public enum enumMobileObjectType
+    {
+    }
+}

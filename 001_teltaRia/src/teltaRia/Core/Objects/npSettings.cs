@@ -1,0 +1,9 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public static class npSettings
+    {
+        public static string ApplicationSettings { get; set; }
+    }
+}

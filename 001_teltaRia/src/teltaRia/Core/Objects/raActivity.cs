@@ -1,0 +1,11 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class raActivity
+    {
+        public int? ActivityID { get; set; }
+        public DateTime? EndDate { get; set; }
+        public DateTime? StartDate { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class raFieldMDODataSign
+    {
+        public string ControlID { get; set; }
+        public string Data { get; set; }
+    }
+}

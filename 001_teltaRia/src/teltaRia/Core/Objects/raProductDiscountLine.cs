@@ -1,0 +1,14 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class raProductDiscountLine
+    {
+        public int? Discount { get; set; }
+        public int DiscountType { get; set; }
+        public int? Given { get; set; }
+        public bool IsModified { get; set; }
+        public double Rate { get; set; }
+        public double Total { get; set; }
+    }
+}

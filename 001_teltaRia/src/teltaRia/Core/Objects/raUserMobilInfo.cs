@@ -1,0 +1,11 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class raUserMobilInfo
+    {
+        public string EMail { get; set; }
+        public string MobilePhone { get; set; }
+        public int? OID { get; set; }
+    }
+}
