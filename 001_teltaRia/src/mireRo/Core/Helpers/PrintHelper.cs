@@ -489,7 +489,7 @@ namespace teltaRia.Core.Helpers
                                 case 1069://Net Bakiye
                                     double[] bakiye = AppVALVIVIO.odService.GetCurrAccBalance(slip.CurrAcc);
 
-                                    if (slip.PaymentMethod != enumSlipPaymentMethod.Cash)
+                                    if (slip.PaymentMethod != enumProductSlipPaymentMethod.Cash)
                                         slippage[i] = Add_Str(row, UseDisplayFormat(bakiye[2] - slip.GrandTotal, item), item);
                                     else
                                         slippage[i] = Add_Str(row, UseDisplayFormat(bakiye[2], item), item);
@@ -587,7 +587,7 @@ namespace teltaRia.Core.Helpers
                                 case 1169://Net Bakiye
                                     double[] dbakiye = AppVALVIVIO.odService.GetCurrAccBalance(slip.DispatchCurrAcc);
 
-                                    if (slip.PaymentMethod != enumSlipPaymentMethod.Cash)
+                                    if (slip.PaymentMethod != enumProductSlipPaymentMethod.Cash)
                                         slippage[i] = Add_Str(row, UseDisplayFormat(dbakiye[2] - slip.GrandTotal, item), item);
                                     else
                                         slippage[i] = Add_Str(row, UseDisplayFormat(dbakiye[2], item), item);

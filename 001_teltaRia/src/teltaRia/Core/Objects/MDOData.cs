@@ -6,19 +6,19 @@ namespace teltaRia.Core.Objects
 {
     public class MDOData
     {
-        public List<object> PhotoList { get; set; }
-        public string Lookup1 { get; set; }
-        public string Lookup10 { get; set; }
-        public string Lookup11 { get; set; }
-        public string Lookup12 { get; set; }
-        public string Lookup2 { get; set; }
-        public string Lookup3 { get; set; }
-        public string Lookup4 { get; set; }
-        public string Lookup5 { get; set; }
-        public string Lookup6 { get; set; }
-        public string Lookup7 { get; set; }
-        public string Lookup8 { get; set; }
-        public string Lookup9 { get; set; }
+        public ObservableCollection<MDODataPhoto> PhotoList { get; set; }
+        public npMDOLookup Lookup1 { get; set; }
+        public npMDOLookup Lookup10 { get; set; }
+        public npMDOLookup Lookup11 { get; set; }
+        public npMDOLookup Lookup12 { get; set; }
+        public npMDOLookup Lookup2 { get; set; }
+        public npMDOLookup Lookup3 { get; set; }
+        public npMDOLookup Lookup4 { get; set; }
+        public npMDOLookup Lookup5 { get; set; }
+        public npMDOLookup Lookup6 { get; set; }
+        public npMDOLookup Lookup7 { get; set; }
+        public npMDOLookup Lookup8 { get; set; }
+        public npMDOLookup Lookup9 { get; set; }
         public List<npMDOLookup> Lookup1Data { get; set; }
         public List<npMDOLookup> Lookup10Data { get; set; }
         public List<npMDOLookup> Lookup11Data { get; set; }

@@ -9,7 +9,7 @@ namespace teltaRia.Core.Objects
         public string StringValue { get; set; }
         public double IntegerValue { get; set; }
         public int AdditionalField { get; set; }
-        public enumAddFieldType DataType { get; set; }
+        public int DataType { get; set; }
         public bool BoolValue { get; set; }
         public double DateTimeValue { get; set; }
         public double DoubleValue { get; set; }

@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
     public class NSCollection
     {
         public NSCurrAcc CurrAcc { get; set; }
-        public int Amount { get; set; }
+        public double Amount { get; set; }
         public int? ProjectCode { get; set; }
         public Guid OID { get; set; }
         public double ExRate { get; set; }
@@ -33,7 +33,7 @@ namespace teltaRia.Core.Objects
         public int BankIndex { get; set; }
         public bool IsNew { get; set; }
         public ClosedTransaction ClosedTransactions { get; set; }
-        public int OldAmount { get; set; }
+        public double OldAmount { get; set; }
         public bool IsEnd { get; set; }
     }
 }

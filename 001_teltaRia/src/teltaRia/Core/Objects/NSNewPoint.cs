@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using Xamarin.Forms;
 
 namespace teltaRia.Core.Objects
@@ -13,14 +14,14 @@ namespace teltaRia.Core.Objects
         public npIDName Country { get; set; }
         public npIDName TaxOfficeID { get; set; }
         public npIDName DistributorMainCustomer { get; set; }
-        public NSCompany Region { get; set; }
+        public npIDName Region { get; set; }
         public string MobilePhone { get; set; }
         public string Address1 { get; set; }
         public int TaxType { get; set; }
         public List<npIDName> Districts { get; set; }
         public enumCurrAccType Type { get; set; }
         public string Address2 { get; set; }
-        public List<object> Images { get; set; }
+        public ObservableCollection<NSNewPointPhotoData> Images { get; set; }
         public string Name { get; set; }
         public string IdentificationNo { get; set; }
         public string TaxNumber { get; set; }
@@ -32,10 +33,10 @@ namespace teltaRia.Core.Objects
         public List<npIDName> Provinces { get; set; }
         public double? Latitude { get; set; }
         public string Phone { get; set; }
-        public string AdditionalGroup1 { get; set; }
+        public npIDName AdditionalGroup1 { get; set; }
         public double? Longitude { get; set; }
         public string NOID { get; set; }
-        public string AdditionalGroup2 { get; set; }
+        public npIDName AdditionalGroup2 { get; set; }
         public bool IsCMAccount { get; set; }
         public List<npIDName> AddGroup1s { get; set; }
         public List<npIDName> AddGroup2s { get; set; }

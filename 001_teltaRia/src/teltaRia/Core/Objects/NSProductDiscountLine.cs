@@ -6,16 +6,16 @@ namespace teltaRia.Core.Objects
     {
         public double Rate { get; set; }
         public bool IsModified { get; set; }
-        public string Discount { get; set; }
-        public string Given { get; set; }
+        public int? Discount { get; set; }
+        public int? Given { get; set; }
         public double Total { get; set; }
         public double Limit2 { get; set; }
         public double Limit1 { get; set; }
-        public string GivenLimit { get; set; }
+        public int? GivenLimit { get; set; }
         public enumGivenType GivenType { get; set; }
         public bool? AutoCalc { get; set; }
         public string Code { get; set; }
-        public int? DiscountType { get; set; }
+        public int DiscountType { get; set; }
         public bool IsChanged { get; set; }
         public bool? IsPercent { get; set; }
         public int? OID { get; set; }

@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSProductItemAddFieldValues
     {
-        public double Value { get; set; }
-        public enumDataType DataType { get; set; }
+        public object Value { get; set; }
+        public int DataType { get; set; }
     }
 }

@@ -6,9 +6,9 @@ namespace teltaRia.Core.Objects
     {
         public int? Given { get; set; }
         public int? Discount { get; set; }
-        public double? Fold { get; set; }
+        public double Fold { get; set; }
         public bool IsApplied { get; set; }
-        public bool? IsDeferred { get; set; }
+        public bool IsDeferred { get; set; }
         public enumObjectRecordType DiscountRecordType { get; set; }
         public int FreeProductAllowedLine { get; set; }
         public string Name { get; set; }

@@ -6,11 +6,11 @@ namespace teltaRia.Core.Objects
     public class NSProductTransaction
     {
         public List<NSProductDiscountLine> DiscountLines { get; set; }
-        public int Quantity { get; set; }
+        public double Quantity { get; set; }
         public NSProductUnit Unit { get; set; }
         public List<NSProductUnit> Units { get; set; }
         public double UnitPrice { get; set; }
-        public List<object> MaturityList { get; set; }
+        public List<MaturityGroupItem> MaturityList { get; set; }
         public int Product { get; set; }
         public double VAT { get; set; }
         public MaturityGroupItem MaturityGroup { get; set; }
@@ -23,20 +23,20 @@ namespace teltaRia.Core.Objects
         public int? sSalesUnit { get; set; }
         public string Code { get; set; }
         public int? FDiscount { get; set; }
-        public int Dis3 { get; set; }
-        public int Dis4 { get; set; }
-        public int Dis2 { get; set; }
-        public int Dis1 { get; set; }
-        public int Dis5 { get; set; }
-        public int Dis6 { get; set; }
+        public double Dis3 { get; set; }
+        public double Dis4 { get; set; }
+        public double Dis2 { get; set; }
+        public double Dis1 { get; set; }
+        public double Dis5 { get; set; }
+        public double Dis6 { get; set; }
         public bool IsPriceModified { get; set; }
-        public int QuantityFree { get; set; }
-        public int Name { get; set; }
+        public double QuantityFree { get; set; }
+        public string Name { get; set; }
         public string SerialNo { get; set; }
         public int DueDay { get; set; }
         public int? OptionalCampaign { get; set; }
-        public int Dis7 { get; set; }
-        public int Dis8 { get; set; }
+        public double Dis7 { get; set; }
+        public double Dis8 { get; set; }
         public bool IsVATIncluded { get; set; }
         public int? sPriceUnit { get; set; }
         public string Oid { get; set; }
@@ -45,7 +45,7 @@ namespace teltaRia.Core.Objects
         public Guid? SetGuid { get; set; }
         public string DispatchItemQuantityString { get; set; }
         public int Index { get; set; }
-        public int Quantity2 { get; set; }
+        public double Quantity2 { get; set; }
         public int? AddGrp1 { get; set; }
         public int? AddGrp2 { get; set; }
         public double Dis9 { get; set; }
@@ -53,10 +53,10 @@ namespace teltaRia.Core.Objects
         public double NetTotal { get; set; }
         public double BaseQuantity { get; set; }
         public NSReturnReason Reason { get; set; }
-        public int SlipParsing { get; set; }
-        public List<object> DiscountList { get; set; }
+        public int? SlipParsing { get; set; }
+        public List<NSProductDiscountLine> DiscountList { get; set; }
         public double GrandTotal { get; set; }
-        public int GrossTotal { get; set; }
+        public double GrossTotal { get; set; }
         public bool HasDispatchItem { get; set; }
         public double? PendingOrderQty { get; set; }
         public int Priority { get; set; }
@@ -67,7 +67,7 @@ namespace teltaRia.Core.Objects
         public bool IsInEditMode { get; set; }
         public int? CompleteState { get; set; }
         public double Dis10 { get; set; }
-        public int DiscountTotal { get; set; }
+        public double DiscountTotal { get; set; }
         public bool IsComplete { get; set; }
         public bool? IsNewDispatch { get; set; }
         public string ProductCode { get; set; }
@@ -87,12 +87,12 @@ namespace teltaRia.Core.Objects
         public string FormattedPrice { get; set; }
         public string FormattedQuantity { get; set; }
         public string FormattedSalesPrice { get; set; }
-        public double? LocalUnitPrice { get; set; }
-        public List<object> ResponsiblePersons { get; set; }
+        public double LocalUnitPrice { get; set; }
+        public List<NSProductResponsiblePersons> ResponsiblePersons { get; set; }
         public string UnitName { get; set; }
         public double _totalham { get; set; }
         public double _totalhas { get; set; }
-        public string AddFieldValues { get; set; }
+        public List<NSProductItemAddFieldValues> AddFieldValues { get; set; }
         public double CondPrice { get; set; }
         public double CondQty { get; set; }
         public double OCDisRate { get; set; }

@@ -16,9 +16,9 @@ namespace teltaRia.Core.Objects
         public npIDName LostReason { get; set; }
         public npIDName PaymentType { get; set; }
         public npIDName Stage { get; set; }
-        public int _ProjectOID { get; set; }
-        public int _SpecCode1OID { get; set; }
-        public int _SpecCode2OID { get; set; }
+        public int? _ProjectOID { get; set; }
+        public int? _SpecCode1OID { get; set; }
+        public int? _SpecCode2OID { get; set; }
         public DateTime ActualDate { get; set; }
         public string ContactPerson { get; set; }
         public double CoverageOfDemand { get; set; }

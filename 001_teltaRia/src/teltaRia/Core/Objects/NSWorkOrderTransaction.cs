@@ -5,11 +5,11 @@ namespace teltaRia.Core.Objects
     public class NSWorkOrderTransaction
     {
         public DateTime AppointmentDate { get; set; }
-        public int ClosureState { get; set; }
-        public int ClosureStateDescription { get; set; }
-        public int AddGroup { get; set; }
+        public int? ClosureState { get; set; }
+        public int? ClosureStateDescription { get; set; }
+        public int? AddGroup { get; set; }
         public int ClosureStateIndex { get; set; }
-        public int ProcessType { get; set; }
+        public int? ProcessType { get; set; }
         public NSWorkOrder WorkOrder { get; set; }
         public TimeSpan AppTime { get; set; }
         public int ClosureStateDescriptionIndex { get; set; }

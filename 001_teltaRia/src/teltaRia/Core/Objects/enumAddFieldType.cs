@@ -2,9 +2,10 @@ using System;
 
 namespace teltaRia.Core.Objects
 {
-    public enum enumAddFieldType
+    // compared with int values by its callers, so int constants rather than an enum
+    public static class enumAddFieldType
     {
-        Item,
-        String
+        public const int String = 3;
+        public const int Item = 5;
     }
 }

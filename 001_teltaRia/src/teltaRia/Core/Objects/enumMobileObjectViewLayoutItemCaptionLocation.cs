@@ -2,8 +2,9 @@ using System;
 
 namespace teltaRia.Core.Objects
 {
-    public enum enumMobileObjectViewLayoutItemCaptionLocation
+    // compared with int values by its callers, so int constants rather than an enum
+    public static class enumMobileObjectViewLayoutItemCaptionLocation
     {
-        Left
+        public const int Left = 0;
     }
 }

@@ -9,6 +9,6 @@ namespace teltaRia.Core.Objects
         public double Longitude { get; set; }
         public DateTime RDate { get; set; }
         public double Speed { get; set; }
-        public DateTime? Utc { get; set; }
+        public double Utc { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace teltaRia.Core.Objects
     {
         public DateTime TestDate { get; set; }
         public string IDNo { get; set; }
-        public int Product { get; set; }
+        public int? Product { get; set; }
         public string SerialNo { get; set; }
         public int? SerialState { get; set; }
         public int CurrAcc { get; set; }

@@ -11,7 +11,7 @@ namespace teltaRia.Core.Objects
         public string SerialNo { get; set; }
         public double Quantity2 { get; set; }
         public double Remain { get; set; }
-        public int Unit { get; set; }
+        public int? Unit { get; set; }
         public List<raProductDiscountLine> DiscountLines { get; set; }
         public string Description { get; set; }
         public double UnitPrice { get; set; }
@@ -25,7 +25,7 @@ namespace teltaRia.Core.Objects
         public int DueDay { get; set; }
         public bool IsPriceModified { get; set; }
         public bool IsVATIncluded { get; set; }
-        public double LocalUnitPrice { get; set; }
+        public double? LocalUnitPrice { get; set; }
         public int? Reason { get; set; }
         public double VAT { get; set; }
         public double VATPrice { get; set; }

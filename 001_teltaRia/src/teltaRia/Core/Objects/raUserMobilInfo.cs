@@ -6,6 +6,6 @@ namespace teltaRia.Core.Objects
     {
         public string EMail { get; set; }
         public string MobilePhone { get; set; }
-        public int? OID { get; set; }
+        public string OID { get; set; }
     }
 }

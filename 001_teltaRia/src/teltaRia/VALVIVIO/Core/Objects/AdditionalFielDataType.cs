@@ -8,8 +8,8 @@ namespace teltaRia.Core.Objects
              _string = 3,
              _datetime = 4,
             _multiplechoice = 5,
-            List = 6,
-            Multi = 7,
+            List = 5,
+            Multi = 6,
 
     }
 }

@@ -145,7 +145,7 @@ namespace teltaRia.Pages
                     {
                         dlg.Title = Resx.AppLocalization.LBL_LOADING;
                         dlg.Show();
-                        AppVALVIVIO.odService.SaveMDO(mdo.OID, mdo.MasterKey, pages, mdo.Type == default(enumMobileObjectType) ? null : Application.Current.Properties["CST"] as NSCurrAcc);
+                        AppVALVIVIO.odService.SaveMDO(mdo.OID, mdo.MasterKey, pages, mdo.Type == default(enumMDOType) ? null : Application.Current.Properties["CST"] as NSCurrAcc);
                         (Application.Current as AppVALVIVIO).OnNotify(new NSNotify() { Data = Resx.AppLocalization.MSG_SAVINGCOMPLETE, Type = enumNotifyType.INFO });
                         Device.BeginInvokeOnMainThread(() => { Navigation.PopAsync(); });
                     }

@@ -1,9 +1,0 @@
-using System;
-
-namespace teltaRia.Core.Objects
-{
-    public enum enumSlipPaymentMethod
-    {
-        Cash
-    }
-}
