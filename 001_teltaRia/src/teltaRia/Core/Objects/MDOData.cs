@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
 
 namespace teltaRia.Core.Objects
 {
-    public class MDOData
+    public class MDOData : INotifyPropertyChanged
     {
-        public ObservableCollection<MDODataPhoto> PhotoList { get; set; }
+        public ObservableCollection<MDODataPhoto> PhotoList { get; set; } = new ObservableCollection<MDODataPhoto>();
         public npMDOLookup Lookup1 { get; set; }
         public npMDOLookup Lookup10 { get; set; }
         public npMDOLookup Lookup11 { get; set; }
@@ -19,18 +21,18 @@ namespace teltaRia.Core.Objects
         public npMDOLookup Lookup7 { get; set; }
         public npMDOLookup Lookup8 { get; set; }
         public npMDOLookup Lookup9 { get; set; }
-        public List<npMDOLookup> Lookup1Data { get; set; }
-        public List<npMDOLookup> Lookup10Data { get; set; }
-        public List<npMDOLookup> Lookup11Data { get; set; }
-        public List<npMDOLookup> Lookup12Data { get; set; }
-        public List<npMDOLookup> Lookup2Data { get; set; }
-        public List<npMDOLookup> Lookup3Data { get; set; }
-        public List<npMDOLookup> Lookup4Data { get; set; }
-        public List<npMDOLookup> Lookup5Data { get; set; }
-        public List<npMDOLookup> Lookup6Data { get; set; }
-        public List<npMDOLookup> Lookup7Data { get; set; }
-        public List<npMDOLookup> Lookup8Data { get; set; }
-        public List<npMDOLookup> Lookup9Data { get; set; }
+        public List<npMDOLookup> Lookup1Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup10Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup11Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup12Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup2Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup3Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup4Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup5Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup6Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup7Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup8Data { get; set; } = new List<npMDOLookup>();
+        public List<npMDOLookup> Lookup9Data { get; set; } = new List<npMDOLookup>();
         public string Text1 { get; set; }
         public string Text2 { get; set; }
         public string Text3 { get; set; }
@@ -57,7 +59,7 @@ namespace teltaRia.Core.Objects
         public string LookupOID8 { get; set; }
         public string LookupOID9 { get; set; }
         public npMDORule MandatoryRule { get; set; }
-        public ObservableCollection<MDODataSign> SignList { get; set; }
+        public ObservableCollection<MDODataSign> SignList { get; set; } = new ObservableCollection<MDODataSign>();
         public string Text10 { get; set; }
         public string Text6 { get; set; }
         public string Text7 { get; set; }
@@ -65,7 +67,7 @@ namespace teltaRia.Core.Objects
         public string Text9 { get; set; }
         public bool IsGridItem { get; set; }
         public string OID { get; set; }
-        public ObservableCollection<MDODataPhoto> PictureDataList { get; set; }
+        public ObservableCollection<MDODataPhoto> PictureDataList { get; set; } = new ObservableCollection<MDODataPhoto>();
         public string RowColor { get; set; }
         public string StaticText1 { get; set; }
         public string StaticText2 { get; set; }
@@ -111,8 +113,8 @@ namespace teltaRia.Core.Objects
         public bool IsRowChanged { get; set; }
         public DateTime StaticDate5 { get; set; }
         public string StaticText6 { get; set; }
-        public List<MDOData> GridListItems { get; set; }
-        public List<MDOEventCheckProperty> EventProperties { get; set; }
+        public List<MDOData> GridListItems { get; set; } = new List<MDOData>();
+        public List<MDOEventCheckProperty> EventProperties { get; set; } = new List<MDOEventCheckProperty>();
         public bool IsRowChangedDisabled { get; set; }
         public string StaticText7 { get; set; }
         public string StaticText8 { get; set; }
@@ -129,5 +131,31 @@ namespace teltaRia.Core.Objects
         public string StaticNumeric5 { get; set; }
         public string StaticNumeric6 { get; set; }
         public string StaticText10 { get; set; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void CallPropertyChange(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public MDODataPhoto GetMemberPicture(string memberID)
+        {
+            return PictureDataList.FirstOrDefault(x => x.MemberID == memberID);
+        }
+
+        public void SetMemberPicture(MDODataPhoto photo)
+        {
+            RemoveMemberPicture(photo.MemberID);
+            PictureDataList.Add(photo);
+        }
+
+        public void RemoveMemberPicture(string memberID)
+        {
+            foreach (MDODataPhoto photo in PictureDataList.Where(x => x.MemberID == memberID).ToList())
+            {
+                PictureDataList.Remove(photo);
+            }
+        }
     }
 }

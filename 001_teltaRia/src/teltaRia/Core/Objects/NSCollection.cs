@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace teltaRia.Core.Objects
 {
@@ -32,7 +33,7 @@ namespace teltaRia.Core.Objects
         public int Bank { get; set; }
         public int BankIndex { get; set; }
         public bool IsNew { get; set; }
-        public ClosedTransaction ClosedTransactions { get; set; }
+        public List<ClosedTransaction> ClosedTransactions { get; set; } = new List<ClosedTransaction>();
         public double OldAmount { get; set; }
         public bool IsEnd { get; set; }
     }

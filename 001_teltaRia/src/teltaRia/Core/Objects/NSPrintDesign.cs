@@ -6,7 +6,7 @@ namespace teltaRia.Core.Objects
     public class NSPrintDesign
     {
         public int MaxItemOnPage { get; set; }
-        public List<NSPrintDesignItem> Items { get; set; }
+        public List<NSPrintDesignItem> Items { get; set; } = new List<NSPrintDesignItem>();
         public bool CarryForward { get; set; }
         public int PageWidth { get; set; }
         public int PageHeight { get; set; }

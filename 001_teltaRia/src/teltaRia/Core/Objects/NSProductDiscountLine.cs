@@ -21,5 +21,7 @@ namespace teltaRia.Core.Objects
         public int? OID { get; set; }
         public bool Read { get; set; }
         public int Value { get; set; }
+        public int Index { get; set; }
+        public int Priority { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace teltaRia.Core.Objects
     {
         public object Value { get; set; }
         public int DataType { get; set; }
+        public int AdditionalField { get; set; }
     }
 }

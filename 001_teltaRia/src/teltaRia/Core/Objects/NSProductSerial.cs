@@ -9,11 +9,11 @@ namespace teltaRia.Core.Objects
         public npIDName Product { get; set; }
         public NSCurrAcc PrevCurrAcc { get; set; }
         public NSCurrAcc CurrAcc { get; set; }
-        public List<NSCodeNameObject> SerialStates { get; set; }
+        public List<NSCodeNameObject> SerialStates { get; set; } = new List<NSCodeNameObject>();
         public string IDNo { get; set; }
         public DateTime ManDate { get; set; }
         public int Manufacturer { get; set; }
-        public List<NSCodeNameObject> Manufacturers { get; set; }
+        public List<NSCodeNameObject> Manufacturers { get; set; } = new List<NSCodeNameObject>();
         public int SerialState { get; set; }
         public DateTime TestDate { get; set; }
     }

@@ -7,7 +7,7 @@ namespace teltaRia.Core.Objects
     {
         public enumSlipType Type { get; set; }
         public NSCurrAcc CurrAcc { get; set; }
-        public List<NSProductTransaction> Items { get; set; }
+        public List<NSProductTransaction> Items { get; set; } = new List<NSProductTransaction>();
         public NSCurrAcc DispatchCurrAcc { get; set; }
         public string OID { get; set; }
         public int? SpecCode1 { get; set; }
@@ -21,7 +21,7 @@ namespace teltaRia.Core.Objects
         public string SignaturePoints { get; set; }
         public string DocumentNo { get; set; }
         public string Desc1 { get; set; }
-        public List<NSProductSlipDiscountTemplate> DiscountTemplates { get; set; }
+        public List<NSProductSlipDiscountTemplate> DiscountTemplates { get; set; } = new List<NSProductSlipDiscountTemplate>();
         public bool HasRiskIssue { get; set; }
         public bool IsNew { get; set; }
         public string IssueRiskMessage { get; set; }
@@ -41,14 +41,14 @@ namespace teltaRia.Core.Objects
         public bool IsGALDAVIKTalep { get; set; }
         public double NetTotal { get; set; }
         public int ProjectCodeIndex { get; set; }
-        public List<raProductTransaction> ProposalItems { get; set; }
+        public List<raProductTransaction> ProposalItems { get; set; } = new List<raProductTransaction>();
         public int SpecCode2SelectedIndex { get; set; }
         public bool IsWMS { get; set; }
-        public List<VATGroup> VATGroupList { get; set; }
+        public List<VATGroup> VATGroupList { get; set; } = new List<VATGroup>();
         public bool AllowNegativeWH { get; set; }
-        public List<NSCollection> Collections { get; set; }
+        public List<NSCollection> Collections { get; set; } = new List<NSCollection>();
         public int PaymentMethodIndex { get; set; }
-        public List<NSProductTransaction> ReturnItems { get; set; }
+        public List<NSProductTransaction> ReturnItems { get; set; } = new List<NSProductTransaction>();
         public DateTime ShipToDate { get; set; }
         public double SubDiscountTotal { get; set; }
         public double VATTotal { get; set; }
@@ -58,7 +58,7 @@ namespace teltaRia.Core.Objects
         public bool HasCustomLineData { get; set; }
         public double OldGrandTotal { get; set; }
         public int _totalhas { get; set; }
-        public List<object> newAddedFreeProducts { get; set; }
+        public List<object> newAddedFreeProducts { get; set; } = new List<object>();
         public bool IsSlipChanged { get; set; }
         public string ProjectNo { get; set; }
         public string ProposalID { get; set; }

@@ -12,5 +12,6 @@ namespace teltaRia.Core.Objects
         public enumObjectRecordType DiscountRecordType { get; set; }
         public int FreeProductAllowedLine { get; set; }
         public string Name { get; set; }
+        public string CriteriaString { get; set; }
     }
 }

@@ -5,12 +5,12 @@ namespace teltaRia.Core.Objects
 {
     public class NSProductTransaction
     {
-        public List<NSProductDiscountLine> DiscountLines { get; set; }
+        public List<NSProductDiscountLine> DiscountLines { get; set; } = new List<NSProductDiscountLine>();
         public double Quantity { get; set; }
         public NSProductUnit Unit { get; set; }
-        public List<NSProductUnit> Units { get; set; }
+        public List<NSProductUnit> Units { get; set; } = new List<NSProductUnit>();
         public double UnitPrice { get; set; }
-        public List<MaturityGroupItem> MaturityList { get; set; }
+        public List<MaturityGroupItem> MaturityList { get; set; } = new List<MaturityGroupItem>();
         public int Product { get; set; }
         public double VAT { get; set; }
         public MaturityGroupItem MaturityGroup { get; set; }
@@ -54,7 +54,7 @@ namespace teltaRia.Core.Objects
         public double BaseQuantity { get; set; }
         public NSReturnReason Reason { get; set; }
         public int? SlipParsing { get; set; }
-        public List<NSProductDiscountLine> DiscountList { get; set; }
+        public List<NSProductDiscountLine> DiscountList { get; set; } = new List<NSProductDiscountLine>();
         public double GrandTotal { get; set; }
         public double GrossTotal { get; set; }
         public bool HasDispatchItem { get; set; }
@@ -88,14 +88,15 @@ namespace teltaRia.Core.Objects
         public string FormattedQuantity { get; set; }
         public string FormattedSalesPrice { get; set; }
         public double LocalUnitPrice { get; set; }
-        public List<NSProductResponsiblePersons> ResponsiblePersons { get; set; }
+        public List<NSProductResponsiblePersons> ResponsiblePersons { get; set; } = new List<NSProductResponsiblePersons>();
         public string UnitName { get; set; }
         public double _totalham { get; set; }
         public double _totalhas { get; set; }
-        public List<NSProductItemAddFieldValues> AddFieldValues { get; set; }
+        public List<NSProductItemAddFieldValues> AddFieldValues { get; set; } = new List<NSProductItemAddFieldValues>();
         public double CondPrice { get; set; }
         public double CondQty { get; set; }
         public double OCDisRate { get; set; }
-        public List<NSProductPalletItem> PalletItems { get; set; }
+        public List<NSProductPalletItem> PalletItems { get; set; } = new List<NSProductPalletItem>();
+        public double SubDiscountTotal { get; set; }
     }
 }

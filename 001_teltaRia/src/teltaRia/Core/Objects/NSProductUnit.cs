@@ -15,5 +15,10 @@ namespace teltaRia.Core.Objects
         public double? Qty1 { get; set; }
         public double? Qty2 { get; set; }
         public int? RelatedUnit { get; set; }
+        public bool IsDivisible { get; set; }
+        public double? GrossVolume { get; set; }
+        public double? NetVolume { get; set; }
+        public double? GrossWeight { get; set; }
+        public double? NetWeight { get; set; }
     }
 }

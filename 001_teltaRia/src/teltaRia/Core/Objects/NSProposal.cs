@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSProposal
     {
-        public List<NSProductTransaction> Items { get; set; }
+        public List<NSProductTransaction> Items { get; set; } = new List<NSProductTransaction>();
         public NSCurrAcc CurrentAccount { get; set; }
         public npIDName Project { get; set; }
         public npIDName SpecCode1 { get; set; }
@@ -38,13 +38,24 @@ namespace teltaRia.Core.Objects
         public string _LostReasonOID { get; set; }
         public string _PaymentOID { get; set; }
         public string _StageOID { get; set; }
-        public List<npIDName> projectList { get; set; }
-        public List<npIDName> specList1 { get; set; }
-        public List<npIDName> specList2 { get; set; }
+        public List<npIDName> projectList { get; set; } = new List<npIDName>();
+        public List<npIDName> specList1 { get; set; } = new List<npIDName>();
+        public List<npIDName> specList2 { get; set; } = new List<npIDName>();
         public double Amount { get; set; }
-        public List<npIDName> lostList { get; set; }
-        public List<npIDName> paymentList { get; set; }
-        public List<npIDName> stageList { get; set; }
+        public List<npIDName> lostList { get; set; } = new List<npIDName>();
+        public List<npIDName> paymentList { get; set; } = new List<npIDName>();
+        public List<npIDName> stageList { get; set; } = new List<npIDName>();
         public int RevisionNumber { get; set; }
+
+        public void CalculateSlip()
+        {
+            double amount = 0;
+            foreach (NSProductTransaction item in Items)
+            {
+                item.CalcItemDiscount();
+                amount += item.NetTotal;
+            }
+            Amount = amount;
+        }
     }
 }

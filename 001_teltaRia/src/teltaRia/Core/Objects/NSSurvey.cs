@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSSurvey
     {
-        public List<NSSurveyItem> Items { get; set; }
+        public List<NSSurveyItem> Items { get; set; } = new List<NSSurveyItem>();
         public int OID { get; set; }
         public enumSurveyType Type { get; set; }
         public enumSurveyEntryClosureType ClosureType { get; set; }

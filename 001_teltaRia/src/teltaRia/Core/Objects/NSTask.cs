@@ -8,13 +8,13 @@ namespace teltaRia.Core.Objects
         public NSTaskEAnswer EAnswer { get; set; }
         public string Name { get; set; }
         public int PhotoRequirement { get; set; }
-        public List<object> Datas { get; set; }
+        public List<NSTaskData> Datas { get; set; } = new List<NSTaskData>();
         public string File1Name { get; set; }
         public string File2Name { get; set; }
         public int MinPhotoCount { get; set; }
         public int OID { get; set; }
         public enumTaskType Type { get; set; }
-        public List<object> Answers { get; set; }
+        public List<NSTaskAnswer> Answers { get; set; } = new List<NSTaskAnswer>();
         public bool IsPhotoRequired { get; set; }
         public bool AllowSelectionFromFile { get; set; }
         public string CreatedByAvatar { get; set; }
@@ -31,5 +31,17 @@ namespace teltaRia.Core.Objects
         public bool? IsMandatory { get; set; }
         public bool? IsRegular { get; set; }
         public DateTime? StartDate { get; set; }
+
+        // a data row is shown always, or only after a positive / negative answer
+        public void RefreshDataVisibilities()
+        {
+            NSTaskAnswer answer = EAnswer == null ? null : EAnswer.Answer;
+            foreach (NSTaskData data in Datas)
+            {
+                data.RowVisibility = data.Visibility == enumTaskDataVisibility.Always
+                    || (answer != null && data.Visibility == enumTaskDataVisibility.OnPossitiveAnswer && answer.AnswerType == enumTaskAnswerType.Possitive)
+                    || (answer != null && data.Visibility == enumTaskDataVisibility.OnNegativeAnswer && answer.AnswerType == enumTaskAnswerType.Negative);
+            }
+        }
     }
 }

@@ -5,10 +5,10 @@ namespace teltaRia.Core.Objects
 {
     public class NSTaskEAnswer
     {
-        public List<NSTaskEAnswerData> Datas { get; set; }
+        public List<NSTaskEAnswerData> Datas { get; set; } = new List<NSTaskEAnswerData>();
         public string OID { get; set; }
-        public List<NSTaskEAnswerPhotos> Photos { get; set; }
-        public int Answer { get; set; }
+        public List<NSTaskEAnswerPhotos> Photos { get; set; } = new List<NSTaskEAnswerPhotos>();
+        public NSTaskAnswer Answer { get; set; }
         public string Note { get; set; }
         public int TaskAnswerOID { get; set; }
     }

@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSTaskEAnswerData
     {
-        public object Data { get; set; }
+        public NSTaskData Data { get; set; }
         public bool BoolVal { get; set; }
         public DateTime DateTimeVal { get; set; }
         public double NumbericVal { get; set; }

@@ -12,7 +12,7 @@ namespace teltaRia.Core.Objects
         public int TargetType { get; set; }
         public bool IsMandatory { get; set; }
         public bool IsPhoto { get; set; }
-        public List<string> Photos { get; set; }
+        public List<string> Photos { get; set; } = new List<string>();
         public string StaffName { get; set; }
         public string TargetID { get; set; }
         public string Answer { get; set; }

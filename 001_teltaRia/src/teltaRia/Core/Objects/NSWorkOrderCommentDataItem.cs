@@ -8,5 +8,9 @@ namespace teltaRia.Core.Objects
         public string Comment { get; set; }
         public bool IsMe { get; set; }
         public int? OID { get; set; }
+        public string FormattedTime
+        {
+            get { return ActualDate.ToString("dd.MM.yyyy HH:mm"); }
+        }
     }
 }

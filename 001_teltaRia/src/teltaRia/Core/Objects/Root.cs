@@ -5,6 +5,6 @@ namespace teltaRia.Core.Objects
 {
     public class Root
     {
-        public List<Prediction> predictions { get; set; }
+        public List<Prediction> predictions { get; set; } = new List<Prediction>();
     }
 }

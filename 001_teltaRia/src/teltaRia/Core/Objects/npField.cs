@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
         public string FieldName { get; set; }
         public string Caption { get; set; }
         public int DataType { get; set; }
-        public List<object> Items { get; set; }
+        public List<object> Items { get; set; } = new List<object>();
         public int IntegerValue { get; set; }
         public string Item { get; set; }
         public bool BoolValue { get; set; }

@@ -6,7 +6,7 @@ namespace teltaRia.Core.Objects
     public class raAddFieldValue
     {
         public int AdditionalField { get; set; }
-        public List<int> SelectedItems { get; set; }
+        public List<int> SelectedItems { get; set; } = new List<int>();
         public bool? BoolValue { get; set; }
         public double? DateTimeValue { get; set; }
         public double? DoubleValue { get; set; }

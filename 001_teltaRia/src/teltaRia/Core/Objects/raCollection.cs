@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
 {
     public class raCollection
     {
-        public List<raCloseTransaction> ClosedTransactions { get; set; }
+        public List<raCloseTransaction> ClosedTransactions { get; set; } = new List<raCloseTransaction>();
         public DateTime RDate { get; set; }
         public string ActivityID { get; set; }
         public double Amount { get; set; }

@@ -5,8 +5,8 @@ namespace teltaRia.Core.Objects
 {
     public class raDutyAnswer
     {
-        public List<raDutyAnswerData> Datas { get; set; }
-        public List<raDutyAnswerPhoto> Photos { get; set; }
+        public List<raDutyAnswerData> Datas { get; set; } = new List<raDutyAnswerData>();
+        public List<raDutyAnswerPhoto> Photos { get; set; } = new List<raDutyAnswerPhoto>();
         public string ActivityID { get; set; }
         public int? CurrentAccount { get; set; }
         public int? DutyAnswer { get; set; }

@@ -5,8 +5,8 @@ namespace teltaRia.Core.Objects
 {
     public class raFieldMDOData
     {
-        public List<raFieldMDODataPhoto> Photos { get; set; }
-        public List<raFieldMDODataSign> Signs { get; set; }
+        public List<raFieldMDODataPhoto> Photos { get; set; } = new List<raFieldMDODataPhoto>();
+        public List<raFieldMDODataSign> Signs { get; set; } = new List<raFieldMDODataSign>();
         public bool Bool1 { get; set; }
         public bool Bool2 { get; set; }
         public bool Bool3 { get; set; }

@@ -6,7 +6,7 @@ namespace teltaRia.Core.Objects
     public class raFieldMDODataMaster
     {
         public string OID { get; set; }
-        public List<raFieldMDOData> Records { get; set; }
+        public List<raFieldMDOData> Records { get; set; } = new List<raFieldMDOData>();
         public int? CurrAcc { get; set; }
         public double? Latitude { get; set; }
         public double? Longitude { get; set; }

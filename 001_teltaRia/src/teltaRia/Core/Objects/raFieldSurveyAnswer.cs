@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
         public string AnswerOID { get; set; }
         public int FieldSurvey { get; set; }
         public int FieldSurveyItem { get; set; }
-        public List<string> Photos { get; set; }
+        public List<string> Photos { get; set; } = new List<string>();
         public string ActivityID { get; set; }
         public int? CurrentAccount { get; set; }
         public DateTime? DateValue { get; set; }

@@ -32,8 +32,8 @@ namespace teltaRia.Core.Objects
         public string AddCustom4 { get; set; }
         public string AddCustom5 { get; set; }
         public string AddCustom6 { get; set; }
-        public List<raAddFieldValue> AdditionalFields { get; set; }
-        public List<string> Images { get; set; }
+        public List<raAddFieldValue> AdditionalFields { get; set; } = new List<raAddFieldValue>();
+        public List<string> Images { get; set; } = new List<string>();
         public string AddCustom3 { get; set; }
         public string SMSID { get; set; }
         public string ActivityID { get; set; }

@@ -10,5 +10,6 @@ namespace teltaRia.Core.Objects
         public bool IsModified { get; set; }
         public double Rate { get; set; }
         public double Total { get; set; }
+        public int Index { get; set; }
     }
 }

@@ -5,8 +5,8 @@ namespace teltaRia.Core.Objects
 {
     public class raProductSlip
     {
-        public List<raProductSlipDiscountTemplate> DiscountTemplates { get; set; }
-        public List<raProductTransaction> Items { get; set; }
+        public List<raProductSlipDiscountTemplate> DiscountTemplates { get; set; } = new List<raProductSlipDiscountTemplate>();
+        public List<raProductTransaction> Items { get; set; } = new List<raProductTransaction>();
         public string OID { get; set; }
         public int Type { get; set; }
         public string ActivityID { get; set; }

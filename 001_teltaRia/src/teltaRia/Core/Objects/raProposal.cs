@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
 {
     public class raProposal
     {
-        public List<raProposalItem> Items { get; set; }
+        public List<raProposalItem> Items { get; set; } = new List<raProposalItem>();
         public string OID { get; set; }
         public DateTime? ActualDate { get; set; }
         public double? Amount { get; set; }

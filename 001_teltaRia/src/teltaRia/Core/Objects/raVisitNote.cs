@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
 {
     public class raVisitNote
     {
-        public List<raVisitNotePhoto> Photos { get; set; }
+        public List<raVisitNotePhoto> Photos { get; set; } = new List<raVisitNotePhoto>();
         public string ActivityID { get; set; }
         public int? CurrentAccount { get; set; }
         public string Description { get; set; }

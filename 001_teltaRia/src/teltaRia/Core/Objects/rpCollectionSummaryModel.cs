@@ -5,6 +5,6 @@ namespace teltaRia.Core.Objects
 {
     public class rpCollectionSummaryModel
     {
-        public List<object> Data { get; set; }
+        public List<object> Data { get; set; } = new List<object>();
     }
 }

@@ -2,10 +2,12 @@ using System;
 
 namespace teltaRia.Core.Objects
 {
-    public class rpInvoiceItem
+    public class rpInvoiceItem : ModelObject
     {
-        public int Quantity { get; set; }
         public int Product { get; set; }
-        public int Unit { get; set; }
+        public string ProductCode { get; set; }
+        public string ProductName { get; set; }
+        public string Unit { get; set; }
+        public double Quantity { get; set; }
     }
 }

@@ -2,7 +2,11 @@ using System;
 
 namespace teltaRia.Core.Objects
 {
-    public class rpPOrderItemModel
+    // the open (remaining) order items of a current account
+    public class rpPOrderItemModel : rpInvoiceItemModel
     {
+        public rpPOrderItemModel(int currAccID) : base(currAccID, 1)
+        {
+        }
     }
 }
