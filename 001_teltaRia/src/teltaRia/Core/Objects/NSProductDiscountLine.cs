@@ -1,4 +1,5 @@
 using System;
+using teltaRia.Core.Helpers;
 
 namespace teltaRia.Core.Objects
 {

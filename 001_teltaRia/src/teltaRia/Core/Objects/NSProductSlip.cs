@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using teltaRia.Core.Helpers;
 
 namespace teltaRia.Core.Objects
 {
@@ -75,5 +77,203 @@ namespace teltaRia.Core.Objects
         public double _totalham { get; set; }
         public bool IsLoadingSlip { get; set; }
         public int Oid { get; set; }
+
+        public NSProductSlip()
+        {
+            OID = Guid.NewGuid().ToString();
+            RDate = DateTime.Now;
+            DueDate = DateTime.Today;
+            ShipToDate = DateTime.Today;
+            IsNew = true;
+        }
+
+        public NSProductSlip(enumSlipType type) : this()
+        {
+            Type = type;
+        }
+
+        // totals of the items, the slip discount Dis1 (a rate on the net total) and the VAT groups
+        public void CalculateSlipTotals(bool calculateItems = false)
+        {
+            double gross = 0, discount = 0, net = 0, sub = 0;
+            var vatGroups = new Dictionary<double, VATGroup>();
+            foreach (NSProductTransaction item in Items)
+            {
+                if (calculateItems)
+                {
+                    item.CalcItemDiscount();
+                }
+                item.SubDiscountTotal = item.NetTotal * Dis1 / 100;
+                double itemNet = item.NetTotal - item.SubDiscountTotal;
+                gross += item.GrossTotal;
+                discount += item.DiscountTotal;
+                net += item.NetTotal;
+                sub += item.SubDiscountTotal;
+                VATGroup group;
+                if (!vatGroups.TryGetValue(item.VAT, out group))
+                {
+                    group = new VATGroup() { Rate = item.VAT };
+                    vatGroups.Add(item.VAT, group);
+                }
+                group.VATBase += itemNet;
+                group.Amount += itemNet * item.VAT / 100;
+                group.Total = group.VATBase + group.Amount;
+            }
+            VATGroupList = vatGroups.Values.OrderBy(x => x.Rate).ToList();
+            GrossTotal = gross;
+            SubDiscountTotal = sub;
+            DiscountTotal = discount + sub;
+            NetTotal = net - sub;
+            VATTotal = VATGroupList.Sum(x => x.Amount);
+            GrandTotal = NetTotal + VATTotal;
+            FormattedGrossTotal = string.Format("{0:#,##0.00}", GrossTotal);
+            FormattedDiscountTotal = string.Format("{0:#,##0.00}", DiscountTotal);
+            FormattedSubTotal = string.Format("{0:#,##0.00}", SubDiscountTotal);
+            FormattedNetTotal = string.Format("{0:#,##0.00}", NetTotal);
+            FormattedVATTotal = string.Format("{0:#,##0.00}", VATTotal);
+            FormattedGrandTotal = string.Format("{0:#,##0.00}", GrandTotal);
+        }
+
+        // line discounts of every item, then the slip totals
+        public void CalculateDiscounts(bool calculateItems = true, bool calculateTotals = true)
+        {
+            foreach (NSProductTransaction item in Items)
+            {
+                item.CalcItemDiscount();
+            }
+            if (calculateTotals)
+            {
+                CalculateSlipTotals(false);
+            }
+        }
+
+        // the price of the product for this slip (price entries, price lists), without VAT in UnitPrice
+        public void ApplyPriceAndVat(NSProductTransaction item)
+        {
+            ProductPriceAndVAT price = ConditionHelper.GetProductPrice(item, this);
+            if (price != null && !item.IsPriceModified)
+            {
+                if (price.IsVATInc)
+                {
+                    item.VATPrice = price.Price;
+                    item.UnitPrice = price.Price / ((item.VAT + 100) / 100);
+                }
+                else
+                {
+                    item.UnitPrice = price.Price;
+                    item.VATPrice = price.Price * ((item.VAT + 100) / 100);
+                }
+                item.CondPrice = price.ConPrice;
+                item.CondQty = price.ConQty;
+            }
+            item.CalcItemDiscount();
+        }
+
+        public bool HasLimitProblem()
+        {
+            return Items.Exists(x => x.HasProblem);
+        }
+
+        // the risk of the current account with this slip: its balance (with the pending slips) plus the slip total
+        // against its risk limit and guarantee
+        public npRiskInfo IsRisk()
+        {
+            var ret = new npRiskInfo() { RiskAction = enumRiskAction.None };
+            if (CurrAcc == null)
+            {
+                return ret;
+            }
+            double[] balance = AppVALVIVIO.odService.GetCurrAccBalanceRisk(CurrAcc, new NSCollection());
+            ret.RiskTotalInfo = balance[2];
+            ret.RiskTotal = balance[2] + (Type == enumSlipType.SalesReturnInvoice || Type == enumSlipType.SalesReturnDispatch ? -GrandTotal : GrandTotal);
+            ret.RiskMaturity = CurrAcc.DelayedMaturityDay ?? 0;
+            double limit = CurrAcc.RiskLimit + CurrAcc.Guarantee;
+            if (limit <= 0)
+            {
+                return ret;
+            }
+            if (Type == enumSlipType.SalesOrder)
+            {
+                ret.RiskAction = CurrAcc.RiskActionOnSalesOrder;
+            }
+            else if (Type == enumSlipType.SalesDispatch)
+            {
+                ret.RiskAction = CurrAcc.RiskActionOnSalesWayBill;
+            }
+            else if (Type == enumSlipType.SalesInvoice)
+            {
+                ret.RiskAction = CurrAcc.RiskActionOnSalesInvoice;
+            }
+            ret.RiskAmount = Math.Max(0, ret.RiskTotal - limit);
+            return ret;
+        }
+
+        // a check or promissory note taken against the balance stays a risk (at its risk rate) until it is paid
+        public static npRiskInfo IsCollectionRisk(NSCurrAcc currAcc, NSCollection collection)
+        {
+            var ret = new npRiskInfo() { RiskAction = enumRiskAction.None };
+            if (currAcc == null || collection == null)
+            {
+                return ret;
+            }
+            double[] balance = AppVALVIVIO.odService.GetCurrAccBalanceRisk(currAcc, collection);
+            double rate = 0;
+            if (collection.Type == enumCollectionType.Check)
+            {
+                rate = currAcc.CheckRiskRate ?? 100;
+            }
+            else if (collection.Type == enumCollectionType.PNote)
+            {
+                rate = currAcc.PNoteRiskRate ?? 100;
+            }
+            ret.RiskTotalInfo = balance[2];
+            ret.RiskTotal = balance[2] - collection.Amount + collection.Amount * rate / 100;
+            double limit = currAcc.RiskLimit + currAcc.Guarantee;
+            if (limit <= 0 || rate == 0)
+            {
+                return ret;
+            }
+            ret.RiskAction = currAcc.RiskActionOnSalesOrder;
+            ret.RiskAmount = Math.Max(0, ret.RiskTotal - limit);
+            return ret;
+        }
+
+        // the optional campaigns of the company and branch open to the current account whose slip criteria fit this slip
+        public List<npOptionalCampaign> GetAvailableSetConditions(string condition)
+        {
+            var ret = new List<npOptionalCampaign>();
+            string sql = string.Format(@"select d.OID, d.Code, d.Name, d.DiscountType, d.Style, d.MaxRepForSlip, d.MaxRepForCurrAcc, d.HasSlipCriteria
+  from OC d
+  where (d.Company is null or d.Company = {0})
+    and (not exists (select * from OCBr b where b.OC = d.OID) or exists (select * from OCBr b where b.OC = d.OID and b.Branch = {1}))
+    and (not exists (select * from OCCur c where c.OC = d.OID) or exists (select * from OCCur c where c.OC = d.OID and c.CurrAcc = {2})) {3}
+  order by d.Code", (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID, (Xamarin.Forms.Application.Current.Properties["ABCH"] as NSBranch).OID,
+                CurrAcc == null ? -1 : CurrAcc.OID, condition);
+            var found = new List<KeyValuePair<npOptionalCampaign, bool>>();
+            using (mobileNSCoreLib.Db.IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
+            {
+                while (dr.Read())
+                {
+                    found.Add(new KeyValuePair<npOptionalCampaign, bool>(new npOptionalCampaign()
+                    {
+                        OID = dr.GetValueInt32(0).Value,
+                        Code = dr.GetValueString(1),
+                        Name = dr.GetValueString(2),
+                        DiscountType = dr.GetValueInt32(3),
+                        Style = dr.GetValueInt32(4) ?? 0,
+                        MaxRepForSlip = dr.GetValueInt32(5) ?? 0,
+                        MaxrepForCurrAcc = dr.GetValueInt32(6) ?? 0
+                    }, dr.GetValueBool(7) ?? false));
+                }
+            }
+            foreach (var oc in found)
+            {
+                if (ConditionHelper.IsSlipFit(ConditionHelper.GetOCSlipCriterias(oc.Key.OID, oc.Value), this))
+                {
+                    ret.Add(oc.Key);
+                }
+            }
+            return ret;
+        }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
 
 namespace teltaRia.Core.Objects
 {
-    public class NSProductTransaction
+    public class NSProductTransaction : INotifyPropertyChanged
     {
         public List<NSProductDiscountLine> DiscountLines { get; set; } = new List<NSProductDiscountLine>();
         public double Quantity { get; set; }
@@ -98,5 +100,109 @@ namespace teltaRia.Core.Objects
         public double OCDisRate { get; set; }
         public List<NSProductPalletItem> PalletItems { get; set; } = new List<NSProductPalletItem>();
         public double SubDiscountTotal { get; set; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public NSProductTransaction()
+        {
+        }
+
+        // one discount line a discount type, in the order of the types
+        public NSProductTransaction(List<npDiscountType> discountTypes)
+        {
+            if (discountTypes != null)
+            {
+                foreach (npDiscountType discountType in discountTypes)
+                {
+                    DiscountLines.Add(new NSProductDiscountLine() { Index = DiscountLines.Count, DiscountType = discountType.OID ?? 0, Code = discountType.Code, Priority = discountType.Priority ?? 0 });
+                }
+            }
+        }
+
+        public void UpdatePropertyBinding(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public NSProductUnit GetUnitByOID(int? unit)
+        {
+            return Units.Find(x => x.OID == unit);
+        }
+
+        // the units the product can be sold in: its base, sales and price units, the units of its barcodes and prices
+        public void FillUnits()
+        {
+            Units.Clear();
+            string ownUnits = string.Join(",", new[] { eSalesUnit, sSalesUnit, ePriceUnit, sPriceUnit }.Where(x => x.HasValue).Select(x => x.Value.ToString()));
+            string sql = string.Format(@"select u.OID, u.Name, u.Numerator, u.Denominator from ProductUnit u
+  where u.OID in (select p.BaseUnit from Product p where p.OID = {0})
+     or u.OID in (select p.SalesUnit from Product p where p.OID = {0})
+     or u.OID in (select p.PriceUnit from Product p where p.OID = {0})
+     or u.OID in (select b.ProductUnit from ProductBar b where b.Product = {0})
+     or u.OID in (select pr.Unit from ProductPrice pr where pr.Product = {0}){1}
+  order by u.Numerator / u.Denominator, u.OID", Product, ownUnits.Length > 0 ? " or u.OID in (" + ownUnits + ")" : "");
+            using (mobileNSCoreLib.Db.IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
+            {
+                while (dr.Read())
+                {
+                    int? oid = dr.GetValueInt32(0);
+                    if (Units.Exists(x => x.OID == oid))
+                    {
+                        continue;
+                    }
+                    Units.Add(new NSProductUnit()
+                    {
+                        OID = oid,
+                        Name = dr.GetValueString(1),
+                        Numerator = dr.GetValueDouble(2) ?? 1,
+                        Denominator = dr.GetValueDouble(3) ?? 1
+                    });
+                }
+            }
+            if (Unit == null && Units.Count > 0)
+            {
+                Unit = GetUnitByOID(eSalesUnit ?? sSalesUnit) ?? Units[0];
+            }
+        }
+
+        // the serials of the product in stock in the warehouse
+        public void FillSerialCount(int warehouse)
+        {
+            using (mobileNSCoreLib.Db.IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(string.Format("select sum(Amount) from SRBalance where Product = {0} and Warehouse = {1}", Product, warehouse)))
+            {
+                TotalBalance = dr.Read() ? (dr.GetValueDouble(0) ?? 0) : 0;
+            }
+        }
+
+        // gross = quantity x unit price (without VAT); the discount rates Dis1..Dis8 (or the rates of the discount lines)
+        // apply one after the other; VAT on the net amount
+        public void CalcItemDiscount()
+        {
+            double gross = Quantity * UnitPrice;
+            double net = gross;
+            double[] rates = { Dis1, Dis2, Dis3, Dis4, Dis5, Dis6, Dis7, Dis8 };
+            for (int i = 0; i < rates.Length; i++)
+            {
+                NSProductDiscountLine line = i < DiscountLines.Count ? DiscountLines[i] : null;
+                double rate = rates[i] != 0 || line == null ? rates[i] : line.Rate;
+                double discount = net * rate / 100;
+                net -= discount;
+                if (line != null)
+                {
+                    line.Rate = rate;
+                    line.Total = discount;
+                }
+            }
+            if (IsFree)
+            {
+                net = 0;
+            }
+            GrossTotal = gross;
+            DiscountTotal = gross - net;
+            NetTotal = net;
+            VATTotal = net * VAT / 100;
+            GrandTotal = NetTotal + VATTotal;
+            VATPrice = UnitPrice * (VAT + 100) / 100;
+        }
     }
 }
