@@ -120,16 +120,16 @@ namespace teltaRia.Core.Objects
         public string StaticText8 { get; set; }
         public string StaticText9 { get; set; }
         public int Index { get; set; }
-        public string StaticDate1 { get; set; }
-        public string StaticDate2 { get; set; }
-        public string StaticDate3 { get; set; }
-        public string StaticDate4 { get; set; }
-        public string StaticNumeric1 { get; set; }
-        public string StaticNumeric2 { get; set; }
-        public string StaticNumeric3 { get; set; }
-        public string StaticNumeric4 { get; set; }
-        public string StaticNumeric5 { get; set; }
-        public string StaticNumeric6 { get; set; }
+        public DateTime StaticDate1 { get; set; }
+        public DateTime StaticDate2 { get; set; }
+        public DateTime StaticDate3 { get; set; }
+        public DateTime StaticDate4 { get; set; }
+        public double StaticNumeric1 { get; set; }
+        public double StaticNumeric2 { get; set; }
+        public double StaticNumeric3 { get; set; }
+        public double StaticNumeric4 { get; set; }
+        public double StaticNumeric5 { get; set; }
+        public double StaticNumeric6 { get; set; }
         public string StaticText10 { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -95,7 +95,7 @@ namespace teltaRia.Core.Objects
             return result;
         }
 
-        public CurrAccMaturityValues GetMaturity(enumSlipType slipType, double deletedCollection, double updatedCollection)
+        public CurrAccMaturityValues GetMaturity(enumSlipType slipType, double deletedCollection, double updatedCollection = 0)
         {
             CurrAccMaturityValues expiry = new CurrAccMaturityValues();
             expiry.IsWarn = false;

@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSMilAndCarat
     {
-        public int Carat { get; set; }
-        public int Millienes { get; set; }
+        public double Carat { get; set; }
+        public double Millienes { get; set; }
     }
 }

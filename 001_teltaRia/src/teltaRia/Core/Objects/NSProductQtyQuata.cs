@@ -5,8 +5,8 @@ namespace teltaRia.Core.Objects
     public class NSProductQtyQuata
     {
         public double Fold { get; set; }
-        public int Min { get; set; }
-        public int Add1 { get; set; }
-        public int Add2 { get; set; }
+        public double Min { get; set; }
+        public double Add1 { get; set; }
+        public double Add2 { get; set; }
     }
 }

@@ -275,5 +275,27 @@ namespace teltaRia.Core.Objects
             }
             return ret;
         }
+
+        // the maturity choices of every item: the maturity groups of the discount levels given on its discount lines
+        public void FillMaturities(bool keepSelected)
+        {
+            foreach (NSProductTransaction item in Items)
+            {
+                var list = new List<MaturityGroupItem>();
+                foreach (NSProductDiscountLine line in item.DiscountLines.Where(x => x.Given.HasValue))
+                {
+                    DiscountLevelGiven given = ConditionHelper.GetDiscountLevelGiven(line.Given.Value);
+                    if (given != null && given.MaturityGroup.HasValue)
+                    {
+                        list.AddRange(AppVALVIVIO.odService.GetMaturityGroup(given.MaturityGroup.Value).Where(m => !list.Exists(x => x.MaturityDay == m.MaturityDay)));
+                    }
+                }
+                item.MaturityList = list.OrderBy(x => x.MaturityDay).ToList();
+                if (!keepSelected || (item.MaturityGroup != null && !list.Contains(item.MaturityGroup)))
+                {
+                    item.MaturityGroup = null;
+                }
+            }
+        }
     }
 }

@@ -33,7 +33,7 @@ namespace teltaRia.Core.Objects
         public string SlipNo { get; set; }
         public string Summary { get; set; }
         public int WarrantyPeriod { get; set; }
-        public int WarrantyPeriodDemand { get; set; }
+        public bool WarrantyPeriodDemand { get; set; }
         public string Winner { get; set; }
         public string _LostReasonOID { get; set; }
         public string _PaymentOID { get; set; }

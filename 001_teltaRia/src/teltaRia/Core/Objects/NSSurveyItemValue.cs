@@ -11,11 +11,11 @@ namespace teltaRia.Core.Objects
         public DateTime DateValue { get; set; }
         public string DateValueCaption { get; set; }
         public string Description { get; set; }
-        public DateTime? HasDateValue { get; set; }
+        public bool HasDateValue { get; set; }
         public bool HasFile { get; set; }
-        public bool? HasNumericValue { get; set; }
-        public bool? HasTextValue { get; set; }
-        public bool? IsPhotoRequired { get; set; }
+        public bool HasNumericValue { get; set; }
+        public bool HasTextValue { get; set; }
+        public bool IsPhotoRequired { get; set; }
         public string ItemNo { get; set; }
         public int? JumpTo { get; set; }
         public double NumericValue { get; set; }

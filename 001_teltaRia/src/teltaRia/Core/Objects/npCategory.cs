@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
         public npCategory Parent { get; set; }
         public string Name { get; set; }
         public int OID { get; set; }
-        public List<object> Children { get; set; } = new List<object>();
+        public List<npCategory> Children { get; set; } = new List<npCategory>();
         public string Code { get; set; }
     }
 }

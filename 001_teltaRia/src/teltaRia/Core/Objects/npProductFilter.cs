@@ -6,8 +6,8 @@ namespace teltaRia.Core.Objects
     {
         public bool IsChanged { get; set; }
         public enumProductFilterType ProductFilterType { get; set; }
-        public string AltCategory3 { get; set; }
-        public string Category3 { get; set; }
+        public npCategory AltCategory3 { get; set; }
+        public npCategory Category3 { get; set; }
         public npCategory AltCategory2 { get; set; }
         public npCategory Category2 { get; set; }
         public npCategory AltCategory { get; set; }

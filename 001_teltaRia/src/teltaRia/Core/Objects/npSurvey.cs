@@ -10,7 +10,7 @@ namespace teltaRia.Core.Objects
         public enumTaskStatus Status { get; set; }
         public enumSurveyEntryClosureType ClosureType { get; set; }
         public DateTime? EndDate { get; set; }
-        public int? Group { get; set; }
+        public string Group { get; set; }
         public bool? IsMandatory { get; set; }
         public string Name { get; set; }
     }

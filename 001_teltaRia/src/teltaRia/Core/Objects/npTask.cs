@@ -12,7 +12,7 @@ namespace teltaRia.Core.Objects
         public string CreatedBy { get; set; }
         public string CreatedByAvatar { get; set; }
         public DateTime? EndDate { get; set; }
-        public int? Group { get; set; }
+        public string Group { get; set; }
         public bool? IsMandatory { get; set; }
         public string Name { get; set; }
     }

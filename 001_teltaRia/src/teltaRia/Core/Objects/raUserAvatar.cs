@@ -5,6 +5,6 @@ namespace teltaRia.Core.Objects
     public class raUserAvatar
     {
         public string Avatar { get; set; }
-        public int? OID { get; set; }
+        public string OID { get; set; }
     }
 }

@@ -1,8 +1,0 @@
-using System;
-
-namespace teltaRia.Core.Objects
-{
-    public class npIDNameSelect
-    {
-    }
-}
