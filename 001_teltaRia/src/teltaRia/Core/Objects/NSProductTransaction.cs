@@ -145,7 +145,7 @@ namespace teltaRia.Core.Objects
             {
                 while (dr.Read())
                 {
-                    int? oid = dr.GetValueInt32(0);
+                    int oid = dr.GetValueInt32(0) ?? 0;
                     if (Units.Exists(x => x.OID == oid))
                     {
                         continue;

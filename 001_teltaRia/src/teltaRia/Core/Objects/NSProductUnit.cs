@@ -7,7 +7,7 @@ namespace teltaRia.Core.Objects
         public double Denominator { get; set; }
         public double Numerator { get; set; }
         public string Name { get; set; }
-        public int? OID { get; set; }
+        public int OID { get; set; }
         public string Code { get; set; }
         public int? DefaultRelation { get; set; }
         public string DefaultRelationTag { get; set; }

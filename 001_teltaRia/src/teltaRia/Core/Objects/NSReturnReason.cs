@@ -7,6 +7,6 @@ namespace teltaRia.Core.Objects
         public string Code { get; set; }
         public bool? IsSalable { get; set; }
         public string Name { get; set; }
-        public int? OID { get; set; }
+        public int OID { get; set; }
     }
 }

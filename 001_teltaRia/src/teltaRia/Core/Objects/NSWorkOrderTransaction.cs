@@ -5,7 +5,7 @@ namespace teltaRia.Core.Objects
     public class NSWorkOrderTransaction
     {
         public DateTime AppointmentDate { get; set; }
-        public int? ClosureState { get; set; }
+        public int ClosureState { get; set; }
         public int? ClosureStateDescription { get; set; }
         public int? AddGroup { get; set; }
         public int ClosureStateIndex { get; set; }

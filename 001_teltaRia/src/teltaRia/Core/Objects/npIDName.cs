@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
 {
     public class npIDName
     {
-        public int? OID { get; set; }
+        public int OID { get; set; }
         public string Name { get; set; }
         public string OIDStr { get; set; }
         public string Code { get; set; }

@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
 {
     public class raActivity
     {
-        public int? ActivityID { get; set; }
+        public string ActivityID { get; set; }
         public DateTime? EndDate { get; set; }
         public DateTime? StartDate { get; set; }
     }

@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
         public int AdditionalField { get; set; }
         public List<int> SelectedItems { get; set; } = new List<int>();
         public bool? BoolValue { get; set; }
-        public double? DateTimeValue { get; set; }
+        public DateTime? DateTimeValue { get; set; }
         public double? DoubleValue { get; set; }
         public int? IntegerValue { get; set; }
         public int? ItemValue { get; set; }

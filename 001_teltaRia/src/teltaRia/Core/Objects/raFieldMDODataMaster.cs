@@ -12,7 +12,7 @@ namespace teltaRia.Core.Objects
         public double? Longitude { get; set; }
         public int? MobileDataObject { get; set; }
         public DateTime RDate { get; set; }
-        public string TimeZoneUTC { get; set; }
+        public double TimeZoneUTC { get; set; }
         public string VisitID { get; set; }
         public string WorkOrderPlanID { get; set; }
     }

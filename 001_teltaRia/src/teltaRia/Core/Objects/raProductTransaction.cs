@@ -11,7 +11,7 @@ namespace teltaRia.Core.Objects
         public string SerialNo { get; set; }
         public double Quantity2 { get; set; }
         public double Remain { get; set; }
-        public int? Unit { get; set; }
+        public int Unit { get; set; }
         public List<raProductDiscountLine> DiscountLines { get; set; } = new List<raProductDiscountLine>();
         public string Description { get; set; }
         public double UnitPrice { get; set; }

@@ -35,7 +35,7 @@ namespace teltaRia.Core.Objects
         public string Stage { get; set; }
         public string Summary { get; set; }
         public int? WarrantyPeriod { get; set; }
-        public int? WarrantyPeriodDemand { get; set; }
+        public bool WarrantyPeriodDemand { get; set; }
         public string Winner { get; set; }
     }
 }
