@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
     public class NSNewPoint
     {
         public int OID { get; set; }
-        public npCategory Category { get; set; }
+        public npIDName Category { get; set; }
         public npIDName Province { get; set; }
         public npIDName District { get; set; }
         public npIDName Country { get; set; }

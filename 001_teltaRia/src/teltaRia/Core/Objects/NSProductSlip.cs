@@ -60,7 +60,7 @@ namespace teltaRia.Core.Objects
         public bool HasCustomLineData { get; set; }
         public double OldGrandTotal { get; set; }
         public int _totalhas { get; set; }
-        public List<object> newAddedFreeProducts { get; set; } = new List<object>();
+        public List<string> newAddedFreeProducts { get; set; } = new List<string>();
         public bool IsSlipChanged { get; set; }
         public string ProjectNo { get; set; }
         public string ProposalID { get; set; }

@@ -5,8 +5,8 @@ namespace teltaRia.Core.Objects
 {
     public class NSSurveyItem
     {
-        public List<object> Values { get; set; } = new List<object>();
-        public List<object> Photos { get; set; } = new List<object>();
+        public List<NSSurveyItemValue> Values { get; set; } = new List<NSSurveyItemValue>();
+        public List<NSEFieldSurveyItemAnswerPhotos> Photos { get; set; } = new List<NSEFieldSurveyItemAnswerPhotos>();
         public enumSurveyItemType Type { get; set; }
         public string File1Name { get; set; }
         public string File2Name { get; set; }

@@ -22,5 +22,10 @@ namespace teltaRia.Core.Objects
         public string NumericValueCaption { get; set; }
         public string TextValue { get; set; }
         public string TextValueCaption { get; set; }
+        // the height of the value's cell: the caption row and one row for each entry it asks for
+        public int RowHeight
+        {
+            get { return 45 + (HasTextValue ? 45 : 0) + (HasNumericValue ? 45 : 0) + (HasDateValue ? 45 : 0) + (HasFile ? 45 : 0); }
+        }
     }
 }

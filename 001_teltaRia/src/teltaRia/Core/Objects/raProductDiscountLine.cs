@@ -11,5 +11,9 @@ namespace teltaRia.Core.Objects
         public double Rate { get; set; }
         public double Total { get; set; }
         public int Index { get; set; }
+        public int? OID { get; set; }
+        public string DiscountCode { get; set; }
+        public bool? IsPercent { get; set; }
+        public bool? AutoCalc { get; set; }
     }
 }

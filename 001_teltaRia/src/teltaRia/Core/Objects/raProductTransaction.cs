@@ -29,7 +29,7 @@ namespace teltaRia.Core.Objects
         public int? Reason { get; set; }
         public double VAT { get; set; }
         public double VATPrice { get; set; }
-        public List<object> DiscountList { get; set; } = new List<object>();
+        public List<raProductDiscountLine> DiscountList { get; set; } = new List<raProductDiscountLine>();
         public string ProjectNo { get; set; }
         public int Complete { get; set; }
         public int Currency { get; set; }
@@ -39,7 +39,7 @@ namespace teltaRia.Core.Objects
         public string ProductName { get; set; }
         public int PromotionType { get; set; }
         public string ReasonS { get; set; }
-        public List<object> ResponsiblePersons { get; set; } = new List<object>();
+        public List<NSProductResponsiblePersons> ResponsiblePersons { get; set; } = new List<NSProductResponsiblePersons>();
         public double UnitConvRate { get; set; }
         public int WaybillTrdLine { get; set; }
     }
