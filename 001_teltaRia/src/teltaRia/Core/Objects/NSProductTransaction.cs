@@ -204,5 +204,6 @@ namespace teltaRia.Core.Objects
             GrandTotal = NetTotal + VATTotal;
             VATPrice = UnitPrice * (VAT + 100) / 100;
         }
+        public string CategoryCode { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace teltaRia.Core.Objects
     {
         General = 0,
         Visit = 10,
-        Opinion = 1,
-        ForAll = 2,
+        Opinion = 0,
+        ForAll = 0,
     }
 }

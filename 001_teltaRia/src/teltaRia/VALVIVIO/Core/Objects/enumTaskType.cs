@@ -4,6 +4,6 @@ namespace teltaRia.Core.Objects
     {
         General = 0,
         Visit = 10,
-        OutletTask = 1,
+        OutletTask = 10,
     }
 }
