@@ -1,0 +1,10 @@
+using System;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSMilAndCarat
+    {
+        public double Carat { get; set; }
+        public double Millienes { get; set; }
+    }
+}

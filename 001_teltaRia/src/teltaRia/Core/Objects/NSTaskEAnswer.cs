@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace teltaRia.Core.Objects
+{
+    public class NSTaskEAnswer
+    {
+        public List<NSTaskEAnswerData> Datas { get; set; } = new List<NSTaskEAnswerData>();
+        public string OID { get; set; }
+        public List<NSTaskEAnswerPhotos> Photos { get; set; } = new List<NSTaskEAnswerPhotos>();
+        public NSTaskAnswer Answer { get; set; }
+        public string Note { get; set; }
+        public int TaskAnswerOID { get; set; }
+    }
+}
