@@ -27,6 +27,11 @@ namespace Android.Content
             get { return assets; }
         }
 
+        public ContentResolver ContentResolver
+        {
+            get { return ContentResolver.Instance; }
+        }
+
         public string PackageName
         {
             get { return "com.dalbera.valvivio"; }
@@ -44,5 +49,10 @@ namespace Android.Content
                 StartedActivities.Add(intent);
             }
         }
+    }
+
+    public class ContentResolver
+    {
+        internal static readonly ContentResolver Instance = new ContentResolver();
     }
 }

@@ -1,0 +1,28 @@
+using Android.App;
+using Android.OS;
+using Plugin.CurrentActivity;
+using teltaRia.Core.Data;
+using teltaRia.Core.Utils;
+using teltaRia.Droid.Dependency;
+using teltaRia.Pages;
+using Xamarin.Forms;
+
+namespace teltaRia.Droid
+{
+    public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    {
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            CrossCurrentActivity.Current.Activity = this;
+            Forms.Init(this, savedInstanceState);
+
+            DependencyService.Register<ILoginParameters, LoginParameters>();
+            DependencyService.Register<IDeCompression, DeCompression>();
+            DependencyService.Register<IWebMainDashBaseUrl, WebMainDashBaseUrl>();
+            DependencyService.Register<IFileSystem, FileSystem>();
+
+            LoadApplication(new AppVALVIVIO());
+        }
+    }
+}
