@@ -84,11 +84,11 @@ namespace teltaRia.Core.Data
                             command.ClearParamaters();
                         }
 
-                        AddSystemLog(ODataService.enumLogType.Update, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESUPDATED);
+                        AddSystemLog(enumLogType.Update, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESUPDATED);
                     }
                     else
                     {
-                        AddSystemLog(ODataService.enumLogType.Insert, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESADDED);
+                        AddSystemLog(enumLogType.Insert, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESADDED);
                     }
 
                     var oidNote = Guid.NewGuid().ToString();
@@ -151,7 +151,7 @@ namespace teltaRia.Core.Data
                 {
                     if (OID != "")
                     {
-                        AddSystemLog(ODataService.enumLogType.Delete, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESDELETED);
+                        AddSystemLog(enumLogType.Delete, ODataService.enumMNo.VisitNote, currAcc.OID, AppLocalization.LOG_NOTESDELETED);
 
                         using (var command = AppVALVIVIO.dbService.database.CreateCommand("delete from EVisitNotePhotos where VNote = ?"))
                         {
@@ -193,7 +193,7 @@ namespace teltaRia.Core.Data
                     if (Convert.ToString(Xamarin.Forms.Application.Current.Properties["VDSRD"]) != "Y")
                         StartVisit(currAcc);
 
-                    AddSystemLog(ODataService.enumLogType.Insert, ODataService.enumMNo.SkipReason, currAcc.OID, string.Format(AppLocalization.LOG_SKIPREASON, reason));
+                    AddSystemLog(enumLogType.Insert, ODataService.enumMNo.SkipReason, currAcc.OID, string.Format(AppLocalization.LOG_SKIPREASON, reason));
 
                     var position = Xamarin.Forms.Application.Current.Properties["GPS"] as Plugin.Geolocator.Abstractions.Position;
 

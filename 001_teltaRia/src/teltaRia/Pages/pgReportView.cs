@@ -52,7 +52,7 @@ namespace teltaRia.Pages
                 }
                 else if (reportType == enumReport.InvoiceItems)
                 {
-                    rpCaption = Convert.ToString(App.Current.Properties["RP_INV_DESC"]);
+                    rpCaption = Convert.ToString(AppVALVIVIO.Current.Properties["RP_INV_DESC"]);
                 }
                 else if (reportType == enumReport.CollectionSummary)
                 {
@@ -72,7 +72,7 @@ namespace teltaRia.Pages
                 }
                 else if (reportType == enumReport.SlipItems)
                 {
-                    rpCaption = Convert.ToString(App.Current.Properties["RP_SLIP_DESC"]);
+                    rpCaption = Convert.ToString(AppVALVIVIO.Current.Properties["RP_SLIP_DESC"]);
                 }
                 else if (reportType == enumReport.UnclosedTransactions)
                 {
@@ -189,7 +189,7 @@ namespace teltaRia.Pages
                 tbcc.Text = AppLocalization.BTN_COLUMNCHOOSER; tbcc.Priority = 1; tbcc.Order = ToolbarItemOrder.Primary;
                 ToolbarItems.Add(tbcc);
 
-                if (reportType == enumReport.InvoiceItems && App.Current.Properties["RP_PREV"] != null)
+                if (reportType == enumReport.InvoiceItems && AppVALVIVIO.Current.Properties["RP_PREV"] != null)
                 {
                     tbCopy = new ToolbarItem("", null, () =>
                     {

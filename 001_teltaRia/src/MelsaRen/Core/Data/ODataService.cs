@@ -12,7 +12,7 @@ namespace teltaRia.Core.Data
         public NSCollection GetExpense(string OID)
         {
             NSCollection item = null;
-            var company = App.Current.Properties["LPRMS"];
+            var company = AppVALVIVIO.Current.Properties["LPRMS"];
             string sql = string.Format("select * from EExpenseTr where OID = '{0}'", OID?.Replace("'", "''"));
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
@@ -57,7 +57,7 @@ namespace teltaRia.Core.Data
         public raProductSlip GetraOrderSlip(string OID)
         {
             raProductSlip item = null;
-            var company = App.Current.Properties["LPRMS"];
+            var company = AppVALVIVIO.Current.Properties["LPRMS"];
             string sql = string.Format("select * from EOrderSlip where OID = '{0}'", OID?.Replace("'", "''"));
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
@@ -191,7 +191,7 @@ namespace teltaRia.Core.Data
         public raProductSlip GetraProductSlip(string OID)
         {
             raProductSlip item = null;
-            var company = App.Current.Properties["LPRMS"];
+            var company = AppVALVIVIO.Current.Properties["LPRMS"];
             string sql = string.Format("select * from EProductSlip where OID = '{0}'", OID?.Replace("'", "''"));
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
@@ -327,7 +327,7 @@ namespace teltaRia.Core.Data
         public raCollection GetraCollection(string OID)
         {
             raCollection item = null;
-            var company = App.Current.Properties["LPRMS"];
+            var company = AppVALVIVIO.Current.Properties["LPRMS"];
             string sql = string.Format("select * from ECollection where OID = '{0}'", OID?.Replace("'", "''"));
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
@@ -445,7 +445,7 @@ namespace teltaRia.Core.Data
         public raCollection GetraExpense(string OID)
         {
             raCollection item = null;
-            var company = App.Current.Properties["LPRMS"];
+            var company = AppVALVIVIO.Current.Properties["LPRMS"];
             string sql = string.Format("select * from EExpenseTr where OID = '{0}'", OID?.Replace("'", "''"));
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
@@ -473,7 +473,7 @@ namespace teltaRia.Core.Data
         {
             npActivityInfo srv = null;
 
-            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select VisitID, StartDate from EVisitInfo where Company = {(App.Current.Properties["ACMP"] as NSCompany).OID} and CurrAcc = {currAccID} and EndDate is null ")))
+            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select VisitID, StartDate from EVisitInfo where Company = {(AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID} and CurrAcc = {currAccID} and EndDate is null ")))
             {
                 while (query.Read())
                 {
@@ -518,7 +518,7 @@ namespace teltaRia.Core.Data
         {
             bool srv = false;
 
-            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select count(*) as CLN from EVisitInfo where CurrAcc <> {currAcc.OID} and Company = {(App.Current.Properties["ACMP"] as NSCompany).OID} and EndDate is null and IsSend = 0 ")))
+            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select count(*) as CLN from EVisitInfo where CurrAcc <> {currAcc.OID} and Company = {(AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID} and EndDate is null and IsSend = 0 ")))
             {
                 if (query.Read())
                 {
@@ -537,7 +537,7 @@ namespace teltaRia.Core.Data
         {
             NSCurrAcc srv = null;
 
-            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select CurrAcc as CLN from EVisitInfo where Company = {(App.Current.Properties["ACMP"] as NSCompany).OID} and EndDate is null and IsSend = 0 ")))
+            using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(string.Format($"select CurrAcc as CLN from EVisitInfo where Company = {(AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID} and EndDate is null and IsSend = 0 ")))
             {
                 if (query.Read())
                 {

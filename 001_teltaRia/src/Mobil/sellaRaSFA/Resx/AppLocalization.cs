@@ -242,6 +242,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("BTN_NO", resourceCulture);
             }
         }
+        public static string BTN_OK {
+            get {
+                return ResourceManager.GetString("BTN_OK", resourceCulture);
+            }
+        }
         public static string BTN_PNOTECOLLECTION {
             get {
                 return ResourceManager.GetString("BTN_PNOTECOLLECTION", resourceCulture);
@@ -482,6 +487,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("LBL_BANKNAME", resourceCulture);
             }
         }
+        public static string LBL_BARKOD {
+            get {
+                return ResourceManager.GetString("LBL_BARKOD", resourceCulture);
+            }
+        }
         public static string LBL_BASEPRICELIST {
             get {
                 return ResourceManager.GetString("LBL_BASEPRICELIST", resourceCulture);
@@ -665,6 +675,11 @@ namespace teltaRia.Resx {
         public static string LBL_CYCLECOUNTING {
             get {
                 return ResourceManager.GetString("LBL_CYCLECOUNTING", resourceCulture);
+            }
+        }
+        public static string LBL_DALBERAAS {
+            get {
+                return ResourceManager.GetString("LBL_DALBERAAS", resourceCulture);
             }
         }
         public static string LBL_DATAFORMS {
@@ -852,6 +867,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("LBL_ENDORSEMENT", resourceCulture);
             }
         }
+        public static string LBL_ENTERINGRTN {
+            get {
+                return ResourceManager.GetString("LBL_ENTERINGRTN", resourceCulture);
+            }
+        }
         public static string LBL_ENTERSERIAL {
             get {
                 return ResourceManager.GetString("LBL_ENTERSERIAL", resourceCulture);
@@ -872,6 +892,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("LBL_ERRM3", resourceCulture);
             }
         }
+        public static string LBL_ERROR {
+            get {
+                return ResourceManager.GetString("LBL_ERROR", resourceCulture);
+            }
+        }
         public static string LBL_ERRWHLDELETE {
             get {
                 return ResourceManager.GetString("LBL_ERRWHLDELETE", resourceCulture);
@@ -885,6 +910,11 @@ namespace teltaRia.Resx {
         public static string LBL_EXIT {
             get {
                 return ResourceManager.GetString("LBL_EXIT", resourceCulture);
+            }
+        }
+        public static string LBL_EXITINGRTN {
+            get {
+                return ResourceManager.GetString("LBL_EXITINGRTN", resourceCulture);
             }
         }
         public static string LBL_EXPENSEENTRY {
@@ -1407,6 +1437,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("LBL_PURCHASERETURNWAYBILL", resourceCulture);
             }
         }
+        public static string LBL_QR_CODE {
+            get {
+                return ResourceManager.GetString("LBL_QR_CODE", resourceCulture);
+            }
+        }
         public static string LBL_QUANTITY {
             get {
                 return ResourceManager.GetString("LBL_QUANTITY", resourceCulture);
@@ -1615,6 +1650,11 @@ namespace teltaRia.Resx {
         public static string LBL_SPECCODE2 {
             get {
                 return ResourceManager.GetString("LBL_SPECCODE2", resourceCulture);
+            }
+        }
+        public static string LBL_SSFALOG {
+            get {
+                return ResourceManager.GetString("LBL_SSFALOG", resourceCulture);
             }
         }
         public static string LBL_STAGE {
@@ -2132,6 +2172,11 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("MSG_ORDERSPARSED", resourceCulture);
             }
         }
+        public static string MSG_PLEASECHECKCONNECTIVITY {
+            get {
+                return ResourceManager.GetString("MSG_PLEASECHECKCONNECTIVITY", resourceCulture);
+            }
+        }
         public static string MSG_PLEASEENTERYOURLOGIN {
             get {
                 return ResourceManager.GetString("MSG_PLEASEENTERYOURLOGIN", resourceCulture);
@@ -2170,6 +2215,11 @@ namespace teltaRia.Resx {
         public static string MSG_RECORDFNDCNT {
             get {
                 return ResourceManager.GetString("MSG_RECORDFNDCNT", resourceCulture);
+            }
+        }
+        public static string MSG_RECORDINGWAIT {
+            get {
+                return ResourceManager.GetString("MSG_RECORDINGWAIT", resourceCulture);
             }
         }
         public static string MSG_SAVINGCOMPLETE {
@@ -2690,6 +2740,11 @@ namespace teltaRia.Resx {
         public static string WARN_PHOTOREQUIRED {
             get {
                 return ResourceManager.GetString("WARN_PHOTOREQUIRED", resourceCulture);
+            }
+        }
+        public static string WARN_POINTCREATESAVEERROR {
+            get {
+                return ResourceManager.GetString("WARN_POINTCREATESAVEERROR", resourceCulture);
             }
         }
         public static string WARN_PRICEZERO {

@@ -394,6 +394,10 @@ namespace teltaRia.Core.Data
                 cmd.ClearParamaters();
             }
         }
+        public void AddSystemLog(enumLogType type, enumMNo wNo, int? OID, string message, double? amount = null)
+        {
+            AddSystemLog(type, wNo, OID, message, amount, null);
+        }
         public void AddSystemLog(bool isSystemInfo)
         {
             if (Application.Current.Properties["ACMP"] == null)

@@ -4,7 +4,6 @@ using mobileNSCoreLib.Db;
 using teltaRia.Resx;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.WebService_References.ERPService_Build_19_5_2023;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

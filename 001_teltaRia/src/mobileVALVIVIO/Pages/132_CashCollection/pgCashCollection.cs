@@ -132,27 +132,27 @@ namespace teltaRia.Pages
                             IsVisible = totalAmount > 0,Orientation= StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand,
                             Children = {
                                 new Label { Text = AppLocalization.LBL_CASH.ToUpper(),HorizontalOptions = LayoutOptions.Start, TextColor = Color.Black, FontAttributes = FontAttributes.Bold},
-                                new Label { Text = $@"{totalAmount:#,##0.00#}{App.Current.Properties["LCRNC"]}" ,HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
+                                new Label { Text = $@"{totalAmount:#,##0.00#}{AppVALVIVIO.Current.Properties["LCRNC"]}" ,HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
                             }
                         },new StackLayout{IsVisible = doviz>0,
                             Orientation= StackOrientation.Horizontal,
                             HorizontalOptions = LayoutOptions.FillAndExpand,
                             Children = {
                                 new Label { Text = AppLocalization.LBL_CREDITC.ToUpper(),HorizontalOptions = LayoutOptions.Start, TextColor = Color.Black, FontAttributes = FontAttributes.Bold},
-                                new Label { Text =  string.Format( $@"{doviz:#,##0.00#}{ App.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
+                                new Label { Text =  string.Format( $@"{doviz:#,##0.00#}{ AppVALVIVIO.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
                             } },
                         new StackLayout{
                             IsVisible = cheque>0, Orientation= StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand,
                             Children = {
                                 new Label { Text = AppLocalization.LBL_CHECK.ToUpper() +"/"+ AppLocalization.LBL_PNOTE.ToUpper(),HorizontalOptions = LayoutOptions.Start, TextColor = Color.Black, FontAttributes = FontAttributes.Bold},
-                                new Label { Text = string.Format($@"{cheque:#,##0.00#}{App.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
+                                new Label { Text = string.Format($@"{cheque:#,##0.00#}{AppVALVIVIO.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
                             }
                         },
                         new StackLayout{
                             IsVisible = credit>0,Orientation= StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand,
                             Children = {
                                 new Label { Text ="BANKA",HorizontalOptions = LayoutOptions.Start, TextColor = Color.Black, FontAttributes = FontAttributes.Bold},
-                                new Label { Text =  string.Format(  $@"{credit:#,##0.00#}{ App.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
+                                new Label { Text =  string.Format(  $@"{credit:#,##0.00#}{ AppVALVIVIO.Current.Properties["LCRNC"]}"),HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Normal)}
                             }
                         },
                     }
@@ -303,7 +303,7 @@ namespace teltaRia.Pages
                                         HorizontalOptions = LayoutOptions.FillAndExpand,
 										Children = {
                                             new Label { Text = AppLocalization.LBL_BALANCE.ToUpper() ,HorizontalOptions = LayoutOptions.Start, TextColor = Color.Black, FontAttributes = FontAttributes.Bold},
-                                            new Label { Text = $@"{balances[2]:#,##0.00#}{ App.Current.Properties["LCRNC"]}",HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Medium)}
+                                            new Label { Text = $@"{balances[2]:#,##0.00#}{ AppVALVIVIO.Current.Properties["LCRNC"]}",HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = Color.Black, FontAttributes = FontAttributes.Bold,FontSize = FontSizeHelper.GetFontSize(NSFontSize.Medium)}
 										}
                                  },f2
 								}
@@ -351,7 +351,7 @@ namespace teltaRia.Pages
                                         }
                                         await this.Navigation.PopAsync();
                                         OnNotify(new NSNotify { Type = enumNotifyType.Ok, Data = AppLocalization.MSG_SAVINGCOMPLETE });
-                                        await ((((((Application)App.Current).Properties)["AMP"] as NSMasterPage).Navigation)).PushAsync(new pgCashCollection(new NSCollection
+                                        await ((((((Application)AppVALVIVIO.Current).Properties)["AMP"] as NSMasterPage).Navigation)).PushAsync(new pgCashCollection(new NSCollection
                                         {
                                             CurrAcc = record.CurrAcc,
                                             VCurrAcc = currAcc,
@@ -391,7 +391,7 @@ namespace teltaRia.Pages
                                 await this.Navigation.PopAsync();
                                 OnNotify(new NSNotify { Type = enumNotifyType.Ok, Data = AppLocalization.MSG_SAVINGCOMPLETE });
 
-                                await ((((((Application)App.Current).Properties)["AMP"] as NSMasterPage).Navigation)).PushAsync(new pgCashCollection(new NSCollection
+                                await ((((((Application)AppVALVIVIO.Current).Properties)["AMP"] as NSMasterPage).Navigation)).PushAsync(new pgCashCollection(new NSCollection
                                 {
                                     CurrAcc = record.CurrAcc,
                                     VCurrAcc = currAcc,
@@ -677,11 +677,11 @@ namespace teltaRia.Pages
                     if (maturity.IsWarn)
                     {
                         string msg = string.Format(AppLocalization.WARN_MATURITYEXCEEDED, $"{maturity.MaturityAmount:#,##0.00#}"
-                    + $"{App.Current.Properties["LCRNC"]?.ToString()}" + " / " + maturity.AvgMaturityDay + "gün (" + maturity.DocCount + " belge)"
-                    , $"{maturity.RequiredMinCollection:#,##0.00#}{App.Current.Properties["LCRNC"]}");
+                    + $"{AppVALVIVIO.Current.Properties["LCRNC"]?.ToString()}" + " / " + maturity.AvgMaturityDay + "gün (" + maturity.DocCount + " belge)"
+                    , $"{maturity.RequiredMinCollection:#,##0.00#}{AppVALVIVIO.Current.Properties["LCRNC"]}");
                         if (!maturity.IsAvg)
                         {
-                            msg = string.Format(AppLocalization.WARN_MATURITYEXCEEDED2, $"{maturity.RequiredMinCollection:#,##0.00#}{App.Current.Properties["LCRNC"]} ({maturity.DocCount} belge)");
+                            msg = string.Format(AppLocalization.WARN_MATURITYEXCEEDED2, $"{maturity.RequiredMinCollection:#,##0.00#}{AppVALVIVIO.Current.Properties["LCRNC"]} ({maturity.DocCount} belge)");
                         }
                         if (record.CurrAcc.RiskActionOnSalesOrder == enumRiskAction.WarnUser)
                         {
@@ -730,9 +730,9 @@ namespace teltaRia.Pages
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            if (Convert.ToString(((App)App.Current).Properties["TMPCOLLOK"]) == "Y")
+            if (Convert.ToString(((AppVALVIVIO)AppVALVIVIO.Current).Properties["TMPCOLLOK"]) == "Y")
             {
-                ((App)App.Current).Properties["TMPCOLLOK"] = "";
+                ((AppVALVIVIO)AppVALVIVIO.Current).Properties["TMPCOLLOK"] = "";
                 this.Navigation.PopAsync();
             }
         }

@@ -1,10 +1,7 @@
 using Acr.UserDialogs;
 using mobileNSCoreLib.Odata;
-using teltaRia.Core.Extensions;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Objects.Responses;
-using teltaRia.Core.Services;
 using Newtonsoft.Json;
 using Rg.Plugins.Popup.Extensions;
 using System;
@@ -14,7 +11,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
-using static teltaRia.Core.Helpers.ConstantHelper;
 
 namespace teltaRia.Core.Data
 {

@@ -12,9 +12,9 @@ namespace teltaRia.Core.Objects
         public List<NSCodeNameObject> SerialStates { get; set; } = new List<NSCodeNameObject>();
         public string IDNo { get; set; }
         public DateTime ManDate { get; set; }
-        public int Manufacturer { get; set; }
+        public npIDName Manufacturer { get; set; }
         public List<NSCodeNameObject> Manufacturers { get; set; } = new List<NSCodeNameObject>();
-        public int SerialState { get; set; }
+        public npIDName SerialState { get; set; }
         public DateTime TestDate { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace teltaRia.Core.Objects
         public bool IsApplied { get; set; }
         public bool IsDeferred { get; set; }
         public enumObjectRecordType DiscountRecordType { get; set; }
-        public int FreeProductAllowedLine { get; set; }
+        public NSProductTransaction FreeProductAllowedLine { get; set; }
         public string Name { get; set; }
         public string CriteriaString { get; set; }
     }

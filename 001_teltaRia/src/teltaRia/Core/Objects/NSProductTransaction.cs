@@ -81,7 +81,7 @@ namespace teltaRia.Core.Objects
         public double? PlannedQyt { get; set; }
         public int? PromotionType { get; set; }
         public double VATTotal { get; set; }
-        public int FreeProductAllowedLine { get; set; }
+        public NSProductTransaction FreeProductAllowedLine { get; set; }
         public bool HasProblem { get; set; }
         public string Description { get; set; }
         public string FormattedBalance { get; set; }

@@ -40,7 +40,7 @@ namespace teltaRia.Pages.CRM
 		private async Task CalcItem(NSProductTransaction productTransaction)
 		{
 			await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(continueOnCapturedContext: false);
-			NSProposal saleSlip = (App.Current.Properties["PROPOSAL"] as NSProposal);
+			NSProposal saleSlip = (AppVALVIVIO.Current.Properties["PROPOSAL"] as NSProposal);
 			saleSlip.CalculateSlip();
 		}
 
@@ -59,7 +59,7 @@ namespace teltaRia.Pages.CRM
 
 			_isbusy = true;
 
-			var saleSlip = App.Current.Properties["PROPOSAL"] as NSProposal;
+			var saleSlip = AppVALVIVIO.Current.Properties["PROPOSAL"] as NSProposal;
 
 			stackind.IsVisible = true;
 			indicator.IsRunning = true;
@@ -117,7 +117,7 @@ namespace teltaRia.Pages.CRM
 			}
 			catch (Exception ex)
 			{
-				(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = ex.Message });
+				(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = ex.Message });
 			}
 
 			stackind.IsVisible = false;
@@ -261,7 +261,7 @@ namespace teltaRia.Pages.CRM
 
 			Button btnClear1 = new Button { Text = Resx.AppLocalization.BTN_REMOVE, Style = Styles.ButtonStyleThemeRed };
 			this.btnUnit = new Picker { Style = Styles.PickerStyle, WidthRequest = 70 };
-			btnUnit.IsEnabled = Convert.ToBoolean(App.Current.Properties["UNTACCS"]);
+			btnUnit.IsEnabled = Convert.ToBoolean(AppVALVIVIO.Current.Properties["UNTACCS"]);
 
 			if (!btnUnit.IsEnabled)
 				btnUnit.BackgroundColor = Color.FromHex("#BBDEFB");
@@ -507,7 +507,7 @@ namespace teltaRia.Pages.CRM
 		{
 			if (await pageSlipItems.DisplayAlert(Resx.AppLocalization.LBL_WARN, Resx.AppLocalization.MSG_ASKDELETERECORD, Resx.AppLocalization.BTN_YES, Resx.AppLocalization.BTN_NO))
 			{
-				(App.Current.Properties["PROPOSAL"] as NSProposal).Items.Remove(pd);
+				(AppVALVIVIO.Current.Properties["PROPOSAL"] as NSProposal).Items.Remove(pd);
 				if (pageSlipItems.HideMenuAction != null)
 					pageSlipItems.HideMenuAction();
 
@@ -519,7 +519,7 @@ namespace teltaRia.Pages.CRM
 		private void BtnUnit_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			var pd = BindingContext as NSProductTransaction;
-			NSProductSlip saleSlip = App.Current.Properties["SLIP"] as NSProductSlip;
+			NSProductSlip saleSlip = AppVALVIVIO.Current.Properties["SLIP"] as NSProductSlip;
 
 			if (pd.Unit != null)
 			{
@@ -533,7 +533,7 @@ namespace teltaRia.Pages.CRM
 						if (pd.Quantity < pq.Min || pd.Quantity > pq.Fold)
 						{
 							pd.Quantity = 0;
-							(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = string.Format("Min. Max.Miktar kuralına uyulmadı! Min./Max. Miktar {0}{1}", pq.Min, pq.Fold) });
+							(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = string.Format("Min. Max.Miktar kuralına uyulmadı! Min./Max. Miktar {0}{1}", pq.Min, pq.Fold) });
 							return;
 						}
 					}
@@ -637,7 +637,7 @@ namespace teltaRia.Pages.CRM
 					{
 						if (keypadq.value < pq.Min || keypadq.value > pq.Fold)
 						{
-							(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = string.Format("Min. Max.Miktar kuralına uyulmadı! Min./Max. Miktar {0}{1}", pq.Min, pq.Fold) });
+							(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = string.Format("Min. Max.Miktar kuralına uyulmadı! Min./Max. Miktar {0}{1}", pq.Min, pq.Fold) });
 							return;
 						}
 					}
@@ -655,7 +655,7 @@ namespace teltaRia.Pages.CRM
 						double dQty = keypadq.value * pu.Denominator / pu.Numerator * pu.Numerator / pu.Denominator;
 						if (dQty < quata.Min)
 						{
-							(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format(Resx.AppLocalization.ERR_MINQTYLIMIT, quata.Min, pu.Name) });
+							(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format(Resx.AppLocalization.ERR_MINQTYLIMIT, quata.Min, pu.Name) });
 							return;
 						}
 						else if (quata.Fold > 0)
@@ -664,20 +664,20 @@ namespace teltaRia.Pages.CRM
 							{
 								if (dQty > quata.Fold)
 								{
-									(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format("Max.Miktar kuralına uyulmadı! Min.Miktar. {0}{1}", quata.Fold, pu.Name) });
+									(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format("Max.Miktar kuralına uyulmadı! Min.Miktar. {0}{1}", quata.Fold, pu.Name) });
 									return;
 								}
 							}
 							else if ((dQty % quata.Fold) != 0)
 							{
-								(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format(Resx.AppLocalization.ERR_PRDFOLDLIMIT, quata.Fold, pu.Name) });
+								(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = String.Format(Resx.AppLocalization.ERR_PRDFOLDLIMIT, quata.Fold, pu.Name) });
 								return;
 							}
 						}
 					}
 				}
 
-				var saleSlip = App.Current.Properties["PROPOSAL"] as NSProposal;
+				var saleSlip = AppVALVIVIO.Current.Properties["PROPOSAL"] as NSProposal;
 				if (pd.IsInSlip)
 				{
 					UserDialogs.Instance.ShowLoading(Resx.AppLocalization.LBL_PROCESSING);
@@ -693,7 +693,7 @@ namespace teltaRia.Pages.CRM
 			}
 			catch (Exception ex)
 			{
-				(App.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = ex.Message });
+				(AppVALVIVIO.Current as NSApplication).OnNotify(new NSNotify { Type = enumNotifyType.ERROR, Data = ex.Message });
 			}
 		}
 
@@ -709,7 +709,7 @@ namespace teltaRia.Pages.CRM
 			keypadp.OnDismiss += delegate (object s, KeypadDismissEvent ev)
 			{
 				keypadp.OnDismiss -= (object sx, KeypadDismissEvent ex) => { };
-				var saleSlip = App.Current.Properties["PROPOSAL"] as NSProposal;
+				var saleSlip = AppVALVIVIO.Current.Properties["PROPOSAL"] as NSProposal;
 				var pd = BindingContext as NSProductTransaction;
 
 				pd.UnitPrice = keypadp.value;

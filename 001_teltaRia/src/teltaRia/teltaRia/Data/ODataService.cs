@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using teltaRia.Core.OService.DefaultWebSvc;
 using teltaRia.Core.Helpers;
 using mobileNSCoreLib.Interface;
 using mobileNSCoreLib.Db;

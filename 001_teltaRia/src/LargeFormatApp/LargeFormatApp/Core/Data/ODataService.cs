@@ -6,12 +6,9 @@ using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Xamarin.Forms;
-using teltaRia.Core.DataConstruct;
 using Xamarin.Essentials;
-using CheckBox = teltaRia.Core.DataConstruct.CheckBox;
 using teltaRia.Resx;
 using mobileNSCoreLib.Db;
-using teltaRia.Core.View;
 
 namespace teltaRia.Core.Data
 {
@@ -27,7 +24,7 @@ namespace teltaRia.Core.Data
                 try
                 {
                     record.RDate = DateTime.Now;
-                    if (!Convert.ToBoolean(App.Current.Properties["OFV"]))
+                    if (!Convert.ToBoolean(AppVALVIVIO.Current.Properties["OFV"]))
                     {
                         StartVisit(record.VCurrAcc);
                     }
@@ -80,8 +77,8 @@ namespace teltaRia.Core.Data
                         comm.AddParameter("@Amount", DbType.Double, record.Amount);
                         comm.AddParameter("@IsEnd", DbType.Boolean, record.IsEnd);
                         comm.AddParameter("@VCurrAcc", DbType.Int32, record.VCurrAcc.OID);
-                        comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                        comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                        comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                        comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
                         comm.AddParameter("@ExRate", DbType.Double, record.ExRate);
                         comm.AddParameter("@VisitID", DbType.String, AppVALVIVIO.VisitID.ToString(), 100);
                         comm.Execute();
@@ -100,7 +97,7 @@ namespace teltaRia.Core.Data
                             comm.AddParameter("@IsSend", DbType.Boolean, false);
                             comm.AddParameter("@Amount", DbType.Double, record.ClosedTransactions[i].ClosedAmount);
                             comm.AddParameter("@IsLocal", DbType.Boolean, true);
-                            comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
+                            comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
                             comm.Execute();
                             comm.ClearParamaters();
                         }
@@ -123,7 +120,7 @@ namespace teltaRia.Core.Data
                 try
                 {
                     record.RDate = DateTime.Now;
-                    if (!Convert.ToBoolean(App.Current.Properties["OFV"]))
+                    if (!Convert.ToBoolean(AppVALVIVIO.Current.Properties["OFV"]))
                     {
                         StartVisit(record.VCurrAcc);
                     }
@@ -170,8 +167,8 @@ namespace teltaRia.Core.Data
                         comm.AddParameter("@CreditCardPlan", DbType.Int32, record.CreditCardPlan);
                         comm.AddParameter("@Amount", DbType.Double, record.Amount);
                         comm.AddParameter("@VCurrAcc", DbType.Int32, record.VCurrAcc.OID);
-                        comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                        comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                        comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                        comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
                         comm.AddParameter("@Currency", DbType.Int32, record.Currency);
                         comm.AddParameter("@ExRate", DbType.Double, record.ExRate);
 
@@ -193,7 +190,7 @@ namespace teltaRia.Core.Data
                             comm.AddParameter("@IsSend", DbType.Boolean, false);
                             comm.AddParameter("@Amount", DbType.Double, record.ClosedTransactions[i].ClosedAmount);
                             comm.AddParameter("@IsLocal", DbType.Boolean, true);
-                            comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
+                            comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
                             comm.Execute();
                             comm.ClearParamaters();
                         }
@@ -301,8 +298,8 @@ namespace teltaRia.Core.Data
                         comm.AddParameter("@SpecCode", DbType.Int32, record.SpecCode);
                         comm.AddParameter("@ProjectCode", DbType.Int32, record.ProjectCode);
                         comm.AddParameter("@Amount", DbType.Double, record.Amount);
-                        comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                        comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                        comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                        comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
                         comm.AddParameter("@VisitID", DbType.String, AppVALVIVIO.VisitID.ToString(), 100);
                         comm.Execute();
                         comm.ClearParamaters();
@@ -406,8 +403,8 @@ namespace teltaRia.Core.Data
                             comm.AddParameter("@CurrAcc", DbType.Int32, null);
 
                         comm.AddParameter("@Note", DbType.String, task.EAnswer.Note, 8000);
-                        comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                        comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                        comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                        comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
                         if (currAcc != null)
                             comm.AddParameter("@VisitID", DbType.String, AppVALVIVIO.VisitID.ToString(), 100);
                         else
@@ -424,8 +421,8 @@ namespace teltaRia.Core.Data
                             comm.AddParameter("@OID", DbType.String, Guid.NewGuid().ToString());
                             comm.AddParameter("@DutyAnswer", DbType.String, dutyAnswer, 100);
                             comm.AddParameter("@Data", DbType.String, task.EAnswer.Photos[i].Data, 80000);
-                            comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                            comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                            comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                            comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
                             comm.Execute();
                             comm.ClearParamaters();
                         }
@@ -445,8 +442,8 @@ namespace teltaRia.Core.Data
                             comm.AddParameter("@DateValue", DbType.DateTime, task.EAnswer.Datas[i].DateTimeVal);
                             comm.AddParameter("@NumericValue", DbType.Double, task.EAnswer.Datas[i].NumbericVal);
                             comm.AddParameter("@BoolValue", DbType.Boolean, task.EAnswer.Datas[i].BoolVal);
-                            comm.AddParameter("@Company", DbType.Int32, (App.Current.Properties["ACMP"] as NSCompany).OID);
-                            comm.AddParameter("@Branch", DbType.Int32, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                            comm.AddParameter("@Company", DbType.Int32, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
+                            comm.AddParameter("@Branch", DbType.Int32, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
 
                             comm.Execute();
                             comm.ClearParamaters();

@@ -51,6 +51,15 @@ namespace teltaRia.Core.Data
             LocationChanged = 900,
             SystemInfo = 1100,
             AndroidIMEI = 1200,
+            None = -1,
+            BO_VISIT = 11,
+            Order = 21,
+            SkipReasonForVisit = 67,
+            SkipReasonForLocation = 68,
+            UpdatePoint = 401,
+            StageChange = 451,
+            M400 = 400,
+            M450 = 450,
         }
     }
 }

@@ -25,7 +25,7 @@ namespace teltaRia.Pages
             Button btQuantity;
             public SlipItemTemplate()
             {
-                var slip = App.Current.Properties["SLIP"] as NSProductSlip;
+                var slip = AppVALVIVIO.Current.Properties["SLIP"] as NSProductSlip;
                 var lbProductName = new Label { Margin = new Thickness(10, 0, 10, 0), TextColor = Color.FromHex("#696969"), FontSize = FontSizeHelper.GetFontSize(NSFontSize.Medium), FontAttributes = FontAttributes.Bold, VerticalTextAlignment = TextAlignment.Start, HorizontalTextAlignment = TextAlignment.Start };
                 var lbProductCode = new Label { Margin = new Thickness(10, 0, 10, 0), TextColor = Color.FromHex("#696969"), FontSize = FontSizeHelper.GetFontSize(NSFontSize.Small), VerticalTextAlignment = TextAlignment.Start, HorizontalTextAlignment = TextAlignment.Start };
                 var lblnPrice = new Entry { WidthRequest = 70, IsEnabled = false };
@@ -233,7 +233,7 @@ namespace teltaRia.Pages
             async void BtQuantity_Clicked(Button sender)
             {
                 var npt = this.BindingContext as NSProductTransaction;
-                ppKeypad keypad = App.Current.Properties["ITKeypad"] as ppKeypad;
+                ppKeypad keypad = AppVALVIVIO.Current.Properties["ITKeypad"] as ppKeypad;
                 if (keypad == null)
                 {
                     keypad = new ppKeypad(Popups.enumKeypadType.Quantity);
@@ -265,15 +265,15 @@ namespace teltaRia.Pages
 
             private void Keypad_OnDismiss(object sender, Popups.KeypadDismissEvent e)
             {
-                var _it = App.Current.Properties["ITKeypad"] as Popups.ppKeypad;
+                var _it = AppVALVIVIO.Current.Properties["ITKeypad"] as Popups.ppKeypad;
                 _it.OnDismiss -= Keypad_OnDismiss;
 
                 (_it.selectedObject as NSProductTransaction).Quantity = _it.value;
-                NSProductSlip slip = App.Current.Properties["SLIP"] as NSProductSlip;
-                if (App.Current.Properties["WMSOITMS"] != null)
+                NSProductSlip slip = AppVALVIVIO.Current.Properties["SLIP"] as NSProductSlip;
+                if (AppVALVIVIO.Current.Properties["WMSOITMS"] != null)
                 {
                     var _itf = _it.selectedObject as NSProductTransaction;
-                    var orderItems = App.Current.Properties["WMSOITMS"] as List<raProductTransaction>;
+                    var orderItems = AppVALVIVIO.Current.Properties["WMSOITMS"] as List<raProductTransaction>;
                     if (_itf.IsInSlip)
                     {
                         var rapt = orderItems.Find(x => x.Oid == _itf.DispatchItem);
@@ -328,7 +328,7 @@ namespace teltaRia.Pages
             private void BtnUnit_SelectedIndexChanged(object sender, EventArgs e)
             {
                 var rap = this.BindingContext as NSProductTransaction;
-                NSProductSlip slip = App.Current.Properties["SLIP"] as NSProductSlip;
+                NSProductSlip slip = AppVALVIVIO.Current.Properties["SLIP"] as NSProductSlip;
                 if (!rap.IsPriceModified && rap.Unit != null)
                 {
                     var _pap = ConditionHelper.GetProductPrice(rap, slip);

@@ -24,11 +24,11 @@ namespace teltaRia.Pages.CRM
 
         public pgProposalDetail(string OID)
         {
-            npProductFilter prFilter = App.Current.Properties["PRFL"] as npProductFilter;
+            npProductFilter prFilter = AppVALVIVIO.Current.Properties["PRFL"] as npProductFilter;
             if (prFilter == null)
             {
                 prFilter = new npProductFilter();
-                App.Current.Properties["PRFL"] = prFilter;
+                AppVALVIVIO.Current.Properties["PRFL"] = prFilter;
             }
 
             prFilter.IsChanged = true;
@@ -44,7 +44,7 @@ namespace teltaRia.Pages.CRM
                 prProposal = new NSProposal() { OID = Guid.NewGuid().ToString() };
             }
 
-            App.Current.Properties["PROPOSAL"] = prProposal;
+            AppVALVIVIO.Current.Properties["PROPOSAL"] = prProposal;
             Children.Add(new pgProposalHead());
             Children.Add(new pgProposalItems());
 

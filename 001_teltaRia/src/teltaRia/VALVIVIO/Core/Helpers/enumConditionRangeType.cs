@@ -7,6 +7,7 @@ namespace teltaRia.Core.Helpers
         GrossTotal = 2,
         NetTotal = 3,
         GrandTotal = 4,
-        DiscountCheck = 5
+        DiscountCheck = 5,
+        Amount = 6
     }
 }

@@ -10,5 +10,6 @@ namespace teltaRia.Core.Helpers
         OnReturn = 12,
         OnCollection = 15,
         OnRouteList = 20,
+        All = -1,
     }
 }

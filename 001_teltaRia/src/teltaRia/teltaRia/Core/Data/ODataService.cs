@@ -8,7 +8,7 @@ using Xamarin.Forms;
 
 namespace teltaRia.Core.Data
 {
-    public class ODataService
+    public partial class ODataService
     {
         public npMDO GetMobileDataObject(int OID)
         {

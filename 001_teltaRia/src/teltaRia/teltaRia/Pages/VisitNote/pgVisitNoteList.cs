@@ -66,7 +66,7 @@ namespace teltaRia.Pages
                 Size = FabSize.Normal,
                 RippleColor = Xamarin.Forms.Color.Gray,
                 NormalColor = Colors.MainColor,
-                IsVisible = Convert.ToString(App.Current.Properties["VDSRD"]) != "Y"
+                IsVisible = Convert.ToString(AppVALVIVIO.Current.Properties["VDSRD"]) != "Y"
             };
 
             layout.Children.Add(lstNotes,
@@ -113,7 +113,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
             var sqlGetImp = string.Format("select OID, Type, Description from EVisitNotes where Company = {1} and CurrAcc = {0} and IsSend = 0",
-                                          (App.Current.Properties["CST"] as NSCurrAcc).OID, (App.Current.Properties["ACMP"] as NSCompany).OID);
+                                          (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
 
             itmList.Clear();
             using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(sqlGetImp))
@@ -160,7 +160,7 @@ namespace teltaRia.Pages
             catch (Exception e)
             {
                 AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.VisitNote,
-                                                (App.Current.Properties["CST"] as NSCurrAcc).OID,
+                                                (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID,
                                                 "VISITNOTE.RefreshItems() => " + AppLocalization.LBL_ERRWHLPOP +
                                                 "-" + e.Message);
                 OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = AppLocalization.LBL_ERRWHLPOP + " - " + e.Message });
@@ -184,7 +184,7 @@ namespace teltaRia.Pages
                 actSheetConfig.SetTitle(null);
                 actSheetConfig.SetCancel(AppLocalization.BTN_CANCEL.ToUpper(), null);
 
-                if (Convert.ToString(App.Current.Properties["VDSRD"]) != "Y")
+                if (Convert.ToString(AppVALVIVIO.Current.Properties["VDSRD"]) != "Y")
                 {
                     actSheetConfig.Add(AppLocalization.BTN_EDIT, () =>
                     {
@@ -200,7 +200,7 @@ namespace teltaRia.Pages
                         {
                             try
                             {
-                                AppVALVIVIO.odService.DeleteVisitNote((e.SelectedItem as NoteData).OId, (App.Current.Properties["CST"] as NSCurrAcc));
+                                AppVALVIVIO.odService.DeleteVisitNote((e.SelectedItem as NoteData).OId, (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc));
                                 OnNotify(new NSNotify() { Type = enumNotifyType.Success, Data = AppLocalization.MSG_RECORDDELETED });
 
                                 await PopulateListAsync();
@@ -212,7 +212,7 @@ namespace teltaRia.Pages
                             catch (Exception ex)
                             {
                                 AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.VisitNote,
-                                                                (App.Current.Properties["CST"] as NSCurrAcc).OID,
+                                                                (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID,
                                                                 "LstNotes_ItemSelected()-> Delete => " + AppLocalization.LBL_ERRWHLDELETE +
                                                                 "-" + ex.Message);
                                 OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = AppLocalization.LBL_ERRWHLDELETE + " " + ex.Message });

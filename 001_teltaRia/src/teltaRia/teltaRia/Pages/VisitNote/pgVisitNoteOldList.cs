@@ -88,7 +88,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
             var sqlGetImp = string.Format("select OID, Type, Description, RDate from VisitOldNotes where Company = {1} and CurrAcc = {0}",
-                                          (App.Current.Properties["CST"] as NSCurrAcc).OID, (App.Current.Properties["ACMP"] as NSCompany).OID);
+                                          (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
 
             itmList.Clear();
             using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(sqlGetImp))
@@ -135,7 +135,7 @@ namespace teltaRia.Pages
             catch (Exception e)
             {
                 AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.VisitNote,
-                                                (App.Current.Properties["CST"] as NSCurrAcc).OID,
+                                                (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID,
                                                 "VISITNOTE.RefreshItems() => " + AppLocalization.LBL_ERRWHLPOP +
                                                 "-" + e.Message);
                 OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = AppLocalization.LBL_ERRWHLPOP + " - " + e.Message });

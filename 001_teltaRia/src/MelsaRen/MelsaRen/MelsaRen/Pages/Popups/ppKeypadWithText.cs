@@ -237,7 +237,7 @@ namespace teltaRia.Pages.Popups
             } else if (sval == "OK")
             {
                 isClosing = true;
-                DecimalParameters prms = App.Current.Properties["DPRM"] as DecimalParameters;
+                DecimalParameters prms = AppVALVIVIO.Current.Properties["DPRM"] as DecimalParameters;
                 if (type == enumKeypadType.Amount)
                 {
                     value = FunctionHelper.Round(value, prms.AmountDecimals);

@@ -21,8 +21,8 @@ namespace teltaRia.Pages.Popups
         {
             this.Icon = null;
             this.Title = AppLocalization.BTN_SIGN;
-            (App.Current as NSApplication).Properties["SIGNDATA"] = null;
-            (App.Current as NSApplication).Properties["SIGNOK"] = null;
+            (AppVALVIVIO.Current as NSApplication).Properties["SIGNDATA"] = null;
+            (AppVALVIVIO.Current as NSApplication).Properties["SIGNOK"] = null;
             siPad = new SignaturePad();
             siPad.DefaultPoints = data;
             this.Content = siPad;
@@ -31,9 +31,9 @@ namespace teltaRia.Pages.Popups
                 data64 = siPad.GetPointString();
                 data2 = siPad.GetBase64String();
 
-                (App.Current as NSApplication).Properties["SIGNOK"] = "Y";
-                (App.Current as NSApplication).Properties["SIGNDATA"] = data64;
-                (App.Current as NSApplication).Properties["SIGN64DATA"] = data2;
+                (AppVALVIVIO.Current as NSApplication).Properties["SIGNOK"] = "Y";
+                (AppVALVIVIO.Current as NSApplication).Properties["SIGNDATA"] = data64;
+                (AppVALVIVIO.Current as NSApplication).Properties["SIGN64DATA"] = data2;
                 Navigation.PopAsync();
             }) { Text = AppLocalization.BTN_SAVE, Order=ToolbarItemOrder.Primary });
             this.Icon = null;

@@ -20,7 +20,7 @@ namespace teltaRia.Pages.Popups
         NSWorkOrder wo;
         public override void ConstructUI()
         {
-            wo = App.Current.Properties["WST"] as NSWorkOrder;
+            wo = AppVALVIVIO.Current.Properties["WST"] as NSWorkOrder;
             Title = "Comments";
             lst = new ListView(ListViewCachingStrategy.RecycleElement)
             {

@@ -162,7 +162,7 @@ namespace teltaRia.Pages.Startup
                 System.Diagnostics.Debug.WriteLine($"[DEBUG MODE] Expense.PopulateListAsync Started:{DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")}");
 
             string sql = string.Format(@"select s.OID, c.Name, s.Amount, s.RDate from EExpenseTr s , ExpenseDef c where s.Company = {0} and s.Branch = {1} and c.OID = s.ExpenseDef ",
-                (App.Current.Properties["ACMP"] as NSCompany).OID, (App.Current.Properties["ABCH"] as NSBranch).OID);
+                (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
 
             itmList.Clear();
             using (mobileNSCoreLib.Db.IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(sql))
@@ -200,7 +200,7 @@ namespace teltaRia.Pages.Startup
             }
             catch (Exception excp)
             {
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.Documents, (App.Current.Properties["CST"] as NSCurrAcc).OID, "RefreshItems() => " + excp.Message, null, null);
+                AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.Documents, (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID, "RefreshItems() => " + excp.Message, null, null);
                 OnNotify(new NSNotify()
                 {
                     Type = enumNotifyType.Error,
@@ -215,7 +215,7 @@ namespace teltaRia.Pages.Startup
         #region Appearing and Disappearing Events
         public void OnNotify(NSNotify nSNotify)
         {
-            (App.Current as NSApplication).OnNotify(nSNotify);
+            (AppVALVIVIO.Current as NSApplication).OnNotify(nSNotify);
         }
 
         public void RefreshPage()
@@ -278,9 +278,9 @@ namespace teltaRia.Pages.Startup
                             lstSlips.ItemsSource = itmList;
                             lstSlips.EndRefresh();
 
-                            if ((App.Current.Properties["AMP"] as mpStartup) != null)
+                            if ((AppVALVIVIO.Current.Properties["AMP"] as mpStartup) != null)
                             {
-                                (App.Current.Properties["AMP"] as mpStartup).PrepareModulItems();
+                                (AppVALVIVIO.Current.Properties["AMP"] as mpStartup).PrepareModulItems();
                             }
                         }
                         catch (Exception excp)

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using static teltaRia.EnumHelper;
 using mobileNSCoreLib.Utils.Helpers;
 
 namespace teltaRia.Core.Helpers {

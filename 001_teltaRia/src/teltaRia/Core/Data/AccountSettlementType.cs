@@ -1,0 +1,7 @@
+namespace teltaRia.Core.Data
+{
+    public enum AccountSettlementType
+    {
+        FirstInFirstOut = 0
+    }
+}
