@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -1807,6 +1808,23 @@ namespace teltaRia.Core.Data
                 throw new Exception("PullProductSerial(), " + err.Message);
             }
             return result;
+        }
+
+        // The units of a product as the server knows them (a product not yet in the local master data).
+        public async Task<List<NSProductUnit>> PullProductUnits(int product)
+        {
+            Uri uri = new Uri(string.Format(restUrl, "WMS", "GetProductUnits?product=" + product.ToString()));
+            try
+            {
+                HttpResponseMessage response = await client.GetAsync(uri);
+                if (!response.IsSuccessStatusCode)
+                    return null;
+                return JsonConvert.DeserializeObject<List<NSProductUnit>>(await response.Content.ReadAsStringAsync());
+            }
+            catch (Exception err)
+            {
+                throw new Exception("PullProductUnits(), " + err.Message);
+            }
         }
 
         public List<NSCodeNameObject> WMS_GetProposalSlipList(int currAccOID)

@@ -353,9 +353,9 @@ namespace teltaRia.Core.Data
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (Application.Current.Properties["AMP"] is mpVisit)
+                            if (Application.Current.Properties["AMP"]?.GetType().Name == "mpVisit")
                             {
-                                (Application.Current.Properties["AMP"] as mpVisit).RefreshPage();
+                                ((dynamic)Application.Current.Properties["AMP"]).RefreshPage();
                             }
                         });
                     }
@@ -416,14 +416,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                            ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                        ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
                     }
                 }
                 if (errs.Count != 0)
@@ -665,14 +665,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                            ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                        ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
                     }
                 }
                 if (errs.Count != 0)
@@ -781,9 +781,9 @@ namespace teltaRia.Core.Data
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (Application.Current.Properties["AMP"] is mpVisit)
+                            if (Application.Current.Properties["AMP"]?.GetType().Name == "mpVisit")
                             {
-                                (Application.Current.Properties["AMP"] as mpVisit).RefreshPage();
+                                ((dynamic)Application.Current.Properties["AMP"]).RefreshPage();
                             }
                         });
                     }
@@ -2488,6 +2488,11 @@ namespace teltaRia.Core.Data
         public raProductSerial PullProductSerial(string serialNo)
         {
             return restService.PullProductSerial(serialNo);
+        }
+
+        public Task<List<NSProductUnit>> PullProductUnits(int product)
+        {
+            return restService.PullProductUnits(product);
         }
 
         public List<raProductTransaction> WMS_GetShippingOrderSlipRead(string oid)

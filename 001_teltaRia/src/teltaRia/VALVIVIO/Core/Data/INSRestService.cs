@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using teltaRia.Core.Objects;
 using System;
 using System.Collections.Generic;
@@ -73,6 +74,7 @@ namespace teltaRia.Core.Data
         void PushProductSerial(NSProductSerial serial);
         void PushProductSerialState(NSProductSerial serial);
         raProductSerial PullProductSerial(string serialNo);
+        Task<List<NSProductUnit>> PullProductUnits(int product);
         List<NSCodeNameObject> WMS_GetProposalSlipList(int currAccOID);
         List<raProductTransaction> WMS_GetProposalSlipItems(string oid);
         List<NSToGOMarker> GetToGoMarkers(double latitude, double longitude, int distanceKM);
