@@ -72,7 +72,7 @@ namespace teltaRia.Pages.Popups
 
                         slip.DocumentNo = txtDoc.Text;
 
-                        teltaRia.Core.AppVALVIVIO.odService.SetProductSlipPrinted(slip, slip.DocumentNo);
+                        teltaRia.AppVALVIVIO.odService.SetProductSlipPrinted(slip, slip.DocumentNo);
 
                         if (_isprint)
                         {

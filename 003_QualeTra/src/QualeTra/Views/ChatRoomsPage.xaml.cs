@@ -3,6 +3,7 @@ using QualeTra.DataHolder;
 using QualeTra.Helpers;
 using QualeTra.Models;
 using QualeTra.Views;
+using teltaRia.Core.Data;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

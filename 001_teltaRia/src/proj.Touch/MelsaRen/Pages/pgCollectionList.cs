@@ -8,6 +8,7 @@ using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
 using teltaRia.Core.Data;
+using static teltaRia.Core.Data.ODataService;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Resx;

@@ -167,7 +167,7 @@ namespace teltaRia.Pages.Popups
         {
             base.OnAppearing();
 
-            if (teltaRia.Core.AppVALVIVIO.CheckSyncIsNeeded())
+            if (teltaRia.AppVALVIVIO.CheckSyncIsNeeded())
             {
                 this.OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = teltaRia.Resx.AppLocalization.WARN_UPDATEDATA });
             }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
-using teltaRia.Core.Data.ODataService;
+using static teltaRia.Core.Data.ODataService;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Pages.Popups;
