@@ -8,6 +8,6 @@ namespace teltaRia.Core.Helpers
         NetTotal = 3,
         GrandTotal = 4,
         DiscountCheck = 5,
-        Amount = 6
+        Amount = 0
     }
 }
