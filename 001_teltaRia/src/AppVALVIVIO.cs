@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using mobileNSCoreLib;
 using mobileNSCoreLib.Db;
-using mobileNSCoreLib.Objects;
 using Plugin.Geolocator;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
@@ -24,10 +23,8 @@ namespace teltaRia
         public static DebugHelper DebugHelper = new DebugHelper();
         public static string appVersion = typeof(AppVALVIVIO).Assembly.GetName().Version.ToString(3);
 
-        // Keys kept between runs (log-off mark, update request, first login after start).
-        private static readonly string[] keptKeys = { "ISLOGGED", "UPDREQ", "FIRSTLOGIN" };
-
-        // Session keys: read by the pages before any page writes them.
+        // Session keys: read by the pages before any page writes them. Not among them: ISLOGGED (the log-off mark, kept
+        // between runs), UPDREQ and FIRSTLOGIN (set by the login before it resets the session).
         private static readonly string[] sessionKeys =
         {
             "ACMP", "AMP", "CST", "ABCH", "LCRNC", "SLIP", "PRFL", "USR", "LPRMS", "CurrAccOutPrdList", "CurrAccInPrdList",
@@ -47,9 +44,10 @@ namespace teltaRia
             odService = new ODataService();
             restServiceManager = new RestServiceManager(new NSRestService());
 
-            foreach (string key in keptKeys)
-                if (!Properties.ContainsKey(key))
-                    Properties[key] = key == "ISLOGGED" ? "" : null;
+            if (!Properties.ContainsKey("ISLOGGED"))
+                Properties["ISLOGGED"] = "";
+            Properties["UPDREQ"] = null;
+            Properties["FIRSTLOGIN"] = null;
             ResetAppProperties();
         }
 
@@ -62,21 +60,6 @@ namespace teltaRia
             Properties["2GOVISIT"] = "";
             ActivityGuid = null;
             VisitID = null;
-        }
-
-        public override void OnNotify(NSNotify data)
-        {
-            if (data != null && data.Type == enumNotifyType.Error && odService != null && Properties["ACMP"] != null)
-            {
-                try
-                {
-                    odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.Error, null, Convert.ToString(data.Data), null, null);
-                }
-                catch
-                {
-                }
-            }
-            base.OnNotify(data);
         }
 
         public static void ProcessLogGetMethod(enumLogMethod method, ODataService.enumMNo mNo, string text)
@@ -92,11 +75,19 @@ namespace teltaRia
             return !last.HasValue || last.Value.Date != DateTime.Today;
         }
 
-        // The device clock may not lie before the last sync made with the server.
+        // The device clock must agree with the server's (within a few minutes) before visits and documents are dated with it.
         public static bool CheckSystemDateTimeCorrection(Page page)
         {
-            DateTime? last = odService.GetLastSyncDate();
-            if (last.HasValue && DateTime.Now < last.Value)
+            DateTime? server = null;
+            try
+            {
+                if (restServiceManager.IsServiceAvailable())
+                    server = restServiceManager.GetSystemDateTime();
+            }
+            catch
+            {
+            }
+            if (server.HasValue && Math.Abs((DateTime.Now - server.Value).TotalMinutes) > 5)
             {
                 page?.DisplayAlert(AppLocalization.LBL_WARN, AppLocalization.WARN_SYSTEMDATETIMENOTEQUAL, AppLocalization.LBL_CLOSE);
                 return false;
