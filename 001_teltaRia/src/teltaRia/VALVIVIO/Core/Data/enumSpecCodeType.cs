@@ -8,5 +8,9 @@ namespace teltaRia.Core.Data
         tyCheckPNote = 3, //3
         tyProductSlip1 = 4,
         tyProductSlip2 = 5,
+        General = 4,
+        Other = 4,
+        ShipTo = 5,
+        Customer = 5,
     }
 }
