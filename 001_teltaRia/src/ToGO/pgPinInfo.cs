@@ -10,7 +10,6 @@ using mobileNSCoreLib.Controls;
 using mobileNSCoreLib.Logic;
 using mobileNSCoreLib.UI;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.Model;
 using teltaRia.Core.Utils;
 using teltaRia.Resx;
 namespace teltaRia.Pages.ToGO

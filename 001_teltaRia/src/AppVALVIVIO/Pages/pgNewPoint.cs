@@ -4,8 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using teltaRia.Core.Objects;
-using teltaRia.Core.NSServiceManagement;
-using teltaRia.Core.Logic;
 using teltaRia.Core.Utils;
 using teltaRia.Resx;
 using teltaRia.Core.UI;

@@ -10,7 +10,6 @@ using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using teltaRia.Resx;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Enums;
 using teltaRia.Core.Utils;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Data;

@@ -14,9 +14,6 @@ using teltaRia.Core;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Core.Utils;
-using teltaRia.Utils;
-using teltaRia.Utils.FormItem;
-using teltaRia.ViewCells;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -25,8 +22,6 @@ using DLToolkit.Forms.Controls;
 using SlideOverKit;
 using Plugin.Media.Abstractions;
 using Plugin.Geolocator;
-using teltaRia.Popups;
-using teltaRia.Pages.Components;
 using Rg.Plugins.Popup.Extensions;
 
 namespace teltaRia.Pages {

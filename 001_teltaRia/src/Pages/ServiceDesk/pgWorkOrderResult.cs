@@ -13,7 +13,6 @@ using teltaRia.Core.Objects;
 using teltaRia.Core.Helpers;
 using System.Net.Http;
 using mobileNSCoreLib.Paging;
-using teltaRia.Core.ViewModels;
 
 namespace teltaRia.Pages.ServiceDesk
 {

@@ -19,7 +19,7 @@ namespace teltaRia.Pages
     public partial class pgWMSSlipItems : SlideOverKit.MenuContainerPage, INSPage
     {
         #region SETS
-        public class SlipItemTemplate : ViewCell
+        public partial class SlipItemTemplate : ViewCell
         {
             protected override void OnBindingContextChanged()
             {

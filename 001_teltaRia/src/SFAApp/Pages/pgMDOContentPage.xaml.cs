@@ -1,7 +1,6 @@
 using mobileNSCoreLib.Objects;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.View;
 using teltaRia.Resx;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using Xamarin.Essentials;
 using Acr.UserDialogs;
 using teltaRia.Pages;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.Models;
 using teltaRia.Resx;
 using teltaRia.Core.Objects;
 using mobileNSCoreLib.Db;

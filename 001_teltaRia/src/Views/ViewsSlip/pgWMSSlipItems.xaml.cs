@@ -2,8 +2,6 @@ using mobileNSCoreLib.Communication;
 using mobileNSCoreLib.Paging;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Scopes;
-using teltaRia.Pages.Filters.SlipItem;
 using teltaRia.Pages.WMS;
 using teltaRia.Resx;
 using System;

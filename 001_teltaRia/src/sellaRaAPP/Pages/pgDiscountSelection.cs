@@ -10,12 +10,8 @@ using mobileNSCoreLib.UI;
 
 using teltaRia.Core;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.Links;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Operations;
-using teltaRia.Core.Views;
 
-using teltaRia.Controls;
 using teltaRia.Resx;
 
 namespace teltaRia.Pages

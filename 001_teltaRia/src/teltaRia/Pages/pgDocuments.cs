@@ -2,11 +2,7 @@ using mobileNSCoreLib;
 using mobileNSCoreLib.Extentions;
 using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
-using teltaRia.Controls;
-using teltaRia.Objects;
 using teltaRia.Resx;
-using teltaRia.Tools;
-using teltaRia.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -3,7 +3,6 @@ using ImageCircle.Forms.Plugin.Abstractions;
 using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
-using teltaRia.Controls;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;

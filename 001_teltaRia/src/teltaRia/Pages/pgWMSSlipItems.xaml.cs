@@ -21,17 +21,11 @@ using System.Web;
 using System.Threading.Tasks;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
-using teltaRia.Methods;
 
 namespace teltaRia.Pages {
 	public partial class pgWMSSlipItems : SlideOverKit.MenuContainerPage, INSPage
     {
-        private NSProductSlip slip;
-        public SearchBar searchBar;
 
-        private List<NSProductTransaction> itemList;
-        private enumProductListSort sortType = enumProductListSort.byCode;
-        public npProductFilter filterObject;
         private async Task PopulateListAsync()
         {
 			

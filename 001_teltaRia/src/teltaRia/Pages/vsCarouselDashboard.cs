@@ -3,7 +3,6 @@ using mobileNSCoreLib.Grid;
 using mobileNSCoreLib.Helpers;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Classes;
 using teltaRia.Core.UI;
 using teltaRia.Resx;
 using System;

@@ -14,7 +14,6 @@ using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
 using static teltaRia.Pages.pgManuelClosure;
 using teltaRia.Core.Utils;
-using teltaRia.Core.Views;
 
 using Xamarin.Forms;
 

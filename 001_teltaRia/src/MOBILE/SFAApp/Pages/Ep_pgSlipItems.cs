@@ -17,11 +17,8 @@ using mobileNSCoreLib.Helpers;
 using mobileNSCoreLib.ContactInfo;
 using teltaRia.Core.Objects;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.DataObjects;
 using teltaRia.Resx;
 using teltaRia.Pages.Popups;
-using teltaRia.Material;
-using teltaRia.Controls;
 
 namespace teltaRia.Pages
 {

@@ -23,7 +23,6 @@ using TK.CustomMap.Overlays;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using teltaRia.Core.Utils;
-using teltaRia.Pages.Popup;
 using System.IO;
 using Position = TK.CustomMap.Position;
 

@@ -6,7 +6,6 @@ using mobileNSCoreLib;
 using mobileNSCoreLib.Controls;
 using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
-using teltaRia.Core.Controls;
 using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
 using teltaRia.Pages.Popups;

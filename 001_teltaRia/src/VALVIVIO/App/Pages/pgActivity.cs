@@ -5,11 +5,7 @@ using teltaRia.Core.UI;
 using teltaRia.Resx;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.Db;
-using teltaRia.E2M.Assist;
-using teltaRia.E2M.Objects.Table;
-using teltaRia.E2M.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.E2M;
 using mobileNSCoreLib.eTrans.Core;
 using mobileNSCoreLib.eTrans.Helpers;
 

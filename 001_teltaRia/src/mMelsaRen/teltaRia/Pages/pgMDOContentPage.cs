@@ -13,7 +13,6 @@ using Xamarin.Forms;
 using Acr.UserDialogs;
 using teltaRia.Core.Data;
 using teltaRia.Core.Utils;
-using teltaRia.Helpers;
 using teltaRia.Pages;
 using teltaRia.Resx;
 using Plugin.Media;

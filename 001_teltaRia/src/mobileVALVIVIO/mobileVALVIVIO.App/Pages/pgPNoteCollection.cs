@@ -7,7 +7,6 @@ using mobileNSCoreLib.UI;
 using teltaRia.Core;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.Managers;
 using teltaRia.Core.Objects;
 using teltaRia.Pages.Popups;
 using teltaRia.Resx;

@@ -6,7 +6,6 @@ using teltaRia.Core.Objects;
 using Plugin.Geolocator;
 using SlideOverKit;
 using Xamarin.Forms;
-using teltaRia.Core.ApplicationManager;
 using teltaRia.Pages.Popups;
 using Xamarin.Essentials;
 using mobileNSCoreLib.UI;

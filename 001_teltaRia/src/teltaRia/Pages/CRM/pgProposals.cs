@@ -11,7 +11,6 @@ using FAB.Forms;
 
 using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
-using teltaRia.Pages.Nop;
 using teltaRia.Resx;
 
 using mobileNSCoreLib;

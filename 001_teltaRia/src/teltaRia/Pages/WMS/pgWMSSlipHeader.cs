@@ -6,7 +6,6 @@ using mobileNSCoreLib.UI;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Pages.Cells;
 using teltaRia.Resx;
 using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;

@@ -8,7 +8,6 @@ using Xamarin.Forms.Maps;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Pages.ViewModels;
 using teltaRia.Resx;
 using Plugin.Geolocator;
 using Xamarin.Forms.Xaml;
@@ -16,7 +15,6 @@ using System.Linq;
 using teltaRia.Core.Utils;
 using System.Collections.Generic;
 using System.IO;
-using teltaRia.Component;
 using Acr.UserDialogs;
 using Xamarin.Essentials;
 using Plugin.Permissions;
@@ -28,65 +26,6 @@ namespace teltaRia.Pages
 {
     public partial class pgNewPoint : ContentPage, INSPage , IVerificationPage
     {
-        void CheckButtonClicked()
-        {
-            try
-            {
-                record.Category = null;
-                if (cat5 != null)
-                    record.Category = new npIDName() { OID = cat5.OID, Name = cat5.Name };
-                else if (cat4 != null)
-                {
-                    if (pkCategory5 != null && cat4.Children.Count > 0 && cat5 == null)
-                    {
-                        this.OnNotify(new NSNotify() { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_COMPLETECATEGORY });
-                        return;
-                    }
-                    record.Category = new npIDName() { OID = cat4.OID, Name = cat4.Name };
-                }
-                else if (cat3 != null)
-                {
-                    if (pkCategory4 != null && cat3.Children.Count > 0 && cat4 == null)
-                    {
-                        this.OnNotify(new NSNotify() { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_COMPLETECATEGORY });
-                        return;
-                    }
-                    record.Category = new npIDName() { OID = cat3.OID, Name = cat3.Name };
-                }
-                else if (cat2 != null)
-                {
-                    if (pkCategory3 != null && cat2.Children.Count > 0 && cat3 == null)
-                    {
-                        this.OnNotify(new NSNotify() { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_COMPLETECATEGORY });
-                        return;
-                    }
-                    record.Category = new npIDName() { OID = cat2.OID, Name = cat2.Name };
-                }
-                else if (cat1 != null)
-                {
-                    if (pkCategory2 != null && cat1.Children.Count > 0 && cat2 == null)
-                    {
-                        this.OnNotify(new NSNotify() { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_COMPLETECATEGORY });
-                        return;
-                    }
-                    record.Category = new npIDName() { OID = cat1.OID, Name = cat1.Name };
-                }
-
-                if (CheckRecordForMandatory())
-                {
-                    Task.Factory.StartNew(() =>
-                    {
-                        UpdateButtonClicked();
-                    });
-
-                }
-            }
-            catch (Exception ex)
-            {
-                AppVALVIVIO.odService.AddSystemLog(Core.Data.enumLogType.Error, ODataService.enumMNo.NewPoint, null, "CheckButtonClicked(3) => " + ex.Message, null, null);
-                this.OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = AppLocalization.MSG_ERRWHLSAVE + " " + ex.Message });
-            }
-        }
 
         void SaveUpdateVerificatedButtonClicked()
         {

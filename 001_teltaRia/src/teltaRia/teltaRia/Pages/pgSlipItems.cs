@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using mobileNSCoreLib;
 using teltaRia.Core.Objects;
 using teltaRia.Core.Helpers;
-using teltaRia.Globals;
 using SlideOverKit;
 using Xamarin.Forms;
 using Xamarin.Essentials;
@@ -17,14 +16,8 @@ namespace teltaRia.Pages
 {
     public partial class pgSlipItems:MenuContainerPage,INSPage
     {
-        NSProductSlip slip;
-        public SearchBar searchBar;
-        List<NSProductTransaction> itemList;
-        enumProductListSort sortType = enumProductListSort.byCategory;
 
-        public npProductFilter filterObject;
 
-        bool _showspeccodealert = false;
 
         #region filter
 

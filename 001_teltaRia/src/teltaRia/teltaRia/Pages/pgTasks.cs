@@ -13,7 +13,7 @@ using teltaRia.Core.Helpers;
 
 namespace teltaRia.Pages
 {
-    public class pgTasks : ContentPage, Paging.INSPage
+    public class pgTasks : ContentPage, mobileNSCoreLib.Paging.INSPage
     {
         StackLayout stackind;
         ActivityIndicator indicator;

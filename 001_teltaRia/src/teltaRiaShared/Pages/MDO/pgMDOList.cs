@@ -3,7 +3,6 @@ using mobileNSCoreLib.Db;
 using mobileNSCoreLib.Objects;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
-using teltaRia.Core.Controls;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;

@@ -6,24 +6,19 @@ using teltaRia.Core.Helpers;
 using Xamarin.Forms;
 using Acr.UserDialogs;
 using teltaRia.Resx;
-using teltaRia.ViewModels;
-using teltaRia.Models;
 using Plugin.Geolocator;
 using System.Net.Http.Headers;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Plugin.Media.Abstractions;
-using teltaRia.Helpers;
 using SlideOverKit;
-using teltaRia.Services;
 using teltaRia.Pages.Popups;
 using Rg.Plugins.Popup.Services;
 using mobileNSCoreLib.Paging;
 using DevExpress.Mobile.DataGrid;
 using Plugin.FilePicker.Abstractions;
 using Plugin.FilePicker;
-using teltaRia.Pages.Sales;
 
 namespace teltaRia.Pages
 {
@@ -47,7 +42,7 @@ namespace teltaRia.Pages
         DLToolkit.Forms.Controls.FlowListView lstItemCategory;
         pgSlipItemSlideMenu slideMenuView;
         enumProductListType listType = enumProductListType.List;
-        enumProductListSort sortType;
+        enumProductListSort sortType = enumProductListSort.byCategory;
         public npProductFilter filterObject;
 
         bool _isitemsloading = false;

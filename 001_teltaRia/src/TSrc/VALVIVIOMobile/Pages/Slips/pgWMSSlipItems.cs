@@ -16,23 +16,14 @@ namespace teltaRia.Pages
 {
     public partial class pgWMSSlipItems : SlideOverKit.MenuContainerPage, INSPage
     {
-        const string ic_search_light = "ic_action_light_search.png", ic_search = "ic_action_search.png";
 
         #region "ToolbarItems"
 
-        NSProductSlip slip;
-        ToolbarItem tbSearch;
         #endregion
 
-        public SearchBar barcodeBar, searchBar;
         #region "ItemsList"
-        List<NSProductTransaction> itemList;
-        ListView lstItems;
-        enumProductListSort sortType = enumProductListSort.byCode;
-        public npProductFilter filterObject;
         #endregion
 
-        private bool _isitemsloading;
         public async void RefreshItems()
         {
             if (_isitemsloading) return;
@@ -168,11 +159,6 @@ namespace teltaRia.Pages
 
 
 
-        public partial class SlipItemTemplate : ViewCell
-        {
-            Picker btnUnit;
-            Button btQuantity;
-        }
 
         private void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
         {
@@ -183,7 +169,6 @@ namespace teltaRia.Pages
             }
         }
         
-        ppKeypad keypad;
         protected override void OnAppearing()
         {
             keypad = new ppKeypad();

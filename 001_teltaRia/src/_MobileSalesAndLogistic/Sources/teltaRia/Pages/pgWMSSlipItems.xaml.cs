@@ -8,9 +8,7 @@ using Xamarin.Forms;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using teltaRia.Resx;
-using teltaRia.Core.Messages;
 using SlideOverKit;
-using teltaRia.Core.DesignTemplates;
 using mobileNSCoreLib.UI;
 using mobileNSCoreLib.Paging;
 using teltaRia.Pages.Popups;
@@ -19,7 +17,7 @@ namespace teltaRia.Pages
 {
     public partial class pgWMSSlipItems : SlideOverKit.MenuContainerPage, INSPage
     {
-        public class SlipItemTemplate : Xamarin.Forms.ViewCell
+        public partial class SlipItemTemplate : Xamarin.Forms.ViewCell
         {
             Picker btnUnit;
             Button btQuantity;

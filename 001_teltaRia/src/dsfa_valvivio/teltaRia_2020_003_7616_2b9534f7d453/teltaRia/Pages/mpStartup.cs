@@ -13,7 +13,6 @@ using teltaRia.Resx;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Queries;
 using teltaRia.Core.UI;
 using teltaRia.Pages.CRM;
 using teltaRia.Pages.Popups;

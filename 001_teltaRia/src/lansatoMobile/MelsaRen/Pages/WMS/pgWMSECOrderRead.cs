@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using teltaRia.Core.Controls;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Services;
 using teltaRia.Resx;
 using teltaRia.Pages;
 

@@ -13,27 +13,17 @@ using teltaRia.Core.Data;
 using teltaRia.Resx;
 using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.Objects;
-using teltaRia.Core.Extentions;
-using static teltaRia.Core.Extentions.SearchbarEx;
 using AppResources = teltaRia.Resx.AppLocalization;
 
 namespace teltaRia.Pages
 {
     public partial class pgWMSSlipItems : MenuContainerPage, INSPage
     {
-        private NSProductSlip slip;
 
-        public SearchBar barcodeBar;
-        public SearchBar searchBar;
 
-        private List<NSProductTransaction> itemList;
-        private ListView lstItems;
 
-        private pgWMSSlipItemSlideMenu slideMenuView;
 
-        public npProductFilter filterObject;
 
-        private bool _isitemsloading = false;
 
         private void LstItems_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {

@@ -1,14 +1,8 @@
 using mobileNSCoreLib;
 using mobileNSCoreLib.Helpers;
 using mobileNSCoreLib.Paging;
-using teltaRia.Core.Extensions;
 using teltaRia.Core.Objects;
-using teltaRia.Core.Objects.Requests;
-using teltaRia.Core.Objects.Responses;
-using teltaRia.Core.Objects.WMS;
-using teltaRia.Helpers;
 using teltaRia.Pages.Popups;
-using teltaRia.SharedObjects;
 using Newtonsoft.Json;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
@@ -42,7 +36,7 @@ namespace teltaRia.Pages
         ListView lstItems;
         pgWMSSlipItemSlideMenu slideMenuView;
 
-        enumProductListSort sortType = enumProductListSort.stockCodeAsc;
+        enumProductListSort sortType = enumProductListSort.byCode;
 
         public npProductFilter filterObject;
 

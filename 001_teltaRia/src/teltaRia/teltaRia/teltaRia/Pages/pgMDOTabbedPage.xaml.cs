@@ -1,6 +1,5 @@
 using mobileNSCoreLib;
 using mobileNSCoreLib.Objects;
-using teltaRia.Core.Enums;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Pages.Popups;
@@ -14,7 +13,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static teltaRia.Core.Objects.modMDO;
 
 namespace teltaRia.Pages
 {

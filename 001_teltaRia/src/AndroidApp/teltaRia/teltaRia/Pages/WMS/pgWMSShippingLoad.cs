@@ -1,5 +1,4 @@
 using System;
-using teltaRia.Core.Classes;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using Xamarin.Forms;

@@ -6,7 +6,6 @@ using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
 using mobileNSCoreLib.UI.KeyboardAwareController;
 using teltaRia.Core;
-using teltaRia.Core.Constants;
 using teltaRia.Core.Objects;
 using System;
 using Xamarin.Forms;

@@ -11,7 +11,6 @@ using Xamarin.Forms;
 using System.Windows.Input;
 using mobileNSCoreLib.UI;
 using mobileNSCoreLib.Objects;
-using teltaRia.Core.Objects.Rule;
 
 namespace teltaRia.Pages
 {

@@ -10,13 +10,10 @@ using teltaRia.Core.Objects;
 using teltaRia.Core;
 using teltaRia.Core.Helpers;
 using teltaRia.Pages.Popups;
-using teltaRia.Reports;
 using teltaRia.Resx;
-using teltaRia.UI.Template;
 using Rg.Plugins.Popup.Extensions;
 using mobileNSCoreLib.UI;
 
-using static teltaRia.Core.Objects.Enums;
 using Plugin.Media;
 using DLToolkit.Forms.Controls;
 using Acr.UserDialogs;

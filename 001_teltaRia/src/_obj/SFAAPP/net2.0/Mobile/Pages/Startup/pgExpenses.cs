@@ -10,7 +10,6 @@ namespace teltaRia.Pages.Startup
     using teltaRia.Core.Objects;
     using teltaRia.Core.Data;
 
-    using teltaRia.Tools;
 
     using mobileNSCoreLib;
     using mobileNSCoreLib.Validator;

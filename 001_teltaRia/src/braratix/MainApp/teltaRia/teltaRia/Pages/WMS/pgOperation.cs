@@ -20,7 +20,6 @@ using ZXing.Net.Mobile.Forms;
 using teltaRia.Core.Data;
 using teltaRia.Core.Objects;
 using teltaRia.Core.Helpers;
-using teltaRia.Core.Settings;
 using teltaRia.Core.Utils;
 using teltaRia.Resx;
 using mobileNSCoreLib.Objects;
@@ -28,9 +27,7 @@ using mobileNSCoreLib.Paging;
 using mobileNSCoreLib.UI;
 using ImageCircle.Forms.Plugin.Abstractions;
 using static teltaRia.Core.Data.ODataService;
-using teltaRia.Core.Base;
 using mobileNSCoreLib.Checker;
-using teltaRia.Core.Models;
 
 #endregion
 

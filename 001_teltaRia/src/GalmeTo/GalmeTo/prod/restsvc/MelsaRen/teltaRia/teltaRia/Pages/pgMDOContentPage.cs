@@ -29,7 +29,6 @@ namespace teltaRia.Pages {
 	using mobileNSCoreLib.Paging;
 	using teltaRia.Core.Objects;
 	using teltaRia.Pages.Popups;
-	using teltaRia.Controls;
 
 	using static Plugin.Media.CrossMedia;
 	using SlideOverKit;

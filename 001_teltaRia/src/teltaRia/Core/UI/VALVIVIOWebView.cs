@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace teltaRia.Core.UI
+{
+    public class VALVIVIOWebView : WebView
+    {
+    }
+}
