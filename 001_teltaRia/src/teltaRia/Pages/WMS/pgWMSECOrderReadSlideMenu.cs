@@ -25,7 +25,7 @@ namespace teltaRia.Pages.WMS
         {
             switch (type)
             {
-                case SlipItemSlideType.DetailView: return itemDetailView.IsBusy;
+                case SlipItemSlideType.Detail: return itemDetailView.IsBusy;
             }
             return false;
         }

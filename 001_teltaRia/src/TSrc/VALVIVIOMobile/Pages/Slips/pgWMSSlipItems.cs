@@ -171,7 +171,7 @@ namespace teltaRia.Pages
         
         protected override void OnAppearing()
         {
-            keypad = new ppKeypad();
+            keypad = new ppKeypad(enumKeypadType.Quantity);
             Application.Current.Properties["ITKeypad"] = keypad;
 
             tbSearch.Clicked += TbSearch_Clicked;

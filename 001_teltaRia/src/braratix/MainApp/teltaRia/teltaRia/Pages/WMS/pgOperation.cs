@@ -305,67 +305,67 @@ namespace teltaRia.Pages.WMS
                 if ((e.SelectedItem as nReportListItem).OId == 1)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseInvoice, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseInvoice, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 2)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseWaybill, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseWaybill, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 7)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.CycleCountSlip, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.CycleCountSlip, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 20)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesReturnInvoice, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesReturnInvoice, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 21)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesReturnDispatch, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesReturnDispatch, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 25)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesInvoice, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesInvoice, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 26)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesDispatch, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.SalesDispatch, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 27)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseReturnInvoice, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseReturnInvoice, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 28)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseReturnWaybill, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.PurchaseReturnWaybill, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 4)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseIssue, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseIssue, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 5)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseReceive, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseReceive, null));
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 6)
                 {
                     Application.Current.Properties["PRFL"] = null;
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseTransfer, null)));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgWMSSlip(enumSlipType.WarehouseTransfer, null));
                 }                
                 else if ((e.SelectedItem as nReportListItem).OId == 102)
                 {
                     var pg = new pgWMSShippingLoad();
-                    ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(pg));
+                    (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(pg);
                 }
                 else if ((e.SelectedItem as nReportListItem).OId == 103)
                 {
