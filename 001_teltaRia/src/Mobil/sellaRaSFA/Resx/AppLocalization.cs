@@ -357,6 +357,31 @@ namespace teltaRia.Resx {
                 return ResourceManager.GetString("ERR_PRDFOLDLIMIT", resourceCulture);
             }
         }
+        public static string ERR_PROD_SERIAL_ALREDYEXPIRED {
+            get {
+                return ResourceManager.GetString("ERR_PROD_SERIAL_ALREDYEXPIRED", resourceCulture);
+            }
+        }
+        public static string ERR_PROD_SERIAL_EXIST_SLIP {
+            get {
+                return ResourceManager.GetString("ERR_PROD_SERIAL_EXIST_SLIP", resourceCulture);
+            }
+        }
+        public static string ERR_PROD_SERIAL_EXPIRY {
+            get {
+                return ResourceManager.GetString("ERR_PROD_SERIAL_EXPIRY", resourceCulture);
+            }
+        }
+        public static string ERR_RECORD_NOT_FOUNDED {
+            get {
+                return ResourceManager.GetString("ERR_RECORD_NOT_FOUNDED", resourceCulture);
+            }
+        }
+        public static string ERR_SERIAL_IS_NOT_TESTED {
+            get {
+                return ResourceManager.GetString("ERR_SERIAL_IS_NOT_TESTED", resourceCulture);
+            }
+        }
         public static string LBL_ABROAD {
             get {
                 return ResourceManager.GetString("LBL_ABROAD", resourceCulture);
@@ -2760,6 +2785,16 @@ namespace teltaRia.Resx {
         public static string WARN_PROCESSABORTED {
             get {
                 return ResourceManager.GetString("WARN_PROCESSABORTED", resourceCulture);
+            }
+        }
+        public static string WARN_PROD_SERIAL_EXIST_RECORD {
+            get {
+                return ResourceManager.GetString("WARN_PROD_SERIAL_EXIST_RECORD", resourceCulture);
+            }
+        }
+        public static string WARN_PROD_SERIAL_FIRST_SAVE {
+            get {
+                return ResourceManager.GetString("WARN_PROD_SERIAL_FIRST_SAVE", resourceCulture);
             }
         }
         public static string WARN_QTYASDESERVED {

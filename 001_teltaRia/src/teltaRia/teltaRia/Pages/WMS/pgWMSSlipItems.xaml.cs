@@ -45,6 +45,8 @@ namespace teltaRia.Pages
             ConstructUI();
         }
         bool _isitemsloading = false;
+        bool _speedScroll = false;
+        PopupPage popBusy = new PopupPage();
 
         ppKeypad keypad;
     }
