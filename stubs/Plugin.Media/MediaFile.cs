@@ -34,6 +34,11 @@ namespace Plugin.Media.Abstractions
 
         public string AlbumPath { get; }
 
+        public string Path
+        {
+            get { return AlbumPath; }
+        }
+
         public Stream GetStream()
         {
             return File.OpenRead(AlbumPath);

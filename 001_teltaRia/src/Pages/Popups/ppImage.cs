@@ -67,6 +67,29 @@ namespace teltaRia.Pages.Popups
             }
         }
 
+        public ppImage(NSEFieldSurveyItemAnswerPhotos itm, List<NSEFieldSurveyItemAnswerPhotos> source)
+        {
+            this.Icon = null;
+
+            this.Title = teltaRia.Resx.AppLocalization.LBL_CAMERA;
+
+            siPad = new teltaRia.Core.UI.VALVIVIOWebViewPopup
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Source = new HtmlWebViewSource { Html = "<img src=\"data:image/jpg;base64," + itm.Data + "\" />" }
+            };
+            this.Content = siPad;
+
+            this.ToolbarItems.Add(new ToolbarItem("", null, () =>
+            {
+                source.Remove(itm);
+                itm = null;
+                Navigation.PopAsync();
+            }, ToolbarItemOrder.Default, 0)
+            { Text = teltaRia.Resx.AppLocalization.BTN_REMOVE, Order = ToolbarItemOrder.Secondary });
+        }
+
         public ppImage(NSEFieldSurveyItemAnswerPhotos itm, ObservableCollection<NSEFieldSurveyItemAnswerPhotos> source, bool canRemove,int isR)
         {
             this.Icon = null;

@@ -229,7 +229,7 @@ namespace teltaRia.Pages.Popups
                                     DateTime from = new DateTime(_acts.StartDate.Year, _acts.StartDate.Month, _acts.StartDate.Day, 0, 0, 0);
                                     if (from < DateTime.Today)
                                     {
-                                        AppVALVIVIO.odService.EndExistingActivity(_acts.ActivityID, 0);
+                                        AppVALVIVIO.odService.EndExistingActivity(_acts.ActivityID.Value, 0);
                                         AppVALVIVIO.odService.StartNewActivity(0);
                                     }
 

@@ -203,7 +203,7 @@ namespace teltaRia.Pages
                     }
                 };
             });
-            recordList = AppVALVIVIO.odService.GetMDOGridData((Guid)layoutp.Property.DataViewID, layoutp.Property.FilterSQL, mdo.MasterKey, layout.OID, layoutp.Property);
+            recordList = AppVALVIVIO.odService.GetMDOGridData((int)layoutp.Property.DataViewID, layoutp.Property.FilterSQL, mdo.MasterKey, layout.OID, layoutp.Property);
             foreach (MDOData item in recordList)
             {
                 item.MDO = mdo;

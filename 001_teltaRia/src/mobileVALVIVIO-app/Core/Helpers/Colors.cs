@@ -51,6 +51,8 @@ namespace teltaRia.Core.Helpers
 
         public static Color MediumGrey = Color.FromHex("#9fa4a8");
         public static Color HavyLightGrey = Color.FromHex("#E0E0E0");
+        public static Color Red = Color.FromHex("#FF0000");
+        public static Color DarkGreen = Color.FromHex("#006400");
 
         public static Color TextColor
         {

@@ -216,9 +216,9 @@ namespace teltaRia.Pages
                                 };
                                 btnPhoto.SetBinding(Image.SourceProperty, "PictureIcon" + _Z);
                                 if (mLayout.Property.AllowFileSelection)
-                                    btnPhoto.Command = new Command(async () => await PickPhoto());
+                                    btnPhoto.Command = new Command(async () => await PickPhoto(mLayout, bindableObject));
                                 else
-                                    btnPhoto.Command = new Command(async () => await TakePhoto());
+                                    btnPhoto.Command = new Command(async () => await TakePhoto(mLayout, bindableObject));
 
                                 if (mLayout.ShowCaption)
                                 {
@@ -307,7 +307,7 @@ namespace teltaRia.Pages
                             Entry entDec = new Entry { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand };
 
                             //buraya da bi tane buton lazm aq
-                            Button btnDec = new Button { Style = Styles.EntryKeypadButtonInGridStyle, Command = new Command(async () => await CalcDecimal(mLayout)) };
+                            Button btnDec = new Button { Style = Styles.EntryKeypadButtonInGridStyle, Command = new Command(async () => await CalcDecimal(mLayout, bindableObject)) };
 
                             entDec.SetBinding(Entry.TextProperty, mLayout.Property.Field.ToString());
                             entDec.SetBinding(Entry.IsEnabledProperty, mLayout.Property.Field + "Enabled");
@@ -347,7 +347,7 @@ namespace teltaRia.Pages
                             Entry entInt = new Entry { Keyboard = Keyboard.Numeric };
 
                             //buraya da bi tane buton lazm aq
-                            Button btnInt = new Button { Style = Styles.EntryKeypadButtonStyle, Command = new Command(async () => await CalcInt(mLayout)) };
+                            Button btnInt = new Button { Style = Styles.EntryKeypadButtonStyle, Command = new Command(async () => await CalcInt(mLayout, bindableObject)) };
 
                             entInt.SetBinding(Entry.TextProperty, mLayout.Property.Field.ToString());
                             entInt.SetBinding(Entry.IsEnabledProperty, mLayout.Property.Field + "Enabled");
@@ -438,7 +438,7 @@ namespace teltaRia.Pages
 
                             Button btnLookup = new Button { Style = customButtonStyle };
                             btnLookup.SetBinding(Button.IsEnabledProperty, mLayout.Property.Field + "Enabled");
-                            btnLookup.Command = new Command(async () => await PickLookUp(mLayout));
+                            btnLookup.Command = new Command(async () => await PickLookUp(mLayout, bindableObject));
 
                             Grid grLookup = new Grid { Padding = new Thickness(0, 0, 0, 0), WidthRequest = 75 };
                             grLookup.Children.Add(pickLooksearch);

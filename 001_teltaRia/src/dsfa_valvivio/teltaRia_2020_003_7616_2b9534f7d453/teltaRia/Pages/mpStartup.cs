@@ -212,7 +212,7 @@ namespace teltaRia.Pages
                 {
                     if (existingActivity.StartDate < DateTime.Today)
                     {
-                        AppVALVIVIO.odService.EndExistingActivity(existingActivity.ActivityID, 0);
+                        AppVALVIVIO.odService.EndExistingActivity(existingActivity.ActivityID.Value, 0);
                         AppVALVIVIO.odService.StartNewActivity(0);
                     }
                 }
@@ -496,7 +496,7 @@ namespace teltaRia.Pages
                         });
                         break;
                     }
-                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO())
+                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO(null))
                     {
                         (Application.Current as mobileNSCoreLib.NSApplication).OnNotify(new NSNotify()
                         {
@@ -547,7 +547,7 @@ namespace teltaRia.Pages
                     break;
                 case 120:
                     IsPresented = false;
-                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO())
+                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO(null))
                     {
                         (Application.Current as mobileNSCoreLib.NSApplication).OnNotify(new NSNotify()
                         {
@@ -563,7 +563,7 @@ namespace teltaRia.Pages
                     break;
                 case 130:
                     IsPresented = false;
-                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO())
+                    if (AppVALVIVIO.odService.HasAvailableMandatoryMDO(null))
                     {
                         (Application.Current as mobileNSCoreLib.NSApplication).OnNotify(new NSNotify()
                         {
@@ -603,7 +603,7 @@ namespace teltaRia.Pages
                     }
                     else
                     {
-                        if (AppVALVIVIO.odService.HasAvailableMandatoryMDO())
+                        if (AppVALVIVIO.odService.HasAvailableMandatoryMDO(null))
                         {
                             (Application.Current as mobileNSCoreLib.NSApplication).OnNotify(new NSNotify()
                             {
