@@ -51,6 +51,8 @@ namespace teltaRia.Pages
                 }
             }
             public double ClosedAmount { get; set; }
+            public bool IsInField { get; set; }
+            public double SettAmountR { get { return SettAmount; } }
             private double _usedamount;
             public double UsedAmount
             {
