@@ -4,6 +4,8 @@ namespace teltaRia.Pages
     {
         Sfa = 0,
         ServiceDesk = 1,
-        PendingDispatches = 2
+        PendingDispatches = 2,
+        Common = 3,
+        WorkOrder = 4
     }
 }

@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using mobileNSCoreLib.Db;
+using mobileNSCoreLib.Objects;
+using mobileNSCoreLib.Paging;
+using teltaRia.Core.Data;
+using teltaRia.Core.Helpers;
+using teltaRia.Core.Objects;
+using teltaRia.Resx;
+using teltaRia.Templates.ListTemplates;
+using SlideOverKit;
+using Xamarin.Forms;
+
+namespace teltaRia.Pages
+{
+    public class pgRouteList : MenuContainerPage, INSPage
+    {
+        public CancellationTokenSource cts;
+        public bool _fromvisit = false;
+
+        bool _isFromVisit;
+        enumRouteListOpenMode _mode;
+        RouteListFilter filter;
+        List<npRouteListItem> itmList = new List<npRouteListItem>();
+
+        SearchBar searchBar;
+        ListView lstCustomer;
+        Button btnInRoute;
+        Button btnAbroad;
+        cwVisitChoose visitChoose;
+
+        public pgRouteList(bool isFromVisit, enumRouteListOpenMode mode)
+        {
+            _isFromVisit = isFromVisit;
+            _mode = mode;
+            filter = new RouteListFilter() { FilterType = enumRouteFilterType.InRoute, SortType = enumRouteSortType.Priority, RouteDate = DateTime.Today };
+
+            if (_mode == enumRouteListOpenMode.ServiceDesk || _mode == enumRouteListOpenMode.WorkOrder)
+                Title = AppLocalization.LBL_WORKORDERS;
+            else if (_mode == enumRouteListOpenMode.PendingDispatches)
+                Title = AppLocalization.LBL_PENDINGDISPATCHES;
+            else
+                Title = AppLocalization.LBL_CUSTVISIT;
+
+            searchBar = new SearchBar
+            {
+                Placeholder = AppLocalization.LBL_SEARCHTOTEXT,
+                SearchCommand = new Command(() => RefreshItems())
+            };
+
+            btnInRoute = new Button { Text = AppLocalization.LBL_INROUTE, HorizontalOptions = LayoutOptions.FillAndExpand };
+            btnAbroad = new Button { Text = AppLocalization.LBL_ABROAD, HorizontalOptions = LayoutOptions.FillAndExpand };
+            btnInRoute.Clicked += (s, e) => { filter.FilterType = enumRouteFilterType.InRoute; RefreshItems(); };
+            btnAbroad.Clicked += (s, e) => { filter.FilterType = enumRouteFilterType.Abroad; RefreshItems(); };
+
+            lstCustomer = new ListView(ListViewCachingStrategy.RecycleElement)
+            {
+                HasUnevenRows = true,
+                ItemTemplate = (_mode == enumRouteListOpenMode.ServiceDesk || _mode == enumRouteListOpenMode.WorkOrder)
+                    ? new DataTemplate(typeof(RouteListServiceItemTemplate))
+                    : new DataTemplate(typeof(RouteListItemTemplate))
+            };
+            lstCustomer.ItemSelected += LstCustomer_ItemSelected;
+
+            ToolbarItems.Add(new ToolbarItem(AppLocalization.LBL_SORT, null, new Action(async () =>
+            {
+                string act = await DisplayActionSheet(AppLocalization.LBL_SORT, AppLocalization.BTN_CANCEL, null, "A-Z", "Z-A", AppLocalization.LBL_PRIORITY, AppLocalization.LBL_NEARBY);
+                if (act == "A-Z")
+                    filter.SortType = enumRouteSortType.byAZ;
+                else if (act == "Z-A")
+                    filter.SortType = enumRouteSortType.byZA;
+                else if (act == AppLocalization.LBL_PRIORITY)
+                    filter.SortType = enumRouteSortType.Priority;
+                else if (act == AppLocalization.LBL_NEARBY)
+                    filter.SortType = enumRouteSortType.Nearby;
+                else
+                    return;
+                RefreshItems();
+            })));
+
+            visitChoose = new cwVisitChoose(this);
+            SlideMenu = visitChoose;
+
+            Content = new StackLayout
+            {
+                Children =
+                {
+                    searchBar,
+                    new StackLayout { Orientation = StackOrientation.Horizontal, Children = { btnInRoute, btnAbroad } },
+                    lstCustomer
+                }
+            };
+        }
+
+        void PopulateList()
+        {
+            itmList = new List<npRouteListItem>();
+            string today = string.Format("{0:yyyy-MM-dd}", filter.RouteDate);
+            string query;
+
+            if (_mode == enumRouteListOpenMode.ServiceDesk || _mode == enumRouteListOpenMode.WorkOrder)
+            {
+                query = "select c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, wo.OID, wo.Status, wo.DueDate, wo.Description " +
+                        "from CurrAcc c, WorkOrder wo where c.OID = wo.CurrAcc" +
+                        (filter.FilterType == enumRouteFilterType.InRoute ? $" and wo.PlannedDate = '{today}'" : "");
+            }
+            else if (_mode == enumRouteListOpenMode.PendingDispatches)
+            {
+                query = "select distinct c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, null, null, null, null " +
+                        "from CurrAcc c, PendingDisp pd where c.OID = pd.CurrAcc";
+            }
+            else
+            {
+                query = "select c.OID, c.Code, c.Name, df.Priority, df.EstMinute, c.Latitude, c.Longitude, null, null, df.EstimatedVTime, null from CurrAcc c " +
+                        $"left join RouteDef df on (df.RDate = '{today}' and df.CurrAcc = c.OID) where 1=1";
+                if (filter.FilterType == enumRouteFilterType.InRoute)
+                    query += $" and c.OID in (select d.CurrAcc from RouteDef d where d.RDate = '{today}')";
+                else if (filter.FilterType == enumRouteFilterType.NewPoints)
+                    query += " and c.OID < 0";
+            }
+
+            if (!string.IsNullOrEmpty(searchBar.Text))
+                query += $" and (c.Code like '%{searchBar.Text.Replace("'", "''")}%' or c.Name like '%{searchBar.Text.Replace("'", "''")}%')";
+
+            Xamarin.Essentials.Location pos = null;
+            if (filter.SortType == enumRouteSortType.Nearby)
+                pos = Xamarin.Essentials.Geolocation.GetLastKnownLocationAsync().Result;
+
+            using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(query))
+            {
+                while (qry.Read())
+                {
+                    npRouteListItem itm = new npRouteListItem()
+                    {
+                        ItemMode = _mode,
+                        OId = qry.GetValueInt32(0).Value,
+                        Code = qry.GetValueString(1),
+                        Title = qry.GetValueString(2),
+                        Priority = qry.GetValueInt32(3),
+                        EstMinute = qry.GetValueInt32(4),
+                        HasLocationCoord = qry.GetValueDouble(5).HasValue && qry.GetValueDouble(6).HasValue,
+                        WorkOrderOID = qry.GetValueString(7),
+                        IsBalanceCalculated = false
+                    };
+                    if (itm.WorkOrderOID != null)
+                    {
+                        itm.WorkOrderStatus = (enumWorkOrderStatus)Enum.ToObject(typeof(enumWorkOrderStatus), qry.GetValueInt32(8) ?? 0);
+                        itm.DueDate = qry.GetValueDateTime(9);
+                        itm.Summary = qry.GetValueString(10);
+                    }
+                    else
+                    {
+                        itm.EstimatedVTime = qry.GetValueDateTime(9);
+                    }
+                    if (pos != null && itm.HasLocationCoord)
+                        itm.Distance = LocationHelper.GetDistance(pos.Latitude, pos.Longitude, qry.GetValueDouble(5).Value, qry.GetValueDouble(6).Value, 'K') * 1000;
+                    itm.IsVisited = AppVALVIVIO.odService.IsCurrAccHasVisitToday(itm.OId);
+                    itmList.Add(itm);
+                }
+            }
+
+            switch (filter.SortType)
+            {
+                case enumRouteSortType.byAZ:
+                    itmList = itmList.OrderBy(x => x.Title).ToList();
+                    break;
+                case enumRouteSortType.byZA:
+                    itmList = itmList.OrderByDescending(x => x.Title).ToList();
+                    break;
+                case enumRouteSortType.byVisit:
+                    itmList = itmList.OrderBy(x => x.IsVisited).ThenBy(x => x.Title).ToList();
+                    break;
+                case enumRouteSortType.Nearby:
+                    itmList = itmList.OrderBy(x => x.HasLocationCoord ? x.Distance : double.MaxValue).ToList();
+                    break;
+                case enumRouteSortType.Priority:
+                    itmList = itmList.OrderBy(x => x.Priority ?? int.MaxValue).ThenBy(x => x.Title).ToList();
+                    break;
+            }
+        }
+
+        void RefreshItems()
+        {
+            try
+            {
+                PopulateList();
+                lstCustomer.ItemsSource = null;
+                lstCustomer.ItemsSource = itmList;
+            }
+            catch (Exception ex)
+            {
+                OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = AppLocalization.LBL_ERRWHLPOP + " - " + ex.Message });
+            }
+        }
+
+        private void LstCustomer_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        {
+            npRouteListItem itm = lstCustomer.SelectedItem as npRouteListItem;
+            if (itm == null)
+                return;
+
+            visitChoose.currAcc = AppVALVIVIO.odService.GetCurrAcc(itm.OId);
+            visitChoose.workOrder = itm.WorkOrderOID != null ? AppVALVIVIO.odService.GetWorkOrder(itm.WorkOrderOID) : null;
+            visitChoose.IsDispatchVisit = _mode == enumRouteListOpenMode.PendingDispatches;
+            visitChoose.Prepare();
+            ShowMenuAction?.Invoke();
+            lstCustomer.SelectedItem = null;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (_fromvisit)
+            {
+                _fromvisit = false;
+                HideMenu();
+            }
+            RefreshItems();
+        }
+
+        protected override void OnDisappearing()
+        {
+            if (cts != null && !cts.IsCancellationRequested)
+                cts.Cancel();
+            base.OnDisappearing();
+        }
+
+        public void OnNotify(NSNotify nSNotify)
+        {
+            (Application.Current as mobileNSCoreLib.NSApplication).OnNotify(nSNotify);
+        }
+
+        public void RefreshPage()
+        {
+            RefreshItems();
+        }
+    }
+}
