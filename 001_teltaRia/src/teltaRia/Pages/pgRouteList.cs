@@ -94,7 +94,7 @@ namespace teltaRia.Pages
             };
         }
 
-        void PopulateList()
+        async System.Threading.Tasks.Task PopulateList()
         {
             itmList = new List<npRouteListItem>();
             string today = string.Format("{0:yyyy-MM-dd}", filter.RouteDate);
@@ -126,7 +126,10 @@ namespace teltaRia.Pages
 
             Xamarin.Essentials.Location pos = null;
             if (filter.SortType == enumRouteSortType.Nearby)
-                pos = Xamarin.Essentials.Geolocation.GetLastKnownLocationAsync().Result;
+            {
+                cts = new CancellationTokenSource();
+                pos = await Xamarin.Essentials.Geolocation.GetLocationAsync(new Xamarin.Essentials.GeolocationRequest(Xamarin.Essentials.GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)), cts.Token);
+            }
 
             using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(query))
             {
@@ -181,11 +184,11 @@ namespace teltaRia.Pages
             }
         }
 
-        void RefreshItems()
+        async void RefreshItems()
         {
             try
             {
-                PopulateList();
+                await PopulateList();
                 lstCustomer.ItemsSource = null;
                 lstCustomer.ItemsSource = itmList;
             }
