@@ -324,8 +324,8 @@ namespace teltaRia.Pages
                             Exception hex = null;
                             try
                             {
-                                pgSlip pg = new pgSlip(_sliptype);
-                                ((Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(pg));
+                                pgSlip pg = new pgSlip(_sliptype, null);
+                                (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(pg);
                             }
                             catch (Exception ex)
                             {
@@ -389,7 +389,7 @@ namespace teltaRia.Pages
                             }
 
                             Application.Current.Properties["PRFL"] = null;
-                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.SalesReturnDispatch));
+                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.SalesReturnDispatch, null));
                         }
                         else
                             if (_item.Id == 41)
@@ -401,7 +401,7 @@ namespace teltaRia.Pages
                                     return;
                             }
                             Application.Current.Properties["PRFL"] = null;
-                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.PurchaseReturnWaybill));
+                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.PurchaseReturnWaybill, null));
                         }
                         else
                             if (_item.Id == 42)
@@ -413,7 +413,7 @@ namespace teltaRia.Pages
                                     return;
                             }
                             Application.Current.Properties["PRFL"] = null;
-                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.OneToOneExchange));
+                            (Application.Current.Properties["AMP"] as NSMasterPage).NavigatePage(new pgSlip(enumSlipType.OneToOneExchange, null));
                         }
                         else
                             if (_item.Id == 50)
@@ -453,7 +453,7 @@ namespace teltaRia.Pages
                             }
                             else
                             {
-                                await currAccPage.Navigation.PushAsync(new pgSkipReason(false));
+                                await currAccPage.Navigation.PushAsync(new pgSkipReason(false, null));
                             }
                         }
                         else

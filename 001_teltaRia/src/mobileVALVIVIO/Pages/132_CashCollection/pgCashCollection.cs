@@ -698,7 +698,7 @@ namespace teltaRia.Pages
                     }
                 }
 
-                var rk = NSProductSlip.IsCollectionRisk(record.CurrAcc, CurrentSlip: record);
+                var rk = NSProductSlip.IsCollectionRisk(record.CurrAcc, collection: record);
 
                 if (rk.RiskAction != enumRiskAction.None && rk.RiskAmount > 0)
                 {

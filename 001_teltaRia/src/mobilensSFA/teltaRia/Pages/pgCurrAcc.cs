@@ -64,7 +64,7 @@ namespace teltaRia.Pages
             if (Application.Current.Properties["CST"] == null)
             {
                 UserDialogs.Instance.ShowLoading(Resx.AppLocalization.LBL_NODATA);
-                Application.Current.MainPage = Styles.GenerateNavigationPage(new NavigationPage(new mpStartup()));
+                Application.Current.MainPage = Styles.GenerateNavigationPage(new NavigationPage(new mpStartup(null)));
                 return;
             }
 
@@ -320,7 +320,7 @@ namespace teltaRia.Pages
                     }
 
 
-                    if (AppVALVIVIO.odService.CheckUncompleteVisitExists(currAcc.OID,workOrder != null ? workOrder.OID : (int?)null))
+                    if (AppVALVIVIO.odService.CheckUncompleteVisitExists(currAcc.OID,workOrder != null ? workOrder.OID : null))
                     {
                         string act = await DisplayActionSheet(
                                AppLocalization.LBL_EXIT.ToUpper(),
@@ -606,7 +606,7 @@ namespace teltaRia.Pages
                 
                 if (AppVALVIVIO.restServiceManager.IsServiceAvailable())
                     {
-                        Navigation.PushPopupAsync(new ppSyncSend(isvisitbtn : true),false);
+                        Navigation.PushPopupAsync(new ppSyncSend(isOnlyLogs : true),false);
                     }
                 });
             }
@@ -694,7 +694,7 @@ namespace teltaRia.Pages
         {
             if (AppVALVIVIO.restServiceManager.IsServiceAvailable())
             {
-                Navigation.PushPopupAsync(new ppSyncSend(isvisitbtn: true), false);
+                Navigation.PushPopupAsync(new ppSyncSend(isOnlyLogs: true), false);
             }
         }
     }

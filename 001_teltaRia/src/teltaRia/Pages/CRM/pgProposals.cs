@@ -56,7 +56,7 @@ namespace teltaRia.Pages.CRM
         void ConstructUI()
         {
             bool _debug = AppVALVIVIO.IsDebugMode;
-            AppVALVIVIO.odService.AddSystemLog(enumLogType.Open, ODataService.enumMNo.Proposal);
+            AppVALVIVIO.odService.AddSystemLog(enumLogType.Open, ODataService.enumMNo.Proposal, null, null);
             
             //  Title
             this.Title = AppLocalization.LBL_PROPOSALS;

@@ -3,6 +3,13 @@ namespace teltaRia.Pages
     public enum SlipItemSlideType
     {
         Detail = 0,
-        ProductTree = 1
+        ProductTree = 1,
+        ItemDetail = 2,
+        Sort = 3,
+        SubItemOC = 4,
+        Compare = 5,
+        PreviousTransaction = 6,
+        ImportFromExcel = 7,
+        Conditions = 8
     }
 }

@@ -419,7 +419,7 @@ namespace teltaRia.Pages
                                 if (rslt)
                                     break;
 
-                                await Navigation.PushAsync(new pgMDOTabbedPage(item.MDO.Value, AppVALVIVIO.odService.GetMDOInitialMasterKey(item.MDO.Value, currAcc)));
+                                await Navigation.PushAsync(new pgMDOTabbedPage(item.MDO.Value, AppVALVIVIO.odService.GetMDOInitialMasterKey(item.MDO.Value, currAcc, (Xamarin.Forms.Application.Current.Properties["WST"] as NSWorkOrder)?.OID)));
 
                                 break;
                             }

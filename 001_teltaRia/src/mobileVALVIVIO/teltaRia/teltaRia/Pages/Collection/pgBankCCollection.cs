@@ -302,7 +302,7 @@ namespace teltaRia.Pages
                         {
                             if (currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(currAcc.OID))
                             {
-                                await Navigation.PushAsync(new pgManuelClosure(currAcc, record, record.OID.ToString(), record.Amount));
+                                await Navigation.PushAsync(new pgManuelClosure(currAcc, record, record.OID.ToString(), record.Amount, false));
                                 return;
                             }
                             AppVALVIVIO.odService.SaveBankCCollection(record, currAcc);
@@ -456,7 +456,7 @@ namespace teltaRia.Pages
                         {
                             if (currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(currAcc.OID))
                             {
-                                await Navigation.PushAsync(new pgManuelClosure(currAcc, record, record.OID.ToString(), record.Amount));
+                                await Navigation.PushAsync(new pgManuelClosure(currAcc, record, record.OID.ToString(), record.Amount, false));
                                 return;
                             }
                             AppVALVIVIO.odService.SaveBankCCollection(record, currAcc);
