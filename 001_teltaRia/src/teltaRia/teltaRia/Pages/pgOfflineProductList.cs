@@ -296,7 +296,7 @@ namespace teltaRia.Pages
                 int _itemId = (lstCustomer.SelectedItem as npRouteListItem).OId;
 
                 // assign selected product
-                Product _product=AppVALVIVIO.odService.GetProduct(_itemId);
+                npIDName _product=AppVALVIVIO.odService.GetProduct(_itemId);
                 Application.Current.Properties["PRODUCTLIST"] = _product;
 
                 await Navigation.PopAsync();

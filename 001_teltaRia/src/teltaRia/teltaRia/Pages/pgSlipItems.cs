@@ -728,6 +728,94 @@ namespace teltaRia.Pages
             pslp = null;
         }
 
+        public bool AddItemsToSlipSilent()
+        {
+            if (this.itemList == null)
+            {
+                return false;
+            }
+            bool slipChanged = false;
+            foreach (NSProductTransaction _it in this.itemList)
+            {
+                if (_it != null)
+                {
+                    if (_it.IsInSlip)
+                    {
+                        if (_it.Quantity <= 0)
+                        {
+                            slip.Items.Remove(_it);
+                            slipChanged = true;
+                        }
+                    }
+                    else if (_it.Quantity > 0)
+                    {
+                        _it.IsInSlip = true;
+                        if (_it.QuantityFree > 0)
+                        {
+                            NSProductTransaction _f = AppVALVIVIO.odService.AddProductTransaction(_it.Product);
+                            if (_f != null)
+                            {
+                                _f.Quantity = _it.QuantityFree;
+                                _f.Dis1 = 0;
+                                _f.Dis2 = 0;
+                                _f.Dis3 = 0;
+                                _f.Dis4 = 0;
+                                _f.Dis5 = 0;
+                                _f.Dis6 = 0;
+                                _f.Dis7 = 0;
+                                _f.Dis8 = 0;
+                                _f.IsFree = true;
+                                _f.IsInSlip = true;
+                                slip.Items.Add(_f);
+                            }
+                            _it.QuantityFree = 0;
+                        }
+                        slip.Items.Add(_it);
+                        slipChanged = true;
+                    }
+                    else if (_it.QuantityFree > 0)
+                    {
+                            NSProductTransaction _f = AppVALVIVIO.odService.AddProductTransaction(_it.Product);
+                            if (_f != null)
+                            {
+                                _f.Quantity = _it.QuantityFree;
+                                _f.Dis1 = 0;
+                                _f.Dis2 = 0;
+                                _f.Dis3 = 0;
+                                _f.Dis4 = 0;
+                                _f.Dis5 = 0;
+                                _f.Dis6 = 0;
+                                _f.Dis7 = 0;
+                                _f.Dis8 = 0;
+                                _f.IsFree = true;
+                                _f.IsInSlip = true;
+                                slip.Items.Add(_f);
+                            }
+                            _it.QuantityFree = 0;
+                        slipChanged = true;
+                    }
+                }
+            }
+
+            if (slipChanged)
+            {
+                this.filterObject.IsChanged = true;
+            }
+            slip.CalculateSlipTotals(true);
+            return slipChanged;
+        }
+
+        private void AddItemsToSlip()
+        {
+            AddItemsToSlipSilent();
+        }
+
+        private string GetSearchSqlText()
+        {
+            return searchBar.Text.ToUpper().Replace("İ", "I").Replace("Ş", "S").Replace("Ğ", "G").
+                 Replace("Ç", "C").Replace("Ü", "U").Replace("Ö", "O").Replace("'", "''");
+        }
+
         #endregion
     }
 }

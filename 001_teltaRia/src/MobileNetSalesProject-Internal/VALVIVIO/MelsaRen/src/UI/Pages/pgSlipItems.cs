@@ -241,7 +241,7 @@ namespace teltaRia.Pages
                 if (slideMenuView == null)
                     slideMenuView = new pgSlipItemSlideMenu(this);
 
-                slideMenuView.BeforeShow(SlipItemSlideType.Conditions);
+                slideMenuView.BeforeShow(SlipItemSlideType.Conditions, null);
 
                 ShowMenuAction?.Invoke();
             }
@@ -264,7 +264,7 @@ namespace teltaRia.Pages
                 if (slideMenuView == null)
                     slideMenuView = new pgSlipItemSlideMenu(this);
 
-                slideMenuView.BeforeShow(SlipItemSlideType.ProductTree);
+                slideMenuView.BeforeShow(SlipItemSlideType.ProductTree, null);
 
                 ShowMenuAction?.Invoke();
             }
