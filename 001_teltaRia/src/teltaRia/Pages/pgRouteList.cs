@@ -20,7 +20,6 @@ namespace teltaRia.Pages
         public CancellationTokenSource cts;
         public bool _fromvisit = false;
 
-        bool _isFromVisit;
         enumRouteListOpenMode _mode;
         RouteListFilter filter;
         List<npRouteListItem> itmList = new List<npRouteListItem>();
@@ -33,7 +32,6 @@ namespace teltaRia.Pages
 
         public pgRouteList(bool isFromVisit, enumRouteListOpenMode mode)
         {
-            _isFromVisit = isFromVisit;
             _mode = mode;
             filter = new RouteListFilter() { FilterType = enumRouteFilterType.InRoute, SortType = enumRouteSortType.Priority, RouteDate = DateTime.Today };
 
@@ -144,8 +142,7 @@ namespace teltaRia.Pages
                         Priority = qry.GetValueInt32(3),
                         EstMinute = qry.GetValueInt32(4),
                         HasLocationCoord = qry.GetValueDouble(5).HasValue && qry.GetValueDouble(6).HasValue,
-                        WorkOrderOID = qry.GetValueString(7),
-                        IsBalanceCalculated = false
+                        WorkOrderOID = qry.GetValueString(7)
                     };
                     if (itm.WorkOrderOID != null)
                     {
