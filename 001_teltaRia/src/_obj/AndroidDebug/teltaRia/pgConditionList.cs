@@ -188,7 +188,7 @@ namespace teltaRia.Pages
             Console.WriteLine(AppLocalization.LBL_SSFALOG + " | " + AppLocalization.LBL_ENTERINGRTN + ": " + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 #endif
             ToolbarItems.Remove(tbSearch);
-            tbSearch.Icon = ImageSource.FromFile(tbSearch.Icon as string == ic_search ? ic_search_light : ic_search) as FileImageSource;
+            tbSearch.Icon = ImageSource.FromFile((string)tbSearch.Icon == ic_search ? ic_search_light : ic_search) as FileImageSource;
             searchBar.IsVisible = !searchBar.IsVisible;
             ToolbarItems.Add(tbSearch);
         }
