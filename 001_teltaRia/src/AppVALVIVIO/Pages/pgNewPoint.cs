@@ -813,7 +813,7 @@ namespace teltaRia.Pages
                     {
                         if (additionalField.HasValue)
                         {
-                            npField _field = record.FindAdditionalField(additionalField.Value);
+                            NSAddFieldValue _field = record.FindAdditionalField(additionalField.Value);
                             if (_field != null)
                             {
                                 _field.IsUsedOnForm = true;

@@ -18,5 +18,11 @@ namespace teltaRia.Core.Objects
         public List<npIDName> SelectedItems { get; set; } = new List<npIDName>();
         public bool IsUsedOnForm { get; set; }
         public string Code { get; set; }
+        public string FieldName { get; set; }
+        // the item list of a list field: its AddFieldItems rows are those of this additional field
+        public object ClassObject
+        {
+            get { return AdditionalField; }
+        }
     }
 }

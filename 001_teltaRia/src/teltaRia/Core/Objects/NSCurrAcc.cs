@@ -29,6 +29,11 @@ namespace teltaRia.Core.Objects
         public string ContactPerson { get; set; }
         public string WebUrl { get; set; }
         public enumCurrAccLegalType TaxType { get; set; }
+        // 1 when the account is a firm (a company of any kind), 0 for a person
+        public int hasFirm
+        {
+            get { return (TaxType == enumCurrAccLegalType.Individual || TaxType == enumCurrAccLegalType.ForeignIndividual) ? 0 : 1; }
+        }
         public string TaxOffice { get; set; }
         public string TaxNumber { get; set; }
         public string IdentificationNo { get; set; }

@@ -61,7 +61,7 @@ namespace teltaRia.Core.Objects
         public string defTaxOffice { get; set; }
         public string AppliedCode { get; set; }
         public List<npIDName> MainCustomers { get; set; } = new List<npIDName>();
-        public int? Distributor { get; set; }
+        public string Distributor { get; set; }
         public int? DistributorOID { get; set; }
         public string LocationUrl { get; set; }
         public ImageSource LocationUrlImage { get; set; }
