@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
@@ -90,20 +89,9 @@ namespace teltaRia.Pages
             {
                 Latitude = _latitude,
                 Longitude = _longitude,
-                Url = string.Format(CultureInfo.InvariantCulture, "https://staticmap.openstreetmap.de/staticmap.php?center={0},{1}&zoom=16&size=400x260&markers={0},{1},red-pushpin", _latitude.Value, _longitude.Value)
+                Url = string.Format(CultureInfo.InvariantCulture, "geo:{0},{1}", _latitude.Value, _longitude.Value),
+                Attachment = new byte[0]
             };
-
-            try
-            {
-                using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
-                {
-                    result.Attachment = await client.GetByteArrayAsync(result.Url);
-                }
-            }
-            catch
-            {
-                result.Attachment = new byte[0];
-            }
 
             _onPicked?.Invoke(result);
             await PopupNavigation.Instance.PopAsync();
