@@ -74,6 +74,7 @@ namespace teltaRia.Core.Helpers
         public static string PRM_SALESORDERITEMCOUNT = "P0510";
         public static string PRM_INVOICEITEMCOUNT = "P0511";
         public static string PRM_GPSISMANDATORYFORVISITEND = "P0660";
+        public static string PRM_OGDASYONU = "P0665";
         public static string PRM_SPECODE1MATURITYFORORDER = "P0910";
         public static string PRM_SPECODE1MATURITYFORRETURN = "P0911";
         public static string PRM_SPECODE1MATURITYFORSALES = "P0912";

@@ -15,6 +15,7 @@ namespace teltaRia.Pages
         public double Deserved { get; set; }
         public double Fold { get; set; }
         public double MinQ { get; set; }
+        public double OCDeserved { get; set; }
     }
 
     public class pgOptionalCampaign : NSPage

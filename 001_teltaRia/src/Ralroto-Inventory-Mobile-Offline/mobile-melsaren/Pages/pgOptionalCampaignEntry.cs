@@ -49,6 +49,7 @@ namespace teltaRia.Pages
             DeservedContainer ret = new DeservedContainer();
             ret.Deserved = 0;
             ret.Fold = 0;
+            ret.OCDeserved = 0;
 
             double deserved = 0;
 
@@ -92,6 +93,7 @@ namespace teltaRia.Pages
                         ret.Deserved = deserved;
                         ret.Fold = multQ;
                         ret.MinQ = levels[i].MinValue;
+                        ret.OCDeserved = levels[i].MinValue * multQ;
                         break;
                     }
                 }
