@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using teltaRia.Core.Objects;
 using SlideOverKit;
 using Xamarin.Forms;
@@ -58,6 +61,47 @@ namespace teltaRia.Pages
             {
                 Content = this.productFilterView;
             }
+        }
+
+        // fillSlip: the confirmed dispatch items (PNDSP) read before are put into the slip
+        public void BeforeShow(SlipItemSlideType type, NSProductTransaction pd, bool fillSlip)
+        {
+            if (type == SlipItemSlideType.ReadAvailableReplenishmentItems && fillSlip)
+            {
+                NSProductSlip slip = Application.Current.Properties["SLIP"] as NSProductSlip;
+                List<NSProductTransaction> pending = Application.Current.Properties["PNDSP"] as List<NSProductTransaction>;
+                if (slip != null && pending != null)
+                {
+                    foreach (NSProductTransaction item in pending)
+                    {
+                        if (!slip.Items.Exists(t => t.Oid == item.Oid))
+                        {
+                            item.IsInSlip = true;
+                            slip.Items.Add(item);
+                        }
+                    }
+                    slip.CalculateDiscounts();
+                    itemPage.RefreshItems();
+                }
+            }
+            BeforeShow(type, pd);
+        }
+
+        // the campaign discounts of the slip's items, worked out off the UI thread; then onCalculated on the UI thread
+        public void CalculateCampaigns(Action onCalculated)
+        {
+            NSProductSlip slip = Application.Current.Properties["SLIP"] as NSProductSlip;
+            Task.Run(() =>
+            {
+                if (slip != null)
+                {
+                    foreach (NSProductTransaction item in slip.Items)
+                    {
+                        item.CalcItemDiscount();
+                    }
+                }
+                Device.BeginInvokeOnMainThread(onCalculated);
+            });
         }
 
 

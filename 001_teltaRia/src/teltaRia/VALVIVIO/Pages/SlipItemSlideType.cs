@@ -10,6 +10,7 @@ namespace teltaRia.Pages
         Compare = 5,
         PreviousTransaction = 6,
         ImportFromExcel = 7,
-        Conditions = 8
+        Conditions = 8,
+        ReadAvailableReplenishmentItems = 9
     }
 }

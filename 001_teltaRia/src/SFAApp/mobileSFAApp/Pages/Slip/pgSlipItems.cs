@@ -46,6 +46,8 @@ namespace teltaRia.Pages
         public npProductFilter filterObject;
 
         bool _isitemsloading = false;
+        mobileProgressDialog progressDialog = new mobileProgressDialog();
+        mobileUserDialogService mobileUserDialogs = new mobileUserDialogService();
 
         public pgSlipItems()
         {
