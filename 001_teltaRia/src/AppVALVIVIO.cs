@@ -6,6 +6,7 @@ using Plugin.Geolocator;
 using teltaRia.Core.Data;
 using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
+using teltaRia.Pages;
 using teltaRia.Resx;
 using Xamarin.Forms;
 
@@ -49,6 +50,8 @@ namespace teltaRia
             Properties["UPDREQ"] = null;
             Properties["FIRSTLOGIN"] = null;
             ResetAppProperties();
+
+            MainPage = Styles.GenerateNavigationPage(new NavigationPage(new pgLogin()));
         }
 
         public void ResetAppProperties()

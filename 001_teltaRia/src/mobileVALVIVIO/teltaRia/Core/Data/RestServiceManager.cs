@@ -353,9 +353,9 @@ namespace teltaRia.Core.Data
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (Application.Current.Properties["AMP"]?.GetType().Name == "mpVisit")
+                            if (Application.Current.Properties["AMP"] is mpVisit)
                             {
-                                ((dynamic)Application.Current.Properties["AMP"]).RefreshPage();
+                                (Application.Current.Properties["AMP"] as mpVisit).RefreshPage();
                             }
                         });
                     }
@@ -416,14 +416,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
+                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
+                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
                     }
                 }
                 if (errs.Count != 0)
@@ -665,14 +665,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
+                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        ((dynamic)Application.Current.Properties["AMP"]).RefreshActivityButton();
+                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
                     }
                 }
                 if (errs.Count != 0)
@@ -781,9 +781,9 @@ namespace teltaRia.Core.Data
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (Application.Current.Properties["AMP"]?.GetType().Name == "mpVisit")
+                            if (Application.Current.Properties["AMP"] is mpVisit)
                             {
-                                ((dynamic)Application.Current.Properties["AMP"]).RefreshPage();
+                                (Application.Current.Properties["AMP"] as mpVisit).RefreshPage();
                             }
                         });
                     }
