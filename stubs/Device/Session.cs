@@ -37,7 +37,7 @@ namespace Device
         readonly List<Request> requests = new List<Request>();
         readonly List<string> notes = new List<string>();
         readonly Dictionary<string, string> presetFiles = new Dictionary<string, string>();
-        int openedSeen, intentsSeen, notificationsSeen;
+        int openedSeen, intentsSeen, notificationsSeen, baseline;
         double? latitude, longitude;
         MainActivity activity;
 
@@ -54,6 +54,7 @@ namespace Device
         // Starts the app as Android would: MainActivity.OnCreate, then prints the first screen.
         public string Start()
         {
+            baseline = BusyThreads();
             // The app keeps its files (login parameters, avatars) under the personal folder and its db3 in the data folder.
             Environment.SetEnvironmentVariable("HOME", DataFolder);
             SqliteDatabase.DataFolder = DataFolder;
@@ -350,18 +351,23 @@ namespace Device
 
         void Settle()
         {
-            int baseline = Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
             DateTime limit = DateTime.UtcNow.AddSeconds(60);
             int quiet = 0;
             while (quiet < 3 && DateTime.UtcNow < limit)
             {
                 Thread.Sleep(50);
-                int workers, ports, maxWorkers, maxPorts;
-                ThreadPool.GetAvailableThreads(out workers, out ports);
-                ThreadPool.GetMaxThreads(out maxWorkers, out maxPorts);
-                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && maxWorkers - workers <= baseline;
+                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline;
                 quiet = idle ? quiet + 1 : 0;
             }
+        }
+
+        // Pool threads at work; those of the host (a test runner) before the app started are not the app's.
+        static int BusyThreads()
+        {
+            int workers, ports, maxWorkers, maxPorts;
+            ThreadPool.GetAvailableThreads(out workers, out ports);
+            ThreadPool.GetMaxThreads(out maxWorkers, out maxPorts);
+            return maxWorkers - workers;
         }
 
         string DeviceId()
