@@ -338,7 +338,7 @@ namespace Device
             }
             if (ui.Crash != null)
             {
-                lines.Add("CRASH: " + ui.Crash.GetType().Name + ": " + ui.Crash.Message);
+                lines.Add("CRASH: " + ui.Crash.GetType().Name + ": " + ui.Crash.Message + " (in " + ui.Crash.TargetSite?.DeclaringType?.Name + "." + ui.Crash.TargetSite?.Name + ")");
                 ui.Crash = null;
             }
             foreach (Request request in Open())
@@ -392,7 +392,15 @@ namespace Device
             {
                 if (activity != null)
                 {
-                    ui.Invoke(activity.SendPause);
+                    // Android pauses the app and, when it ends, its windows go with it.
+                    ui.Invoke(() =>
+                    {
+                        activity.SendPause();
+                        while (PopupNavigation.Instance.PopupStack.Count > 0)
+                        {
+                            PopupNavigation.Instance.PopAsync();
+                        }
+                    });
                 }
             }
             finally

@@ -15,10 +15,10 @@ namespace teltaRia.Tests
     {
         readonly WebApplication app;
 
-        public BackOffice()
+        public BackOffice(params string[] settings)
         {
             Folder = Directory.CreateTempSubdirectory("teltaRia-server-").FullName;
-            app = ServiceApi.Server.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", Folder });
+            app = ServiceApi.Server.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", Folder }.Concat(settings).ToArray());
             app.StartAsync().GetAwaiter().GetResult();
             Address = new Uri(app.Urls.First()).Authority;
         }
