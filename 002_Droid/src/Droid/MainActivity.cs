@@ -21,8 +21,14 @@ namespace teltaRia.Droid
             DependencyService.Register<IDeCompression, DeCompression>();
             DependencyService.Register<IWebMainDashBaseUrl, WebMainDashBaseUrl>();
             DependencyService.Register<IFileSystem, FileSystem>();
+            DependencyService.Register<IAudio, AudioSound>();
+            DependencyService.Register<IPinCreator, PinCreator>();
+            DependencyService.Register<IPrintDesign, PrintDesign>();
+            DependencyService.Register<IShare, ShareAndroid>();
+            DependencyService.Register<ITextToPDF, TextToPDF>();
 
             LoadApplication(new AppVALVIVIO());
+            StartService(new Android.Content.Intent(this, typeof(LocalBackgroundService)));
         }
     }
 }

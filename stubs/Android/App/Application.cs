@@ -20,7 +20,22 @@ namespace Android.App
     {
     }
 
+    public enum StartCommandResult
+    {
+        NotSticky = 2,
+        Sticky = 1
+    }
+
+    public enum StartCommandFlags
+    {
+        None = 0
+    }
+
     public class Service : Context
     {
+        public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
+        {
+            return StartCommandResult.NotSticky;
+        }
     }
 }

@@ -42,6 +42,13 @@ namespace Android.Content
             return name == NotificationService ? notificationManager : null;
         }
 
+        // Android creates the service the intent names and hands it the start command.
+        public void StartService(Intent intent)
+        {
+            Service service = (Service)System.Activator.CreateInstance(intent.Component);
+            service.OnStartCommand(intent, StartCommandFlags.None, 1);
+        }
+
         public void StartActivity(Intent intent)
         {
             lock (StartedActivities)

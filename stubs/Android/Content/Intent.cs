@@ -14,6 +14,11 @@ namespace Android.Content
 
         private readonly Dictionary<string, object> extras = new Dictionary<string, object>();
         private readonly System.Type component;
+
+        internal System.Type Component
+        {
+            get { return component; }
+        }
         private readonly Intent target;
         private readonly string action;
         private ActivityFlags flags;
