@@ -8,11 +8,12 @@ insert into Company (OID, Code, Name, LocalCurrency) values (1, 'C01', 'Demo Foo
 insert into Branch (OID, Code, Name, Company) values (1, 'B01', 'Istanbul', 1), (2, 'B02', 'Ankara', 1), (3, 'B03', 'Izmir', 2);
 insert into Currency (OID, Code, Name, Company) values (1, 'TRY', 'Turkish Lira', 1), (2, 'EUR', 'Euro', 1), (1, 'TRY', 'Turkish Lira', 2);
 
--- P0010-P0014 decimals, P0100 default warehouse (code), P0555 route-plan requests, P0557 hot-sale loading request, P1198 expenses
+-- P0010-P0014 decimals, P0100 default warehouse (code), P0512 km at start/end of the day, P0550/P0551 send/receive on My page,
+-- P0555 route-plan requests, P0557 hot-sale loading request, P1198 expenses
 insert into Parameters (Code, Company, ValueType, ValueInt) values ('P0010', 1, 2, 2), ('P0011', 1, 2, 2), ('P0012', 1, 2, 2), ('P0013', 1, 2, 4), ('P0014', 1, 2, 2),
   ('P0010', 2, 2, 0), ('P0011', 2, 2, 2), ('P0012', 2, 2, 2), ('P0013', 2, 2, 4), ('P0014', 2, 2, 2);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0100', 1, 1, 'W01'), ('P0100', 2, 1, 'W02');
-insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0555', 1, 5, 1), ('P0557', 1, 5, 1), ('P1198', 1, 5, 1), ('P1050', 2, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0512', 1, 5, 1), ('P0550', 1, 5, 1), ('P0551', 1, 5, 1), ('P0555', 1, 5, 1), ('P0557', 1, 5, 1), ('P1198', 1, 5, 1), ('P1050', 2, 5, 1);
 
 insert into CurrAccCategory (OID, Name, Company, ParentCategory) values (1, 'Markets', 1, NULL), (2, 'Restaurants', 1, NULL);
 insert into CurrAcc (OID, Code, Name, ShortName, Type, Category, Address1, ZipCode, Country, Province, District, Latitude, Longitude, Email, PhoneNumber, ContactPerson, TaxType, TaxOffice, TaxNumber, DefaultDueDay, DefaultPaymentMethod, LockType, IsEInvoiceUser, RiskLimit, DefaultCurr, Company, CMAccount,
@@ -48,7 +49,7 @@ insert into Product (OID, Code, Name, BaseUnit, Category, Company, MinSalesQuant
   (4, 'T001', 'Hammer', 41, 3, 2, 1, 41, 1, 1, 41, 20, 0);
 insert into ProductUnit (OID, Name, Denominator, Numerator) values (11, 'Piece', 1, 1), (12, 'Box (6)', 1, 6), (21, 'Piece', 1, 1), (22, 'Crate (24)', 1, 24), (31, 'Piece', 1, 1), (41, 'Piece', 1, 1);
 insert into ProductBar (Product, ProductUnit, Barcode) values (1, 11, '8690000000011'), (1, 12, '8690000000012'), (2, 21, '8690000000021'), (2, 22, '8690000000022'), (3, 31, '8690000000031'), (4, 41, '8690000000041');
-insert into ProductPrice (Company, IsVATInc, Price, Product, Unit) values (1, 0, 45, 1, 11), (1, 0, 260, 1, 12), (1, 0, 12.5, 2, 21), (1, 0, 290, 2, 22), (1, 0, 95, 3, 31), (2, 0, 180, 4, 41);
+insert into ProductPrice (Company, IsVATInc, Price, Product, Unit, OptPrice1, OptPrice2, OptPrice3) values (1, 0, 45, 1, 11, 0, 0, 0), (1, 0, 260, 1, 12, 0, 0, 0), (1, 0, 12.5, 2, 21, 0, 0, 0), (1, 0, 290, 2, 22, 0, 0, 0), (1, 0, 95, 3, 31, 0, 0, 0), (2, 0, 180, 4, 41, 0, 0, 0);
 insert into ProductBranches (Branch, Product) values (1, 1), (1, 2), (1, 3), (2, 1), (2, 2), (3, 4);
 insert into ProdCatList (Category, Product) values (1, 1), (2, 2), (1, 3), (3, 4);
 insert into ProductExtra (AlternativeName, Company, Product, PriceUnit, RecordStatus, SalesUnit) values ('Yoghurt', 1, 1, 11, 1, 11), ('Ayran', 1, 2, 21, 1, 21), ('Cheese', 1, 3, 31, 1, 31), ('Hammer', 2, 4, 41, 1, 41);
@@ -56,7 +57,7 @@ insert into WHBalance (Amount, Company, Product, Warehouse) values (120, 1, 1, 1
 
 -- a task for the customers on the route, a personal task, a visit survey, a data form
 insert into Duty (OID, Name, Description, GroupN, ClosureType, StartDate, EndDate, Type, IsMandatory, IsRegular, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, CreatedOn, CreatedByName, Company, DoDataSync) values
-  (1, 'Check shelf display', 'Photograph the dairy shelf.', 'Merchandising', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 1, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0),
+  (1, 'Check shelf display', 'Photograph the dairy shelf.', 'Merchandising', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 0, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0),
   (2, 'Send weekly stock list', 'E-mail the stock list.', 'Admin', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+7 day') || ' 23:59', 0, 0, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0);
 insert into DutyCurrAcc (CurrAcc, Duty) values (101, 1), (102, 1);
 insert into DutyAnswer (OID, Duty, AnswerType, AnswerTitle) values (1, 1, 1, 'Done'), (2, 1, 2, 'Not possible'), (3, 2, 1, 'Sent');
