@@ -214,7 +214,9 @@ namespace teltaRia.Tests
                     Assert.Contains("picker: Izmir  {0 Izmir}", phone.Screen);
                     phone.Run("back");
                     OpenMenu(phone);
-                    // the company's menu: the task is Demo Foods'
+                    // the company's menu: its parameters (P1050 WMS), not Demo Foods' (P1198 expenses) nor its task
+                    Assert.Contains(": WMS", phone.Screen);
+                    Assert.DoesNotContain(": " + AppLocalization.LBL_EXPENSEENTRY, phone.Screen);
                     Assert.DoesNotContain(": " + AppLocalization.LBL_DUTIES, phone.Screen);
                 }
                 using (Phone phone = new Phone(folder))

@@ -199,6 +199,7 @@ namespace teltaRia.Pages
                 Application.Current.Properties["LCRNC"] = AppVALVIVIO.odService.GetLocalCurrencyCode();
 
                 Application.Current.Properties["DPRM"] = ParamHelper.GetDecimalParameters(lstCompanies[pkCompany.SelectedIndex].OID);
+                Application.Current.Properties["PRMS"] = ParamHelper.GetParameterList();
 
                 DependencyService.Get<Core.Data.ILoginParameters>().SaveParameters(Application.Current.Properties["LPRMS"] as Core.Data.LoginParams);
 
