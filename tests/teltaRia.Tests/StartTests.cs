@@ -4,7 +4,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J1 log in, J2 log off, J5 update check: the program started as on the phone, against the back office.
+    // J1 log in, J2 log off, J4 My page, J5 update check, J51 settings: the program started as on the phone, against the back office.
     public class StartTests
     {
         const string DemoDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";
@@ -95,6 +95,36 @@ namespace teltaRia.Tests
                 phone.LogIn(server);
 
                 Assert.Contains("toolbar [" + AppLocalization.BTN_DOWNLOADUPDATE, phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void AfterTheFirstSyncMyPageShowsTheCompanyAndTheVisitDashboard()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+
+                Assert.Contains("label: Demo Foods", phone.Screen);
+                Assert.Contains("web: " + AppLocalization.LBL_VISIT.ToUpper(), phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void SettingsSaveTheUsersEMailAtTheBackOffice()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                phone.Run("menu");
+                SyncTests.Row(phone, AppLocalization.BTN_SETTINGS);
+                phone.Do("type", "demo@example.com", "deniz@example.com");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                Assert.Contains(AppLocalization.MSG_SAVINGCOMPLETE, phone.Screen);
+                Assert.Equal("deniz@example.com", SyncTests.Scalar(Path.Combine(server.Folder, "server.db3"), "select EMail from SecurityUser"));
             }
         }
     }

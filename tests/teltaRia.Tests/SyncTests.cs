@@ -13,7 +13,7 @@ namespace teltaRia.Tests
         const string UserDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";
 
         // Log in, close the "no data" warning and run the menu's sync, as on the first day with a new phone.
-        static void LogInAndSync(Phone phone, BackOffice server)
+        internal static void LogInAndSync(Phone phone, BackOffice server)
         {
             phone.LogIn(server);
             phone.Run("answer 0");
@@ -46,7 +46,7 @@ namespace teltaRia.Tests
         }
 
         // Tap the row of the (first) list that shows the text.
-        static void Row(Phone phone, string text)
+        internal static void Row(Phone phone, string text)
         {
             Match row = Regex.Match(phone.Screen, @"row (\d+): " + Regex.Escape(text));
             Assert.True(row.Success, "no row '" + text + "' on:\n" + phone.Screen);
@@ -72,7 +72,7 @@ namespace teltaRia.Tests
             phone.Do("tap", "[" + AppLocalization.BTN_STARTACTIVITY.ToUpper() + "]");
         }
 
-        static object Scalar(string file, string sql)
+        internal static object Scalar(string file, string sql)
         {
             using (SqliteConnection conn = new SqliteConnection("Data Source=" + file + ";Mode=ReadOnly;Pooling=False"))
             {
