@@ -183,6 +183,11 @@ namespace ServiceApi
                     .Select(r => CodeName(r["OID"], r["Code"], r["Name"], 0, (string)r["Kind"] == "SerialState" ? "S" : "M")).ToList());
             Get(app, store, "WMS/GetIncompleteReasons", (http, conn, who) =>
                 Store.Rows(conn, "select * from SrvLookup where Kind = 'IncompleteReason' order by OID").Select(r => CodeName(r["OID"], r["Code"], r["Name"])).ToList());
+            // A product's units as the master data relates them (its own units, barcodes and prices); rows are NSProductUnit.
+            Get(app, store, "WMS/GetProductUnits", (http, conn, who) =>
+                Store.Rows(conn, "select u.OID, u.Name as Code, u.Name, u.Numerator, u.Denominator from ProductUnit u where u.OID in " +
+                    "(select BaseUnit from Product where OID = $1 union select SalesUnit from Product where OID = $1 union select PriceUnit from Product where OID = $1 " +
+                    "union select ProductUnit from ProductBar where Product = $1 union select Unit from ProductPrice where Product = $1) order by u.OID", Int(http, "product")));
             Get(app, store, "WMS/GetOrderSlipList", (http, conn, who) =>
                 Store.Rows(conn, "select d.*, c.Name as CurrAccName from PendingDisp d left join CurrAcc c on c.OID = d.CurrAcc where d.CurrAcc = $1 or $1 <= 0 order by d.ActualDate", Int(http, "currAccOID"))
                     .Select(r => CodeName(r["OID"], r["SlipNo"], r["DocumentNo"], Convert.ToInt32(r["CurrAcc"] ?? 0), r["ActualDate"], r["GrandTotal"], r["CurrAccName"])).ToList());
