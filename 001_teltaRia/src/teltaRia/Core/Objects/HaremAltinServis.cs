@@ -5,10 +5,11 @@ using Newtonsoft.Json;
 
 namespace teltaRia.Core.Objects
 {
-    // exchange and gold rates of the Harem Altin web service; null when it cannot be reached
+    // exchange and gold rates of the Harem Altin web service (its address is the setting TELTARIA_RATES_URL);
+    // null when it is not set or cannot be reached
     public class HaremAltinServis
     {
-        public const string ServiceUrl = "https://www.haremaltin.com/dashboard/ajax/doviz";
+        public static readonly string ServiceUrl = Environment.GetEnvironmentVariable("TELTARIA_RATES_URL");
 
         public class Rate
         {
@@ -35,6 +36,10 @@ namespace teltaRia.Core.Objects
 
         public static HaremAltinServis GetData()
         {
+            if (string.IsNullOrEmpty(ServiceUrl))
+            {
+                return null;
+            }
             try
             {
                 using (var client = new HttpClient() { Timeout = TimeSpan.FromSeconds(10) })
