@@ -55,6 +55,7 @@ namespace Device
         public string Start()
         {
             baseline = BusyThreads();
+            _ = HttpWatch.Instance;
             // The app keeps its files (login parameters, avatars) under the personal folder and its db3 in the data folder.
             Environment.SetEnvironmentVariable("HOME", DataFolder);
             SqliteDatabase.DataFolder = DataFolder;
@@ -356,7 +357,7 @@ namespace Device
             while (quiet < 3 && DateTime.UtcNow < limit)
             {
                 Thread.Sleep(50);
-                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline;
+                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline && HttpWatch.Instance.InFlight <= 0;
                 quiet = idle ? quiet + 1 : 0;
             }
         }
