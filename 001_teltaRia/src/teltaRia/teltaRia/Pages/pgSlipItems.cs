@@ -752,46 +752,14 @@ namespace teltaRia.Pages
                         _it.IsInSlip = true;
                         if (_it.QuantityFree > 0)
                         {
-                            NSProductTransaction _f = AppVALVIVIO.odService.AddProductTransaction(_it.Product);
-                            if (_f != null)
-                            {
-                                _f.Quantity = _it.QuantityFree;
-                                _f.Dis1 = 0;
-                                _f.Dis2 = 0;
-                                _f.Dis3 = 0;
-                                _f.Dis4 = 0;
-                                _f.Dis5 = 0;
-                                _f.Dis6 = 0;
-                                _f.Dis7 = 0;
-                                _f.Dis8 = 0;
-                                _f.IsFree = true;
-                                _f.IsInSlip = true;
-                                slip.Items.Add(_f);
-                            }
-                            _it.QuantityFree = 0;
+                            AddFreeItem(_it);
                         }
                         slip.Items.Add(_it);
                         slipChanged = true;
                     }
                     else if (_it.QuantityFree > 0)
                     {
-                            NSProductTransaction _f = AppVALVIVIO.odService.AddProductTransaction(_it.Product);
-                            if (_f != null)
-                            {
-                                _f.Quantity = _it.QuantityFree;
-                                _f.Dis1 = 0;
-                                _f.Dis2 = 0;
-                                _f.Dis3 = 0;
-                                _f.Dis4 = 0;
-                                _f.Dis5 = 0;
-                                _f.Dis6 = 0;
-                                _f.Dis7 = 0;
-                                _f.Dis8 = 0;
-                                _f.IsFree = true;
-                                _f.IsInSlip = true;
-                                slip.Items.Add(_f);
-                            }
-                            _it.QuantityFree = 0;
+                        AddFreeItem(_it);
                         slipChanged = true;
                     }
                 }
@@ -803,6 +771,21 @@ namespace teltaRia.Pages
             }
             slip.CalculateSlipTotals(true);
             return slipChanged;
+        }
+
+        // The free quantity of a line goes into the slip as a line of its own, without discounts.
+        private void AddFreeItem(NSProductTransaction _it)
+        {
+            NSProductTransaction _f = AppVALVIVIO.odService.AddProductTransaction(_it.Product);
+            if (_f != null)
+            {
+                _f.Quantity = _it.QuantityFree;
+                _f.Dis1 = _f.Dis2 = _f.Dis3 = _f.Dis4 = _f.Dis5 = _f.Dis6 = _f.Dis7 = _f.Dis8 = 0;
+                _f.IsFree = true;
+                _f.IsInSlip = true;
+                slip.Items.Add(_f);
+            }
+            _it.QuantityFree = 0;
         }
 
         private void AddItemsToSlip()
