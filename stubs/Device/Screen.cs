@@ -47,6 +47,11 @@ namespace Device
             {
                 text.AppendLine("Title: " + page.Title);
             }
+            TabbedPage tabbed = Tabbed(application);
+            if (page == Visible(shown) && tabbed != null)
+            {
+                text.AppendLine("Tabs: " + string.Join(" | ", tabbed.Children.Select((tab, i) => i + " " + TabTitle(tab) + (tab == tabbed.CurrentPage ? " (shown)" : ""))));
+            }
             foreach (ToolbarItem item in Toolbar(shown, page))
             {
                 Add(item, "toolbar [" + (item.Text ?? Source(item.IconImageSource)) + "]");
@@ -81,6 +86,18 @@ namespace Device
                 yield return page;
                 page = Inner(page);
             }
+        }
+
+        // The innermost TabbedPage shown: the one whose tabs a finger reaches ('tab I').
+        public static TabbedPage Tabbed(Application application)
+        {
+            return Pages(application).OfType<TabbedPage>().LastOrDefault();
+        }
+
+        static string TabTitle(Page tab)
+        {
+            NavigationPage navigation = tab as NavigationPage;
+            return string.IsNullOrEmpty(tab.Title) && navigation != null && navigation.CurrentPage != null ? navigation.CurrentPage.Title : tab.Title;
         }
 
         static Page Inner(Page page)
@@ -182,7 +199,7 @@ namespace Device
             InputView input = element as InputView;
             if (input != null)
             {
-                return (input is Editor ? "editor" : "entry") + " \"" + input.Placeholder + "\": " + (input is Entry && ((Entry)input).IsPassword ? new string('*', (input.Text ?? "").Length) : input.Text);
+                return (input is Editor ? "editor" : "entry") + " \"" + input.Placeholder + "\": " + (input is Entry && ((Entry)input).IsPassword ? new string('*', (input.Text ?? "").Length) : input.Text) + (input.IsEnabled ? "" : " (disabled)");
             }
             Button button = element as Button;
             if (button != null)
@@ -264,11 +281,13 @@ namespace Device
         void Rows(Element element, int depth)
         {
             List<string> rows = new List<string>();
+            List<Element> cells = new List<Element>();
             ListView list = element as ListView;
             if (list != null)
             {
                 for (int i = 0; i < list.Rows.Count && i < MaxRows; i++)
                 {
+                    cells.Add(list.GetCell(i));
                     rows.Add((list.IsGroupHeader(i) ? "# " : "") + string.Join(" | ", Texts(list.GetCell(i))));
                 }
                 More(rows, list.Rows.Count);
@@ -278,6 +297,7 @@ namespace Device
             {
                 for (int i = 0; i < items.Items.Count && i < MaxRows; i++)
                 {
+                    cells.Add(items.GetItemView(i));
                     rows.Add(string.Join(" | ", Texts(items.GetItemView(i))));
                 }
                 More(rows, items.Items.Count);
@@ -297,6 +317,10 @@ namespace Device
             for (int i = 0; i < rows.Count; i++)
             {
                 text.Append("   ").Append(new string(' ', 1 + 2 * depth)).AppendLine((rows[i].StartsWith("...") ? "" : "row " + i + ": ") + rows[i]);
+                if (i < cells.Count)
+                {
+                    RowViews(cells[i], depth + 1);
+                }
             }
         }
 
@@ -305,6 +329,28 @@ namespace Device
             if (count > MaxRows)
             {
                 rows.Add("... " + (count - MaxRows) + " more rows");
+            }
+        }
+
+        // The views of a row that a finger reaches (fields, buttons, pickers, switches, tappable areas), numbered like
+        // any other view; the row's texts stand in its line.
+        void RowViews(Element element, int depth)
+        {
+            foreach (Element child in element.LogicalChildren.ToList())
+            {
+                VisualElement visual = child as VisualElement;
+                if (visual != null && !visual.IsVisible)
+                {
+                    continue;
+                }
+                View view = child as View;
+                bool tappable = view != null && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+                string line = child is Label || child is ListView || child is ItemsView ? null : Describe(child);
+                if (line != null || tappable)
+                {
+                    Add(child, (line ?? "tap area: " + string.Join(" | ", Texts(child))) + (line != null && tappable ? " (tap)" : ""), depth);
+                }
+                RowViews(child, depth);
             }
         }
 
@@ -400,6 +446,10 @@ namespace Device
             if (input == null)
             {
                 throw new InvalidOperationException("that is no text field");
+            }
+            if (!input.IsEnabled)
+            {
+                throw new InvalidOperationException("that field is disabled");
             }
             input.SetValueFromRenderer(InputView.TextProperty, value);
         }

@@ -121,6 +121,9 @@ namespace Device
                 case "toggle":
                     OnUi(Target(args), target => Screen.Toggle(target));
                     break;
+                case "tab":
+                    ui.Invoke(() => Tab(int.Parse(args[0], CultureInfo.InvariantCulture)));
+                    break;
                 case "menu":
                     ui.Invoke(Menu);
                     break;
@@ -188,6 +191,17 @@ namespace Device
             {
                 throw new InvalidOperationException("this screen has no menu");
             }
+        }
+
+        // A finger on tab I of the TabbedPage shown.
+        void Tab(int index)
+        {
+            TabbedPage tabbed = Screen.Tabbed(Xamarin.Forms.Application.Current);
+            if (tabbed == null || index < 0 || index >= tabbed.Children.Count)
+            {
+                throw new InvalidOperationException("no tab " + index + " on the screen");
+            }
+            tabbed.CurrentPage = tabbed.Children[index];
         }
 
         void Back()
@@ -357,7 +371,10 @@ namespace Device
             while (quiet < 3 && DateTime.UtcNow < limit)
             {
                 Thread.Sleep(50);
-                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline && HttpWatch.Instance.InFlight <= 0;
+                // the host's threads busy when the app started may since be free: the app's own work must not hide in their place
+                int busy = BusyThreads();
+                baseline = Math.Min(baseline, busy);
+                bool idle = ui.IsIdle && ThreadPool.PendingWorkItemCount == 0 && busy <= baseline && HttpWatch.Instance.InFlight <= 0;
                 quiet = idle ? quiet + 1 : 0;
             }
         }

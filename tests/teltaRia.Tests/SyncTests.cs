@@ -27,7 +27,7 @@ namespace teltaRia.Tests
             Assert.DoesNotContain("Title: Menu", phone.Screen);
         }
 
-        static void OpenMenu(Phone phone)
+        internal static void OpenMenu(Phone phone)
         {
             if (!phone.Screen.Contains("Title: Menu"))
             {
@@ -36,7 +36,7 @@ namespace teltaRia.Tests
         }
 
         // The sync works on pool threads between its calls to the server; give it a few more passes to finish.
-        static void Shows(Phone phone, string text)
+        internal static void Shows(Phone phone, string text)
         {
             for (int pass = 0; pass < 50 && !phone.Screen.Contains(text); pass++)
             {
@@ -48,19 +48,19 @@ namespace teltaRia.Tests
         // Tap the row of the (first) list that shows the text.
         internal static void Row(Phone phone, string text)
         {
-            Match row = Regex.Match(phone.Screen, @"row (\d+): " + Regex.Escape(text));
+            Match row = Regex.Match(phone.Screen, @"row (\d+): [^\n]*" + Regex.Escape(text));
             Assert.True(row.Success, "no row '" + text + "' on:\n" + phone.Screen);
             phone.Run("row " + phone.Find("list (") + " " + row.Groups[1].Value);
         }
 
-        static void Answer(Phone phone, string text)
+        internal static void Answer(Phone phone, string text)
         {
             Match answer = Regex.Match(phone.Screen, @"answer (\d+): " + Regex.Escape(text));
             Assert.True(answer.Success, "no answer '" + text + "' on:\n" + phone.Screen);
             phone.Run("answer " + answer.Groups[1].Value);
         }
 
-        static void StartTheDay(Phone phone, string km)
+        internal static void StartTheDay(Phone phone, string km)
         {
             OpenMenu(phone);
             phone.Do("tap", "[" + AppLocalization.BTN_STARTACTIVITY + "]");
@@ -70,6 +70,17 @@ namespace teltaRia.Tests
                 phone.Do("type", "entry", km);
             }
             phone.Do("tap", "[" + AppLocalization.BTN_STARTACTIVITY.ToUpper() + "]");
+        }
+
+        // After the first sync: the day started (km 100), the route list, and a visit to the customer begun or continued.
+        internal static void StartVisit(Phone phone, string customer)
+        {
+            StartTheDay(phone, "100");
+            OpenMenu(phone);
+            Row(phone, AppLocalization.LBL_CUSTVISIT);
+            Row(phone, customer);
+            phone.Do("tap", "[" + AppLocalization.BTN_STARTVISIT.ToUpper() + "]");
+            Assert.Contains("mpVisit", phone.Screen);
         }
 
         internal static object Scalar(string file, string sql)
@@ -85,7 +96,7 @@ namespace teltaRia.Tests
             }
         }
 
-        static void Execute(string file, string sql)
+        internal static void Execute(string file, string sql)
         {
             using (SqliteConnection conn = new SqliteConnection("Data Source=" + file + ";Pooling=False"))
             {

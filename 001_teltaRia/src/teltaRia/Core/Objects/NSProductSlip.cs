@@ -34,7 +34,7 @@ namespace teltaRia.Core.Objects
         public string IssueMaturityMessage { get; set; }
         public DateTime RDate { get; set; }
         public double EarnedPoints { get; set; }
-        public int SpecCode1SelectedIndex { get; set; }
+        public int SpecCode1SelectedIndex { get; set; } = -1;
         public int? Warehouse2 { get; set; }
         public double DiscountTotal { get; set; }
         public double GrossTotal { get; set; }
@@ -42,9 +42,9 @@ namespace teltaRia.Core.Objects
         public double HasPoints { get; set; }
         public bool IsGALDAVIKTalep { get; set; }
         public double NetTotal { get; set; }
-        public int ProjectCodeIndex { get; set; }
+        public int ProjectCodeIndex { get; set; } = -1;
         public List<raProductTransaction> ProposalItems { get; set; } = new List<raProductTransaction>();
-        public int SpecCode2SelectedIndex { get; set; }
+        public int SpecCode2SelectedIndex { get; set; } = -1;
         public bool IsWMS { get; set; }
         public List<VATGroup> VATGroupList { get; set; } = new List<VATGroup>();
         public bool AllowNegativeWH { get; set; }
