@@ -200,6 +200,8 @@ namespace Xamarin.Forms
                     return 17;
                 case NamedSize.Large:
                     return 22;
+                case NamedSize.Body:
+                    return 16;
                 default:
                     return 14;
             }

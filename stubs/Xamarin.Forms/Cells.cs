@@ -605,6 +605,7 @@ namespace Xamarin.Forms
 
     public class CollectionView : SelectableItemsView
     {
+        public object EmptyView { get; set; }
     }
 
     public class CarouselView : ItemsView

@@ -83,7 +83,8 @@ namespace Xamarin.Forms
             {
                 observed.PropertyChanged -= ContextChanged;
             }
-            observed = target.BindingContext as INotifyPropertyChanged;
+            Binding binding = Binding as Binding;
+            observed = (binding != null && binding.Source != null ? binding.Source : target.BindingContext) as INotifyPropertyChanged;
             if (observed != null)
             {
                 observed.PropertyChanged += ContextChanged;

@@ -46,6 +46,7 @@ namespace Xamarin.Forms
         public static readonly Color Tomato = FromHex("#FF6347");
         public static readonly Color Transparent = new Color(1, 1, 1, 0);
         public static readonly Color White = FromHex("#FFFFFF");
+        public static readonly Color WhiteSmoke = FromHex("#F5F5F5");
         public static readonly Color Yellow = FromHex("#FFFF00");
 
         static double Clamp(double value)
@@ -324,7 +325,8 @@ namespace Xamarin.Forms
         Micro,
         Small,
         Medium,
-        Large
+        Large,
+        Body
     }
 
     [Flags]
