@@ -8,8 +8,10 @@ namespace Android.Content
     public class Context
     {
         public const string NotificationService = "notification";
+        public const string TelephonyService = "phone";
 
         private static readonly NotificationManager notificationManager = new NotificationManager();
+        private static readonly Android.Telephony.TelephonyManager telephonyManager = new Android.Telephony.TelephonyManager();
 
         /// <summary>Every intent passed to StartActivity, in order (the device prints them, e.g. "shared file X").</summary>
         public static readonly List<Intent> StartedActivities = new List<Intent>();
@@ -39,6 +41,10 @@ namespace Android.Content
 
         public object GetSystemService(string name)
         {
+            if (name == TelephonyService)
+            {
+                return telephonyManager;
+            }
             return name == NotificationService ? notificationManager : null;
         }
 

@@ -8,6 +8,8 @@ namespace Android.Content
     {
         public const string ActionSend = "android.intent.action.SEND";
         public const string ActionChooser = "android.intent.action.CHOOSER";
+        public const string ActionDial = "android.intent.action.DIAL";
+        public const string ActionView = "android.intent.action.VIEW";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
@@ -23,10 +25,17 @@ namespace Android.Content
         private readonly string action;
         private ActivityFlags flags;
         private string mimeType;
+        private Android.Net.Uri data;
 
         public Intent(string action)
         {
             this.action = action;
+        }
+
+        public Intent(string action, Android.Net.Uri uri)
+        {
+            this.action = action;
+            data = uri;
         }
 
         public Intent(Context context, System.Type type)
@@ -95,7 +104,7 @@ namespace Android.Content
             {
                 return "shared file " + uri.FilePath + " (" + mimeType + ")" + (string.IsNullOrEmpty(subject as string) ? "" : " \"" + subject + "\"");
             }
-            return action;
+            return data == null ? action : action + " " + data;
         }
     }
 

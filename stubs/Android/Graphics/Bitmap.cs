@@ -1,4 +1,5 @@
 // Stand-in for Mono.Android (Android.*/Java.*) (not served): Bitmap as an in-memory ARGB pixel buffer, and BitmapFactory.
+// PNG is read and written by Png.cs, other image data (JPEG, BMP, GIF) by Jpeg.cs over the served StbImage packages.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,25 @@ namespace Android.Graphics
             Texts = new List<string>();
         }
 
+        public static Bitmap CreateBitmap(int width, int height, Config config)
+        {
+            return new Bitmap(width, height, new int[width * height], config);
+        }
+
+        /// <summary>Nearest-neighbour scaling (the filter flag is not used).</summary>
+        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
+        {
+            int[] scaled = new int[dstWidth * dstHeight];
+            for (int y = 0; y < dstHeight; y++)
+            {
+                for (int x = 0; x < dstWidth; x++)
+                {
+                    scaled[y * dstWidth + x] = src.GetPixel(x * src.Width / dstWidth, y * src.Height / dstHeight);
+                }
+            }
+            return new Bitmap(dstWidth, dstHeight, scaled, src.config);
+        }
+
         public int Width { get; private set; }
         public int Height { get; private set; }
 
@@ -28,6 +48,11 @@ namespace Android.Graphics
         public int GetPixel(int x, int y)
         {
             return pixels[y * Width + x];
+        }
+
+        public void SetPixel(int x, int y, int color)
+        {
+            pixels[y * Width + x] = color;
         }
 
         public Config GetConfig()
@@ -44,6 +69,11 @@ namespace Android.Graphics
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
+            if (format == CompressFormat.Jpeg)
+            {
+                Jpeg.Write(stream, Width, Height, pixels, quality);
+                return true;
+            }
             Png.Write(stream, Width, Height, pixels, Texts);
             return true;
         }
@@ -73,6 +103,7 @@ namespace Android.Graphics
         public class CompressFormat
         {
             private static readonly CompressFormat png = new CompressFormat();
+            private static readonly CompressFormat jpeg = new CompressFormat();
 
             private CompressFormat()
             {
@@ -81,6 +112,11 @@ namespace Android.Graphics
             public static CompressFormat Png
             {
                 get { return png; }
+            }
+
+            public static CompressFormat Jpeg
+            {
+                get { return jpeg; }
             }
         }
     }
@@ -91,12 +127,12 @@ namespace Android.Graphics
         private const int PinHeight = 64;
         private const int OtherImageSize = 64;
 
-        /// <summary>A PNG is decoded; other image data gives a blank (transparent) bitmap of a fixed size.</summary>
+        /// <summary>A PNG, JPEG, BMP or GIF is decoded; other image data gives a blank (transparent) bitmap of a fixed size.</summary>
         public static Bitmap DecodeByteArray(byte[] data, int offset, int length)
         {
             int width;
             int height;
-            int[] pixels = Png.Read(data, offset, length, out width, out height);
+            int[] pixels = Png.Read(data, offset, length, out width, out height) ?? Jpeg.Read(data, offset, length, out width, out height);
             if (pixels == null)
             {
                 return new Bitmap(OtherImageSize, OtherImageSize, new int[OtherImageSize * OtherImageSize], Bitmap.Config.Argb8888);

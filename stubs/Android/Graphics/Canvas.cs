@@ -1,4 +1,5 @@
-// Stand-in for Mono.Android (Android.*/Java.*) (not served): Canvas, Paint, Rect and Color; text is recorded on the bitmap, not rendered.
+// Stand-in for Mono.Android (Android.*/Java.*) (not served): Canvas, Paint, Rect and Color; circles are filled in the bitmap's
+// pixels, text is recorded on the bitmap, not rendered.
 using System;
 
 namespace Android.Graphics
@@ -10,6 +11,23 @@ namespace Android.Graphics
         public Canvas(Bitmap bitmap)
         {
             this.bitmap = bitmap;
+        }
+
+        /// <summary>Fills the pixels whose centres lie in the circle with the paint's colour.</summary>
+        public void DrawCircle(float cx, float cy, float radius, Paint paint)
+        {
+            for (int y = Math.Max(0, (int)(cy - radius)); y < Math.Min(bitmap.Height, (int)Math.Ceiling(cy + radius)); y++)
+            {
+                for (int x = Math.Max(0, (int)(cx - radius)); x < Math.Min(bitmap.Width, (int)Math.Ceiling(cx + radius)); x++)
+                {
+                    float dx = x + 0.5f - cx;
+                    float dy = y + 0.5f - cy;
+                    if (dx * dx + dy * dy <= radius * radius)
+                    {
+                        bitmap.SetPixel(x, y, paint.Color.ToArgb());
+                    }
+                }
+            }
         }
 
         public void DrawText(string text, float x, float y, Paint paint)
@@ -81,6 +99,18 @@ namespace Android.Graphics
         public static Color White
         {
             get { return new Color(unchecked((int)0xFFFFFFFF)); }
+        }
+
+        /// <summary>"#RRGGBB" or "#AARRGGBB".</summary>
+        public static Color ParseColor(string colorString)
+        {
+            int argb = Convert.ToInt32(colorString.TrimStart('#'), 16);
+            return new Color(colorString.Length == 7 ? unchecked((int)0xFF000000) | argb : argb);
+        }
+
+        public int ToArgb()
+        {
+            return argb;
         }
     }
 }

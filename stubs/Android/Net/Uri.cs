@@ -11,6 +11,16 @@ namespace Android.Net
             FilePath = filePath;
         }
 
+        public static Uri Parse(string uriString)
+        {
+            return new Uri(uriString, null);
+        }
+
+        public static string Encode(string s)
+        {
+            return System.Uri.EscapeDataString(s);
+        }
+
         /// <summary>The local file behind a content uri (null for other uris).</summary>
         internal string FilePath { get; private set; }
 
