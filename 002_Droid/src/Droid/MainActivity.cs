@@ -26,6 +26,11 @@ namespace teltaRia.Droid
             DependencyService.Register<IPrintDesign, PrintDesign>();
             DependencyService.Register<IShare, ShareAndroid>();
             DependencyService.Register<ITextToPDF, TextToPDF>();
+            DependencyService.Register<IImageResize, ImageResize>();
+            DependencyService.Register<IAvatarCreator, AvatarCreator>();
+            DependencyService.Register<IPhoneDialer, PhoneDialer>();
+            DependencyService.Register<INavigationApp, NavigationApp>();
+            DependencyService.Register<IGenerateBarcode, GenerateBarcode>();
 
             LoadApplication(new AppVALVIVIO());
             StartService(new Android.Content.Intent(this, typeof(LocalBackgroundService)));
