@@ -333,7 +333,7 @@ namespace ServiceApi
                     .Select(c => new
                     {
                         Oid = Convert.ToString(c["OID"], CultureInfo.InvariantCulture), Title = c["Name"], ShortTitle = c["Code"], Latitude = c["Latitude"], Longitude = c["Longitude"],
-                        MarkerType = 0, ImageName = (string)null, Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["Category"], Cat4 = (string)null, Cat5 = (string)null
+                        MarkerType = 0, ImageName = "pin_brd", Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["Category"], Cat4 = (string)null, Cat5 = (string)null
                     }).ToList();
             });
             Get(app, store, "ToGo/GetPoiReports", (http, conn, who) => Reports.List("Visit"));

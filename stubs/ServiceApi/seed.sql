@@ -100,3 +100,6 @@ insert into SrvLookup (Kind, OID, Code, Name) values ('SerialState', '1', 'NEW',
 insert into SrvECOrder (Oid, SlipNo, Name, Address, Neighbourhood, Region, TelNo, GrandTotal, Note, Company, Status) values ('EC-0001', 'W-1001', 'Elif Sahin', 'Moda Cad. 20', 'Moda', 'Kadikoy', '+90 555 000 0301', 115, 'Ring twice', 1, 0);
 insert into SrvECOrderItem (ECOrder, Product, Quantity, ReadQuantity) values ('EC-0001', 1, 2, 0), ('EC-0001', 2, 2, 0);
 insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', date('now', 'localtime'), '{"OID":1,"Description":"Photograph the new display","StaffOid":"5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f","StaffName":"Deniz Demir","TargetID":"101","TargetName":"Anadolu Market","TargetType":0,"IsMandatory":true,"IsPhoto":true,"MinPhotoCount":1,"Answer":null,"Photos":[]}');
+
+-- the ToGo map in the menu (J44)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
