@@ -53,7 +53,7 @@ namespace teltaRia.Tests
             phone.Run("row " + phone.Find("list (") + " " + row.Groups[1].Value);
         }
 
-        static void Answer(Phone phone, string text)
+        internal static void Answer(Phone phone, string text)
         {
             Match answer = Regex.Match(phone.Screen, @"answer (\d+): " + Regex.Escape(text));
             Assert.True(answer.Success, "no answer '" + text + "' on:\n" + phone.Screen);
