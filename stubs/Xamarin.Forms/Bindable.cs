@@ -527,9 +527,14 @@ namespace Xamarin.Forms
 
     public sealed class Command : ICommand
     {
-        readonly Action execute;
+        readonly Action<object> execute;
 
         public Command(Action execute)
+        {
+            this.execute = parameter => execute();
+        }
+
+        public Command(Action<object> execute)
         {
             this.execute = execute;
         }
@@ -547,7 +552,7 @@ namespace Xamarin.Forms
 
         public void Execute(object parameter)
         {
-            execute();
+            execute(parameter);
         }
     }
 }

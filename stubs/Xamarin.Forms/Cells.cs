@@ -441,7 +441,8 @@ namespace Xamarin.Forms
                 return;
             }
             Cell cell = GetCell(row);
-            if (!cell.IsEnabled)
+            // as the Android list adapter of Xamarin.Forms: in a grouped list every item row takes a tap
+            if (!cell.IsEnabled && !isGroupingEnabled)
             {
                 return;
             }

@@ -1,144 +1,80 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
+using QualeTra.DataHolder;
+using QualeTra.Models;
 using QualeTra.Views;
 using Xamarin.Forms;
 using Xunit;
 
 namespace teltaRia.Tests
 {
-    // The chat module's XAML as the app loads it: this project gives AdjustGroupMembersPage.xaml to the XAML generator
-    // (stubs/XamlG) and embeds it, as the app project does; the generated InitializeComponent loads it through the loader.
+    // The chat module's XAML as the app loads it: the app gives AdjustGroupMembersPage.xaml to the XAML generator
+    // (stubs/XamlG) and embeds it; the generated InitializeComponent loads it through the loader.
     public class XamlTests
     {
         [Fact]
         public void AChatPageLoadsItsViewsBindingsResourcesTemplatesAndHandlers()
         {
-            AdjustGroupMembersPage page = new AdjustGroupMembersPage();
-            page.BindingContext = page;
-            page.MemberConversations.Add(new MemberGroup("Üyeler") { new Member { FullName = "Ayşe Kaya", Base64Avatar = "QUJD", Visible = false } });
+            Global.Instance.Conversations = new ObservableCollection<Conversation>
+            {
+                new Conversation { Oid = "a1", FullName = "Ayşe Kaya", Base64Avatar = "QUJD", PersonalConversation = true, Visible = false }
+            };
+            AdjustGroupMembersPage page = new AdjustGroupMembersPage(null, "Depo Ekibi", "");
 
             ScrollView scroll = (ScrollView)page.Content;
             Assert.False(scroll.IsEnabled);
-            Assert.Same(page.Fields[0], ((StackLayout)scroll.Content).Children[0]);
-            ListView members = (ListView)page.Fields[1];
-            Assert.Same(members, ((Frame)page.Fields[0]).Content);
-            Assert.Equal(Color.FromHex("#EBEBEB"), ((Frame)page.Fields[0]).BackgroundColor);
-            Assert.Same(page.Fields[2], ((StackLayout)members.Header).Children[0]);
+            Frame frame = page.FindByName<Frame>("MainFrame");
+            Assert.Same(frame, ((StackLayout)scroll.Content).Children[0]);
+            ListView members = page.FindByName<ListView>("MemberList");
+            Assert.Same(members, frame.Content);
+            Assert.Equal(Color.FromHex("#EBEBEB"), frame.BackgroundColor);
+            SearchBar search = page.FindByName<SearchBar>("SearchBar");
+            Assert.Same(search, ((StackLayout)members.Header).Children[0]);
             Assert.Same(page.MemberConversations, members.ItemsSource);
 
             StackLayout header = (StackLayout)((ViewCell)members.GetCell(0)).View;
             Assert.Equal("Üyeler", ((Label)header.Children[0]).Text);
             Assert.Equal(Color.FromHex("#EBEBEB"), header.BackgroundColor);
-            ViewCell row = (ViewCell)members.GetCell(1);
+            ViewCell row = (ViewCell)members.GetCell(2);
             StackLayout line = (StackLayout)row.View;
             Assert.Equal(65, row.Height);
             Assert.False(row.IsEnabled);
-            Assert.Equal("File: avatar-QUJD.png", ((Image)line.Children[0]).Source.ToString());
+            Stream avatar = ((StreamImageSource)((Image)line.Children[0]).Source).Stream(CancellationToken.None).Result;
+            Assert.Equal("ABC", new StreamReader(avatar).ReadToEnd());
             Assert.Equal("Ayşe Kaya", ((Label)line.Children[1]).Text);
             Assert.Equal(0.3, line.Opacity);
 
-            Button create = (Button)page.Fields[3];
-            Assert.False(create.IsVisible);
-            Assert.Equal(Color.WhiteSmoke, create.TextColor);
-            page.NewGroup = true;
+            Button create = page.FindByName<Button>("CreateBtn");
             Assert.True(create.IsVisible);
-            Assert.False(((Button)page.Fields[4]).IsVisible);
+            Assert.Equal(Color.WhiteSmoke, create.TextColor);
+            Assert.False(page.FindByName<Button>("UpdateBtn").IsVisible);
 
-            ((SearchBar)page.Fields[2]).Text = "ay";
-            create.SendClicked();
-            Assert.Equal(new[] { "SearchBar_TextChanged ay", "OpenGroup_Clicked" }, page.Handled);
-        }
-    }
-}
-
-namespace QualeTra.Views
-{
-    // Test stand-in for the chat module's code-behind of AdjustGroupMembersPage.xaml: the members its XAML binds and names.
-    internal partial class AdjustGroupMembersPage : ContentPage
-    {
-        bool newGroup;
-
-        public AdjustGroupMembersPage()
-        {
-            InitializeComponent();
-        }
-
-        public ObservableCollection<teltaRia.Tests.MemberGroup> MemberConversations { get; } = new ObservableCollection<teltaRia.Tests.MemberGroup>();
-        public List<string> Handled { get; } = new List<string>();
-
-        public bool NewGroup
-        {
-            get { return newGroup; }
-            set
+            // the handlers: the search shows the matching member, the create button wants a member, a tap makes one
+            search.Text = "ay";
+            Assert.Equal(1, line.Opacity);
+            List<string> alerts = new List<string>();
+            Func<DialogRequest, Task<int>> ask = DialogsHost.Ask;
+            DialogsHost.Ask = request =>
             {
-                newGroup = value;
-                OnPropertyChanged(nameof(NewGroup));
+                alerts.Add(request.Title);
+                return Task.FromResult(0);
+            };
+            try
+            {
+                create.SendClicked();
             }
+            finally
+            {
+                DialogsHost.Ask = ask;
+            }
+            Assert.Equal(new[] { "Grubun üyesi yok" }, alerts);
+            members.NotifyRowTapped(2);
+            Assert.Equal("Ayşe Kaya", page.MemberConversations[0][0].FullName);
         }
-
-        // The generated x:Name fields.
-        public object[] Fields
-        {
-            get { return new object[] { MainFrame, MemberList, SearchBar, CreateBtn, UpdateBtn }; }
-        }
-
-        void MemberList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
-        {
-            Handled.Add("MemberList_ItemSelected");
-        }
-
-        void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            Handled.Add("SearchBar_TextChanged " + e.NewTextValue);
-        }
-
-        void OpenGroup_Clicked(object sender, EventArgs e)
-        {
-            Handled.Add("OpenGroup_Clicked");
-        }
-
-        void UpdateGroup_Clicked(object sender, EventArgs e)
-        {
-            Handled.Add("UpdateGroup_Clicked");
-        }
-    }
-}
-
-namespace QualeTra.Converters
-{
-    // Test stand-in for the chat module's converter that the XAML names.
-    internal sealed class Base64ToImageSourceConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return ImageSource.FromFile("avatar-" + value + ".png");
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-    }
-}
-
-namespace teltaRia.Tests
-{
-    public sealed class MemberGroup : List<Member>
-    {
-        public MemberGroup(string groupKey)
-        {
-            GroupKey = groupKey;
-        }
-
-        public string GroupKey { get; private set; }
-    }
-
-    public sealed class Member
-    {
-        public string FullName { get; set; }
-        public string Base64Avatar { get; set; }
-        public bool Visible { get; set; }
     }
 }

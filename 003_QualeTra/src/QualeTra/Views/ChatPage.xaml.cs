@@ -42,7 +42,7 @@ namespace QualeTra.Views
 		{
 			if(ChatViewModelInstance.ChatMessages.Count > 0)
 			{
-				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[ChatViewModelInstance.ChatMessages.Count -1], position: ScrollToPosition.End, animate: false);
+				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[ChatViewModelInstance.ChatMessages.Count -1], position: ScrollToPosition.End, animated: false);
 			}
 		}
 
@@ -146,11 +146,11 @@ namespace QualeTra.Views
 			var messageCount = ChatViewModelInstance.ChatMessages.Count;
 			if(messageCount > 0 && ChatViewModelInstance.BatchNumber > 0)
 			{
-				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[ChatViewModelInstance.BATCH_SIZE - 1], position: ScrollToPosition.Start, animate: false);
+				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[ChatViewModelInstance.BATCH_SIZE - 1], position: ScrollToPosition.Start, animated: false);
 			}
 			else if (ChatViewModelInstance.BatchNumber == 0 && messageCount > 0)
 			{
-				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[messageCount - 1],  position: ScrollToPosition.Start, animate: false);
+				ChatList.ScrollTo(ChatViewModelInstance.ChatMessages[messageCount - 1],  position: ScrollToPosition.Start, animated: false);
 			}
 			ChatViewModelInstance.MessageBatchFinished = NewMessageBatch.Count() < ChatViewModelInstance.BATCH_SIZE;
 
@@ -183,7 +183,7 @@ namespace QualeTra.Views
 				Time = DateTime.Now.ToString("HH:mm")
 			};
 			ChatViewModelInstance.ChatMessages.Add(newMessage);
-			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animate: false);
+			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animated: false);
 			TappedConversation.LastMessage = newMessage;
 		}
 
@@ -214,7 +214,7 @@ namespace QualeTra.Views
 				Time = DateTime.Now.ToString("HH:mm")
 			};
 			ChatViewModelInstance.ChatMessages.Add(newMessage);
-			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animate: false);
+			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animated: false);
 			this.TappedConversation.LastMessage = newMessage;
 			this.messageEditor.Unfocus();
 		}
@@ -243,7 +243,7 @@ namespace QualeTra.Views
 				Time = DateTime.Now.ToString("HH:mm")
 			};
 			ChatViewModelInstance.ChatMessages.Add(newMessage);
-			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animate: false);
+			ChatList.ScrollTo(newMessage, position: ScrollToPosition.End, animated: false);
 			this.TappedConversation.LastMessage = newMessage;
 			this.messageEditor.Unfocus();
 		}
@@ -342,7 +342,7 @@ namespace QualeTra.Views
 								return;
 							Message lastMessage = this.ChatViewModelInstance.ChatMessages[this.ChatViewModelInstance.ChatMessages.Count - 1];
 							if (lastMessage != null)
-								this.ChatList.ScrollTo(lastMessage, position: ScrollToPosition.End, animate: false);
+								this.ChatList.ScrollTo(lastMessage, position: ScrollToPosition.End, animated: false);
 						});
 				}
 				catch(Exception) { }
@@ -433,7 +433,7 @@ namespace QualeTra.Views
 				await this.SendButton.ScaleTo(1, 250);
 				if (!this.ScrolledAfterKeyInput && this.ChatViewModelInstance.ChatMessages.Count > 0)
 				{
-					this.ChatList.ScrollTo(this.ChatViewModelInstance.ChatMessages[this.ChatViewModelInstance.ChatMessages.Count - 1], position: ScrollToPosition.End, animate: false);
+					this.ChatList.ScrollTo(this.ChatViewModelInstance.ChatMessages[this.ChatViewModelInstance.ChatMessages.Count - 1], position: ScrollToPosition.End, animated: false);
 					this.ScrolledAfterKeyInput = true;
 				}
 

@@ -1,0 +1,24 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using QualeTra.Models;
+using QualeTra.ViewModels;
+using Xamarin.Forms;
+
+namespace QualeTra.Converters
+{
+    // A message's MessageID -> true when it is a message of a group (of the open conversation).
+    public class GroupMessageConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            Message message = ChatPageViewModel.Instance.ChatMessages.FirstOrDefault(m => m.MessageID == value as string);
+            return message != null && message.MessageType != null && message.MessageType.StartsWith("Group");
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return null;
+        }
+    }
+}
