@@ -11,10 +11,12 @@ using Acr.UserDialogs;
 using Android.Content;
 using Android.Provider;
 using mobileNSCoreLib.Db;
+using Newtonsoft.Json;
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
 using Rg.Plugins.Popup.Services;
 using SlideOverKit;
+using teltaRia.Core.Data;
 using teltaRia.Droid;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -103,7 +105,15 @@ namespace Device
             switch (command)
             {
                 case "tap":
-                    OnUi(Target(args), target => Screen.Tap(target));
+                    OnUi(Target(args), target =>
+                    {
+                        Screen.Tap(target);
+                        if (target is InputView)
+                        {
+                            // a tapped text field brings up the soft keyboard
+                            activity.Window.SendSoftInputShown(true);
+                        }
+                    });
                     break;
                 case "type":
                     string text = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
@@ -123,6 +133,9 @@ namespace Device
                     break;
                 case "tab":
                     ui.Invoke(() => Tab(int.Parse(args[0], CultureInfo.InvariantCulture)));
+                    break;
+                case "chat":
+                    ui.Invoke(Chat);
                     break;
                 case "menu":
                     ui.Invoke(Menu);
@@ -165,6 +178,18 @@ namespace Device
         void OnUi(object target, Action<object> action)
         {
             ui.Invoke(() => action(target));
+        }
+
+        // The calling app's part of the chat module: the logged-in user's LoginParams handed to the conversations page,
+        // the root of a NavigationPage shown above the app.
+        void Chat()
+        {
+            LoginParams login = Xamarin.Forms.Application.Current.Properties.TryGetValue("LPRMS", out object value) ? value as LoginParams : null;
+            if (login == null)
+            {
+                throw new InvalidOperationException("log in first");
+            }
+            Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(new NavigationPage(new QualeTra.ChatRoomsPage(JsonConvert.SerializeObject(login))));
         }
 
         void Menu()

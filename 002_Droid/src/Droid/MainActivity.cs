@@ -1,6 +1,7 @@
 using Android.App;
 using Android.OS;
 using Plugin.CurrentActivity;
+using QualeTra.Interfaces;
 using teltaRia.Core.Data;
 using teltaRia.Core.Utils;
 using teltaRia.Droid.Dependency;
@@ -31,6 +32,7 @@ namespace teltaRia.Droid
             DependencyService.Register<IPhoneDialer, PhoneDialer>();
             DependencyService.Register<INavigationApp, NavigationApp>();
             DependencyService.Register<IGenerateBarcode, GenerateBarcode>();
+            DependencyService.Register<IKeyboardEvents, KeyboardEvents>();
 
             LoadApplication(new AppVALVIVIO());
             StartService(new Android.Content.Intent(this, typeof(LocalBackgroundService)));

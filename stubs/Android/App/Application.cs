@@ -18,6 +18,7 @@ namespace Android.App
 
     public class Activity : Context
     {
+        public Android.Views.Window Window { get; } = new Android.Views.Window();
     }
 
     public enum StartCommandResult
