@@ -61,6 +61,7 @@ namespace ServiceApi
             MasterData.Map(app, store);
             Push.Map(app, store);
             Online.Map(app, store);
+            Chat.Map(app, store);
             return app;
         }
 

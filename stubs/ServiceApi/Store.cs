@@ -27,6 +27,12 @@ namespace ServiceApi
         private static readonly string[] ServerTables =
         {
             "create table SrvUser (OId TEXT, UserName TEXT, Password TEXT, FirstName TEXT, LastName TEXT, Phone TEXT, EMail TEXT, MobilePhone TEXT, DeviceID TEXT, Avatar TEXT)",
+            // the chat's (Chat.cs): online marks and push tokens of the users, groups, messages (a file as base64), read marks
+            "create table SrvChatUser (UserOId TEXT, LastSeen TEXT, Token TEXT)",
+            "create table SrvChatGroup (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT, Photo TEXT, Owner TEXT)",
+            "create table SrvChatGroupMember (GroupId INTEGER, UserOId TEXT)",
+            "create table SrvChatMessage (Id INTEGER PRIMARY KEY, Sender TEXT, Receiver TEXT, GroupId INTEGER, Type TEXT, Text TEXT, FileName TEXT, FileData TEXT, SentOn TEXT)",
+            "create table SrvChatRead (Message INTEGER, UserOId TEXT, ReadOn TEXT)",
             "create table SrvCompanyAvatar (Company INTEGER, Avatar TEXT)",
             "create table SrvSetting (Name TEXT, Value TEXT)",
             "create table SrvRouteRequest (OID INTEGER PRIMARY KEY, UserOId TEXT, CurrAcc INTEGER, RouteDef INTEGER, RequestType INTEGER, Priority INTEGER, RequestTime TEXT, Status INTEGER)",

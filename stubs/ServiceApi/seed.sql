@@ -103,3 +103,10 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- chat (J52): a second user (ayse / ayse) to talk with; a group of the two with a message of Deniz's that Ayşe has not read yet
+insert into SrvUser (OId, UserName, Password, FirstName, LastName, Phone, EMail) values ('8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d', 'ayse', 'ayse', 'Ayşe', 'Kaya', '+90 555 000 0002', 'ayse@example.com');
+insert into SecurityUser (OId, UserName, FirstName, LastName, Phone, EMail) values ('8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d', 'ayse', 'Ayşe', 'Kaya', '+90 555 000 0002', 'ayse@example.com');
+insert into SrvChatGroup (Id, Name, Description, Owner) values (1, 'Satış Ekibi', 'Saha satış ekibi', '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f');
+insert into SrvChatGroupMember (GroupId, UserOId) values (1, '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f'), (1, '8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d');
+insert into SrvChatMessage (Sender, GroupId, Type, Text, SentOn) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 1, 'Text', 'Yarın toplantı 09:00', datetime('now', 'localtime', '-1 hour'));
