@@ -56,6 +56,11 @@ namespace Device
             {
                 Add(item, "toolbar [" + (item.Text ?? Source(item.IconImageSource)) + "]");
             }
+            View titleView = (View)page.GetValue(NavigationPage.TitleViewProperty);
+            if (titleView != null)
+            {
+                Walk(titleView, 0);
+            }
             Walk(page, 0);
         }
 
@@ -168,7 +173,16 @@ namespace Device
             }
             if (element is ListView || element is ItemsView || element is GridControl || element is TKCustomMap)
             {
+                ListView list = element as ListView;
+                if (list != null && list.Header is Element)
+                {
+                    Walk((Element)list.Header, depth + 1);
+                }
                 Rows(element, depth + 1);
+                if (list != null && list.Footer is Element)
+                {
+                    Walk((Element)list.Footer, depth + 1);
+                }
                 return;
             }
             if (element is Page && element != null && !(element is ContentPage))
@@ -204,7 +218,7 @@ namespace Device
             Button button = element as Button;
             if (button != null)
             {
-                return "button [" + button.Text + "]" + (button.IsEnabled ? "" : " (disabled)");
+                return "button [" + (string.IsNullOrEmpty(button.Text) && button.ImageSource != null ? Source(button.ImageSource) : button.Text) + "]" + (button.IsEnabled ? "" : " (disabled)");
             }
             if (element is ImageButton)
             {
