@@ -279,7 +279,7 @@ namespace ServiceApi
                     Store.Insert(conn, "CurrAccTrUnC", new Dictionary<string, object>
                     {
                         ["OID"] = V(s, "OID") ?? Guid.NewGuid().ToString(), ["ActualDate"] = V(s, "RDate"), ["Amount"] = total, ["CurrAcc"] = currAcc,
-                        ["Description"] = V(s, "Desc1"), ["DueDate"] = V(s, "DueDate"), ["IO"] = 1, ["ProjectCode"] = V(s, "ProjectCode"), ["SettAmount"] = 0.0,
+                        ["Description"] = V(s, "Desc1"), ["DueDate"] = V(s, "DueDate"), ["IO"] = 1, ["ProjectCode"] = V(s, "ProjectCode"), ["SettAmount"] = total,
                         ["SlipNo"] = V(s, "DocumentNo"), ["Staff"] = who.UserName, ["StaffOID"] = who.UserOId, ["Type"] = trType
                     });
                 }
@@ -315,13 +315,14 @@ namespace ServiceApi
             return Results.Ok();
         }
 
+        // An open item's SettAmount is what is still open (as the app reads it); a settled item leaves the list.
         private static void Settle(SqliteConnection conn, IEnumerable<JToken> closings)
         {
             foreach (JToken t in closings)
             {
-                Store.Execute(conn, "update CurrAccTrUnC set SettAmount = ifnull(SettAmount, 0) + $1 where OID = $2", V(t, "Amount") ?? 0.0, V(t, "TargetOID"));
+                Store.Execute(conn, "update CurrAccTrUnC set SettAmount = ifnull(SettAmount, Amount) - $1 where OID = $2", V(t, "Amount") ?? 0.0, V(t, "TargetOID"));
             }
-            Store.Execute(conn, "delete from CurrAccTrUnC where ifnull(SettAmount, 0) >= Amount - 0.005");
+            Store.Execute(conn, "delete from CurrAccTrUnC where SettAmount < 0.005");
         }
 
         // A line of the customer's account statement (CurrAccTr), his balance (CurrAccBalance) and risk (CurrAccRiskValues).
