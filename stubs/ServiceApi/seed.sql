@@ -31,7 +31,7 @@ insert into CurrAccBalance (CurrAcc, Credit, Debit, Company) values (101, 1200, 
 insert into CurrAccRiskValues (CurrAcc, Company, RiskLimit, Balance, OrderRisk, CheckRisk, PNoteRisk, TotalRisk) values (101, 1, 50000, 3300, 0, 0, 0, 3300), (102, 1, 20000, 800, 0, 0, 0, 800);
 -- statement lines: IO 1 debit, -1 credit; types 50 sales invoice, 150 cash collection; the invoice is still open for 3300
 insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo, SlipNo, Staff, Type) values (date('now', 'localtime', '-10 day'), 101, date('now', 'localtime', '+20 day'), 1, 4500, 'F-0001', 'F-0001', 'demo', 50), (date('now', 'localtime', '-5 day'), 101, date('now', 'localtime', '-5 day'), -1, 1200, 'T-0001', 'T-0001', 'demo', 150);
-insert into CurrAccTrUnC (OID, ActualDate, Amount, CurrAcc, DueDate, IO, SettAmount, SlipNo, Staff, Type) values ('f0000000-0000-4000-8000-000000000001', date('now', 'localtime', '-10 day'), 4500, 101, date('now', 'localtime', '+20 day'), 1, 1200, 'F-0001', 'demo', 50);
+insert into CurrAccTrUnC (OID, ActualDate, Amount, CurrAcc, DueDate, IO, SettAmount, SlipNo, Staff, Type) values ('f0000000-0000-4000-8000-000000000001', date('now', 'localtime', '-10 day'), 4500, 101, date('now', 'localtime', '+20 day'), 1, 3300, 'F-0001', 'demo', 50);
 insert into VisitOldNotes (OID, Company, CurrAcc, Description, RDate, Type) values ('0c9a1b2e-0001-4000-8000-000000000001', 1, 101, 'Wants the new yoghurt sizes.', date('now', 'localtime', '-7 day'), 0);
 insert into SkipReason (OID, Name, Company) values (1, 'Shop closed', 1), (2, 'Owner absent', 1);
 insert into ReturnReason (OID, Code, Name, Company, IsSalable) values (1, 'R1', 'Damaged', 1, 0), (2, 'R2', 'Expired', 1, 0);
@@ -103,3 +103,14 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- collections (J24-J29): cash, card, check, note and bank transfer on; the default safe and card plan; a bank account's plan ('@');
+-- a special code for checks and notes; Bosphorus Cafe settles by hand and owes two invoices (SettAmount: what is still open)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0535', 1, 5, 1), ('P0536', 1, 5, 1), ('P0537', 1, 5, 1), ('P0538', 1, 5, 1), ('P2410', 1, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0311', 1, 1, 'K01'), ('P0312', 1, 1, 'CC1');
+insert into CreditCardPlan (OID, Code, Name, Company) values (2, 'BNK1', '@Demo Bank TR01', 1);
+insert into SpecCode (OID, Code, Name, Company, Type) values (1, 'PF', 'Portfolio', 1, 3);
+update CurrAcc set AccountSettlementType = 1 where OID = 102;
+insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo, SlipNo, Staff, Type) values (date('now', 'localtime', '-20 day'), 102, date('now', 'localtime', '-5 day'), 1, 500, 'F-0101', 'F-0101', 'demo', 50), (date('now', 'localtime', '-8 day'), 102, date('now', 'localtime', '+7 day'), 1, 300, 'F-0102', 'F-0102', 'demo', 50);
+insert into CurrAccTrUnC (OID, ActualDate, Amount, CurrAcc, DueDate, IO, SettAmount, SlipNo, Staff, Type) values ('f0000000-0000-4000-8000-000000000101', date('now', 'localtime', '-20 day'), 500, 102, date('now', 'localtime', '-5 day'), 1, 500, 'F-0101', 'demo', 50),
+  ('f0000000-0000-4000-8000-000000000102', date('now', 'localtime', '-8 day'), 300, 102, date('now', 'localtime', '+7 day'), 1, 300, 'F-0102', 'demo', 50);
