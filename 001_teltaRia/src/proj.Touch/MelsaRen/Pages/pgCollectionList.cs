@@ -275,28 +275,28 @@ namespace teltaRia.Pages
                         if (sc.Type == enumCollectionType.Cash)
                         {
                             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Inner, enumMNo.Documents, "LstSlipERPs_ItemSelected() : EDIT CASHCOLLECTION");
-                            ((MasterDetailPage)((NSMasterPage)Application.Current.Properties["AMP"]).Detail).Navigation.PushAsync(new pgCashCollection(sc));
+                            ((NSMasterPage)Application.Current.Properties["AMP"]).Detail.Navigation.PushAsync(new pgCashCollection(sc));
                         }
 
                         else if (sc.Type == enumCollectionType.CreditCard)
                         {
                             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Inner, enumMNo.Documents, "LstSlipERPs_ItemSelected() : EDIT CCCOLLECTION");
-                            ((MasterDetailPage)((NSMasterPage)Application.Current.Properties["AMP"]).Detail).Navigation.PushAsync(new pgCCCollection(sc));
+                            ((NSMasterPage)Application.Current.Properties["AMP"]).Detail.Navigation.PushAsync(new pgCCCollection(sc));
                         }
                         else if (sc.Type == enumCollectionType.Check)
                         {
                             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Inner, enumMNo.Documents, "LstSlipERPs_ItemSelected() : EDIT CHECKCOLLECTION");
-                            ((MasterDetailPage)((NSMasterPage)Application.Current.Properties["AMP"]).Detail).Navigation.PushAsync(new pgCheckCollection(sc));
+                            ((NSMasterPage)Application.Current.Properties["AMP"]).Detail.Navigation.PushAsync(new pgCheckCollection(sc));
                         }
                         else if (sc.Type == enumCollectionType.PNote)
                         {
                             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Inner, enumMNo.Documents, "LstSlipERPs_ItemSelected() : EDIT PNOTECOLLECTION");
-                            ((MasterDetailPage)((NSMasterPage)Application.Current.Properties["AMP"]).Detail).Navigation.PushAsync(new pgPNoteCollection(sc));
+                            ((NSMasterPage)Application.Current.Properties["AMP"]).Detail.Navigation.PushAsync(new pgPNoteCollection(sc));
                         }
                         else if (sc.Type == enumCollectionType.Bank)
                         {
                             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Inner, enumMNo.Documents, "LstSlipERPs_ItemSelected() : EDIT BANKCOLLECTION");
-                            ((MasterDetailPage)((NSMasterPage)Application.Current.Properties["AMP"]).Detail).Navigation.PushAsync(new pgBankCCollection(sc));
+                            ((NSMasterPage)Application.Current.Properties["AMP"]).Detail.Navigation.PushAsync(new pgBankCCollection(sc));
                         }
                     });
 
