@@ -236,7 +236,6 @@ namespace Xamarin.Forms
             {
                 expression.Apply();
             }
-            PropagateBindingContext();
             OnBindingContextChanged();
         }
 
@@ -244,8 +243,10 @@ namespace Xamarin.Forms
         {
         }
 
+        // As in Xamarin.Forms, the children get the context here: a cell that fills its item before base sees it shown.
         protected virtual void OnBindingContextChanged()
         {
+            PropagateBindingContext();
             BindingContextChanged?.Invoke(this, EventArgs.Empty);
         }
 
