@@ -10,6 +10,7 @@ using teltaRia.Core.Helpers;
 using teltaRia.Core.Objects;
 using teltaRia.Resx;
 using teltaRia.Templates.ListTemplates;
+using FAB.Forms;
 using SlideOverKit;
 using Xamarin.Forms;
 
@@ -28,6 +29,8 @@ namespace teltaRia.Pages
         ListView lstCustomer;
         Button btnInRoute;
         Button btnAbroad;
+        Button btnNewPoints;
+        FloatingActionButton btnNewPoint;
         cwVisitChoose visitChoose;
 
         public pgRouteList(bool isFromVisit, enumRouteListOpenMode mode)
@@ -52,6 +55,11 @@ namespace teltaRia.Pages
             btnAbroad = new Button { Text = AppLocalization.LBL_ABROAD, HorizontalOptions = LayoutOptions.FillAndExpand };
             btnInRoute.Clicked += (s, e) => { filter.FilterType = enumRouteFilterType.InRoute; RefreshItems(); };
             btnAbroad.Clicked += (s, e) => { filter.FilterType = enumRouteFilterType.Abroad; RefreshItems(); };
+            // new points (P0521): their filter and the add button opening an empty point
+            btnNewPoints = new Button { Text = AppLocalization.LBL_NEWPOINTS, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = (_mode == enumRouteListOpenMode.Sfa || _mode == enumRouteListOpenMode.Common) && ParamHelper.GetBoolParameterValue(ParamHelper.PRM_NEWPOINT) };
+            btnNewPoints.Clicked += (s, e) => { filter.FilterType = enumRouteFilterType.NewPoints; RefreshItems(); };
+            btnNewPoint = new FloatingActionButton { Source = "ic_action_add.png", Size = FabSize.Normal, RippleColor = Color.Gray, NormalColor = Colors.MainColor, IsVisible = btnNewPoints.IsVisible };
+            btnNewPoint.Clicked += async (s, e) => { await Navigation.PushAsync(new pgNewPoint(-1, enumFieldCurrAccRuleCurrAccType.Customer)); };
 
             lstCustomer = new ListView(ListViewCachingStrategy.RecycleElement)
             {
@@ -77,44 +85,68 @@ namespace teltaRia.Pages
                     return;
                 RefreshItems();
             })));
+            // the map of the same list: work orders, or the customers of the route
+            ToolbarItems.Add(new ToolbarItem(AppLocalization.LBL_MAP, "ic_map.png", new Action(async () =>
+            {
+                await Navigation.PushAsync(new pgRouteMap(_mode == enumRouteListOpenMode.ServiceDesk || _mode == enumRouteListOpenMode.WorkOrder ? _mode : enumRouteListOpenMode.Sfa));
+            })));
 
             visitChoose = new cwVisitChoose(this);
             SlideMenu = visitChoose;
 
-            Content = new StackLayout
+            StackLayout stack = new StackLayout
             {
                 Children =
                 {
                     searchBar,
-                    new StackLayout { Orientation = StackOrientation.Horizontal, Children = { btnInRoute, btnAbroad } },
+                    new StackLayout { Orientation = StackOrientation.Horizontal, Children = { btnInRoute, btnAbroad, btnNewPoints } },
                     lstCustomer
                 }
             };
+            RelativeLayout layout = new RelativeLayout();
+            layout.Children.Add(stack, Constraint.RelativeToParent(parent => parent.X), Constraint.RelativeToParent(parent => parent.Y),
+                Constraint.RelativeToParent(parent => parent.Width), Constraint.RelativeToParent(parent => parent.Height));
+            layout.Children.Add(btnNewPoint, Constraint.RelativeToParent(parent => parent.Width - btnNewPoint.Width - 16),
+                Constraint.RelativeToParent(parent => parent.Height - btnNewPoint.Height - 16));
+            Content = layout;
         }
 
         async System.Threading.Tasks.Task PopulateList()
         {
             itmList = new List<npRouteListItem>();
             string today = string.Format("{0:yyyy-MM-dd}", filter.RouteDate);
+            int company = (Application.Current.Properties["ACMP"] as NSCompany).OID;
+            // the row's balance (CurrAccBalance) and today's visits of the customer: ended, still open
+            string common = "b.Debit, b.Credit, " +
+                            $"(select count(*) from EVisitInfo v where v.CurrAcc = c.OID and v.Company = c.Company and date(v.StartDate) = '{today}' and v.EndDate is not null), " +
+                            $"(select count(*) from EVisitInfo v where v.CurrAcc = c.OID and v.Company = c.Company and date(v.StartDate) = '{today}' and v.EndDate is null)";
             string query;
 
             if (_mode == enumRouteListOpenMode.ServiceDesk || _mode == enumRouteListOpenMode.WorkOrder)
             {
-                query = "select c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, wo.OID, wo.Status, wo.DueDate, wo.Description " +
-                        "from CurrAcc c, WorkOrder wo where c.OID = wo.CurrAcc" +
+                query = "select c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, wo.OID, wo.Status, wo.DueDate, wo.Description, " + common + ", " +
+                        "trim(ifnull(wo.Address1, '') || ' ' || ifnull(wo.Address2, '')), wt.Name, ws.Name, wg.Name, wo.PlannedDate " +
+                        "from CurrAcc c left join CurrAccBalance b on (b.CurrAcc = c.OID and b.Company = c.Company), WorkOrder wo " +
+                        "left join WorkOrderType wt on wt.OID = wo.Type left join WorkOrderSubType ws on ws.OID = wo.SubType left join WorkOrderGroup wg on wg.OID = wo.WGroup " +
+                        $"where c.OID = wo.CurrAcc and c.Company = {company} and wo.Company = {company}" +
                         (filter.FilterType == enumRouteFilterType.InRoute ? $" and wo.PlannedDate = '{today}'" : "");
             }
             else if (_mode == enumRouteListOpenMode.PendingDispatches)
             {
-                query = "select distinct c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, null, null, null, null " +
-                        "from CurrAcc c, PendingDisp pd where c.OID = pd.CurrAcc";
+                query = "select distinct c.OID, c.Code, c.Name, 0, 0, c.Latitude, c.Longitude, null, null, null, null, " + common + " " +
+                        "from CurrAcc c left join CurrAccBalance b on (b.CurrAcc = c.OID and b.Company = c.Company), PendingDisp pd " +
+                        $"where c.OID = pd.CurrAcc and c.Company = {company} and pd.Company = {company}";
             }
             else
             {
-                query = "select c.OID, c.Code, c.Name, df.Priority, df.EstMinute, c.Latitude, c.Longitude, null, null, df.EstimatedVTime, null from CurrAcc c " +
-                        $"left join RouteDef df on (df.RDate = '{today}' and df.CurrAcc = c.OID) where 1=1";
+                query = "select c.OID, c.Code, c.Name, df.Priority, df.EstMinute, c.Latitude, c.Longitude, null, null, df.EstimatedVTime, null, " + common + " from CurrAcc c " +
+                        $"left join RouteDef df on (df.RDate = '{today}' and df.CurrAcc = c.OID and df.Company = c.Company) " +
+                        $"left join CurrAccBalance b on (b.CurrAcc = c.OID and b.Company = c.Company) where c.Company = {company}";
+                string inRoute = $"select d.CurrAcc from RouteDef d where d.RDate = '{today}' and d.Company = {company}";
                 if (filter.FilterType == enumRouteFilterType.InRoute)
-                    query += $" and c.OID in (select d.CurrAcc from RouteDef d where d.RDate = '{today}')";
+                    query += $" and c.OID in ({inRoute})";
+                else if (filter.FilterType == enumRouteFilterType.Abroad)
+                    query += $" and c.OID not in ({inRoute})";
                 else if (filter.FilterType == enumRouteFilterType.NewPoints)
                     query += " and c.OID < 0";
             }
@@ -142,13 +174,22 @@ namespace teltaRia.Pages
                         Priority = qry.GetValueInt32(3),
                         EstMinute = qry.GetValueInt32(4),
                         HasLocationCoord = qry.GetValueDouble(5).HasValue && qry.GetValueDouble(6).HasValue,
-                        WorkOrderOID = qry.GetValueString(7)
+                        WorkOrderOID = qry.GetValueString(7),
+                        Debit = qry.GetValueDouble(11) ?? 0,
+                        Credit = qry.GetValueDouble(12) ?? 0,
+                        IsVisited = qry.GetValueInt32(13) > 0,
+                        UnCompletedVisit = qry.GetValueInt32(14) > 0
                     };
                     if (itm.WorkOrderOID != null)
                     {
                         itm.WorkOrderStatus = (enumWorkOrderStatus)Enum.ToObject(typeof(enumWorkOrderStatus), qry.GetValueInt32(8) ?? 0);
                         itm.DueDate = qry.GetValueDateTime(9);
                         itm.Summary = qry.GetValueString(10);
+                        itm.FullAddress = qry.GetValueString(15);
+                        itm.ServiceType = qry.GetValueString(16);
+                        itm.ServiceSubType = qry.GetValueString(17);
+                        itm.ServiceGroup = qry.GetValueString(18);
+                        itm.EstimatedVTime = qry.GetValueDateTime(19);
                     }
                     else
                     {
@@ -156,7 +197,6 @@ namespace teltaRia.Pages
                     }
                     if (pos != null && itm.HasLocationCoord)
                         itm.Distance = LocationHelper.GetDistance(pos.Latitude, pos.Longitude, qry.GetValueDouble(5).Value, qry.GetValueDouble(6).Value, 'K') * 1000;
-                    itm.IsVisited = AppVALVIVIO.odService.IsCurrAccHasVisitToday(itm.OId);
                     itmList.Add(itm);
                 }
             }
