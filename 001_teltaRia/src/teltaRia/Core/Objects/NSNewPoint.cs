@@ -7,7 +7,7 @@ namespace teltaRia.Core.Objects
 {
     public class NSNewPoint
     {
-        public int OID { get; set; }
+        public int OID { get; set; } = -1;
         public npIDName Category { get; set; }
         public npIDName Province { get; set; }
         public npIDName District { get; set; }
