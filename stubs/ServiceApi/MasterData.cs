@@ -102,8 +102,8 @@ namespace ServiceApi
             return !Regex.IsMatch(table, "^E[A-Z]") || ServerFilledEntryTables.Contains(table);
         }
 
-        // Risk values of the customer and the warehouse stock. The WMS variant is applied without a pre-delete,
-        // so it carries its own @delete lines.
+        // Risk values and warehouse stock. The light sync empties both tables first, so it gets every row back;
+        // the WMS variant is applied without a pre-delete, so it carries its own @delete lines for the customer.
         public static List<string> Lite(Store store, int currAccOID, bool withDeletes)
         {
             var list = new List<string>();
@@ -115,7 +115,7 @@ namespace ServiceApi
                     {
                         continue;
                     }
-                    bool perCustomer = currAccOID > 0 && Store.Columns(conn, table).Contains("CurrAcc", StringComparer.OrdinalIgnoreCase);
+                    bool perCustomer = withDeletes && currAccOID > 0 && Store.Columns(conn, table).Contains("CurrAcc", StringComparer.OrdinalIgnoreCase);
                     string where = perCustomer ? "where CurrAcc = " + currAccOID : "";
                     if (withDeletes)
                     {
