@@ -103,3 +103,24 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- route list, new points, customer card, location, the visit's distance check (J12, J13, J16-J19)
+-- P0521 new points, P0540 the location tile, P0541 relocate, P0998 potential customer -> customer (Demo Foods);
+-- P0661 the distance check at the visit's start, P0662 its tolerance in metres (Demo Tools, whose customer has a location)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0521', 1, 5, 1), ('P0540', 1, 5, 1), ('P0541', 1, 5, 1), ('P0998', 1, 5, 1), ('P0661', 2, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueInt) values ('P0662', 2, 2, 500);
+-- the card's risk block; phone numbers in the local form (11 digits, leading 0) that the call button and the edit expect
+update CurrAcc set DelayedMaturityDay = 10, DelayedMaturityAmount = 2500, PhoneNumber = '02160000101' where OID = 101;
+update CurrAcc set DelayedMaturityDay = 5, DelayedMaturityAmount = 1000, PhoneNumber = '02120000102' where OID = 102;
+update CurrAcc set DelayedMaturityDay = 10, DelayedMaturityAmount = 1500, PhoneNumber = '02120000103' where OID = 103;
+update CurrAcc set DelayedMaturityDay = 15, DelayedMaturityAmount = 2000, PhoneNumber = '02320000201' where OID = 201;
+-- a potential customer (type 6) on today's route, without a location yet
+insert into CurrAcc (OID, Code, Name, ShortName, Type, Category, Address1, Country, Province, District, PhoneNumber, ContactPerson, TaxType, DefaultDueDay, DefaultPaymentMethod, LockType, IsEInvoiceUser, RiskLimit, DelayedMaturityDay, DelayedMaturityAmount, DefaultCurr, Company, CMAccount,
+  DistributorDiscountMethod, AccountSettlementType, RiskActionOnSalesOrder, RiskActionOnSalesWayBill, RiskActionOnSalesInvoice) values
+  (104, 'M004', 'Moda Bakery', 'Moda', 6, 1, 'Moda Cad. 40', 'TR', '34', '1', '02160000104', 'Zeynep Aksoy', 1, 0, 0, 0, 0, 5000, 0, 0, 1, 1, 0, 0, 0, 0, 0, 0);
+insert into RouteDef (Company, CurrAcc, RDate, Priority, EstimatedVTime, EstMinute) values (1, '104', date('now', 'localtime'), 3, NULL, NULL);
+insert into CurrAccBalance (CurrAcc, Credit, Debit, Company) values (104, 0, 0, 1);
+-- the fields of a new point (Type 0) and of the edit (Type 1): name (0, mandatory), phone (13), e-mail (16)
+insert into CCRule (OID, Type, Field, AllowEdit, IsMandatory, Priority, GroupIndex, CTypeCritria, DefaultValue, Company, AdditionalField, Description, Caption) values
+  (1, 0, 0, 1, 1, 1, 0, 0, NULL, 1, NULL, NULL, NULL), (2, 0, 13, 1, 0, 2, 0, 0, NULL, 1, NULL, NULL, NULL), (3, 0, 16, 1, 0, 3, 0, 0, NULL, 1, NULL, NULL, NULL),
+  (4, 1, 0, 1, 1, 1, 0, 0, NULL, 1, NULL, NULL, NULL), (5, 1, 13, 1, 0, 2, 0, 0, NULL, 1, NULL, NULL, NULL), (6, 1, 16, 1, 0, 3, 0, 0, NULL, 1, NULL, NULL, NULL);
