@@ -117,7 +117,7 @@ namespace teltaRia.Tests
             {
                 LogInAndSync(phone, server);
                 string db = Path.Combine(phone.Folder, UserDb);
-                Assert.Equal(4L, Scalar(db, "select count(*) from CurrAcc"));
+                Assert.Equal(Scalar(Path.Combine(server.Folder, "server.db3"), "select count(*) from CurrAcc"), Scalar(db, "select count(*) from CurrAcc"));
                 Assert.Equal("Yoghurt 1 kg", Scalar(db, "select Name from Product where Code = 'P001'"));
                 Assert.Equal(120.0, Scalar(db, "select Amount from WHBalance where Product = 1 and Warehouse = 1"));
                 OpenMenu(phone);
