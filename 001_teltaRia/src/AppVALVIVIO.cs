@@ -61,6 +61,10 @@ namespace teltaRia
             Properties["VDS"] = DateTime.Now;
             Properties["VDSRD"] = "";
             Properties["2GOVISIT"] = "";
+            // no customer's product listings until a visit sets them ("" as pgReportView.cs sets them without a customer)
+            Properties["CurrAccInPrdList"] = "";
+            Properties["CurrAccOutPrdList"] = "";
+            Properties["CurrAccAppePrdList"] = "";
             ActivityGuid = null;
             VisitID = null;
         }

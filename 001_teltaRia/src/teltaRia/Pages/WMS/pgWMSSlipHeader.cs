@@ -403,8 +403,8 @@ namespace teltaRia.Pages {
                     spWarehouse2.Items.Add(AppLocalization.LBL_NA);
                     warehouseList2.Add(-1);
                     ////Populate Warehouse
-                    string[] siplist = ParamHelper.GetStringParameterValue("P1091").Split(',');//GİRİŞ DEPO LİSTESİ
-                    string[] List = ParamHelper.GetStringParameterValue("P1092").Split(',');//ÇIKIŞ DEPO LİSTESİ
+                    string[] siplist = ParamHelper.GetStringParameterValue("P1091").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);//GİRİŞ DEPO LİSTESİ
+                    string[] List = ParamHelper.GetStringParameterValue("P1092").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);//ÇIKIŞ DEPO LİSTESİ
                     //
                     List<string> wcodelist = new List<string>();
                     wcodelist.Add(AppLocalization.LBL_NA);

@@ -1217,6 +1217,7 @@ namespace teltaRia.Core.Data
         {
             List<NSCodeNameObject> result = null;
 
+            SetClientHeaderCompanyBranch();
             Uri uri = new Uri(string.Format(restUrl, "WMS", "GetCurrAccList?criteria=" + criteria));
             try
             {
@@ -1269,6 +1270,7 @@ namespace teltaRia.Core.Data
         {
             List<NSCodeNameObject> result = null;
 
+            SetClientHeaderCompanyBranch();
             Uri uri = new Uri(string.Format(restUrl, "WMS", "GetOrderSlipList?currAccOID=" + currAccOID.ToString() + "&type=" + type.ToString()));
             try
             {
@@ -1569,6 +1571,7 @@ namespace teltaRia.Core.Data
         {
             List<raECSlip> result = null;
 
+            SetClientHeaderCompanyBranch();
             Uri uri = new Uri(string.Format(restUrl, "WMS", "GetECOrders"));
             try
             {
@@ -1596,6 +1599,7 @@ namespace teltaRia.Core.Data
         {
             List<raECSlip> result = null;
 
+            SetClientHeaderCompanyBranch();
             Uri uri = new Uri(string.Format(restUrl, "WMS", "GetECAssignedOrderList"));
             try
             {

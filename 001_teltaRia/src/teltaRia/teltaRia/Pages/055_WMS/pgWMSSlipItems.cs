@@ -392,6 +392,8 @@ namespace teltaRia.Pages
                         DependencyService.Get<IAudio>().PlayAudio();
                         Device.BeginInvokeOnMainThread(() =>
                         {
+                            filterObject.IsChanged = true;
+                            RefreshItems();
                             if (slip.Items.FindIndex(pred => pred == itm) > 25)
                                 _speedScroll = true;
                             this.lstItems.ScrollTo(itm, ScrollToPosition.MakeVisible, true);
