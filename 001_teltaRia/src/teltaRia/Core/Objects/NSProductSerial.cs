@@ -12,9 +12,9 @@ namespace teltaRia.Core.Objects
         public List<NSCodeNameObject> SerialStates { get; set; } = new List<NSCodeNameObject>();
         public string IDNo { get; set; }
         public DateTime ManDate { get; set; }
-        public npIDName Manufacturer { get; set; }
+        public NSCodeNameObject Manufacturer { get; set; }
         public List<NSCodeNameObject> Manufacturers { get; set; } = new List<NSCodeNameObject>();
-        public npIDName SerialState { get; set; }
+        public NSCodeNameObject SerialState { get; set; }
         public DateTime TestDate { get; set; }
     }
 }

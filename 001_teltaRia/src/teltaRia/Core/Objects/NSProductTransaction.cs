@@ -100,6 +100,9 @@ namespace teltaRia.Core.Objects
         public double OCDisRate { get; set; }
         public List<NSProductPalletItem> PalletItems { get; set; } = new List<NSProductPalletItem>();
         public double SubDiscountTotal { get; set; }
+        // the texts of an item list's row: the product's name and code
+        public string Label1 { get { return Name; } }
+        public string Label2 { get { return Code; } }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -140,7 +143,7 @@ namespace teltaRia.Core.Objects
      or u.OID in (select p.PriceUnit from Product p where p.OID = {0})
      or u.OID in (select b.ProductUnit from ProductBar b where b.Product = {0})
      or u.OID in (select pr.Unit from ProductPrice pr where pr.Product = {0}){1}
-  order by u.Numerator / u.Denominator, u.OID", Product, ownUnits.Length > 0 ? " or u.OID in (" + ownUnits + ")" : "");
+  order by u.Denominator / u.Numerator, u.OID", Product, ownUnits.Length > 0 ? " or u.OID in (" + ownUnits + ")" : "");
             using (mobileNSCoreLib.Db.IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (dr.Read())

@@ -8,7 +8,7 @@ namespace teltaRia.Core.Objects
         public string IDNo { get; set; }
         public int? Product { get; set; }
         public string SerialNo { get; set; }
-        public int? SerialState { get; set; }
+        public string SerialState { get; set; }
         public int CurrAcc { get; set; }
         public DateTime ManDate { get; set; }
         public int Manufacturer { get; set; }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
+using Xamarin.Forms;
 
 namespace teltaRia.Core.Objects
 {
@@ -42,5 +44,14 @@ namespace teltaRia.Core.Objects
         public List<NSProductResponsiblePersons> ResponsiblePersons { get; set; } = new List<NSProductResponsiblePersons>();
         public double UnitConvRate { get; set; }
         public int WaybillTrdLine { get; set; }
+        // an e-commerce order's line: the product code, the stock in the warehouses; red while the stock or the reading falls short
+        public string PCode { get; set; }
+        public double? WhBalance { get; set; }
+        [JsonIgnore]
+        public string WhBalanceFormatted { get { return string.Format("{0:#,##0.##}", WhBalance ?? 0); } }
+        [JsonIgnore]
+        public Color WhBalanceFormattedColor { get { return (WhBalance ?? 0) < Remain ? Color.Red : Color.Green; } }
+        [JsonIgnore]
+        public Color BackColorFormatted { get { return Remain <= 0 ? Color.Green : Quantity2 > 0 ? Color.FromHex("#FFA726") : Color.Red; } }
     }
 }
