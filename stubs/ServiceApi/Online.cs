@@ -189,7 +189,8 @@ namespace ServiceApi
                     "(select BaseUnit from Product where OID = $1 union select SalesUnit from Product where OID = $1 union select PriceUnit from Product where OID = $1 " +
                     "union select ProductUnit from ProductBar where Product = $1 union select Unit from ProductPrice where Product = $1) order by u.OID", Int(http, "product")));
             Get(app, store, "WMS/GetOrderSlipList", (http, conn, who) =>
-                Store.Rows(conn, "select d.*, c.Name as CurrAccName from PendingDisp d left join CurrAcc c on c.OID = d.CurrAcc where d.CurrAcc = $1 or $1 <= 0 order by d.ActualDate", Int(http, "currAccOID"))
+                Store.Rows(conn, "select d.*, c.Name as CurrAccName from PendingDisp d left join CurrAcc c on c.OID = d.CurrAcc where (d.CurrAcc = $1 or $1 <= 0) and (d.Company = $2 or $2 = 0) order by d.ActualDate",
+                    Int(http, "currAccOID"), who.Company)
                     .Select(r => CodeName(r["OID"], r["SlipNo"], r["DocumentNo"], Convert.ToInt32(r["CurrAcc"] ?? 0), r["ActualDate"], r["GrandTotal"], r["CurrAccName"])).ToList());
             Get(app, store, "WMS/GetShippingOrderSlipList", (http, conn, who) =>
                 Store.Rows(conn, "select * from PendingDisp where OID = $1", (string)http.Request.Query["oid"])
@@ -199,8 +200,14 @@ namespace ServiceApi
                 var oids = ((string)http.Request.Query["oids"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 return oids.SelectMany(oid => OrderItems(conn, oid)).Select(r => Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"]))).ToList();
             });
+            // the shipping list shows a line's Oid as the product's code
             Get(app, store, "WMS/GetShippingItems", (http, conn, who) =>
-                OrderItems(conn, http.Request.Query["oid"]).Select(r => Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"]))).ToList());
+                OrderItems(conn, http.Request.Query["oid"]).Select(r =>
+                {
+                    JObject line = JObject.FromObject(Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"])));
+                    line["Oid"] = (string)r["ProductCode"];
+                    return line;
+                }).ToList());
             Get(app, store, "WMS/GetShippingOrderItemInfo", (http, conn, who) =>
             {
                 string order = http.Request.Query["shippingOrderOID"];
@@ -260,14 +267,21 @@ namespace ServiceApi
 
             // e-commerce picking: orders assigned to the user, read item by item, then delivered.
             Get(app, store, "WMS/GetECOrders", (http, conn, who) =>
-                Store.Rows(conn, "select * from SrvECOrder where Status = 0 and (Company = $1 or $1 = 0) order by Oid", who.Company).Select(ECSlip).ToList());
+                Store.Rows(conn, "select *, " + ECQty + " from SrvECOrder where Status = 0 and (Company = $1 or $1 = 0) order by Oid", who.Company).Select(ECSlip).ToList());
             Get(app, store, "WMS/GetECAssignedOrderList", (http, conn, who) =>
-                Store.Rows(conn, "select * from SrvECOrder where Status = 1 and AssignedTo = $1 order by Oid", who.UserOId).Select(ECSlip).ToList());
+                Store.Rows(conn, "select *, " + ECQty + " from SrvECOrder where Status = 1 and AssignedTo = $1 and (Company = $2 or $2 = 0) order by Oid", who.UserOId, who.Company).Select(ECSlip).ToList());
             Get(app, store, "WMS/GetECAssignedOrderItems", (http, conn, who) =>
             {
                 string oid = http.Request.Query["Oid"];
                 Store.Execute(conn, "update SrvECOrder set Status = 1, AssignedTo = $1 where Oid = $2 and Status = 0", who.UserOId, oid);
-                return ECItems(conn, oid).Select(r => Transaction(r, Convert.ToDouble(r["Quantity"]), Convert.ToDouble(r["ReadQuantity"] ?? 0.0))).ToList();
+                // the app takes a line's unit from Currency (its OID) and Oid (its name)
+                return ECItems(conn, oid).Select(r =>
+                {
+                    JObject line = JObject.FromObject(Transaction(r, Convert.ToDouble(r["Quantity"]), Convert.ToDouble(r["ReadQuantity"] ?? 0.0)));
+                    line["Oid"] = (string)r["UnitName"];
+                    line["Currency"] = Convert.ToInt32(r["Unit"] ?? 0);
+                    return line;
+                }).ToList();
             });
             Post(app, store, "WMS/PostECAssingOrderItem", (conn, who, t) => ECRead(conn, who, t, 1));
             Post(app, store, "WMS/PostECAssingOrderItemRemove", (conn, who, t) => ECRead(conn, who, t, -1));
@@ -277,8 +291,9 @@ namespace ServiceApi
 
         private static List<Dictionary<string, object>> OrderItems(SqliteConnection conn, string order)
         {
-            return Store.Rows(conn, "select i.SlipOID as Oid, i.OID as DispatchItem, i.Product, i.Quantity, i.Unit, i.UnitPrice, p.Code as ProductCode, p.Name as ProductName " +
-                "from PendingDispItem i left join Product p on p.OID = i.Product where i.SlipOID = $1 order by i.OID", order);
+            // quantities in the product's base unit, as the app reads an order's lines (a unit holds Denominator / Numerator base units)
+            return Store.Rows(conn, "select i.SlipOID as Oid, i.OID as DispatchItem, i.Product, i.Quantity * ifnull(u.Denominator / u.Numerator, 1) as Quantity, i.Unit, i.UnitPrice, " +
+                "p.Code as ProductCode, p.Name as ProductName from PendingDispItem i left join Product p on p.OID = i.Product left join ProductUnit u on u.OID = i.Unit where i.SlipOID = $1 order by i.OID", order);
         }
 
         private static double Loaded(SqliteConnection conn, string order, object product)
@@ -286,19 +301,23 @@ namespace ServiceApi
             return Convert.ToDouble(Store.Scalar(conn, "select ifnull(sum(Quantity), 0) from SrvShippingLoad where SalesOrder = $1 and Product = $2", order, product));
         }
 
+        // an e-commerce order's quantity, all its lines together
+        private const string ECQty = "(select sum(i.Quantity) from SrvECOrderItem i where i.ECOrder = SrvECOrder.Oid) as Qty";
+
         private static object ECSlip(Dictionary<string, object> r)
         {
             return new
             {
                 Oid = r["Oid"], SlipNo = r["SlipNo"], Name = r["Name"], Address = r["Address"], Neighbourhood = r["Neighbourhood"], Region = r["Region"],
-                TelNo = r["TelNo"], GrandTotal = r["GrandTotal"], Note = r["Note"]
+                TelNo = r["TelNo"], GrandTotal = r["GrandTotal"], Note = r["Note"], Qty = r["Qty"]
             };
         }
 
         private static List<Dictionary<string, object>> ECItems(SqliteConnection conn, string order)
         {
-            return Store.Rows(conn, "select i.ECOrder as Oid, i.Product, i.Quantity, i.ReadQuantity, i.SerialNo, p.Code as ProductCode, p.Name as ProductName, " +
-                "(select sum(w.Amount) from WHBalance w where w.Product = i.Product) as WhBalance from SrvECOrderItem i left join Product p on p.OID = i.Product where i.ECOrder = $1", order);
+            return Store.Rows(conn, "select i.ECOrder as Oid, i.Product, i.Quantity, i.ReadQuantity, i.SerialNo, p.Code as ProductCode, p.Name as ProductName, p.BaseUnit as Unit, u.Name as UnitName, " +
+                "(select sum(w.Amount) from WHBalance w where w.Product = i.Product) as WhBalance from SrvECOrderItem i left join Product p on p.OID = i.Product left join ProductUnit u on u.OID = p.BaseUnit " +
+                "where i.ECOrder = $1", order);
         }
 
         // A read (or an undone read) of the user's assigned e-commerce order, which the body does not name.

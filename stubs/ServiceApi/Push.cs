@@ -235,9 +235,9 @@ namespace ServiceApi
                 });
                 var unit = Store.Rows(conn, "select Numerator, Denominator from ProductUnit where OID = $1", V(t, "Unit")).FirstOrDefault();
                 double quantity = Convert.ToDouble(V(t, "Quantity") ?? 0.0);
-                if (unit != null && unit["Numerator"] != null && unit["Denominator"] != null && Convert.ToDouble(unit["Denominator"]) != 0)
+                if (unit != null && unit["Numerator"] != null && unit["Denominator"] != null && Convert.ToDouble(unit["Numerator"]) != 0)
                 {
-                    quantity = quantity * Convert.ToDouble(unit["Numerator"]) / Convert.ToDouble(unit["Denominator"]);
+                    quantity = quantity * Convert.ToDouble(unit["Denominator"]) / Convert.ToDouble(unit["Numerator"]);
                 }
                 if (direction != 0)
                 {

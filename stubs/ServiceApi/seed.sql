@@ -47,7 +47,7 @@ insert into Product (OID, Code, Name, BaseUnit, Category, Company, MinSalesQuant
   (2, 'P002', 'Ayran 250 ml', 21, 2, 1, 1, 21, 1, 1, 21, 10, 0),
   (3, 'P003', 'White cheese 500 g', 31, 1, 1, 1, 31, 1, 1, 31, 10, 0),
   (4, 'T001', 'Hammer', 41, 3, 2, 1, 41, 1, 1, 41, 20, 0);
-insert into ProductUnit (OID, Name, Denominator, Numerator) values (11, 'Piece', 1, 1), (12, 'Box (6)', 1, 6), (21, 'Piece', 1, 1), (22, 'Crate (24)', 1, 24), (31, 'Piece', 1, 1), (41, 'Piece', 1, 1);
+insert into ProductUnit (OID, Name, Denominator, Numerator) values (11, 'Piece', 1, 1), (12, 'Box (6)', 6, 1), (21, 'Piece', 1, 1), (22, 'Crate (24)', 24, 1), (31, 'Piece', 1, 1), (41, 'Piece', 1, 1);
 insert into ProductBar (Product, ProductUnit, Barcode) values (1, 11, '8690000000011'), (1, 12, '8690000000012'), (2, 21, '8690000000021'), (2, 22, '8690000000022'), (3, 31, '8690000000031'), (4, 41, '8690000000041');
 insert into ProductPrice (Company, IsVATInc, Price, Product, Unit, OptPrice1, OptPrice2, OptPrice3) values (1, 0, 45, 1, 11, 0, 0, 0), (1, 0, 260, 1, 12, 0, 0, 0), (1, 0, 12.5, 2, 21, 0, 0, 0), (1, 0, 290, 2, 22, 0, 0, 0), (1, 0, 95, 3, 31, 0, 0, 0), (2, 0, 180, 4, 41, 0, 0, 0);
 insert into ProductBranches (Branch, Product) values (1, 1), (1, 2), (1, 3), (2, 1), (2, 2), (3, 4);
@@ -103,3 +103,30 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- WMS (J45-J50): company 2 documents (P1055 goods receipt, P1056 warehouse issue, P1059 cycle count), shipping load (P1080),
+-- serials (P1082 new serial, P1083 serial state), e-commerce delivery (P1321), the barcode field on a document's lines (P0946);
+-- company 1 e-commerce picking (P1050 menu, P1320)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0946', 2, 5, 1), ('P1055', 2, 5, 1), ('P1056', 2, 5, 1), ('P1059', 2, 5, 1), ('P1080', 2, 5, 1),
+  ('P1082', 2, 5, 1), ('P1083', 2, 5, 1), ('P1321', 2, 5, 1), ('P1050', 1, 5, 1), ('P1320', 1, 5, 1);
+-- barcodes: 13 digits are a product barcode (ProductBar), SN-nnnn a serial number (SRBalance)
+insert into BarType (BTypeStr, Criteria) values ('BBBBBBBBBBBBB', NULL), ('SSSSSSS', 'SN-????');
+-- shipping load (J47): hammers also by the box of 6, a shipping order of Ege Hardware for 2 boxes
+insert into ProductUnit (OID, Name, Denominator, Numerator) values (42, 'Box (6)', 6, 1);
+insert into ProductBar (Product, ProductUnit, Barcode) values (4, 42, '8690000000042');
+insert into PendingDisp (OID, ActualDate, Company, CurrAcc, DocumentNo, GrandTotal, ShipTo, SlipNo) values ('5d150000-0000-4000-8000-000000000002', date('now', 'localtime', '-1 day'), 2, 201, 'SE-0001', 2400, 201, 'SE-0001');
+insert into PendingDispItem (OID, SlipOID, Product, Quantity, Unit, UnitPrice, IsFree, Dis1) values (3, '5d150000-0000-4000-8000-000000000002', 4, 2, 42, 1000, 0, 0);
+-- e-commerce (J48, J49): an order assigned to demo for picking in company 1, an order to deliver in company 2
+insert into SrvECOrder (Oid, SlipNo, Name, Address, Neighbourhood, Region, TelNo, GrandTotal, Note, Company, AssignedTo, Status) values
+  ('EC-0002', 'W-1002', 'Murat Aydin', 'Moda Cad. 41', 'Moda', 'Kadikoy', '+90 555 000 0302', 70, NULL, 1, '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 1),
+  ('EC-0003', 'W-2001', 'Selin Koc', 'Kordon 80', 'Alsancak', 'Konak', '+90 555 000 0303', 360, NULL, 2, NULL, 0);
+insert into SrvECOrderItem (ECOrder, Product, Quantity, ReadQuantity) values ('EC-0002', 1, 1, 0), ('EC-0002', 2, 2, 0), ('EC-0003', 4, 2, 0);
+-- serials (J50): products of types 5 and 6 are kept by serial; an extinguisher in company 2 with a serial of Ege Hardware
+insert into Product (OID, Code, Name, BaseUnit, Category, Company, MinSalesQuantity, PriceUnit, RecordStatus, SalesFold, SalesUnit, SalesVATRate, SerialNoInventoryCheck, Type) values
+  (5, 'T005', 'Fire extinguisher 6 kg', 51, 3, 2, 1, 51, 1, 1, 51, 20, 1, 5);
+insert into ProductUnit (OID, Name, Denominator, Numerator) values (51, 'Piece', 1, 1);
+insert into ProductBar (Product, ProductUnit, Barcode) values (5, 51, '8690000000051');
+insert into ProductBranches (Branch, Product) values (3, 5);
+insert into ProductExtra (AlternativeName, Company, Product, PriceUnit, RecordStatus, SalesUnit) values ('Extinguisher', 2, 5, 51, 1, 51);
+insert into SrvSerial (SerialNo, Product, CurrAcc, IDNo, ManDate, Manufacturer, SerialState, TestDate) values ('SN-0001', 5, 201, 'ID-0001', '2025-01-01', 1, 1, '2025-02-01');
+insert into SRBalance (Product, ProductUnit, SerialNo, Warehouse, Amount, Company) values (5, 51, 'SN-0001', 2, 1, 2);
