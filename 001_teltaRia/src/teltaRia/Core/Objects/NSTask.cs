@@ -32,16 +32,9 @@ namespace teltaRia.Core.Objects
         public bool? IsRegular { get; set; }
         public DateTime? StartDate { get; set; }
 
-        // a data row is shown always, or only after a positive / negative answer
+        // each data row works out whether it shows from EAnswer.Answer (NSTaskData.RowVisibility) when the list binds it again
         public void RefreshDataVisibilities()
         {
-            NSTaskAnswer answer = EAnswer == null ? null : EAnswer.Answer;
-            foreach (NSTaskData data in Datas)
-            {
-                data.RowVisibility = data.Visibility == enumTaskDataVisibility.Always
-                    || (answer != null && data.Visibility == enumTaskDataVisibility.OnPossitiveAnswer && answer.AnswerType == enumTaskAnswerType.Possitive)
-                    || (answer != null && data.Visibility == enumTaskDataVisibility.OnNegativeAnswer && answer.AnswerType == enumTaskAnswerType.Negative);
-            }
         }
     }
 }

@@ -10,6 +10,7 @@ namespace teltaRia.Core.Objects
         public List<NSTaskEAnswerPhotos> Photos { get; set; } = new List<NSTaskEAnswerPhotos>();
         public NSTaskAnswer Answer { get; set; }
         public string Note { get; set; }
-        public int TaskAnswerOID { get; set; }
+        // the chosen answer's OID (DutyAnswer), the one the picker sets through Answer
+        public int TaskAnswerOID { get { return Answer == null ? 0 : Answer.OID.GetValueOrDefault(); } }
     }
 }
