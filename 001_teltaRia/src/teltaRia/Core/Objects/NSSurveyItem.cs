@@ -21,7 +21,8 @@ namespace teltaRia.Core.Objects
         public bool IsAnswered { get; set; }
         public int ItemNo { get; set; }
         public string Description { get; set; }
-        public int JumpFrom { get; set; }
+        // the item number this item was jumped to from; -1 when reached by next
+        public int JumpFrom { get; set; } = -1;
         public NSSurvey Survey { get; set; }
     }
 }

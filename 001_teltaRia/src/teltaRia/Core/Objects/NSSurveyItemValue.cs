@@ -1,14 +1,44 @@
 using System;
+using System.ComponentModel;
 
 namespace teltaRia.Core.Objects
 {
-    public class NSSurveyItemValue
+    public class NSSurveyItemValue : INotifyPropertyChanged
     {
-        public bool IsSelected { get; set; }
+        bool isSelected;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        // a tap on the value's row or box flips it; its box shows the change
+        public bool IsSelected
+        {
+            get { return isSelected; }
+            set
+            {
+                if (isSelected != value)
+                {
+                    isSelected = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CheckStyle)));
+                }
+            }
+        }
+
+        // the box image beside the value
+        public string CheckStyle
+        {
+            get { return isSelected ? "ic_check_box.png" : "ic_check_box_blank.png"; }
+        }
+
+        // the value's line: its number in the item and its text
+        public string Title
+        {
+            get { return ItemNo + ". " + Description; }
+        }
         public NSSurveyItem Item { get; set; }
         public int OID { get; set; }
         public string FileName { get; set; }
-        public DateTime DateValue { get; set; }
+        public DateTime DateValue { get; set; } = DateTime.Today;
         public string DateValueCaption { get; set; }
         public string Description { get; set; }
         public bool HasDateValue { get; set; }
