@@ -38,14 +38,15 @@ namespace teltaRia.Core.Objects
         public string Text3 { get; set; }
         public string Text4 { get; set; }
         public string Text5 { get; set; }
-        public DateTime Date5 { get; set; }
+        // Date1..Date5 of a new form start at today (GetMDOPageData keeps them where a stored record has none)
+        public DateTime Date5 { get; set; } = DateTime.Today;
         public string Note1 { get; set; }
         public string Note2 { get; set; }
         public string Note3 { get; set; }
-        public DateTime Date1 { get; set; }
-        public DateTime Date2 { get; set; }
-        public DateTime Date3 { get; set; }
-        public DateTime Date4 { get; set; }
+        public DateTime Date1 { get; set; } = DateTime.Today;
+        public DateTime Date2 { get; set; } = DateTime.Today;
+        public DateTime Date3 { get; set; } = DateTime.Today;
+        public DateTime Date4 { get; set; } = DateTime.Today;
         public string LookupOID1 { get; set; }
         public string LookupOID10 { get; set; }
         public string LookupOID11 { get; set; }
