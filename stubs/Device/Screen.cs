@@ -164,7 +164,7 @@ namespace Device
             }
             else if (tappable)
             {
-                Add(element, "tap area: " + string.Join(" | ", Texts(element)), depth);
+                Add(element, TapArea(element), depth);
             }
             if (element is ListView || element is ItemsView || element is GridControl || element is TKCustomMap)
             {
@@ -348,7 +348,7 @@ namespace Device
                 string line = child is Label || child is ListView || child is ItemsView ? null : Describe(child);
                 if (line != null || tappable)
                 {
-                    Add(child, (line ?? "tap area: " + string.Join(" | ", Texts(child))) + (line != null && tappable ? " (tap)" : ""), depth);
+                    Add(child, (line ?? TapArea(child)) + (line != null && tappable ? " (tap)" : ""), depth);
                 }
                 RowViews(child, depth);
             }
@@ -389,6 +389,13 @@ namespace Device
                     yield return text;
                 }
             }
+        }
+
+        // A tappable area with its texts; a tappable image (a check box) with its image's file.
+        static string TapArea(Element element)
+        {
+            Image image = element as Image;
+            return "tap area: " + (image != null && image.Source != null ? "[" + Source(image.Source) + "] " : "") + string.Join(" | ", Texts(element));
         }
 
         static string Source(ImageSource source)
