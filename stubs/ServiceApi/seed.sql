@@ -60,22 +60,23 @@ insert into Duty (OID, Name, Description, GroupN, ClosureType, StartDate, EndDat
   (1, 'Check shelf display', 'Photograph the dairy shelf.', 'Merchandising', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 0, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0),
   (2, 'Send weekly stock list', 'E-mail the stock list.', 'Admin', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+7 day') || ' 23:59', 0, 0, 0, 0, 0, 0, date('now', 'localtime', '-1 day'), 'Back office', 1, 0);
 insert into DutyCurrAcc (CurrAcc, Duty) values (101, 1), (102, 1);
-insert into DutyAnswer (OID, Duty, AnswerType, AnswerTitle) values (1, 1, 1, 'Done'), (2, 1, 2, 'Not possible'), (3, 2, 1, 'Sent');
-insert into DutyData (OID, Duty, Visibility, Caption, DataType) values (1, 1, 1, 'Facings', 2);
+insert into DutyAnswer (OID, Duty, AnswerType, AnswerTitle) values (1, 1, 0, 'Done'), (2, 1, 1, 'Not possible'), (3, 2, 0, 'Sent');
+insert into DutyData (OID, Duty, Visibility, Caption, DataType) values (1, 1, 0, 'Facings', 2);
 insert into FieldSurvey (OID, Name, GroupN, Description, ClosureType, StartDate, EndDate, Type, IsMandatory, CreatedOn, Company, DoDataSync) values
   (1, 'Customer satisfaction', 'Quality', 'Three short questions.', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 10, 0, date('now', 'localtime', '-1 day'), 1, 0);
 insert into FieldSurveyCurrAcc (CurrAcc, FieldSurvey) values (101, 1), (102, 1), (103, 1);
 insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory, Type, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, MaxPhotoCount) values
-  (1, 1, 'Are deliveries on time?', 1, 1, 0, 0, 0, 0, 0), (2, 1, 'How many fridges are ours?', 2, 0, 2, 0, 0, 0, 0);
+  (1, 1, 'Are deliveries on time?', 1, 1, 3, 0, 0, 0, 0), (2, 1, 'How many fridges are ours?', 2, 0, 1, 0, 0, 0, 0);
 insert into FieldSurveyItemValue (OID, FieldSurvey, FieldSurveyItem, Description, Priority, IsPhotoRequired, JumpTo, HasTextValue, HasNumericValue, NumericValueCaption, HasDateValue) values
   (1, 1, 1, 'Yes', 1, 0, 0, 0, 0, NULL, 0), (2, 1, 1, 'No', 2, 0, 0, 0, 0, NULL, 0), (3, 1, 2, 'Count', 1, 0, 0, 0, 1, 'Fridges', 0);
 insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (1, 1, 'Competitor prices', 10, 'Shelf prices of competitors', 0, 1, 0, 1, 0, 0);
--- fields: Text1 (20) text, Numeric1 (1) decimal; the layout items point at the properties
+-- fields: Text1 (20) text, Numeric1 (1) decimal; a tab (layout Type 2) holds the layout items (Type 1) that point at the properties;
+-- the list of records shows the properties (MDOPr.OID) in its sections
 insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, ValueMember, DisplayMember, AllowFileSelection, AllowMultiplePicture, GridRowHeigt, VisibleIndex) values
   ('1', 1, 'Brand', 0, 20, 1, 50, 0, 1, 0, 0, 0, 0), ('2', 1, 'Price', 1, 1, 0, 0, 0, 1, 0, 0, 0, 1);
-insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, VisibleIndex, HLayout, VLayout, CaptionLocation) values
-  ('1', 1, '1', 1, 0, 0, 'Brand', 1, 0, 0, 0, 0), ('2', 1, '2', 1, 0, 0, 'Price', 1, 1, 0, 0, 0);
-insert into MDOGrLy (MDO, Property, Section, VisibleIndex) values (1, 'Text1', 0, 0);
+insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, ParentItem, VisibleIndex, HLayout, VLayout, CaptionLocation) values
+  ('10', 1, NULL, 2, 0, 0, 'Prices', 1, NULL, 0, 0, 0, 0), ('1', 1, '1', 1, 0, 0, 'Brand', 1, 10, 0, 0, 0, 0), ('2', 1, '2', 1, 0, 0, 'Price', 1, 10, 1, 0, 0, 0);
+insert into MDOGrLy (MDO, Property, Section, VisibleIndex) values (1, '1', 0, 0), (1, '2', 1, 1);
 insert into MDOCurrAcc (CurrAcc, MDO) values (101, 1), (102, 1);
 insert into MDOBr (MDO, Branch) values (1, 1), (1, 2);
 
@@ -103,3 +104,26 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- customer notes in the visit (J30)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0539', 1, 5, 1);
+
+-- task data kinds (J31): AnswerType 0 positive / 1 negative, Visibility 0 on a positive answer / 1 on a negative one / 2 always, DataType 0 text / 2 number / 3 date
+insert into DutyData (OID, Duty, Visibility, Caption, DataType) values (2, 1, 1, 'Reason', 0), (3, 2, 2, 'Sent on', 3);
+
+-- survey item kinds (J32): Type 0 single, 1 multiple, 2 a text answer (value list), 3 one choice of a list; a survey of the main menu (Type 0, not per customer)
+insert into FieldSurvey (OID, Name, GroupN, Description, ClosureType, StartDate, EndDate, Type, IsMandatory, CreatedOn, Company, DoDataSync) values
+  (2, 'Field staff opinion', 'Staff', 'How the week went.', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 0, 0, date('now', 'localtime', '-1 day'), 1, 0);
+insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory, Type, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, MaxPhotoCount) values
+  (3, 2, 'What did customers ask for most?', 1, 1, 2, 0, 0, 0, 0), (4, 2, 'Which displays need renewing?', 2, 0, 0, 0, 0, 0, 0);
+insert into FieldSurveyItemValue (OID, FieldSurvey, FieldSurveyItem, Description, Priority, IsPhotoRequired, JumpTo, HasTextValue, TextValueCaption, HasNumericValue, HasDateValue, DateValueCaption) values
+  (4, 2, 4, 'Dairy fridge', 1, 0, 0, 0, NULL, 0, 1, 'By'), (5, 2, 4, 'Other', 2, 0, 0, 1, 'Which', 0, 0, NULL);
+
+-- a data form of the main menu (J33): Type 0, one record (AllowMultipleEnteries 0); fields Date1 (10) date, Numeric2 (2) whole number, Note1 (30) long text, required
+insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (2, 1, 'Daily report', 0, 'The day in short', 0, 0, 0, 2, 0, 0);
+insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, ValueMember, DisplayMember, AllowFileSelection, AllowMultiplePicture, GridRowHeigt, VisibleIndex) values
+  ('3', 2, 'Day', 3, 10, 0, 0, 0, 1, 0, 0, 0, 0), ('4', 2, 'Shops visited', 2, 2, 0, 0, 0, 1, 0, 0, 0, 1), ('5', 2, 'Summary', 6, 30, 1, 500, 0, 1, 0, 0, 0, 2);
+insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, ParentItem, VisibleIndex, HLayout, VLayout, CaptionLocation) values
+  ('20', 2, NULL, 2, 0, 0, 'Report', 1, NULL, 0, 0, 0, 0), ('3', 2, '3', 1, 0, 0, 'Day', 1, 20, 0, 0, 0, 0), ('4', 2, '4', 1, 0, 0, 'Shops visited', 1, 20, 1, 0, 0, 0),
+  ('5', 2, '5', 1, 0, 0, 'Summary', 1, 20, 2, 0, 0, 0);
+insert into MDOBr (MDO, Branch) values (2, 1), (2, 2);
