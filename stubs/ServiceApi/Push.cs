@@ -210,29 +210,36 @@ namespace ServiceApi
             return Results.Ok();
         }
 
-        // A slip becomes an Invoice with its items and moves the warehouse stock (in base units); a sales order becomes a pending dispatch;
+        // A slip becomes an Invoice with its items and moves the warehouse stock (in base units); a sales order becomes a pending dispatch
+        // and open order items (POrderItem, what the app reads back as the customer's open orders), not an invoice;
         // invoices and waybills go on the customer's statement, sales ones as open items to be settled.
         private static IResult ProductSlip(SqliteConnection conn, PushContext who, JToken s)
         {
             int type = Convert.ToInt32(V(s, "Type") ?? 0);
             long invoice = NextOid(conn, "Invoice", 1);
             object currAcc = V(s, "CurrAcc");
-            Store.Insert(conn, "Invoice", new Dictionary<string, object>
+            if (type != 110)
             {
-                ["OID"] = invoice, ["ActualDate"] = V(s, "RDate"), ["CurrAcc"] = currAcc, ["Type"] = type, ["SlipNo"] = V(s, "DocumentNo"),
-                ["DocumentNo"] = V(s, "DocumentNo"), ["GrandTotal"] = V(s, "GrandTotal"), ["NetTotal"] = V(s, "NetTotal"),
-                ["VATTotal"] = V(s, "VATTotal"), ["Company"] = who.Company, ["Branch"] = who.Branch
-            });
+                Store.Insert(conn, "Invoice", new Dictionary<string, object>
+                {
+                    ["OID"] = invoice, ["ActualDate"] = V(s, "RDate"), ["CurrAcc"] = currAcc, ["Type"] = type, ["SlipNo"] = V(s, "DocumentNo"),
+                    ["DocumentNo"] = V(s, "DocumentNo"), ["GrandTotal"] = V(s, "GrandTotal"), ["NetTotal"] = V(s, "NetTotal"),
+                    ["VATTotal"] = V(s, "VATTotal"), ["Company"] = who.Company, ["Branch"] = who.Branch
+                });
+            }
             // stock moves per slip type: sales and issues out, returns and receipts in, a transfer from Warehouse to Warehouse2
             int direction = type == 10 || type == 30 || type == 0 || type == 2 || type == 22 || type == 33 ? -1
                 : type == 12 || type == 31 || type == 1 || type == 20 || type == 32 ? 1 : 0;
             foreach (JToken t in Items(s["Items"] as JArray))
             {
-                Store.Insert(conn, "InvoiceItem", new Dictionary<string, object>
+                if (type != 110)
                 {
-                    ["InvoiceID"] = invoice, ["Product"] = V(t, "Product"), ["Quantity"] = V(t, "Quantity"), ["Unit"] = V(t, "Unit"),
-                    ["UnitPrice"] = V(t, "UnitPrice"), ["VAT"] = V(t, "VAT"), ["SerialNo"] = V(t, "SerialNo")
-                });
+                    Store.Insert(conn, "InvoiceItem", new Dictionary<string, object>
+                    {
+                        ["InvoiceID"] = invoice, ["Product"] = V(t, "Product"), ["Quantity"] = V(t, "Quantity"), ["Unit"] = V(t, "Unit"),
+                        ["UnitPrice"] = V(t, "UnitPrice"), ["VAT"] = V(t, "VAT"), ["SerialNo"] = V(t, "SerialNo")
+                    });
+                }
                 var unit = Store.Rows(conn, "select Numerator, Denominator from ProductUnit where OID = $1", V(t, "Unit")).FirstOrDefault();
                 double quantity = Convert.ToDouble(V(t, "Quantity") ?? 0.0);
                 if (unit != null && unit["Numerator"] != null && unit["Denominator"] != null && Convert.ToDouble(unit["Denominator"]) != 0)
@@ -255,6 +262,13 @@ namespace ServiceApi
                         ["OID"] = NextOid(conn, "PendingDispItem", 1), ["SlipOID"] = V(s, "OID"), ["Product"] = V(t, "Product"), ["Quantity"] = V(t, "Quantity"), ["Unit"] = V(t, "Unit"),
                         ["UnitPrice"] = V(t, "UnitPrice"), ["IsFree"] = V(t, "IsFree") ?? 0
                     });
+                    // the open quantity in base units as the app counts them (Quantity x Denominator / Numerator), for the ship-to customer
+                    double remain = Convert.ToDouble(V(t, "Quantity") ?? 0.0);
+                    if (unit != null && unit["Numerator"] != null && unit["Denominator"] != null && Convert.ToDouble(unit["Numerator"]) != 0)
+                    {
+                        remain = remain * Convert.ToDouble(unit["Denominator"]) / Convert.ToDouble(unit["Numerator"]);
+                    }
+                    Store.Insert(conn, "POrderItem", new Dictionary<string, object> { ["CurrAcc"] = V(s, "DispatchCurrAcc") ?? currAcc, ["Product"] = V(t, "Product"), ["RemainQty"] = remain });
                 }
             }
             if (type == 110)

@@ -103,3 +103,39 @@ insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-
 
 -- the ToGo map in the menu (J44)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
+
+-- sales slips, documents and printing (J20-J23, J10, J36, J37, J42): P1130 an order's due date at most 60 days ahead, P0542 one-to-one
+-- exchange; the document actions: P0530 orders may be deleted (02), P0531 invoices cancelled (03), P0532 waybills deleted, P0533 returns
+-- cancelled, P0554 one document sent at once; P0101 the warehouse of orders, P0710 04 loading slips on invoices, P2398 a proposal chosen on the slip header;
+-- printing: P0501 the paired printer, P0680/P0681/P0685 the designs of invoices, waybills and returns
+insert into Parameters (Code, Company, ValueType, ValueInt) values ('P1130', 1, 2, 60);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0542', 1, 5, 1), ('P0554', 1, 5, 1), ('P2398', 1, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0530', 1, 1, '02'), ('P0531', 1, 1, '03'), ('P0532', 1, 1, '02'), ('P0533', 1, 1, '03'),
+  ('P0710', 1, 1, '04'), ('P0101', 1, 1, 'W01'), ('P0501', 1, 1, 'PRINTER'), ('P0680', 1, 1, 'FAT'), ('P0681', 1, 1, 'IRS'), ('P0685', 1, 1, 'IAD');
+-- a proposal of the customer on the morning route
+insert into Proposal (OID, ActivityID, IsSend, IsNew, ActualDate, Summary, Description, RevisionNumber, SlipNo, Stage, Amount, Currency, ExchangeRate, CurrentAccount, ContactPerson, PaymentType, PaymentDueDay, Company, Branch, IsDeleted) values
+  ('9b0c0000-0000-4000-8000-000000000002', NULL, 1, 0, date('now', 'localtime', '-2 day'), 'Cheese for the deli', 'White cheese at a better price', 1, 'PR-0002', '1', 450, 1, 1, 101, 'Ali Kaya', '1', 0, 1, 1, 0);
+insert into ProposalItem (OID, Proposal, Product, Quantity, Unit, UnitPrice) values ('9b0c0000-0000-4000-8000-0000000000b1', '9b0c0000-0000-4000-8000-000000000002', 3, 5, 31, 90);
+-- print designs (40 columns): the customer, the document number and date, a line a product (name, quantity, total), the grand total
+insert into PrnDsgn (OID, Code, CarryForward, Company, IsPrintLogo, MaxItemOnPage, PageHeight, PageWidth, PrintLogo) values
+  ('FAT', 'FAT', 0, 1, 0, 10, 16, 40, NULL), ('IRS', 'IRS', 0, 1, 0, 10, 16, 40, NULL), ('IAD', 'IAD', 0, 1, 0, 10, 16, 40, NULL);
+insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero)
+  select d.OID || '-' || i.Code, d.OID, i.Code, i.X, i.Y, i.CharLength, i.DisplayFormat, 0, i.Alignment, NULL, 0 from PrnDsgn d,
+  (select 1051 as Code, 0 as X, 1 as Y, 30 as CharLength, NULL as DisplayFormat, 0 as Alignment union all select 1201, 0, 2, 16, NULL, 0
+   union all select 1202, 20, 2, 12, '{0:dd.MM.yyyy}', 0 union all select 1400, 0, 4, 1, NULL, 0 union all select 1511, 0, 0, 20, NULL, 0
+   union all select 1403, 21, 0, 5, '{0:0.##}', 2 union all select 1454, 27, 0, 12, '{0:#,##0.00}', 2 union all select 1216, 27, 14, 12, '{0:#,##0.00}', 2) i;
+-- campaigns and discounts (J21): a line discount type; 10% on yoghurt from 5 pieces; 2 ayran free for every 10; an optional campaign:
+-- 2 cheese give 1 yoghurt free
+insert into DiscountType (OID, Code, Name, IsEditable, Priority, Type) values (1, 'ISK1', 'Line discount', 1, 1, 0);
+insert into Discount (OID, Code, Name, Company, DiscountPriority, EndDate, IsAllCurrAccs, IsSet, ObjectRecordType, Priority, StartDate) values
+  (1, 'D01', 'Yoghurt 5+ 10%', 1, 1, date('now', 'localtime', '+30 day'), 1, 0, 0, 1, date('now', 'localtime', '-30 day')),
+  (2, 'D02', 'Ayran 10 + 2 free', 1, 2, date('now', 'localtime', '+30 day'), 0, 0, 0, 2, date('now', 'localtime', '-30 day'));
+insert into DisCur (CurrAcc, Discount) values (101, 2);
+insert into DiscountLevels (OID, ConditionOp, Discount, GivenOp, MaxValue, MinValue, Multiplier) values (1, 1, 1, 1, 0, 5, 0), (2, 1, 2, 1, 0, 10, 1);
+insert into DiscountLevelCrits (Amount, LevelOID, ObjectOID, RangeType, RangeUnit, Type) values (5, 1, 1, 0, 0, 0), (10, 2, 2, 0, 0, 0);
+insert into DiscountLevelGiven (OID, Discount, DiscountType, GivenType, GivenValue, GivenMaxValue, GivenMinValue, LevelOID, MaxMultiplier, ObjectOID, ProductType, Unit) values
+  (1, 1, 1, 0, 10, 0, 0, 1, 0, 1, 0, 0), (2, 2, NULL, 1, 2, 0, 0, 2, 0, 2, 0, 0);
+insert into OC (OID, Code, Name, Company, DiscountType, HasSlipCriteria, MaxRepForCurrAcc, MaxRepForSlip, ObjectRecordType, Style) values (1, 'OC01', 'Cheese pack', 1, 1, 0, 0, 0, 0, 0);
+insert into OCPr (DisRate, MinQty, OC, Price, Product, Unit) values (0, 2, 1, 95, 3, 31);
+insert into OCLevel (GivenQty, MinQty, OC) values (1, 2, 1);
+insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);

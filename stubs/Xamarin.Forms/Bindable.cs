@@ -232,7 +232,14 @@ namespace Xamarin.Forms
 
         void BindingContextSet()
         {
-            foreach (BindingExpression expression in new List<BindingExpression>(bindings.Values))
+            // as in Xamarin.Forms, the new context's values reach the views before a view value flows back: no binding
+            // writes into the old context while another one is applied (a picker's new ItemsSource resets its choice)
+            List<BindingExpression> expressions = new List<BindingExpression>(bindings.Values);
+            foreach (BindingExpression expression in expressions)
+            {
+                expression.Unapply();
+            }
+            foreach (BindingExpression expression in expressions)
             {
                 expression.Apply();
             }
@@ -472,6 +479,8 @@ namespace Xamarin.Forms
                 notifier.PropertyChanged -= SourceChanged;
             }
             observed.Clear();
+            leaf = null;
+            leafMember = null;
         }
 
         void SourceChanged(object sender, PropertyChangedEventArgs e)

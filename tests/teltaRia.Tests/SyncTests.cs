@@ -10,7 +10,7 @@ namespace teltaRia.Tests
     // J7 receive, J8 send, J6 full sync, J3 company/branch switch, J11 start/end of the day: the app against the back office.
     public class SyncTests
     {
-        const string UserDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";
+        internal const string UserDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";
 
         // Log in, close the "no data" warning and run the menu's sync, as on the first day with a new phone.
         internal static void LogInAndSync(Phone phone, BackOffice server)

@@ -232,6 +232,12 @@ namespace teltaRia.Pages
                             OnNotify(new NSNotify { Type = enumNotifyType.Info, Data = "Yükleme kalemleri başarıyla oluşturuldu..." });
                         }
                     }
+                    // a loaded dispatch is used: the list leaves it out from now on
+                    using (var cmd = AppVALVIVIO.dbService.database.CreateCommand("insert into EPendingDisp (OID) values (?)"))
+                    {
+                        cmd.AddParameter("@OID", mobileNSCoreLib.Db.DbType.String, (e.SelectedItem as ItemData).OId, 100);
+                        cmd.Execute();
+                    }
                     Navigation.PopAsync();
                 });
                 UserDialogs.Instance.ActionSheet(cnfg);

@@ -50,7 +50,16 @@ namespace teltaRia.Pages
         {
             ptransaction = pd;
             slideContentType = type;
-            if (type == SlipItemSlideType.Detail)
+            if ((type == SlipItemSlideType.Detail && pd == null) || type == SlipItemSlideType.Conditions || type == SlipItemSlideType.SubItemOC)
+            {
+                // the conditions open to the customer and the optional campaigns are pages of their own (as the other slip item pages open them)
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    itemPage.HideMenuAction?.Invoke();
+                    await itemPage.Navigation.PushAsync(type == SlipItemSlideType.SubItemOC ? (Page)new pgOptionalCampaign() : new pgConditionList((Application.Current.Properties["SLIP"] as NSProductSlip).CurrAcc));
+                });
+            }
+            else if (type == SlipItemSlideType.Detail)
             {
                 this.itemDetailView.ChangeVATFlag();
                 this.itemDetailView.SetBindingContext(pd);
@@ -87,7 +96,7 @@ namespace teltaRia.Pages
             BeforeShow(type, pd);
         }
 
-        // the campaign discounts of the slip's items, worked out off the UI thread; then onCalculated on the UI thread
+        // the campaign discounts of the items entered so far, worked out off the UI thread; then onCalculated on the UI thread
         public void CalculateCampaigns(Action onCalculated)
         {
             NSProductSlip slip = Application.Current.Properties["SLIP"] as NSProductSlip;
@@ -95,10 +104,8 @@ namespace teltaRia.Pages
             {
                 if (slip != null)
                 {
-                    foreach (NSProductTransaction item in slip.Items)
-                    {
-                        item.CalcItemDiscount();
-                    }
+                    itemPage.AddItemsToSlipSilent();
+                    slip.CalculateDiscounts();
                 }
                 Device.BeginInvokeOnMainThread(onCalculated);
             });

@@ -54,7 +54,7 @@ namespace teltaRia.Core.Objects
         public DateTime ShipToDate { get; set; }
         public double SubDiscountTotal { get; set; }
         public double VATTotal { get; set; }
-        public int WarehouseIndex { get; set; }
+        public int WarehouseIndex { get; set; } = -1;
         public double Dis1 { get; set; }
         public int Dis1OID { get; set; }
         public bool HasCustomLineData { get; set; }
@@ -73,7 +73,7 @@ namespace teltaRia.Core.Objects
         public string FormattedSubTotal { get; set; }
         public string FormattedVATTotal { get; set; }
         public bool HasCustomLineData2 { get; set; }
-        public int WarehouseIndex2 { get; set; }
+        public int WarehouseIndex2 { get; set; } = -1;
         public double _totalham { get; set; }
         public bool IsLoadingSlip { get; set; }
         public int Oid { get; set; }
@@ -134,9 +134,10 @@ namespace teltaRia.Core.Objects
             FormattedGrandTotal = string.Format("{0:#,##0.00}", GrandTotal);
         }
 
-        // line discounts of every item, then the slip totals
+        // the discount conditions open to the customer on the items, the line discounts of every item, then the slip totals
         public void CalculateDiscounts(bool calculateItems = true, bool calculateTotals = true)
         {
+            ApplyDiscountConditions();
             foreach (NSProductTransaction item in Items)
             {
                 item.CalcItemDiscount();
@@ -147,11 +148,114 @@ namespace teltaRia.Core.Objects
             }
         }
 
-        // the price of the product for this slip (price entries, price lists), without VAT in UnitPrice
+        // the discounts open to the customer today (Discount, DisCur, DisBr) in their priority: the highest level of a discount
+        // whose product criteria are reached gives its rates to the discount lines of the products it names, and its free
+        // products as a discount template to choose from (pgDiscountSelection); rates a user changed stay as they are
+        void ApplyDiscountConditions()
+        {
+            if (CurrAcc == null)
+            {
+                return;
+            }
+            foreach (NSProductTransaction item in Items)
+            {
+                foreach (NSProductDiscountLine line in item.DiscountLines.Where(x => x.Discount.HasValue && !x.IsModified))
+                {
+                    line.Rate = 0;
+                    line.Discount = null;
+                    line.Given = null;
+                }
+            }
+            DiscountTemplates.RemoveAll(x => !x.IsApplied);
+            string sql = string.Format(@"select d.OID, d.Name, d.ObjectRecordType from Discount d
+  where (d.Company is null or d.Company = {0}) and d.StartDate <= '{1:yyyy-MM-dd}' and d.EndDate >= '{1:yyyy-MM-dd}' and ifnull(d.IsSet, 0) = 0
+    and (d.IsAllCurrAccs = 1 or exists (select * from DisCur c where c.Discount = d.OID and c.CurrAcc = {3}))
+    and (not exists (select * from DisBr b where b.Discount = d.OID) or exists (select * from DisBr b where b.Discount = d.OID and b.Branch = {2}))
+  order by d.ObjectRecordType, d.DiscountPriority, d.Priority", (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID, DateTime.Today,
+                (Xamarin.Forms.Application.Current.Properties["ABCH"] as NSBranch).OID, CurrAcc.OID);
+            var discounts = new List<Tuple<int, string, enumObjectRecordType>>();
+            using (mobileNSCoreLib.Db.IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
+            {
+                while (dr.Read())
+                {
+                    discounts.Add(Tuple.Create(dr.GetValueInt32(0).Value, dr.GetValueString(1), (enumObjectRecordType)(dr.GetValueInt32(2) ?? 0)));
+                }
+            }
+            foreach (var discount in discounts)
+            {
+                foreach (DiscountLevel level in ConditionHelper.GetDiscountLevels(discount.Item1).OrderByDescending(x => x.MinValue))
+                {
+                    List<DiscountLevelProductCriteria> criterias = ConditionHelper.GetDiscountLevelCriterias(level.OID);
+                    bool any = false, all = true;
+                    double fold = double.MaxValue;
+                    foreach (DiscountLevelProductCriteria criteria in criterias)
+                    {
+                        double amount = CriteriaAmount(discount.Item3, criteria.Type, criteria.ObjectOID, criteria.RangeType, criteria.RangeUnit).Amount;
+                        bool reached = amount > 0 && amount >= criteria.CriteriaValue;
+                        any |= reached;
+                        all &= reached;
+                        if (reached && criteria.CriteriaValue > 0)
+                        {
+                            fold = Math.Min(fold, Math.Floor(amount / criteria.CriteriaValue));
+                        }
+                    }
+                    if (criterias.Count == 0 || !(level.ConditionOp == enumConditionOperandType.And ? all : any))
+                    {
+                        continue;
+                    }
+                    fold = level.Multiplier > 0 && fold != double.MaxValue ? fold * level.Multiplier : 1;
+                    foreach (DiscountLevelGiven given in ConditionHelper.GetDiscountLevelGiven(level.OID, -1))
+                    {
+                        if (given.GivenType == enumGivenType.DiscountRate)
+                        {
+                            foreach (NSProductTransaction item in CriteriaAmount(discount.Item3, given.ProductType, given.ObjectOID, enumConditionRangeType.Quantity, enumConditionUnit.UsedUnit).Lines.Where(x => !x.IsFree))
+                            {
+                                NSProductDiscountLine line = item.DiscountLines.Find(x => x.DiscountType == given.DiscountType);
+                                if (line != null && !line.IsModified && !line.Discount.HasValue)
+                                {
+                                    line.Rate = given.GivenValue;
+                                    line.Discount = discount.Item1;
+                                    line.Given = given.OID;
+                                    line.GivenType = given.GivenType;
+                                }
+                            }
+                        }
+                        else if (given.GivenType == enumGivenType.FreeProduct && !DiscountTemplates.Exists(x => x.Given == given.OID))
+                        {
+                            DiscountTemplates.Add(new NSProductSlipDiscountTemplate()
+                            {
+                                Discount = discount.Item1, Given = given.OID, Fold = fold, DiscountRecordType = discount.Item3, Name = discount.Item2,
+                                CriteriaString = ConditionHelper.GetDiscountLevelGivenCriteriaString(given.OID)
+                            });
+                        }
+                    }
+                    break;
+                }
+            }
+        }
+
+        // the lines of the slip a criterion names (a product, category, group... by its type) and their amount
+        ProductCriteriaLinesAndAmount CriteriaAmount(enumObjectRecordType recordType, enumDiscountMasterType type, int? objectOID, enumConditionRangeType rangeType, enumConditionUnit rangeUnit)
+        {
+            return ConditionHelper.GetProductCriteriaAmount(recordType, type, type == enumDiscountMasterType.Account ? objectOID : null,
+                type == enumDiscountMasterType.Category ? objectOID : null, type == enumDiscountMasterType.AlternativeCategory ? objectOID : null,
+                type == enumDiscountMasterType.Specification ? objectOID : null, type == enumDiscountMasterType.CustomGroup ? objectOID : null,
+                type == enumDiscountMasterType.AddGroup1 ? objectOID : null, type == enumDiscountMasterType.AddGroup2 ? objectOID : null,
+                type == enumDiscountMasterType.AdditionalField ? objectOID : null, null, rangeType, rangeUnit, this);
+        }
+
+        // the price of the product for this slip (price entries, price lists; the proposal's price on a slip made from a
+        // proposal), without VAT in UnitPrice
         public void ApplyPriceAndVat(NSProductTransaction item)
         {
             ProductPriceAndVAT price = ConditionHelper.GetProductPrice(item, this);
-            if (price != null && !item.IsPriceModified)
+            raProductTransaction proposed = ProposalItems == null ? null : ProposalItems.Find(x => x.Product == item.Product);
+            if (proposed != null && !item.IsPriceModified)
+            {
+                item.UnitPrice = proposed.UnitPrice;
+                item.VATPrice = proposed.UnitPrice * ((item.VAT + 100) / 100);
+            }
+            else if (price != null && !item.IsPriceModified)
             {
                 if (price.IsVATInc)
                 {
@@ -169,9 +273,12 @@ namespace teltaRia.Core.Objects
             item.CalcItemDiscount();
         }
 
+        // a line whose price or discount rate is outside the limits its discount level gives (the detail page marks them)
         public bool HasLimitProblem()
         {
-            return Items.Exists(x => x.HasProblem);
+            return Items.Exists(x => x.DiscountLines.Exists(d => d.GivenLimit != null
+                && ((d.GivenType == enumGivenType.PriceLimit && (x.UnitPrice < d.Limit1 || x.UnitPrice > d.Limit2))
+                    || (d.GivenType == enumGivenType.DiscountLimit && (d.Rate < d.Limit1 || d.Rate > d.Limit2)))));
         }
 
         // the risk of the current account with this slip: its balance (with the pending slips) plus the slip total
