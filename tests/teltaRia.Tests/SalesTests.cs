@@ -37,12 +37,12 @@ namespace teltaRia.Tests
         {
             phone.Run("tab 2");
             phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+            SyncTests.Shows(phone, print.HasValue ? AppLocalization.ASK_PRINT : AppLocalization.MSG_SAVINGCOMPLETE);
             if (print.HasValue)
             {
-                SyncTests.Shows(phone, AppLocalization.ASK_PRINT);
                 SyncTests.Answer(phone, print.Value ? AppLocalization.BTN_YES : AppLocalization.BTN_NO);
+                SyncTests.Shows(phone, "> pgCurrAcc ==");
             }
-            SyncTests.Shows(phone, AppLocalization.MSG_SAVINGCOMPLETE);
         }
 
         static void DocumentAction(Phone phone, string document, string action)
@@ -100,6 +100,232 @@ namespace teltaRia.Tests
                 Assert.Equal(2.0, Store(server, "select RemainQty from POrderItem where CurrAcc = 101 and Product = 2"));
                 Assert.Equal(0L, Store(server, "select count(*) from Invoice where Type = 110"));
                 Assert.Equal(176.0, Store(server, "select GrandTotal from PendingDisp where CurrAcc = 101 and DocumentNo is null"));
+            }
+        }
+        [Fact]
+        public void AnInvoicePrintedAtSaveTakesTheNextNumberOfItsSerial()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SetInvoiceSerial(phone, "FA000041");
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Save(phone, true);
+
+                Assert.Equal("FA000041", Device(phone, "select DocumentNo from EProductSlip where Type = 10"));
+                Assert.Equal("FA000042", Device(phone, "select InvSerial from ELocalParams"));
+            }
+        }
+
+        [Fact]
+        public void ADocumentPrintsItsCustomerNumberLinesAndTotalOnThePairedPrinter()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SetInvoiceSerial(phone, "FA000007");
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Quantity(phone, "YOGHURT 1 KG", "1");
+                Save(phone, false);
+
+                SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+                DocumentAction(phone, AppLocalization.LBL_SALESINVOICE, AppLocalization.BTN_PRINTSLIP);
+                SyncTests.Answer(phone, AppLocalization.BTN_YES);
+                SyncTests.Shows(phone, "FA000007");
+                string[] printed = File.ReadAllText(Path.Combine(phone.Folder, "printer.out")).Replace("\0", " ").Split("\r\n");
+                Assert.Equal("Anadolu Market", printed[0].Trim());
+                Assert.StartsWith("FA000007", printed[1]);
+                Assert.Matches(@"^AYRAN 250 ML +2 +27\.50", printed[3]);
+                Assert.Matches(@"^YOGHURT 1 KG +1 +49\.50", printed[4]);
+                Assert.Equal("77.00", printed[13].Trim());
+            }
+        }
+
+        [Fact]
+        public void TheConditionsOfTheCustomerGiveARateAGiftAndACampaignSet()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "10");
+                Quantity(phone, "YOGHURT 1 KG", "6");
+                phone.Do("tap", "[" + AppLocalization.BTN_CALCDISCOUNTS + "]");
+                // 10% on yoghurt from 5 pieces: 6 x 45 - 10% + VAT
+                Assert.Contains("| 267.30 | entry \"\":  (disabled) | button [6]", phone.Screen);
+
+                // for every 10 ayran 2 free: the gift is chosen before the save
+                phone.Run("tab 2");
+                Assert.Matches(AppLocalization.LBL_DISCOUNTTOTAL + @"\n\s*\d+ label: 27\.00", phone.Screen);
+                phone.Do("tap", "[İSKONTOLAR");
+                SyncTests.Row(phone, "Ayran 10 + 2 free");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                phone.Do("tap", "[" + AppLocalization.BTN_APPLY + "]");
+                phone.Run("answer 0");
+
+                // the optional campaign: 2 cheese and a yoghurt free
+                phone.Run("tab 1");
+                phone.Do("tap", "[" + AppLocalization.BTN_AVAILABLEOC + "]");
+                SyncTests.Row(phone, "Cheese pack");
+                phone.Run("tab 1");
+                phone.Do("tap", "[" + AppLocalization.BTN_APPLY + "]");
+                phone.Run("back");
+                Save(phone);
+
+                Assert.Equal(10.0, Device(phone, "select d.Rate from EOrderSlipTransactionDiscountLine d, EOrderSlipTransaction t where d.ItemTr = t.OID and t.Product = 1 and t.IsFree = 0"));
+                Assert.Equal(2L, Device(phone, "select FDiscount from EOrderSlipTransaction where Product = 2 and IsFree = 1 and Quantity = 2"));
+                Assert.Equal(2L, Device(phone, "select count(*) from EOrderSlipTransaction where OC = 1 and SetGuid is not null"));
+            }
+        }
+
+        [Fact]
+        public void AReturnRefusedForItsMissingReasonIsSavedOnceTheReasonIsChosen()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_RETURNFROMCUSTOMER);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                phone.Run("tab 2");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+                SyncTests.Shows(phone, AppLocalization.MSG_REASONNEEDED);
+                phone.Run("answer 0");
+
+                phone.Run("tab 1");
+                SyncTests.Row(phone, "AYRAN 250 ML");
+                phone.Do("pick", "{0 Damaged", "0");
+                Save(phone, false);
+
+                Assert.Equal(1L, Device(phone, "select t.Reason from EProductSlipTransaction t, EProductSlip s where t.Slip = s.OID and s.Type = 31"));
+            }
+        }
+
+        [Fact]
+        public void AnOrderIsDeletedAndAnInvoiceCancelledWithItsReason()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Save(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "YOGHURT 1 KG", "1");
+                Save(phone, false);
+
+                SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+                DocumentAction(phone, AppLocalization.LBL_SALESORDER, AppLocalization.BTN_DELETE);
+                SyncTests.Answer(phone, AppLocalization.BTN_YES);
+                SyncTests.Shows(phone, AppLocalization.MSG_RECORDDELETED);
+                DocumentAction(phone, AppLocalization.LBL_SALESINVOICE, AppLocalization.BTN_CANCELSLIP);
+                SyncTests.Answer(phone, AppLocalization.BTN_YES);
+                SyncTests.Answer(phone, "Customer changed mind");
+                SyncTests.Shows(phone, AppLocalization.MSG_SLIPCANCELED);
+
+                Assert.Equal(0L, Device(phone, "select (select count(*) from EOrderSlip) + (select count(*) from EOrderSlipTransaction)"));
+                Assert.Equal(1L, Device(phone, "select CancelReason from EProductSlip where IsCanceled = 1"));
+            }
+        }
+
+        [Fact]
+        public void OneDocumentIsSentAtOnceAndTheOtherWaits()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Save(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "YOGHURT 1 KG", "1");
+                Save(phone, false);
+
+                SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+                DocumentAction(phone, AppLocalization.LBL_SALESORDER, AppLocalization.SYNC_SENDDATA);
+                SyncTests.Answer(phone, AppLocalization.BTN_YES);
+                SyncTests.Shows(phone, AppLocalization.SYNC_COMPLETE);
+
+                Assert.Equal(1L, Device(phone, "select IsSend from EOrderSlip"));
+                Assert.Equal(0L, Device(phone, "select IsSend from EProductSlip"));
+                Assert.Equal(1L, Store(server, "select count(*) from PushProductSlip"));
+                Assert.Equal(2.0, Store(server, "select RemainQty from POrderItem where CurrAcc = 101 and Product = 2"));
+            }
+        }
+
+        [Fact]
+        public void AProposalOfTheCustomerBecomesAnOrderAtItsPriceAndIsSentAtOnce()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+                phone.Do("tap", "[TEKLİF SEÇİN");
+                SyncTests.Row(phone, "Cheese for the deli");
+                phone.Run("tab 1");
+                // only the proposal's product, at its price, with what is left to give
+                Assert.Contains("list (1 rows)", phone.Screen);
+                Assert.Contains("WHITE CHEESE 500 G | P003 - 8690000000031 | 90.00TRY / Piece | 60 |  5 ", phone.Screen);
+                Quantity(phone, "WHITE CHEESE 500 G", "5");
+                Save(phone);
+
+                for (int pass = 0; pass < 50 && (long)Store(server, "select count(*) from PushProductSlip") == 0; pass++)
+                {
+                    phone.Run("wait");
+                }
+                Assert.Equal(495.0, Device(phone, "select GrandTotal from EOrderSlip where ProposalID = '9b0c0000-0000-4000-8000-000000000002' and IsSend = 1"));
+                Assert.Equal(1L, Store(server, "select count(*) from PushProductSlip where Json like '%9b0c0000-0000-4000-8000-000000000002%'"));
+            }
+        }
+
+        [Fact]
+        public void ALoadingSlipFillsAnInvoiceOnceAndThenLeavesTheList()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESINVOICE);
+                phone.Do("tap", "[YÜKLEME]");
+                SyncTests.Row(phone, "SO-0001");
+                SyncTests.Answer(phone, "YÜKLE");
+                phone.Run("tab 2");
+                Assert.Matches(AppLocalization.LBL_GRANDTOTAL + @"\n\s*\d+ label: 1,226\.50", phone.Screen);
+                Save(phone, false);
+                Assert.Equal(2L, Device(phone, "select count(*) from EProductSlipTransaction"));
+
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Do("tap", "[YÜKLEME]");
+                Assert.DoesNotContain("SO-0001", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void SwitchingTheItemPanelToAnotherProductKeepsTheUnitOfTheLineBefore()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+                phone.Run("tab 1");
+                SyncTests.Row(phone, "AYRAN 250 ML");
+                phone.Run("answer 0");
+                phone.Do("pick", "{0 Piece, 1 Crate (24)}", "1");
+                SyncTests.Row(phone, "YOGHURT 1 KG");
+                Assert.Contains("AYRAN 250 ML | P002 - 8690000000021 | 12.50TRY / Crate (24)", phone.Screen);
+                Assert.Contains("YOGHURT 1 KG | P001 - 8690000000011 | 45.00TRY / Piece", phone.Screen);
             }
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using teltaRia.Resx;
@@ -45,12 +46,13 @@ namespace teltaRia.Tests
             Assert.True(phone.Screen.Contains(text), "no '" + text + "' on:\n" + phone.Screen);
         }
 
-        // Tap the row of the (first) list that shows the text.
+        // Tap the row that shows the text, in the list above it.
         internal static void Row(Phone phone, string text)
         {
             Match row = Regex.Match(phone.Screen, @"row (\d+): [^\n]*" + Regex.Escape(text));
             Assert.True(row.Success, "no row '" + text + "' on:\n" + phone.Screen);
-            phone.Run("row " + phone.Find("list (") + " " + row.Groups[1].Value);
+            Match list = Regex.Matches(phone.Screen.Substring(0, row.Index), @"^\s*(\d+) list \(", RegexOptions.Multiline).Cast<Match>().Last();
+            phone.Run("row " + list.Groups[1].Value + " " + row.Groups[1].Value);
         }
 
         internal static void Answer(Phone phone, string text)

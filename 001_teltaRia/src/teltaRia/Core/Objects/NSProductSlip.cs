@@ -92,17 +92,16 @@ namespace teltaRia.Core.Objects
             Type = type;
         }
 
-        // totals of the items, the slip discount Dis1 (a rate on the net total) and the VAT groups
+        // totals of the items, the slip discount Dis1 (a rate on the net total) and the VAT groups; the items' totals are
+        // worked out from their quantities, prices and rates each time (the readers of saved slips, the print and the item
+        // panel rely on it, whatever calculateItems says)
         public void CalculateSlipTotals(bool calculateItems = false)
         {
             double gross = 0, discount = 0, net = 0, sub = 0;
             var vatGroups = new Dictionary<double, VATGroup>();
             foreach (NSProductTransaction item in Items)
             {
-                if (calculateItems)
-                {
-                    item.CalcItemDiscount();
-                }
+                item.CalcItemDiscount();
                 item.SubDiscountTotal = item.NetTotal * Dis1 / 100;
                 double itemNet = item.NetTotal - item.SubDiscountTotal;
                 gross += item.GrossTotal;
