@@ -124,6 +124,12 @@ insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, Prin
   (select 1051 as Code, 0 as X, 1 as Y, 30 as CharLength, NULL as DisplayFormat, 0 as Alignment union all select 1201, 0, 2, 16, NULL, 0
    union all select 1202, 20, 2, 12, '{0:dd.MM.yyyy}', 0 union all select 1400, 0, 4, 1, NULL, 0 union all select 1511, 0, 0, 20, NULL, 0
    union all select 1403, 21, 0, 5, '{0:0.##}', 2 union all select 1454, 27, 0, 12, '{0:#,##0.00}', 2 union all select 1216, 27, 14, 12, '{0:#,##0.00}', 2) i;
+-- the end-of-day dispatch list (P0682; the stock of the vehicle, no customer): its number and date, a line a product with its quantity
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0682', 1, 1, 'SEV');
+insert into PrnDsgn (OID, Code, CarryForward, Company, IsPrintLogo, MaxItemOnPage, PageHeight, PageWidth, PrintLogo) values ('SEV', 'SEV', 0, 1, 0, 10, 16, 40, NULL);
+insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero) values
+  ('SEV-1201', 'SEV', 1201, 0, 1, 16, NULL, 0, 0, NULL, 0), ('SEV-1202', 'SEV', 1202, 20, 1, 12, '{0:dd.MM.yyyy}', 0, 0, NULL, 0), ('SEV-1400', 'SEV', 1400, 0, 3, 1, NULL, 0, 0, NULL, 0),
+  ('SEV-1511', 'SEV', 1511, 0, 0, 20, NULL, 0, 0, NULL, 0), ('SEV-1403', 'SEV', 1403, 21, 0, 8, '{0:0.##}', 0, 2, NULL, 0);
 -- campaigns and discounts (J21): a line discount type; 10% on yoghurt from 5 pieces; 2 ayran free for every 10; an optional campaign:
 -- 2 cheese give 1 yoghurt free
 insert into DiscountType (OID, Code, Name, IsEditable, Priority, Type) values (1, 'ISK1', 'Line discount', 1, 1, 0);
