@@ -323,9 +323,6 @@ namespace teltaRia.Core.Objects
         public double OCDisRate { get; set; }
         public List<NSProductPalletItem> PalletItems { get; set; } = new List<NSProductPalletItem>();
         public double SubDiscountTotal { get; set; }
-        // the texts of an item list's row: the product's name and code
-        public string Label1 { get { return Name; } }
-        public string Label2 { get { return Code; } }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
