@@ -137,12 +137,13 @@ namespace Xamarin.Forms
             }
             OnPropertyChanging(property.PropertyName);
             values[property] = value;
-            Changed(property, old, value);
+            // as Xamarin.Forms: the source gets the value before the property's changed handlers run
             BindingExpression expression;
             if (pushToSource && bindings.TryGetValue(property, out expression))
             {
                 expression.PushToSource(value);
             }
+            Changed(property, old, value);
         }
 
         internal void DetachBindings()
