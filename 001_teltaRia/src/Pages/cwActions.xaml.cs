@@ -1041,6 +1041,9 @@ namespace teltaRia.Pages
                 if (woOrder != null)
                     menuItems.Add(new npMenuItem { Id = 132, Title = AppLocalization.LBL_WORKORDERRESULT, ImageName = "ic_itm_duty.png", BackGroundColor = Color.FromHex("#4CAF50"), TextColor = Color.White, AdditionalInt = 1, IsHasLocation = false, IsHasLocationL = true, Height = 160 });   // durumu giriyoruz
 
+                if (woOrder != null)
+                    menuItems.Add(new npMenuItem { Id = 128, Title = AppLocalization.LBL_COMMENTS, ImageName = "ic_itm_note.png", BackGroundColor = Color.FromHex("#4CAF50"), TextColor = Color.White, AdditionalInt = 1, IsHasLocation = false, IsHasLocationL = true, Height = 160 });
+
                 int dutycnt = GetDutyCountString();
                 if (GetAvDutyCountString() > 0)
                 {

@@ -4,9 +4,9 @@ namespace teltaRia.Core.Objects
 {
     public class NSWorkOrderTransaction
     {
-        public DateTime AppointmentDate { get; set; }
+        public DateTime AppointmentDate { get; set; } = new DateTime(1900, 1, 1);
         public int ClosureState { get; set; }
-        public int? ClosureStateDescription { get; set; }
+        public int? ClosureStateDescription { get; set; } = -1;
         public int? AddGroup { get; set; }
         public int ClosureStateIndex { get; set; }
         public int? ProcessType { get; set; }

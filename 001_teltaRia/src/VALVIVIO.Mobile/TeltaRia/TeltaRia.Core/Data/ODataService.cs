@@ -172,7 +172,6 @@ namespace teltaRia.Core.Data
                         cmd.AddParameter("@ClosureDescription", DbType.String, transaction.ClosureDescription, 8000);
                         cmd.AddParameter("@ClosureAddGroup", DbType.Int32, transaction.AddGroup);
                         cmd.AddParameter("@ContactPerson", DbType.String, transaction.ContactPerson, 255);
-                        cmd.AddParameter("@ActualDate", DbType.DateTime, DateTime.Now);
                         cmd.AddParameter("@AppointmentDate", DbType.DateTime, transaction.AppointmentDate);
                         cmd.AddParameter("@Status", DbType.Int32, (int)transaction.Status);
                         cmd.AddParameter("@IsSend", DbType.Boolean, false);
