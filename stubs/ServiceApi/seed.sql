@@ -82,7 +82,7 @@ insert into MDOBr (MDO, Branch) values (1, 1), (1, 2);
 
 -- a work order, a proposal, a pending dispatch
 insert into WorkOrderType (OID, Name) values (1, 'Fridge service');
-insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Completed', 1, 1), (2, 'Postponed', 1, 0);
+insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Completed', 1, 100), (2, 'Postponed', 1, 0);
 insert into WorkOrderTrProcessType (OID, Name, Company) values (1, 'Visit', 1);
 insert into WorkOrder (OID, ActualDate, Address1, Company, CurrAcc, Description, DueDate, Number, PhoneNumber, PlannedDate, Province, Status, Summary, Type) values
   ('7e0a0000-0000-4000-8000-000000000001', date('now', 'localtime', '-2 day'), 'Bagdat Cad. 12', 1, 101, 'The display fridge is not cooling.', date('now', 'localtime', '+3 day'), 'WO-0001', '+90 216 000 0101', date('now', 'localtime'), '34', 0, 'Fridge repair', 1);
@@ -229,3 +229,8 @@ insert into OC (OID, Code, Name, Company, DiscountType, HasSlipCriteria, MaxRepF
 insert into OCPr (DisRate, MinQty, OC, Price, Product, Unit) values (0, 2, 1, 95, 3, 31);
 insert into OCLevel (GivenQty, MinQty, OC) values (1, 2, 1);
 insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);
+-- work orders (J34): closure states' meanings are the order's status (100 resolved, 0 waiting, 5 an appointment: the alarm's state);
+-- descriptions per state
+insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (3, 'Appointment', 1, 5);
+insert into WorkOrderClosureStateDescription (OID, Name, Company, State) values (1, 'Part replaced', 1, 1), (2, 'Gas refilled', 1, 1),
+  (3, 'Customer absent', 1, 2), (4, 'Part ordered', 1, 3);
