@@ -437,6 +437,9 @@ namespace teltaRia.Pages.CRM
                                             });
                                         }
                                     }
+                                    Acr.UserDialogs.UserDialogs.Instance.HideLoading();
+                                    filterObject.IsChanged = true;
+                                    this.RefreshItems();
                                 }
                                 catch (Exception ex)
                                 {

@@ -398,6 +398,11 @@ namespace teltaRia.Core.Data
         {
             AddSystemLog(type, wNo, OID, message, amount, null);
         }
+        // a page's log without a customer or text (pgProposals): the module's name is the text the log send needs
+        public void AddSystemLog(enumLogType type, enumMNo wNo)
+        {
+            AddSystemLog(type, wNo, null, wNo.ToString(), null, null);
+        }
         public void AddSystemLog(bool isSystemInfo)
         {
             if (Application.Current.Properties["ACMP"] == null)

@@ -19,7 +19,7 @@ namespace teltaRia.Core.Objects
         public int? _ProjectOID { get; set; }
         public int? _SpecCode1OID { get; set; }
         public int? _SpecCode2OID { get; set; }
-        public DateTime ActualDate { get; set; }
+        public DateTime ActualDate { get; set; } = DateTime.Today;
         public string ContactPerson { get; set; }
         public double CoverageOfDemand { get; set; }
         public string CustomerFeedback { get; set; }

@@ -56,7 +56,7 @@ namespace teltaRia.Pages.CRM
         void ConstructUI()
         {
             bool _debug = AppVALVIVIO.IsDebugMode;
-            AppVALVIVIO.odService.AddSystemLog(enumLogType.Open, ODataService.enumMNo.Proposal, null, null);
+            AppVALVIVIO.odService.AddSystemLog(enumLogType.Open, ODataService.enumMNo.Proposal);
             
             //  Title
             this.Title = AppLocalization.LBL_PROPOSALS;
@@ -223,7 +223,7 @@ namespace teltaRia.Pages.CRM
                  (select count(*) from ProposalItem itm where itm.Proposal = p.OID), p.IsSend
                 from Proposal p, ProposalStage s, Currency c, CurrAcc cr
                 where s.OID = p.Stage
-                  and c.OID = p.Currency
+                  and c.OID = p.Currency and (c.Company is null or c.Company = p.Company)
                   and cr.OID = p.CurrentAccount
                   and p.IsDeleted = 0
                 {_where} {(_currAcc == -1 ? " " : (" and p.CurrentAccount = " + _currAcc.ToString()))}";

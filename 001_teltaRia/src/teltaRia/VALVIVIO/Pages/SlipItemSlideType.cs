@@ -4,7 +4,7 @@ namespace teltaRia.Pages
     {
         Detail = 0,
         ProductTree = 1,
-        ItemDetail = 2,
+        ItemDetail = Detail, // the proposal slide menu's name for Detail
         Sort = 3,
         SubItemOC = 4,
         Compare = 5,
