@@ -86,7 +86,7 @@ insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Comp
 insert into WorkOrderTrProcessType (OID, Name, Company) values (1, 'Visit', 1);
 insert into WorkOrder (OID, ActualDate, Address1, Company, CurrAcc, Description, DueDate, Number, PhoneNumber, PlannedDate, Province, Status, Summary, Type) values
   ('7e0a0000-0000-4000-8000-000000000001', date('now', 'localtime', '-2 day'), 'Bagdat Cad. 12', 1, 101, 'The display fridge is not cooling.', date('now', 'localtime', '+3 day'), 'WO-0001', '+90 216 000 0101', date('now', 'localtime'), '34', 0, 'Fridge repair', 1);
-insert into ProposalStage (OID, Name, Company, Meaning, Priority) values ('1', 'Open', 1, 0, 1), ('2', 'Won', 1, 1, 2), ('3', 'Lost', 1, 2, 3);
+insert into ProposalStage (OID, Name, Company, Meaning, Priority) values ('1', 'Open', 1, 0, 1), ('2', 'Won', 1, 10, 2), ('3', 'Lost', 1, 11, 3);
 insert into ProposalPaymentType (OID, Name, Company) values ('1', 'Cash', 1), ('2', '30 days', 1);
 insert into ProposalLostReason (OID, Name, Company) values ('1', 'Price', 1);
 insert into Proposal (OID, ActivityID, IsSend, IsNew, ActualDate, Summary, Description, RevisionNumber, SlipNo, Stage, Amount, Currency, ExchangeRate, CurrentAccount, ContactPerson, PaymentType, PaymentDueDay, Company, Branch, IsDeleted) values
@@ -234,3 +234,9 @@ insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);
 insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (3, 'Appointment', 1, 5);
 insert into WorkOrderClosureStateDescription (OID, Name, Company, State) values (1, 'Part replaced', 1, 1), (2, 'Gas refilled', 1, 1),
   (3, 'Customer absent', 1, 2), (4, 'Part ordered', 1, 3);
+-- proposals (J35): the visit's proposals tile (P0558); a stage's meaning as the proposal list filters it (10 won, 11 lost)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0558', 1, 5, 1);
+-- what the app reads from every proposal (GetProposal takes them as set): no completion or dispatch yet (1900-01-01), no warranty
+update Proposal set CompletionDate = '1900-01-01', DispatchDate = '1900-01-01', Dispatched = 0, WarrantyPeriodDemand = 0, WarrantyPeriod = 0, CoverageOfDemand = 0 where CompletionDate is null;
+-- expenses (J38): the safe that expenses are paid from (P1199)
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P1199', 1, 1, 'K01');
