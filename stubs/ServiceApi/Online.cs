@@ -139,6 +139,7 @@ namespace ServiceApi
                             OID = r["OID"], CurrentAccount = r["CurrAcc"], CurrAccName = r["CurrAccName"], RouteDef = r["RouteDef"],
                             RouteDefName = day.Length == 8 ? day.Substring(0, 4) + "-" + day.Substring(4, 2) + "-" + day.Substring(6, 2) : day,
                             RequestType = r["RequestType"], Priority = r["Priority"], Status = r["Status"], IsMandatory = Convert.ToInt32(r["Priority"] ?? 0) > 0,
+                            StatusImage = Convert.ToInt32(r["Status"] ?? 0) == 0 ? "ic_request_waiting.png" : "ic_request_done.png",
                             RequestTime = time, FormattedRequestTime = time.ToString("dd.MM.yyyy HH:mm"), FormattedDuration = (int)(DateTime.Now - time).TotalMinutes + " min"
                         };
                     }).ToList());
