@@ -9,7 +9,7 @@ namespace teltaRia.Tests
     public class FieldWorkTests
     {
         // Tap the row that shows the text, in the list just above it (the visit page has two lists of tiles).
-        static void Tile(Phone phone, string text)
+        internal static void Tile(Phone phone, string text)
         {
             string list = null;
             foreach (string line in phone.Screen.Split('\n'))
@@ -30,7 +30,7 @@ namespace teltaRia.Tests
         }
 
         // End the visit and send the day's data from My page.
-        static void EndVisitAndSend(Phone phone)
+        internal static void EndVisitAndSend(Phone phone)
         {
             phone.Do("tap", "[" + AppLocalization.LBL_EXIT);
             SyncTests.Answer(phone, AppLocalization.BTN_ENDTHEVISIT);

@@ -19,7 +19,7 @@ namespace teltaRia.Tests
         }
 
         // On the items tab: the quantity of the product's row typed on the keypad its button opens.
-        static void Quantity(Phone phone, string product, string quantity)
+        internal static void Quantity(Phone phone, string product, string quantity)
         {
             int row = phone.Screen.IndexOf(": " + product + " |");
             Assert.True(row >= 0, "no row " + product + " on:\n" + phone.Screen);
