@@ -82,11 +82,11 @@ insert into MDOBr (MDO, Branch) values (1, 1), (1, 2);
 
 -- a work order, a proposal, a pending dispatch
 insert into WorkOrderType (OID, Name) values (1, 'Fridge service');
-insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Completed', 1, 1), (2, 'Postponed', 1, 0);
+insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (1, 'Completed', 1, 100), (2, 'Postponed', 1, 0);
 insert into WorkOrderTrProcessType (OID, Name, Company) values (1, 'Visit', 1);
 insert into WorkOrder (OID, ActualDate, Address1, Company, CurrAcc, Description, DueDate, Number, PhoneNumber, PlannedDate, Province, Status, Summary, Type) values
   ('7e0a0000-0000-4000-8000-000000000001', date('now', 'localtime', '-2 day'), 'Bagdat Cad. 12', 1, 101, 'The display fridge is not cooling.', date('now', 'localtime', '+3 day'), 'WO-0001', '+90 216 000 0101', date('now', 'localtime'), '34', 0, 'Fridge repair', 1);
-insert into ProposalStage (OID, Name, Company, Meaning, Priority) values ('1', 'Open', 1, 0, 1), ('2', 'Won', 1, 1, 2), ('3', 'Lost', 1, 2, 3);
+insert into ProposalStage (OID, Name, Company, Meaning, Priority) values ('1', 'Open', 1, 0, 1), ('2', 'Won', 1, 10, 2), ('3', 'Lost', 1, 11, 3);
 insert into ProposalPaymentType (OID, Name, Company) values ('1', 'Cash', 1), ('2', '30 days', 1);
 insert into ProposalLostReason (OID, Name, Company) values ('1', 'Price', 1);
 insert into Proposal (OID, ActivityID, IsSend, IsNew, ActualDate, Summary, Description, RevisionNumber, SlipNo, Stage, Amount, Currency, ExchangeRate, CurrentAccount, ContactPerson, PaymentType, PaymentDueDay, Company, Branch, IsDeleted) values
@@ -220,6 +220,7 @@ insert into PrnDsgn (OID, Code, CarryForward, Company, IsPrintLogo, MaxItemOnPag
 insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero) values
   ('SEV-1201', 'SEV', 1201, 0, 1, 16, NULL, 0, 0, NULL, 0), ('SEV-1202', 'SEV', 1202, 20, 1, 12, '{0:dd.MM.yyyy}', 0, 0, NULL, 0), ('SEV-1400', 'SEV', 1400, 0, 3, 1, NULL, 0, 0, NULL, 0),
   ('SEV-1511', 'SEV', 1511, 0, 0, 20, NULL, 0, 0, NULL, 0), ('SEV-1403', 'SEV', 1403, 21, 0, 8, '{0:0.##}', 0, 2, NULL, 0);
+
 -- campaigns and discounts (J21): a line discount type; 10% on yoghurt from 5 pieces; 2 ayran free for every 10; an optional campaign:
 -- 2 cheese give 1 yoghurt free
 insert into DiscountType (OID, Code, Name, IsEditable, Priority, Type) values (1, 'ISK1', 'Line discount', 1, 1, 0);
@@ -235,3 +236,15 @@ insert into OC (OID, Code, Name, Company, DiscountType, HasSlipCriteria, MaxRepF
 insert into OCPr (DisRate, MinQty, OC, Price, Product, Unit) values (0, 2, 1, 95, 3, 31);
 insert into OCLevel (GivenQty, MinQty, OC) values (1, 2, 1);
 insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);
+
+-- work orders (J34): closure states' meanings are the order's status (100 resolved, 0 waiting, 5 an appointment: the alarm's state);
+-- descriptions per state
+insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (3, 'Appointment', 1, 5);
+insert into WorkOrderClosureStateDescription (OID, Name, Company, State) values (1, 'Part replaced', 1, 1), (2, 'Gas refilled', 1, 1),
+  (3, 'Customer absent', 1, 2), (4, 'Part ordered', 1, 3);
+-- proposals (J35): the visit's proposals tile (P0558); a stage's meaning as the proposal list filters it (10 won, 11 lost)
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0558', 1, 5, 1);
+-- what the app reads from every proposal (GetProposal takes them as set): no completion or dispatch yet (1900-01-01), no warranty
+update Proposal set CompletionDate = '1900-01-01', DispatchDate = '1900-01-01', Dispatched = 0, WarrantyPeriodDemand = 0, WarrantyPeriod = 0, CoverageOfDemand = 0 where CompletionDate is null;
+-- expenses (J38): the safe that expenses are paid from (P1199)
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P1199', 1, 1, 'K01');
