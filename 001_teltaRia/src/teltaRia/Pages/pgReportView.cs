@@ -102,6 +102,26 @@ namespace teltaRia.Pages
                 {
                     rpCaption = AppLocalization.RP_SALESITEMSUMMARY;
                 }
+                else if (reportType == enumReport.WHBalanceVehicle)
+                {
+                    rpCaption = AppLocalization.RP_WHBALANCEVEHICLE;
+                }
+                else if (reportType == enumReport.PriceListCategory)
+                {
+                    rpCaption = AppLocalization.LBL_PRICEOFFERREPORT;
+                }
+                else if (reportType == enumReport.SalesSummary)
+                {
+                    rpCaption = AppLocalization.RP_SALESSUMMARY;
+                }
+                else if (reportType == enumReport.ProdutSlipItems)
+                {
+                    rpCaption = AppLocalization.LBL_PRODUCTTRANSACTIONS;
+                }
+                else if (reportType == enumReport.SHBalance)
+                {
+                    rpCaption = AppLocalization.RP_WHBALANCE + "(" + AppLocalization.LBL_SERIALNO + ")";
+                }
 
                 //Caption
                 Title = rpCaption;
@@ -144,6 +164,7 @@ namespace teltaRia.Pages
 
                 grd.SetBinding(GridControl.ItemsSourceProperty, "Data");
                 grd.RowHeight = 36;
+                grd.RowTap += Grd_RowTap;
 
                 grd.BindingContextChanged += (s, e) =>
                 {

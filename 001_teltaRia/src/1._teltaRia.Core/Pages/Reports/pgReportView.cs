@@ -102,7 +102,7 @@ namespace teltaRia.Pages
             }
             else if (report == enumReport.OrderSummary)
             {
-                data = new rpOrderItemSummaryModel();
+                data = new rpOrderSummaryModel();
             }
             else if (report == enumReport.SlipItems)
             {
