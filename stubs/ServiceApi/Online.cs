@@ -347,12 +347,12 @@ namespace ServiceApi
                 double lat = double.Parse(http.Request.Query["latitude"], CultureInfo.InvariantCulture);
                 double lon = double.Parse(http.Request.Query["longitude"], CultureInfo.InvariantCulture);
                 double km = double.Parse(http.Request.Query["distanceKM"], CultureInfo.InvariantCulture);
-                return Store.Rows(conn, "select * from CurrAcc where Latitude is not null and (Company = $1 or $1 = 0)", who.Company)
+                return Store.Rows(conn, "select c.*, k.Name as CategoryName from CurrAcc c left join CurrAccCategory k on k.OID = c.Category where c.Latitude is not null and (c.Company = $1 or $1 = 0)", who.Company)
                     .Where(c => Distance(lat, lon, Convert.ToDouble(c["Latitude"]), Convert.ToDouble(c["Longitude"])) <= km)
                     .Select(c => new
                     {
                         Oid = Convert.ToString(c["OID"], CultureInfo.InvariantCulture), Title = c["Name"], ShortTitle = c["Code"], Latitude = c["Latitude"], Longitude = c["Longitude"],
-                        MarkerType = 0, ImageName = "pin_brd", Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["Category"], Cat4 = (string)null, Cat5 = (string)null
+                        MarkerType = 0, ImageName = "pin_brd", Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["CategoryName"], Cat4 = (string)null, Cat5 = (string)null
                     }).ToList();
             });
             Get(app, store, "ToGo/GetPoiReports", (http, conn, who) => Reports.List("Visit"));
