@@ -515,7 +515,8 @@ namespace Device
             }
         }
 
-        public void Row(object target, int row)
+        // column: a grid's cell in that column (counted from 0 as printed), -1 the row itself
+        public void Row(object target, int row, int column = -1)
         {
             FlowListView flow = target as FlowListView;
             ListView list = target as ListView;
@@ -536,7 +537,7 @@ namespace Device
             }
             else if (grid != null)
             {
-                grid.SendRowTap(row, null);
+                grid.SendRowTap(row, column < 0 ? null : grid.Columns[column].FieldName);
             }
             else if (map != null)
             {

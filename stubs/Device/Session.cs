@@ -126,7 +126,8 @@ namespace Device
                     OnUi(Target(args), target => Screen.Pick(target, args[1]));
                     break;
                 case "row":
-                    OnUi(Target(args), target => Screen.Row(target, int.Parse(args[1], CultureInfo.InvariantCulture)));
+                    string[] cell = args[1].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    OnUi(Target(args), target => Screen.Row(target, int.Parse(cell[0], CultureInfo.InvariantCulture), cell.Length > 1 ? int.Parse(cell[1], CultureInfo.InvariantCulture) : -1));
                     break;
                 case "toggle":
                     OnUi(Target(args), target => Screen.Toggle(target));
