@@ -39,8 +39,11 @@ namespace ServiceApi
             new Report
             {
                 Oid = "DailySales", Title = "Today's slips", Kind = "General", Columns = new[] { "Customer", "Type", "Lines", "Quantity" },
-                Sql = "select c.Code || ' ' || c.Name, i.Type, count(t.Product), sum(t.Quantity) from Invoice i left join CurrAcc c on c.OID = i.CurrAcc left join InvoiceItem t on t.InvoiceID = i.OID " +
-                      "where substr(i.ActualDate, 1, 10) = date('now', 'localtime') and ($2 = 0 or c.Company = $2) group by i.OID order by i.OID"
+                // the invoices, waybills and returns, then the sales orders (110, kept as pending dispatches)
+                Sql = "select * from (select c.Code || ' ' || c.Name, i.Type, count(t.Product), sum(t.Quantity) from Invoice i left join CurrAcc c on c.OID = i.CurrAcc left join InvoiceItem t on t.InvoiceID = i.OID " +
+                      "where substr(i.ActualDate, 1, 10) = date('now', 'localtime') and ($2 = 0 or c.Company = $2) group by i.OID order by i.OID) " +
+                      "union all select * from (select c.Code || ' ' || c.Name, 110, count(t.Product), sum(t.Quantity) from PendingDisp d left join CurrAcc c on c.OID = d.CurrAcc left join PendingDispItem t on t.SlipOID = d.OID " +
+                      "where substr(d.ActualDate, 1, 10) = date('now', 'localtime') and ($2 = 0 or d.Company = $2) group by d.OID order by d.ActualDate)"
             },
             new Report
             {

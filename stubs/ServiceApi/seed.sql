@@ -229,3 +229,12 @@ insert into OC (OID, Code, Name, Company, DiscountType, HasSlipCriteria, MaxRepF
 insert into OCPr (DisRate, MinQty, OC, Price, Product, Unit) values (0, 2, 1, 95, 3, 31);
 insert into OCLevel (GivenQty, MinQty, OC) values (1, 2, 1);
 insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);
+
+-- reports and in-visit reports (J40, J41): Bosphorus Cafe's two open invoices as the back office's invoices (Invoice/InvoiceItem, type 10
+-- sales invoice) and an open order item of it (POrderItem, in base units); ToGo (J44): the task list (TG150), the map filter's captions
+-- of the pins' categories (TG120 province, TG121 district, TG122 customer category)
+insert into Invoice (OID, ActualDate, CurrAcc, Type) values (1, date('now', 'localtime', '-20 day'), 102, 10), (2, date('now', 'localtime', '-8 day'), 102, 10);
+insert into InvoiceItem (InvoiceID, Product, Quantity) values (1, 1, 10), (2, 2, 24);
+insert into POrderItem (CurrAcc, Product, RemainQty) values (102, 3, 5);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('TG150', 1, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('TG120', 1, 1, 'Province'), ('TG121', 1, 1, 'District'), ('TG122', 1, 1, 'Category');
