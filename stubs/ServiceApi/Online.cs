@@ -339,7 +339,7 @@ namespace ServiceApi
             return Results.Ok();
         }
 
-        // ToGO: customers near a point as map markers, duties given to the user.
+        // ToGO: customers near a point as map markers (type 1, a point; 2 would be a person), duties given to the user.
         private static void MapToGo(WebApplication app, Store store)
         {
             Get(app, store, "ToGo/GetMapMarkers", (http, conn, who) =>
@@ -352,7 +352,7 @@ namespace ServiceApi
                     .Select(c => new
                     {
                         Oid = Convert.ToString(c["OID"], CultureInfo.InvariantCulture), Title = c["Name"], ShortTitle = c["Code"], Latitude = c["Latitude"], Longitude = c["Longitude"],
-                        MarkerType = 0, ImageName = "pin_brd", Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["CategoryName"], Cat4 = (string)null, Cat5 = (string)null
+                        MarkerType = 1, ImageName = "pin_brd", Cat1 = c["Province"], Cat2 = c["District"], Cat3 = c["CategoryName"], Cat4 = (string)null, Cat5 = (string)null
                     }).ToList();
             });
             Get(app, store, "ToGo/GetPoiReports", (http, conn, who) => Reports.List("Visit"));

@@ -52,9 +52,10 @@ namespace ServiceApi
             }
         };
 
+        // Type 2: an XtraReport (0 would be a list, 1 an HTML script), fetched with GetXtraReport.
         public static object List(string kind)
         {
-            return All.Where(r => r.Kind == kind).Select(r => new { Oid = r.Oid, Title = r.Title, Type = 0, Script = (string)null }).ToList();
+            return All.Where(r => r.Kind == kind).Select(r => new { Oid = r.Oid, Title = r.Title, Type = 2, Script = (string)null }).ToList();
         }
 
         public static void Map(WebApplication app, Store store)

@@ -6,7 +6,7 @@ using mobileNSCoreLib.Objects;
 
 namespace teltaRia.Pages.ToGO
 {
-    // The card of a map pin (person or point): its picture, title, distance and categories.
+    // The card of a map pin (person or point): its picture, title, distance, categories and reports.
     public class pgToGoCardInfo : ContentPage, mobileNSCoreLib.Paging.INSPage
     {
         NSToGoMapPin pin;
@@ -35,6 +35,8 @@ namespace teltaRia.Pages.ToGO
                 if (!string.IsNullOrEmpty(cat))
                     layout.Children.Add(new Label { Text = cat });
             }
+            // the point's (or person's) reports from the back office
+            layout.Children.Add(new pgtoGoReports(pin));
             Content = new ScrollView { Content = layout };
         }
 
