@@ -10,7 +10,7 @@ namespace teltaRia.Tests
     public class CollectionTests
     {
         // Log in, sync, visit the customer and open one of the collection pages.
-        static string Open(Phone phone, BackOffice server, string customer, string page)
+        internal static string Open(Phone phone, BackOffice server, string customer, string page)
         {
             SyncTests.LogInAndSync(phone, server);
             SyncTests.StartVisit(phone, customer);
@@ -20,7 +20,7 @@ namespace teltaRia.Tests
         }
 
         // The amount through the page's keypad.
-        static void Amount(Phone phone, string amount)
+        internal static void Amount(Phone phone, string amount)
         {
             phone.Do("tap", "button []");
             foreach (char key in amount)
@@ -31,7 +31,7 @@ namespace teltaRia.Tests
         }
 
         // Back to the route list, My page, "send data".
-        static string Send(Phone phone, BackOffice server)
+        internal static string Send(Phone phone, BackOffice server)
         {
             phone.Do("tap", "[" + AppLocalization.LBL_EXIT.ToUpper() + "]");
             SyncTests.Answer(phone, AppLocalization.BTN_ROUTELIST);

@@ -10,7 +10,7 @@ namespace teltaRia.Tests
     public class SalesTests
     {
         // Logged in, synced, the day started and the visit begun; the slip of the tile opened.
-        static void OpenSlip(Phone phone, BackOffice server, string tile)
+        internal static void OpenSlip(Phone phone, BackOffice server, string tile)
         {
             SyncTests.LogInAndSync(phone, server);
             SyncTests.StartVisit(phone, "Anadolu Market");
@@ -19,7 +19,7 @@ namespace teltaRia.Tests
         }
 
         // On the items tab: the quantity of the product's row typed on the keypad its button opens.
-        static void Quantity(Phone phone, string product, string quantity)
+        internal static void Quantity(Phone phone, string product, string quantity)
         {
             int row = phone.Screen.IndexOf(": " + product + " |");
             Assert.True(row >= 0, "no row " + product + " on:\n" + phone.Screen);
@@ -33,7 +33,7 @@ namespace teltaRia.Tests
         }
 
         // The totals tab, then Save; print answered when the slip asks.
-        static void Save(Phone phone, bool? print = null)
+        internal static void Save(Phone phone, bool? print = null)
         {
             phone.Run("tab 2");
             phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
