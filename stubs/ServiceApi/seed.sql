@@ -248,3 +248,12 @@ insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0558', 1, 
 update Proposal set CompletionDate = '1900-01-01', DispatchDate = '1900-01-01', Dispatched = 0, WarrantyPeriodDemand = 0, WarrantyPeriod = 0, CoverageOfDemand = 0 where CompletionDate is null;
 -- expenses (J38): the safe that expenses are paid from (P1199)
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('P1199', 1, 1, 'K01');
+
+-- reports and in-visit reports (J40, J41): Bosphorus Cafe's two open invoices as the back office's invoices (Invoice/InvoiceItem, type 10
+-- sales invoice) and an open order item of it (POrderItem, in base units); ToGo (J44): the task list (TG150), the map filter's captions
+-- of the pins' categories (TG120 province, TG121 district, TG122 customer category)
+insert into Invoice (OID, ActualDate, CurrAcc, Type) values (1, date('now', 'localtime', '-20 day'), 102, 10), (2, date('now', 'localtime', '-8 day'), 102, 10);
+insert into InvoiceItem (InvoiceID, Product, Quantity) values (1, 1, 10), (2, 2, 24);
+insert into POrderItem (CurrAcc, Product, RemainQty) values (102, 3, 5);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('TG150', 1, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('TG120', 1, 1, 'Province'), ('TG121', 1, 1, 'District'), ('TG122', 1, 1, 'Category');

@@ -10,7 +10,7 @@ namespace teltaRia.Tests
     public class SalesTests
     {
         // Logged in, synced, the day started and the visit begun; the slip of the tile opened.
-        static void OpenSlip(Phone phone, BackOffice server, string tile)
+        internal static void OpenSlip(Phone phone, BackOffice server, string tile)
         {
             SyncTests.LogInAndSync(phone, server);
             SyncTests.StartVisit(phone, "Anadolu Market");
@@ -33,7 +33,7 @@ namespace teltaRia.Tests
         }
 
         // The totals tab, then Save; print answered when the slip asks.
-        static void Save(Phone phone, bool? print = null)
+        internal static void Save(Phone phone, bool? print = null)
         {
             phone.Run("tab 2");
             phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
