@@ -33,6 +33,21 @@ namespace teltaRia.Tests
         }
 
         // The totals tab, then Save; print answered when the slip asks.
+        // The day's two documents of Anadolu Market: an order of two ayran, an invoice of a yoghurt; then the visit's documents.
+        static void OrderAndInvoice(Phone phone, BackOffice server)
+        {
+            OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
+            phone.Run("tab 1");
+            Quantity(phone, "AYRAN 250 ML", "2");
+            Save(phone);
+            SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+            phone.Run("tab 1");
+            Quantity(phone, "YOGHURT 1 KG", "1");
+            Save(phone, false);
+
+            SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+        }
+
         internal static void Save(Phone phone, bool? print = null)
         {
             phone.Run("tab 2");
@@ -216,16 +231,7 @@ namespace teltaRia.Tests
             using (BackOffice server = new BackOffice())
             using (Phone phone = new Phone())
             {
-                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
-                phone.Run("tab 1");
-                Quantity(phone, "AYRAN 250 ML", "2");
-                Save(phone);
-                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
-                phone.Run("tab 1");
-                Quantity(phone, "YOGHURT 1 KG", "1");
-                Save(phone, false);
-
-                SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+                OrderAndInvoice(phone, server);
                 DocumentAction(phone, AppLocalization.LBL_SALESORDER, AppLocalization.BTN_DELETE);
                 SyncTests.Answer(phone, AppLocalization.BTN_YES);
                 SyncTests.Shows(phone, AppLocalization.MSG_RECORDDELETED);
@@ -245,16 +251,7 @@ namespace teltaRia.Tests
             using (BackOffice server = new BackOffice())
             using (Phone phone = new Phone())
             {
-                OpenSlip(phone, server, AppLocalization.LBL_SALESORDER);
-                phone.Run("tab 1");
-                Quantity(phone, "AYRAN 250 ML", "2");
-                Save(phone);
-                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
-                phone.Run("tab 1");
-                Quantity(phone, "YOGHURT 1 KG", "1");
-                Save(phone, false);
-
-                SyncTests.Row(phone, AppLocalization.LBL_DOCUMENTS);
+                OrderAndInvoice(phone, server);
                 DocumentAction(phone, AppLocalization.LBL_SALESORDER, AppLocalization.SYNC_SENDDATA);
                 SyncTests.Answer(phone, AppLocalization.BTN_YES);
                 SyncTests.Shows(phone, AppLocalization.SYNC_COMPLETE);
