@@ -237,7 +237,7 @@ namespace Device
             if (picker != null)
             {
                 return "picker: " + (picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "-")
-                    + "  {" + string.Join(", ", picker.Items.Select((item, i) => i + " " + item)) + "}";
+                    + "  {" + string.Join(", ", picker.Items.Select((item, i) => i + " " + item)) + "}" + (picker.IsEnabled ? "" : " (disabled)");
             }
             DatePicker date = element as DatePicker;
             if (date != null)
@@ -468,10 +468,7 @@ namespace Device
             {
                 throw new InvalidOperationException("that is no text field");
             }
-            if (!input.IsEnabled)
-            {
-                throw new InvalidOperationException("that field is disabled");
-            }
+            Enabled(input);
             input.SetValueFromRenderer(InputView.TextProperty, value);
         }
 
@@ -491,8 +488,19 @@ namespace Device
             }
         }
 
+        // A finger does nothing on a disabled view.
+        static void Enabled(object target)
+        {
+            VisualElement visual = target as VisualElement;
+            if (visual != null && !visual.IsEnabled)
+            {
+                throw new InvalidOperationException("that view is disabled");
+            }
+        }
+
         public void Pick(object target, string value)
         {
+            Enabled(target);
             if (target is Picker)
             {
                 ((Picker)target).SetValueFromRenderer(Picker.SelectedIndexProperty, int.Parse(value, CultureInfo.InvariantCulture));
@@ -556,6 +564,7 @@ namespace Device
             {
                 throw new InvalidOperationException("that is no switch");
             }
+            Enabled(toggle);
             toggle.SetValueFromRenderer(Switch.IsToggledProperty, !toggle.IsToggled);
         }
     }

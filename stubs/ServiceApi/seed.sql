@@ -197,9 +197,10 @@ insert into MDOBr (MDO, Branch) values (2, 1), (2, 2);
 -- sales slips, documents and printing (J20-J23, J10, J36, J37, J42): P1130 an order's due date at most 60 days ahead, P0542 one-to-one
 -- exchange; the document actions: P0530 orders may be deleted (02), P0531 invoices cancelled (03), P0532 waybills deleted, P0533 returns
 -- cancelled, P0554 one document sent at once; P0101 the warehouse of orders, P0710 04 loading slips on invoices, P2398 a proposal chosen on the slip header;
+-- P0502/P0503 the unit of an order's / an invoice's line may be changed;
 -- printing: P0501 the paired printer, P0680/P0681/P0685 the designs of invoices, waybills and returns
 insert into Parameters (Code, Company, ValueType, ValueInt) values ('P1130', 1, 2, 60);
-insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0542', 1, 5, 1), ('P0554', 1, 5, 1), ('P2398', 1, 5, 1);
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0542', 1, 5, 1), ('P0554', 1, 5, 1), ('P2398', 1, 5, 1), ('P0502', 1, 5, 1), ('P0503', 1, 5, 1);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0530', 1, 1, '02'), ('P0531', 1, 1, '03'), ('P0532', 1, 1, '02'), ('P0533', 1, 1, '03'),
   ('P0710', 1, 1, '04'), ('P0101', 1, 1, 'W01'), ('P0501', 1, 1, 'PRINTER'), ('P0680', 1, 1, 'FAT'), ('P0681', 1, 1, 'IRS'), ('P0685', 1, 1, 'IAD');
 -- a proposal of the customer on the morning route

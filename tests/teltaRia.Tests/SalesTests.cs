@@ -319,7 +319,8 @@ namespace teltaRia.Tests
                 phone.Run("tab 1");
                 SyncTests.Row(phone, "AYRAN 250 ML");
                 phone.Run("answer 0");
-                phone.Do("pick", "{0 Piece, 1 Crate (24)}", "1");
+                // the item panel's unit picker (the rows' pickers only show the unit)
+                phone.Run("pick " + Regex.Match(phone.Screen, @"^\s*(\d+) picker: [^\n]*1 Crate \(24\)\}$", RegexOptions.Multiline).Groups[1].Value + " 1");
                 SyncTests.Row(phone, "YOGHURT 1 KG");
                 Assert.Contains("AYRAN 250 ML | P002 - 8690000000021 | 12.50TRY / Crate (24)", phone.Screen);
                 Assert.Contains("YOGHURT 1 KG | P001 - 8690000000011 | 45.00TRY / Piece", phone.Screen);

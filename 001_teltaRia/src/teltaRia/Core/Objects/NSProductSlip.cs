@@ -43,7 +43,7 @@ namespace teltaRia.Core.Objects
         public bool IsGALDAVIKTalep { get; set; }
         public double NetTotal { get; set; }
         public int ProjectCodeIndex { get; set; } = -1;
-        public List<raProductTransaction> ProposalItems { get; set; } = new List<raProductTransaction>();
+        public List<raProductTransaction> ProposalItems { get; set; }
         public int SpecCode2SelectedIndex { get; set; } = -1;
         public bool IsWMS { get; set; }
         public List<VATGroup> VATGroupList { get; set; } = new List<VATGroup>();
