@@ -114,6 +114,24 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AMenuTasksDateRowStartsTodayAndIsSavedSo()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_DUTIES);
+                SyncTests.Row(phone, "Send weekly stock list");
+                phone.Do("pick", "{0 Sent", "0");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                string db = Path.Combine(phone.Folder, SyncTests.UserDb);
+                Assert.Equal(System.DateTime.Today.ToString("yyyy-MM-dd"), ((string)SyncTests.Scalar(db, "select DateValue from EDutyAnswerData where DutyData = 3")).Substring(0, 10));
+            }
+        }
+
+        [Fact]
         public void AVisitSurveyShowsItsOptionsTakesAChoiceAndANumberAndIsSent()
         {
             using (BackOffice server = new BackOffice())

@@ -43,6 +43,11 @@ namespace teltaRia.Tests
                 Assert.Contains("row 0: P001 | Yoghurt 1 kg | 120.00 | Piece |", phone.Screen);
                 phone.Run("back");
 
+                // the order's items, each with its own line's totals
+                SyncTests.Row(phone, AppLocalization.RP_ORDERITEMSUMMARY);
+                Assert.Contains("row 0:  | 148.50 | 135.00 | 135.00 | 13.50 | P001 |", phone.Screen);
+                phone.Run("back");
+
                 // sent, the order is among the back office's slips of today
                 SyncTests.OpenMenu(phone);
                 SyncTests.Row(phone, AppLocalization.CAP_MYPAGE);

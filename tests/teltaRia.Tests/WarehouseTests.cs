@@ -93,6 +93,15 @@ namespace teltaRia.Tests
                 SyncTests.Row(phone, AppLocalization.LBL_HOTSALELOADINGREQUEST);
                 Assert.Contains("list (3 rows)", phone.Screen);
 
+                // with no customer and no rows yet: the rows added, and saving is refused
+                phone.Do("tap", "[" + AppLocalization.LBL_ASLIPITEMS + "]");
+                Assert.Contains("> pgReportView ==", phone.Screen);
+                phone.Run("back");
+                phone.Run("tab 1");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+                Assert.Contains(AppLocalization.MSG_ATLEASTONEROW, phone.Screen);
+                phone.Run("answer 0");
+                phone.Run("tab 0");
                 phone.Run("tap " + InRow(phone, "YOGHURT 1 KG", "button [0]"));
                 phone.Do("tap", "[3]");
                 phone.Do("tap", "[OK]");

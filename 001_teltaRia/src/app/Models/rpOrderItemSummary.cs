@@ -56,7 +56,7 @@ namespace teltaRia.Core.Objects
         private void BindData()
         {
             using (IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery($@"
-                select p.Code, p.Name,  pu.Name, sum( (itm.BaseQuantity / pu.Denominator) * pu.Numerator ), sum(col.GrandTotal), sum(col.NetTotal), sum(col.GrossTotal), sum(col.VATTotal)
+                select p.Code, p.Name,  pu.Name, sum( (itm.BaseQuantity / pu.Denominator) * pu.Numerator ), sum(itm.GrandTotal), sum(itm.NetTotal), sum(itm.GrossTotal), sum(itm.VATTotal)
                  from EOrderSlipTransaction itm, EOrderSlip col, Product p, ProductUnit pu,  ProductExtra exr
                  where col.OID = itm.Slip  
                    and col.Company = { (Application.Current.Properties["ACMP"] as NSCompany).OID } 
@@ -118,7 +118,7 @@ namespace teltaRia.Core.Objects
         private void BindData()
         {
             using (IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery($@"
-                select p.Code, p.Name,  pu.Name, sum( (itm.BaseQuantity / pu.Denominator) * pu.Numerator ), sum(col.GrandTotal), sum(col.NetTotal), sum(col.GrossTotal), sum(col.VATTotal)
+                select p.Code, p.Name,  pu.Name, sum( (itm.BaseQuantity / pu.Denominator) * pu.Numerator ), sum(itm.GrandTotal), sum(itm.NetTotal), sum(itm.GrossTotal), sum(itm.VATTotal)
                  from EProductSlipTransaction itm, EProductSlip col, Product p, ProductUnit pu,  ProductExtra exr
                  where col.OID = itm.Slip  
                    and col.Company = {(Application.Current.Properties["ACMP"] as NSCompany).OID} 

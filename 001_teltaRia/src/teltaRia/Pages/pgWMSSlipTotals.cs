@@ -545,21 +545,24 @@ namespace teltaRia.Pages
 
             if (ParamHelper.GetBoolParameterValue(ParamHelper.PRM_SALESORDERSIGN) && String.IsNullOrEmpty(slip.SignaturePoints))
             {
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.WARN_SIGNATURE);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.WARN_SIGNATURE);
                 OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_SIGNATURE });
                 return false;
             }
 
             if (slip.Items.Count == 0)
             {
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_ATLEASTONEROW);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_ATLEASTONEROW);
                 OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = AppLocalization.MSG_ATLEASTONEROW });
                 return false;
             }
 
             if (btnApplyGiven.IsVisible)
             {
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_THEREARECOMPAIGNS);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_THEREARECOMPAIGNS);
                 OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = AppLocalization.MSG_THEREARECOMPAIGNS });
                 return false;
             }
@@ -570,7 +573,8 @@ namespace teltaRia.Pages
                 if (_tprf != null)
                     _tprf.IsChanged = true;
 
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.WARN_LIMITPROBLEM);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.WARN_LIMITPROBLEM);
 
                 OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_LIMITPROBLEM });
                 return false;

@@ -336,7 +336,7 @@ namespace teltaRia.Pages
                 btnAllTotals.Command = new Command(() =>
                 {
                     Application.Current.Properties["RP_SLIPID"] = "";
-                    Application.Current.Properties["RP_SLIP_DESC"] = slip.CurrAcc.Code + "," + slip.CurrAcc.Name;
+                    Application.Current.Properties["RP_SLIP_DESC"] = slip.CurrAcc == null ? "" : slip.CurrAcc.Code + "," + slip.CurrAcc.Name;
                     Application.Current.Properties["RP_SLIP_TBPRF"] = "X";
                     try
                     {
@@ -676,7 +676,7 @@ namespace teltaRia.Pages
                 ToolbarItems.Add(new ToolbarItem("", null, () =>
                 {
                     Application.Current.Properties["RP_SLIPID"] = "";
-                    Application.Current.Properties["RP_SLIP_DESC"] = slip.CurrAcc.Code + "," + slip.CurrAcc.Name;
+                    Application.Current.Properties["RP_SLIP_DESC"] = slip.CurrAcc == null ? "" : slip.CurrAcc.Code + "," + slip.CurrAcc.Name;
                     Application.Current.Properties["RP_SLIP_TBPRF"] = "X";
                     try
                     {
