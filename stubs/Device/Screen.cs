@@ -463,6 +463,14 @@ namespace Device
 
         public void Type(object target, string value)
         {
+            SignaturePad pad = target as SignaturePad;
+            if (pad != null)
+            {
+                // a finger draws a stroke through the points "x,y x,y ..."
+                pad.AddStroke(value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(point => point.Split(','))
+                    .Select(xy => new Point(double.Parse(xy[0], CultureInfo.InvariantCulture), double.Parse(xy[1], CultureInfo.InvariantCulture))));
+                return;
+            }
             InputView input = target as InputView;
             if (input == null)
             {

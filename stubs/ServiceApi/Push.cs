@@ -395,7 +395,7 @@ namespace ServiceApi
             }
         }
 
-        // Survey answers are kept as the previous answers the app shows (EFieldSurveyAnswerTemp) and close the survey.
+        // Survey answers are kept as the previous answers the app shows (EFieldSurveyAnswerTemp, their photos EFieldSurveyAnswerPhotosTemp) and close the survey.
         private static IResult FieldSurveyAnswers(SqliteConnection conn, PushContext who, JToken body)
         {
             var closed = new HashSet<string>();
@@ -412,6 +412,14 @@ namespace ServiceApi
                     ["IsSelected"] = V(a, "IsSelected"), ["TextValue"] = V(a, "TextValue"), ["NumericValue"] = V(a, "NumericValue"),
                     ["DateValue"] = V(a, "DateValue"), ["DateTimeValue"] = V(a, "DateValue"), ["Company"] = who.Company
                 });
+                foreach (JToken photo in Items(a["Photos"] as JArray))
+                {
+                    Store.Insert(conn, "EFieldSurveyAnswerPhotosTemp", new Dictionary<string, object>
+                    {
+                        ["OID"] = Guid.NewGuid().ToString(), ["AnswerOID"] = V(a, "AnswerOID"), ["FieldSurvey"] = survey, ["FieldSurveyItem"] = V(a, "FieldSurveyItem"),
+                        ["CurrAcc"] = currAcc, ["Data"] = ((JValue)photo).Value, ["Company"] = who.Company
+                    });
+                }
                 if (closed.Add(survey + "/" + currAcc))
                 {
                     CloseTask(conn, "FieldSurvey", "FieldSurveyCurrAcc", survey, currAcc);

@@ -258,3 +258,35 @@ insert into InvoiceItem (InvoiceID, Product, Quantity) values (1, 1, 10), (2, 2,
 insert into POrderItem (CurrAcc, Product, RemainQty) values (102, 3, 5);
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('TG150', 1, 5, 1);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('TG120', 1, 1, 'Province'), ('TG121', 1, 1, 'District'), ('TG122', 1, 1, 'Category');
+
+-- issue 24: a main-menu form (J33) with a field of every other kind the form page builds: Lookup (Lookup1 from data view 11, value OID,
+-- shown Text1), LookupWithSearch (Lookup2, view 12), Toogle (Bool1), Picture (camera or file, several), Signature, CameraBarcode (Text2),
+-- Phone (Text3), WebLink, Static (Text5); a second tab is a DataGrid over data view 13, a row each: its Unbound product name (StaticText1)
+-- and an IntegerNumber count (Numeric1). A record of the back office gives the phone number and the static note.
+insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (3, 1, 'Field check', 0, 'A check of the field', 0, 1, 0, 3, 0, 0);
+insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, DataViewID, ValueMember, DisplayMember, AllowFileSelection, AllowMultiplePicture, GridRowHeigt, VisibleIndex, FilterSQL) values
+  ('21', 3, 'Shelf', 4, 40, 0, 0, 11, 0, 1, 0, 0, 0, 0, ''), ('22', 3, 'Colour', 50, 41, 0, 0, 12, 0, 1, 0, 0, 0, 1, ''), ('23', 3, 'Clean', 42, 54, 0, 0, NULL, 0, 1, 0, 0, 0, 2, ''),
+  ('24', 3, 'Photos', 20, 0, 0, 0, NULL, 0, 1, 1, 1, 0, 3, ''), ('25', 3, 'Signed', 21, 0, 0, 0, NULL, 0, 1, 0, 0, 0, 4, ''), ('26', 3, 'Code', 24, 21, 0, 0, NULL, 0, 1, 0, 0, 0, 5, ''),
+  ('27', 3, 'Phone', 45, 22, 0, 0, NULL, 0, 1, 0, 0, 0, 6, ''), ('28', 3, 'Link', 25, 23, 0, 0, NULL, 0, 1, 0, 0, 0, 7, ''), ('29', 3, 'Note', 30, 24, 0, 0, NULL, 0, 1, 0, 0, 0, 8, ''),
+  ('30', 3, 'Stock', 5, 0, 0, 0, 13, 0, 1, 0, 0, 60, 9, '');
+insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, ShowCaption, ParentItem, VisibleIndex, HLayout, VLayout, CaptionLocation) values
+  ('40', 3, NULL, 2, 0, 0, 'Check', 1, NULL, 0, 0, 0, 0), ('41', 3, NULL, 2, 0, 0, 'Stock', 1, NULL, 1, 0, 0, 0),
+  ('42', 3, '21', 1, 0, 0, 'Shelf', 1, 40, 0, 0, 0, 0), ('43', 3, '22', 1, 0, 0, 'Colour', 1, 40, 1, 0, 0, 0), ('44', 3, '23', 1, 0, 0, 'Clean', 1, 40, 2, 0, 0, 0),
+  ('45', 3, '24', 1, 0, 0, 'Photos', 1, 40, 3, 0, 0, 0), ('46', 3, '25', 1, 0, 0, 'Signed', 1, 40, 4, 0, 0, 0), ('47', 3, '26', 1, 0, 0, 'Code', 1, 40, 5, 0, 0, 0),
+  ('48', 3, '27', 1, 0, 0, 'Phone', 1, 40, 6, 0, 0, 0), ('49', 3, '28', 1, 0, 0, 'Link', 1, 40, 7, 0, 0, 0), ('50', 3, '29', 1, 0, 0, 'Note', 1, 40, 8, 0, 0, 0),
+  ('51', 3, '30', 1, 0, 0, 'Stock', 1, 41, 0, 0, 0, 0);
+insert into MDOPrGrd (OID, MDOPr, DisplayName, DataType, Field, IsRequired, MaxLength, DataViewID, ValueMember, DisplayMember, AllowFileSelection, IsFilterField, VisibleIndex, FilterSQL) values
+  ('31', 30, 'Product', 40, 20, 0, 0, NULL, 1, 1, 0, 0, 0, ''), ('32', 30, 'Count', 2, 1, 0, 0, NULL, 0, 1, 0, 0, 1, '');
+insert into MDOGrdFLayout (OID, MDOPr, Property, Type, Direction, Caption, ShowCaption, ParentItem, VisibleIndex, HLayout, VLayout, CaptionLocation) values
+  ('33', 30, NULL, 5, 0, 'Row', 0, NULL, 0, 0, 0, 0), ('34', 30, '31', 1, 0, 'Product', 1, 33, 0, 0, 0, 0), ('35', 30, '32', 1, 0, 'Count', 1, 33, 1, 0, 0, 0);
+insert into MDW (OID, ViewOID, Text1) values ('S1', 11, 'Top shelf'), ('S2', 11, 'Bottom shelf'), ('K1', 12, 'Red'), ('K2', 12, 'Green'), ('K3', 12, 'Blue'),
+  ('P1', 13, 'Yoghurt 500 g'), ('P2', 13, 'Ayran 200 ml');
+insert into MDOGrLy (MDO, Property, Section, VisibleIndex) values (3, '21', 0, 0), (3, '22', 1, 1);
+insert into MDOBr (MDO, Branch) values (3, 1), (3, 2);
+insert into EMDODataMaster (OID, RDate, ActivityID, IsSend, CurrAcc, MDO, Latitude, Longitude, Company, VisitID, WorkOrderPlanID) values
+  ('bo-check-1', date('now', 'localtime', '-1 day'), '', 1, NULL, 3, 0, 0, 1, '', '');
+insert into EMDOData (OID, Master, MDOLayoutTab, Numeric1, Numeric2, Numeric3, Numeric4, Numeric5, Numeric6, Numeric7, Numeric8, Numeric9, Numeric10, Numeric11, Numeric12,
+  Bool1, Bool2, Bool3, Bool4, Bool5, Bool6, Lookup1, Text3, Text5, Company) values
+  ('bo-check-1-40', 'bo-check-1', '40', 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 'S2', '02125550100', 'Checked by the back office', 1);
+-- issue 24: the main-menu survey's "Dairy fridge" answer asks for a photo (J32: the survey page's camera button)
+update FieldSurveyItemValue set IsPhotoRequired = 1 where OID = 4;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
+using StbImageWriteSharp;
 using teltaRia.Resx;
 using Xunit;
 
@@ -27,6 +28,17 @@ namespace teltaRia.Tests
                 }
             }
             Assert.Fail("no row '" + text + "' on:\n" + phone.Screen);
+        }
+
+        // A small PNG photo in the device's folder.
+        internal static string Photo(Phone phone, string name)
+        {
+            string photo = Path.Combine(phone.Folder, name);
+            using (FileStream file = File.Create(photo))
+            {
+                new ImageWriter().WritePng(new byte[64 * 48 * 3], 64, 48, ColorComponents.RedGreenBlue, file);
+            }
+            return photo;
         }
 
         // End the visit and send the day's data from My page.
@@ -114,12 +126,22 @@ namespace teltaRia.Tests
         }
 
         [Fact]
-        public void AVisitSurveyShowsItsOptionsTakesAChoiceAndANumberAndIsSent()
+        public void AVisitSurveyShowsItsOptionsTakesAChoiceAndANumberAndIsSentWithAMenuSurveysPhoto()
         {
             using (BackOffice server = new BackOffice())
             using (Phone phone = new Phone())
             {
                 SyncTests.LogInAndSync(phone, server);
+                // the main-menu survey: the answer that asks for a photo shows the camera button
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_SURVEY);
+                SyncTests.Row(phone, "Field staff opinion");
+                phone.Do("type", "entry", "Lactose-free milk");
+                phone.Do("tap", "[" + AppLocalization.BTN_NEXT.ToUpper());
+                SyncTests.Row(phone, "1. Dairy fridge");
+                phone.Do("tap", "floating button [ic_action_camera");
+                phone.Run("photo " + Photo(phone, "fridge.png"));
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
                 SyncTests.StartVisit(phone, "Anadolu Market");
                 Tile(phone, AppLocalization.LBL_SURVEY);
                 SyncTests.Row(phone, "Customer satisfaction");
@@ -143,16 +165,55 @@ namespace teltaRia.Tests
                 Assert.Equal(0L, SyncTests.Scalar(store, "select IsSelected from EFieldSurveyAnswerTemp where CurrAcc = 101 and FieldSurveyItemValue = 2"));
                 Assert.Equal(3.0, SyncTests.Scalar(store, "select NumericValue from EFieldSurveyAnswerTemp where CurrAcc = 101 and FieldSurveyItemValue = 3 and IsSelected = 1"));
                 Assert.Equal(0L, SyncTests.Scalar(store, "select count(*) from FieldSurveyCurrAcc where FieldSurvey = 1 and CurrAcc = 101"));
+                Assert.Equal(1L, SyncTests.Scalar(store, "select count(*) from EFieldSurveyAnswerPhotosTemp where FieldSurvey = 2 and FieldSurveyItem = 4 and CurrAcc is null and length(Data) > 100"));
             }
         }
 
         [Fact]
-        public void ADataFormRefusesAnEmptyRequiredFieldThenSendsTwoRecords()
+        public void ADataFormRefusesAnEmptyRequiredFieldThenSendsTwoRecordsAndAMenuFormOfEveryKind()
         {
             using (BackOffice server = new BackOffice())
             using (Phone phone = new Phone())
             {
                 SyncTests.LogInAndSync(phone, server);
+                // the main-menu form: the back office's record shows its phone (and calls it) and its static note
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_DATAFORMS);
+                SyncTests.Row(phone, "Field check");
+                SyncTests.Row(phone, "Bottom shelf");
+                Assert.Contains("label: Checked by the back office", phone.Screen);
+                phone.Do("tap", "[" + AppLocalization.LBL_CALL + "]");
+                Assert.Contains("opened: tel:02125550100", phone.Screen);
+                phone.Run("back");
+                // a new record: a lookup, a searched lookup, a switch, a signature, a scanned code, a link, two photos, a grid row's count
+                phone.Do("tap", "floating button [ic_action_add");
+                phone.Do("pick", "picker: -", "1");
+                phone.Do("tap", "button []");
+                phone.Do("type", "search", "GRE");
+                phone.Do("done", "search");
+                SyncTests.Row(phone, "Green");
+                Assert.Contains("picker: Green", phone.Screen);
+                phone.Do("toggle", "switch off");
+                phone.Do("tap", "[SIGNED]");
+                phone.Do("type", "signature pad", "10,10 20,30 40,20");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+                phone.Run("tap " + (phone.Find("label: CODE") + 1));
+                phone.Run("scan 8690001");
+                phone.Do("tap", "[GÖSTER]");
+                Assert.Contains("opened: http", phone.Screen);
+                foreach (string source in new[] { AppLocalization.LBL_CAMERA, AppLocalization.LBL_GALLERY })
+                {
+                    phone.Do("tap", "floating button [ic_action_camera");
+                    SyncTests.Answer(phone, source);
+                    phone.Run("photo " + Photo(phone, source + ".png"));
+                }
+                phone.Run("tab 1");
+                phone.Do("tap", "button []");
+                phone.Do("tap", "[1]");
+                phone.Do("tap", "[2]");
+                phone.Do("tap", "[OK]");
+                Assert.Contains("row 0: PRODUCT | Yoghurt 500 g | COUNT | entry \"\": 12", phone.Screen);
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
                 SyncTests.StartVisit(phone, "Anadolu Market");
                 Tile(phone, "Competitor prices");
                 Assert.Contains("list (0 rows)", phone.Screen);
@@ -177,6 +238,11 @@ namespace teltaRia.Tests
                 Assert.Equal(2L, SyncTests.Scalar(store, "select count(*) from EMDODataMaster where MDO = 1 and CurrAcc = 101 and IsSend = 1"));
                 Assert.Equal(14.0, SyncTests.Scalar(store, "select Numeric1 from EMDOData where Text1 = 'Brand B'"));
                 Assert.Equal(0L, SyncTests.Scalar(Path.Combine(phone.Folder, SyncTests.UserDb), "select count(*) from EMDODataMaster where IsSend = 0"));
+                string master = (string)SyncTests.Scalar(store, "select OID from EMDODataMaster where MDO = 3 and CurrAcc is null and OID <> 'bo-check-1'");
+                Assert.Equal(1L, SyncTests.Scalar(store, "select count(*) from EMDOData where Master = '" + master + "' and MDOLayoutTab = '40' and Lookup1 = 'S2' and Lookup2 = 'K2' and Bool1 = 1 and Text2 = '8690001'"));
+                Assert.Equal(12.0, SyncTests.Scalar(store, "select Numeric1 from EMDOData where Master = '" + master + "' and KeyOID = 'P1'"));
+                Assert.Equal(2L, SyncTests.Scalar(store, "select count(*) from EMDODataPhotos where Master = '" + master + "' and length(Data) > 100"));
+                Assert.Equal(1L, SyncTests.Scalar(store, "select count(*) from EMDODataSigns where Master = '" + master + "' and SignControlID = '25' and DataBase64 <> ''"));
             }
         }
     }

@@ -646,6 +646,7 @@ namespace teltaRia.Pages
                                     scanPage.IsScanning = false;
                                     Device.BeginInvokeOnMainThread(async () =>
                                     {
+                                        npMDO.SetPropertyValue(scanOwner.mdo, btnBrc.BindingContext as MDOData, mLayout.Property.OID, mLayout.Property.Field.ToString(), result.Text);
                                         switch (result.BarcodeFormat)
                                         {
                                             case ZXing.BarcodeFormat.QR_CODE:

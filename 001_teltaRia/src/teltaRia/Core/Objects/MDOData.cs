@@ -3,24 +3,25 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace teltaRia.Core.Objects
 {
     public class MDOData : INotifyPropertyChanged
     {
         public ObservableCollection<MDODataPhoto> PhotoList { get; set; } = new ObservableCollection<MDODataPhoto>();
-        public npMDOLookup Lookup1 { get; set; }
-        public npMDOLookup Lookup10 { get; set; }
-        public npMDOLookup Lookup11 { get; set; }
-        public npMDOLookup Lookup12 { get; set; }
-        public npMDOLookup Lookup2 { get; set; }
-        public npMDOLookup Lookup3 { get; set; }
-        public npMDOLookup Lookup4 { get; set; }
-        public npMDOLookup Lookup5 { get; set; }
-        public npMDOLookup Lookup6 { get; set; }
-        public npMDOLookup Lookup7 { get; set; }
-        public npMDOLookup Lookup8 { get; set; }
-        public npMDOLookup Lookup9 { get; set; }
+        public npMDOLookup Lookup1 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup10 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup11 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup12 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup2 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup3 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup4 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup5 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup6 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup7 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup8 { get => Get<npMDOLookup>(); set => Set(value); }
+        public npMDOLookup Lookup9 { get => Get<npMDOLookup>(); set => Set(value); }
         public List<npMDOLookup> Lookup1Data { get; set; } = new List<npMDOLookup>();
         public List<npMDOLookup> Lookup10Data { get; set; } = new List<npMDOLookup>();
         public List<npMDOLookup> Lookup11Data { get; set; } = new List<npMDOLookup>();
@@ -33,11 +34,11 @@ namespace teltaRia.Core.Objects
         public List<npMDOLookup> Lookup7Data { get; set; } = new List<npMDOLookup>();
         public List<npMDOLookup> Lookup8Data { get; set; } = new List<npMDOLookup>();
         public List<npMDOLookup> Lookup9Data { get; set; } = new List<npMDOLookup>();
-        public string Text1 { get; set; }
-        public string Text2 { get; set; }
-        public string Text3 { get; set; }
-        public string Text4 { get; set; }
-        public string Text5 { get; set; }
+        public string Text1 { get => Get<string>(); set => Set(value); }
+        public string Text2 { get => Get<string>(); set => Set(value); }
+        public string Text3 { get => Get<string>(); set => Set(value); }
+        public string Text4 { get => Get<string>(); set => Set(value); }
+        public string Text5 { get => Get<string>(); set => Set(value); }
         // Date1..Date5 of a new form start at today (GetMDOPageData keeps them where a stored record has none)
         public DateTime Date5 { get; set; } = DateTime.Today;
         public string Note1 { get; set; }
@@ -61,11 +62,11 @@ namespace teltaRia.Core.Objects
         public string LookupOID9 { get; set; }
         public npMDORule MandatoryRule { get; set; }
         public ObservableCollection<MDODataSign> SignList { get; set; } = new ObservableCollection<MDODataSign>();
-        public string Text10 { get; set; }
-        public string Text6 { get; set; }
-        public string Text7 { get; set; }
-        public string Text8 { get; set; }
-        public string Text9 { get; set; }
+        public string Text10 { get => Get<string>(); set => Set(value); }
+        public string Text6 { get => Get<string>(); set => Set(value); }
+        public string Text7 { get => Get<string>(); set => Set(value); }
+        public string Text8 { get => Get<string>(); set => Set(value); }
+        public string Text9 { get => Get<string>(); set => Set(value); }
         public bool IsGridItem { get; set; }
         public string OID { get; set; }
         public ObservableCollection<MDODataPhoto> PictureDataList { get; set; } = new ObservableCollection<MDODataPhoto>();
@@ -75,16 +76,16 @@ namespace teltaRia.Core.Objects
         public string StaticText3 { get; set; }
         public string StaticText4 { get; set; }
         public string StaticText5 { get; set; }
-        public double Numeric1 { get; set; }
-        public double Numeric10 { get; set; }
-        public double Numeric2 { get; set; }
-        public double Numeric3 { get; set; }
-        public double Numeric4 { get; set; }
-        public double Numeric5 { get; set; }
-        public double Numeric6 { get; set; }
-        public double Numeric7 { get; set; }
-        public double Numeric8 { get; set; }
-        public double Numeric9 { get; set; }
+        public double Numeric1 { get => Get<double>(); set => Set(value); }
+        public double Numeric10 { get => Get<double>(); set => Set(value); }
+        public double Numeric2 { get => Get<double>(); set => Set(value); }
+        public double Numeric3 { get => Get<double>(); set => Set(value); }
+        public double Numeric4 { get => Get<double>(); set => Set(value); }
+        public double Numeric5 { get => Get<double>(); set => Set(value); }
+        public double Numeric6 { get => Get<double>(); set => Set(value); }
+        public double Numeric7 { get => Get<double>(); set => Set(value); }
+        public double Numeric8 { get => Get<double>(); set => Set(value); }
+        public double Numeric9 { get => Get<double>(); set => Set(value); }
         public bool Bool1 { get; set; }
         public bool Bool2 { get; set; }
         public bool Bool3 { get; set; }
@@ -95,8 +96,8 @@ namespace teltaRia.Core.Objects
         public bool IsRowModified { get; set; }
         public string LayoutOID { get; set; }
         public npMDO MDO { get; set; }
-        public double Numeric11 { get; set; }
-        public double Numeric12 { get; set; }
+        public double Numeric11 { get => Get<double>(); set => Set(value); }
+        public double Numeric12 { get => Get<double>(); set => Set(value); }
         public string tempLookupOID1 { get; set; }
         public string tempLookupOID10 { get; set; }
         public string tempLookupOID11 { get; set; }
@@ -138,6 +139,17 @@ namespace teltaRia.Core.Objects
         public void CallPropertyChange(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        // The values that the page also writes by reflection (keypad, search list, scanner): their bound views hear the change.
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        T Get<T>([CallerMemberName] string name = null) => values.TryGetValue(name, out object value) ? (T)value : default(T);
+
+        void Set(object value, [CallerMemberName] string name = null)
+        {
+            values[name] = value;
+            CallPropertyChange(name);
         }
 
         public MDODataPhoto GetMemberPicture(string memberID)
