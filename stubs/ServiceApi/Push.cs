@@ -212,9 +212,13 @@ namespace ServiceApi
 
         // A slip becomes an Invoice with its items and moves the warehouse stock (in base units); a sales order becomes a pending dispatch
         // and open order items (POrderItem, what the app reads back as the customer's open orders), not an invoice;
-        // invoices and waybills go on the customer's statement, sales ones as open items to be settled.
+        // invoices and waybills go on the customer's statement, sales ones as open items to be settled; a cancelled slip does nothing.
         private static IResult ProductSlip(SqliteConnection conn, PushContext who, JToken s)
         {
+            if (Convert.ToBoolean(V(s, "IsCanceled") ?? false))
+            {
+                return Results.Ok();
+            }
             int type = Convert.ToInt32(V(s, "Type") ?? 0);
             long invoice = NextOid(conn, "Invoice", 1);
             object currAcc = V(s, "CurrAcc");

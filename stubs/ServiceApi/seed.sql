@@ -258,3 +258,21 @@ insert into InvoiceItem (InvoiceID, Product, Quantity) values (1, 1, 10), (2, 2,
 insert into POrderItem (CurrAcc, Product, RemainQty) values (102, 3, 5);
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('TG150', 1, 5, 1);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('TG120', 1, 1, 'Province'), ('TG121', 1, 1, 'District'), ('TG122', 1, 1, 'Category');
+
+-- issue 25: receipt printing in Demo Tools (J42): P0440 02 the visit's "Makbuz Basım" tile (the visit's unnumbered invoices and
+-- collections on one receipt; no print at a slip's save), the paired printer and the invoice design FAT for company 2;
+-- a general spec code 02 (cash) that marks an invoice as paid in cash, which the visit may not be left with unpaid; cash collections
+-- (P0535, P0311 their safe)
+insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0440', 2, 1, '02'), ('P0501', 2, 1, 'PRINTER'), ('P0680', 2, 1, 'FAT'), ('P0311', 2, 1, 'K01');
+insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0535', 2, 5, 1);
+insert into PrnDsgn (OID, Code, CarryForward, Company, IsPrintLogo, MaxItemOnPage, PageHeight, PageWidth, PrintLogo) values ('FAT2', 'FAT', 0, 2, 0, 10, 16, 40, NULL);
+insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero)
+  select 'FAT2-' || Code, 'FAT2', Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero from PrnDsgnItm where Design = 'FAT';
+insert into SpecCode (OID, Code, Name, Company, Type) values (2, '02', 'Cash', 2, 4);
+-- J45: the hammer's box of 6 has its own price in Demo Tools
+insert into ProductPrice (Company, IsVATInc, Price, Product, Unit, OptPrice1, OptPrice2, OptPrice3) values (2, 0, 1000, 4, 42, 0, 0, 0);
+-- J18: the country and provinces that the customers name (the app matches a customer's Country/Province by Name and sends back the OID)
+insert into Country (OID, Code, Name) values ('TR', 'TR', 'TR');
+insert into Province (OID, Code, Name, Country) values ('34', '34', '34', 'TR'), ('35', '35', '35', 'TR');
+-- J40: serial stock in Demo Foods (the report "Ambar Durumu(Seri No)")
+insert into SRBalance (Product, ProductUnit, SerialNo, Warehouse, Amount, Company) values (3, 31, 'SN-0101', 1, 1, 1);

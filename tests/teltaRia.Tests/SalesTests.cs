@@ -242,6 +242,14 @@ namespace teltaRia.Tests
 
                 Assert.Equal(0L, Device(phone, "select (select count(*) from EOrderSlip) + (select count(*) from EOrderSlipTransaction)"));
                 Assert.Equal(1L, Device(phone, "select CancelReason from EProductSlip where IsCanceled = 1"));
+
+                // sent, the cancelled invoice moves no stock and leaves no debt at the back office
+                phone.Run("back");
+                CollectionTests.Send(phone, server);
+                Assert.Equal(1L, Store(server, "select count(*) from PushProductSlip where Json like '%\"IsCanceled\":true%'"));
+                Assert.Equal(120.0, Store(server, "select Amount from WHBalance where Product = 1"));
+                Assert.Equal(0L, Store(server, "select count(*) from CurrAccTrUnC where OID = '" + Device(phone, "select OID from EProductSlip") + "'"));
+                Assert.Equal(1L, Store(server, "select count(*) from CurrAccTr where CurrAcc = 101 and Type = 50"));
             }
         }
 

@@ -205,7 +205,7 @@ namespace teltaRia.Tests
 
                 Shows(phone, AppLocalization.SYNC_COMPLETE);
                 Assert.Equal(1L, Scalar(Path.Combine(server.Folder, "server.db3"), "select count(*) from PushActivity where Json like '%" + activity + "%'"));
-                Assert.Equal(6, (Xamarin.Forms.Application.Current.Properties["PRDPRC"] as IList).Count);
+                Assert.Equal(7, (Xamarin.Forms.Application.Current.Properties["PRDPRC"] as IList).Count);
             }
         }
 

@@ -44,7 +44,7 @@ namespace teltaRia.Core.Objects
         public string PostalCode { get; set; }
         public List<npIDName> Regions { get; set; } = new List<npIDName>();
         public string TAPDKNo { get; set; }
-        public List<npIDName> Countries { get; set; } = new List<npIDName>();
+        public List<npIDName> Countries { get; set; } = AppVALVIVIO.odService.GetCountries();
         public string CustomCode1 { get; set; }
         public string CustomCode2 { get; set; }
         public bool IsEInvoiceUser { get; set; }

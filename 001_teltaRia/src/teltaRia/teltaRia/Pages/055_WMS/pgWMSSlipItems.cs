@@ -384,6 +384,7 @@ namespace teltaRia.Pages
                             itm.Quantity = 1;
                         }
                         itm.IsInSlip = true;
+                        slip.ApplyPriceAndVat(itm);
                         if (!string.IsNullOrEmpty(_ret.SerialNo))
                         {
                             itm.SerialNo = _ret.SerialNo;
