@@ -172,6 +172,10 @@ namespace teltaRia.Core.Helpers {
                                 }
                                 else
                                 {
+                                    if (addFRow.DataType == enumDataType.DateTimeValue && (DateTime?)value == (addFRow.Value != null ? (DateTime?)addFRow.Value : null))
+                                    {
+                                        result = true;
+                                    }
                                     if (addFRow.DataType == enumDataType.ItemValue)
                                     {
                                         if ((int?)value == (addFRow.Value != null ? (int?)addFRow.Value : null))
@@ -1534,7 +1538,13 @@ namespace teltaRia.Core.Helpers {
 
                                                     int dataType = AppVALVIVIO.odService.GetAddGrpDataType(cGroup.ObjectOID);
                                                     if (ConditionHelper.IsProductHasAddFieldValue(ptr.Product, cGroup.ObjectOID, cGroup.BoolValue, cGroup.IntegerValue, cGroup.DoubleValue, cGroup.DateTimeValue, cGroup.StringValue, cGroup.ItemValue, dataType)) {
-                                                        result = CheckAmountCriteria(recordType, cGroup.Type, null, null, null, null, null, null, null, cGroup.ObjectOID, cGroup.BoolValue,
+                                                        object val = dataType == enumDataType.BoolValue ? (object)cGroup.BoolValue
+                                                                   : dataType == enumDataType.IntegerValue ? (object)cGroup.IntegerValue
+                                                                   : dataType == enumDataType.DoubleValue ? (object)cGroup.DoubleValue
+                                                                   : dataType == enumDataType.StringValue ? (object)cGroup.StringValue
+                                                                   : dataType == enumDataType.DateTimeValue ? (object)cGroup.DateTimeValue
+                                                                   : dataType == enumDataType.ItemValue ? (object)cGroup.ItemValue : null;
+                                                        result = CheckAmountCriteria(recordType, cGroup.Type, null, null, null, null, null, null, null, cGroup.ObjectOID, val,
                                                                                     rangeType, rangeUnit, slip, cGroup.Amount);
                                                     }
                                                     if (result == false) {
