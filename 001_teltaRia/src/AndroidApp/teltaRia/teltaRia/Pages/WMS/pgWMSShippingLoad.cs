@@ -22,6 +22,7 @@ namespace teltaRia.Pages.WMS
         private bool _isordersync = false;
 
         private string xbarcode;
+        private readonly System.Threading.SemaphoreSlim _barcodeLock = new System.Threading.SemaphoreSlim(1, 1);
 
         private string SalesOrderOid;
         private string OrderSlipID;
@@ -224,6 +225,9 @@ namespace teltaRia.Pages.WMS
         }
         private async System.Threading.Tasks.Task ProcessBarcode(string barcode)
         {
+            await _barcodeLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
             await System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(100)).ConfigureAwait(false);
             Device.BeginInvokeOnMainThread(() =>
             {
@@ -329,6 +333,11 @@ namespace teltaRia.Pages.WMS
             {
                 edBarcode.Text = null;
             });
+            }
+            finally
+            {
+                _barcodeLock.Release();
+            }
         }
 
         protected override void OnAppearing()
