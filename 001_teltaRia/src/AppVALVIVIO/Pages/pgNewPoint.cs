@@ -715,20 +715,6 @@ namespace teltaRia.Pages
                                         btCat5Remove.IsVisible = true;
                                     }
                                 }
-
-                                if (!allowEdit)
-                                {
-                                    pkCategory.IsEnabled = false;
-                                    btCatRemove.IsEnabled = false;
-                                    pkCategory2.IsEnabled = false;
-                                    btCat2Remove.IsEnabled = false;
-                                    pkCategory3.IsEnabled = false;
-                                    btCat3Remove.IsEnabled = false;
-                                    pkCategory4.IsEnabled = false;
-                                    btCat4Remove.IsEnabled = false;
-                                    pkCategory5.IsEnabled = false;
-                                    btCat5Remove.IsEnabled = false;
-                                }
                             }
                         }
                         else
@@ -766,6 +752,20 @@ namespace teltaRia.Pages
                                 pkCategory5.Text = cat5.Name.Length > _maxstrlen ? cat5.Name.Substring(0, _maxstrlen) : cat5.Name;
                                 btCat5Remove.IsVisible = true;
                             }
+                        }
+
+                        if (!allowEdit)
+                        {
+                            pkCategory.IsEnabled = false;
+                            btCatRemove.IsEnabled = false;
+                            pkCategory2.IsEnabled = false;
+                            btCat2Remove.IsEnabled = false;
+                            pkCategory3.IsEnabled = false;
+                            btCat3Remove.IsEnabled = false;
+                            pkCategory4.IsEnabled = false;
+                            btCat4Remove.IsEnabled = false;
+                            pkCategory5.IsEnabled = false;
+                            btCat5Remove.IsEnabled = false;
                         }
 
                         res = new StackLayout { Orientation = StackOrientation.Vertical };
@@ -862,7 +862,7 @@ namespace teltaRia.Pages
                                     ename.SetBinding(Entry.TextProperty, _field.FieldName + ".DoubleValue");
                                     if ((record.OID == -1) && (!String.IsNullOrEmpty(defaultValue)))
                                     {
-                                        _field.IntegerValue = Convert.ToInt32(defaultValue);
+                                        _field.DoubleValue = Convert.ToDouble(defaultValue);
                                     }
 
                                     res = new StackLayout { Orientation = StackOrientation.Vertical };
