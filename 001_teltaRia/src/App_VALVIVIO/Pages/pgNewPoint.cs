@@ -26,7 +26,7 @@ namespace teltaRia.Pages
 
             foreach (Button bt in btnAddFields)
             {
-                if (Application.Current.Properties["ADDFIELD_" + bt.ClassId] != null)
+                if (Application.Current.Properties.ContainsKey("ADDFIELD_" + bt.ClassId) && Application.Current.Properties["ADDFIELD_" + bt.ClassId] != null)
                 {
                     NSAddFieldValue afv = record.FindAdditionalFieldByCode(bt.ClassId);
                     afv.Item = afv.Items.Find(x => x.Code == Convert.ToString(Application.Current.Properties["ADDFIELD_" + bt.ClassId]));
@@ -34,7 +34,7 @@ namespace teltaRia.Pages
                 }
             }
 
-            if (btnCurrAcc != null && Application.Current.Properties["CST"] != null)
+            if (btnCurrAcc != null && Application.Current.Properties.ContainsKey("CST") && Application.Current.Properties["CST"] != null)
             {
                 NSCurrAcc currAccn = Application.Current.Properties["CST"] as NSCurrAcc;
                 string[] strvalues = currAccn.Name.Split(',');
