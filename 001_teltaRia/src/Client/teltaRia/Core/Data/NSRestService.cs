@@ -1703,6 +1703,7 @@ namespace teltaRia.Core.Data
                             throw new Exception(result.Message);
                         }
                     }
+                    throw new Exception("Error");
                 }
             }
             catch (Exception err)
@@ -1747,6 +1748,7 @@ namespace teltaRia.Core.Data
                             throw new Exception(result.Message);
                         }
                     }
+                    throw new Exception("Error");
                 }
             }
             catch (Exception err)
