@@ -224,6 +224,20 @@ namespace teltaRia.Core.Data
                                     _tmp.Execute();
                                     _tmp.ClearParamaters();
                                 }
+                                foreach (npIDName pm in val.SelectedItems)
+                                {
+                                    comm = "insert into CurrAccAddFieldMValues (CurrAcc, AdditionalField, ItemValue)" +
+                                     "VALUES(?,?,?)";
+
+                                    using (IDbCommand _tmp = AppVALVIVIO.dbService.database.CreateCommand(comm))
+                                    {
+                                        _tmp.AddParameter("@CurrAcc", DbType.Int32, newPoint.OID);
+                                        _tmp.AddParameter("@AdditionalField", DbType.Int32, val.AdditionalField);
+                                        _tmp.AddParameter("@ItemValue", DbType.Int32, pm.OID);
+                                        _tmp.Execute();
+                                        _tmp.ClearParamaters();
+                                    }
+                                }
 
                             }
                         }
