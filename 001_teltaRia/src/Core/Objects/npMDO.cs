@@ -137,7 +137,7 @@ namespace teltaRia.Core.Objects
 
 				foreach (var prop in allProps) {
 					if (prop.Name == propertyName) {
-						returnValue = prop.GetValue (_data);
+						returnValue = _data != null ? prop.GetValue (_data) : null;
 						break;
 					}
 				}
@@ -607,7 +607,7 @@ namespace teltaRia.Core.Objects
 								if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Lookup ||
 									targetProperty.DataType == enumMobileDataObjectPropertyDataType.LookupWithSearch) 
 								{
-									_tv = (int)prop.GetValue (source);
+									_tv = (prop.GetValue (source) as npMDOLookup)?.OID;
 								}
 								else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Text ||
 									targetProperty.DataType == enumMobileDataObjectPropertyDataType.NText ||
@@ -625,7 +625,7 @@ namespace teltaRia.Core.Objects
 							}
 						}
 
-						if (value == _tv)
+						if (Object.Equals (value, _tv))
 							isRuleValid = true;
 					}
 
@@ -648,30 +648,30 @@ namespace teltaRia.Core.Objects
 						if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Lookup ||
 							targetProperty.DataType == enumMobileDataObjectPropertyDataType.LookupWithSearch) 
 						{
-							if ((string)value == Convert.ToString (rule.Value)) 
+							if ((string)value != Convert.ToString (rule.Value)) 
 								isRuleValid = true;
 						} 
 						else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Text ||
 							targetProperty.DataType == enumMobileDataObjectPropertyDataType.NText ||
                             targetProperty.DataType == enumMobileDataObjectPropertyDataType.Static)
                         {
-                            if ((string)value == Convert.ToString(rule.Value))
+                            if ((string)value != Convert.ToString(rule.Value))
                                 isRuleValid = true;
 						} 
 						else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.DecimalNumber ||
 							targetProperty.DataType == enumMobileDataObjectPropertyDataType.IntegerNumber) 
 						{
-							if ((double)value == Convert.ToDouble (rule.Value)) 
+							if ((double)value != Convert.ToDouble (rule.Value)) 
 								isRuleValid = true;
 						} 
 						else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Date) 
 						{
-							if ((DateTime)value == Convert.ToDateTime (rule.Value)) 
+							if ((DateTime)value != Convert.ToDateTime (rule.Value)) 
 								isRuleValid = true;
 						} 
 						else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Toogle) 
 						{
-							if (value.ToString () == rule.Value) 
+							if (value.ToString () != rule.Value) 
 								isRuleValid = true;
 						}
 					} 
@@ -704,7 +704,7 @@ namespace teltaRia.Core.Objects
 							}
 						}
 
-						if (value == _tv)
+						if (!Object.Equals (value, _tv))
 							isRuleValid = true;
 					}
 
@@ -821,7 +821,7 @@ namespace teltaRia.Core.Objects
 									} 
 									else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Date) 
 									{
-										min = (DateTime)prop.GetValue (source);
+										max = (DateTime)prop.GetValue (source);
 									}
 								}
 							}
@@ -1455,7 +1455,7 @@ namespace teltaRia.Core.Objects
 											currentData.IsMandatory = false;
 											currentData.MandatoryRule = null;
 										}
-										break;
+										continue;
 									} else {
 
 										if (rule.SourceProperty.DataType == enumMobileDataObjectPropertyDataType.Lookup ||
@@ -1520,7 +1520,7 @@ namespace teltaRia.Core.Objects
 						}
 						else if (property.DataType == enumMobileDataObjectPropertyDataType.Lookup ||
 							property.DataType == enumMobileDataObjectPropertyDataType.LookupWithSearch) {
-							compareValue = (returnValue as npMDOLookup).OID;
+							compareValue = (returnValue as npMDOLookup)?.OID;
 						}
 						else if (property.DataType ==enumMobileDataObjectPropertyDataType.Toogle) {
 							compareValue = Convert.ToInt32 (returnValue);
