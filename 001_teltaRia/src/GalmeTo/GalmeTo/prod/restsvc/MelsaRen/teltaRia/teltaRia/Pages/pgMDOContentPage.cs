@@ -56,7 +56,10 @@ namespace teltaRia.Pages {
             ppKeypad _kp = (((IDictionary<string, Object>)Xamarin.Forms.Application.Current.Properties)["CURRVIEW"] as pgMDOContentPage).keypadDecimal;
             _kp.selectedObject = new MDOCurrent { CurrentData = mSource, CurrentProperty = _l.Property };
             _kp.isClosing = false;
+            bool dismissed = false;
             _kp.OnDismiss += (s, ev) => {
+                if (dismissed) { return; }
+                dismissed = true;
                 _kp.OnDismiss -= (sx, ex) => {
                 };
                 MDOData mdoMData = (MDOData)((MDOCurrent)_kp.selectedObject).CurrentData;
@@ -125,7 +128,10 @@ namespace teltaRia.Pages {
             ppKeypad _kp = (((IDictionary<string, Object>)Xamarin.Forms.Application.Current.Properties)["CURRVIEW"] as pgMDOContentPage).keypadInt;
             _kp.selectedObject = new MDOCurrent { CurrentData = mSource, CurrentProperty = _l.Property };
             _kp.isClosing = false;
+            bool dismissed = false;
             _kp.OnDismiss += (s, ev) => {
+                if (dismissed) { return; }
+                dismissed = true;
                 _kp.OnDismiss -= (sx, ex) => {
                 };
                 MDOData mdoMData = (MDOData)((MDOCurrent)_kp.selectedObject).CurrentData;
