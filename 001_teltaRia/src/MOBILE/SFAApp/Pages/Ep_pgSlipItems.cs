@@ -57,6 +57,7 @@ namespace teltaRia.Pages
 
                             (Application.Current.Properties["CONTENTPAGE"] as pgSlipItems).ShowMenuAction?.Invoke();
                         }
+                        return;
                     }
                 }
 
@@ -317,6 +318,11 @@ namespace teltaRia.Pages
             {
 
                 var _pd = (BindingContext as NSProductTransaction);
+                if (_pd == null)
+                {
+                    base.OnBindingContextChanged();
+                    return;
+                }
                 var _sl = (Application.Current.Properties["SLIP"] as NSProductSlip);
 
                 if (_sl.IsGALDAVIKTalep)
