@@ -108,6 +108,7 @@ namespace teltaRia.Pages.ToGO
             };
 
             slider.Value = 1d;
+            btKMUpdate.Text = ((int)slider.Value).ToString() + " KM";
 
             frmSlider = new Frame()
             {
@@ -559,6 +560,9 @@ namespace teltaRia.Pages.ToGO
             _pins.Clear();
             _circles.Clear();
 
+            AbsoluteLayout alOverlay = map.Parent as AbsoluteLayout;
+            alOverlay.Children.Remove(map);
+
             map.PinSelected -= Map_PinSelected;
             map.RouteCalculationFailed -= Map_RouteCalculationFailed;
             map.RouteCalculationFinished -= Map_RouteCalculationFinished;
@@ -580,6 +584,12 @@ namespace teltaRia.Pages.ToGO
             map.PinSelected += Map_PinSelected;
             map.RouteCalculationFailed += Map_RouteCalculationFailed;
             map.RouteCalculationFinished += Map_RouteCalculationFinished;
+
+            map.BindingContext = this;
+            map.SetBinding(NSMapControl.MapRegionProperty, "mapSpan");
+            AbsoluteLayout.SetLayoutBounds(map, new Rectangle(1, 1, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(map, AbsoluteLayoutFlags.All);
+            alOverlay.Children.Insert(0, map);
 
             map.Pins = null;
             map.Circles = null;
