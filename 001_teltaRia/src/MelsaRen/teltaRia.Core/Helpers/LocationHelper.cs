@@ -123,7 +123,7 @@ namespace teltaRia.Core.Helpers
         {
             double theta = lon1 - lon2;
             double dist = Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2)) + Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(theta));
-            dist = Math.Acos(dist);
+            dist = Math.Acos(Math.Max(-1.0, Math.Min(1.0, dist)));
             dist = rad2deg(dist);
             dist = dist * 60 * 1.1515;
 
