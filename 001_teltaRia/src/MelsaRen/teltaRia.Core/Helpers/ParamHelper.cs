@@ -333,7 +333,7 @@ namespace teltaRia.Core.Helpers
                     arr[i] = "0";
                 }
 
-                for (int i = documentNo.Length - 1; i > 0; i--)
+                for (int i = documentNo.Length - 1; i >= 0; i--)
                 {
                     if (j < 0)
                     {
