@@ -37,7 +37,7 @@ namespace teltaRia.Core.Helpers {
                     string matchStr = null;
                     if (!string.IsNullOrEmpty(barType.Criteria)) {
                         criteriaString = "";
-                        for (int k = 0; k < barcode.Length; k++) {
+                        for (int k = 0; k < barcode.Length && k < barType.Criteria.Length; k++) {
                             if (barType.Criteria[k] != '?') {
                                 criteriaString += barType.Criteria[k].ToString();
                             }
@@ -176,7 +176,7 @@ namespace teltaRia.Core.Helpers {
                     string matchStr = null;                    
                     if (!string.IsNullOrEmpty(barType.Criteria)) {
                         criteriaString = "";
-                        for (int k = 0; k < barcode.Length; k++) {
+                        for (int k = 0; k < barcode.Length && k < barType.Criteria.Length; k++) {
                             if (barType.Criteria[k] != '?') {
                                 criteriaString += barType.Criteria[k].ToString();
                             }
