@@ -124,6 +124,7 @@ namespace teltaRia.Pages {
                     categories.Clear();
                     query = string.Format("select pgc.OID, pgc.Name, pgc.ParentCategory from CurrAccCategory pgc where (pgc.Company is null or pgc.Company = {0})  order by pgc.ParentCategory",
                                           (Application.Current.Properties["ACMP"] as NSCompany).OID);
+                    List<Tuple<int, string, int>> pending = new List<Tuple<int, string, int>>();
                     using (IDbQuery rec = AppVALVIVIO.dbService.database.CreateQuery(query)) {
                         while (rec.Read()) {
                             int? cOID = rec.GetValueInt32(2);
@@ -136,9 +137,11 @@ namespace teltaRia.Pages {
                                 });
                             } else {
                                 npCategory ParentOne = null;
+                                bool added = false;
                                 foreach (npCategory Cat in categories) {
                                     ParentOne = ConditionHelper.FindnpCategory(Cat, cOID.Value);
                                     if (ParentOne != null) {
+                                        added = true;
                                         ParentOne.Children.Add(new npCategory
                                         {
                                             OID = rec.GetValueInt32(0).Value,
@@ -147,9 +150,11 @@ namespace teltaRia.Pages {
                                         });
                                     }
                                 }
+                                if (!added) pending.Add(Tuple.Create(rec.GetValueInt32(0).Value, rec.GetValueString(1), cOID.Value));
                             }
                         }
                     }
+                    AttachPending(categories, pending);
                     categories = categories.OrderBy(o => o.Code).ToList();
 
                     if (record.OID != -1) {
@@ -219,6 +224,7 @@ namespace teltaRia.Pages {
                 try {
                     query = string.Format("select pgc.OID, pgc.Name, pgc.ParentCategory from CurrAccAltCategory pgc where (pgc.Company is null or pgc.Company = {0})  order by pgc.ParentCategory",
                                           (Application.Current.Properties["ACMP"] as NSCompany).OID);
+                    List<Tuple<int, string, int>> pending = new List<Tuple<int, string, int>>();
                     using (IDbQuery rec = AppVALVIVIO.dbService.database.CreateQuery(query)) {
                         while (rec.Read()) {
                             int? cOID = rec.GetValueInt32(2);
@@ -231,9 +237,11 @@ namespace teltaRia.Pages {
                                 });
                             } else {
                                 npCategory ParentOne = null;
+                                bool added = false;
                                 foreach (npCategory Cat in altCategories) {
                                     ParentOne = ConditionHelper.FindnpCategory(Cat, cOID.Value);
                                     if (ParentOne != null) {
+                                        added = true;
                                         ParentOne.Children.Add(new npCategory
                                         {
                                             OID = rec.GetValueInt32(0).Value,
@@ -242,9 +250,11 @@ namespace teltaRia.Pages {
                                         });
                                     }
                                 }
+                                if (!added) pending.Add(Tuple.Create(rec.GetValueInt32(0).Value, rec.GetValueString(1), cOID.Value));
                             }
                         }
                     }
+                    AttachPending(altCategories, pending);
                     altCategories = altCategories.OrderBy(o => o.Name).ToList();
                 } catch (Exception ex) {
                     throw new Exception(ex.Message);
@@ -253,6 +263,23 @@ namespace teltaRia.Pages {
             result.Start();
 
             return result;
+        }
+        private static void AttachPending(List<npCategory> roots, List<Tuple<int, string, int>> pending) {
+            bool progress = true;
+            while (progress && pending.Count > 0) {
+                progress = false;
+                foreach (Tuple<int, string, int> p in pending.ToList()) {
+                    foreach (npCategory Cat in roots) {
+                        npCategory ParentOne = ConditionHelper.FindnpCategory(Cat, p.Item3);
+                        if (ParentOne != null) {
+                            ParentOne.Children.Add(new npCategory { OID = p.Item1, Name = p.Item2, Parent = ParentOne });
+                            pending.Remove(p);
+                            progress = true;
+                            break;
+                        }
+                    }
+                }
+            }
         }
     }
 }
