@@ -23,6 +23,8 @@ namespace Acr.UserDialogs
 
         IDisposable Alert(AlertConfig config);
 
+        IDisposable Alert(string message, string title = null, string okText = null);
+
         Task AlertAsync(AlertConfig config, CancellationToken? cancelToken = null);
 
         Task<bool> ConfirmAsync(string message, string title = null, string okText = null, string cancelText = null, CancellationToken? cancelToken = null);
@@ -64,6 +66,11 @@ namespace Acr.UserDialogs
         {
             AlertAsync(config);
             return new OpenDialog();
+        }
+
+        public IDisposable Alert(string message, string title = null, string okText = null)
+        {
+            return Alert(new AlertConfig { Message = message, Title = title, OkText = okText });
         }
 
         public Task AlertAsync(AlertConfig config, CancellationToken? cancelToken = null)

@@ -41,6 +41,8 @@ namespace teltaRia.Pages.Reports
 
             this.ToolbarItems.Add(new ToolbarItem("", Icon = null, async () =>
             {
+              try
+              {
                 var pdfPath = this.Title + ".pdf";
 
                 IPathService pathService = GlobalServices.Instance.GetService<IPathService>();
@@ -62,6 +64,11 @@ namespace teltaRia.Pages.Reports
                 {
                     File = new ReadOnlyFile(filePath)
                 });
+              }
+              catch (Exception ex)
+              {
+                  UserDialogs.Instance.Alert(ex.Message);
+              }
             })
             {
                 Text = "PDF",
@@ -93,9 +100,17 @@ namespace teltaRia.Pages.Reports
         public async void RefreshItems()
         {
             UserDialogs.Instance.ShowLoading(AppLocalization.LBL_PROCESSING);
-            await Prepare();
-            browser.Source = htmlSource;
-            UserDialogs.Instance.HideLoading();
+            try
+            {
+                await Prepare();
+                browser.Source = htmlSource;
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.HideLoading();
+                UserDialogs.Instance.Alert(ex.Message);
+            }
         }
 
         public void OnNotify(NSNotify data)
