@@ -458,6 +458,8 @@ namespace teltaRia.Pages
         async void PrepareModulItems()
         {
 
+            List<npMenuItem> menuItems = this.menuItems = new List<npMenuItem>();
+
             await Task.Delay(TimeSpan.FromMilliseconds(1)).ConfigureAwait(false);
 
             NSCurrAcc currAcc = Xamarin.Forms.Application.Current.Properties["CST"] as NSCurrAcc;
@@ -536,7 +538,8 @@ namespace teltaRia.Pages
                 Device.BeginInvokeOnMainThread(() =>
                 {
 
-                    lstmenu.ItemsSource = menuItems;
+                    if (this.menuItems == menuItems)
+                        lstmenu.ItemsSource = menuItems;
 
                 });
             }
@@ -550,7 +553,7 @@ namespace teltaRia.Pages
                 ((Detail as NavigationPage).CurrentPage as INSPage).RefreshPage();
             }
 
-            menuItems.Clear();
+            menuItems = new List<npMenuItem>();
 
             PrepareModulItems();
         }
