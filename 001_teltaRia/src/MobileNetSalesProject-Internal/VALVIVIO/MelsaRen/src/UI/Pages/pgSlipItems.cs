@@ -125,6 +125,11 @@ namespace teltaRia.Pages
             protected override void OnBindingContextChanged()
             {
                 NSProductTransaction model = this.BindingContext as NSProductTransaction;
+                if (model == null)
+                {
+                    base.OnBindingContextChanged();
+                    return;
+                }
                 NSProductSlip slip = Application.Current.Properties["SLIP"] as NSProductSlip;
 
                 if (!model.PendingOrderQty.HasValue)
