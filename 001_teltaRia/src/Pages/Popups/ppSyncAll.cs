@@ -180,7 +180,7 @@ namespace teltaRia.Pages.Popups
                                             _bran = new NSBranch { OID = qbran.GetValueInt32(0).Value, Code = qbran.GetValueString(1), Name = qbran.GetValueString(2) };
 
                                     (Application.Current.Properties["LPRMS"] as LoginParams).Company = _comp.OID;
-                                    (Application.Current.Properties["LPRMS"] as LoginParams).Branch = _bran.OID;
+                                    (Application.Current.Properties["LPRMS"] as LoginParams).Branch = _bran != null ? _bran.OID : -1;
                                     Application.Current.Properties["ACMP"] = _comp;
                                     Application.Current.Properties["ABCH"] = _bran;
                                     Application.Current.Properties["DPRM"] = ParamHelper.GetDecimalParameters((Application.Current.Properties["ACMP"] as NSCompany).OID);
