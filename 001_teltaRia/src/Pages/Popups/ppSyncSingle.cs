@@ -208,7 +208,7 @@ namespace teltaRia.Pages.Popups
                                     }
 
                                     (Application.Current.Properties["LPRMS"] as LoginParams).Company = company1.OID;
-                                    (Application.Current.Properties["LPRMS"] as LoginParams).Branch = branch1.OID;
+                                    (Application.Current.Properties["LPRMS"] as LoginParams).Branch = (branch1 != null) ? branch1.OID : -1;
 
                                     Application.Current.Properties["ACMP"] = company1;
                                     Application.Current.Properties["ABCH"] = branch1;
