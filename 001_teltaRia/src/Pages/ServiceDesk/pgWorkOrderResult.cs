@@ -248,7 +248,7 @@ namespace teltaRia.Pages.ServiceDesk
         
         private async void ButtonClicked()
         {
-            if (record.ClosureStateIndex == -1)
+            if (record.ClosureStateIndex <= 0)
             {
                 OnNotify(new NSNotify() { Type = enumNotifyType.PromptError, Data = string.Format(AppLocalization.MSG_WORKORDERCLOSURESTATEEMPTY) });
                 return;
@@ -348,6 +348,7 @@ namespace teltaRia.Pages.ServiceDesk
         private void PkClosureState_SelectedIndexChanged(object sender, EventArgs e)
         {
             record.ClosureStateDescriptionIndex = 0;
+            record.ClosureStateDescription = -1;
             
             if (record.ClosureStateIndex != -1)
             {
