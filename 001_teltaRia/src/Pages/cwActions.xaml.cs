@@ -1257,15 +1257,18 @@ namespace teltaRia.Pages
             if (woOrder != null)
                 if (woOrder.MDOAssignmentRule == 0) //ALL in same visit
                 {
-                    _rslt = false;
-                    using (IDbQuery _query = AppVALVIVIO.dbService.database.CreateQuery(string.Format(
-                        @"select count(*) from EMDODataMaster where VisitID = '{0}'"
-                        , woOrder.OID)))
+                    _rslt = true;
+                    foreach (npMenuItem np in MDOPages)
                     {
-                        if (_query.Read())
+                        using (IDbQuery _query = AppVALVIVIO.dbService.database.CreateQuery(string.Format(
+                            @"select count(*) from EMDODataMaster where VisitID = '{0}' and MDO = {1}"
+                            , woOrder.OID, np.MDO)))
                         {
-                            int cnt = _query.GetValueInt32(0).Value;
-                            if (cnt > 0) { return true; } else { return false; }
+                            if (_query.Read())
+                            {
+                                int cnt = _query.GetValueInt32(0).Value;
+                                if (cnt == 0) { return false; }
+                            }
                         }
                     }
                 }
@@ -1283,7 +1286,7 @@ namespace teltaRia.Pages
                         var mdoids = "";
                         foreach (npMenuItem np in MDOPages)
                         {
-                            mdoids = mdoids + np.MDO.ToString() + ",";
+                            if (np.WGroup == _groups[i]) { mdoids = mdoids + np.MDO.ToString() + ","; }
                         }
                         mdoids = mdoids + "-99";
                         using (IDbQuery _query = AppVALVIVIO.dbService.database.CreateQuery(string.Format(
@@ -1329,7 +1332,7 @@ namespace teltaRia.Pages
                         var mdoids = "";
                         foreach (npMenuItem np in MDOPages)
                         {
-                            mdoids = mdoids + np.MDO.ToString() + ",";
+                            if (np.WGroup == _groups[i]) { mdoids = mdoids + np.MDO.ToString() + ","; }
                         }
                         mdoids = mdoids + "-99";
                         using (IDbQuery _query = AppVALVIVIO.dbService.database.CreateQuery(string.Format(
