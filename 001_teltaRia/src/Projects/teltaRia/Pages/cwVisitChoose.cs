@@ -100,7 +100,15 @@ namespace teltaRia.Pages
 
                                         var request = new Geo.GeolocationRequest(Geo.GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10));
                                         (_pagex as pgRouteList).cts = new CancellationTokenSource();
-                                        var location = await Geolocation.GetLocationAsync(request, (_pagex as pgRouteList).cts.Token);
+                                        Geo.Location location = null;
+                                        try
+                                        {
+                                            location = await Geolocation.GetLocationAsync(request, (_pagex as pgRouteList).cts.Token);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            location = null;
+                                        }
                                         if (location != null)
                                         {
                                             if (location.IsFromMockProvider)
