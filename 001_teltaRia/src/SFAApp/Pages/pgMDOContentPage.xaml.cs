@@ -436,6 +436,11 @@ namespace teltaRia.Pages
                                         {
                                             if (kaydim.IsRowModified == true)
                                             {
+                                                if (item.IsRequired && prop.GetValue(kaydim) == null)
+                                                {
+                                                    OnNotify(new NSNotify { Type = enumNotifyType.Warn, Data = string.Format(AppLocalization.WARN_EMPTYRECORD, item.DisplayName) });
+                                                    return true;
+                                                }
                                                 continue;
                                             }
                                             kaydim.RowColor = "#F3D5CB";
