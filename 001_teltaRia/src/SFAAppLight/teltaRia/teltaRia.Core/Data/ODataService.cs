@@ -263,7 +263,7 @@ namespace teltaRia.Core.Data
               cmd.AddParameter("@Rate", mobileNSCoreLib.Db.DbType.Double, item.Rate);
               cmd.AddParameter("@VATBase", mobileNSCoreLib.Db.DbType.Double, item.VATBase);
               cmd.AddParameter("@Amount", mobileNSCoreLib.Db.DbType.Double, item.Amount);
-              cmd.AddParameter("@Total", mobileNSCoreLib.Db.DbType.Double, item.Amount);
+              cmd.AddParameter("@Total", mobileNSCoreLib.Db.DbType.Double, item.VATBase + item.Amount);
               cmd.AddParameter("@Company", mobileNSCoreLib.Db.DbType.Int32, (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID);
               cmd.AddParameter("@Branch", mobileNSCoreLib.Db.DbType.Int32, (Xamarin.Forms.Application.Current.Properties["ABCH"] as NSBranch).OID);
               cmd.Execute();
@@ -331,7 +331,8 @@ namespace teltaRia.Core.Data
             cmd.ClearParamaters();
           }
 
-          AddSystemLog(enumLogType.Delete, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDDELETED, loc, slip.OID), slip.GrandTotal);
+          if (slip.CurrAcc != null)
+            AddSystemLog(enumLogType.Delete, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDDELETED, loc, slip.OID), slip.GrandTotal);
           t.Commit();
         }
         catch (Exception ex)
@@ -370,7 +371,8 @@ namespace teltaRia.Core.Data
             cmd.ClearParamaters();
           }
 
-          AddSystemLog(enumLogType.Delete, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDCANCELED, loc, slip.OID), slip.GrandTotal);
+          if (slip.CurrAcc != null)
+            AddSystemLog(enumLogType.Delete, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDCANCELED, loc, slip.OID), slip.GrandTotal);
           t.Commit();
         }
         catch (Exception ex)
@@ -408,7 +410,8 @@ namespace teltaRia.Core.Data
             cmd.ClearParamaters();
           }
 
-          AddSystemLog(enumLogType.Update, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDPRINTED, loc, slip.OID) + " [" + documentNo + "]", slip.GrandTotal);
+          if (slip.CurrAcc != null)
+            AddSystemLog(enumLogType.Update, mno, slip.CurrAcc.OID, string.Format(teltaRia.Resx.AppLocalization.LOG_RECORDPRINTED, loc, slip.OID) + " [" + documentNo + "]", slip.GrandTotal);
           t.Commit();
         }
         catch (Exception ex)
