@@ -428,6 +428,7 @@ namespace teltaRia.Pages
                     }
                 }
                 else if (item.Type == enumMobileObjectViewLayoutObjectType.LayoutViewItem &&
+                     item.Property != null &&
                      item.Property.IsRequired)
                 {
                     if (item.Property.DataType == enumMobileDataObjectPropertyDataType.Picture)
