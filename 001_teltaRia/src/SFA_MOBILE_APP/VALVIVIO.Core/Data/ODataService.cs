@@ -246,6 +246,8 @@ namespace teltaRia.Core.Data
                     }
                 }
             }
+            if (res == null)
+                return null;
 
             var warehouse = Convert.ToString(ParamHelper.GetParameterValue(ParamHelper.PRM_DEFWH));
             var sql = string.Format(@"select p.OID, p.Code, p.Name, p.SalesVATRate, p.SalesUnit as sSalesUnit,p.PriceUnit as sPriceUnit,e.SalesUnit as eSalesUnit,e.PriceUnit as ePriceUnit, 0 as whAmount, p.AddGrp1, p.AddGrp2, tr.OID, tr.Quantity, tr.Unit, tr.UnitPrice from ProposalItem tr 
@@ -260,7 +262,7 @@ namespace teltaRia.Core.Data
                 {
                     var sitem = new NSProductTransaction(null)
                     {
-                        Index = idx,
+                        Index = idx++,
                         Product = query.GetValueInt32(0).Value,
                         Code = query.GetValueString(1),
                         Name = query.GetValueString(2).ToUpper(),
@@ -371,7 +373,7 @@ namespace teltaRia.Core.Data
         {
             if (Application.Current.Properties["ACMP"] == null)
                 return;
-            if (wNo == enumMNo.Visit && type == enumLogType.Insert && Application.Current.Properties["VDS"] != null)
+            if (wNo == enumMNo.Visit && type == enumLogType.Insert && Application.Current.Properties["VDS"] == null)
                 return;
 
             var sql = @"insert into EFieldLog(RDate, ActivityID, IsSend, CurrAcc, WNo, Type, Description, Amount, OldAmount,Company)VALUES(?,?,?,?,?,?,?,?,?,?)";
@@ -490,7 +492,7 @@ namespace teltaRia.Core.Data
                 string str2 = service.GetAbsolutePath(path);
                 service.EnsurePathExists(str2);
                 var val = "";
-                if (!String.IsNullOrEmpty(val))
+                if (val != null)
                     DependencyService.Get<IFileSystem>().SaveStringToFile(str2, val);
             }
             catch
