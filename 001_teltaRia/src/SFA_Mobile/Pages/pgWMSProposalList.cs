@@ -185,7 +185,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            this.itmList.Clear();
+            List<npRouteListItem> _items = new List<npRouteListItem>();
 
             List<NSCodeNameObject> _coll = null;
 
@@ -195,9 +195,11 @@ namespace teltaRia.Pages
             {
                 foreach (NSCodeNameObject r in _coll)
                 {
-                    this.itmList.Add(new npRouteListItem() { A4 = r.OID, Title = r.Name, A1 = r.A1, A2 = r.A2, A3 = r.A3, Code = r.Code, OId = r.ROid });
+                    _items.Add(new npRouteListItem() { A4 = r.OID, Title = r.Name, A1 = r.A1, A2 = r.A2, A3 = r.A3, Code = r.Code, OId = r.ROid });
                 }
             }
+
+            this.itmList = _items;
         }
 
         async void RefreshItems()
