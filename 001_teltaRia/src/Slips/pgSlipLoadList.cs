@@ -75,7 +75,7 @@ namespace teltaRia.Pages
             whstr = $" and (s.ShipTo = {_curracc}) ";
             var sql = $"select s.OID, c.Code, c.Name, s.GrandTotal, s.ActualDate, s.SlipNo, s.DocumentNo  from PendingDisp s , CurrAcc c where s.Company = {(Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID} and c.OID = s.ShipTo and s.OID not in (select ps.OID from EPendingDisp ps) " + whstr;
 
-            itmList.Clear();
+            var newList = new List<ItemData>();
             using (IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (q.Read())
@@ -88,9 +88,10 @@ namespace teltaRia.Pages
                         ActualDate = q.GetValueDateTime(4).Value,
                         DocNo = q.GetValueString(6)
                     };
-                    itmList.Add(itm);
+                    newList.Add(itm);
                 }
             }
+            itmList = newList;
             debug = AppVALVIVIO.IsDebugMode;
         }
 
