@@ -223,13 +223,13 @@ namespace teltaRia.Pages
 
             spPaymentMethod.SetBinding(Picker.SelectedIndexProperty, "PaymentMethodIndex");
 
-            Task.Run(async () => { await PopulateSelectionItems(); });
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => { await PopulateSelectionItems(); });
             base.ConstructUI();
         }
 
         async Task PopulateSelectionItems()
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(1)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(1)).ConfigureAwait(true);
 
             try
             {
