@@ -154,7 +154,7 @@ namespace teltaRia.Templates.ListTemplates
         protected override void OnBindingContextChanged()
         {
             npRouteListItem item = BindingContext as npRouteListItem;
-            if (!item.IsBalanceCalculated)
+            if (item != null && !item.IsBalanceCalculated)
             {
                 item.IsBalanceCalculated = true;
                 if (item.ItemMode == enumRouteListOpenMode.PendingDispatches)
