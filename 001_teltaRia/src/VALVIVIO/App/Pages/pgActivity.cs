@@ -231,7 +231,17 @@ namespace teltaRia.Pages
                 return;
             }
 
-            AppVALVIVIO.ActivityGuid = AppVALVIVIO.odService.StartNewActivity(Convert.ToInt32(edStartKM.Text));
+            if (!int.TryParse(edStartKM.Text, out int startKM))
+            {
+                OnNotify(new mobileNSCoreLib.Objects.NSNotify
+                {
+                    Type = mobileNSCoreLib.Objects.enumNotifyType.Error,
+                    Data = "KM bilgisi girilmeli!"
+                });
+                return;
+            }
+
+            AppVALVIVIO.ActivityGuid = AppVALVIVIO.odService.StartNewActivity(startKM);
 
             Navigation.PopAsync();
 
@@ -244,10 +254,20 @@ namespace teltaRia.Pages
                 edEndKM.Text = "0";
             }
 
+            if (!int.TryParse(edEndKM.Text, out int endKM))
+            {
+                OnNotify(new mobileNSCoreLib.Objects.NSNotify
+                {
+                    Type = mobileNSCoreLib.Objects.enumNotifyType.Error,
+                    Data = "KM bilgisi girilmeli!"
+                });
+                return;
+            }
+
             npActivityInfo npInfo = AppVALVIVIO.odService.GetExistingActivity();
             if(npInfo != null && ParamHelper.GetBoolParameterValue("P0512"))
             {
-                if(edEndKM.Text == "0" || Convert.ToInt32(edEndKM.Text) < npInfo.StartKM)
+                if(edEndKM.Text == "0" || endKM < npInfo.StartKM)
                 {
                     OnNotify(new mobileNSCoreLib.Objects.NSNotify
                     {
@@ -258,7 +278,7 @@ namespace teltaRia.Pages
                 }
             }
 
-            AppVALVIVIO.odService.EndExistingActivity(AppVALVIVIO.ActivityGuid.Value, Convert.ToInt32(edEndKM.Text));
+            AppVALVIVIO.odService.EndExistingActivity(AppVALVIVIO.ActivityGuid.Value, endKM);
             
 
             Navigation.PopAsync();
