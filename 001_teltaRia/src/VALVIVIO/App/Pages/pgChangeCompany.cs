@@ -189,7 +189,7 @@ namespace teltaRia.Pages
 
         protected override void OnDisappearing()
         {
-            if (pkCompany.SelectedIndex != -1)
+            if (pkCompany.SelectedIndex != -1 && pkBranch.SelectedIndex != -1)
             {
                 (Application.Current.Properties["LPRMS"] as Core.Data.LoginParams).Company = lstCompanies[pkCompany.SelectedIndex].OID;
                 (Application.Current.Properties["LPRMS"] as Core.Data.LoginParams).Branch = lstBranches[pkBranch.SelectedIndex].OID;
