@@ -159,6 +159,7 @@ namespace teltaRia.Pages
                 }
                 else
                 {
+                    return;
                     var pret = AppVALVIVIO.odService.AddProductTransaction(_ret.Product);
                     if (_ret.ProductUnit != -1)
                         pret.Unit = pret.Units.Find(x => x.OID == _ret.ProductUnit);
