@@ -86,8 +86,8 @@ namespace teltaRia.Core.Data
                         {
                             foreach (NSSurveyItemValue val in item.Values)
                             {
-                                using (IDbCommand command = AppVALVIVIO.dbService.database.CreateCommand("insert into EFieldSurveyAnswer (OID, AnswerOID, RDate, ActivityID, IsSend, FieldSurvey, FieldSurveyItem, FieldSurveyItemValue, CurrAcc, IsSelected, TextValue, DateTimeValue, NumericValue, Company, Branch)" +
-                                                 "VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)"))
+                                using (IDbCommand command = AppVALVIVIO.dbService.database.CreateCommand("insert into EFieldSurveyAnswer (OID, AnswerOID, RDate, ActivityID, IsSend, FieldSurvey, FieldSurveyItem, FieldSurveyItemValue, CurrAcc, IsSelected, TextValue, DateTimeValue, NumericValue, Company, Branch, VisitID)" +
+                                                 "VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?, ?)"))
                                 {
                                     command.AddParameter("@OID", DbType.String, Guid.NewGuid().ToString(), 100);
                                     command.AddParameter("@AnswerOID", DbType.String, key, 100);
@@ -107,6 +107,10 @@ namespace teltaRia.Core.Data
                                     command.AddParameter("@NumericValue", DbType.Decimal, val.NumericValue);
                                     command.AddParameter("@Company", DbType.Int32, ((NSCompany)Application.Current.Properties["ACMP"]).OID);
                                     command.AddParameter("@Branch", DbType.Int32, ((NSBranch)Application.Current.Properties["ABCH"]).OID);
+                                    if (currAcc != null)
+                                        command.AddParameter("@VisitID", DbType.String, AppVALVIVIO.VisitID.ToString(), 100);
+                                    else
+                                        command.AddParameter("@VisitID", DbType.String, "", 100);
                                     command.Execute();
                                     command.ClearParamaters();
                                 }
