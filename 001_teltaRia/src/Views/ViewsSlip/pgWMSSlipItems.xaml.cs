@@ -475,7 +475,7 @@ namespace teltaRia.Pages
                                 _itf.PromotionType = _dispatchItem.PromotionType;
 
 
-                                if (_dispatchItem.Unit == _ret.ProductUnit || _dispatchItem.Units.Exists(x => x.OID == _ret.ProductUnit))
+                                if (_dispatchItem.Unit == _ret.ProductUnit || (_dispatchItem.Units != null && _dispatchItem.Units.Exists(x => x.OID == _ret.ProductUnit)))
                                 {
                                     _itf.Unit = _itf.Units.Find(x => x.OID == _ret.ProductUnit);
 
