@@ -235,6 +235,7 @@ namespace teltaRia.Pages
                 if (keypad == null)
                 {
                     keypad = new ppKeypad(Popups.enumKeypadType.Quantity);
+                    AppVALVIVIO.Current.Properties["ITKeypad"] = keypad;
                 }
 
                 keypad.selectedObject = npt;
