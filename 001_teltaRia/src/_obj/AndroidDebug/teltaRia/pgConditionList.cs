@@ -98,7 +98,13 @@ namespace teltaRia.Pages
 
         void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
         {
-            RefreshItems();
+            ApplyFilter();
+        }
+
+        private void ApplyFilter()
+        {
+            string text = searchBar.Text;
+            lst.ItemsSource = data.Where(x => string.IsNullOrEmpty(text) || x.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         }
 
         private async Task PopulateListAsync()
@@ -115,17 +121,18 @@ namespace teltaRia.Pages
                 (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", DateTime.Today),
                 (Xamarin.Forms.Application.Current.Properties["ABCH"] as NSBranch).OID, currentAccount.OID);
 
-            data.Clear();
+            var items = new List<ListData>();
             using (var dr = AppVALVIVIO.dbService.database.CreateQuery(strQuery))
             {
                 while (dr.Read())
                 {
-                    data.Add(new ListData
+                    items.Add(new ListData
                     {
                         Name = Convert.ToString(dr.GetValueString(0)) + "," + Convert.ToString(dr.GetValueString(1)),
                     });
                 }
             }
+            data = items;
 
 #if (DEBUG_MODE)
             Console.WriteLine(AppLocalization.LBL_SSFALOG + " | " + AppLocalization.LBL_EXITINGRTN + ": " + System.Reflection.MethodInfo.GetCurrentMethod().Name);
@@ -165,7 +172,7 @@ namespace teltaRia.Pages
 #if (DEBUG_MODE)
                 Console.WriteLine(AppLocalization.LBL_SSFALOG + " | " + AppLocalization.LBL_ENTERINGRTN + ": " + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 #endif
-                lst.ItemsSource = data;
+                ApplyFilter();
 
             }
             catch (Exception ex)
