@@ -431,7 +431,7 @@ namespace teltaRia.Pages
                     if (await DisplayAlert(AppLocalization.LBL_WARN, AppLocalization.WARN_UPDATE, AppLocalization.BTN_YES, AppLocalization.BTN_NO))
                     {
                         var _login = Application.Current.Properties["LPRMS"] as LoginParams;
-                        await Launcher.OpenAsync(new Uri("http://" + _login.RestUrl + "/NSMobileUpdates/valvivio.apk"));
+                        await Launcher.OpenAsync(new Uri((_login.RestUrl.Contains("@") ? "https://" + _login.RestUrl.Replace("@", "") : "http://" + _login.RestUrl) + "/NSMobileUpdates/valvivio.apk"));
                         await DisplayAlert(AppLocalization.LBL_INFO, "Güncelleştirme yüklemesi başlatıldı. Yükleme tamamlanınca lütfen kurulumu yapınız!", AppLocalization.LBL_CLOSE);
                     }
                 }
