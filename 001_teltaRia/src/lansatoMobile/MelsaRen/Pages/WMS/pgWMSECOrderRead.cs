@@ -671,7 +671,7 @@ namespace teltaRia.Pages.WMS
                                 }
 
                                 DependencyService.Get<IAudio>().PlayAudio();
-                                BtQuantity_Clicked(null, null);
+                                Device.BeginInvokeOnMainThread(() => BtQuantity_Clicked(null, null));
                             }
                         }
                         else if (plt == true)
