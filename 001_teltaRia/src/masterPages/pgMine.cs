@@ -297,7 +297,7 @@ namespace teltaRia.Pages
                         Command = new Command(async () =>
                         {
                             LoginParams _lp = Application.Current.Properties["LPRMS"] as LoginParams;
-                            Uri _uri = new Uri("http://" + _lp.RestUrl + "/NSMobileUpdates/valvivio.apk");
+                            Uri _uri = new Uri((_lp.RestUrl.Contains("@") ? "https://" + _lp.RestUrl.Replace("@", "") : "http://" + _lp.RestUrl) + "/NSMobileUpdates/valvivio.apk");
 
                             await Launcher.OpenAsync(_uri);
 
