@@ -29,6 +29,10 @@ namespace teltaRia.Pages
                         }
                         foreach (var rec in recordList)
                         {
+                            if (prop.FilterSQL.Contains("{@") && prop.Field != enumMobileDataObjectFieldName.Lookup1)
+                            {
+                                tLookup = AppVALVIVIO.odService.GetMDOLookupData(prop.DataViewID.Value, mdo.BuildRuleSqlString(prop.FilterSQL, null, rec), prop.DisplayMember.ToString(), prop.ValueMember.ToString());
+                            }
                             if (prop.Field == enumMobileDataObjectFieldName.Lookup1) //Lookup1
                             {
                                 if (prop.FilterSQL.Contains("{@"))
@@ -243,8 +247,8 @@ namespace teltaRia.Pages
                 bool _isBase64String = (fieldName.Contains("^^"));
                 string _fieldName = fieldName.Replace("@@", "").Replace("`", "'");
                 _fieldName = _fieldName.Replace("^^", "");
-                _fieldName = _fieldName.Replace("{WorkOrder.OID}", ((Xamarin.Forms.Application.Current.Properties["WST"] as NSWorkOrder).OID ?? "").Replace("'", "''"));
-                _fieldName = _fieldName.Replace("{CurrAcc.OID}", (Xamarin.Forms.Application.Current.Properties["CST"] as NSCurrAcc).OID.ToString().Replace("'", "''"));
+                _fieldName = _fieldName.Replace("{WorkOrder.OID}", ((Xamarin.Forms.Application.Current.Properties["WST"] as NSWorkOrder)?.OID ?? "").Replace("'", "''"));
+                _fieldName = _fieldName.Replace("{CurrAcc.OID}", ((Xamarin.Forms.Application.Current.Properties["CST"] as NSCurrAcc)?.OID.ToString() ?? "").Replace("'", "''"));
                 using (var _dbReader = AppVALVIVIO.dbService.database.CreateQuery(_fieldName))
                 {
                     if (_dbReader.Read())
