@@ -152,12 +152,12 @@ namespace teltaRia.Core.Helpers
             }
             else if (alignment == enumFieldPrintDesignItemAlignment.Center)
             {
-                i = (int)Convert.ToInt32((width - str.Length) / 2);
-                for (; i < width; i++)
+                j = Math.Max(0, (int)Convert.ToInt32((width - str.Length) / 2));
+                for (i = 0; i + j < width; i++)
                 {
                     if (i > (str.Length - 1))
                         break;
-                    tmp[i] = str[i].ToString();
+                    tmp[i + j] = str[i].ToString();
                 }
             }
             else
@@ -1471,7 +1471,7 @@ namespace teltaRia.Core.Helpers
                                                                     sqlt = sqlt.Replace("#DISPATCHITEM#", _itm.DispatchItem != null ? Convert.ToString(_itm.DispatchItem) : "");
                                                                     sqlt = sqlt.Replace("#UNITID#", _itm.Unit.OID.ToString());
                                                                     sqlt = sqlt.Replace("#UNITNM#", _itm.Unit.Name.ToString());
-                                                                    sqlt = sqlt.Replace("#SLIPID#", slip.ToString());
+                                                                    sqlt = sqlt.Replace("#SLIPID#", slip.OID.ToString());
                                                                     sqlt = sqlt.Replace("#TRID#", _itm.Oid.ToString());
                                                                     using (var qcur = AppVALVIVIO.dbService.database.CreateQuery(sqlt.Replace("`", "'")))
                                                                     {
@@ -1565,7 +1565,7 @@ namespace teltaRia.Core.Helpers
                                                         {
                                                             row = slippage[last_y + item2.Y];
                                                             incrementor_dt = item2.Y;
-                                                            yinner = last_y;
+                                                            yinner = last_y + item2.Y;
                                                         }
                                                         lastrow = yinner;
 
@@ -1590,6 +1590,8 @@ namespace teltaRia.Core.Helpers
                                                     }
                                                 }
                                                 last_y = last_y + incrementor_dt;
+                                                if (items == 0)
+                                                    di--;
                                                 items++;
                                             }
                                         }
@@ -1627,7 +1629,7 @@ namespace teltaRia.Core.Helpers
                                                         {
                                                             row = slippage[last_y + item2.Y];
                                                             incrementor_dt = item2.Y;
-                                                            yinner = last_y;
+                                                            yinner = last_y + item2.Y;
                                                         }
                                                         lastrow = yinner;
 
@@ -1698,7 +1700,7 @@ namespace teltaRia.Core.Helpers
                                                         {
                                                             row = slippage[last_y + item2.Y];
                                                             incrementor_item = item2.Y;
-                                                            yinner = last_y;
+                                                            yinner = last_y + item2.Y;
                                                         }
                                                         lastrow = yinner;
 
@@ -1920,11 +1922,11 @@ namespace teltaRia.Core.Helpers
                                                                 slippage[yinner] = Add_Str(row, UseDisplayFormat(_itm.SerialNo, item2), item2);
                                                                 break;
                                                             case 1460: //Birim Adı
-                                                                if (string.IsNullOrEmpty(item.Data))
+                                                                if (string.IsNullOrEmpty(item2.Data))
                                                                     continue;
                                                                 string _unit_name = "";
 
-                                                                if (item.Data == "S")
+                                                                if (item2.Data == "S")
                                                                 {
                                                                     var _unit = _itm.Units.Find(v => v.OID == _itm.eSalesUnit);
                                                                     if (_unit != null)
@@ -1932,7 +1934,7 @@ namespace teltaRia.Core.Helpers
                                                                         _unit_name = _unit.Name;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "1")
+                                                                else if (item2.Data == "1")
                                                                 {
                                                                     var _unit = _itm.Units[0];
                                                                     if (_unit != null)
@@ -1940,7 +1942,7 @@ namespace teltaRia.Core.Helpers
                                                                         _unit_name = _unit.Name;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "2")
+                                                                else if (item2.Data == "2")
                                                                 {
                                                                     if (_itm.Units.Count > 1)
                                                                     {
@@ -1951,7 +1953,7 @@ namespace teltaRia.Core.Helpers
                                                                         }
                                                                     }
                                                                 }
-                                                                else if (item.Data == "3")
+                                                                else if (item2.Data == "3")
                                                                 {
                                                                     if (_itm.Units.Count > 2)
                                                                     {
@@ -1965,11 +1967,11 @@ namespace teltaRia.Core.Helpers
                                                                 slippage[yinner] = Add_Str(row, UseDisplayFormat(_unit_name, item2), item2);
                                                                 break;
                                                             case 1461: //Birim Miktar
-                                                                if (string.IsNullOrEmpty(item.Data))
+                                                                if (string.IsNullOrEmpty(item2.Data))
                                                                     continue;
                                                                 double _numerator = 1;
                                                                 double _denominator = 1;
-                                                                if (item.Data == "S")
+                                                                if (item2.Data == "S")
                                                                 {
                                                                     var _unit = _itm.Units.Find(v => v.OID == _itm.eSalesUnit);
                                                                     if (_unit != null)
@@ -1978,7 +1980,7 @@ namespace teltaRia.Core.Helpers
                                                                         _denominator = _unit.Denominator;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "1")
+                                                                else if (item2.Data == "1")
                                                                 {
                                                                     var _unit = _itm.Units[0];
                                                                     if (_unit != null)
@@ -1987,7 +1989,7 @@ namespace teltaRia.Core.Helpers
                                                                         _denominator = _unit.Denominator;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "2")
+                                                                else if (item2.Data == "2")
                                                                 {
                                                                     if (_itm.Units.Count > 1)
                                                                     {
@@ -1999,7 +2001,7 @@ namespace teltaRia.Core.Helpers
                                                                         }
                                                                     }
                                                                 }
-                                                                else if (item.Data == "3")
+                                                                else if (item2.Data == "3")
                                                                 {
                                                                     if (_itm.Units.Count > 2)
                                                                     {
@@ -2014,11 +2016,11 @@ namespace teltaRia.Core.Helpers
                                                                 slippage[yinner] = Add_Str(row, UseDisplayFormat(_itm.BaseQuantity * _numerator / _denominator, item2), item2);
                                                                 break;
                                                             case 1462: //Çevrim Birim Adı
-                                                                if (string.IsNullOrEmpty(item.Data))
+                                                                if (string.IsNullOrEmpty(item2.Data))
                                                                     continue;
                                                                 string _c_unit_name = "";
 
-                                                                if (item.Data == "S")
+                                                                if (item2.Data == "S")
                                                                 {
                                                                     var _unit = _itm.Units.Find(v => v.OID == _itm.eSalesUnit);
                                                                     if (_unit != null)
@@ -2026,7 +2028,7 @@ namespace teltaRia.Core.Helpers
                                                                         _c_unit_name = _unit.Name;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "1")
+                                                                else if (item2.Data == "1")
                                                                 {
                                                                     var _unit = _itm.Units[0];
                                                                     if (_unit != null)
@@ -2034,7 +2036,7 @@ namespace teltaRia.Core.Helpers
                                                                         _c_unit_name = _unit.Name;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "2")
+                                                                else if (item2.Data == "2")
                                                                 {
                                                                     if (_itm.Units.Count > 1)
                                                                     {
@@ -2045,7 +2047,7 @@ namespace teltaRia.Core.Helpers
                                                                         }
                                                                     }
                                                                 }
-                                                                else if (item.Data == "3")
+                                                                else if (item2.Data == "3")
                                                                 {
                                                                     if (_itm.Units.Count > 2)
                                                                     {
@@ -2059,11 +2061,11 @@ namespace teltaRia.Core.Helpers
                                                                 slippage[yinner] = Add_Str(row, UseDisplayFormat(_c_unit_name, item2), item2);
                                                                 break;
                                                             case 1463: //Çevrim Birim Miktar
-                                                                if (string.IsNullOrEmpty(item.Data))
+                                                                if (string.IsNullOrEmpty(item2.Data))
                                                                     continue;
                                                                 double _c_nmr = 1;
                                                                 double _c_dnm = 1;
-                                                                if (item.Data == "S")
+                                                                if (item2.Data == "S")
                                                                 {
                                                                     var _unit = _itm.Units.Find(v => v.OID == _itm.eSalesUnit);
                                                                     if (_unit != null)
@@ -2072,7 +2074,7 @@ namespace teltaRia.Core.Helpers
                                                                         _c_dnm = _unit.Denominator;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "1")
+                                                                else if (item2.Data == "1")
                                                                 {
                                                                     var _unit = _itm.Units[0];
                                                                     if (_unit != null)
@@ -2081,7 +2083,7 @@ namespace teltaRia.Core.Helpers
                                                                         _c_dnm = _unit.Denominator;
                                                                     }
                                                                 }
-                                                                else if (item.Data == "2")
+                                                                else if (item2.Data == "2")
                                                                 {
                                                                     if (_itm.Units.Count > 1)
                                                                     {
@@ -2093,7 +2095,7 @@ namespace teltaRia.Core.Helpers
                                                                         }
                                                                     }
                                                                 }
-                                                                else if (item.Data == "3")
+                                                                else if (item2.Data == "3")
                                                                 {
                                                                     if (_itm.Units.Count > 2)
                                                                     {
@@ -2577,7 +2579,7 @@ namespace teltaRia.Core.Helpers
                                             {
                                                 row = slippage[last_y + item2.Y];
                                                 incrementor_dt = item2.Y;
-                                                yinner = last_y;
+                                                yinner = last_y + item2.Y;
                                             }
                                             switch (item2.Code)
                                             {
@@ -2921,7 +2923,7 @@ namespace teltaRia.Core.Helpers
                     }
                     int all = 0;
                     
-                    while (all <= slip.Items.Count)
+                    while (all < slip.Items.Count)
                     {
                         counter++;
                         all = all + design.MaxItemOnPage;
