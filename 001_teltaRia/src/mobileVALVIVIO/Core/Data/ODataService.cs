@@ -253,7 +253,7 @@ namespace teltaRia.Core.Data
                     cmd.AddParameter("@Rate", DbType.Double, vatgroup.Rate);
                     cmd.AddParameter("@VATBase", DbType.Double, vatgroup.VATBase);
                     cmd.AddParameter("@Amount", DbType.Double, vatgroup.Amount);
-                    cmd.AddParameter("@Total", DbType.Double, vatgroup.Amount);
+                    cmd.AddParameter("@Total", DbType.Double, vatgroup.VATBase + vatgroup.Amount);
                     cmd.AddParameter("@Company", DbType.Int32, (Application.Current.Properties["ACMP"] as NSCompany).OID);
                     cmd.AddParameter("@Branch", DbType.Int32, (Application.Current.Properties["ABCH"] as NSBranch).OID);
                     cmd.Execute();
