@@ -70,7 +70,7 @@ namespace teltaRia.Pages
         }
         private async Task CalcItem(NSProductTransaction productTransaction)
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(true);
 
             MaturityGroupItem _oldMatItem = productTransaction.MaturityGroup;
             NSProductSlip _slip = Application.Current.Properties["SLIP"] as NSProductSlip;
@@ -988,6 +988,7 @@ namespace teltaRia.Pages
             }
             catch (Exception ex)
             {
+                UserDialogs.Instance.HideLoading();
                 (Application.Current as NSApplication).OnNotify(new mobileNSCoreLib.Objects.NSNotify()
                 {
                     Type = mobileNSCoreLib.Objects.enumNotifyType.Error,
