@@ -500,7 +500,7 @@ namespace teltaRia.Pages
                 }
             }))
             { Text = AppLocalization.BTN_SAVE, Priority = 1, Order = ToolbarItemOrder.Primary });
-            _ = Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await PopulateSelectionItems();
             });
@@ -663,7 +663,7 @@ namespace teltaRia.Pages
                 }
             }
 
-            if (record.SpecCode == null && ParamHelper.GetBoolParameterValue(ParamHelper.PRM_SPECODE1MATURITY))
+            if ((record.SpecCode == null || record.SpecCode == -1) && ParamHelper.GetBoolParameterValue(ParamHelper.PRM_SPECODE1MATURITY))
             {
                 AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, enumMNo.CashC, currAcc.OID, $"COLLECTION.Saving() => {AppLocalization.MSG_SPECCODE1EMPTY}", null, null);
                 OnNotify(new NSNotify { Type = enumNotifyType.Warn, Data = AppLocalization.MSG_SPECCODE1EMPTY });
@@ -751,7 +751,7 @@ namespace teltaRia.Pages
                 pkProject.Items.Clear();
                 pkCurrency.Items.Clear();
 
-                await Task.Delay(10).ConfigureAwait(false);
+                await Task.Delay(10);
 
                 specList = AppVALVIVIO.odService.GetSpecCodes(enumSpecCodeType.tyARAP);
                 specList.Insert(0, new npIDName { OID = -1, Name = AppLocalization.LBL_NA });
