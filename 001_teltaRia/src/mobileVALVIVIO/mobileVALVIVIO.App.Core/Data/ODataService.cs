@@ -38,7 +38,8 @@ namespace teltaRia.Core.Data
             int rslt = 0;
 
             using (var q = AppVALVIVIO.dbService.database.CreateQuery(String.Format(@"select count(*) as ln from Duty 
- where     Type = 0
+ where Company = {0}
+    and Type = 0
     and IsMandatory = 1
     and OID not in (select Duty from EDutyAnswer ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID)))
             {
@@ -52,7 +53,8 @@ namespace teltaRia.Core.Data
             if (act != null)
             {
                 using (var q = AppVALVIVIO.dbService.database.CreateQuery(String.Format(@"select * from Duty fs 
- where     Type = 10
+ where Company = {0}
+    and Type = 10
     and IsMandatory = 1
     and OID not in (select fsc.Duty from EDutyAnswer fsc where fsc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate <= '{1}' and rd.RDate >= '{2}' and rd.CurrAcc in (select fcc.CurrAcc from DutyCurrAcc as fcc where fcc.Duty=fs.OID) ) ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)), String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
                 {
@@ -459,7 +461,7 @@ namespace teltaRia.Core.Data
 
                 if (!_an.IsAnswered)
                 {
-                    using (var qqq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select * from EFieldSurveyAnswerTemp where FieldSurvey = " + ret.OID.ToString() + " and CurrAcc {0}  ", ret.Type == enumSurveyType.Opinion ? " is null " : "=" + (Application.Current.Properties["CST"] as NSCurrAcc).OID.ToString())))
+                    using (var qqq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select * from EFieldSurveyAnswerTemp where FieldSurvey = " + ret.OID.ToString() + " and FieldSurveyItem = " + _an.OID.ToString() + " and CurrAcc {0}  ", ret.Type == enumSurveyType.Opinion ? " is null " : "=" + (Application.Current.Properties["CST"] as NSCurrAcc).OID.ToString())))
                     {
                         while (qqq.Read())
                         {
