@@ -453,11 +453,16 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
+            var specs = AppVALVIVIO.odService.GetSpecCodes(enumSpecCodeType.tyCheckPNote);
+            var projects = AppVALVIVIO.odService.GetProjectCodes();
+
+            Device.BeginInvokeOnMainThread(() =>
+            {
             pkSpec.Items.Clear();
             pkProject.Items.Clear();
 
-            specList = AppVALVIVIO.odService.GetSpecCodes(enumSpecCodeType.tyCheckPNote);
-            projectList = AppVALVIVIO.odService.GetProjectCodes();
+            specList = specs;
+            projectList = projects;
 
             foreach (var it in specList)
             {
@@ -473,6 +478,7 @@ namespace teltaRia.Pages
 
             if (record.ProjectCode != null)
                 record.ProjectCodeIndex = projectList.FindIndex(x => x.OID == record.ProjectCode.Value);
+            });
         }
 
         public void OnNotify(NSNotify data)
