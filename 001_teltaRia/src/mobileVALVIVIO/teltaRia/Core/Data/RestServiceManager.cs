@@ -293,19 +293,19 @@ namespace teltaRia.Core.Data
                         var list = restService.GetMasterLiteData();
                         using (var q = AppVALVIVIO.dbService.database.CreateQuery())
                         {
-                            for (int i = 0; i < DbService.masterLiteTables.Count; i++)
-                            {
-                                AppVALVIVIO.odService.AddSystemLog(enumLogType.Delete, ODataService.enumMNo.GetSync, null, "SyncLite()" + " => " + DbService.masterLiteTables[i]);
-                                q.Execute(string.Format("delete from {0}", DbService.masterLiteTables[i]));
-                                data = new NotifySyncEventData() { Label = AppLocalization.SYNC_DELETINGMASTERS + "/" + cstname, SubDesc = "", Percentage = (i + 1) * 100 / DbService.masterLiteTables.Count * 0.01f };
-                                RaiseNotify(data);
-                            }
-
                             using (var tr = AppVALVIVIO.dbService.database.CreateTransaction())
                             {
                                 tr.Begin();
                                 try
                                 {
+                                    for (int i = 0; i < DbService.masterLiteTables.Count; i++)
+                                    {
+                                        AppVALVIVIO.odService.AddSystemLog(enumLogType.Delete, ODataService.enumMNo.GetSync, null, "SyncLite()" + " => " + DbService.masterLiteTables[i]);
+                                        q.Execute(string.Format("delete from {0}", DbService.masterLiteTables[i]));
+                                        data = new NotifySyncEventData() { Label = AppLocalization.SYNC_DELETINGMASTERS + "/" + cstname, SubDesc = "", Percentage = (i + 1) * 100 / DbService.masterLiteTables.Count * 0.01f };
+                                        RaiseNotify(data);
+                                    }
+
                                     int t = 0;
                                     for (int i = 0; i < list.Count; i++)
                                     {
@@ -416,14 +416,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                            Device.BeginInvokeOnMainThread(() => (Application.Current.Properties["AMP"] as mpStartup)?.RefreshActivityButton());
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                        Device.BeginInvokeOnMainThread(() => (Application.Current.Properties["AMP"] as mpStartup)?.RefreshActivityButton());
                     }
                 }
                 if (errs.Count != 0)
@@ -501,20 +501,20 @@ namespace teltaRia.Core.Data
 
                     using (var q = AppVALVIVIO.dbService.database.CreateQuery())
                     {
-                        q.Execute("delete from CurrAcc where OID not in (select ecc.OID from ECurrAcc ecc)");
-                        for (int i = 0; i < DbService.masterTables.Count; i++)
-                        {
-                            q.Execute(string.Format("delete from {0}", DbService.masterTables[i]));
-                            data = new NotifySyncEventData() { Label = AppLocalization.SYNC_DELETINGMASTERS, SubDesc = "", Percentage = (i + 1) * 100 / DbService.masterTables.Count * 0.01f };
-                            RaiseNotify(data);
-                        }
-
                         string cstr = "";
                         using (var tr = AppVALVIVIO.dbService.database.CreateTransaction())
                         {
                             tr.Begin();
                             try
                             {
+                                q.Execute("delete from CurrAcc where OID not in (select ecc.OID from ECurrAcc ecc)");
+                                for (int i = 0; i < DbService.masterTables.Count; i++)
+                                {
+                                    q.Execute(string.Format("delete from {0}", DbService.masterTables[i]));
+                                    data = new NotifySyncEventData() { Label = AppLocalization.SYNC_DELETINGMASTERS, SubDesc = "", Percentage = (i + 1) * 100 / DbService.masterTables.Count * 0.01f };
+                                    RaiseNotify(data);
+                                }
+
                                 var t = 0;
                                 for (int i = 0; i < list.Count; i++)
                                 {
@@ -665,14 +665,14 @@ namespace teltaRia.Core.Data
                         if (_act.EndDate != null)
                         {
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                            (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                            Device.BeginInvokeOnMainThread(() => (Application.Current.Properties["AMP"] as mpStartup)?.RefreshActivityButton());
                         }
                     }
                     else
                     {
                         if (AppVALVIVIO.ActivityGuid != null)
                             AppVALVIVIO.odService.CheckAndClearActivity(AppVALVIVIO.ActivityGuid.Value);
-                        (Application.Current.Properties["AMP"] as mpStartup).RefreshActivityButton();
+                        Device.BeginInvokeOnMainThread(() => (Application.Current.Properties["AMP"] as mpStartup)?.RefreshActivityButton());
                     }
                 }
                 if (errs.Count != 0)
