@@ -271,7 +271,7 @@ namespace teltaRia.Pages
                             string msgs = "";
                             for (int i = 0; i < slip.newAddedFreeProducts.Count; i++)
                             {
-                                msgs += "* " + string.Format(slip.newAddedFreeProducts[i] + "\r\n");
+                                msgs += "* " + slip.newAddedFreeProducts[i] + "\r\n";
                             }
 
                             Device.BeginInvokeOnMainThread(() =>
@@ -286,7 +286,7 @@ namespace teltaRia.Pages
 
                             if (slip.DiscountTemplates.Where(o => o.IsApplied == false).ToList().Count > 0)
                             {
-                                await Navigation.PushAsync(new pgDiscountSelection());
+                                Device.BeginInvokeOnMainThread(async () => await Navigation.PushAsync(new pgDiscountSelection()));
                             }
                         });
                     });
@@ -474,7 +474,7 @@ namespace teltaRia.Pages
                             string msgs = "";
                             for (int i = 0; i < slip.newAddedFreeProducts.Count; i++)
                             {
-                                msgs += "* " + string.Format(slip.newAddedFreeProducts[i] + "\r\n");
+                                msgs += "* " + slip.newAddedFreeProducts[i] + "\r\n";
                             }
 
                             Device.BeginInvokeOnMainThread(() =>
@@ -489,7 +489,7 @@ namespace teltaRia.Pages
 
                             if (slip.DiscountTemplates.Where(o => o.IsApplied == false).ToList().Count > 0)
                             {
-                                await Navigation.PushAsync(new pgDiscountSelection());
+                                Device.BeginInvokeOnMainThread(async () => await Navigation.PushAsync(new pgDiscountSelection()));
                             }
                         });
                     })
@@ -597,6 +597,7 @@ namespace teltaRia.Pages
                                         }
                                     }
 
+                                    UserDialogs.Instance.HideLoading();
                                     if (_error.Count > 0)
                                     {
                                         string _str = "";
