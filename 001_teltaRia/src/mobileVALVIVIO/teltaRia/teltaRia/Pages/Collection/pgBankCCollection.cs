@@ -509,7 +509,7 @@ namespace teltaRia.Pages
                 }
             }) { Priority = 1, Order = ToolbarItemOrder.Primary });
 
-            Task.Run(async () => { await PopulateSelectionItems(); }); // async yapıyoruz
+            Device.BeginInvokeOnMainThread(async () => { await PopulateSelectionItems(); }); // async yapıyoruz
 
             edtAmount.SetBinding(Entry.TextProperty, "Amount");
             edtDescription.SetBinding(Entry.TextProperty, "Description");
@@ -641,7 +641,7 @@ namespace teltaRia.Pages
 
         private async Task PopulateSelectionItems()
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(true);
 
             pkSpec.Items.Clear();
             pkProject.Items.Clear();
