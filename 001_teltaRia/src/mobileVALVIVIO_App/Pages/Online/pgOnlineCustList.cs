@@ -162,7 +162,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            itmList.Clear();
+            List<npRouteListItem> newList = new List<npRouteListItem>();
             if (!string.IsNullOrEmpty(searchBar.Text) && searchBar.Text.Length > 1)
             {
                 List<NSCodeNameObject> lstCat = null;
@@ -180,9 +180,9 @@ namespace teltaRia.Pages
                 {
                     foreach (NSCodeNameObject n in lstCat)
                     {
-                        if (itmList.Find(x => x.OId == Convert.ToInt32(n.OID)) == null)
+                        if (newList.Find(x => x.OId == Convert.ToInt32(n.OID)) == null)
                         {
-                            itmList.Add(new npRouteListItem()
+                            newList.Add(new npRouteListItem()
                             {
                                 OId = Convert.ToInt32(n.OID),
                                 Title = n.Code + "," + n.Name,
@@ -206,6 +206,7 @@ namespace teltaRia.Pages
                     }
                 }
             }
+            itmList = newList;
         }
         private async void RefreshItems()
         {
