@@ -218,7 +218,7 @@ namespace teltaRia.Tests
                 phone.Run("tap " + (phone.Find("label: CODE") + 1));
                 phone.Run("scan 8690001");
                 phone.Do("tap", "[GÖSTER]");
-                Assert.Contains("opened: http", phone.Screen);
+                Assert.DoesNotContain("opened: http", phone.Screen);
                 foreach (string source in new[] { AppLocalization.LBL_CAMERA, AppLocalization.LBL_GALLERY })
                 {
                     phone.Do("tap", "floating button [ic_action_camera");

@@ -214,7 +214,7 @@ namespace teltaRia.Pages
                                     HeightRequest = 32,
                                     WidthRequest = 32
                                 };
-                                btnPhoto.SetBinding(Image.SourceProperty, "PictureIcon" + _Z);
+                                btnPhoto.SetBinding(ImageButton.SourceProperty, "PictureIcon" + _Z);
                                 if (mLayout.Property.AllowFileSelection)
                                     btnPhoto.Command = new Command(async () => await PickPhoto(mLayout, bindableObject));
                                 else
@@ -534,9 +534,9 @@ namespace teltaRia.Pages
 
                                 btnBrw.Command = new Command(async () =>
                                 {
-                                    string url = "http://" + mLayout.Property.Field;
+                                    string url = "http://" + btnBrw.Text;
                                     if (npSettings.ApplicationSettings.IsHttps)
-                                        url = "https://" + WebUtility.UrlDecode(mLayout.Property.Field.ToString());
+                                        url = "https://" + WebUtility.UrlDecode(btnBrw.Text);
 
                                     await Browser.OpenAsync(url, BrowserLaunchMode.SystemPreferred);
                                 });
@@ -693,7 +693,7 @@ namespace teltaRia.Pages
                                 if (PhoneDialer.CanMakePhoneCall)
                                     PhoneDialer.Open(lbltel.Text);
                                 else
-                                    throw new InvalidOperationException("Device cannot make phone calls");
+                                    System.Diagnostics.Debug.WriteLine("Device cannot make phone calls");
                             });
                             if (mLayout.ShowCaption)
                             {
@@ -757,11 +757,12 @@ namespace teltaRia.Pages
                                 content.Children.Add(btnWebLink);
                             }
 
-                            btnWebLink.Command = new Command(async () =>
+                            btnWebLink.SetBinding(Button.CommandParameterProperty, mLayout.Property.Field.ToString());
+                            btnWebLink.Command = new Command(async (p) =>
                             {
-                                string weblink = "http://" + mLayout.Property.Field;
+                                string weblink = "http://" + p;
                                 if (npSettings.ApplicationSettings.IsHttps)
-                                    weblink = "https://" + WebUtility.UrlDecode(mLayout.Property.Field.ToString());
+                                    weblink = "https://" + WebUtility.UrlDecode(p?.ToString());
                                 try
                                 {
                                     Uri uri = new Uri(weblink);
