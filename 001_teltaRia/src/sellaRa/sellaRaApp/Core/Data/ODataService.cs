@@ -724,7 +724,7 @@ namespace teltaRia.Core.Data
         public npIDName GetProvince(string OID)
         {
             npIDName resp = new npIDName();
-            using (var query = AppVALVIVIO.dbService.database.CreateQuery($"select OID, Name from Province where OID = '{OID?.Replace("'", "''")}'"))
+            using (var query = AppVALVIVIO.dbService.database.CreateQuery($"select OID, Code, Name from Province where OID = '{OID?.Replace("'", "''")}'"))
             {
                 while (query.Read())
                 {
