@@ -112,6 +112,7 @@ namespace teltaRia.Pages
                         strList +
                         " order by pgc.ParentCategory"
                         , (Application.Current.Properties["ACMP"] as NSCompany).OID);
+                    List<Tuple<int, string, int, string>> pending = new List<Tuple<int, string, int, string>>();
                     using (IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(strSQL))
                     {
                         while (q.Read())
@@ -130,11 +131,13 @@ namespace teltaRia.Pages
                             else //child
                             {
                                 npCategory fCat = null;
+                                bool added = false;
                                 foreach (npCategory cat in categories)
                                 {
                                     fCat = ConditionHelper.FindnpCategory(cat, parent.Value);
                                     if (fCat != null)
                                     {
+                                        added = true;
                                         fCat.Children.Add(new npCategory
                                         {
                                             OID = q.GetValueInt32(0).Value,
@@ -145,9 +148,11 @@ namespace teltaRia.Pages
                                         continue;
                                     }
                                 }
+                                if (!added) pending.Add(Tuple.Create(q.GetValueInt32(0).Value, q.GetValueString(1), parent.Value, q.GetValueString(3)));
                             }
                         }
                     }
+                    AttachPending(categories, pending);
                     categories = categories.OrderBy(o => o.Code).ToList();
                 }
                 catch (Exception ex)
@@ -181,6 +186,7 @@ namespace teltaRia.Pages
                         strList +
                         " order by pgc.ParentCategory"
                         , (Application.Current.Properties["ACMP"] as NSCompany).OID);
+                    List<Tuple<int, string, int, string>> pending = new List<Tuple<int, string, int, string>>();
                     using (IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(strSQL))
                     {
                         while (q.Read())
@@ -198,11 +204,13 @@ namespace teltaRia.Pages
                             else //child
                             {
                                 npCategory fCat = null;
+                                bool added = false;
                                 foreach (npCategory cat in altCategories)
                                 {
                                     fCat = ConditionHelper.FindnpCategory(cat, parent.Value);
                                     if (fCat != null)
                                     {
+                                        added = true;
                                         fCat.Children.Add(new npCategory
                                         {
                                             OID = q.GetValueInt32(0).Value,
@@ -212,9 +220,11 @@ namespace teltaRia.Pages
                                         continue;
                                     }
                                 }
+                                if (!added) pending.Add(Tuple.Create(q.GetValueInt32(0).Value, q.GetValueString(1), parent.Value, (string)null));
                             }
                         }
                     }
+                    AttachPending(altCategories, pending);
                     altCategories = altCategories.OrderBy(o => o.Name).ToList();
                 }
                 catch (Exception ex)
@@ -332,14 +342,40 @@ namespace teltaRia.Pages
                 {
                     throw new Exception(ex.Message);
                 }
-                stackCat.IsVisible = categories.Count > 0;
-                stackAltCat.IsVisible = altCategories.Count > 0;
-                lblcat.IsVisible = categories.Count > 0;
-                lblacat.IsVisible = altCategories.Count > 0;
-                stackListCat.IsVisible = listcat.Count > 0;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    stackCat.IsVisible = categories.Count > 0;
+                    stackAltCat.IsVisible = altCategories.Count > 0;
+                    lblcat.IsVisible = categories.Count > 0;
+                    lblacat.IsVisible = altCategories.Count > 0;
+                    stackListCat.IsVisible = listcat.Count > 0;
+                });
             });
             t.Start();
             return t;
+        }
+
+        static void AttachPending(List<npCategory> roots, List<Tuple<int, string, int, string>> pending)
+        {
+            bool progress = true;
+            while (progress && pending.Count > 0)
+            {
+                progress = false;
+                foreach (Tuple<int, string, int, string> p in pending.ToList())
+                {
+                    foreach (npCategory cat in roots)
+                    {
+                        npCategory fCat = ConditionHelper.FindnpCategory(cat, p.Item3);
+                        if (fCat != null)
+                        {
+                            fCat.Children.Add(new npCategory { OID = p.Item1, Name = p.Item2, Code = p.Item4, Parent = fCat });
+                            pending.Remove(p);
+                            progress = true;
+                            break;
+                        }
+                    }
+                }
+            }
         }
 
         private async void ConstructUI()
