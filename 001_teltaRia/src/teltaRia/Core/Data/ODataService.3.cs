@@ -105,7 +105,7 @@ namespace teltaRia.Core.Data
                         while (qi.Read())
                         {
                             NSProductTransaction t = new NSProductTransaction(discountTypes);
-                            t.Index = idx;
+                            t.Index = idx++;
                             t.Product = qi.GetValueInt32(0).Value;
                             t.Code = qi.GetValueString(1);
                             t.Name = qi.GetValueString(2).ToUpper();
@@ -274,7 +274,7 @@ namespace teltaRia.Core.Data
                         while (qi.Read())
                         {
                             NSProductTransaction t = new NSProductTransaction(discountTypes);
-                            t.Index = idx;
+                            t.Index = idx++;
                             t.Product = qi.GetValueInt32(0).Value;
                             t.Code = qi.GetValueString(1);
                             t.Name = qi.GetValueString(2).ToUpper();
@@ -457,7 +457,7 @@ namespace teltaRia.Core.Data
                 while (qc.Read())
                 {
                     NSProductTransaction t = new NSProductTransaction(discountTypes);
-                    t.Index = idx;
+                    t.Index = idx++;
                     t.Product = qc.GetValueInt32(0).Value;
                     t.Code = qc.GetValueString(1);
                     t.Name = qc.GetValueString(2).ToUpper();
