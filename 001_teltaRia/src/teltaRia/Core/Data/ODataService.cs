@@ -526,7 +526,7 @@ namespace teltaRia.Core.Data
         {
             double ret = 0.0;
             string sql = string.Format(@"select sum(BaseQuantity) from EProductSlipTransaction " +
-                    @"where in (10, 30) and Company = {0} and Product = {1} and Slip <> '{2}' ",
+                    @"where Slip in (select OID from EProductSlip where Type in (10, 30)) and Company = {0} and Product = {1} and Slip <> '{2}' ",
                 ((NSCompany)Application.Current.Properties["ACMP"]).OID,
                 productOID,
                 EscapeSql(eSlipOID));
@@ -543,7 +543,7 @@ namespace teltaRia.Core.Data
             }
 
             sql = string.Format(@"select sum(BaseQuantity) from EProductSlipTransaction " +
-                    @"where in (11, 31) and Company = {0} and Product = {1} and Slip <> '{2}' ",
+                    @"where Slip in (select OID from EProductSlip where Type in (11, 31)) and Company = {0} and Product = {1} and Slip <> '{2}' ",
                 ((NSCompany)Application.Current.Properties["ACMP"]).OID,
                 productOID,
                 EscapeSql(eSlipOID));
