@@ -209,7 +209,7 @@ namespace teltaRia.Pages.ToGO
 			}
 			catch
 			{
-
+				throw;
 			}
 		}
 
