@@ -105,7 +105,8 @@ namespace teltaRia.Pages.Popups
                             Application.Current.Properties["ACMP"] = comp;
                             Application.Current.Properties["ABCH"] = br;
 
-                            Application.Current.Properties["DPRM"] = ParamHelper.GetDecimalParameters((Application.Current.Properties["ACMP"] as NSCompany).OID);
+                            if (comp != null)
+                                Application.Current.Properties["DPRM"] = ParamHelper.GetDecimalParameters((Application.Current.Properties["ACMP"] as NSCompany).OID);
                             Application.Current.Properties["LCRNC"] = AppVALVIVIO.odService.GetLocalCurrencyCode();
                         }
                         else
@@ -127,7 +128,7 @@ namespace teltaRia.Pages.Popups
                                 }
 
                                 (Application.Current.Properties["LPRMS"] as LoginParams).Company = comp.OID;
-                                (Application.Current.Properties["LPRMS"] as LoginParams).Branch = br.OID;
+                                (Application.Current.Properties["LPRMS"] as LoginParams).Branch = br != null ? br.OID : -1;
 
                                 Application.Current.Properties["ACMP"] = comp;
                                 Application.Current.Properties["ABCH"] = br;
