@@ -106,7 +106,7 @@ namespace teltaRia.Pages.Popups
 
                             }
                             Application.Current.Properties["CST"] = null;
-                            Navigation.PushAsync(new pgReportView(enumReport.PriceList));
+                            (Application.Current.Properties["AMP"] as NSMasterPage).Detail.Navigation.PushAsync(new pgReportView(enumReport.PriceList));
                         }
                     });
                 }
