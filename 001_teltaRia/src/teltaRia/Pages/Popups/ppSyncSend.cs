@@ -116,11 +116,14 @@ namespace teltaRia.Pages.Popups
                         }
                         DisplayAlert(AppLocalization.LBL_WARN, errs, AppLocalization.LBL_CLOSE);
 
+                        if (Application.Current.Properties["AMP"] is mpStartup)
+                        {
                         (Application.Current.Properties["AMP"] as mpStartup).PrepareModulItems();
                         if ((Application.Current.Properties["AMP"] as mpStartup).Detail is mobileNSCoreLib.Paging.INSPage)
                             ((Application.Current.Properties["AMP"] as mpStartup).Detail as mobileNSCoreLib.Paging.INSPage).RefreshPage();
                         else if ((Application.Current.Properties["AMP"] as mpStartup).Detail is NavigationPage && ((Application.Current.Properties["AMP"] as mpStartup).Detail as NavigationPage).CurrentPage is mobileNSCoreLib.Paging.INSPage)
                             (((Application.Current.Properties["AMP"] as mpStartup).Detail as NavigationPage).CurrentPage as mobileNSCoreLib.Paging.INSPage).RefreshPage();
+                        }
 
                         Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(false);
                     });
