@@ -229,7 +229,7 @@ namespace teltaRia.Pages.Startup
             #endregion
 
             #region I1 Populate Lists
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await PopulateSelectionItems();
             });
@@ -293,7 +293,7 @@ namespace teltaRia.Pages.Startup
                 return false;
             }
 
-            if ((record.SpecCode == null) && ParamHelper.GetBoolParameterValue(ParamHelper.PRM_SPECODE1MATURITY))
+            if ((record.SpecCode == null || record.SpecCode == -1) && ParamHelper.GetBoolParameterValue(ParamHelper.PRM_SPECODE1MATURITY))
             {
                 AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, ODataService.enumMNo.CashC, -1, "Expense.Saving() => " + AppLocalization.MSG_SPECCODE1EMPTY);
                 OnNotify(new NSNotify { Type = enumNotifyType.Warning, Data = AppLocalization.MSG_SPECCODE1EMPTY });
@@ -332,7 +332,7 @@ namespace teltaRia.Pages.Startup
                 pkProject.Items.Clear();
                 pkExpense.Items.Clear();
 
-                await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromMilliseconds(10));
 
                 expenseList = AppVALVIVIO.odService.GetExpanseDefs();
 
