@@ -168,7 +168,7 @@ namespace teltaRia.Pages.Startup
 
             if (Application.Current.Properties["CST"] != null)
             {
-                if (!_issync)
+                if (!_issync || !ReferenceEquals(currAcc, Application.Current.Properties["CST"]))
                 {
                     _issync = true;
                     currAcc = Application.Current.Properties["CST"] as NSCurrAcc;
