@@ -280,7 +280,7 @@ namespace teltaRia.Pages.WMS
                 {
                     Navigation.PopAsync();
                 });
-                await ProcessBarcode(rs);
+                Device.BeginInvokeOnMainThread(async () => await ProcessBarcode(rs));
             };
         }
 
@@ -315,7 +315,7 @@ namespace teltaRia.Pages.WMS
             try
             {
                 var gelen = keypadq.value;
-                if (pd.Remain > gelen)
+                if (pd.Remain >= gelen)
                 {
                     AppVALVIVIO.restServiceManager.PushECAssingOrderRead(new teltaRia.Core.Objects.raProductTransaction(){ Product = pd.Product, Quantity = keypadq.value, SerialNo = pd.SerialNo});
                     PopupNavigation.Instance.PopAllAsync();
@@ -332,7 +332,7 @@ namespace teltaRia.Pages.WMS
 
         private async Task ProcessBarcode(String barcode)
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(100)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(100));
             var syspro1qr = BarcodeHelper.ProcessBarcodeEx(barcode);
             Device.BeginInvokeOnMainThread(() =>
             {
