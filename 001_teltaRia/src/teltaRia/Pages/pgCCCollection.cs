@@ -392,7 +392,7 @@ namespace teltaRia.Pages
                 }
             })
             { Text = AppLocalization.BTN_SAVE, Priority = 1, Order = ToolbarItemOrder.Primary });
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await PopulateSelectionItems();
             });
@@ -522,7 +522,7 @@ namespace teltaRia.Pages
         private async Task PopulateSelectionItems()
         {
 
-            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false); ;
+            await Task.Delay(TimeSpan.FromMilliseconds(10)); ;
             this.pkSpec.Items.Clear();
             this.pkProject.Items.Clear();
             this.specList = AppVALVIVIO.odService.GetSpecCodes(Core.Data.enumSpecCodeType.tyARAP);
