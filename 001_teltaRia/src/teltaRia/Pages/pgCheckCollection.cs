@@ -556,7 +556,7 @@ namespace teltaRia.Pages
                 Order = ToolbarItemOrder.Primary,
             });
 
-            Task.Run(async () => await PopulateSelectionItems());
+            Device.BeginInvokeOnMainThread(async () => await PopulateSelectionItems());
 
             if (ParamHelper.GetBoolParameterValue("P0509"))
             {
@@ -600,6 +600,8 @@ namespace teltaRia.Pages
 
         private async void SaveCollection(bool saveandNew)
         {
+            try
+            {
             if (await BeforeSave())
             {
                 if (record.DueDate == DateTime.Today)
@@ -741,6 +743,12 @@ namespace teltaRia.Pages
                             }));
                     }
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, ODataService.enumMNo.Check, currAcc.OID, "COLLECTION.Saving() => " + ex.Message);
+                OnNotify(new NSNotify { Type = enumNotifyType.WarnToUser, Data = AppLocalization.MSG_ERRWHLSAVE + "-" + ex.Message });
             }
         }
 
@@ -887,7 +895,7 @@ namespace teltaRia.Pages
 
         private async Task PopulateSelectionItems()
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(10));
 
             pkSpec.Items.Clear();
             pkProject.Items.Clear();
