@@ -102,6 +102,7 @@ namespace teltaRia.Pages
             }
             catch (Exception ex)
             {
+                items = new List<NSProductTransaction>();
                 OnNotify(new NSNotify { Type = enumNotifyType.Exclamation, Data = ex.Message });
             }
 
@@ -197,33 +198,8 @@ namespace teltaRia.Pages
                         }
                         keypadQty.isClosing = false;
                         keypadQty.ChangeType(enumKeypadType.Quantity);
-                        keypadQty.OnDismiss += delegate (object s, KeypadDismissEvent ev) {
-
-                            keypadQty.OnDismiss -= delegate (object sx, KeypadDismissEvent ex) { };
-
-                            // Apply changes on items.
-                            foreach (NSProductTransaction trans in masterPage.conditionItems)
-                            {
-                                trans.Quantity = (double)trans.FFold * keypadQty.value;
-                            }
-
-                            if (masterPage._isonlyconditionitems)
-                            {
-                                CalcDiscountEx();
-                                return;
-                            }
-
-                            // Apply changes on items.
-                            if (masterPage.givenItems != null)
-                            {
-                                foreach (NSProductTransaction trans in masterPage.givenItems)
-                                {
-                                    trans.Quantity = (double)trans.FFold * keypadQty.value;
-                                }
-                            }
-
-                            CalcDiscount();
-                        };
+                        keypadQty.OnDismiss -= KeypadQty_OnDismiss;
+                        keypadQty.OnDismiss += KeypadQty_OnDismiss;
 
                         try {
                             await PopupNavigation.Instance.PopAllAsync(true);
@@ -291,6 +267,36 @@ namespace teltaRia.Pages
                 format = format + "0";
 
             lblnfo.Text = AppLocalization.LBL_DESERVED + " / " + AppLocalization.LBL_GIVEN + " = " + string.Format("{0:#,###0." + format + "}", deserved) + " / " + string.Format("{0:#,###0." + format + "}", given);
+        }
+
+        private void KeypadQty_OnDismiss(object s, KeypadDismissEvent ev)
+        {
+            keypadQty.OnDismiss -= KeypadQty_OnDismiss;
+
+            // Apply changes on items.
+            foreach (NSProductTransaction trans in masterPage.conditionItems)
+            {
+                if (trans.FFold.HasValue)
+                    trans.Quantity = (double)trans.FFold * keypadQty.value;
+            }
+
+            if (masterPage._isonlyconditionitems)
+            {
+                CalcDiscountEx();
+                return;
+            }
+
+            // Apply changes on items.
+            if (masterPage.givenItems != null)
+            {
+                foreach (NSProductTransaction trans in masterPage.givenItems)
+                {
+                    if (trans.FFold.HasValue)
+                        trans.Quantity = (double)trans.FFold * keypadQty.value;
+                }
+            }
+
+            CalcDiscount();
         }
 
         public void RefreshPage()
