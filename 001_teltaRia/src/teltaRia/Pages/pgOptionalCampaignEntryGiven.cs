@@ -362,6 +362,8 @@ namespace teltaRia.Pages
             catch (Exception ex)
             {
                 OnNotify(new NSNotify() { Type = enumNotifyType.Error, Data = ex.Message });
+                if (items == null)
+                    items = new List<NSProductTransaction>();
             }
 
 
@@ -397,23 +399,8 @@ namespace teltaRia.Pages
                             keypadQty.isClosing = false;
 
                             keypadQty.ChangeType(enumKeypadType.Quantity);
-                            keypadQty.OnDismiss += delegate (object s, KeypadDismissEvent ev)
-                            {
-                                keypadQty.OnDismiss -= delegate (object sx, KeypadDismissEvent ex) { };
-
-                                foreach (var item in masterPage.conditionItems)
-                                {
-                                    item.Quantity = item.FFold.Value*keypadQty.value;
-                                }
-
-                                foreach (var item in masterPage.givenItems)
-                                {
-                                    item.Quantity = item.FFold.Value * keypadQty.value;
-                                }
-
-
-                                CalcDiscount();
-                            };
+                            keypadQty.OnDismiss -= KeypadQty_OnDismiss;
+                            keypadQty.OnDismiss += KeypadQty_OnDismiss;
 
 #pragma warning disable CS0168 // Variable is declared but never used
                             try { await PopupNavigation.Instance.PopAllAsync(true); } catch (Exception exPopAll) { };
@@ -450,6 +437,26 @@ namespace teltaRia.Pages
                 }
             }
 
+        }
+
+        private void KeypadQty_OnDismiss(object s, KeypadDismissEvent ev)
+        {
+            keypadQty.OnDismiss -= KeypadQty_OnDismiss;
+
+            foreach (var item in masterPage.conditionItems)
+            {
+                if (item.FFold.HasValue)
+                    item.Quantity = item.FFold.Value*keypadQty.value;
+            }
+
+            foreach (var item in masterPage.givenItems)
+            {
+                if (item.FFold.HasValue)
+                    item.Quantity = item.FFold.Value * keypadQty.value;
+            }
+
+
+            CalcDiscount();
         }
 
         public void RefreshPage()
