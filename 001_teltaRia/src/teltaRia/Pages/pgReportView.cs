@@ -288,7 +288,7 @@ namespace teltaRia.Pages
                         }
 
                         //Settlement average
-                        if (cts > 0)
+                        if (cts > 0 && tat != 0)
                         {
                             this.DisplayAlert(AppLocalization.LBL_INFO, Convert.ToString(Convert.ToInt32((tdd / Convert.ToDouble(tat))))
                                 + "gün" + " | " + string.Format("{0:dd.MM.yyyy}", DateTime.Today.AddDays(Convert.ToInt32(tdd / Convert.ToDouble(tat))))
@@ -488,7 +488,7 @@ namespace teltaRia.Pages
 
                     _ = Task.Factory.StartNew(() =>
                     {
-                        pbp = UserDialogs.Instance.Loading(AppLocalization.LBL_LOADING);
+                        var pbp = UserDialogs.Instance.Loading(AppLocalization.LBL_LOADING);
                         pbp.Show();
 
                         Device.BeginInvokeOnMainThread(() =>
@@ -532,7 +532,7 @@ namespace teltaRia.Pages
 
                         _ = Task.Factory.StartNew(() =>
                         {
-                            pbp = UserDialogs.Instance.Loading(AppLocalization.LBL_LOADING);
+                            var pbp = UserDialogs.Instance.Loading(AppLocalization.LBL_LOADING);
                             pbp.Show();
 
                             Device.BeginInvokeOnMainThread(() =>
