@@ -85,7 +85,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            items.Clear();
+            items = new List<nReportListItem>();
 
             try
             {
