@@ -785,7 +785,7 @@ namespace teltaRia.Pages
                     foreach (var slt in slip.Items)
                     {
                         if (slt.DispatchItem == itm.Oid)
-                            orqty = orqty - slt.Quantity * slt.Unit.Denominator / slt.Unit.Denominator;
+                            orqty = orqty - slt.Quantity * slt.Unit.Denominator / slt.Unit.Numerator;
                     }
                     if (orqty <= 0)
                     { // tamam
@@ -892,7 +892,8 @@ namespace teltaRia.Pages
                     slip.Type == enumSlipType.SalesReturnInvoice)
                     _lm = ODataService.enumMNo.Return;
 
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_ERRWHLSAVE + "-" + ex.Message);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, _lm, (int)slip.CurrAcc.OID, "SLIP.Saving => " + AppLocalization.MSG_ERRWHLSAVE + "-" + ex.Message);
                 OnNotify(new NSNotify { Type = enumNotifyType.Error, Data = AppLocalization.MSG_ERRWHLSAVE + " - " + ex.Message });
             }
         }
@@ -1082,7 +1083,8 @@ namespace teltaRia.Pages
                     slip.Type == enumSlipType.SalesReturnInvoice)
                     _lm = ODataService.enumMNo.Return;
 
-                AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, _lm, (int)slip.CurrAcc.OID, "SLIP.OnAppearing => " + AppLocalization.LBL_ERRWHLPOP + "-" + ex.Message);
+                if (slip.CurrAcc != null)
+                    AppVALVIVIO.odService.AddSystemLog(enumLogType.Error, _lm, (int)slip.CurrAcc.OID, "SLIP.OnAppearing => " + AppLocalization.LBL_ERRWHLPOP + "-" + ex.Message);
                 OnNotify(new NSNotify { Type = enumNotifyType.Error, Data = AppLocalization.LBL_ERRWHLPOP + " - " + ex.Message });
             }
         }
