@@ -873,6 +873,7 @@ namespace teltaRia.Pages
             }
             catch (Exception ex)
             {
+                UserDialogs.Instance.HideLoading();
                 (Xamarin.Forms.Application.Current as NSApplication).OnNotify(new mobileNSCoreLib.Objects.NSNotify() { Type = mobileNSCoreLib.Objects.enumNotifyType.Alert, Data = ex.Message });
             }
         }
@@ -1167,7 +1168,8 @@ namespace teltaRia.Pages
                             {
                                 var examstring = custview.Substring(custview.IndexOf("{") + 1, custview.IndexOf("}") - 1 - custview.IndexOf("{"));
                             }
-                            customLabels[index].Text = custview;
+                            if (index < customLabels.Count)
+                                customLabels[index].Text = custview;
                         }
 
                         index++;
@@ -1239,6 +1241,7 @@ namespace teltaRia.Pages
 
         private async void BtPrice_Clicked(object sender, EventArgs e)
         {
+            var isNewKeypad = keypadp == null;
             if (keypadp == null)
                 keypadp = new ppKeypad(enumKeypadType.Price);
 
@@ -1246,6 +1249,7 @@ namespace teltaRia.Pages
 
             keypadp.ChangeType(enumKeypadType.Price);
 
+            if (isNewKeypad)
             keypadp.OnDismiss += (s, ev) =>
             {
                 keypadp.OnDismiss -= (sx, ex) =>
