@@ -527,6 +527,7 @@ namespace teltaRia.Pages.CRM
                     btnCurrAcc.Text = slip.CurrentAccount.Code + "," + slip.CurrentAccount.Name;
                 }
                 spStage.SelectedIndexChanged += SpStage_SelectedIndexChanged;
+                SpStage_SelectedIndexChanged(spStage, EventArgs.Empty);
             }
 
         private void SpStage_SelectedIndexChanged(object sender, EventArgs e)
