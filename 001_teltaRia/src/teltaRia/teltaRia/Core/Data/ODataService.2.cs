@@ -141,12 +141,13 @@ namespace teltaRia.Core.Data
         {
             AddSystemLog(enumLogType.Insert, enumMNo.Activity, null, AppLocalization.LOG_ACTIVITYENDED + " => " + guid.ToString());
 
-            string cmdText = $"update EActivity set EndDate = ?, IsSend = 0 where Company = ? ";
+            string cmdText = $"update EActivity set EndDate = ?, IsSend = 0 where Company = ? and ActivityID = ? ";
 
             using (var cmd = AppVALVIVIO.dbService.database.CreateCommand(cmdText))
             {
                 cmd.AddParameter("@EndDate", DbType.DateTime, DateTime.Now);
                 cmd.AddParameter("@Company", DbType.Int32, (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID);
+                cmd.AddParameter("@ActivityID", DbType.String, guid.ToString(), 100);
 
                 cmd.Execute();
                 cmd.ClearParamaters();
