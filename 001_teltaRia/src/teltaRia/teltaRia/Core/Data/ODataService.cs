@@ -278,7 +278,7 @@ namespace teltaRia.Core.Data
             {
                 if (dr.Read())
                 {
-                    innerSql = Convert.ToString(dr.GetValueString(0));
+                    innerSql = Convert.ToString(dr.GetValueString(0)) ?? "";
                 }
             }
 
@@ -325,7 +325,7 @@ namespace teltaRia.Core.Data
             using (IDbQuery dr = AppVALVIVIO.dbService.database.CreateQuery(string.Format("select InnerSql from MDWInfo where OID = {0}",MDW)))
             {         
                 if (dr.Read()) {
-                    innerSql = Convert.ToString(dr.GetValueString(0));
+                    innerSql = Convert.ToString(dr.GetValueString(0)) ?? "";
                 }
             }
 
