@@ -173,9 +173,9 @@ namespace teltaRia.Pages
         }
         async Task PopulateListAsync()
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromMilliseconds(10));
             {
-                itmList.Clear();
+                itmList = new List<npRouteListItem>();
             }
 
             if (AppVALVIVIO.IsDebugMode)
