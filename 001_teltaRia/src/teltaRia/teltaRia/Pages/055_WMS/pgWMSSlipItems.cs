@@ -198,7 +198,7 @@ namespace teltaRia.Pages
                         var findItem = slip.Items.Find(pred => pred.Product == _ret.Product && pred.Unit.OID == _ret.ProductUnit);
                         if (findItem != null)
                         {
-                            findItem.Quantity += 1;
+                            findItem.Quantity += _ret.Qty > 0 ? _ret.Qty : 1;
                         }
                         else if (!ParamHelper.GetBoolParameterValue("P1351"))
                         {
@@ -211,7 +211,7 @@ namespace teltaRia.Pages
                                     {
                                         itf.PalletItems = notify.Data as List<NSProductPalletItem>;
 
-                                        if (!string.IsNullOrEmpty(_ret.ProductUnit.ToString()))
+                                        if (_ret.ProductUnit != -1)
                                         {
                                             itf.Unit = itf.Units.Find(pred => { return pred.OID == _ret.ProductUnit; });
                                         }
@@ -259,7 +259,7 @@ namespace teltaRia.Pages
                                     }
                                     popBusy.IsBusy = false;
                                 }
-                                if (!string.IsNullOrEmpty(_ret.ProductUnit.ToString()))
+                                if (_ret.ProductUnit != -1)
                                 {
                                     itf.Unit = itf.Units.Find(pred => { return pred.OID == _ret.ProductUnit; });
                                 }
@@ -289,7 +289,7 @@ namespace teltaRia.Pages
 
                             });
                         }
-                        barcodeBar.Focus();
+                        Device.BeginInvokeOnMainThread(() => barcodeBar.Focus());
                     }
 
                 }
@@ -347,7 +347,7 @@ namespace teltaRia.Pages
                     {
                         if (slip.Type == enumSlipType.SalesDispatch || slip.Type == enumSlipType.SalesInvoice || slip.Type == enumSlipType.WarehouseDispatch)
                         {
-                            if (ParamHelper.GetBoolParameterValue("P1300"))
+                            if (ParamHelper.GetBoolParameterValue("P1300") && _serialinf == null)
                             {
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
