@@ -144,6 +144,7 @@ namespace teltaRia.Pages.Popups
                 {
                     categories.Clear();
                     _query = string.Format("select pgc.OID, pgc.Name, pgc.ParentCategory from CurrAccCategory pgc where (pgc.Company is null or pgc.Company = {0})  order by pgc.ParentCategory", ((NSCompany)Application.Current.Properties["ACMP"]).OID);
+                    List<Tuple<int, string, int>> pending = new List<Tuple<int, string, int>>();
 
                     using (mobileNSCoreLib.Db.IDbQuery _rq = AppVALVIVIO.dbService.database.CreateQuery(_query))
                     {
@@ -162,11 +163,13 @@ namespace teltaRia.Pages.Popups
                             else
                             {
                                 npCategory _findcat = null;
+                                bool added = false;
                                 foreach (npCategory _pc in categories)
                                 {
                                     _findcat = ConditionHelper.FindnpCategory(_pc, _parent.Value);
                                     if (_findcat != null)
                                     {
+                                        added = true;
                                         _findcat.Children.Add(new npCategory
                                         {
                                             OID = _rq.GetValueInt32(0).Value,
@@ -175,9 +178,11 @@ namespace teltaRia.Pages.Popups
                                         }); ;
                                     }
                                 }
+                                if (!added) pending.Add(Tuple.Create(_rq.GetValueInt32(0).Value, _rq.GetValueString(1), _parent.Value));
                             }
                         }
                     }
+                    AttachPending(categories, pending);
 
                     categories = categories.OrderBy(o => o.Code).ToList();
 
@@ -189,6 +194,29 @@ namespace teltaRia.Pages.Popups
             });
             result.Start();
             return result;
+        }
+
+        static void AttachPending(List<npCategory> roots, List<Tuple<int, string, int>> pending)
+        {
+            bool progress = true;
+            while (progress && pending.Count > 0)
+            {
+                progress = false;
+                foreach (Tuple<int, string, int> p in pending.ToList())
+                {
+                    foreach (npCategory _pc in roots)
+                    {
+                        npCategory _findcat = ConditionHelper.FindnpCategory(_pc, p.Item3);
+                        if (_findcat != null)
+                        {
+                            _findcat.Children.Add(new npCategory { OID = p.Item1, Name = p.Item2, Parent = _findcat });
+                            pending.Remove(p);
+                            progress = true;
+                            break;
+                        }
+                    }
+                }
+            }
         }
 
         #region Events
@@ -415,7 +443,7 @@ namespace teltaRia.Pages.Popups
             pkCategory4.Text = "";
             pkCategory5.Text = "";
 
-            stackCat3.IsVisible = false;
+            stackCat3.IsVisible = true;
             stackCat4.IsVisible = false;
             stackCat5.IsVisible = false;
 
@@ -434,7 +462,7 @@ namespace teltaRia.Pages.Popups
             pkCategory4.Text = "";
             pkCategory5.Text = "";
 
-            stackCat4.IsVisible = false;
+            stackCat4.IsVisible = true;
             stackCat5.IsVisible = false;
 
 
@@ -448,7 +476,7 @@ namespace teltaRia.Pages.Popups
         void BtCat5Remove_Clicked(object sender, EventArgs e)
         {
             pkCategory5.Text = "";
-            stackCat5.IsVisible = false;
+            stackCat5.IsVisible = true;
             btCat5Remove.IsVisible = false;
             cat5 = null;
         }
@@ -525,7 +553,7 @@ namespace teltaRia.Pages.Popups
                     {
                         if (curracc != null)
                         {
-                            await Navigation.PushAsync(new pgReportView(enumReport.PriceListCategory));
+                            await (Application.Current.Properties["AMP"] as mobileNSCoreLib.Paging.NSMasterPage).Detail.Navigation.PushAsync(new pgReportView(enumReport.PriceListCategory));
                             try { await PopupNavigation.Instance.PopAsync(false); } catch { }
                         }
                         else await DisplayAlert(Resx.AppLocalization.LBL_WARN, Resx.AppLocalization.WARN_CURRACCCATNOTFOUND, Resx.AppLocalization.LBL_CLOSE);
