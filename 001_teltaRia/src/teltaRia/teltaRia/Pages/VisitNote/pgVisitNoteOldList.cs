@@ -90,7 +90,7 @@ namespace teltaRia.Pages
             var sqlGetImp = string.Format("select OID, Type, Description, RDate from VisitOldNotes where Company = {1} and CurrAcc = {0}",
                                           (AppVALVIVIO.Current.Properties["CST"] as NSCurrAcc).OID, (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID);
 
-            itmList.Clear();
+            var newList = new List<NoteData>();
             using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(sqlGetImp))
             {
                 while (qry.Read())
@@ -113,9 +113,10 @@ namespace teltaRia.Pages
                         data.Source = ImageSource.FromFile("ic_vn_problem.png");
                     }
 
-                    itmList.Add(data);
+                    newList.Add(data);
                 }
             }
+            itmList = newList;
         }
 
 
