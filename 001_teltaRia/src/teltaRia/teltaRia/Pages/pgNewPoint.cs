@@ -367,9 +367,12 @@ namespace teltaRia.Pages
                         record.Latitude = position.Latitude;
                         record.Longitude = position.Longitude;
 
-                        imgLoc.SetBinding(Image.SourceProperty, "LocationUrl");
-                        record.IsLocationChanged = true;
-                        this.OnNotify(new NSNotify() { Type = enumNotifyType.OK, Data = AppLocalization.MSG_LOCATIONRECEIVED });
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            imgLoc.SetBinding(Image.SourceProperty, "LocationUrl");
+                            record.IsLocationChanged = true;
+                            this.OnNotify(new NSNotify() { Type = enumNotifyType.OK, Data = AppLocalization.MSG_LOCATIONRECEIVED });
+                        });
                     }
                     else
                         this.OnNotify(new NSNotify() { Type = enumNotifyType.Warning, Data = AppLocalization.WARN_LOCATIONNOTRETRIEVED });
