@@ -193,7 +193,7 @@ namespace teltaRia.Pages
         {
             //we make a little delay and get our list from database service
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
-            itmList.Clear();
+            var list = new List<npRouteListItem>();
 
             if (AppVALVIVIO.IsDebugMode) ;
 
@@ -207,12 +207,12 @@ namespace teltaRia.Pages
             var _comp = (int)(Application.Current.Properties["ACMP"] as NSCompany).OID;
             string sql = String.Format(@"select OID,Code, Name from Product where (Company is null or Company = {0}) " + _criteria + " " + w, _comp);
 
-            itmList.Clear();
+            list.Clear();
             using (var dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (dr.Read())
                 {
-                    itmList.Add(new npRouteListItem
+                    list.Add(new npRouteListItem
                     {
                         OId = Convert.ToInt32(dr.GetValueInt32(0)),
                         Title = dr.GetValueString(1) + "," + dr.GetValueString(2), // code,name
@@ -223,6 +223,7 @@ namespace teltaRia.Pages
 
                 }
             }
+            itmList = list;
 
                 if (AppVALVIVIO.IsDebugMode) ;
         }
