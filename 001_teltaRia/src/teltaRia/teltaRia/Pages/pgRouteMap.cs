@@ -144,6 +144,7 @@ namespace teltaRia.Pages
                 HorizontalOptions = LayoutOptions.End
             };
             slider.Value = 25;
+            btKMUpdate.Text = ((int)slider.Value).ToString() + " KM";
 
             frmSlider = new Frame
             {
@@ -393,11 +394,11 @@ namespace teltaRia.Pages
             {
                 prgb.Title = Resx.AppLocalization.LBL_LOADING;
                 prgb.Show();
-                await PopulateList();
-
-                var _list = this.ret;
                 try
                 {
+                    await PopulateList();
+
+                    var _list = this.ret;
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             int dst = (int)slider.Value;
@@ -511,6 +512,8 @@ namespace teltaRia.Pages
             map.PinSelected -= Map_PinSelected;
             map.RouteCalculationFailed -= Map_RouteCalculationFailed;
             map.RouteCalculationFinished -= Map_RouteCalculationFinished;
+            var oldMap = map;
+            var baseView = oldMap.Parent as AbsoluteLayout;
             map = null;
             int dst = (int)slider.Value;
             map = new NSMapControl(MapSpan.FromCenterAndRadius(new Position(_pos.Latitude, _pos.Longitude), Distance.FromKilometers(dst * 0.95)))
@@ -523,6 +526,13 @@ namespace teltaRia.Pages
             map.PinSelected += Map_PinSelected;
             map.RouteCalculationFailed += Map_RouteCalculationFailed;
             map.RouteCalculationFinished += Map_RouteCalculationFinished;
+            map.BindingContext = this;
+            map.SetBinding(TKCustomMap.MapRegionProperty, "mapSpan");
+            AbsoluteLayout.SetLayoutBounds(map, new Rectangle(1, 1, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(map, AbsoluteLayoutFlags.All);
+            int idx = baseView.Children.IndexOf(oldMap);
+            baseView.Children.RemoveAt(idx);
+            baseView.Children.Insert(idx, map);
             map.Pins = null;
             map.Circles = null;
             RefreshItems();
