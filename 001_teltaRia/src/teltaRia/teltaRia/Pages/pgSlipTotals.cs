@@ -742,7 +742,7 @@ namespace teltaRia.Pages
                     if (_hasnullslipparsingid)
                     {
                         NSProductSlip _m = new NSProductSlip(slip.Type);
-                        _m.OID = Guid.NewGuid().ToString();
+                        _m.OID = slip.IsNew ? Guid.NewGuid().ToString() : slip.OID;
                         _m.HasMaturityIssue = slip.HasMaturityIssue;
                         _m.HasRiskIssue = slip.HasRiskIssue;
                         _m.IssueMaturityMessage = slip.IssueMaturityMessage;
@@ -770,6 +770,7 @@ namespace teltaRia.Pages
                                 _m.Items.Add(_ni);
                             }
 
+                        _m.CalculateSlipTotals(false);
                         slip_parse_list.Add(_m);
                     }
                     else
