@@ -178,7 +178,7 @@ namespace teltaRia.Templates.ListTemplates
                 {
                     TimeSpan timeleft = (DueDate.Value - DateTime.Now);
 
-                    if (timeleft.TotalDays > 0)
+                    if (timeleft.TotalDays >= 1)
                         return Color.GreenYellow;
                     else
                     {
