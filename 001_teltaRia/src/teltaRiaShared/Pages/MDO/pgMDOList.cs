@@ -90,7 +90,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            items.Clear();
+            var list = new List<nListItem>();
 
             try
             {
@@ -157,7 +157,7 @@ namespace teltaRia.Pages
                         if (!string.IsNullOrEmpty(dr.GetValueString(1))) { msg = " " + submit + " " + approved; }
                         else { msg = submit + " " + approved; }
 
-                        items.Add(new nListItem
+                        list.Add(new nListItem
                         {
                             OId = dr.GetValueInt32(0).Value,
                             Title = dr.GetValueString(2),
@@ -170,6 +170,8 @@ namespace teltaRia.Pages
                 }
             }
             catch { }
+
+            items = list;
         }
         public async void RefreshItems()
         {
