@@ -12,7 +12,7 @@ namespace teltaRia.Droid.Dependency
     {
         string Personal
         {
-            get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal); }
+            get { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal); }
         }
 
         public void SaveToFile(string fileName, byte[] data)
