@@ -159,7 +159,7 @@ namespace teltaRia.Droid.Dependency
         {
             int X = 0, Y = 0, BoundX = 0, BoundY = 0, brID = 0, ByteCount = 0;
             uint Length = PACKAGE_SIZE;
-            byte[] Buffer = new byte[PACKAGE_SIZE];
+            byte[] Buffer = new byte[PACKAGE_SIZE + 2];
             byte[] WithineBuffer = new byte[2];
             byte[] onebuffer = new byte[1];
             int charCount = 0;
@@ -194,15 +194,15 @@ namespace teltaRia.Droid.Dependency
                         ByteCount++;
 
                         // Send packet
-                        if (brID == PACKAGE_SIZE || ByteCount == BoundX * BoundY)
+                        if (brID >= PACKAGE_SIZE || ByteCount == BoundX * BoundY)
                         {
                             if (activeSocket != null)
                             {
-                                activeSocket.OutputStream.BeginWrite(Buffer, 0, Convert.ToInt32(Length), delegate (IAsyncResult ar) { }, Android.Bluetooth.State.On);
+                                activeSocket.OutputStream.BeginWrite((byte[])Buffer.Clone(), 0, Math.Max(Convert.ToInt32(Length), brID), delegate (IAsyncResult ar) { }, Android.Bluetooth.State.On);
                             }
                             else
                             {
-                                srv.Write(Buffer, 0, Convert.ToInt32(Length));
+                                srv.Write(Buffer, 0, Math.Max(Convert.ToInt32(Length), brID));
                             }
                             if (!HasSleeps)
                             {
@@ -223,7 +223,7 @@ namespace teltaRia.Droid.Dependency
 
                             try
                             {
-                                for (int i = 0; i != PACKAGE_SIZE; i++)
+                                for (int i = 0; i != Buffer.Length; i++)
                                     Buffer[i] = Byte.MinValue;
                             }
                             catch (Exception exxx)
