@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android (Android.*/Java.*) (not served): MediaPlayer (prepared at once, plays nothing) and the default ringtone.
+// Stand-in for Mono.Android (Android.*/Java.*) (not served): MediaPlayer (prepared at once, plays nothing and completes at once) and the default ringtone.
 using System;
 
 namespace Android.Media
@@ -6,6 +6,8 @@ namespace Android.Media
     public class MediaPlayer
     {
         public event EventHandler Prepared;
+
+        public event EventHandler Completion;
 
         public void SetDataSource(Java.IO.FileDescriptor fd, long offset, long length)
         {
@@ -21,6 +23,11 @@ namespace Android.Media
         }
 
         public void Start()
+        {
+            Completion?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Release()
         {
         }
     }

@@ -21,12 +21,14 @@ namespace teltaRia.Droid.Dependency
         {
             MediaPlayer player = new MediaPlayer();
             AssetFileDescriptor afd = Application.Context.Assets.OpenFd("barcodeok.mp3");
+            player.Completion += (s, e) => player.Release();
             player.Prepared += (s, e) =>
             {
                 player.Start();
             };
             player.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.Length);
             player.Prepare();
+            afd.Close();
 
             return true;
         }
@@ -35,12 +37,14 @@ namespace teltaRia.Droid.Dependency
         {
             MediaPlayer player = new MediaPlayer();
             AssetFileDescriptor afd = Application.Context.Assets.OpenFd("error.mp3");
+            player.Completion += (s, e) => player.Release();
             player.Prepared += (s, e) =>
             {
                 player.Start();
             };
             player.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.Length);
             player.Prepare();
+            afd.Close();
             return true;
         }
     }

@@ -64,5 +64,9 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; private set; }
         public long StartOffset { get; private set; }
         public long Length { get; private set; }
+
+        public void Close()
+        {
+        }
     }
 }
