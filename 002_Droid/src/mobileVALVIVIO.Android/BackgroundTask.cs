@@ -24,9 +24,9 @@ namespace teltaRia.Droid
 
             await Task.Run(async () =>
             {
-                while (true)
+                while (!token.IsCancellationRequested)
                 {
-                    await Task.Delay(TimeSpan.FromMilliseconds(1800000));
+                    await Task.Delay(TimeSpan.FromMilliseconds(1800000), token);
                     CheckWorkOrderData(service);
                     CheckAppointmentData(service);
                 }
@@ -51,7 +51,7 @@ namespace teltaRia.Droid
 
                 TimeSpan tsRemaining = (dTarget - DateTime.Now);
                 bool bSend = false;
-                if (tsRemaining.TotalDays <= 0)
+                if (tsRemaining.TotalDays < 1)
                 {
                     if (tsRemaining.TotalDays < 0)
                     {
@@ -98,7 +98,7 @@ namespace teltaRia.Droid
 
                 TimeSpan tsRemaining = (dTarget - DateTime.Now);
                 bool bSend = false;
-                if (tsRemaining.TotalDays <= 0)
+                if (tsRemaining.TotalDays < 1)
                 {
                     if (tsRemaining.TotalDays < 0)
                     {
