@@ -88,10 +88,17 @@ namespace QualeTra.ViewModels
             {
                 return;
             }
-            string base64 = await ServiceHelper.Get<string>(URLHelper.GetBase64FileURL(message.MessageID));
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.GetFileName(message.FileName));
-            File.WriteAllBytes(path, Convert.FromBase64String(base64));
-            await Launcher.OpenAsync(new OpenFileRequest { File = new ReadOnlyFile(path) });
+            try
+            {
+                string base64 = await ServiceHelper.Get<string>(URLHelper.GetBase64FileURL(message.MessageID));
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.GetFileName(message.FileName));
+                File.WriteAllBytes(path, Convert.FromBase64String(base64));
+                await Launcher.OpenAsync(new OpenFileRequest { File = new ReadOnlyFile(path) });
+            }
+            catch (Exception)
+            {
+                return;
+            }
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)
