@@ -157,6 +157,16 @@ namespace QualeTra.Views
                 GroupName = txtGroupName.Text;
                 GroupDescription = txtGroupDescription.Text;
             }
+            else
+            {
+                await UserDialogs.Instance.AlertAsync(new AlertConfig
+                {
+                    Title = "Geçersiz grup ismi",
+                    Message = "Geçerli bir grup ismi girin",
+                    OkText = "Tamam"
+                });
+                return;
+            }
 
             bool GroupUpdated =  await ServiceHelper.Post<bool>(URLHelper.UpdateGroupURL(Global.Instance.CurrentAccount.Oid.ToString(), EditedConversation.Oid,GroupName,GroupDescription),GroupPhoto);
             
