@@ -309,7 +309,7 @@ namespace QualeTra.Views
             {
                 var Conversation = NonMemberConv.FirstOrDefault(x => x.Oid == conversation.Oid);
                 if (Conversation != null)
-                    NonMemberConv.Remove(conversation);
+                    NonMemberConv.Remove(Conversation);
             }
         }
 
