@@ -62,6 +62,9 @@ namespace QualeTra.Views
 		protected async override void OnAppearing()
 		{
 			base.OnAppearing();
+			NowDisappearing = false;
+			this.KeyboardEvents.OnKeyboardAppeared -= KeyboardEvents_OnKeyboardAppeared;
+			this.KeyboardEvents.OnKeyboardAppeared += KeyboardEvents_OnKeyboardAppeared;
 			if (this.firstAppearing)
 			{
 				await this.LoadMessageBatch();
@@ -73,6 +76,13 @@ namespace QualeTra.Views
 		{
 			base.OnDisappearing();
 			NowDisappearing = true;
+			this.KeyboardEvents.OnKeyboardAppeared -= KeyboardEvents_OnKeyboardAppeared;
+		}
+
+		protected override bool OnBackButtonPressed()
+		{
+			ChatViewModelInstance.DestroyInstance();
+			return base.OnBackButtonPressed();
 		}
 		#endregion
 
@@ -134,6 +144,8 @@ namespace QualeTra.Views
 			});
 				
 			ChatViewModelInstance.MessageBatchLoading = true;
+			try
+			{
 			ObservableCollection<Message> Messages = await this.GetMessages();
 			IEnumerable<Message> NewMessageBatch = Messages.Reverse();
 
@@ -154,10 +166,15 @@ namespace QualeTra.Views
 			}
 			ChatViewModelInstance.MessageBatchFinished = NewMessageBatch.Count() < ChatViewModelInstance.BATCH_SIZE;
 
-			UserDialogs.Instance.HideLoading();
 			this.ReadMessages(UnreadMessageIDs);
 			ChatViewModelInstance.BatchNumber++;
-			ChatViewModelInstance.MessageBatchLoading = false;
+			}
+			catch (Exception) { }
+			finally
+			{
+				UserDialogs.Instance.HideLoading();
+				ChatViewModelInstance.MessageBatchLoading = false;
+			}
 		}
 
 		private async Task<ObservableCollection<Message>> GetMessages()
