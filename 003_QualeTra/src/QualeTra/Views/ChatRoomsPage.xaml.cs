@@ -31,7 +31,7 @@ namespace QualeTra
 			Global.Instance.CurrentAccount.LastName = splitted[splitted.Length - 1];
 			for (int i = 0; i < splitted.Length - 1; i++)
 			{
-				Global.Instance.CurrentAccount.FirstName += splitted[i];
+				Global.Instance.CurrentAccount.FirstName = (i == 0 ? "" : Global.Instance.CurrentAccount.FirstName + " ") + splitted[i];
 			}
 			ServiceHelper.Get<bool>(URLHelper.GetSendOnlineCheckURL(l.UserId.ToString()));
 			ConversationCollection.BindingContext = Global.Instance;
@@ -85,10 +85,16 @@ namespace QualeTra
 				return;
 			foreach (var item in conversations)
 			{
-				if (item.PersonalConversation)
-					item.Base64Avatar = await ServiceHelper.Get<string>(URLHelper.GetPersonalAvatarURL(item.Oid));
-				else
-					item.Base64Avatar = await ServiceHelper.Get<string>(URLHelper.GetGroupAvatarURL(item.Oid));
+				try
+				{
+					if (item.PersonalConversation)
+						item.Base64Avatar = await ServiceHelper.Get<string>(URLHelper.GetPersonalAvatarURL(item.Oid));
+					else
+						item.Base64Avatar = await ServiceHelper.Get<string>(URLHelper.GetGroupAvatarURL(item.Oid));
+				}
+				catch (Exception)
+				{
+				}
 			}
 		}
 		private void ConfigureConversationType(IList<Conversation> Conversations, bool IsPersonalConversation)
