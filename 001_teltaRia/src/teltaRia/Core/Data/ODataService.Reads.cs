@@ -232,7 +232,7 @@ namespace teltaRia.Core.Data
                         while (qi.Read())
                         {
                             NSProductTransaction t = new NSProductTransaction(discountTypes);
-                            t.Index = idx;
+                            t.Index = idx++;
                             t.Product = qi.GetValueInt32(0).Value;
                             t.Code = qi.GetValueString(1);
                             t.Name = qi.GetValueString(2).ToUpper();
