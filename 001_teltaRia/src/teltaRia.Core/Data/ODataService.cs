@@ -21,7 +21,7 @@ namespace teltaRia.Core.Data
             {
                  if (dq.Read())
                 {
-                    sql = Convert.ToString(dq.GetValueString(0)).Replace("`", "'");
+                    sql = (Convert.ToString(dq.GetValueString(0)) ?? "").Replace("`", "'");
                  
                 }
             }
