@@ -273,5 +273,28 @@ namespace teltaRia.Tests
                 Assert.Equal(1350L, Scalar(db, "select KM from EKMInfo where Type = 1"));
             }
         }
+
+        [Fact]
+        public void EndingTheDayLeavesAnEarlierDayAsItWas()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                LogInAndSync(phone, server);
+                string db = Path.Combine(phone.Folder, UserDb);
+                // an earlier day of the company (1, Demo Foods), ended and sent
+                Execute(db, "insert into EActivity (StartDate, ActivityID, IsSend, Company, EndDate) values ('2026-01-05 08:00:00', '0e3a6f52-1b7c-4d8e-9f10-2a3b4c5d6e7f', 1, 1, '2026-01-05 18:00:00')");
+                StartTheDay(phone, "100");
+
+                OpenMenu(phone);
+                phone.Do("tap", "[" + AppLocalization.BTN_ENDACTIVITY + "]");
+                phone.Run("type " + (phone.Find(AppLocalization.LBL_ENDKM) + 1) + " 150");
+                phone.Do("tap", "[" + AppLocalization.BTN_ENDACTIVITY.ToUpper() + "]");
+
+                Assert.Equal(1L, Scalar(db, "select IsSend from EActivity where ActivityID = '0e3a6f52-1b7c-4d8e-9f10-2a3b4c5d6e7f'"));
+                Assert.Equal("2026-01-05 18:00:00", Scalar(db, "select EndDate from EActivity where ActivityID = '0e3a6f52-1b7c-4d8e-9f10-2a3b4c5d6e7f'"));
+                Assert.NotNull(Scalar(db, "select EndDate from EActivity where ActivityID <> '0e3a6f52-1b7c-4d8e-9f10-2a3b4c5d6e7f'"));
+            }
+        }
     }
 }
