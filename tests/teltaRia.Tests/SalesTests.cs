@@ -102,6 +102,8 @@ namespace teltaRia.Tests
                 Assert.Matches(AppLocalization.LBL_GRANDTOTAL + @"\n\s*\d+ label: 176\.00", phone.Screen);
                 Save(phone);
                 Assert.Equal(2L, Device(phone, "select count(*) from EOrderSlipTransaction where OID is not null and Slip in (select OID from EOrderSlip where GrandTotal = 176)"));
+                // its VAT group (10%) keeps its total with VAT
+                Assert.Equal(176.0, Device(phone, "select sum(Total) from EOrderSlipVATGroup"));
 
                 // the visit ends, the day is sent: the order waits at the back office as open order items, not as an invoice
                 phone.Do("tap", "[ÇıK]");
