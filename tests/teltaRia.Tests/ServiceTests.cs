@@ -52,6 +52,29 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AWorkOrderThatNeedsAllItsFormsRefusesTheResultWhileOneIsMissing()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                string order = "7e0a0000-0000-4000-8000-000000000001";
+                SyncTests.Execute(Path.Combine(server.Folder, "server.db3"), "update WorkOrder set MDOAssignmentRule = 0; insert into WorkOrderMDO (MDO, Priority, WGroup, WorkOrder) values (1, 1, 1, '" + order + "'), (2, 2, 1, '" + order + "');"
+                    + " insert into EMDODataMaster (OID, RDate, ActivityID, IsSend, CurrAcc, MDO, Latitude, Longitude, Company, VisitID, WorkOrderPlanID) values ('wo-form-1', date('now', 'localtime'), '', 1, 101, 1, 0, 0, 1, '" + order + "', '')");
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartTheDay(phone, "100");
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_WORKORDERS);
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "[" + AppLocalization.BTN_STARTVISIT.ToUpper() + "]");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_WORKORDERRESULT);
+
+                // the second form is not filled yet: the result page stays shut
+                Assert.Contains(AppLocalization.WARN_MANDATORYMDOS, phone.Screen);
+                Assert.DoesNotContain("pgWorkOrderResult", phone.Screen);
+            }
+        }
+
+        [Fact]
         public void AProposalOfTwoItemsIsSavedAndSentWithTheDaysLogs()
         {
             using (BackOffice server = new BackOffice())
