@@ -111,6 +111,32 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void TheThirdCategoryLevelRemovedCanBeChosenAgain()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.Execute(Path.Combine(server.Folder, "server.db3"), "insert into CurrAccCategory (OID, Name, Company, ParentCategory) values (5, 'Cafes', 1, NULL), (6, 'Kiosks', 1, 5), (7, 'Station kiosks', 1, 6)");
+                SyncTests.LogInAndSync(phone, server);
+                OpenReports(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_PRICEOFFERREPORT);
+                SyncTests.Shows(phone, "popup ppCurrAccCategorySelection");
+                phone.Do("tap", "button []");
+                SyncTests.Answer(phone, "Cafes");
+                phone.Do("tap", "button []");
+                SyncTests.Answer(phone, "Kiosks");
+                phone.Do("tap", "button []");
+                SyncTests.Answer(phone, "Station kiosks");
+
+                // its remove button empties the third level, whose picker stays to choose again
+                phone.Run("tap " + (phone.Find("[Station kiosks]") + 1));
+                phone.Do("tap", "button []");
+                SyncTests.Answer(phone, "Station kiosks");
+                Assert.Contains("[Station kiosks]", phone.Screen);
+            }
+        }
+
+        [Fact]
         public void TheToGoMapShowsThePinsNearTheUserAPinsCardAndATaskEditedIsSavedAtTheServer()
         {
             using (BackOffice server = new BackOffice())
