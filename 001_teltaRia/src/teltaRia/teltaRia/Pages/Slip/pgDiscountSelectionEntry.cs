@@ -423,8 +423,11 @@ namespace teltaRia.Pages
                 keypad.selectedObject = item;
                 keypad.isClosing = false;
                 keypad.ChangeType(Popups.enumKeypadType.Quantity);
+                bool dismissed = false;
                 keypad.OnDismiss += (s,ev)=>
                 {
+                    if (dismissed) { return; }
+                    dismissed = true;
                     keypad.OnDismiss -= (sx, ex) =>
                     {
 
