@@ -163,7 +163,7 @@ namespace teltaRia.Pages.WMS
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            items.Clear();
+            items = new List<nReportListItem>();
 
             try
             {
