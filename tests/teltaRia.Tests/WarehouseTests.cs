@@ -82,6 +82,29 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AnExcelImportIntoAGoodsReceiptHidesTheLoadingAfterIt()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                LogInToDemoTools(phone, server);
+                OpenOperation(phone, AppLocalization.LBL_GOODSRECEIPT_INV);
+                phone.Do("tap", "[...]");
+                Scan(phone, "search \"", "Ege");
+                SyncTests.Row(phone, "Ege Hardware");
+                phone.Do("pick", "{0 " + AppLocalization.LBL_NA + ", 1 Tools depot}", "1");
+                phone.Run("tab 1");
+
+                string file = Path.Combine(phone.Folder, "items.xls");
+                File.WriteAllText(file, "T001,Piece,3\n");
+                phone.Do("tap", "[" + AppLocalization.LBL_IMPORTFROMEXCEL + "]");
+                phone.Run("file " + file);
+                Assert.Contains(string.Format(AppLocalization.WARN_NRECORDADDED, 1), phone.Screen);
+                Assert.DoesNotContain("loading:", phone.Screen);
+            }
+        }
+
+        [Fact]
         public void AHotSaleLoadingRequestOfTwoItemsIsSent()
         {
             using (BackOffice server = new BackOffice())
