@@ -181,14 +181,14 @@ namespace teltaRia.Pages
         private async Task PopulateListAsync()
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
-            itmList.Clear();
+            List<npRouteListItem> _items = new List<npRouteListItem>();
             List<NSCodeNameObject> obj = null;
             obj = AppVALVIVIO.restServiceManager.WMS_GetOrderSlipList(_currAccOID, _type);
             if (obj != null)
             {
                 foreach (var itm in obj)
                 {
-                    itmList.Add(new npRouteListItem
+                    _items.Add(new npRouteListItem
                     {
                         A4 = itm.OID,
                         Title = itm.Code + " - " + itm.A3,
@@ -200,6 +200,7 @@ namespace teltaRia.Pages
                     });
                 }
             }
+            itmList = _items;
         }
 
         private async void RefreshItems()
