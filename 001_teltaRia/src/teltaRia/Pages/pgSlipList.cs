@@ -226,7 +226,7 @@ namespace teltaRia.Pages
                 strCA;
             }
 
-            itmList.Clear();
+            var newList = new List<ItemData>();
 
             ItemData itmData;
 
@@ -234,7 +234,7 @@ namespace teltaRia.Pages
             {
                 while (query.Read())
                 {
-                    if (itmList.FindIndex(x => x.OId == query.GetValueString(0)) == -1)
+                    if (newList.FindIndex(x => x.OId == query.GetValueString(0)) == -1)
                     {
                         itmData = new ItemData
                         {
@@ -286,10 +286,11 @@ namespace teltaRia.Pages
                             itmData.Type = enumSlipType.SalesReturnDispatch;
                         }
 
-                        itmList.Add(itmData);
+                        newList.Add(itmData);
                     }
                 }
             }
+            itmList = newList;
 
             if (AppVALVIVIO.IsDebugMode)
                 Debug.WriteLine($" {DateTime.Now.ToLongTimeString()} ******* pgSlipList.PopulateListAsync()");
