@@ -182,5 +182,32 @@ namespace teltaRia.Tests
                 Assert.Equal(1L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 102 and RequestType = 1"));
             }
         }
+
+        [Fact]
+        public void ARequestTakesTheCustomerPickedLast()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_ROUTEPLANREQUEST);
+                phone.Do("tap", "floating button [ic_action_add");
+                phone.Do("pick", "{0 " + AppLocalization.BTN_ADD, "1");
+                phone.Do("pick", "{0 Route", "0");
+                phone.Do("tap", "[...]");
+                phone.Do("type", "search \"", "Ana");
+                phone.Do("done", "search \"");
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "Anadolu Market]");
+                phone.Do("type", "search \"", "Bos");
+                phone.Do("done", "search \"");
+                SyncTests.Row(phone, "Bosphorus Cafe");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                Assert.Equal(1L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 102 and RequestType = 1"));
+                Assert.Equal(0L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 101"));
+            }
+        }
     }
 }
