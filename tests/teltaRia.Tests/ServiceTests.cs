@@ -108,6 +108,31 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AWonProposalOpensWithItsDispatchFields()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_PROPOSALS);
+                phone.Do("tap", "floating button [ic_action_add");
+                phone.Run("type " + (phone.Find("label: " + AppLocalization.LBL_SUMMARY) + 1) + " Won offer");
+                phone.Do("pick", "{0 Open", "1");
+                phone.Run("tab 1");
+                SalesTests.Quantity(phone, "YOGHURT 1 KG", "3");
+                phone.Run("tab 0");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                phone.Do("tap", "[" + AppLocalization.LBL_FILTER + "]");
+                SyncTests.Answer(phone, AppLocalization.LBL_WIN);
+                SyncTests.Row(phone, "Won offer");
+                SyncTests.Answer(phone, AppLocalization.BTN_EDIT);
+                phone.Find("label: " + AppLocalization.LBL_DISPATCHDATE);
+            }
+        }
+
+        [Fact]
         public void TwoExpensesAreSentAndAZeroAmountIsRefused()
         {
             using (BackOffice server = new BackOffice())
