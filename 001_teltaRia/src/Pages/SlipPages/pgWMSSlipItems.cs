@@ -250,15 +250,18 @@ namespace teltaRia.Pages
                 keypad.selectedObject = currentSlipItem;
                 keypad.isClosing = false;
                 keypad.ChangeType(enumKeypadType.Quantity);
-                keypad.OnDismiss += delegate (object s, KeypadDismissEvent ev)
-                {
-                    keypad.OnDismiss -= delegate (object sx, KeypadDismissEvent ex) { };
-                    var returnObject = keypad.selectedObject as NSProductTransaction;
-                    returnObject.Quantity = keypad.value;
-                };
+                keypad.OnDismiss -= Keypad_OnDismiss;
+                keypad.OnDismiss += Keypad_OnDismiss;
 
                 try { await PopupNavigation.Instance.PopAllAsync(true); } catch { }
                 try { await PopupNavigation.Instance.PushAsync(keypad, true); } catch { }
+            }
+
+            private void Keypad_OnDismiss(object s, KeypadDismissEvent ev)
+            {
+                keypad.OnDismiss -= Keypad_OnDismiss;
+                var returnObject = keypad.selectedObject as NSProductTransaction;
+                returnObject.Quantity = keypad.value;
             }
 
             private void BtnUnit_SelectedIndexChanged(object sender, EventArgs e)
