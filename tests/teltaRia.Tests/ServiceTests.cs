@@ -75,6 +75,28 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AWorkOrderResultWithoutAClosureStateIsRefused()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartTheDay(phone, "100");
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_WORKORDERS);
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "[" + AppLocalization.BTN_STARTVISIT.ToUpper() + "]");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_WORKORDERRESULT);
+
+                // the first entry of the closure states is "none"
+                phone.Do("pick", "1 Completed", "0");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+                Assert.Contains(AppLocalization.MSG_WORKORDERCLOSURESTATEEMPTY, phone.Screen);
+                Assert.Equal(0L, SyncTests.Scalar(Path.Combine(phone.Folder, SyncTests.UserDb), "select count(*) from EWorkOrderTransaction"));
+            }
+        }
+
+        [Fact]
         public void AProposalOfTwoItemsIsSavedAndSentWithTheDaysLogs()
         {
             using (BackOffice server = new BackOffice())
