@@ -296,5 +296,18 @@ namespace teltaRia.Tests
                 Assert.NotNull(Scalar(db, "select EndDate from EActivity where ActivityID <> '0e3a6f52-1b7c-4d8e-9f10-2a3b4c5d6e7f'"));
             }
         }
+
+        [Fact]
+        public void ADecimalKmIsRefused()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                LogInAndSync(phone, server);
+                StartTheDay(phone, "1200.5");
+                Assert.Contains("KM bilgisi girilmeli!", phone.Screen);
+                Assert.Equal(0L, Scalar(Path.Combine(phone.Folder, UserDb), "select count(*) from EActivity"));
+            }
+        }
     }
 }
