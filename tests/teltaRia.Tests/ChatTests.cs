@@ -70,6 +70,20 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void TheBackKeyLeavesAChatWithoutItsMessagesInTheNext()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = OpenChat(server, "demo"))
+            {
+                SyncTests.Row(phone, "Satış Ekibi");
+                phone.Run("back");
+                SyncTests.Row(phone, "Ayşe Kaya");
+
+                Assert.Contains("list (0 rows)", phone.Screen);
+            }
+        }
+
+        [Fact]
         public void TheSenderSeesWhoReadTheGroupMessage()
         {
             using (BackOffice server = new BackOffice())
