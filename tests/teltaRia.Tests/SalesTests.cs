@@ -139,6 +139,24 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AnInvoicePrintedAtSaveOnANumericSerialTakesItsNextNumber()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SetInvoiceSerial(phone, "500041");
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Save(phone, true);
+
+                Assert.Equal("500042", Device(phone, "select InvSerial from ELocalParams"));
+            }
+        }
+
+        [Fact]
         public void ADocumentPrintsItsCustomerNumberLinesAndTotalOnThePairedPrinter()
         {
             using (BackOffice server = new BackOffice())
