@@ -95,7 +95,7 @@ namespace teltaRia.Pages
             {
                 qry += string.Format(" and d.OID in (select v.FieldSurvey from FieldSurveyCurrAcc v where v.FieldSurvey = d.OID and v.CurrAcc = {0}) ", (Xamarin.Forms.Application.Current.Properties["CST"] as NSCurrAcc).OID);
             }
-            itmList.Clear();
+            var newList = new List<npSurvey>();
             using (IDbQuery d = AppVALVIVIO.dbService.database.CreateQuery(qry + " order by d.Name"))
             {
                 while (d.Read())
@@ -130,9 +130,10 @@ namespace teltaRia.Pages
                         }
                     }
 
-                    itmList.Add(p);
+                    newList.Add(p);
                 }
             }
+            itmList = newList;
         }
         #region Method
         public async void RefreshItems()
