@@ -99,7 +99,7 @@ namespace teltaRia.Pages
                     $" and d.OID in (select v.Duty from DutyCurrAcc v where v.Duty = d.OID and v.CurrAcc = {(Application.Current.Properties["CST"] as NSCurrAcc).OID}) " +
                     $"";
             }
-            itmList.Clear();
+            var newList = new List<npTask>();
             using (IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(cmd))
             {
                 while (q.Read())
@@ -133,9 +133,10 @@ namespace teltaRia.Pages
                             itm.IsSend = q2.GetValueBool(1).HasValue ? q2.GetValueBool(1).Value : false;
                         }
                     }
-                    itmList.Add(itm);
+                    newList.Add(itm);
                 }
             }
+            itmList = newList;
         }
 
         public async void RefreshItems()
