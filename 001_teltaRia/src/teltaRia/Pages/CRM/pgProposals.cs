@@ -228,7 +228,7 @@ namespace teltaRia.Pages.CRM
                   and p.IsDeleted = 0
                 {_where} {(_currAcc == -1 ? " " : (" and p.CurrentAccount = " + _currAcc.ToString()))}";
 
-            itmList.Clear();
+            var newList = new List<npProposal>();
             using (IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(_sql))
             {
                 while (q.Read())
@@ -248,9 +248,10 @@ namespace teltaRia.Pages.CRM
                         ItemCount = q.GetValueInt32(10).Value
                     };
 
-                    itmList.Add(d);
+                    newList.Add(d);
                 }
             }
+            itmList = newList;
 
             _debug = AppVALVIVIO.IsDebugMode;
         }
