@@ -157,7 +157,7 @@ namespace teltaRia.Pages
         {
             await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
 
-            itmList.Clear();
+            var newList = new System.Collections.Generic.List<npRouteListItem>();
             var isDebugMode = AppVALVIVIO.IsDebugMode;
             string sarch = "";
             if (!string.IsNullOrEmpty(searchBar.Text))
@@ -167,14 +167,14 @@ namespace teltaRia.Pages
 
             string strsql = string.Format("select t.OID, t.Code, t.Name from AddFieldItems t, AddFields f where t.AdditionalField = f.OID and f.Code = '{0}' " + _criteria + " " + sarch, addfieldCode?.Replace("'", "''"));
 
-            itmList.Clear();
             using (IDbQuery query = AppVALVIVIO.dbService.database.CreateQuery(strsql))
             {
                 while (query.Read())
                 {
-                    itmList.Add(new npRouteListItem() { OId = Convert.ToInt32(query.GetValueInt32(0)), Title = query.GetValueString(1) + "," + query.GetValueString(2) , A1 = query.GetValueString(1) , A2 = "" , A3="" });
+                    newList.Add(new npRouteListItem() { OId = Convert.ToInt32(query.GetValueInt32(0)), Title = query.GetValueString(1) + "," + query.GetValueString(2) , A1 = query.GetValueString(1) , A2 = "" , A3="" });
                 }
             }
+            itmList = newList;
 
             isDebugMode = AppVALVIVIO.IsDebugMode;
         }
