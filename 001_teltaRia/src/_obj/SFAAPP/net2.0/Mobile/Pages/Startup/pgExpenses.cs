@@ -163,7 +163,7 @@ namespace teltaRia.Pages.Startup
             string sql = string.Format(@"select s.OID, c.Name, s.Amount, s.RDate from EExpenseTr s , ExpenseDef c where s.Company = {0} and s.Branch = {1} and c.OID = s.ExpenseDef ",
                 (AppVALVIVIO.Current.Properties["ACMP"] as NSCompany).OID, (AppVALVIVIO.Current.Properties["ABCH"] as NSBranch).OID);
 
-            itmList.Clear();
+            var newList = new List<ItemData>();
             using (mobileNSCoreLib.Db.IDbQuery q = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (q.Read())
@@ -175,9 +175,10 @@ namespace teltaRia.Pages.Startup
                         ActualDate = (DateTime)q.GetValueDateTime(3),
                         CurrAccountName = q.GetValueString(1),
                     };
-                    itmList.Add(dta);
+                    newList.Add(dta);
                 }
             }
+            itmList = newList;
 
             if (AppVALVIVIO.IsDebugMode)
                 System.Diagnostics.Debug.WriteLine($"[DEBUG MODE] SpVisits.PopulateListAsync Ended:{DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")}");
