@@ -213,7 +213,7 @@ namespace teltaRia.Pages
             var sql = $"select * from EMDODataMaster  where MDO = {this.mdo.OID} "
                         + $"  and CurrAcc {((this.mdo.Type == enumMDOType.Survey) ? "is null" : "=" + ((Application.Current.Properties["CST"] as NSCurrAcc).OID.ToString()))} "
                         + $"  and Company = {(Application.Current.Properties["ACMP"] as NSCompany).OID} ";
-            this.itmList.Clear();
+            var list = new List<npMDOList>();
             using (IDbQuery rd = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (rd.Read())
@@ -331,9 +331,11 @@ namespace teltaRia.Pages
                        
                     }
 
-                    itmList.Add(itm);
+                    list.Add(itm);
                 }
             }
+
+            itmList = list;
         }
 
         public async void RefreshItems()
