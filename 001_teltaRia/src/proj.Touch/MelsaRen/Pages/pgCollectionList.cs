@@ -147,7 +147,7 @@ namespace teltaRia.Pages
                 "where s.Company = {0} and s.Branch = {1} and c.OID = s.CurrAcc and s.IsSend = 0 " + addquery,
                 ((NSCompany)Application.Current.Properties["ACMP"]).OID, ((NSBranch)Application.Current.Properties["ABCH"]).OID);
 
-            itmList.Clear();
+            var newList = new List<ItemData>();
             using (IDbQuery qc = AppVALVIVIO.dbService.database.CreateQuery(selectquery))
             {
                 while (qc.Read())
@@ -192,9 +192,10 @@ namespace teltaRia.Pages
                         itd.Type = enumCollectionType.Bank;
                     }
 
-                    itmList.Add(itd);
+                    newList.Add(itd);
                 }
             }
+            itmList = newList;
 
             AppVALVIVIO.ProcessLogGetMethod(enumLogMethod.Post, enumMNo.Documents, "PopulateListAsync() : ");
         }
