@@ -102,6 +102,8 @@ namespace teltaRia.Tests
                 Assert.Matches(AppLocalization.LBL_GRANDTOTAL + @"\n\s*\d+ label: 176\.00", phone.Screen);
                 Save(phone);
                 Assert.Equal(2L, Device(phone, "select count(*) from EOrderSlipTransaction where OID is not null and Slip in (select OID from EOrderSlip where GrandTotal = 176)"));
+                // its VAT group (10%) keeps its total with VAT
+                Assert.Equal(176.0, Device(phone, "select sum(Total) from EOrderSlipVATGroup"));
 
                 // the visit ends, the day is sent: the order waits at the back office as open order items, not as an invoice
                 phone.Do("tap", "[ÇıK]");
@@ -133,6 +135,24 @@ namespace teltaRia.Tests
 
                 Assert.Equal("FA000041", Device(phone, "select DocumentNo from EProductSlip where Type = 10"));
                 Assert.Equal("FA000042", Device(phone, "select InvSerial from ELocalParams"));
+            }
+        }
+
+        [Fact]
+        public void AnInvoicePrintedAtSaveOnANumericSerialTakesItsNextNumber()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SetInvoiceSerial(phone, "500041");
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                SyncTests.Row(phone, AppLocalization.LBL_SALESINVOICE);
+                phone.Run("tab 1");
+                Quantity(phone, "AYRAN 250 ML", "2");
+                Save(phone, true);
+
+                Assert.Equal("500042", Device(phone, "select InvSerial from ELocalParams"));
             }
         }
 

@@ -52,6 +52,51 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AWorkOrderThatNeedsAllItsFormsRefusesTheResultWhileOneIsMissing()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                string order = "7e0a0000-0000-4000-8000-000000000001";
+                SyncTests.Execute(Path.Combine(server.Folder, "server.db3"), "update WorkOrder set MDOAssignmentRule = 0; insert into WorkOrderMDO (MDO, Priority, WGroup, WorkOrder) values (1, 1, 1, '" + order + "'), (2, 2, 1, '" + order + "');"
+                    + " insert into EMDODataMaster (OID, RDate, ActivityID, IsSend, CurrAcc, MDO, Latitude, Longitude, Company, VisitID, WorkOrderPlanID) values ('wo-form-1', date('now', 'localtime'), '', 1, 101, 1, 0, 0, 1, '" + order + "', '')");
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartTheDay(phone, "100");
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_WORKORDERS);
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "[" + AppLocalization.BTN_STARTVISIT.ToUpper() + "]");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_WORKORDERRESULT);
+
+                // the second form is not filled yet: the result page stays shut
+                Assert.Contains(AppLocalization.WARN_MANDATORYMDOS, phone.Screen);
+                Assert.DoesNotContain("pgWorkOrderResult", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void AWorkOrderResultWithoutAClosureStateIsRefused()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartTheDay(phone, "100");
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_WORKORDERS);
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "[" + AppLocalization.BTN_STARTVISIT.ToUpper() + "]");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_WORKORDERRESULT);
+
+                // the first entry of the closure states is "none"
+                phone.Do("pick", "1 Completed", "0");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+                Assert.Contains(AppLocalization.MSG_WORKORDERCLOSURESTATEEMPTY, phone.Screen);
+                Assert.Equal(0L, SyncTests.Scalar(Path.Combine(phone.Folder, SyncTests.UserDb), "select count(*) from EWorkOrderTransaction"));
+            }
+        }
+
+        [Fact]
         public void AProposalOfTwoItemsIsSavedAndSentWithTheDaysLogs()
         {
             using (BackOffice server = new BackOffice())
@@ -81,6 +126,31 @@ namespace teltaRia.Tests
                 Assert.Equal(197.5, Store(server, "select sum(Quantity * UnitPrice) from ProposalItem where Proposal = '" + proposal + "'"));
                 Assert.Equal(2L, Store(server, "select count(*) from ProposalItem where Proposal = '" + proposal + "'"));
                 Assert.Equal(1L, Store(server, "select count(*) from PushFieldLogs where Json like '%\"Description\":\"Proposal\"%'"));
+            }
+        }
+
+        [Fact]
+        public void AWonProposalOpensWithItsDispatchFields()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartVisit(phone, "Anadolu Market");
+                FieldWorkTests.Tile(phone, AppLocalization.LBL_PROPOSALS);
+                phone.Do("tap", "floating button [ic_action_add");
+                phone.Run("type " + (phone.Find("label: " + AppLocalization.LBL_SUMMARY) + 1) + " Won offer");
+                phone.Do("pick", "{0 Open", "1");
+                phone.Run("tab 1");
+                SalesTests.Quantity(phone, "YOGHURT 1 KG", "3");
+                phone.Run("tab 0");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                phone.Do("tap", "[" + AppLocalization.LBL_FILTER + "]");
+                SyncTests.Answer(phone, AppLocalization.LBL_WIN);
+                SyncTests.Row(phone, "Won offer");
+                SyncTests.Answer(phone, AppLocalization.BTN_EDIT);
+                phone.Find("label: " + AppLocalization.LBL_DISPATCHDATE);
             }
         }
 
@@ -157,6 +227,33 @@ namespace teltaRia.Tests
                 Assert.Contains(": Anadolu Market | " + DateTime.Today.AddDays(1).ToString("yyyy-MM-dd") + " |", phone.Screen);
                 Assert.Equal(2L, Store(server, "select Priority from SrvRouteRequest where CurrAcc = 101 and RequestType = 0"));
                 Assert.Equal(1L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 102 and RequestType = 1"));
+            }
+        }
+
+        [Fact]
+        public void ARequestTakesTheCustomerPickedLast()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.OpenMenu(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_ROUTEPLANREQUEST);
+                phone.Do("tap", "floating button [ic_action_add");
+                phone.Do("pick", "{0 " + AppLocalization.BTN_ADD, "1");
+                phone.Do("pick", "{0 Route", "0");
+                phone.Do("tap", "[...]");
+                phone.Do("type", "search \"", "Ana");
+                phone.Do("done", "search \"");
+                SyncTests.Row(phone, "Anadolu Market");
+                phone.Do("tap", "Anadolu Market]");
+                phone.Do("type", "search \"", "Bos");
+                phone.Do("done", "search \"");
+                SyncTests.Row(phone, "Bosphorus Cafe");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
+
+                Assert.Equal(1L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 102 and RequestType = 1"));
+                Assert.Equal(0L, Store(server, "select count(*) from SrvRouteRequest where CurrAcc = 101"));
             }
         }
     }
