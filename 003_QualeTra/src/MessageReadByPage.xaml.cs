@@ -1,6 +1,0 @@
-namespace QualeTra.Views
-{
-    public partial class MessageReadByPage
-    {
-    }
-}
