@@ -157,42 +157,6 @@ namespace teltaRia.Pages
                         pno.ClearProcessing();
                     });
                 }
-                else
-                {
-                    return;
-                    var pret = AppVALVIVIO.odService.AddProductTransaction(_ret.Product);
-                    if (_ret.ProductUnit != -1)
-                        pret.Unit = pret.Units.Find(x => x.OID == _ret.ProductUnit);
-
-                    if (_ret.Qty > 0)
-                        pret.Quantity = _ret.Qty;
-                    else
-                        pret.Quantity = 1;
-                    pret.IsInSlip = true;
-                    if (!string.IsNullOrEmpty(_ret.SerialNo))
-                        pret.SerialNo = _ret.SerialNo;
-                    slip.Items.Add(pret);
-                    if (slip.SerialState.Name.ToUpper() == "DOLU")
-                    {
-                        var pid = AppVALVIVIO.odService.GetProductCustomCode5(pret.Product);
-                        if (pid != null)
-                        {
-                            var innerProd = AppVALVIVIO.odService.GetProductbyCode(pid.Name);
-                            if (innerProd != null)
-                            {
-                                var inPret = AppVALVIVIO.odService.AddProductTransaction(innerProd.OID);
-                                inPret.Quantity = 1;
-                                inPret.IsInSlip = true;
-                                slip.Items.Add(inPret);
-                            }
-                        }
-                    }
-                    DependencyService.Get<IAudio>().PlayAudio();
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        pno.ClearProcessing();
-                    });
-                }
             }
             else
             {
