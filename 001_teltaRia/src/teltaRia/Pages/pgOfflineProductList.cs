@@ -207,7 +207,6 @@ namespace teltaRia.Pages
             var _comp = (int)(Application.Current.Properties["ACMP"] as NSCompany).OID;
             string sql = String.Format(@"select OID,Code, Name from Product where (Company is null or Company = {0}) " + _criteria + " " + w, _comp);
 
-            list.Clear();
             using (var dr = AppVALVIVIO.dbService.database.CreateQuery(sql))
             {
                 while (dr.Read())
