@@ -102,17 +102,17 @@ insert into SrvECOrder (Oid, SlipNo, Name, Address, Neighbourhood, Region, TelNo
 insert into SrvECOrderItem (ECOrder, Product, Quantity, ReadQuantity) values ('EC-0001', 1, 2, 0), ('EC-0001', 2, 2, 0);
 insert into SrvToGoDuty (StaffOid, CreatedOn, Json) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', date('now', 'localtime'), '{"OID":1,"Description":"Photograph the new display","StaffOid":"5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f","StaffName":"Deniz Demir","TargetID":"101","TargetName":"Anadolu Market","TargetType":0,"IsMandatory":true,"IsPhoto":true,"MinPhotoCount":1,"Answer":null,"Photos":[]}');
 
--- the ToGo map in the menu (J44)
+-- the ToGo map in the menu
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('X0100', 1, 5, 1);
 
--- chat (J52): a second user (ayse / ayse) to talk with; a group of the two with a message of Deniz's that Ayşe has not read yet
+-- chat: a second user (ayse / ayse) to talk with; a group of the two with a message of Deniz's that Ayşe has not read yet
 insert into SrvUser (OId, UserName, Password, FirstName, LastName, Phone, EMail) values ('8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d', 'ayse', 'ayse', 'Ayşe', 'Kaya', '+90 555 000 0002', 'ayse@example.com');
 insert into SecurityUser (OId, UserName, FirstName, LastName, Phone, EMail) values ('8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d', 'ayse', 'Ayşe', 'Kaya', '+90 555 000 0002', 'ayse@example.com');
 insert into SrvChatGroup (Id, Name, Description, Owner) values (1, 'Satış Ekibi', 'Saha satış ekibi', '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f');
 insert into SrvChatGroupMember (GroupId, UserOId) values (1, '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f'), (1, '8c3b7e2a-1d4f-4a6b-9c8d-2e3f4a5b6c7d');
 insert into SrvChatMessage (Sender, GroupId, Type, Text, SentOn) values ('5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 1, 'Text', 'Yarın toplantı 09:00', datetime('now', 'localtime', '-1 hour'));
 
--- collections (J24-J29): cash, card, check, note and bank transfer on; the default safe and card plan; a bank account's plan ('@');
+-- collections: cash, card, check, note and bank transfer on; the default safe and card plan; a bank account's plan ('@');
 -- a special code for checks and notes; Bosphorus Cafe settles by hand and owes two invoices (SettAmount: what is still open)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0535', 1, 5, 1), ('P0536', 1, 5, 1), ('P0537', 1, 5, 1), ('P0538', 1, 5, 1), ('P2410', 1, 5, 1);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('P0311', 1, 1, 'K01'), ('P0312', 1, 1, 'CC1');
@@ -123,7 +123,7 @@ insert into CurrAccTr (ActualDate, CurrAcc, DueDate, IO, LocalAmount, ReceiptNo,
 insert into CurrAccTrUnC (OID, ActualDate, Amount, CurrAcc, DueDate, IO, SettAmount, SlipNo, Staff, Type) values ('f0000000-0000-4000-8000-000000000101', date('now', 'localtime', '-20 day'), 500, 102, date('now', 'localtime', '-5 day'), 1, 500, 'F-0101', 'demo', 50),
   ('f0000000-0000-4000-8000-000000000102', date('now', 'localtime', '-8 day'), 300, 102, date('now', 'localtime', '+7 day'), 1, 300, 'F-0102', 'demo', 50);
 
--- route list, new points, customer card, location, the visit's distance check (J12, J13, J16-J19)
+-- route list, new points, customer card, location, the visit's distance check
 -- P0521 new points, P0540 the location tile, P0541 relocate, P0998 potential customer -> customer (Demo Foods);
 -- P0661 the distance check at the visit's start, P0662 its tolerance in metres (Demo Tools, whose customer has a location)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0521', 1, 5, 1), ('P0540', 1, 5, 1), ('P0541', 1, 5, 1), ('P0998', 1, 5, 1), ('P0661', 2, 5, 1);
@@ -144,24 +144,24 @@ insert into CCRule (OID, Type, Field, AllowEdit, IsMandatory, Priority, GroupInd
   (1, 0, 0, 1, 1, 1, 0, 0, NULL, 1, NULL, NULL, NULL), (2, 0, 13, 1, 0, 2, 0, 0, NULL, 1, NULL, NULL, NULL), (3, 0, 16, 1, 0, 3, 0, 0, NULL, 1, NULL, NULL, NULL),
   (4, 1, 0, 1, 1, 1, 0, 0, NULL, 1, NULL, NULL, NULL), (5, 1, 13, 1, 0, 2, 0, 0, NULL, 1, NULL, NULL, NULL), (6, 1, 16, 1, 0, 3, 0, 0, NULL, 1, NULL, NULL, NULL);
 
--- WMS (J45-J50): company 2 documents (P1055 goods receipt, P1056 warehouse issue, P1059 cycle count), shipping load (P1080),
+-- WMS: company 2 documents (P1055 goods receipt, P1056 warehouse issue, P1059 cycle count), shipping load (P1080),
 -- serials (P1082 new serial, P1083 serial state), e-commerce delivery (P1321), the barcode field on a document's lines (P0946);
 -- company 1 e-commerce picking (P1050 menu, P1320)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0946', 2, 5, 1), ('P1055', 2, 5, 1), ('P1056', 2, 5, 1), ('P1059', 2, 5, 1), ('P1080', 2, 5, 1),
   ('P1082', 2, 5, 1), ('P1083', 2, 5, 1), ('P1321', 2, 5, 1), ('P1050', 1, 5, 1), ('P1320', 1, 5, 1);
 -- barcodes: 13 digits are a product barcode (ProductBar), SN-nnnn a serial number (SRBalance)
 insert into BarType (BTypeStr, Criteria) values ('BBBBBBBBBBBBB', NULL), ('SSSSSSS', 'SN-????');
--- shipping load (J47): hammers also by the box of 6, a shipping order of Ege Hardware for 2 boxes
+-- shipping load: hammers also by the box of 6, a shipping order of Ege Hardware for 2 boxes
 insert into ProductUnit (OID, Name, Denominator, Numerator) values (42, 'Box (6)', 6, 1);
 insert into ProductBar (Product, ProductUnit, Barcode) values (4, 42, '8690000000042');
 insert into PendingDisp (OID, ActualDate, Company, CurrAcc, DocumentNo, GrandTotal, ShipTo, SlipNo) values ('5d150000-0000-4000-8000-000000000002', date('now', 'localtime', '-1 day'), 2, 201, 'SE-0001', 2400, 201, 'SE-0001');
 insert into PendingDispItem (OID, SlipOID, Product, Quantity, Unit, UnitPrice, IsFree, Dis1) values (3, '5d150000-0000-4000-8000-000000000002', 4, 2, 42, 1000, 0, 0);
--- e-commerce (J48, J49): an order assigned to demo for picking in company 1, an order to deliver in company 2
+-- e-commerce: an order assigned to demo for picking in company 1, an order to deliver in company 2
 insert into SrvECOrder (Oid, SlipNo, Name, Address, Neighbourhood, Region, TelNo, GrandTotal, Note, Company, AssignedTo, Status) values
   ('EC-0002', 'W-1002', 'Murat Aydin', 'Moda Cad. 41', 'Moda', 'Kadikoy', '+90 555 000 0302', 70, NULL, 1, '5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f', 1),
   ('EC-0003', 'W-2001', 'Selin Koc', 'Kordon 80', 'Alsancak', 'Konak', '+90 555 000 0303', 360, NULL, 2, NULL, 0);
 insert into SrvECOrderItem (ECOrder, Product, Quantity, ReadQuantity) values ('EC-0002', 1, 1, 0), ('EC-0002', 2, 2, 0), ('EC-0003', 4, 2, 0);
--- serials (J50): products of types 5 and 6 are kept by serial; an extinguisher in company 2 with a serial of Ege Hardware
+-- serials: products of types 5 and 6 are kept by serial; an extinguisher in company 2 with a serial of Ege Hardware
 insert into Product (OID, Code, Name, BaseUnit, Category, Company, MinSalesQuantity, PriceUnit, RecordStatus, SalesFold, SalesUnit, SalesVATRate, SerialNoInventoryCheck, Type) values
   (5, 'T005', 'Fire extinguisher 6 kg', 51, 3, 2, 1, 51, 1, 1, 51, 20, 1, 5);
 insert into ProductUnit (OID, Name, Denominator, Numerator) values (51, 'Piece', 1, 1);
@@ -171,13 +171,13 @@ insert into ProductExtra (AlternativeName, Company, Product, PriceUnit, RecordSt
 insert into SrvSerial (SerialNo, Product, CurrAcc, IDNo, ManDate, Manufacturer, SerialState, TestDate) values ('SN-0001', 5, 201, 'ID-0001', '2025-01-01', 1, 1, '2025-02-01');
 insert into SRBalance (Product, ProductUnit, SerialNo, Warehouse, Amount, Company) values (5, 51, 'SN-0001', 2, 1, 2);
 
--- customer notes in the visit (J30)
+-- customer notes in the visit
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0539', 1, 5, 1);
 
--- task data kinds (J31): AnswerType 0 positive / 1 negative, Visibility 0 on a positive answer / 1 on a negative one / 2 always, DataType 0 text / 2 number / 3 date
+-- task data kinds: AnswerType 0 positive / 1 negative, Visibility 0 on a positive answer / 1 on a negative one / 2 always, DataType 0 text / 2 number / 3 date
 insert into DutyData (OID, Duty, Visibility, Caption, DataType) values (2, 1, 1, 'Reason', 0), (3, 2, 2, 'Sent on', 3);
 
--- survey item kinds (J32): Type 0 single, 1 multiple, 2 a text answer (value list), 3 one choice of a list; a survey of the main menu (Type 0, not per customer)
+-- survey item kinds: Type 0 single, 1 multiple, 2 a text answer (value list), 3 one choice of a list; a survey of the main menu (Type 0, not per customer)
 insert into FieldSurvey (OID, Name, GroupN, Description, ClosureType, StartDate, EndDate, Type, IsMandatory, CreatedOn, Company, DoDataSync) values
   (2, 'Field staff opinion', 'Staff', 'How the week went.', 0, date('now', 'localtime', '-1 day'), date('now', 'localtime', '+30 day') || ' 23:59', 0, 0, date('now', 'localtime', '-1 day'), 1, 0);
 insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory, Type, IsPhotoRequired, MinPhotoCount, AllowSelectionFromFile, MaxPhotoCount) values
@@ -185,7 +185,7 @@ insert into FieldSurveyItem (OID, FieldSurvey, Description, ItemNo, IsMandatory,
 insert into FieldSurveyItemValue (OID, FieldSurvey, FieldSurveyItem, Description, Priority, IsPhotoRequired, JumpTo, HasTextValue, TextValueCaption, HasNumericValue, HasDateValue, DateValueCaption) values
   (4, 2, 4, 'Dairy fridge', 1, 0, 0, 0, NULL, 0, 1, 'By'), (5, 2, 4, 'Other', 2, 0, 0, 1, 'Which', 0, 0, NULL);
 
--- a data form of the main menu (J33): Type 0, one record (AllowMultipleEnteries 0); fields Date1 (10) date, Numeric2 (2) whole number, Note1 (30) long text, required
+-- a data form of the main menu: Type 0, one record (AllowMultipleEnteries 0); fields Date1 (10) date, Numeric2 (2) whole number, Note1 (30) long text, required
 insert into MDO (OID, Company, Title, Type, Description, IsMandatory, AllowMultipleEnteries, GPSRequiredOnSave, Priority, DoDataSync, FormType) values (2, 1, 'Daily report', 0, 'The day in short', 0, 0, 0, 2, 0, 0);
 insert into MDOPr (OID, MDO, DisplayName, DataType, Field, IsRequired, MaxLength, ValueMember, DisplayMember, AllowFileSelection, AllowMultiplePicture, GridRowHeigt, VisibleIndex) values
   ('3', 2, 'Day', 3, 10, 0, 0, 0, 1, 0, 0, 0, 0), ('4', 2, 'Shops visited', 2, 2, 0, 0, 0, 1, 0, 0, 0, 1), ('5', 2, 'Summary', 6, 30, 1, 500, 0, 1, 0, 0, 0, 2);
@@ -194,7 +194,7 @@ insert into MDOVLy (OID, MDO, Property, Type, Direction, IsCardGroup, Caption, S
   ('5', 2, '5', 1, 0, 0, 'Summary', 1, 20, 2, 0, 0, 0);
 insert into MDOBr (MDO, Branch) values (2, 1), (2, 2);
 
--- sales slips, documents and printing (J20-J23, J10, J36, J37, J42): P1130 an order's due date at most 60 days ahead, P0542 one-to-one
+-- sales slips, documents and printing: P1130 an order's due date at most 60 days ahead, P0542 one-to-one
 -- exchange; the document actions: P0530 orders may be deleted (02), P0531 invoices cancelled (03), P0532 waybills deleted, P0533 returns
 -- cancelled, P0554 one document sent at once; P0101 the warehouse of orders, P0710 04 loading slips on invoices, P2398 a proposal chosen on the slip header;
 -- P0502/P0503 the unit of an order's / an invoice's line may be changed;
@@ -222,7 +222,7 @@ insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, Prin
   ('SEV-1201', 'SEV', 1201, 0, 1, 16, NULL, 0, 0, NULL, 0), ('SEV-1202', 'SEV', 1202, 20, 1, 12, '{0:dd.MM.yyyy}', 0, 0, NULL, 0), ('SEV-1400', 'SEV', 1400, 0, 3, 1, NULL, 0, 0, NULL, 0),
   ('SEV-1511', 'SEV', 1511, 0, 0, 20, NULL, 0, 0, NULL, 0), ('SEV-1403', 'SEV', 1403, 21, 0, 8, '{0:0.##}', 0, 2, NULL, 0);
 
--- campaigns and discounts (J21): a line discount type; 10% on yoghurt from 5 pieces; 2 ayran free for every 10; an optional campaign:
+-- campaigns and discounts: a line discount type; 10% on yoghurt from 5 pieces; 2 ayran free for every 10; an optional campaign:
 -- 2 cheese give 1 yoghurt free
 insert into DiscountType (OID, Code, Name, IsEditable, Priority, Type) values (1, 'ISK1', 'Line discount', 1, 1, 0);
 insert into Discount (OID, Code, Name, Company, DiscountPriority, EndDate, IsAllCurrAccs, IsSet, ObjectRecordType, Priority, StartDate) values
@@ -238,20 +238,20 @@ insert into OCPr (DisRate, MinQty, OC, Price, Product, Unit) values (0, 2, 1, 95
 insert into OCLevel (GivenQty, MinQty, OC) values (1, 2, 1);
 insert into OCGiven (MinQty, OC, Price, Product, Unit) values (1, 1, 0, 1, 11);
 
--- work orders (J34): closure states' meanings are the order's status (100 resolved, 0 waiting, 5 an appointment: the alarm's state);
+-- work orders: closure states' meanings are the order's status (100 resolved, 0 waiting, 5 an appointment: the alarm's state);
 -- descriptions per state
 insert into WorkOrderClosureState (OID, Name, Company, Meaning) values (3, 'Appointment', 1, 5);
 insert into WorkOrderClosureStateDescription (OID, Name, Company, State) values (1, 'Part replaced', 1, 1), (2, 'Gas refilled', 1, 1),
   (3, 'Customer absent', 1, 2), (4, 'Part ordered', 1, 3);
--- proposals (J35): the visit's proposals tile (P0558); a stage's meaning as the proposal list filters it (10 won, 11 lost)
+-- proposals: the visit's proposals tile (P0558); a stage's meaning as the proposal list filters it (10 won, 11 lost)
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0558', 1, 5, 1);
 -- what the app reads from every proposal (GetProposal takes them as set): no completion or dispatch yet (1900-01-01), no warranty
 update Proposal set CompletionDate = '1900-01-01', DispatchDate = '1900-01-01', Dispatched = 0, WarrantyPeriodDemand = 0, WarrantyPeriod = 0, CoverageOfDemand = 0 where CompletionDate is null;
--- expenses (J38): the safe that expenses are paid from (P1199)
+-- expenses: the safe that expenses are paid from (P1199)
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('P1199', 1, 1, 'K01');
 
--- reports and in-visit reports (J40, J41): Bosphorus Cafe's two open invoices as the back office's invoices (Invoice/InvoiceItem, type 10
--- sales invoice) and an open order item of it (POrderItem, in base units); ToGo (J44): the task list (TG150), the map filter's captions
+-- reports and in-visit reports: Bosphorus Cafe's two open invoices as the back office's invoices (Invoice/InvoiceItem, type 10
+-- sales invoice) and an open order item of it (POrderItem, in base units); ToGo: the task list (TG150), the map filter's captions
 -- of the pins' categories (TG120 province, TG121 district, TG122 customer category)
 insert into Invoice (OID, ActualDate, CurrAcc, Type) values (1, date('now', 'localtime', '-20 day'), 102, 10), (2, date('now', 'localtime', '-8 day'), 102, 10);
 insert into InvoiceItem (InvoiceID, Product, Quantity) values (1, 1, 10), (2, 2, 24);
@@ -259,7 +259,7 @@ insert into POrderItem (CurrAcc, Product, RemainQty) values (102, 3, 5);
 insert into Parameters (Code, Company, ValueType, ValueBit) values ('TG150', 1, 5, 1);
 insert into Parameters (Code, Company, ValueType, ValueStr) values ('TG120', 1, 1, 'Province'), ('TG121', 1, 1, 'District'), ('TG122', 1, 1, 'Category');
 
--- issue 24: a main-menu form (J33) with a field of every other kind the form page builds: Lookup (Lookup1 from data view 11, value OID,
+-- a main-menu form with a field of every other kind the form page builds: Lookup (Lookup1 from data view 11, value OID,
 -- shown Text1), LookupWithSearch (Lookup2, view 12), Toogle (Bool1), Picture (camera or file, several), Signature, CameraBarcode (Text2),
 -- Phone (Text3), WebLink, Static (Text5); a second tab is a DataGrid over data view 13, a row each: its Unbound product name (StaticText1)
 -- and an IntegerNumber count (Numeric1). A record of the back office gives the phone number and the static note.
@@ -288,10 +288,10 @@ insert into EMDODataMaster (OID, RDate, ActivityID, IsSend, CurrAcc, MDO, Latitu
 insert into EMDOData (OID, Master, MDOLayoutTab, Numeric1, Numeric2, Numeric3, Numeric4, Numeric5, Numeric6, Numeric7, Numeric8, Numeric9, Numeric10, Numeric11, Numeric12,
   Bool1, Bool2, Bool3, Bool4, Bool5, Bool6, Lookup1, Text3, Text5, Company) values
   ('bo-check-1-40', 'bo-check-1', '40', 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 'S2', '02125550100', 'Checked by the back office', 1);
--- issue 24: the main-menu survey's "Dairy fridge" answer asks for a photo (J32: the survey page's camera button)
+-- the main-menu survey's "Dairy fridge" answer asks for a photo (the survey page's camera button)
 update FieldSurveyItemValue set IsPhotoRequired = 1 where OID = 4;
 
--- issue 25: receipt printing in Demo Tools (J42): P0440 02 the visit's "Makbuz Basım" tile (the visit's unnumbered invoices and
+-- receipt printing in Demo Tools: P0440 02 the visit's "Makbuz Basım" tile (the visit's unnumbered invoices and
 -- collections on one receipt; no print at a slip's save), the paired printer and the invoice design FAT for company 2;
 -- a general spec code 02 (cash) that marks an invoice as paid in cash, which the visit may not be left with unpaid; cash collections
 -- (P0535, P0311 their safe)
@@ -301,10 +301,10 @@ insert into PrnDsgn (OID, Code, CarryForward, Company, IsPrintLogo, MaxItemOnPag
 insert into PrnDsgnItm (OID, Design, Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero)
   select 'FAT2-' || Code, 'FAT2', Code, X, Y, CharLength, DisplayFormat, PrintType, Alignment, Data, PrintZero from PrnDsgnItm where Design = 'FAT';
 insert into SpecCode (OID, Code, Name, Company, Type) values (2, '02', 'Cash', 2, 4);
--- J45: the hammer's box of 6 has its own price in Demo Tools
+-- the hammer's box of 6 has its own price in Demo Tools
 insert into ProductPrice (Company, IsVATInc, Price, Product, Unit, OptPrice1, OptPrice2, OptPrice3) values (2, 0, 1000, 4, 42, 0, 0, 0);
--- J18: the country and provinces that the customers name (the app matches a customer's Country/Province by Name and sends back the OID)
+-- the country and provinces that the customers name (the app matches a customer's Country/Province by Name and sends back the OID)
 insert into Country (OID, Code, Name) values ('TR', 'TR', 'TR');
 insert into Province (OID, Code, Name, Country) values ('34', '34', '34', 'TR'), ('35', '35', '35', 'TR');
--- J40: serial stock in Demo Foods (the report "Ambar Durumu(Seri No)")
+-- serial stock in Demo Foods (the report "Ambar Durumu(Seri No)")
 insert into SRBalance (Product, ProductUnit, SerialNo, Warehouse, Amount, Company) values (3, 31, 'SN-0101', 1, 1, 1);

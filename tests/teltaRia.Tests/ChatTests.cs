@@ -6,7 +6,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J52 chat: the calling app's 'chat' opens the conversations of the logged-in user; two users (demo, ayse) talk
+    // Chat: the calling app's 'chat' opens the conversations of the logged-in user; two users (demo, ayse) talk
     // through the back office, each on a phone of their own.
     public class ChatTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J24-J29: collections in a visit (the "Tahsilat" action's pages), the manual closing of open invoices, and the send.
+    // Collections in a visit (the "Tahsilat" action's pages), the manual closing of open invoices, and the send.
     public class CollectionTests
     {
         // Log in, sync, visit the customer and open one of the collection pages.

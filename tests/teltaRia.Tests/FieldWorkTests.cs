@@ -6,7 +6,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J30 customer notes, J31 tasks, J32 surveys, J33 data forms: filled in a visit to Anadolu Market and sent to the back office.
+    // Customer notes, tasks, surveys, data forms: filled in a visit to Anadolu Market and sent to the back office.
     public class FieldWorkTests
     {
         // Tap the row that shows the text, in the list just above it (the visit page has two lists of tiles).

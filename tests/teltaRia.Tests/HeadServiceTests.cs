@@ -7,7 +7,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // The Android head's platform services as the jobs reach them: the profile picture (IImageResize, J51) and a ToGo pin (IAvatarCreator, J44).
+    // The Android head's platform services as the jobs reach them: the profile picture (IImageResize) and a ToGo pin (IAvatarCreator).
     public class HeadServiceTests
     {
         [Fact]

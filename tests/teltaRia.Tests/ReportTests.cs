@@ -6,7 +6,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J40 reports, J41 the visit's reports, J44 the ToGo map and its tasks.
+    // Reports, the visit's reports, the ToGo map and its tasks.
     public class ReportTests
     {
         static void OpenReports(Phone phone)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J12 route list, J13 distance check, J43 route map, J16 customer card, J17 new point, J18 potential customer -> customer, J19 location, J9 light sync.
+    // Route list, distance check, route map, customer card, new point, potential customer -> customer, location, light sync.
     public class RouteTests
     {
         const string UserDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";
@@ -61,7 +61,7 @@ namespace teltaRia.Tests
             }
         }
 
-        // J13: with P0661 (Demo Tools) the visit starts only within P0662 metres of the customer.
+        // With P0661 (Demo Tools) the visit starts only within P0662 metres of the customer.
         [Fact]
         public void AVisitStartsOnlyNearTheCustomer()
         {

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J20 orders and invoices, J21 discounts and campaigns, J22 returns, J23 documents, J10 sending one, J36 proposals,
-    // J37 loading slips, J42 printing: a visit to Anadolu Market from the start.
+    // Orders and invoices, discounts and campaigns, returns, documents, sending one, proposals,
+    // loading slips, printing: a visit to Anadolu Market from the start.
     public class SalesTests
     {
         // Logged in, synced, the day started and the visit begun; the slip of the tile opened.

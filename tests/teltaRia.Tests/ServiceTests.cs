@@ -5,7 +5,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J34 work orders, J35 proposals, J38 expenses, J39 route-plan requests: from the start, sent to the back office.
+    // Work orders, proposals, expenses, route-plan requests: from the start, sent to the back office.
     public class ServiceTests
     {
         // The keypad popup: the digits, then OK.

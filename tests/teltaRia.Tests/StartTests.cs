@@ -4,7 +4,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J1 log in, J2 log off, J4 My page, J5 update check, J51 settings: the program started as on the phone, against the back office.
+    // Log in, log off, My page, update check, settings: the program started as on the phone, against the back office.
     public class StartTests
     {
         const string DemoDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";

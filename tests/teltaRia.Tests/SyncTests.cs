@@ -8,7 +8,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J7 receive, J8 send, J6 full sync, J3 company/branch switch, J11 start/end of the day: the app against the back office.
+    // Receive, send, full sync, company/branch switch, start/end of the day: the app against the back office.
     public class SyncTests
     {
         internal const string UserDb = "5f1d0c1e-7a3b-4c2d-9e8f-0a1b2c3d4e5f.db3";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace teltaRia.Tests
 {
-    // J45 WMS documents, J46 hot-sale loading request, J47 shipping load, J48 e-commerce picking, J49 delivery, J50 serials:
+    // WMS documents, hot-sale loading request, shipping load, e-commerce picking, delivery, serials:
     // Demo Tools (company 2) is the WMS company; Demo Foods (company 1) picks e-commerce orders and asks for van loads.
     public class WarehouseTests
     {
