@@ -198,7 +198,8 @@ namespace ServiceApi
                     .Select(r => CodeName(r["OID"], r["SlipNo"], r["DocumentNo"], Convert.ToInt32(r["CurrAcc"] ?? 0), r["ActualDate"], r["GrandTotal"])).ToList());
             Get(app, store, "WMS/GetOrderSlipItemList", (http, conn, who) =>
             {
-                var oids = ((string)http.Request.Query["oids"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                // the app sends the orders as an SQL list: ('oid1','oid2')
+                var oids = ((string)http.Request.Query["oids"] ?? "").Trim('(', ')').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(oid => oid.Trim('\''));
                 return oids.SelectMany(oid => OrderItems(conn, oid)).Select(r => Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"]))).ToList();
             });
             // the shipping list shows a line's Oid as the product's code
