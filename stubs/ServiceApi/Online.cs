@@ -200,7 +200,13 @@ namespace ServiceApi
             {
                 // the app sends the orders as an SQL list: ('oid1','oid2')
                 var oids = ((string)http.Request.Query["oids"] ?? "").Trim('(', ')').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(oid => oid.Trim('\''));
-                return oids.SelectMany(oid => OrderItems(conn, oid)).Select(r => Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"]))).ToList();
+                // a document's line keeps the order line it fills as its DispatchItem, matched against the order line's Oid
+                return oids.SelectMany(oid => OrderItems(conn, oid)).Select(r =>
+                {
+                    JObject line = JObject.FromObject(Transaction(r, Convert.ToDouble(r["Quantity"]), Loaded(conn, (string)r["Oid"], r["Product"])));
+                    line["Oid"] = Convert.ToString(r["DispatchItem"], CultureInfo.InvariantCulture);
+                    return line;
+                }).ToList();
             });
             // the shipping list shows a line's Oid as the product's code
             Get(app, store, "WMS/GetShippingItems", (http, conn, who) =>
