@@ -82,6 +82,32 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AGoodsReceiptOfAllOfAnOrdersBoxesIsSavedWithNothingLeftOnTheOrder()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                LogInToDemoTools(phone, server);
+                OpenOperation(phone, AppLocalization.LBL_GOODSRECEIPT_INV);
+                phone.Do("tap", "[...]");
+                Scan(phone, "search \"", "Ege");
+                SyncTests.Row(phone, "Ege Hardware");
+                // the pending order SE-0001: 2 boxes of 6 hammers
+                phone.Do("tap", "[...]");
+                SyncTests.Row(phone, "SE-0001");
+                phone.Do("pick", "{0 " + AppLocalization.LBL_NA + ", 1 Tools depot}", "1");
+                phone.Run("tab 1");
+                Scan(phone, AppLocalization.MSG_ENTERBARCODE, "8690000000042");
+                Scan(phone, AppLocalization.MSG_ENTERBARCODE, "8690000000042");
+
+                phone.Run("tab 2");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+                Assert.DoesNotContain("Kalan=", phone.Screen);
+                SyncTests.Shows(phone, AppLocalization.SYNC_COMPLETE);
+            }
+        }
+
+        [Fact]
         public void AnExcelImportIntoAGoodsReceiptHidesTheLoadingAfterIt()
         {
             using (BackOffice server = new BackOffice())
