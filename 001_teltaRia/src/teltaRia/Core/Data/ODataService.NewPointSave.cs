@@ -322,7 +322,7 @@ namespace teltaRia.Core.Data
                                 _tmp.AddParameter("@Province", DbType.String, newPoint.Province != null ? newPoint.Province.OIDStr : null, 100);
                                 _tmp.AddParameter("@District", DbType.String, newPoint.District != null ? newPoint.District.OIDStr : null, 100);
                                 _tmp.AddParameter("@TaxOffice", DbType.String, newPoint.TaxOfficeID != null ? newPoint.TaxOfficeID.OIDStr : null, 100);
-                                _tmp.AddParameter("@IsResponsible", DbType.Boolean, newPoint.IsCMAccount);
+                                _tmp.AddParameter("@IsResponsible", DbType.Boolean, newPoint.IsResponsible);
                                 _tmp.AddParameter("@RegionDef", DbType.Int32, newPoint.Region == null ? (int?)null : newPoint.Region.OID);
                                 _tmp.AddParameter("OID", DbType.Int32, newPoint.OID);
                                 _tmp.Execute();
@@ -348,7 +348,7 @@ namespace teltaRia.Core.Data
                                 _tmp.AddParameter("@District", DbType.String, newPoint.District != null ? newPoint.District.OIDStr : null, 100);
                                 _tmp.AddParameter("@TaxOffice", DbType.String, newPoint.TaxOfficeID != null ? newPoint.TaxOfficeID.OIDStr : null, 100);
                                 _tmp.AddParameter("@Company", DbType.Int32, (Xamarin.Forms.Application.Current.Properties["ACMP"] as NSCompany).OID);
-                                _tmp.AddParameter("@IsResponsible", DbType.Boolean, newPoint.IsCMAccount);
+                                _tmp.AddParameter("@IsResponsible", DbType.Boolean, newPoint.IsResponsible);
                                 _tmp.AddParameter("@RegionDef", DbType.Int32, newPoint.Region == null ? (int?)null : newPoint.Region.OID, 100);
                                 _tmp.Execute();
                                 _tmp.ClearParamaters();
