@@ -90,6 +90,7 @@ namespace teltaRia.Pages
             Button btPrice;
             Picker btnUnit;
             ppKeypad keypad;
+            Button keypadButton;
 
             public SlipItemListTemplate()
             {
@@ -141,7 +142,7 @@ namespace teltaRia.Pages
                 {
                     WidthRequest = 75,
                     Style = Styles.EntryKeypadButtonStyle,
-                    Command = new Command(() => BtQuantity_Clicked(btQuantity)),
+                    Command = new Command(() => BtQuantity_Clicked(btPrice)),
                 };
 
                 Grid gridPrice = new Grid { Padding = new Thickness(0, 0, 0, 0), WidthRequest = 70 };
@@ -249,7 +250,8 @@ namespace teltaRia.Pages
 
                 keypad.selectedObject = currentSlipItem;
                 keypad.isClosing = false;
-                keypad.ChangeType(enumKeypadType.Quantity);
+                keypadButton = sender;
+                keypad.ChangeType(sender == btPrice ? enumKeypadType.Price : enumKeypadType.Quantity);
                 keypad.OnDismiss -= Keypad_OnDismiss;
                 keypad.OnDismiss += Keypad_OnDismiss;
 
@@ -261,7 +263,13 @@ namespace teltaRia.Pages
             {
                 keypad.OnDismiss -= Keypad_OnDismiss;
                 var returnObject = keypad.selectedObject as NSProductTransaction;
-                returnObject.Quantity = keypad.value;
+                if (keypadButton == btPrice)
+                {
+                    returnObject.IsPriceModified = keypad.value != 0;
+                    returnObject.UnitPrice = keypad.value;
+                }
+                else
+                    returnObject.Quantity = keypad.value;
             }
 
             private void BtnUnit_SelectedIndexChanged(object sender, EventArgs e)
