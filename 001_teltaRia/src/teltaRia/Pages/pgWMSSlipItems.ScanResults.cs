@@ -571,6 +571,15 @@ namespace teltaRia.Pages
 
                     }
 
+                    if (_itf != null)
+                    {
+                        slip.Items.Add(_itf);
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                        {
+                            filterObject.IsChanged = true;
+                            RefreshItems();
+                        });
+                    }
                 }
 
             }
