@@ -73,6 +73,8 @@ namespace teltaRia.Core.Objects
   , CurrAcc cr
   where cr.OID = col.CurrAcc
     and col.Company = { (Application.Current.Properties["ACMP"] as NSCompany).OID }
+    and col.IsCanceled = 0
+    and col.Type in (10,30)
   order by col.RDate 
 ") )
             {
