@@ -275,7 +275,7 @@ namespace teltaRia.Pages
                     {
                         try
                         {
-                            if (this.BeforeSave())
+                            if (await this.BeforeSave())
                             {
                                 if (this.currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(this.currAcc.OID))
                                 {
@@ -339,7 +339,7 @@ namespace teltaRia.Pages
                 {
                     try
                     {
-                        if (this.BeforeSave())
+                        if (await this.BeforeSave())
                         {
 
                             if (this.currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(this.currAcc.OID))
@@ -419,7 +419,7 @@ namespace teltaRia.Pages
             };
             Navigation.PushPopupAsync(keypad);
         }
-        bool BeforeSave()
+        async Task<bool> BeforeSave()
         {
 
             this.record.ProjectCode = null;
@@ -472,7 +472,7 @@ namespace teltaRia.Pages
                             if (this.record.CurrAcc.RiskActionOnSalesOrder == enumRiskAction.WarnUser)
                             {
                                 AppVALVIVIO.odService.AddSystemLog(Core.Data.enumLogType.Warn, Core.Data.ODataService.enumMNo.OrderSlip, OID: this.record.CurrAcc.OID, message: lmsg);
-                                if (!DisplayAlert(AppLocalization.LBL_WARN, lmsg, AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL).Result)
+                                if (!await DisplayAlert(AppLocalization.LBL_WARN, lmsg, AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL))
                                 {
                                     return false;
                                 }
@@ -491,7 +491,7 @@ namespace teltaRia.Pages
                     {
                         if (riskinfo.RiskAction == enumRiskAction.WarnUser)
                         {
-                            if (!DisplayAlert(AppLocalization.LBL_WARN, string.Format(AppLocalization.ASK_RISKEXCEEDED, string.Format("{0:#,##0.00#}", riskinfo.RiskTotal), string.Format("{0:#,##0.00#}", riskinfo.RiskAmount)), AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL).Result)
+                            if (!await DisplayAlert(AppLocalization.LBL_WARN, string.Format(AppLocalization.ASK_RISKEXCEEDED, string.Format("{0:#,##0.00#}", riskinfo.RiskTotal), string.Format("{0:#,##0.00#}", riskinfo.RiskAmount)), AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL))
                             {
                                 AppVALVIVIO.odService.AddSystemLog(Core.Data.enumLogType.Warn, Core.Data.ODataService.enumMNo.OrderSlip, OID: this.record.CurrAcc.OID, message: string.Format(AppLocalization.ASK_RISKEXCEEDED, string.Format("{0:#,##0.00#}", riskinfo.RiskTotal), string.Format("{0:#,##0.00#}", riskinfo.RiskAmount)));
                                 this.OnNotify(new mobileNSCoreLib.Objects.NSNotify { Type = mobileNSCoreLib.Objects.enumNotifyType.Warn, Data = AppLocalization.MSG_ERRWHLSAVE });

@@ -327,7 +327,7 @@ namespace teltaRia.Pages
                     {
                         try
                         {
-                            if (this.BeforeSave())
+                            if (await this.BeforeSave())
                             {
                                 if (currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(currAcc.OID))
                                 {
@@ -453,7 +453,7 @@ namespace teltaRia.Pages
                     {
                         try
                         {
-                            if (this.BeforeSave())
+                            if (await this.BeforeSave())
                             {
                                 if (currAcc.AccountSettlementType == enumCurrAccSettlementType.Manuel && CollectionUtil.CheckHasCloser(currAcc.OID))
                                 {
@@ -633,7 +633,7 @@ namespace teltaRia.Pages
             this.Navigation.PushPopupAsync(keypad);
         }
 
-        private bool BeforeSave()
+        private async Task<bool> BeforeSave()
         {
             record.ProjectCode = null;
             record.SpecCode = null;
@@ -686,7 +686,7 @@ namespace teltaRia.Pages
                         if (record.CurrAcc.RiskActionOnSalesOrder == enumRiskAction.WarnUser)
                         {
                             AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, enumMNo.OrderSlip, record.CurrAcc.OID, msg, null, null);
-                            if (!this.DisplayAlert(AppLocalization.LBL_WARN, msg, AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL).Result) { return false; }
+                            if (!await this.DisplayAlert(AppLocalization.LBL_WARN, msg, AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL)) { return false; }
 
                         }
                         else if (record.CurrAcc.RiskActionOnSalesOrder == enumRiskAction.Block)
@@ -705,7 +705,7 @@ namespace teltaRia.Pages
                     if (rk.RiskAction == enumRiskAction.WarnUser)
                     {
 
-                        if (!this.DisplayAlert(AppLocalization.LBL_WARN, string.Format(AppLocalization.ASK_RISKEXCEEDED, $"{rk.RiskTotal:#,##0.00#}", $"{rk.RiskAmount:#,##0.00#}"), AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL).Result)
+                        if (!await this.DisplayAlert(AppLocalization.LBL_WARN, string.Format(AppLocalization.ASK_RISKEXCEEDED, $"{rk.RiskTotal:#,##0.00#}", $"{rk.RiskAmount:#,##0.00#}"), AppLocalization.BTN_CONTINUE, AppLocalization.BTN_CANCEL))
                         {
                             AppVALVIVIO.odService.AddSystemLog(enumLogType.Warn, enumMNo.OrderSlip, record.CurrAcc.OID, string.Format(AppLocalization.ASK_RISKEXCEEDED, $"{rk.RiskTotal:#,##0.00#}", $"{rk.RiskAmount:#,##0.00#}"), null, null);
 
