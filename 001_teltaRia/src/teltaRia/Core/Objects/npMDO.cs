@@ -517,7 +517,7 @@ namespace teltaRia.Core.Objects
 									} 
 									else if (targetProperty.DataType == enumMobileDataObjectPropertyDataType.Date) 
 									{
-										min = (DateTime)prop.GetValue (source);
+										max = (DateTime)prop.GetValue (source);
 									}
 								}
 							}
