@@ -2138,7 +2138,6 @@ namespace teltaRia.Core.Helpers {
                                 if(AppVALVIVIO.odService.GetMainCustomerShipToFromAddGrp1(dr.GetValueInt32(2).Value, slip.CurrAcc) != null) {
                                     return true;
                                 }
-                                result = false;
                             }
                             else
                                 result = true;
@@ -2151,7 +2150,6 @@ namespace teltaRia.Core.Helpers {
                                         if (AppVALVIVIO.odService.GetMainCustomerShipToFromAddGrp1(dr.GetValueInt32(2).Value, slip.CurrAcc) != null) {
                                             return true;
                                         }
-                                        result = false;
                                     } else
                                         result = true;
                                 }
