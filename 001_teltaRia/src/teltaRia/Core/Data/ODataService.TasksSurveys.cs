@@ -56,11 +56,11 @@ namespace teltaRia.Core.Data
  where Company = {0}
     and Type = 10
     and IsMandatory = 1
-    and OID not in (select fsc.Duty from EDutyAnswer fsc where fsc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate <= '{1}' and rd.RDate >= '{2}' and rd.CurrAcc in (select fcc.CurrAcc from DutyCurrAcc as fcc where fcc.Duty=fs.OID) ) ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)), String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
+    and OID not in (select fsc.Duty from EDutyAnswer fsc where fsc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate >= '{1}' and rd.RDate <= '{2}' and rd.CurrAcc in (select fcc.CurrAcc from DutyCurrAcc as fcc where fcc.Duty=fs.OID) ) ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)), String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
                 {
                     while (q.Read())
                     {
-                        using (var qq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select fcc.CurrAcc  from DutyCurrAcc as fcc where fcc.Duty={0}    and fcc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate <= '{1}' and rd.RDate >= '{2}')  ", q.GetValueInt32(0).ToString(), String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)), String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
+                        using (var qq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select fcc.CurrAcc  from DutyCurrAcc as fcc where fcc.Duty={0}    and fcc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate >= '{1}' and rd.RDate <= '{2}')  ", q.GetValueInt32(0).ToString(), String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)), String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
                         {
                             while (qq.Read())
                             {
@@ -262,11 +262,11 @@ namespace teltaRia.Core.Data
  where (Company is null or Company = {0}) 
     and Type = 10
     and IsMandatory = 1
-    and OID not in (select fsa.FieldSurvey from EFieldSurveyAnswer fsa where fsa.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate <= '{1}' and rd.RDate >= '{2}' and rd.CurrAcc in (select fcc.CurrAcc from FieldSurveyCurrAcc as fcc where fcc.FieldSurvey=fs.OID) ) ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)) , String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
+    and OID not in (select fsa.FieldSurvey from EFieldSurveyAnswer fsa where fsa.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate >= '{1}' and rd.RDate <= '{2}' and rd.CurrAcc in (select fcc.CurrAcc from FieldSurveyCurrAcc as fcc where fcc.FieldSurvey=fs.OID) ) ) ", (Application.Current.Properties["ACMP"] as NSCompany).OID, String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)) , String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
                 {
                     while (q.Read())
                     {
-                        using (var qq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select fcc.CurrAcc  from FieldSurveyCurrAcc as fcc where fcc.FieldSurvey={0}    and fcc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate <= '{1}' and rd.RDate >= '{2}')  ", q.GetValueInt32(0).ToString(),  String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)) , String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
+                        using (var qq = AppVALVIVIO.dbService.database.CreateQuery(String.Format("select fcc.CurrAcc  from FieldSurveyCurrAcc as fcc where fcc.FieldSurvey={0}    and fcc.CurrAcc in (select rd.CurrAcc from RouteDef as rd where rd.RDate >= '{1}' and rd.RDate <= '{2}')  ", q.GetValueInt32(0).ToString(),  String.Format("{0:yyyy-MM-dd}", new DateTime(act.StartDate.Year, act.StartDate.Month, act.StartDate.Day)) , String.Format("{0:yyyy-MM-dd}", DateTime.Today))))
                         {
                             while (qq.Read())
                             {
