@@ -1673,7 +1673,7 @@ namespace teltaRia.Core.Helpers
                                         {
                                             last_y++;
 
-                                            for (int itemrow = collrow; itemrow < slip.ReturnItems.Count; itemrow++)
+                                            for (int itemrow = _lastitemrow; itemrow < slip.ReturnItems.Count; itemrow++)
                                             {
                                                 int incrementor_item = 1;
                                              
