@@ -31,13 +31,11 @@ namespace mobileNSCoreLib.UI
                 case NSFontSize.Middle:
                     return 15;
                 case NSFontSize.Medium:
-                case NSFontSize.medium:
                 case NSFontSize.Subtitle:
                     return 16;
                 case NSFontSize.Main:
                     return 18;
                 case NSFontSize.Large:
-                case NSFontSize.large:
                     return 20;
                 case NSFontSize.LargePlus:
                     return 22;

@@ -42,9 +42,9 @@ namespace teltaRia.Pages.ToGO
             imgAvatar.Source = ImageSource.FromFile("uperson.png");
 
             lblTitle = new Label() { TextColor = Colors.DarkGray, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Center };
-            lblTitle.FontSize = FontSizeHelper.GetFontSize(NSFontSize.large);
+            lblTitle.FontSize = FontSizeHelper.GetFontSize(NSFontSize.Large);
             lblDistance = new Label() { TextColor = Colors.DarkGray, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Center };
-            lblDistance.FontSize = FontSizeHelper.GetFontSize(NSFontSize.medium);
+            lblDistance.FontSize = FontSizeHelper.GetFontSize(NSFontSize.Medium);
 
             btCard = new Button() { Style = Styles.ButtonStyleThemeGreen, HorizontalOptions = HorizontalOptions = LayoutOptions.FillAndExpand, Text = "  "+AppLocalization.BTN_CARDINFO+"  ", Command=new Command(() => { Click_Card(); })};
 
