@@ -113,7 +113,6 @@ namespace teltaRia.Pages
 
         async System.Threading.Tasks.Task PopulateList()
         {
-            itmList = new List<npRouteListItem>();
             string today = string.Format("{0:yyyy-MM-dd}", filter.RouteDate);
             int company = (Application.Current.Properties["ACMP"] as NSCompany).OID;
             // the row's balance (CurrAccBalance) and today's visits of the customer: ended, still open
@@ -161,6 +160,7 @@ namespace teltaRia.Pages
                 pos = await Xamarin.Essentials.Geolocation.GetLocationAsync(new Xamarin.Essentials.GeolocationRequest(Xamarin.Essentials.GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)), cts.Token);
             }
 
+            itmList = new List<npRouteListItem>();
             using (IDbQuery qry = AppVALVIVIO.dbService.database.CreateQuery(query))
             {
                 while (qry.Read())
