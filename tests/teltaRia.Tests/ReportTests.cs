@@ -9,7 +9,7 @@ namespace teltaRia.Tests
     // Reports, the visit's reports, the ToGo map and its tasks.
     public class ReportTests
     {
-        static void OpenReports(Phone phone)
+        internal static void OpenReports(Phone phone)
         {
             SyncTests.OpenMenu(phone);
             SyncTests.Row(phone, AppLocalization.LBL_REPORTS);

@@ -270,6 +270,12 @@ namespace teltaRia.Tests
                 Assert.Equal(120.0, Store(server, "select Amount from WHBalance where Product = 1"));
                 Assert.Equal(0L, Store(server, "select count(*) from CurrAccTrUnC where OID = '" + Device(phone, "select OID from EProductSlip") + "'"));
                 Assert.Equal(1L, Store(server, "select count(*) from CurrAccTr where CurrAcc = 101 and Type = 50"));
+
+                // nor is it among the sales of the sales summary
+                ReportTests.OpenReports(phone);
+                SyncTests.Row(phone, AppLocalization.RP_SALESSUMMARY);
+                Assert.Contains("Title: " + AppLocalization.RP_SALESSUMMARY, phone.Screen);
+                Assert.DoesNotContain("Anadolu Market", phone.Screen);
             }
         }
 
