@@ -69,7 +69,11 @@ namespace Device
                         done.Set();
                     }
                 });
-                done.Wait();
+                // a UI thread that does not come back to its queue is what Android reports as "isn't responding"
+                if (!done.Wait(TimeSpan.FromSeconds(60)))
+                {
+                    throw new TimeoutException("the app is not responding: its UI thread is blocked");
+                }
                 if (error != null)
                 {
                     throw new InvalidOperationException(error.Message, error);
