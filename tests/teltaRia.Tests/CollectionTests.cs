@@ -96,6 +96,38 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void AnEditedCollectionOfACustomerPastItsMaturityIsSavedOnceTheWarningIsAnswered()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                SyncTests.Execute(Path.Combine(server.Folder, "server.db3"), "insert into Parameters (Code, Company, ValueType, ValueBit) values ('P0562', 1, 5, 1); update CurrAcc set RiskActionOnSalesOrder = 1, DelayedMaturityDay = 1, DelayedMaturityAmount = 100, AccountSettlementType = 0 where OID = 102");
+                SyncTests.LogInAndSync(phone, server);
+                SyncTests.StartVisit(phone, "Bosphorus Cafe");
+                SyncTests.Row(phone, AppLocalization.LBL_SALESORDER);
+                SyncTests.Answer(phone, AppLocalization.BTN_CONTINUE);
+                phone.Run("tab 1");
+                SalesTests.Quantity(phone, "AYRAN 250 ML", "2");
+                SalesTests.Save(phone);
+                SyncTests.Row(phone, AppLocalization.LBL_COLLECTION);
+                phone.Do("tap", "[" + AppLocalization.BTN_CASHCOLLECTION.ToUpper() + "]");
+                Amount(phone, "100");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+
+                Match documents = Regex.Match(phone.Screen, @"(\d+) list \(\d+ rows\)\n(?:\s+row \d+:[^\n]*\n)*?\s+row (\d+): " + AppLocalization.LBL_DOCUMENTS);
+                phone.Run("row " + documents.Groups[1].Value + " " + documents.Groups[2].Value);
+                phone.Run("tab 1");
+                phone.Run("row " + phone.Find("list (") + " 0");
+                SyncTests.Answer(phone, AppLocalization.BTN_EDIT);
+                Amount(phone, "90");
+                phone.Do("tap", "[" + AppLocalization.BTN_SAVE + "]");
+                SyncTests.Answer(phone, AppLocalization.BTN_CONTINUE);
+
+                Assert.Equal("1:90.0", SyncTests.Scalar(Path.Combine(phone.Folder, SyncTests.UserDb), "select group_concat(ReceiptNo || ':' || Amount) from ECollection"));
+            }
+        }
+
+        [Fact]
         public void ACardCollectionTakesTheDefaultPlan()
         {
             using (BackOffice server = new BackOffice())
