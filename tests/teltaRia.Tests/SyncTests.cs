@@ -298,6 +298,23 @@ namespace teltaRia.Tests
         }
 
         [Fact]
+        public void ADayStartedYesterdayDoesNotEndWhileACustomerOfItsRouteHasAMandatorySurveyLeft()
+        {
+            using (BackOffice server = new BackOffice())
+            using (Phone phone = new Phone())
+            {
+                Execute(Path.Combine(server.Folder, "server.db3"), "update FieldSurvey set IsMandatory = 1 where OID = 1");
+                LogInAndSync(phone, server);
+                StartTheDay(phone, "100");
+                Execute(Path.Combine(phone.Folder, UserDb), "update EActivity set StartDate = datetime('now', 'localtime', '-1 day')");
+
+                OpenMenu(phone);
+                phone.Do("tap", "[" + AppLocalization.BTN_ENDACTIVITY + "]");
+                Assert.Contains(AppLocalization.WARN_MANDATORYSURVEYS, phone.Screen);
+            }
+        }
+
+        [Fact]
         public void ADecimalKmIsRefused()
         {
             using (BackOffice server = new BackOffice())
