@@ -155,14 +155,18 @@ namespace teltaRia.Tests
             using (BackOffice server = new BackOffice())
             using (Phone phone = new Phone())
             {
+                // the card's rules also show the "responsible" switch
+                SyncTests.Execute(Path.Combine(server.Folder, "server.db3"), "insert into CCRule (OID, Type, Field, AllowEdit, IsMandatory, Priority, GroupIndex, CTypeCritria, Company) values (7, 0, 118, 1, 0, 4, 0, 0, 1), (8, 1, 118, 1, 0, 4, 0, 0, 1)");
                 OpenRouteList(phone, server);
                 RowOf(phone, "Moda Bakery");
                 phone.Do("tap", "[" + AppLocalization.BTN_INFOREPORTS.ToUpper() + "]");
                 phone.Do("tap", "[" + AppLocalization.BTN_POTENTIALTOCUSTOMER + "]");
                 Assert.Contains(": Moda Bakery", phone.Screen);
                 Type(phone, AppLocalization.LBL_EMAIL.ToUpper(), "hello@moda.example.com");
+                phone.Do("toggle", "switch off");
                 phone.Do("tap", "[" + AppLocalization.BTN_SAVE.ToUpper() + "]");
                 Assert.Equal(0L, SyncTests.Scalar(Path.Combine(phone.Folder, UserDb), "select Type from CurrAcc where OID = 104"));
+                Assert.Equal(1L, SyncTests.Scalar(Path.Combine(phone.Folder, UserDb), "select IsResponsible from ECurrAcc where OID = 104"));
 
                 phone.Do("tap", "[" + AppLocalization.LBL_EXIT + "]");
                 SendData(phone);
